@@ -1,0 +1,7 @@
+namespace CymeDor.FIDO.FIDO2
+{
+    public class ServerAuthenticatorResponse
+    {
+        public ServerAuthenticatorResponse() { }
+    }
+}

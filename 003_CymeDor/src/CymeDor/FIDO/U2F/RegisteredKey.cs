@@ -1,0 +1,6 @@
+namespace CymeDor.FIDO.U2F
+{
+    public class RegisteredKey
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace QuariVo;
+
+public partial class AuthServerRestApi
+{
+}

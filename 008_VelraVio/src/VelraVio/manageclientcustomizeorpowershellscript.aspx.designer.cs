@@ -1,0 +1,7 @@
+namespace VelraVio
+{
+  public partial class ClientCustomizeSsoDownloadCert
+  {
+    protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+  }
+}

@@ -1,0 +1,6 @@
+namespace VelraVio.server.ApiActions
+{
+    public partial class AddAccount : ApiAction, IApiAction
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace BeldeMex.mobile
+{
+    public partial class info
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}
