@@ -8,7 +8,6 @@ using System.Net;
 using System.Reflection;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using System.Text;
 using System.Text.RegularExpressions;
 
 using Microsoft.Data.SqlClient;

@@ -1,6 +1,4 @@
-using System.Xml.Serialization;
 
-using System.Security;
 
 using System.Xml;
 

@@ -1,6 +1,5 @@
 namespace MfaDbEf6
 {
-    using System;
     
     public partial class FIDOUAFServerData
     {

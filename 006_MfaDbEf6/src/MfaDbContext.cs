@@ -3,7 +3,6 @@ namespace MfaDbEf6
     using System.Data.Entity;
     using System.Data.Entity.Infrastructure;
     using System.Configuration;
-    using System.Data.Entity.Core.Objects;
 
     using System.Data.Entity.SqlServer; 
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace MfaDbEf6
 {
     public partial class PartnerUserAuthenticationHistory
