@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using QuariVo.Models;
 
 namespace QuariVo
 {

@@ -2,7 +2,6 @@ using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
-using QuariVo.SDK;
 using SoltaVex.Logger;
 using System;
 

@@ -37,6 +37,16 @@ namespace SoltaVex.Logger
             PathConfig.InvalidFilenameChars.Add('?');
         }
 
+        /// <summary>
+        /// As SPLog(), and hands the message of a trace that could not be written to errorHandler.
+        /// </summary>
+        public SPLog(Action<string> errorHandler) : this()
+        {
+            _errorHandler = errorHandler;
+        }
+
+        private readonly Action<string> _errorHandler;
+
         public bool TraceOn { get; set; }
         public string MessageTimestampFormat { get; set; } = "MM/dd/yyyy HH:mm:ss.fff";
         public PathConfiguration PathConfig { get; } = new PathConfiguration();
@@ -76,9 +86,9 @@ namespace SoltaVex.Logger
                         sw.WriteLine(msg);
                     }
                 }
-                catch
+                catch (Exception exception)
                 {
-                    // NOP
+                    _errorHandler?.Invoke(exception.Message);
                 }
             }
         }
