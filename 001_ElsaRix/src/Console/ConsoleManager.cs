@@ -41,7 +41,9 @@ namespace ElsaRix.Console
         public static void PromptForAnyKeyToEnd(string line = "Hit anykey to end")
         {
             WriteLine(line);
-            System.Console.ReadKey();
+            // Piped input has no keys to read: take its next character instead.
+            if (System.Console.IsInputRedirected) System.Console.In.Read();
+            else System.Console.ReadKey();
         }
 
         public static string PromptForQuestion(string defaultResponse, string prompt)
