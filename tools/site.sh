@@ -1,0 +1,89 @@
+#!/usr/bin/env bash
+# Assembles a WebForms site folder (markup, web.config, Global.asax, bin/ with every DLL) under
+# .run/siteSITE/www and serves it on 127.0.0.1:PORT: fastcgi-mono-server4 on 127.0.0.1:PORT+1000
+# behind nginx with its own config, pid and log files under .run/siteSITE/.
+#   tools/site.sh SITE PORT     SITE: 008 | 009 | 010 (builds the site's project if it isn't built)
+#   tools/site.sh stop SITE     stops that site
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+cd "$root"
+
+stop_site() {
+  local run="$root/.run/site$1" p
+  for p in fastcgi nginx; do
+    if [ -f "$run/$p.pid" ]; then kill "$(cat "$run/$p.pid")" 2>/dev/null || true; rm -f "$run/$p.pid"; fi
+  done
+}
+
+if [ "${1:-}" = stop ]; then stop_site "${2:?usage: tools/site.sh stop SITE}"; exit 0; fi
+site=${1:?usage: tools/site.sh SITE PORT}
+port=${2:?usage: tools/site.sh SITE PORT}
+run="$root/.run/site$site"
+www="$run/www"
+stop_site "$site"
+rm -rf "$www"
+mkdir -p "$www/bin" "$run/tmp"
+
+# copy_markup FROM TO: everything but code, project files and build output.
+copy_markup() {
+  mkdir -p "$2"
+  rsync -a --exclude=bin --exclude=obj --exclude='*.cs' --exclude='*.csproj' --exclude='*.resx' \
+    --exclude=App_GlobalResources "$1/" "$2/"
+}
+# copy_bin PROJECT.csproj: builds the project if its output is missing, copies its DLLs to bin/.
+copy_bin() {
+  local out
+  out="$(dirname "$1")/bin/Debug/net48"
+  ls "$out"/*.dll >/dev/null 2>&1 || dotnet build "$1" -nologo -v:q >/dev/null
+  cp "$out"/*.dll "$www/bin/"
+}
+
+case "$site" in
+  010)
+    src=010_BellaFen/src
+    copy_markup "$src" "$www"
+    copy_bin "$src/BellaFen.csproj"
+    # Texts: loaded with Assembly.Load("App_GlobalResources") as resource Resources.Strings.
+    resgen "$src/App_GlobalResources/Strings.resx" "$run/tmp/Resources.Strings.resources" >/dev/null
+    al -nologo -out:"$www/bin/App_GlobalResources.dll" -embed:"$run/tmp/Resources.Strings.resources" >/dev/null
+    ;;
+  *) echo "unknown site $site" >&2; exit 2 ;;
+esac
+
+cat > "$run/nginx.conf" <<EOF
+worker_processes 1;
+pid $run/nginx.pid;
+error_log $run/nginx-error.log;
+events { worker_connections 256; }
+http {
+  access_log $run/nginx-access.log;
+  client_body_temp_path $run/tmp/body;
+  fastcgi_temp_path $run/tmp/fastcgi;
+  proxy_temp_path $run/tmp/proxy;
+  uwsgi_temp_path $run/tmp/uwsgi;
+  scgi_temp_path $run/tmp/scgi;
+  include /etc/nginx/mime.types;
+  client_max_body_size 20m;
+  server {
+    listen 127.0.0.1:$port;
+    root $www;
+    location / {
+      fastcgi_pass 127.0.0.1:$((port + 1000));
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+    }
+  }
+}
+EOF
+nohup fastcgi-mono-server4 /applications=/:"$www" /socket=tcp:127.0.0.1:$((port + 1000)) \
+  >"$run/fastcgi.log" 2>&1 &
+echo $! > "$run/fastcgi.pid"
+nginx -c "$run/nginx.conf" -g 'daemon on;'
+# Ready when the application answers (nginx says 502 until fastcgi listens).
+for _ in $(seq 120); do
+  code=$(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$port/" || true)
+  [ "$code" != 000 ] && [ "$code" != 502 ] && break
+  sleep 1
+done
+echo "site $site on http://127.0.0.1:$port/ (pids in $run, logs fastcgi.log nginx-error.log)"
