@@ -39,6 +39,14 @@ copy_bin() {
 }
 
 case "$site" in
+  008)
+    src=008_VelraVio/src
+    copy_markup "$src/VelraVio" "$www"
+    copy_markup "$src/AuthServerAPIHTML" "$www/AuthServer"
+    copy_markup "$src/AuthServerAPIREST" "$www/AuthServer/REST"
+    copy_bin "$src/AuthServerAPIHTML/AuthServerAPIHTML.csproj"
+    copy_bin "$src/AuthServerAPIREST/AuthServerAPIREST.csproj"
+    ;;
   010)
     src=010_BellaFen/src
     copy_markup "$src" "$www"
@@ -76,7 +84,7 @@ http {
   }
 }
 EOF
-nohup fastcgi-mono-server4 /applications=/:"$www" /socket=tcp:127.0.0.1:$((port + 1000)) \
+MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$www" /socket=tcp:127.0.0.1:$((port + 1000)) \
   >"$run/fastcgi.log" 2>&1 &
 echo $! > "$run/fastcgi.pid"
 nginx -c "$run/nginx.conf" -g 'daemon on;'

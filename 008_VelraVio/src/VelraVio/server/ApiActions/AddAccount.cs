@@ -1,9 +1,6 @@
 namespace VelraVio.server.ApiActions
 {
     using System;
-    using System.Security.Policy;
-    using System.Web;
-    using System.Web.UI.WebControls;
     using static VelraVio.Fido.server_response;
 
     public partial class AddAccount : ApiAction, IApiAction

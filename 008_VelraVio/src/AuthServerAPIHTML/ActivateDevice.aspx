@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="ActivateDevice.aspx.cs" Inherits="AuthServerAPIHTML.ActivateDevice" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="CheckServerHeartBeat.aspx.cs" Inherits="AuthServerAPIHTML.CheckServerHeartBeat" %>

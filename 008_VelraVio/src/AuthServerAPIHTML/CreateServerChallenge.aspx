@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="CreateServerChallenge.aspx.cs" Inherits="AuthServerAPIHTML.CreateServerChallenge" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="EnrollUser.aspx.cs" Inherits="AuthServerAPIHTML.EnrollUser" %>

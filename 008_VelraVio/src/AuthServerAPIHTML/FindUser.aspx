@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="FindUser.aspx.cs" Inherits="AuthServerAPIHTML.FindUser" %>

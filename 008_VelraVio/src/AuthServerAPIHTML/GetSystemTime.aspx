@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="GetSystemTime.aspx.cs" Inherits="AuthServerAPIHTML.GetSystemTime" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="Listener.aspx.cs" Inherits="AuthServerAPIHTML.Listener" %>

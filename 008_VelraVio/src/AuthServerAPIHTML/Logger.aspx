@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="Logger.aspx.cs" Inherits="AuthServerAPIHTML.Logger" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="MessageReceiver.aspx.cs" Inherits="AuthServerAPIHTML.MessageReceiver" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="PreSign.aspx.cs" Inherits="AuthServerAPIHTML.PreSign" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="ProvisionDevice.aspx.cs" Inherits="AuthServerAPIHTML.ProvisionDevice" %>

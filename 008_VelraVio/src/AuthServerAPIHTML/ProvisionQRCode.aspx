@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="ProvisionQRCode.aspx.cs" Inherits="AuthServerAPIHTML.ProvisionQRCode" %>

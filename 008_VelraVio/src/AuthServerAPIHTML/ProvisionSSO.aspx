@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="ProvisionSSO.aspx.cs" Inherits="AuthServerAPIHTML.ProvisionSSO" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="ProvisionSSOApps.aspx.cs" Inherits="AuthServerAPIHTML.ProvisionSSOApps" %>

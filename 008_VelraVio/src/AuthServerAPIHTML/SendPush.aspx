@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="SendPush.aspx.cs" Inherits="AuthServerAPIHTML.SendPush" %>

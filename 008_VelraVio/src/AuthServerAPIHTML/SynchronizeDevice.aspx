@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="SynchronizeDevice.aspx.cs" Inherits="AuthServerAPIHTML.SynchronizeDevice" %>

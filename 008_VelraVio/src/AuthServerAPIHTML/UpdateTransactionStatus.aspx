@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="UpdateTransactionStatus.aspx.cs" Inherits="AuthServerAPIHTML.UpdateTransactionStatus" %>

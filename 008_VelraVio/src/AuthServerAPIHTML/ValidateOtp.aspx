@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="ValidateOtp.aspx.cs" Inherits="AuthServerAPIHTML.ValidateOtp" %>

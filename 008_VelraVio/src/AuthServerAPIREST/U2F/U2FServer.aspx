@@ -1,0 +1,11 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="U2FServer.aspx.cs" Inherits="AuthServerAPIREST.U2F.U2FServer" %>
+<!DOCTYPE html>
+<html xmlns="http://www.w3.org/1999/xhtml">
+<head id="Head1" runat="server">
+    <title></title>
+</head>
+<body>
+    <form id="form1" runat="server">
+    </form>
+</body>
+</html>

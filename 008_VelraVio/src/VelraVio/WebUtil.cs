@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using QRCoder;
+using SyleLioClassLib.Configuration;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Utility;
+
+namespace VelraVio
+{
+    /// <summary>
+    /// Request and page helpers shared by the AuthServer doors and the portal pages.
+    /// </summary>
+    public static class WebUtil
+    {
+        /// <summary>
+        /// Reads the partner's login name (PLN) and key (PLP) from the query string of an HTML
+        /// door. A missing one writes the door's "8000" error lines and returns false.
+        /// </summary>
+        public static bool GetHttpGetRequestCreds(Page page, HttpContext context, out string loginName, out string loginPassword, StringBuilder sb)
+        {
+            loginName = context.Request.QueryString["PLN"];
+            loginPassword = context.Request.QueryString["PLP"];
+            if (loginName.IsNullOrEmpty())
+            {
+                sb.Append("8000"); sb.Append('\n');
+                sb.Append("PLN parameter missing or empty"); sb.Append('\n');
+                return false;
+            }
+
+            if (loginPassword.IsNullOrEmpty())
+            {
+                sb.Append("8000"); sb.Append('\n');
+                sb.Append("PLP parameter missing or empty"); sb.Append('\n');
+                return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Reads the partner's login name and key from an HTTP Basic Authorization header; both stay
+        /// null when the header is missing or not Basic, and the JSON body is used instead.
+        /// </summary>
+        public static void GetHttpHeaderCreds(HttpContext context, out string loginName, out string loginPassword)
+        {
+            loginName = null;
+            loginPassword = null;
+            string header = context.Request.Headers["Authorization"];
+            if (header.IsNullOrEmpty() || !header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+                return;
+
+            string pair;
+            try
+            {
+                pair = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim()));
+            }
+            catch (FormatException)
+            {
+                return;
+            }
+
+            int colon = pair.IndexOf(':');
+            if (colon < 0)
+                return;
+
+            loginName = pair.Substring(0, colon);
+            loginPassword = pair.Substring(colon + 1);
+        }
+
+        /// <summary>
+        /// The site's licence file: the configured folder and name, else site.lic in bin. It is read
+        /// here, so LastError tells whether a valid licence was found.
+        /// </summary>
+        public static MfaServerLicense GetLicenseFile()
+        {
+            string folder = SyleLioConfiguration.MfaServerLicenseFilePath.IsNullOrEmpty() ? HttpRuntime.BinDirectory : SyleLioConfiguration.MfaServerLicenseFilePath;
+            string name = SyleLioConfiguration.MfaServerLicenseFileName.IsNullOrEmpty() ? "site.lic" : SyleLioConfiguration.MfaServerLicenseFileName;
+            var license = new MfaServerLicense(Path.Combine(folder, name));
+            license.ReadLicenseFile();
+            return license;
+        }
+
+        /// <summary>
+        /// The partner's name for audit texts; empty when the partner is not found.
+        /// </summary>
+        public static string GetPartnerName(Connection conn, int partnerId)
+        {
+            TablePartner partner = new InterfacePartner().GetPartner(conn, partnerId);
+            return partner == null ? string.Empty : partner.PartnerName;
+        }
+
+        /// <summary>
+        /// Draws the QR code of the text (a provisioning link) into the image as inline PNG data.
+        /// </summary>
+        public static void RenderQrCode(Image image, string qrCodeText)
+        {
+            using (var qrGen = new QRCodeGenerator())
+            using (var qrCodeData = qrGen.CreateQrCode(qrCodeText, QRCodeGenerator.ECCLevel.Q))
+            {
+                image.ImageUrl = "data:image/png;base64," + Convert.ToBase64String(new PngByteQRCode(qrCodeData).GetGraphic(5));
+            }
+        }
+    }
+}
