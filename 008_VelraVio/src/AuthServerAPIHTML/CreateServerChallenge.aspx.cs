@@ -7,7 +7,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using System.Text;
 
-using ElsaRixLib.Null_Placeholders;
 
 using SyleLioClassLib;
 using SyleLioClassLib.Database;

@@ -1,11 +1,11 @@
 using NebulaRnD.TwilioServer;
-using SurePassClassLib;
-using SurePassClassLib.Configuration;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.Services.Notification;
-using SurePassClassLib.Utility;
+using SyleLioClassLib;
+using SyleLioClassLib.Configuration;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Services.Notification;
+using SyleLioClassLib.Utility;
 using System;
 using System.Web;
 using System.Web.UI;
@@ -104,9 +104,9 @@ namespace AuthServerAPIHTML
                 }
                 else
                 {
-                    int ivrTimeOut = SurePassConfiguration.GetConfigParameterInt("Server.IvrTimeout", 10);
-                    string ivrKillKey = SurePassConfiguration.GetConfigParameter("Server.IvrCancelKey", "*");
-                    string url = SurePassConfiguration.GetConfigParameter("Authorization.ServerURL", string.Empty);
+                    int ivrTimeOut = SyleLioConfiguration.GetConfigParameterInt("Server.IvrTimeout", 10);
+                    string ivrKillKey = SyleLioConfiguration.GetConfigParameter("Server.IvrCancelKey", "*");
+                    string url = SyleLioConfiguration.GetConfigParameter("Authorization.ServerURL", string.Empty);
                     url = (url.EndsWith("/")) ? url : url + "/";
                     url = url + "MessageReceiver.aspx?id=" + HttpUtility.UrlEncode(id) + "&amp;msg=" + HttpUtility.UrlEncode(msg) +
                         "&amp;sig=" + HttpUtility.UrlEncode(sig) + "&amp;dt=" + HttpUtility.UrlEncode(dt) + "&amp;i=1&amp;p2=1";
@@ -154,7 +154,7 @@ namespace AuthServerAPIHTML
                 if (conn.Connect())
                     conn.OpenConnection();
 
-                debug = SurePassConfiguration.GetConfigParameterBool("Server.IvrSmsTrace", false);
+                debug = SyleLioConfiguration.GetConfigParameterBool("Server.IvrSmsTrace", false);
 
                 // mobile sent by the voice sender input
                 // id = partneruser id 
@@ -180,7 +180,7 @@ namespace AuthServerAPIHTML
                 }
                 else if (querystringivr.Trim().Equals("1")) ivr = true;
 
-                string allowAnonymousCall = SurePassConfiguration.AllowAnonymousOtpCall;
+                string allowAnonymousCall = SyleLioConfiguration.AllowAnonymousOtpCall;
                 bool allowAnonymousCallFlag = false;
                 if (!allowAnonymousCall.IsNullOrEmpty())
                 {
@@ -236,7 +236,7 @@ namespace AuthServerAPIHTML
         private void WriteLogMessage(int partnerId, int partnerUserId, AuditResultCode code, AuditSeverity severity, string msg)
         {
             AuthServerApi api = new AuthServerApi();
-            api.IpAddressData = SurePassIpAddressUtility.GetIPAddress(this.Context);
+            api.IpAddressData = SyleLioIpAddressUtility.GetIPAddress(this.Context);
             string strMsg = (code == AuditResultCode.Success) ?
                 api.GetSystemMessage("ASAPI_PARTNER_USER_RECEIVE_OTP_VOICE_SUCCESS") :
                 api.GetSystemMessage("ASAPI_PARTNER_USER_RECEIVE_OTP_VOICE_FAILED").Replace("%1", msg);

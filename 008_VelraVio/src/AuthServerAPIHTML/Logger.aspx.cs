@@ -1,9 +1,9 @@
-using SurePassClassLib;
-using SurePassClassLib.Configuration;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.Utility;
+using SyleLioClassLib;
+using SyleLioClassLib.Configuration;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Utility;
 using System;
 using System.Web.UI;
 
@@ -145,7 +145,7 @@ namespace AuthServerAPIHTML
         private void WriteLogMessage(int partnerId, int partnerUserId, AuditResultCode code, string msg)
         {
             AuthServerApi api = new AuthServerApi();
-            api.IpAddressData = SurePassIpAddressUtility.GetIPAddress(this.Context);
+            api.IpAddressData = SyleLioIpAddressUtility.GetIPAddress(this.Context);
             string strMsg = (code == AuditResultCode.Success) ?
                 api.GetSystemMessage("ASAPI_PARTNER_USER_RECEIVE_OTP_SMS_SUCCESS") :
                 api.GetSystemMessage("ASAPI_PARTNER_USER_RECEIVE_OTP_SMS_FAILED").Replace("%1", msg);

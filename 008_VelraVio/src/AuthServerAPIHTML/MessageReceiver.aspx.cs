@@ -12,8 +12,6 @@ using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Services.Notification;
 using SyleLioClassLib.Services.Notification.Models;
 using SyleLioClassLib.Utility;
-using SyleLioId.Services.Notification;
-using ElsaRix.JSON.Type;
 using System;
 using System.IO;
 using System.Linq;

@@ -8,7 +8,6 @@ using System.Web.UI.HtmlControls;
 using System.Text;
 using System.Net;
 
-using ElsaRixLib.Null_Placeholders;
 
 using SyleLioClassLib;
 using SyleLioClassLib.Configuration;

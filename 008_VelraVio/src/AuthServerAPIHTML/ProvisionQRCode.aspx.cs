@@ -1,11 +1,11 @@
 using VelraVio;
-using SurePassClassLib;
-using SurePassClassLib.Configuration;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Enums;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.Utility;
+using SyleLioClassLib;
+using SyleLioClassLib.Configuration;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Enums;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Utility;
 using System;
 using System.Text;
 using System.Web.UI;
@@ -42,7 +42,7 @@ namespace AuthServerAPIHTML
             {
                 if (conn.Connect())
                     conn.OpenConnection();
-                if (SurePassConfiguration.AuthorizationServerUrl.IsNullOrEmpty())
+                if (SyleLioConfiguration.AuthorizationServerUrl.IsNullOrEmpty())
                 {
                     sb.Append("8800");
                     sb.Append('\n');
@@ -51,7 +51,7 @@ namespace AuthServerAPIHTML
                     return;
                 }
                 AuthServerApi api = new AuthServerApi();
-                api.IpAddressData = SurePassIpAddressUtility.GetIPAddress(this.Context);
+                api.IpAddressData = SyleLioIpAddressUtility.GetIPAddress(this.Context);
                 TablePartner tp = api.IsApiRequestAuthorized(conn, partnerLoginName, partnerLoginPassword,
                     ApiPermissionsEnum.PartnerQRDeviceProvision, AuditAction.DeviceProvisioning);
                 if (tp == null)

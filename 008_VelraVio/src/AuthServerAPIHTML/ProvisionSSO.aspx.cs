@@ -1,9 +1,9 @@
-using SurePassClassLib;
-using SurePassClassLib.Configuration;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.Utility;
+using SyleLioClassLib;
+using SyleLioClassLib.Configuration;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Utility;
 using System;
 using System.Text;
 using System.Web.UI;
@@ -38,7 +38,7 @@ namespace AuthServerAPIHTML
             {
                 if (conn.Connect())
                     conn.OpenConnection();
-                if (SurePassConfiguration.AuthorizationServerUrl.IsNullOrEmpty())
+                if (SyleLioConfiguration.AuthorizationServerUrl.IsNullOrEmpty())
                 {
                     sb.Append("8800");
                     sb.Append('\n');
@@ -47,7 +47,7 @@ namespace AuthServerAPIHTML
                     return;
                 }
                 AuthServerApi api = new AuthServerApi();
-                api.IpAddressData = SurePassIpAddressUtility.GetIPAddress(this.Context);
+                api.IpAddressData = SyleLioIpAddressUtility.GetIPAddress(this.Context);
                 int secureSsoOption = -1;
                 int primaryOBKMode = 0;
                 TablePartnerUser tPartnerUser = api.ProvisionSSOAccount(conn, partnerUserPin, deviceId,

@@ -2,12 +2,12 @@ using System;
 using System.Data;
 using System.Text;
 using System.Web.UI;
-using SurePassClassLib;
-using SurePassClassLib.Configuration;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.Utility;
+using SyleLioClassLib;
+using SyleLioClassLib.Configuration;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Utility;
 
 namespace AuthServerAPIHTML
 {
@@ -35,7 +35,7 @@ namespace AuthServerAPIHTML
             {
                 if (conn.Connect())
                     conn.OpenConnection();
-                if (SurePassConfiguration.AuthorizationServerUrl.IsNullOrEmpty())
+                if (SyleLioConfiguration.AuthorizationServerUrl.IsNullOrEmpty())
                 {
                     sb.Append("8800");
                     sb.Append('\n');
@@ -44,7 +44,7 @@ namespace AuthServerAPIHTML
                     return;
                 }
                 AuthServerApi api = new AuthServerApi();
-                api.IpAddressData = SurePassIpAddressUtility.GetIPAddress(Context);
+                api.IpAddressData = SyleLioIpAddressUtility.GetIPAddress(Context);
                 DataSet ds = api.ProvisionSsoApps(conn, partnerUserPin, deviceId, physicalDeviceId);
                 if (ds != null)
                 {

@@ -7,8 +7,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using VelraVio;
 using VelraVio.Fido;
-using SyleLioIdDotNetLib;
-using SpSettings;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

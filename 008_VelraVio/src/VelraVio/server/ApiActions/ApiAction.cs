@@ -2,10 +2,10 @@
 
 using System;
 using Newtonsoft.Json.Linq;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.Services.Audit;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Services.Audit;
 
 
 namespace VelraVio.server.ApiActions
@@ -42,8 +42,8 @@ namespace VelraVio.server.ApiActions
             AuditService.WriteAuditRecord(
                 AuditAction.Trace,
                 AuditResultCode.SystemTrace,
-                SurePassClassLib.Constants.AuditSeverity.Warning,
-                SurePassClassLib.Constants.AuditType.Administrator,
+                SyleLioClassLib.Constants.AuditSeverity.Warning,
+                SyleLioClassLib.Constants.AuditType.Administrator,
                 errorMessage);
         });
 
@@ -149,7 +149,7 @@ namespace VelraVio.server.ApiActions
             {
                 return sessionToken;
             }
-            var interfacePartnerUser = new SurePassClassLib.Database.InterfacePartnerUser();
+            var interfacePartnerUser = new SyleLioClassLib.Database.InterfacePartnerUser();
             var partnerUser = interfacePartnerUser.GetPartnerUser(conn, partnerUserSsoActivation.PartnerUserId);
             if (partnerUser == null)
             {
@@ -200,7 +200,7 @@ namespace VelraVio.server.ApiActions
             }
         }
 
-        protected static void WriteTraceResponseJson(string username, string inJson, string ipAddress, SurePassClassLib.Database.TablePartner partner)
+        protected static void WriteTraceResponseJson(string username, string inJson, string ipAddress, SyleLioClassLib.Database.TablePartner partner)
         {
             if (_log.TraceOn)
             {

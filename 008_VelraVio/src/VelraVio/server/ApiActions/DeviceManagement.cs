@@ -1,15 +1,15 @@
 using System;
 using System.Web;
-using SurePassClassLib.Database;
-using SurePassClassLib.Logic;
-using SurePassClassLib.Models;
-using SurePassClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Logic;
+using SyleLioClassLib.Models;
+using SyleLioClassLib.Constants;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SurePassClassLib;
+using SyleLioClassLib;
 
-using SurePassClassLib.Extensions;
-using SurePassClassLib.Enums;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Enums;
 
 namespace VelraVio.server.ApiActions
 {
@@ -29,7 +29,7 @@ namespace VelraVio.server.ApiActions
         }
 
         //-----------------------------------------------------------------------------------------
-        public object Execute(dynamic json, string username, spCommonPage sp, SurePassClassLib.Database.TablePartner partner, bool trace, string serverAppId)
+        public object Execute(dynamic json, string username, spCommonPage sp, SyleLioClassLib.Database.TablePartner partner, bool trace, string serverAppId)
         {
             object response;
             string psn;
@@ -42,7 +42,7 @@ namespace VelraVio.server.ApiActions
 
             if (username.IsNullOrEmpty())
             {
-                response = FormatError(_requestType, "user name is missing in request", SurePassClassLib.Constants.AuditResultCode.DiagnosticTrace, trace);
+                response = FormatError(_requestType, "user name is missing in request", SyleLioClassLib.Constants.AuditResultCode.DiagnosticTrace, trace);
                 WriteTraceRequestError(username, _requestType + ": Bad Request - No Username/psn", uaData, partner);
                 return response;
             }
@@ -51,7 +51,7 @@ namespace VelraVio.server.ApiActions
                 psn = json["psn"].ToString();
             else
             {
-                response = FormatError(_requestType, "psn is missing in request", SurePassClassLib.Constants.AuditResultCode.DiagnosticTrace, trace);
+                response = FormatError(_requestType, "psn is missing in request", SyleLioClassLib.Constants.AuditResultCode.DiagnosticTrace, trace);
                 WriteTraceRequestError(username, _requestType + ": Bad Request - No Username/psn", uaData, partner);
                 return response;
             }
@@ -94,7 +94,7 @@ namespace VelraVio.server.ApiActions
                         // permission and audited as AssignDevice; there is no separate unassign
                         // permission check here.
                         TablePartner tpartner = api.IsApiRequestAuthorized(conn, partner.AuthServerLoginName, partner.AuthServerLoginPassword,
-                                SurePassClassLib.Enums.ApiPermissionsEnum.AssignDevice,
+                                SyleLioClassLib.Enums.ApiPermissionsEnum.AssignDevice,
                                 AuditAction.AssignDevice);
                         // A null partner means the credentials or permission were rejected; this
                         // return still runs the finally block, so the connection is closed, but
