@@ -132,7 +132,7 @@ namespace BellaFen
         private void SetControls()
         {
             // The configured window falls back to 60 when it cannot be read as a 16-bit number.
-            tbxSyncWindow.Text = SurePassConfiguration.EventSyncWindow.ToInt16(60).ToString();
+            tbxSyncWindow.Text = SyleLioConfiguration.EventSyncWindow.ToInt16(60).ToString();
         }
 
         /// <summary>

@@ -53,7 +53,7 @@ namespace BellaFen
 			Constants.AuthenticationDirectory endPointType;
 			FindPartnerSettings( out endPoint, out endPointType );
 			hplForgotPassword.Visible = (endPointType == Constants.AuthenticationDirectory.None);
-			if (SurePassConfiguration.IsVpnResetPinAllowed())
+			if (SyleLioConfiguration.IsVpnResetPinAllowed())
 			{
 			  lblPassword.Text        = GetSystemMessage( "frmTitleDefault_aspxLabelPin", false );  
 			  hplForgotPassword.Text  = GetSystemMessage( "frmTitleDefault_aspxLabelPinReset", false );  
@@ -130,7 +130,7 @@ namespace BellaFen
 			  if (!Request.QueryString["u"].IsNullOrEmpty()) tbxUser_Name.Text = Request.QueryString["u"];
 			  if (!Request.QueryString["userLoggedOut"].IsNullOrEmpty()) Session["UserLoggedOut"] = true;
 			  btnUseFidoToken.Value = GetSystemMessage("frmTitleEnterOTP_aspxButtonUsePasskey", false);
-			  bool bFidoPasswordlessEnabled = SurePassConfiguration.IsFidoPasswordlessEnabled();
+			  bool bFidoPasswordlessEnabled = SyleLioConfiguration.IsFidoPasswordlessEnabled();
 			  btnUseFidoToken.Visible = bFidoPasswordlessEnabled;
 			  chkAlwaysUseFidoSecurityKey.Text = GetSystemMessage("frmTitleLogin_aspxAlwaysUsePassKey", false);
 			  chkAlwaysUseFidoSecurityKey.Visible = bFidoPasswordlessEnabled;
@@ -249,7 +249,7 @@ namespace BellaFen
 			oSession.CurrentUser  = svc.FindUser(tbxUser_Name.Text, true);
 			if ( oSession.CurrentUser != null )
 			{
-			  if (SurePassConfiguration.IsVpnResetPinAllowed() && tbxPassword.Text.Trim().IsNullOrEmpty() && oSession.CurrentUser.PasswordReset) tbxPassword.Text = "999999";
+			  if (SyleLioConfiguration.IsVpnResetPinAllowed() && tbxPassword.Text.Trim().IsNullOrEmpty() && oSession.CurrentUser.PasswordReset) tbxPassword.Text = "999999";
 			  else if (tbxPassword.Text.IsNullOrEmpty())
 			  {
 				DisplayErrorMsg(phErrorMsgBox, GetSystemMessage("frmTitleDefault_aspxMsgPasswordEmpty", false), System.Drawing.Color.Red, false);
@@ -263,7 +263,7 @@ namespace BellaFen
 				switch (svc.ErrorCode)
 				{
 				  case 9105:
-					if (SurePassConfiguration.IsVpnResetPinAllowed()) ResettingPassword = true;
+					if (SyleLioConfiguration.IsVpnResetPinAllowed()) ResettingPassword = true;
 					else ShouldChangePassword = true;
 					break;
 				  case 9122:
@@ -443,7 +443,7 @@ namespace BellaFen
 			  //Hide the forgotten password link
 			  hplForgotPassword.Visible = false;
 			  DisplayErrorMsg(phErrorMsgBox, message, System.Drawing.Color.White, false);
-			  bool hasFidoDevices = SurePassConfiguration.IsFidoSecondFactorEnabled();
+			  bool hasFidoDevices = SyleLioConfiguration.IsFidoSecondFactorEnabled();
 			  btnUseFidoToken.Visible = hasFidoDevices;
 			  btnUseFidoToken.Value = GetSystemMessage("frmTitleEnterOTP_aspxButtonUseSecurityKey", false);
 			  chkAlwaysUseFidoSecurityKey.Text = GetSystemMessage("frmTitleLogin_aspxAlwaysUseSecurityKey", false);
@@ -646,7 +646,7 @@ namespace BellaFen
         endPointType = Constants.AuthenticationDirectory.None;
         try
         {
-          endPointType = SurePassConfiguration.GetDirectoryEndpointType();
+          endPointType = SyleLioConfiguration.GetDirectoryEndpointType();
         }
         catch (Exception)
         {}
@@ -665,7 +665,7 @@ namespace BellaFen
 
 		try
 		{
-		  result = SurePassConfiguration.GetWebConfigSetting("Server.DirectoryEndpoint");
+		  result = SyleLioConfiguration.GetWebConfigSetting("Server.DirectoryEndpoint");
 		}
 		catch(Exception)
 		{}
@@ -677,7 +677,7 @@ namespace BellaFen
       {
         try
         {
-		  string answer = SurePassConfiguration.GetWebConfigSetting("Server.UseUpn");
+		  string answer = SyleLioConfiguration.GetWebConfigSetting("Server.UseUpn");
 		  if (!answer.IsNullOrEmpty())
 		  {
 			if ((answer.Equals("Y", StringComparison.OrdinalIgnoreCase)) || ((answer.Equals("TRUE", StringComparison.OrdinalIgnoreCase)) || (answer.Equals("1", StringComparison.OrdinalIgnoreCase))))
@@ -696,7 +696,7 @@ namespace BellaFen
         int result = -1;
 
         //Get value from web.config
-		string val = SurePassConfiguration.GetWebConfigSetting("Server.2FARequired");
+		string val = SyleLioConfiguration.GetWebConfigSetting("Server.2FARequired");
 
 		if (val.IsNullOrEmpty())
 		{
@@ -721,9 +721,9 @@ namespace BellaFen
 	  
 	  private static bool IsSystemConfigured()
 	  {
-	    if (SurePassConfiguration.AllowSubdomains()) return true;
+	    if (SyleLioConfiguration.AllowSubdomains()) return true;
 
-		string val = SurePassConfiguration.GetWebConfigSetting("Server.CompanyAccount"); 
+		string val = SyleLioConfiguration.GetWebConfigSetting("Server.CompanyAccount"); 
 
 		if (val.IsNullOrEmpty()) return false;
 		else return (!val.Equals("yourco"));
@@ -740,7 +740,7 @@ namespace BellaFen
 	    {
 	      if (ospSession.CurrentUser != null)
 	      {
-	        string u2fAppName = SurePassConfiguration.GetWebConfigSetting("Server.AppId");
+	        string u2fAppName = SyleLioConfiguration.GetWebConfigSetting("Server.AppId");
 	        U2FKeys[] keys = svc.GetKeys(ospSession.CurrentUser.LoginName, string.Empty, u2fAppName);
 	        if ((svc.ErrorCode == 0) && (keys != null) && (keys.Length > 0))
 	        {
@@ -834,8 +834,8 @@ namespace BellaFen
 	  {
 		try
 		{
-		  string strAccountName = SurePassConfiguration.PushAccountName;
-		  string strAppUrl = SurePassConfiguration.PushRelyingPartyAppAuthURL;
+		  string strAccountName = SyleLioConfiguration.PushAccountName;
+		  string strAppUrl = SyleLioConfiguration.PushRelyingPartyAppAuthURL;
 
 		  AuthServerRestApi svc = GetAuthServerApi(this.Context);
 		  

@@ -155,7 +155,7 @@ namespace BellaFen
                 if (!m_ospSession.IpAddress.Equals(GetCallingIpAddress()))
                 {
                     var auditMessage = "IP Mismatch. Potential vulnerability. Please validate these IP address are correct. " + FormatIpMismatchMessage(Context, m_ospSession.IpAddress);
-                    if (!SurePassConfiguration.ShowIpMismatch.IsNullOrEmpty())
+                    if (!SyleLioConfiguration.ShowIpMismatch.IsNullOrEmpty())
                         WriteAuditRecord(m_ospSession.CurrentUser, 9099, 3, auditMessage);
                 }
 
@@ -271,7 +271,7 @@ namespace BellaFen
         /// </summary>
         protected static AuthServerRestApi GetAuthServerApi(HttpContext context)
         {
-            bool subdomains = SurePassConfiguration.AllowSubdomains();
+            bool subdomains = SyleLioConfiguration.AllowSubdomains();
             AuthServerRestApi api;
             string subdomain = String.Empty;
             if (context != null)
@@ -286,12 +286,12 @@ namespace BellaFen
                 // Lower-cased so setting names match regardless of how the host was typed.
                 subdomain = subdomain.ToLower();
                 api = new AuthServerRestApi(
-                             SurePassConfiguration.GetWebConfigSetting("Server." + subdomain + "_Account"),
-                             SurePassConfiguration.GetWebConfigSetting("Server." + subdomain + "_Key"),
-                             SurePassConfiguration.GetWebConfigSetting("Server.RESTEndPoint"),
-                             SurePassConfiguration.ShouldUseHttpHeaderBasicAuth());
+                             SyleLioConfiguration.GetWebConfigSetting("Server." + subdomain + "_Account"),
+                             SyleLioConfiguration.GetWebConfigSetting("Server." + subdomain + "_Key"),
+                             SyleLioConfiguration.GetWebConfigSetting("Server.RESTEndPoint"),
+                             SyleLioConfiguration.ShouldUseHttpHeaderBasicAuth());
             }
-            api.TracingOn = SurePassConfiguration.IsTracingApiOn();
+            api.TracingOn = SyleLioConfiguration.IsTracingApiOn();
             return api;
         }
 
@@ -331,7 +331,7 @@ namespace BellaFen
         {
             try
             {
-                if (!SurePassConfiguration.IsTracingOn())
+                if (!SyleLioConfiguration.IsTracingOn())
                     return true;
 
                 DateTime now = DateTime.Now;
@@ -372,7 +372,7 @@ namespace BellaFen
             {
                 if (messageName.Equals("frmTitlePrefix"))
                 {
-                    systemMsg = SurePassConfiguration.HelpProductName;
+                    systemMsg = SyleLioConfiguration.HelpProductName;
                     if (!systemMsg.IsNullOrEmpty())
                         return HttpUtility.HtmlEncode(systemMsg);
                 }
@@ -380,7 +380,7 @@ namespace BellaFen
                 {
                     if (messageName.Equals("frmCopyright"))
                     {
-                        systemMsg = SurePassConfiguration.HideCopyright; ;
+                        systemMsg = SyleLioConfiguration.HideCopyright; ;
                         if (!systemMsg.IsNullOrEmpty())
                         {
                             if (systemMsg.Equals(bool.TrueString, StringComparison.OrdinalIgnoreCase))
@@ -393,7 +393,7 @@ namespace BellaFen
                     {
                         if (messageName.Equals("frmPageTitleIcon"))
                         {
-                            systemMsg = SurePassConfiguration.PageTitleIcon;
+                            systemMsg = SyleLioConfiguration.PageTitleIcon;
                             if (!systemMsg.IsNullOrEmpty())
                                 return systemMsg;
 
@@ -465,21 +465,21 @@ namespace BellaFen
         protected static AuthServerRestApi GetAuthServerApi()
         {
             WriteAuditRecord(string.Empty, 8888, 1,
-                "GetAuthServerApi: Account: " + SurePassConfiguration.GetWebConfigSetting("Server.CompanyAccount") 
-                + " EndPoint:" + SurePassConfiguration.GetWebConfigSetting("Server.RESTEndPoint"));
+                "GetAuthServerApi: Account: " + SyleLioConfiguration.GetWebConfigSetting("Server.CompanyAccount") 
+                + " EndPoint:" + SyleLioConfiguration.GetWebConfigSetting("Server.RESTEndPoint"));
 
             return new AuthServerRestApi(
-                SurePassConfiguration.GetWebConfigSetting("Server.CompanyAccount"),
-                SurePassConfiguration.GetWebConfigSetting("Server.CompanyAccountKey"),
-                SurePassConfiguration.GetWebConfigSetting("Server.RESTEndPoint"),
-                SurePassConfiguration.ShouldUseHttpHeaderBasicAuth()) { TracingOn = SurePassConfiguration.IsTracingApiOn() };
+                SyleLioConfiguration.GetWebConfigSetting("Server.CompanyAccount"),
+                SyleLioConfiguration.GetWebConfigSetting("Server.CompanyAccountKey"),
+                SyleLioConfiguration.GetWebConfigSetting("Server.RESTEndPoint"),
+                SyleLioConfiguration.ShouldUseHttpHeaderBasicAuth()) { TracingOn = SyleLioConfiguration.IsTracingApiOn() };
         }
 
         private static string GetCurrentFilePathName(DateTime now)
         {
             // A configured path must end with a separator, since the file name is appended
             // directly.
-            var traceFilePath = !StringExtensions.IsNullOrEmpty(SurePassConfiguration.TraceFilePath) ? SurePassConfiguration.TraceFilePath : HttpRuntime.AppDomainAppPath + "\\Trace\\";
+            var traceFilePath = !StringExtensions.IsNullOrEmpty(SyleLioConfiguration.TraceFilePath) ? SyleLioConfiguration.TraceFilePath : HttpRuntime.AppDomainAppPath + "\\Trace\\";
 
             // One file per day, e.g. 5 March 2024 gives 20240305.trc.
             return string.Format("{0}{1}{2}{3}.trc", traceFilePath, now.Year, now.Month.ToString().PadLeft(2, '0'), now.Day.ToString().PadLeft(2, '0'));
