@@ -357,8 +357,8 @@ namespace ConfigurationManagementLib
                 }
 
                 // Appsettings and appSecrets entries need at least key and value; three attributes
-                // are allowed only for connectionStrings, where the third holds the connection
-                // string. Any other node with three attributes is skipped, while four or more pass
+                // are allowed only for connectionStrings, where the third holds the provider
+                // name. Any other node with three attributes is skipped, while four or more pass
                 // this check.
                 if (node.Attributes.Count < 2 ||
                     (node.Attributes.Count == 3 && !sectionPath.Equals(ConnectionStringsSection)))
@@ -389,9 +389,9 @@ namespace ConfigurationManagementLib
                     continue;
                 }
 
-                // For connectionStrings the value is read by position from the third attribute, so
-                // the attribute order name, connectionString, providerName is assumed.
-                var value = sectionPath.Equals(ConnectionStringsSection) ? node.Attributes[2].InnerText : node.Attributes[1].InnerText;
+                // For connectionStrings the value is read by its attribute name, whatever the
+                // attribute order.
+                var value = sectionPath.Equals(ConnectionStringsSection) ? node.Attributes[xmlKeyValueName].InnerText : node.Attributes[1].InnerText;
 
                 // A duplicate key throws from Dictionary.Add; the first value wins and the
                 // duplicate becomes a warning rather than stopping the scan.
@@ -963,7 +963,7 @@ namespace ConfigurationManagementLib
             {
                 WriteLogError($"{_currentMfaWebConfigPath} is not set. I will not be updating that file.");
             }
-            else if (!TryLoadXmlDocument(_currentMfaWebConfigPath, out var _))
+            else if (!TryLoadXmlDocument(_currentMfaWebConfigPath, out _currentMfaDocument))
             {
                 WriteLogError("Due to previous errors I cannot continue.");
                 return false;
@@ -972,7 +972,7 @@ namespace ConfigurationManagementLib
             {
                 WriteLogError($"{_currentSaml2WebConfigPath} is not set. I will not be updating that file.");
             }
-            else if (!TryLoadXmlDocument(_currentSaml2WebConfigPath, out var _))
+            else if (!TryLoadXmlDocument(_currentSaml2WebConfigPath, out _currentSaml2Document))
             {
                 WriteLogError("Due to previous errors I cannot continue.");
                 return false;
@@ -1115,13 +1115,12 @@ namespace ConfigurationManagementLib
                 return false;
             }
 
-            WriteLogInfo("Copying backup of  " + currentProductionFolder + " to " + currentProductionFolder + "-old");
-            // File.Copy is used here on a folder path.
-            File.Copy(currentProductionFolder, currentProductionFolder + "-old");
-            WriteLogInfo("Saving changes to " + currentProductionFolder + "....");
-            _newMfaDocument.Save(currentProductionFolder);
+            WriteLogInfo("Copying backup of  " + _currentMfaWebConfigPath + " to " + _currentMfaWebConfigPath + "-old");
+            File.Copy(_currentMfaWebConfigPath, _currentMfaWebConfigPath + "-old");
+            WriteLogInfo("Saving changes to " + _currentMfaWebConfigPath + "....");
+            _currentMfaDocument.Save(_currentMfaWebConfigPath);
 
-            WriteLogInfo(" Saving changes to " + currentProductionFolder + ". DONE");
+            WriteLogInfo(" Saving changes to " + _currentMfaWebConfigPath + ". DONE");
 
             return true;
         }
@@ -2009,7 +2008,7 @@ namespace ConfigurationManagementLib
                              sectionPath.Equals(ConnectionStringsSection))
                     {
                         results = "UPDATING - " + xmlKeyName + "=" + keyName;
-                        node.Attributes[2].InnerText = keyValue;
+                        node.Attributes[xmlKeyValueName].InnerText = keyValue;
                     }
                     else
                     {
