@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using System.Xml;
 using Xunit;
 
@@ -32,6 +35,51 @@ namespace ConfigurationManagementLib.Tests
             Assert.Throws<FileNotFoundException>(() => Util.CopyFolder(Util.SourceType.Zip, Path.Combine(dir.Root, "none.zip"), dir.Root));
             Assert.Throws<ArgumentException>(() => Util.CopyFolder(Util.SourceType.Url, "not a url", dir.Root));
             Assert.Throws<ArgumentException>(() => Util.CopyFolder(Util.SourceType.Folder, "", dir.Root));
+        }
+
+        [Fact]
+        public void CopyFolder_DownloadsAndExtractsAZipFromAUrl()
+        {
+            using var dir = new TempFolder();
+            dir.Write("src/a.txt", "a");
+            var zip = Path.Combine(dir.Root, "p.zip");
+            ZipFile.CreateFromDirectory(Path.Combine(dir.Root, "src"), zip);
+            var listener = new HttpListener();
+            var url = "http://127.0.0.1:" + FreePort() + "/";
+            listener.Prefixes.Add(url);
+            listener.Start();
+            var server = Task.Run(() =>
+            {
+                for (var i = 0; i < 3; i++)
+                {
+                    var context = listener.GetContext();
+                    context.Response.StatusCode = context.Request.Url.AbsolutePath == "/p.zip" ? 200 : 404;
+                    if (context.Request.HttpMethod == "GET")
+                        context.Response.OutputStream.Write(File.ReadAllBytes(zip), 0, (int)new FileInfo(zip).Length);
+                    context.Response.Close();
+                }
+            });
+            try
+            {
+                Assert.True(Util.UrlExists(url + "p.zip"));
+                Assert.False(Util.UrlExists(url + "none.zip"));
+                Util.CopyFolder(Util.SourceType.Url, url + "p.zip", Path.Combine(dir.Root, "dst"));
+                Assert.Equal("a", dir.Read("dst/a.txt"));
+                server.Wait(5000);
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        private static int FreePort()
+        {
+            var socket = new TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            var port = ((IPEndPoint)socket.LocalEndpoint).Port;
+            socket.Stop();
+            return port;
         }
 
         [Fact]

@@ -61,6 +61,7 @@ namespace ConfigurationManagementLib.Tests
             var prod = Path.Combine(dir.Root, "prod");
             var webConfig = dir.Write("prod/MfaServer/web.config", ProductionWebConfig);
             var json = dir.Write("prod/ApiServer/appsettings.json", AppSettingsJson);
+            var saml = dir.Write("prod/Saml2Idp/web.config", TemplateWebConfig);
 
             Assert.True(new WebConfigMigrationHelper().PerformInplaceUpgradeEx(prod, prod, preview: false));
 
@@ -85,6 +86,11 @@ namespace ConfigurationManagementLib.Tests
             Assert.Equal("k-123", (string)settings["AppSettings"]["KeyManagement"]["SyleLioLocal"]["Key"]);
             Assert.True((bool)settings["AppSettings"]["Trace"]);
             Assert.True(File.Exists(json + "-bkup"));
+
+            // The IdP config gets the production connection strings and keeps its own settings.
+            Assert.Equal(connection["MfaDb"], Section(saml, ConnectionStringsSection, "name", "connectionString")["MfaDb"]);
+            Assert.Equal("Template", Section(saml, AppSettingsSection)["Site.Title"]);
+            Assert.Equal(TemplateWebConfig, File.ReadAllText(saml + "-bkup"));
         }
 
         [Fact]
