@@ -1,0 +1,66 @@
+-- MfaDbSeed: what a fresh install needs before anyone can sign in; loaded by tools/db.sh after MfaDb.sql.
+--
+-- * The system tenant: Partner 1 with its PartnerSettings and PartnerSSOSettings. Its AuthServer login
+--   ([Auth Server Login Name] 'system', the API login the portal's own calls and tenant enrolment use) gets a
+--   random password, and the tenant a random [Master Seed] (token creation needs one), both made at load time.
+--   The settings are the code's defaults (003 PartnerSettings.GetDefault), with [Password Expiration Days] set.
+-- * One super admin, login "admin" in tenant 1, initial password "ChangeMe1" (what the first admin types).
+--   Password format (the one 003's PartnerUser.Authenticate / AdminUserService and 008's ChangePassword agree
+--   on): [PartnerUser].[Login Password] holds the password text as the tenant's key-management provider writes
+--   it. The system tenant's EncyptionType is 0 (None), so the text is stored as typed, without a format prefix
+--   (003 reads an unprefixed value as PlainText). No separate hash/salt column is used ([Salt]/[IV] stay NULL).
+--   It must be changed at first login: the tenant has [Password Expiration Days] and the admin's
+--   [Password Expiration Date] is NULL, so 008 default.aspx (and 009's SSO login) send the user to
+--   changepassword.aspx before anything else.
+-- * Reference data the code reads as given: AuthenticationMethod (003 SolvoVex.Constant.AuthenticationMethod),
+--   DashboardItem and DashboardChartType (the portal's dashboard).
+-- No API key (PartnerApi row) is seeded: a tenant admin adds one in the portal (ClientDetailKeys.aspx).
+
+SET NAMES utf8mb4;
+
+INSERT INTO `Partner` (`Id`, `Partner Name`, `Master Seed`, `Last Updated`, `Last Updated By First Name`,
+    `Last Updated By Last Name`, `Auth Server Login Name`, `Auth Server Login Password`,
+    `Printed Serial Number Prefix`, `Domain Name`)
+VALUES (1, 'System', SHA1(CONCAT(UUID(), RAND())), NOW(6), 'System', 'Administrator',
+    'system', SHA2(CONCAT(UUID(), RAND(), NOW(6)), 256), 'SYS', 'system');
+
+INSERT INTO `PartnerSettings` (`Partner Id`, `Max User Failed Logins`, `Max Users`, `Max Devices`, `Expiration Date`,
+    `TimeZone`, `SMSOTPLifeTimeSeconds`, `EmailOTPLifeTimeSeconds`, `TempOTPLifeTimeSeconds`, `EncyptionType`,
+    `EventSpoolerOption`, `EventSpoolerError`, `EventSpoolerActionRequired`, `EventSpoolerInfo`,
+    `EventSpoolerWarning`, `EventSpoolerSuccess`, `DirectoryAuthType`, `Password Expiration Days`)
+VALUES (1, 10, 20, 20, DATE_ADD(NOW(6), INTERVAL 3 MONTH),
+    'Eastern Standard Time', 300, 300, 300, 0,
+    0, '0', '0', '0',
+    '0', '0', 0, 90);
+
+INSERT INTO `PartnerSSOSettings` (`Partner Id`, `Allow Single Factor`, `Allow SSO`, `Allow Change Password`,
+    `C2F Auth Engine`, `C1F Auth Engine`)
+VALUES (1, 0, 1, 1, 0, 0);
+
+INSERT INTO `PartnerUser` (`Id`, `Partner Id`, `Login Name`, `Login Password`, `First Name`, `Last Name`,
+    `Admin Privilege`, `Super Admin Privilege`, `Created Date`, `Password Expiration Date`, `Bypass MFA`, `VIP`)
+VALUES (1, 1, 'admin', 'ChangeMe1', 'System', 'Administrator',
+    'S', 'Y', NOW(6), NULL, 0, 0);
+
+-- the SSO name the admin signs in with at the SSO site, as 003's AdminUserService gives every new user
+INSERT INTO `PartnerUserSSOActivation` (`Partner Id`, `Partner User Id`, `SSO Name`, `Unique Id`)
+VALUES (1, 1, 'admin', CONCAT_WS('-', CONCAT(UPPER(LEFT(MD5(UUID()), 4)), FLOOR(RAND() * 10)),
+    CONCAT(UPPER(LEFT(MD5(UUID()), 4)), FLOOR(RAND() * 10)), CONCAT(UPPER(LEFT(MD5(UUID()), 4)), FLOOR(RAND() * 10))));
+
+INSERT INTO `AuthenticationMethod` (`Id`, `Name`) VALUES
+    (0, 'None'), (1, 'Push'), (2, 'SMS OTP'), (3, 'Temporary OTP'), (4, 'OTP'), (5, 'Bypass MFA'),
+    (6, 'FIDO U2F'), (7, 'FIDO UAF'), (8, 'FIDO2 second factor'), (9, 'Username and password'),
+    (10, 'Passwordless FIDO2'), (11, 'Passwordless push');
+
+INSERT INTO `DashboardChartType` (`Id`, `Name`) VALUES
+    (1, 'Grid'), (2, 'Bar'), (3, 'Pie'), (4, 'Bar and pie'), (5, 'Stacked column');
+
+INSERT INTO `DashboardItem` (`Id`, `Name`, `Description`) VALUES
+    (1, 'Authentications', 'Authentications by result over the last days'),
+    (2, 'System alerts', 'Warnings and errors from the audit log'),
+    (3, 'Tokens', 'Tokens by type and status'),
+    (4, 'Users', 'Users by status'),
+    (5, 'Authentications by day', 'Authentications per day over a date range'),
+    (6, 'Authentications by week', 'Authentications per week over a date range'),
+    (7, 'Authentications by month', 'Authentications per month over a date range'),
+    (8, 'Authentications by API key and IP', 'Authentications per API key and client address');
