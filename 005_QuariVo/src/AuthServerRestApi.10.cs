@@ -22,14 +22,13 @@ namespace QuariVo
             try
             {
                 // With header authentication, the login name and key go as null so that
-                // credentials come only from the HTTP header. The caller's username travels as
-                // transactionSubType, not as username.
+                // credentials come only from the HTTP header.
                 var jsonToSend = new
                 {
                     type = "get_oath_device_qrcode",
-                    username = _useHttpHeader ? null : LoginName,
-                    apiKey = _useHttpHeader ? null : LoginKey,
-                    transactionSubType = username,
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
+                    username,
                     accountName = accountName,
                     customChartUrl = customChartUrl,
                     format = base64Format ? "base64": null,
@@ -153,10 +152,10 @@ namespace QuariVo
                 var jsonToSend = new
                 {
                     type = "update_fido_device_name",
-                    username = _useHttpHeader ? null : LoginName,
-                    apiKey = _useHttpHeader ? null : LoginKey,
-                    id = deviceId.ToString(),
-                    displayName = userDefinedName
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
+                    deviceId = deviceId.ToString(),
+                    userDefinedName
                 };
 
                 string jsonText = CreateJsonFromObject(jsonToSend);

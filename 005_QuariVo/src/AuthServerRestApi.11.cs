@@ -10,10 +10,10 @@ namespace QuariVo
             {
                 var request = new
                 {
-                    method = "enable_device",
-                    login_name = !_useHttpHeader ? LoginName : null,
-                    login_key = !_useHttpHeader ? LoginKey : null,
-                    serial_number = printedSerialNumber
+                    type = "enable_device",
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
+                    psn = printedSerialNumber
                 };
 
                 // Create JSON payload to transmit
@@ -52,10 +52,10 @@ namespace QuariVo
             {
                 var request = new
                 {
-                    method = "disable_device",
-                    login_name = !_useHttpHeader ? LoginName : null,
-                    login_key = !_useHttpHeader ? LoginKey : null,
-                    serial_number = printedSerialNumber
+                    type = "disable_device",
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
+                    psn = printedSerialNumber
                 };
 
                 // Create JSON payload to transmit
@@ -84,10 +84,10 @@ namespace QuariVo
             {
                 var request = new
                 {
-                    method = "delete_device",
-                    login_name = !_useHttpHeader ? LoginName : null,
-                    login_key = !_useHttpHeader ? LoginKey : null,
-                    serial_number = printedSerialNumber
+                    type = "delete_device",
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
+                    psn = printedSerialNumber
                 };
 
                 // Create JSON payload to transmit
@@ -120,11 +120,11 @@ namespace QuariVo
             {
                 var request = new
                 {
-                    method = "unassign_device",
-                    login_name = !_useHttpHeader ? LoginName : null,
-                    login_key = !_useHttpHeader ? LoginKey : null,
+                    type = "unassign_device",
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
                     username = username,
-                    serial_number = printedSerialNumber
+                    psn = printedSerialNumber
                 };
 
                 // Create JSON payload to transmit

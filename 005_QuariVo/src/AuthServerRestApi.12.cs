@@ -23,10 +23,10 @@ namespace QuariVo
 			{
 				var request = new
 				{
-					context = "find_device",
-					loginName = !_useHttpHeader ? LoginName : null,
-					loginKey = !_useHttpHeader ? LoginKey : null,
-					printedSerialNumber = printedSerialNumber
+					type = "find_device",
+					spAccountLoginName = !_useHttpHeader ? LoginName : null,
+					spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
+					psn = printedSerialNumber
 				};
 				var sendJson = CreateJsonFromObject(request);
 				WriteTraceFile(printedSerialNumber, "[AuthServerRestApi] FindDevice Request: {0}", sendJson);

@@ -20,9 +20,9 @@ namespace QuariVo
 			{
 				var requestDict = new
 				{
-					method = "provision_oath_device",
-					login_name = !_useHttpHeader ? LoginName : null,
-					login_key = !_useHttpHeader ? LoginKey : null,
+					type = "provision_oath_device",
+					spAccountLoginName = !_useHttpHeader ? LoginName : null,
+					spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
 					username = username,
 					device_type = deviceType.ToString(),
 					otp_type = otpType.ToString(),
@@ -59,9 +59,9 @@ namespace QuariVo
 			{
 				var requestDict = new
 				{
-					method = "delete_key",
-					login_name = !_useHttpHeader ? LoginName : null,
-					login_key = !_useHttpHeader ? LoginKey : null,
+					type = "delete_key",
+					spAccountLoginName = !_useHttpHeader ? LoginName : null,
+					spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
 					username = username,
 					deviceId = deviceId
 				};
@@ -91,9 +91,9 @@ namespace QuariVo
 			{
 				var requestDict = new
 				{
-					method = "sync_oath_device",
-					login_name = !_useHttpHeader ? LoginName : null,
-					login_key = !_useHttpHeader ? LoginKey : null,
+					type = "sync_oath_device",
+					spAccountLoginName = !_useHttpHeader ? LoginName : null,
+					spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
 					username = username,
 					otp = otp,
 					deviceId = deviceId
@@ -124,9 +124,9 @@ namespace QuariVo
 			{
 				var requestDict = new
 				{
-					method = "active_oath_device",
-					login_name = !_useHttpHeader ? LoginName : null,
-					login_key = !_useHttpHeader ? LoginKey : null,
+					type = "active_oath_device",
+					spAccountLoginName = !_useHttpHeader ? LoginName : null,
+					spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
 					username = username,
 					otp = otp,
 					deviceId = deviceId
@@ -157,11 +157,11 @@ namespace QuariVo
 			{
 				var requestDict = new
 				{
-					method = "is_user_push_authenticated",
-					login_name = !_useHttpHeader ? LoginName : null,
-					login_key = !_useHttpHeader ? LoginKey : null,
+					type = "is_user_push_authenticated",
+					spAccountLoginName = !_useHttpHeader ? LoginName : null,
+					spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
 					username = username,
-					authn_user_req_id = authnUserReqId
+					authnUserReqId = authnUserReqId
 				};
 				string request = CreateJsonFromObject(requestDict);
 				// The trace is written with an empty user, and the response check below is given
@@ -196,11 +196,11 @@ namespace QuariVo
 			{
 				var requestDict = new
 				{
-					method = "create_server_challenge",
-					login_name = !_useHttpHeader ? LoginName : null,
-					login_key = !_useHttpHeader ? LoginKey : null,
+					type = "create_server_challenge",
+					spAccountLoginName = !_useHttpHeader ? LoginName : null,
+					spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
 					username = username,
-					print_serial_number = printedSerialNumber,
+					psn = printedSerialNumber,
 				};
 				string request = CreateJsonFromObject(requestDict);
 				WriteTraceFile(username, "[AuthServerRestApi] CreateServerChallenge Request: {0}", RedactLoginKey(request));
@@ -236,9 +236,9 @@ namespace QuariVo
 			{
 				var requestDict = new
 				{
-					method = "delete_stale_keys",
-					login_name = !_useHttpHeader ? LoginName : null,
-					login_key = !_useHttpHeader ? LoginKey : null,
+					type = "delete_stale_keys",
+					spAccountLoginName = !_useHttpHeader ? LoginName : null,
+					spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
 					username = username,
 				};
 				string request = CreateJsonFromObject(requestDict);
@@ -279,12 +279,12 @@ namespace QuariVo
 				}
 				var requestDict = new
 				{
-					method = "delete_key",
-					login_name = !_useHttpHeader ? LoginName : null,
-					login_key = !_useHttpHeader ? LoginKey : null,
+					type = "delete_key",
+					spAccountLoginName = !_useHttpHeader ? LoginName : null,
+					spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
 					username = username,
-					appid = appId,
-					keyname = keyname
+					appId = appId,
+					securityKeyName = keyname
 				};
 				string request = CreateJsonFromObject(requestDict);
 				WriteTraceFile(username, "[AuthServerRestApi] DeleteKey Request: {0}", RedactLoginKey(request));

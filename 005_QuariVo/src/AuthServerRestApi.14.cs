@@ -37,7 +37,7 @@ namespace QuariVo
                 // otherwise both are left null so the body carries no login name or key.
                 var jsonReq = new RestJsonPushProvisionRequest
                 {
-                    Type = "get_oath_device_qrcode",
+                    Type = "provision_push_device",
                     AccountLoginName = !_useHttpHeader ? LoginName : null,
                     AccountLoginKey = !_useHttpHeader ? LoginKey : null,
                     Username = username,
@@ -197,19 +197,19 @@ namespace QuariVo
             public string Username;
             [JsonProperty("time_drift")]
             public string TimeDrift;
-            [JsonProperty("push_device_type")]
+            [JsonProperty("deviceType")]
             public string DeviceType;
             [JsonProperty("device_usage")]
             public int DeviceUsage;
             [JsonProperty("auth_type")]
             public int AuthenticationType;
-            [JsonProperty("window_size")]
+            [JsonProperty("otpWindow")]
             public string WindowSize;
             [JsonProperty("notification")]
             public string Notification;
             [JsonProperty("device_status")]
             public string DeviceStatus;
-            [JsonProperty("otp_type")]
+            [JsonProperty("otpType")]
             public string OtpType;
         }
         /// <summary>
@@ -261,25 +261,25 @@ namespace QuariVo
         {
             [JsonProperty("username")]
             public string Username { get; set; }
-            [JsonProperty("printedSerialNumber")]
+            [JsonProperty("psn")]
             public string PrintedSerialNumber { get; set; }
-            [JsonProperty("pIN")]
+            [JsonProperty("pin")]
             public string Pin { get; set; }
             [JsonProperty("secretKeyHex")]
             public string SecretKeyHex { get; set; }
             [JsonProperty("time_drift")]
             public string TimeDrift { get; set; }
-            [JsonProperty("push_device_type")]
+            [JsonProperty("deviceType")]
             public string DeviceType { get; set; }
             [JsonProperty("device_usage")]
             public int DeviceUsage { get; set; }
             [JsonProperty("auth_type")]
             public int AuthenticationType { get; set; }
-            [JsonProperty("window_size")]
+            [JsonProperty("otpWindow")]
             public string WindowSize { get; set; }
             [JsonProperty("notification")]
             public string Notification { get; set; }
-            [JsonProperty("otp_type")]
+            [JsonProperty("otpType")]
             public string OtpType { get; set; }
         }
         /// <summary>
@@ -339,11 +339,11 @@ namespace QuariVo
         {
             [JsonProperty("username")]
             public string Username;
-            [JsonProperty("printedSerialNumber")]
+            [JsonProperty("psn")]
             public string PrintedSerialNumber;
-            [JsonProperty("enc_serverEndpoint")]
+            [JsonProperty("serverEndpoint")]
             public string Endpoint;
-            [JsonProperty("delivery_method")]
+            [JsonProperty("deliveryMethod")]
             public string DeliveryMethod;
         }
 
@@ -385,9 +385,9 @@ namespace QuariVo
 
         private class RestJsonDirectorySyncRequest : RestJsonRequestBase
         {
-            [JsonProperty("ldapUsers")]
+            [JsonProperty("adusers")]
             public DirectorySyncUser[] AdUsers;
-            [JsonProperty("enterprise_instance_id")]
+            [JsonProperty("group")]
             public int Group;
             [JsonProperty("last")]
             public bool Last;

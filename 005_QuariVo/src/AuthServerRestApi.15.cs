@@ -27,9 +27,9 @@ namespace QuariVo
             {
                 var objectSerialize = new
                 {
-                    action = "event_log_sync_start",
-                    username = _useHttpHeader ? null : LoginName,
-                    password = _useHttpHeader ? null : LoginKey,
+                    type = "event_log_sync_start",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                 };
                 string syncRequest = this.CreateJsonFromObject(objectSerialize);
 

@@ -18,22 +18,22 @@ namespace QuariVo
             {
                 var find = new
                 {
-                    service = "find_user",
-                    login_name = _useHttpHeader ? null : LoginName,
-                    login_key = _useHttpHeader ? null : LoginKey,
+                    type = "find_user",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                     username = username,
-                    check_email = checkEmail
+                    checkEmail
                 };
                 var jsonReq = CreateJsonFromObject(find);
                 // Separate copy for tracing with the login key masked, so the real key never
-                // reaches the trace file; login_key stays null when header auth is used.
+                // reaches the trace file; spAccountLoginKey stays null when header auth is used.
                 var jsonLog = CreateJsonFromObject(new
                 {
-                    find.service,
-                    find.login_name,
-                    login_key = find.login_key != null ? "********" : null,
+                    find.type,
+                    find.spAccountLoginName,
+                    spAccountLoginKey = find.spAccountLoginKey != null ? "********" : null,
                     find.username,
-                    find.check_email
+                    find.checkEmail
                 });
                 WriteTraceFile("", "[AuthServerRestApi] FindUser Request: {0}", jsonLog);
                 if (SendRestJson(jsonReq, out var jsonResp, EndPoint) == true)

@@ -17,13 +17,13 @@ namespace QuariVo
                 // server is expected to get credentials another way instead of in the body.
                 var @params = new
                 {
-                    method = "update_user",
-                    user_name = !_useHttpHeader ? LoginName : null,
-                    transaction_auth = !_useHttpHeader ? LoginKey : null,
+                    type = "update_user",
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
                     username,
-                    first_name = firstName,
-                    last_name = lastName,
-                    email_address = email,
+                    firstName,
+                    lastName,
+                    email,
                     mobile
                 };
                 var request = CreateJsonFromObject(@params);
@@ -62,11 +62,11 @@ namespace QuariVo
             {
                 var @params = new
                 {
-                    method = "delete_user",
-                    user_name = !_useHttpHeader ? LoginName : null,
-                    transaction_auth = !_useHttpHeader ? LoginKey : null,
+                    type = "delete_user",
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
                     username,
-                    remove_related = removeRelated ? "1" : "0"
+                    removeRelated = removeRelated ? "1" : "0"
                 };
 
                 var request = CreateJsonFromObject(@params);
@@ -100,17 +100,17 @@ namespace QuariVo
             {
                 var @params = new
                 {
-                    method = "change_user_password",
-                    user_name = !_useHttpHeader ? LoginName : null,
-                    transaction_auth = !_useHttpHeader ? LoginKey : null,
+                    type = "change_user_password",
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
                     username,
-                    new_password = newPassword,
-                    from_name = fromEmailName,
-                    from_email_address = fromEmailAddress,
-                    email_subject = emailSubject,
-                    email_body = emailBody,
+                    pw = newPassword,
+                    fromEmailName,
+                    fromEmailAddress,
+                    emailSubject,
+                    emailBody,
                     html = html ? "1" : "0",
-                    authentication_directory = (int)authenticationDirectory
+                    directory = (int)authenticationDirectory
                 };
 
                 var request = CreateJsonFromObject(@params);
@@ -145,9 +145,9 @@ namespace QuariVo
             {
                 var @params = new
                 {
-                    method = "get_verify_methods",
-                    user_name = !_useHttpHeader ? LoginName : null,
-                    transaction_auth = !_useHttpHeader ? LoginKey : null,
+                    type = "get_verify_methods",
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
                     username,
                     password
                 };

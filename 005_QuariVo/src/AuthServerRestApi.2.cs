@@ -29,30 +29,30 @@ namespace QuariVo
                 var json = new
                 {
                     //operation
-                    operation = "send_push_message",
+                    type = "send_push_message",
                     //login in the name of the customer
-                    login_name = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
                     // Login password of the customer
-                    login_key = !_useHttpHeader ? LoginKey : null, 
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null, 
                     //username
                     username,
                     //delivery method
-                    delivery_method = (int)deliveryMethod,
+                    deliveryMethod = (int)deliveryMethod,
                     //givenname
                     given_name = givenName,
                     //surname
                     surname = surName,
                     //appname
-                    app_name = appName,
+                    appName,
                     //action 
-                    action,
+                    authnReason = action,
                     //relying party
-                    relying_party = relyingParty
+                    relyingPartyUrl = relyingParty
                 };
 
                 // Convert object to Json string
                 var data = CreateJsonFromObject(json);
-                // The logged request includes login_name and login_key whenever _useHttpHeader is
+                // The logged request includes spAccountLoginName and spAccountLoginKey whenever _useHttpHeader is
                 // false, because they are part of this JSON body.
                 WriteTraceFile("", "[AuthServerRestApi] SendPushMessage Request: {0}", data);
                 // send request to url specified by API
@@ -72,10 +72,10 @@ namespace QuariVo
                     var success = GetReponseCode(res, "SendPushMessage");
 
                     // check response and pushtoken
-                    if (success && res["pushToken"] != null)
+                    if (success && res["authnUserReqId"] != null)
                     {
                         //Get pushtoken returned from JSON
-                        pushToken = res["pushToken"].ToString();
+                        pushToken = res["authnUserReqId"].ToString();
                     }
 
                     // return response result
@@ -127,28 +127,28 @@ namespace QuariVo
         {
             // Stays empty unless the call succeeds and the reply carries authnUserReqId.
             pushToken = string.Empty;
-            // The legacy request sends send_method as a string and display_login_name, where the
-            // newer call sends an integer delivery_method with given_name and surname.
+            // The legacy request sends deliveryMethod as a string and display_login_name, where the
+            // newer call sends an integer deliveryMethod with given_name and surname.
             try
             {
                 //Create Json string
                 var json = new
                 {
-                    operation = "send_push_message",
-                    login_name = !_useHttpHeader ? LoginName : null,
-                    login_key = !_useHttpHeader ? LoginKey : null,
+                    type = "send_push_message",
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
                     username,
                     display_login_name = displayLoginName,
-                    action,
-                    relying_party = relyingParty,
-                    app_name = appName,
-                    send_method = ((int)sendMethod).ToString()
+                    authnReason = action,
+                    relyingPartyUrl = relyingParty,
+                    appName,
+                    deliveryMethod = ((int)sendMethod).ToString()
                 };
 
                 // Convert object to Json string
                 var data = CreateJsonFromObject(json);
                 // Unlike SendPushMessage and SendOtp, this trace call passes the username as its
-                // first argument, and the request data logged here includes login_key whenever
+                // first argument, and the request data logged here includes spAccountLoginKey whenever
                 // credentials travel in the body rather than an HTTP header.
                 WriteTraceFile(username, "[AuthServerRestApi] SendPushMessage Request: {0}", data);
 
@@ -194,16 +194,16 @@ namespace QuariVo
                 //Create Json string
                 var json = new
                 {
-                    operation = "send_oath_otp",
-                    login_name = !_useHttpHeader ? LoginName : null,
-                    login_key = !_useHttpHeader ? LoginKey : null,
+                    type = "send_oath_otp",
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
                     username,
-                    delivery_method = (int)deliveryMethod
+                    deliveryMethod = (int)deliveryMethod
                 };
 
                 // Convert object to Json string
                 var data = CreateJsonFromObject(json);
-                // As with the push request, the traced data includes login_key when credentials go
+                // As with the push request, the traced data includes spAccountLoginKey when credentials go
                 // in the body.
                 WriteTraceFile("", "[AuthServerRestApi] SendOtp Request: {0}", data);
 

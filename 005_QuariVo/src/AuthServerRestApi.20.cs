@@ -18,9 +18,9 @@ namespace QuariVo
                 // Login credentials go in the body only when they are not sent as an HTTP header.
                 var request = new
                 {
-                    action = "get_verified_methods",
-                    loginName = !_useHttpHeader ? LoginName : null,
-                    loginKey = !_useHttpHeader ? LoginKey : null,
+                    type = "get_verified_methods",
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
                     printedSerialNumber,
                     username
                 };

@@ -28,12 +28,12 @@ namespace QuariVo
             {
                 var sendOtpRequest = new
                 {
-                    action = "send_oath_otp",
-                    name = _useHttpHeader ? null : LoginName,
-                    apikey = _useHttpHeader ? null : LoginKey,
+                    type = "send_oath_otp",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                     username,
                     allow_no_tokens = allowNoTokens,
-                    delivery_method_bitmask = ((int)deliveryMethod).ToString()
+                    deliveryMethod = ((int)deliveryMethod).ToString()
                 };
 
                 var jsonString = CreateJsonFromObject(sendOtpRequest);
@@ -76,15 +76,15 @@ namespace QuariVo
             {
                 var recoveryRequest = new
                 {
-                    action = "send_password_recovery",
-                    name = _useHttpHeader ? null : LoginName,
-                    apikey = _useHttpHeader ? null : LoginKey,
+                    type = "send_password_recovery",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                     email,
                     from = fromEmailName,
                     from_address = fromEmailAddress,
-                    email_subject = emailSubject,
-                    email_body = emailBody,
-                    reset_password_url = resetPasswordUrl,
+                    emailSubject,
+                    emailBody,
+                    resetPasswordUrl,
                     html = html ? "1" : "0"
                 };
 
@@ -126,9 +126,9 @@ namespace QuariVo
             {
                 var sendOtpRequest = new
                 {
-                    action = "get_system_time",
-                    name = _useHttpHeader ? null : LoginName,
-                    apikey = _useHttpHeader ? null : LoginKey
+                    type = "get_system_time",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey
                 };
 
                 var jsonString = CreateJsonFromObject(sendOtpRequest);
@@ -180,12 +180,12 @@ namespace QuariVo
             {
                 var getFidoAppInfoRequest = new
                 {
-                    action = "create_session_token",
-                    name = _useHttpHeader ? null : LoginName,
-                    apikey = _useHttpHeader ? null : LoginKey,
+                    type = "create_session_token",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                     username,
-                    password,
-                    token_duration_mins = tokenDurationMins
+                    pw = password,
+                    sessionTokenDurationMinutes = tokenDurationMins
                 };
 
                 var jsonString = CreateJsonFromObject(getFidoAppInfoRequest);
@@ -227,7 +227,7 @@ namespace QuariVo
                 var request = JObject.Parse(json);
                 // Only the API key and password are masked; the username, email addresses and
                 // email body still reach the trace in clear text.
-                foreach (var key in new[] { "apikey", "password" })
+                foreach (var key in new[] { "spAccountLoginKey", "pw" })
                 {
                     // A key sent as JSON null (the header-auth case) is left as null, so the trace
                     // still shows it was absent and not masked.

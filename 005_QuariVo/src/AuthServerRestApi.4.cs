@@ -11,9 +11,9 @@ namespace QuariVo
             {
                 var theRequest = new
                 {
-                    method = "is_session_token_valid",
-                    username = _useHttpHeader ? null : LoginName,
-                    password = _useHttpHeader ? null : LoginKey,
+                    type = "is_session_token_valid",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                     sessionToken
                 };
                 var restJson = CreateJsonFromObject(theRequest);
@@ -46,9 +46,9 @@ namespace QuariVo
             {
                 var theRequest = new
                 {
-                    method = "expire_session_token",
-                    username = _useHttpHeader ? null : LoginName,
-                    password = _useHttpHeader ? null : LoginKey,
+                    type = "expire_session_token",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                     sessionToken,
                     returnResponse = true
                 };
@@ -78,9 +78,9 @@ namespace QuariVo
             {
                 var theRequest = new
                 {
-                    method = "find_account_by_mobile_session_token",
-                    username = _useHttpHeader ? null : LoginName,
-                    password = _useHttpHeader ? null : LoginKey,
+                    type = "find_account_by_mobile_session_token",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                     sessionToken
                 };
                 var restJson = CreateJsonFromObject(theRequest);

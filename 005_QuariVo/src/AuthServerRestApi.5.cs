@@ -18,12 +18,12 @@ namespace QuariVo {
 
             try {
                 var surePassRequest = new {
-                    requestedAction = "pre_sign",
-                    loginName = !_useHttpHeader ? LoginName : null,
-                    loginKey = !_useHttpHeader ? LoginKey : null,
-                    application = appId,
-                    printedSerialNumber = printedSerialNumber,
-                    userName = username
+                    type = "pre_sign",
+                    spAccountLoginName = !_useHttpHeader ? LoginName : null,
+                    spAccountLoginKey = !_useHttpHeader ? LoginKey : null,
+                    appId = appId,
+                    psn = printedSerialNumber,
+                    username = username
                 };
 
                 var jsonString = CreateJsonFromObject(surePassRequest);

@@ -18,10 +18,10 @@ namespace QuariVo
         {
             try
             {
-                // When header authentication is on, loginName and loginKey are null, so they stay
+                // When header authentication is on, spAccountLoginName and spAccountLoginKey are null, so they stay
                 // out of the body only if JsonSettings.Default drops null values. An empty
                 // tokenName is sent as null in the same way.
-                var request = new { requestName = "add_u2f_device", loginName = _useHttpHeader ? null : LoginName, loginKey = _useHttpHeader ? null : LoginKey, username = username, deviceType = deviceType.ToString(), friendlyName = ((int)otpType).ToString(), emailAddress = "enabled", sms_number = "0", tokenName = (!string.IsNullOrEmpty(tokenName))?tokenName:null, notification = notification.ToString() };
+                var request = new { type = "add_u2f_device", spAccountLoginName = _useHttpHeader ? null : LoginName, spAccountLoginKey = _useHttpHeader ? null : LoginKey, username = username, deviceType = deviceType.ToString(), otpType = ((int)otpType).ToString(), emailAddress = "enabled", sms_number = "0", tokenName = (!string.IsNullOrEmpty(tokenName))?tokenName:null, notification = notification.ToString() };
                 string jsonStr = CreateJsonFromObject(request);
                 WriteTraceFile(username, "[AuthServerRestApi] AddU2FToken Request: {0}", MaskSecrets(jsonStr));
                 // On a send failure the response text goes to FormatSendRestRequestFailed, and the
@@ -52,7 +52,7 @@ namespace QuariVo
         {
             try
             {
-                var request = new { requestName = "add_u2f_user", loginName = _useHttpHeader ? null : LoginName, loginKey = _useHttpHeader ? null : LoginKey, username = username, firstName = firstName, lastName = lastName, sms_number = mobile, email = email, password = password, notification = notification.ToString() };
+                var request = new { type = "add_u2f_user", spAccountLoginName = _useHttpHeader ? null : LoginName, spAccountLoginKey = _useHttpHeader ? null : LoginKey, username = username, firstName = firstName, lastName = lastName, sms_number = mobile, email = email, password = password, notification = notification.ToString() };
                 string jsonStr = CreateJsonFromObject(request);
                 WriteTraceFile(username, "[AuthServerRestApi] AddU2FUser Request: {0}", MaskSecrets(jsonStr));
                 if (SendRestJson(jsonStr, out string response, EndPoint))
@@ -79,7 +79,7 @@ namespace QuariVo
             try
             {
                 // The server takes html as the string "1" or "0", not a JSON boolean.
-                var request = new { requestName = "password_recovery_change_password", loginName = _useHttpHeader ? null : LoginName, loginKey = _useHttpHeader ? null : LoginKey, rid = rid, mid = mid, newPassword = newPassword, fromEmailName = fromEmailName, fromEmailAddress = fromEmailAddress, emailSubject = emailSubject, emailBody = emailBody, html = html?"1":"0"};
+                var request = new { type = "password_recovery_change_password", spAccountLoginName = _useHttpHeader ? null : LoginName, spAccountLoginKey = _useHttpHeader ? null : LoginKey, rid = rid, mid = mid, pw = newPassword, fromEmailName = fromEmailName, fromEmailAddress = fromEmailAddress, emailSubject = emailSubject, emailBody = emailBody, html = html?"1":"0"};
                 string jsonStr = CreateJsonFromObject(request);
                 // No username is given here, so the request name is passed as the trace key in its
                 // place.
@@ -229,13 +229,13 @@ namespace QuariVo
         {
             // Works on a re-parsed copy, so the JSON that is sent is never masked. Only top-level
             // properties are checked, and names are compared with underscores removed and in lower
-            // case, so "new_password" and "newPassword" both match. Non-string values are left as
+            // case, so "sp_account_login_key" and "spAccountLoginKey" both match. Non-string values are left as
             // they are.
             JObject obj = JObject.Parse(json);
             foreach (JProperty prop in obj.Properties())
             {
                 string name = prop.Name.Replace("_", "").ToLowerInvariant();
-                if ((name == "password" || name == "newpassword" || name == "loginkey") && prop.Value.Type == JTokenType.String)
+                if ((name == "password" || name == "pw" || name == "spaccountloginkey") && prop.Value.Type == JTokenType.String)
                     prop.Value = "*****";
             }
             return obj.ToString(Formatting.None);

@@ -70,11 +70,11 @@ namespace QuariVo
             try
             {
                 var requestRecord = new { 
-                    action = "assign_device",
-                    login_name = _useHttpHeader ? null : LoginName,
-                    login_key = _useHttpHeader ? null : LoginKey,
+                    type = "assign_device",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                     username = username,
-                    printed_serial_number = printedSerialNumber
+                    psn = printedSerialNumber
                 };
                 
                 string json = CreateJsonFromObject(requestRecord);
@@ -120,11 +120,11 @@ namespace QuariVo
                 // One request shape serves both directions; only the action name changes with the
                 // enabled flag.
                 var requestRecord = new { 
-                    action = enabled ? "enable_device" : "disable_device",
-                    login_name = _useHttpHeader ? null : LoginName,
-                    login_key = _useHttpHeader ? null : LoginKey,
+                    type = enabled ? "enable_device" : "disable_device",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                     username = username,
-                    printed_serial_number = printedSerialNumber
+                    psn = printedSerialNumber
                 };
                 
                 string json = CreateJsonFromObject(requestRecord);
@@ -160,11 +160,11 @@ namespace QuariVo
                 // This removes the device record on the server, unlike disable_device, which only
                 // changes its status.
                 var requestRecord = new { 
-                    action = "delete_device",
-                    login_name = _useHttpHeader ? null : LoginName,
-                    login_key = _useHttpHeader ? null : LoginKey,
+                    type = "delete_device",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                     username = username,
-                    printed_serial_number = printedSerialNumber
+                    psn = printedSerialNumber
                 };
                 
                 string json = CreateJsonFromObject(requestRecord);
@@ -201,13 +201,13 @@ namespace QuariVo
                 // Both codes are sent as consecutive values from the token; the server uses them
                 // together to activate it.
                 var requestRecord = new { 
-                    action = "active_oath_device",
-                    login_name = _useHttpHeader ? null : LoginName,
-                    login_key = _useHttpHeader ? null : LoginKey,
+                    type = "active_oath_device",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                     username = username,
                     otp1 = otp1,
                     otp2 = otp2,
-                    printed_serial_number = printedSerialNumber
+                    psn = printedSerialNumber
                 };
                 
                 string json = CreateJsonFromObject(requestRecord);
@@ -242,13 +242,13 @@ namespace QuariVo
             {
                 // The syncSize argument is not included in this request body.
                 var requestRecord = new { 
-                    action = "sync_oath_device",
-                    login_name = _useHttpHeader ? null : LoginName,
-                    login_key = _useHttpHeader ? null : LoginKey,
+                    type = "sync_oath_device",
+                    spAccountLoginName = _useHttpHeader ? null : LoginName,
+                    spAccountLoginKey = _useHttpHeader ? null : LoginKey,
                     username = username,
                     otp1 = otp1,
                     otp2 = otp2,
-                    printed_serial_number = printedSerialNumber
+                    psn = printedSerialNumber
                 };
                 
                 string json = CreateJsonFromObject(requestRecord);

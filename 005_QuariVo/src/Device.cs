@@ -32,7 +32,10 @@ public class Device
     [JsonProperty("tokenID")] public string TokenID { get; set; } = string.Empty;
     [JsonProperty("tokenAlias")] public string TokenAlias { get; set; } = string.Empty;
     [JsonProperty("email")] public string Email { get; set; } = string.Empty;
-    [JsonProperty("username")] public string Username { get; set; } = string.Empty;
+    /// <summary>
+    /// The device's user, as the server's find calls store it in AssignedUsername.
+    /// </summary>
+    [JsonProperty("username")] public string Username { get => AssignedUsername; set => AssignedUsername = value; }
     /// <summary>
     /// These aliases are JsonIgnore, so each value is written once, under otpType, otpLength or
     /// deviceStatus. Reads and writes go to the backing property.
