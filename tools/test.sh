@@ -12,5 +12,7 @@ mkdir -p .run
 tools/db.sh
 dotnet build Security.sln -nologo -v:q
 # Services the tests call: one line (or block) per part, each appends its pid to pids.
+# 010 self-service site (tests/BellaFen.Tests) on 127.0.0.1:8082
+tools/site.sh 010 8082 && pids+=("$(cat .run/site010/fastcgi.pid)" "$(cat .run/site010/nginx.pid)")
 
 dotnet test Security.sln --no-build -nologo

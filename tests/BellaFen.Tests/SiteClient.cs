@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Web;
+
+namespace BellaFen.Tests
+{
+    /// <summary>
+    /// A browser session on the 010 site: keeps its cookies, and posts a page back with the form's own
+    /// hidden and input fields, as the browser would when a button is pressed.
+    /// </summary>
+    public class SiteClient
+    {
+        public const string Site = "http://127.0.0.1:8082/";
+        private readonly HttpClient _http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = true }) { BaseAddress = new System.Uri(Site) };
+
+        public string Url { get; private set; }
+        public string Html { get; private set; }
+
+        public string Get(string path) => Read(_http.GetAsync(path).Result);
+
+        /// <summary>Posts the current page back, with the given fields set (e.g. a button's name and text).</summary>
+        public string PostBack(params (string Name, string Value)[] fields)
+        {
+            var form = FormFields();
+            foreach (var (name, value) in fields)
+                form[name] = value;
+            return Read(_http.PostAsync(Url, new FormUrlEncodedContent(form)).Result);
+        }
+
+        /// <summary>The input fields of the page's form (text boxes, hidden fields, checked boxes), buttons left out.</summary>
+        public Dictionary<string, string> FormFields()
+        {
+            var fields = new Dictionary<string, string>();
+            foreach (Match input in Regex.Matches(Html, "<input[^>]*>"))
+            {
+                var name = Attribute(input.Value, "name");
+                var type = Attribute(input.Value, "type") ?? "text";
+                if (name == null || type == "submit" || type == "image" || type == "button" || (type == "checkbox" && !input.Value.Contains("checked")))
+                    continue;
+                fields[name] = HttpUtility.HtmlDecode(Attribute(input.Value, "value") ?? string.Empty);
+            }
+            return fields;
+        }
+
+        /// <summary>The texts of the message bars the page shows.</summary>
+        public string[] Messages() =>
+            Regex.Matches(Html, "id=\"lblErrorMsgBoxLabel\\d+\"[^>]*>([^<]*)<").Cast<Match>().Select(m => HttpUtility.HtmlDecode(m.Groups[1].Value)).ToArray();
+
+        private static string Attribute(string tag, string name)
+        {
+            var m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
+            return m.Success ? m.Groups[1].Value : null;
+        }
+
+        private string Read(HttpResponseMessage response)
+        {
+            Url = response.RequestMessage.RequestUri.ToString();
+            Html = response.Content.ReadAsStringAsync().Result;
+            return Html;
+        }
+    }
+}
