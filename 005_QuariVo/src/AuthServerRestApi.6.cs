@@ -52,7 +52,7 @@ namespace QuariVo
         {
             try
             {
-                var request = new { type = "add_u2f_user", spAccountLoginName = _useHttpHeader ? null : LoginName, spAccountLoginKey = _useHttpHeader ? null : LoginKey, username = username, firstName = firstName, lastName = lastName, sms_number = mobile, email = email, password = password, notification = notification.ToString() };
+                var request = new { type = "add_u2f_user", spAccountLoginName = _useHttpHeader ? null : LoginName, spAccountLoginKey = _useHttpHeader ? null : LoginKey, username = username, firstName = firstName, lastName = lastName, mobile = mobile, email = email, pw = password, notification = notification.ToString() };
                 string jsonStr = CreateJsonFromObject(request);
                 WriteTraceFile(username, "[AuthServerRestApi] AddU2FUser Request: {0}", MaskSecrets(jsonStr));
                 if (SendRestJson(jsonStr, out string response, EndPoint))
