@@ -14,7 +14,6 @@ using CymeDor.FIDO.FIDO2;
 using CymeDor.Logging;
 using CymeDor.Models;
 using CymeDor.Models.Otp;
-using CymeDor.Models.SignApp;
 using CymeDor.Services;
 using CymeDor.Utility;
 using SolvoVex.Context;
@@ -70,7 +69,7 @@ public class AuthController : SyleLioBaseController
             Log.Audit(DbContext, new PartnerUserAudit(ApiKeyTenant.Id, user.Id)
             {
                 Type = AuditType.Login,
-                Action = AuditAction.Auth,
+                Action = (int)AuditAction.Auth,
                 Severity = Severity.Info,
                 ResultCode = 0,
                 PrintedSerialNumber = string.Empty,
@@ -85,7 +84,7 @@ public class AuthController : SyleLioBaseController
             Log.Audit(DbContext, new PartnerUserAudit(ex.User)
             {
                 Type = AuditType.Login,
-                Action = AuditAction.Login,
+                Action = (int)AuditAction.Login,
                 Severity = Severity.Error,
                 ResultCode = (int)ResponseStatusCode.AuthenticationFailed,
                 PrintedSerialNumber = string.Empty,
@@ -100,7 +99,7 @@ public class AuthController : SyleLioBaseController
             Log.Audit(DbContext, new PartnerUserAudit()
             {
                 Type = AuditType.Login,
-                Action = AuditAction.Login,
+                Action = (int)AuditAction.Login,
                 Severity = Severity.Faulted,
                 ResultCode = (int)ResponseStatusCode.UnhandledException,
                 PrintedSerialNumber = string.Empty,

@@ -16,7 +16,7 @@ using System.Security.Cryptography;
 using System.Net;
 using System.Web;
 using Microsoft.EntityFrameworkCore;
-using static CymeDor.Constants;
+using CymeDor.Constants;
 using System.ComponentModel.DataAnnotations;
 using Microsoft.AspNetCore.Mvc;
 using Org.BouncyCastle.Utilities;
@@ -917,8 +917,8 @@ namespace CymeDor.Services
                             numberOfTimeStepsToCheckForward = (short)device.TimeDrift;
                             if (numberOfTimeStepsToCheckForward < 3)
                             {
-                                if (device.DeviceType == SolvoVex.Constant.DeviceType.PelreZa_TOTP_Hardware_FOB ||
-                                    device.DeviceType == SolvoVex.Constant.DeviceType.PelreZa_TOTP_Software_Token)
+                                if (device.DeviceType == (short)SolvoVex.Constant.DeviceType.PelreZa_TOTP_Hardware_FOB ||
+                                    device.DeviceType == (short)SolvoVex.Constant.DeviceType.PelreZa_TOTP_Software_Token)
                                 {
                                     _dbContext.Audit(new PartnerUserAudit(existingUser, null)
                                     {
@@ -2041,8 +2041,8 @@ namespace CymeDor.Services
 
                                     if (numberOfTimeStepsToCheckForward < 3)
                                     {
-                                        if (device.DeviceType == DeviceType.PelreZa_TOTP_Hardware_FOB ||
-                                            device.DeviceType == DeviceType.PelreZa_TOTP_Software_Token)
+                                        if (device.DeviceType == (short)DeviceType.PelreZa_TOTP_Hardware_FOB ||
+                                            device.DeviceType == (short)DeviceType.PelreZa_TOTP_Software_Token)
                                         {
                                             _dbContext.Audit(new PartnerUserAudit(user, null)
                                             {

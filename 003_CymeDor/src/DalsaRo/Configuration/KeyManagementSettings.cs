@@ -23,7 +23,7 @@ public class KeyManagementSettings
     /// </summary>
     public bool IsValid()
     {
-        if (!Enum.TryParse(KeyType, out Crypto.KeyManagement.KeyManagementProvider provider))
+        if (!System.Enum.TryParse(KeyType, out Crypto.KeyManagement.KeyManagementProvider provider))
         {
             return false;
         }

@@ -115,7 +115,11 @@ public enum DeviceType: int
     /// <summary> Hardware Nymi bracelet </summary> 
     NymiBand=13,
     /// <summary> NFC Wrist Band Device </summary> 
-    Treo =14
+    Treo =14,
+    /// <summary> Hardware TOTP token (a Fob) </summary> 
+    PelreZa_TOTP_Hardware_FOB = Fob,
+    /// <summary> TOTP soft token of the product's mobile app </summary> 
+    PelreZa_TOTP_Software_Token = SyleLioAuthenticatorMobile
 }
 
 /// <summary>
@@ -195,6 +199,13 @@ public enum OtpType : int
     DynamicCvcEvent512 = 20,
     DynamicCvcTime512 = 21,
     OffLine = 22,
+    /// <summary> OTP sent once by e-mail </summary> 
+    EmailOneWay = 30,
+    /// <summary> OTP sent once by text message </summary> 
+    TextMessageOneWay = 31,
+    Ocra = OCRA,
+    OcraPin = OCRAAndPIN,
+    MatrixOTP = Matrix,
 }
 
 /// <summary>

@@ -83,7 +83,7 @@ public partial class SolvoVexContext : DbContext
             // and the first query then fails rather than construction.
             if (!string.IsNullOrWhiteSpace(connectionString))
             {
-                optionsBuilder.UseSqlServer(connectionString);
+                optionsBuilder.UseMySql(connectionString, MariaDbVersion);
             }
         }
     }

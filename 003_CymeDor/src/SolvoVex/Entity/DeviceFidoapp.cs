@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SolvoVex.Context;
 using System.Security.Cryptography.X509Certificates;
-using CymeDor.FIDO.Common;
+using FIDO.Common;
 using CymeDor.Utility;
 
 namespace SolvoVex.Entity
@@ -15,7 +15,7 @@ namespace SolvoVex.Entity
     /// Entity for one authenticator registration of a partner user, optionally linked to a Device
     /// row. A row in DEVREQUESTED state is a pending registration that has not completed yet.
     /// </summary>
-    public class DeviceFidoapp
+    public partial class DeviceFidoapp
     {
         private const string DefaultSecurityKeyNamePrefix = "SecurityKey ";
 

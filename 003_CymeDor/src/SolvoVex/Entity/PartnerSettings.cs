@@ -4,7 +4,6 @@ using SolvoVex.Context;
 
 using Newtonsoft.Json;
 using DalsaRo.Configuration;
-using SolvoVex.Utils;
 using DalsaRo.Crypto;
 
 namespace SolvoVex.Entity

@@ -1,0 +1,7 @@
+namespace SolvoVex.Entity
+{
+    public partial class ApiPermission
+    {
+        public int Id { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SolvoVex.Entity
+{
+    public partial class AuthenticatorMetadataToc
+    {
+        public int Id { get; set; }
+        public int? SerialNumber { get; set; }
+        public DateTime? NextUpdate { get; set; }
+    }
+}
