@@ -4,7 +4,7 @@ using ElsaRix.JSON.Type;
 
 namespace ElsaRix.JSON
 {
-    /// <summary>Reads and writes a Base64UrlData (or subclass) as its Base64Url string.</summary>
+    /// <summary>Reads and writes a Base64UrlData (or subclass, made as the declared type) as its Base64Url string.</summary>
     public class DataJsonConverter<T> : JsonConverter where T : Base64UrlData, new()
     {
         public override bool CanConvert(System.Type objectType)
@@ -18,7 +18,7 @@ namespace ElsaRix.JSON
             {
                 return null;
             }
-            var data = new T();
+            var data = typeof(T).IsAssignableFrom(objectType) ? (T)Activator.CreateInstance(objectType) : new T();
             data.Base64UrlEncoded = reader.Value?.ToString();
             return data;
         }

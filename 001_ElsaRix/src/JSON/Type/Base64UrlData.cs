@@ -7,6 +7,7 @@ namespace ElsaRix.JSON.Type
     /// Binary data that travels in JSON as a Base64Url string (RFC 4648, section 5, no padding).
     /// A subclass may bound the byte length with MinByteLength / MaxByteLength.
     /// </summary>
+    [Newtonsoft.Json.JsonConverter(typeof(DataJsonConverter<Base64UrlData>))]
     public class Base64UrlData
     {
         private byte[] _bytes;

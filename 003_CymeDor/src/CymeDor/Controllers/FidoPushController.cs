@@ -3,8 +3,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using PushNotification.FIDO;
-using PushNotification.Push;
-using PushNotification.Utilities;
 using CymeDor.FIDO.U2F;
 using CymeDor.FIDO.UAF;
 using CymeDor.Logging;
@@ -66,7 +64,7 @@ public class FidoPushController : SyleLioBaseController
         return Ok(response);
     }
 
-    private static async Task<U2fRequest?> ProcessPreSign(MfaPushRequest pushRequest, Partner tenant)
+    private async Task<U2fRequest?> ProcessPreSign(MfaPushRequest pushRequest, Partner tenant)
     {
         U2fServerRequest preSignRequest = new()
         {
@@ -87,7 +85,7 @@ public class FidoPushController : SyleLioBaseController
             string credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(tenant.AuthServerLoginName + ":" + tenant.AuthServerLoginPassword));
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", credentials);
 
-            string uri = "https://fidocert.example/server.aspx";
+            string uri = AppSettings.FIDO.Common.FidoServerUrl;
 
             HttpResponseMessage response = await client.PostAsync(new Uri(uri), requestContent);
 

@@ -34,7 +34,7 @@ public class PushController : SyleLioBaseController
     }
 
     [HttpPost("cancel")]
-    public IActionResult CancelPushMessage(CancelPushMessageRequest request)
+    public IActionResult CancelPushMessage([FromBody] CancelPushMessageRequest request)
     {
         var response = _pushService.CancelPushMessage(request, AuthenticatedUser);
 

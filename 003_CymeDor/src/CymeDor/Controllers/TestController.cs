@@ -4,7 +4,6 @@ using System.Linq;
 using log4net;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
-using CymeDor.Extensions;
 using CymeDor.FIDO.FIDO2;
 using CymeDor.FIDO.UAF;
 using CymeDor.Logging;
@@ -367,7 +366,7 @@ namespace CymeDor.Controllers
             session.SecureSsoOption = (int)PartnerUserSsoactivation.SecureSsoOptions.NONE;
             session.SsoName = user.LoginName;
             session.SsoMobileSessionToken = RandomNumbers.GenPrintableRandomValue(30, out var salt);
-            session.SessionTokenType = (short)PartnerUserSsoactivation.SessionTokenType.TEN_DIGIT_API_KEY;
+            session.SessionTokenType = (short)DalsaRo.Enum.SessionTokenType.TEN_DIGIT_API_KEY;
             session.SessionTokenExpiration = DateTime.Now.AddMinutes(300);
             var result = session;
             DbContext.PartnerUserSsoactivation.Add(result);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using log4net;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
-using CymeDor.Extensions;
 using CymeDor.FIDO.UAF;
 using CymeDor.Logging;
 using CymeDor.Models;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using log4net;
+using CymeDor.Constants;
 using CymeDor.Constants.FIDO2;
 using CymeDor.FIDO.FIDO2;
 using CymeDor.FIDO.UAF;

@@ -1,4 +1,3 @@
-using Castle.Core.Internal;
 using log4net;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -241,9 +240,10 @@ namespace CymeDor.Services
         {
             _log.DebugWithContext($"START: TokenId:{request.TokenId}");
 
+            ApiResponse response;
             try
             {
-                var response = GetTokenData(request.TokenId, out Device token, out Partner partner, out PartnerUser partnerUser, true, ipAddress);
+                response = GetTokenData(request.TokenId, out Device token, out Partner partner, out PartnerUser partnerUser, true, ipAddress);
                 if (response != null)
                 {
                     _log.DebugWithContext($"END: (GetTokenData) Token data retrieval failed: TokenId:{request.TokenId}");

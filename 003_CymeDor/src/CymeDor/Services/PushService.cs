@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Web;
-using Castle.Core.Internal;
+using DalsaRo.Extension;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -119,12 +119,12 @@ namespace CymeDor.Services
                             return ApiResponse.BadRequest("Token " + request.PrintedSerialNumber + " was not found.", ResponseStatusCode.GeneralError);
                         }
                         partnerDeviceId = devTemp.Id;
-                        deviceDisabled = (((DeviceEnabledStatus)devTemp.Status) == DeviceEnabledStatus.Disabled);
+                        deviceDisabled = (devTemp.Status == DeviceEnabledStatus.Disabled);
                     }
                     else
                     {
                         partnerDeviceId = deviceList[0].Id;
-                        deviceDisabled = (((DeviceEnabledStatus)deviceList[0].Status) == DeviceEnabledStatus.Disabled);
+                        deviceDisabled = (deviceList[0].Status == DeviceEnabledStatus.Disabled);
                     }
                 }
                 if (deviceDisabled)

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CymeDor.FIDO.FIDO2;
-using CymeDor.JSON;
 using ElsaRix.JSON.Type;
 using System;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Crypto;
 
+using CymeDor.FIDO.FIDO2;
 using CymeDor.FIDO.UAF;
 using CymeDor.FIDO.UAF.TLV;
 using CymeDor.Models;
@@ -238,7 +239,7 @@ namespace CymeDor.Services
                     return finalResponse;
                 }
 
-                DeviceMetadata.AuthenticatorCharacteristics metadata;
+                Models.DeviceMetadata.AuthenticatorCharacteristics metadata;
 
                 bool success = ProcessAssertion(tlvs, device, assertion, fcParams, device, out metadata);
 
@@ -279,7 +280,7 @@ namespace CymeDor.Services
             return finalResponse;
         }
 
-        private bool ProcessAssertion(List<TlvAbstract> tlvs, DeviceFidoapp authenticator, AuthenticatorSignAssertion assertion, FinalChallengeParams finalChallengeParams, DeviceFidoapp device, out DeviceMetadata.AuthenticatorCharacteristics metadata)
+        private bool ProcessAssertion(List<TlvAbstract> tlvs, DeviceFidoapp authenticator, AuthenticatorSignAssertion assertion, FinalChallengeParams finalChallengeParams, DeviceFidoapp device, out Models.DeviceMetadata.AuthenticatorCharacteristics metadata)
         {
             // The first TLV must be the UAF v1 authentication assertion; anything else counts as
             // malformed.

@@ -1,11 +1,9 @@
 using Newtonsoft.Json;
-using CymeDor.DbData.Services.Interface;
 using CymeDor.FIDO.UAF;
 using CymeDor.FIDO.UAF.TLV;
 using CymeDor.Logging;
 using CymeDor.Models;
 using CymeDor.Models.DeviceMetadata;
-using CymeDor.Models.HistoryLog;
 using CymeDor.Services.Factories;
 using CymeDor.Utility;
 using DalsaRo;

@@ -6,6 +6,7 @@ using FidoMdsDb.Entity;
 using log4net;
 using Newtonsoft.Json;
 using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;

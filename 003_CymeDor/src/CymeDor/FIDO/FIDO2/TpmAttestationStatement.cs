@@ -1,5 +1,4 @@
 using CymeDor.Constants.FIDO2;
-using CymeDor.Constants.Log;
 using CymeDor.Utility;
 using FidoMdsDb.Context;
 

@@ -9,9 +9,6 @@ using ElsaRix.JSON.Type;
 using DalsaRo.Configuration;
 using DalsaRo.Crypto;
 using DalsaRo.FIDO;
-using DalsaRo.Security.PartnerAccessToken;
-using DalsaRo.Security.User;
-using DalsaRo.Messaging;
 using SolvoVex.Constant;
 using SolvoVex.Context;
 using SolvoVex.Entity;
@@ -19,7 +16,6 @@ using CymeDor.Utility;
 using Org.BouncyCastle.Utilities.Encoders;
 using Challenge = FIDO.Common.Challenge;
 using Org.BouncyCastle.Crypto.Parameters;
-using DalsaRo.Log.Internal.Device;
 using PushNotification.FIDO;
 
 namespace CymeDor.FIDO.U2F

@@ -30,7 +30,7 @@ namespace CymeDor.FIDO.UAF
         {
             // A challenge matches only if its stored record expires at or after now, and the first
             // such record wins.
-            storedData = db.FidouafserverData.Where(x => x.ServerData == base.Base64UrlEncoded).FirstOrDefault(x => x.Expiry >= System.DateTime.Now);
+            storedData = db.FidouafserverData.Where(x => x.ServerData == this.Base64UrlEncoded).FirstOrDefault(x => x.Expiry >= System.DateTime.Now);
 
             return storedData != null;
         }

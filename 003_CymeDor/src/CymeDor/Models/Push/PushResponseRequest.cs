@@ -1,4 +1,4 @@
-using Castle.Core.Internal;
+using DalsaRo.Extension;
 using Newtonsoft.Json;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -117,20 +117,5 @@ namespace CymeDor.Models.Push
         {
             return AuthnResponse == Push.AuthnResponse.Accepted && !PasswordlessChoice.IsNullOrEmpty();
         }
-    }
-
-    /// <summary>
-    /// Numbered from 0, so None is the value of a missing field.
-    /// </summary>
-    public enum AuthnResponse
-    {
-        /// <summary>
-        /// Invalid
-        /// </summary>
-        None = 0,
-        Accepted,
-        Declined,
-        Timeout,
-        Cancelled
     }
 }

@@ -1,0 +1,8 @@
+namespace CymeDor.Constants;
+
+/// <summary>The OATH families a push OTP token may be (Device.OtpType values of SolvoVex.Constant.OtpType).</summary>
+public enum OtpAuthenticationType
+{
+    HOTP = (int)SolvoVex.Constant.OtpType.Event,
+    TOTP = (int)SolvoVex.Constant.OtpType.Time
+}

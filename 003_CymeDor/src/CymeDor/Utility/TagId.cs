@@ -1,0 +1,43 @@
+namespace CymeDor.Utility
+{
+    /// <summary>FIDO UAF TLV tags (UAF Registry of Predefined Values).</summary>
+    public enum TagId : ushort
+    {
+        AUTHENTICATOR_ASSERTION_REGISTER = 0x3E01,
+        AUTHENTICATOR_ASSERTION_AUTHENTICATE = 0x3E02,
+        KEY_REG_DATA = 0x3E03,
+        SIGNED_DATA = 0x3E04,
+        ATTESTATION_CERT = 0x2E05,
+        SIGNATURE = 0x2E06,
+        ATTESTATION_BASIC_FULL = 0x3E07,
+        ATTESTATION_BASIC_SURROGATE = 0x3E08,
+        ATTESTATION_ECDAA = 0x3E09,
+        KEYID = 0x2E09,
+        FINAL_CHALLENGE = 0x2E0A,
+        AAID = 0x2E0B,
+        PUB_KEY = 0x2E0C,
+        COUNTERS = 0x2E0D,
+        ASSERTION_INFO = 0x2E0E,
+        AUTHENTICATOR_NONCE = 0x2E0F,
+        TRANSACTION_CONTENT_HASH = 0x2E10
+    }
+
+    /// <summary>The same UAF tags under their TAG_ names.</summary>
+    public enum TlvTags : ushort
+    {
+        TAG_UAFV1_REG_ASSERTION = TagId.AUTHENTICATOR_ASSERTION_REGISTER,
+        TAG_UAFV1_AUTH_ASSERTION = TagId.AUTHENTICATOR_ASSERTION_AUTHENTICATE,
+        TAG_UAFV1_KRD = TagId.KEY_REG_DATA,
+        TAG_UAFV1_SIGNED_DATA = TagId.SIGNED_DATA,
+        TAG_ATTESTATION_CERT = TagId.ATTESTATION_CERT,
+        TAG_SIGNATURE = TagId.SIGNATURE,
+        TAG_KEYID = TagId.KEYID,
+        TAG_FINAL_CHALLENGE_HASH = TagId.FINAL_CHALLENGE,
+        TAG_AAID = TagId.AAID,
+        TAG_PUB_KEY = TagId.PUB_KEY,
+        TAG_COUNTERS = TagId.COUNTERS,
+        TAG_ASSERTION_INFO = TagId.ASSERTION_INFO,
+        TAG_AUTHENTICATOR_NONCE = TagId.AUTHENTICATOR_NONCE,
+        TAG_TRANSACTION_CONTENT_HASH = TagId.TRANSACTION_CONTENT_HASH
+    }
+}
