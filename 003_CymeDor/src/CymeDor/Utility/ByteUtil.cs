@@ -10,6 +10,8 @@ public static class ByteUtil
     /// </summary>
     public static byte[] DecToBytes(string dec)
     {
-        return BigInteger.Parse(dec).ToByteArray(isUnsigned: false, isBigEndian: true);
+        var bytes = BigInteger.Parse(dec).ToByteArray();
+        Array.Reverse(bytes);
+        return bytes;
     }
 }

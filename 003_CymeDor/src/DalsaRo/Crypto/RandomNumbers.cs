@@ -16,7 +16,7 @@ public static class RandomNumbers
         {
             // Generate some entropy.
             byte[] buffer = new byte[sizeBytes];
-            RandomNumberGenerator.Fill(buffer);
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(buffer);
 
             // Hex gives two characters per byte, so the result is always sizeBytes * 2 upper-case
             // characters, e.g. 4 bytes give 8 characters.
@@ -37,7 +37,7 @@ public static class RandomNumbers
         {
             // Generate some entropy.
             byte[] buffer = new byte[sizeBytes];
-            RandomNumberGenerator.Fill(buffer);
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(buffer);
             return buffer;
         }
         catch (Exception ex)
@@ -61,7 +61,7 @@ public static class RandomNumbers
             while (i < sizeBytes)
             {
                 // Generate some entropy.
-                RandomNumberGenerator.Fill(outBuf);
+                using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(outBuf);
                 // Keeps only printable ASCII, 32 (space) through 126.
                 if (outBuf[0] >= 32 && outBuf[0] <= 126)
                 {
@@ -90,7 +90,7 @@ public static class RandomNumbers
             while (i < sizeBytes)
             {
                 // Generate some entropy.
-                RandomNumberGenerator.Fill(outBuf);
+                using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(outBuf);
                 char ch = (char)(outBuf[0]);
                 // The 48..122 range plus IsLetterOrDigit keeps only ASCII digits and letters,
                 // dropping the punctuation that lies between them.

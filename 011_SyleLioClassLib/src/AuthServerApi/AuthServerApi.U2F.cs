@@ -1,0 +1,250 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Enums;
+using SyleLioClassLib.Extensions;
+
+namespace SyleLioClassLib
+{
+    /// <summary>
+    /// U2F security keys ([DeviceFIDOApp]): State 1 = a registered key (public key in
+    /// AppIdECC256PublicCertB64, last counter), State 0 = a registration waiting for the key's
+    /// answer. A challenge and its session id are kept on the row until answered.
+    /// </summary>
+    public partial class AuthServerApi
+    {
+        public const string U2FVersion = "U2F_V2";
+
+        public static string B64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+        public static byte[] FromB64Url(string value)
+        {
+            var b64 = (value ?? string.Empty).Trim().Replace('-', '+').Replace('_', '/');
+            return Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '='));
+        }
+
+        private static byte[] Sha256(byte[] data)
+        {
+            using (var sha = SHA256.Create())
+                return sha.ComputeHash(data);
+        }
+
+        private static byte[] Concat(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
+
+        private static bool VerifyEcdsa(AsymmetricKeyParameter key, byte[] data, byte[] signature)
+        {
+            var signer = SignerUtilities.GetSigner("SHA-256withECDSA");
+            signer.Init(false, key);
+            signer.BlockUpdate(data, 0, data.Length);
+            return signer.VerifySignature(signature);
+        }
+
+        private static ECPublicKeyParameters UserKey(byte[] point)
+        {
+            var curve = ECNamedCurveTable.GetByName("secp256r1");
+            return new ECPublicKeyParameters(curve.Curve.DecodePoint(point), new ECDomainParameters(curve.Curve, curve.G, curve.N, curve.H));
+        }
+
+        /// <summary>Reads the browser's client data (base64url JSON) and checks its type and challenge.</summary>
+        private bool CheckClientData(string clientData, string type, string challenge, out byte[] clientBytes)
+        {
+            clientBytes = null;
+            try
+            {
+                clientBytes = FromB64Url(clientData);
+                var json = JObject.Parse(Encoding.UTF8.GetString(clientBytes));
+                if ((string)json["typ"] != type)
+                    return Fail(AuditResultCode.U2FSignatureInvalid, "Client data of the wrong type");
+                if ((string)json["challenge"] != challenge)
+                    return Fail(AuditResultCode.U2FSignatureInvalid, "Client data for another challenge");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                return Fail(AuditResultCode.U2FSignatureInvalid, "Client data unreadable: " + ex.Message);
+            }
+        }
+
+        protected List<TableDeviceFIDOApp> UserKeys(Connection conn, TablePartnerUser user, string appId) =>
+            RowMapper.All<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND [State]=1 AND (@p1 IS NULL OR [AppId Friendly Name]=@p1) ORDER BY [Id]",
+                user.Id, appId.IsNullOrEmpty() ? null : appId));
+
+        /// <summary>Starts registering a key: a new challenge (returned row); existing lists the user's registered keys.</summary>
+        public TableDeviceFIDOApp EnrollAppU2FInit(Connection conn, TablePartner partner, string userLogin, string appId, ref List<TableDeviceFIDOApp> existing)
+        {
+            Ok();
+            var user = RequireUser(conn, partner, userLogin);
+            if (user == null)
+                return null;
+            var row = new TableDeviceFIDOApp
+            {
+                PartnerId = partner.Id, PartnerUserId = user.Id, AppIdFriendlyName = appId, Version = U2FVersion, State = 0,
+                ChallengeHashB64 = B64Url(Encoding.ASCII.GetBytes(NewId(32))), SessionIdB64 = NewId()
+            };
+            row.Id = conn.Insert("INSERT INTO [DeviceFIDOApp] ([Partner Id],[Partner User Id],[AppId Friendly Name],[Version],[SessionIdB64],[State],[ChallengeHashB64],[Last Update Date],[Last Counter]) VALUES (@p0,@p1,@p2,@p3,@p4,0,@p5,UTC_TIMESTAMP(),0)",
+                row.PartnerId, row.PartnerUserId, appId, U2FVersion, row.SessionIdB64, row.ChallengeHashB64);
+            existing = UserKeys(conn, user, appId);
+            return row;
+        }
+
+        /// <summary>
+        /// Finishes a registration: checks the client data against the pending challenge and the
+        /// attestation signature over (0, SHA256(appId), SHA256(clientData), key handle, public key).
+        /// </summary>
+        public bool EnrollAppU2F(Connection conn, TablePartner partner, string userLogin, string appId, string securityLevel, string registrationData,
+            string sessionId, string clientData, string version)
+        {
+            Ok();
+            var user = RequireUser(conn, partner, userLogin);
+            if (user == null)
+                return Audit(conn, AuditAction.EnrollAppFido2, false, partner, null, "U2F registration");
+            var pending = RowMapper.First<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [SessionIdB64]=@p0 AND [Partner User Id]=@p1 AND [State]=0", sessionId, user.Id));
+            if (pending == null)
+                return Audit(conn, AuditAction.EnrollAppFido2, Fail(AuditResultCode.SessionTokenInvalid, "No registration pending for this session"), partner, user, "U2F registration");
+            if (!CheckClientData(clientData, "navigator.id.finishEnrollment", pending.ChallengeHashB64, out var clientBytes))
+                return Audit(conn, AuditAction.EnrollAppFido2, false, partner, user, "U2F registration");
+            try
+            {
+                var data = FromB64Url(registrationData);
+                if (data.Length < 67 || data[0] != 0x05)
+                    return Audit(conn, AuditAction.EnrollAppFido2, Fail(AuditResultCode.U2FSignatureInvalid, "Registration data malformed"), partner, user, "U2F registration");
+                var publicKey = data.Skip(1).Take(65).ToArray();
+                int handleLength = data[66];
+                var keyHandle = data.Skip(67).Take(handleLength).ToArray();
+                var rest = data.Skip(67 + handleLength).ToArray();
+                var certLength = CertificateLength(rest);
+                var certBytes = rest.Take(certLength).ToArray();
+                var signature = rest.Skip(certLength).ToArray();
+                var cert = new X509CertificateParser().ReadCertificate(certBytes);
+                var signed = Concat(new byte[] { 0 }, Sha256(Encoding.UTF8.GetBytes(appId ?? pending.AppIdFriendlyName)), Sha256(clientBytes), keyHandle, publicKey);
+                if (!VerifyEcdsa(cert.GetPublicKey(), signed, signature))
+                    return Audit(conn, AuditAction.EnrollAppFido2, Fail(AuditResultCode.U2FSignatureInvalid, "Attestation signature invalid"), partner, user, "U2F registration");
+                conn.Execute("UPDATE [DeviceFIDOApp] SET [State]=1, [KeyHandleB64]=@p0, [AppIdECC256PublicCertB64]=@p1, [AttestationDERCert]=@p2, [AppIdHashB64]=@p3, [Version]=@p4, [SessionIdB64]=NULL, [ChallengeHashB64]=NULL, [Last Update Date]=UTC_TIMESTAMP(), [Supported Transports]='usb' WHERE [Id]=@p5",
+                    B64Url(keyHandle), B64Url(publicKey), Convert.ToBase64String(certBytes), B64Url(Sha256(Encoding.UTF8.GetBytes(appId ?? string.Empty))), version ?? U2FVersion, pending.Id);
+                return Audit(conn, AuditAction.EnrollAppFido2, true, partner, user, "Security key registered");
+            }
+            catch (Exception ex)
+            {
+                return Audit(conn, AuditAction.EnrollAppFido2, Fail(AuditResultCode.U2FSignatureInvalid, "Registration data invalid: " + ex.Message), partner, user, "U2F registration");
+            }
+        }
+
+        /// <summary>Length of the DER certificate at the start of data (SEQUENCE with definite length).</summary>
+        private static int CertificateLength(byte[] data)
+        {
+            int len = data[1];
+            if (len < 0x80)
+                return len + 2;
+            int count = len & 0x7f, value = 0;
+            for (int i = 0; i < count; i++)
+                value = (value << 8) | data[2 + i];
+            return value + 2 + count;
+        }
+
+        public List<TableDeviceFIDOApp> ValidateAppU2FInit(Connection conn, TablePartner partner, string appId, string userLogin) =>
+            ValidateAppU2FInit(conn, partner, appId, userLogin, null);
+
+        /// <summary>Starts a sign-in with a key: each registered key gets a new challenge and session id.</summary>
+        public List<TableDeviceFIDOApp> ValidateAppU2FInit(Connection conn, TablePartner partner, string appId, string userLogin, string userPrincipalName)
+        {
+            Ok();
+            var user = RequireUser(conn, partner, userLogin.IsNullOrEmpty() ? userPrincipalName : userLogin);
+            if (user == null)
+                return null;
+            var keys = UserKeys(conn, user, appId);
+            if (keys.Count == 0)
+                keys = UserKeys(conn, user, null);
+            foreach (var key in keys)
+            {
+                key.ChallengeHashB64 = B64Url(Encoding.ASCII.GetBytes(NewId(32)));
+                key.SessionIdB64 = NewId();
+                conn.Execute("UPDATE [DeviceFIDOApp] SET [ChallengeHashB64]=@p0, [SessionIdB64]=@p1 WHERE [Id]=@p2", key.ChallengeHashB64, key.SessionIdB64, key.Id);
+            }
+            return keys;
+        }
+
+        /// <summary>
+        /// Checks a key's answer: user presence, the signature over (SHA256(appId), presence,
+        /// counter, SHA256(clientData)) with the registered public key, and a counter higher than
+        /// the last one seen (a lower one means a cloned key).
+        /// </summary>
+        public bool ValidateAppU2F(Connection conn, TablePartner partner, string userLogin, string sessionId, string clientData, string signatureData)
+        {
+            Ok();
+            var user = RequireUser(conn, partner, userLogin);
+            if (user == null)
+                return Audit(conn, AuditAction.ValidateAppFido2, false, partner, null, "U2F sign");
+            var key = RowMapper.First<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [SessionIdB64]=@p0 AND [Partner User Id]=@p1 AND [State]=1", sessionId, user.Id));
+            if (key == null)
+                return Audit(conn, AuditAction.ValidateAppFido2, Fail(AuditResultCode.SessionTokenInvalid, "No sign-in pending for this session"), partner, user, "U2F sign");
+            if (!CheckClientData(clientData, "navigator.id.getAssertion", key.ChallengeHashB64, out var clientBytes))
+                return Audit(conn, AuditAction.ValidateAppFido2, false, partner, user, "U2F sign");
+            try
+            {
+                var data = FromB64Url(signatureData);
+                if (data.Length < 6 || (data[0] & 1) == 0)
+                    return Audit(conn, AuditAction.ValidateAppFido2, Fail(AuditResultCode.U2FNoUserPresence, "User presence not confirmed"), partner, user, "U2F sign");
+                long counter = ((long)data[1] << 24) | ((long)data[2] << 16) | ((long)data[3] << 8) | data[4];
+                var signed = Concat(Sha256(Encoding.UTF8.GetBytes(key.AppIdFriendlyName ?? string.Empty)), data.Take(5).ToArray(), Sha256(clientBytes));
+                if (!VerifyEcdsa(UserKey(FromB64Url(key.AppIdECC256PublicCertB64)), signed, data.Skip(5).ToArray()))
+                    return Audit(conn, AuditAction.ValidateAppFido2, Fail(AuditResultCode.U2FSignatureInvalid, "Signature invalid"), partner, user, "U2F sign");
+                if (counter <= key.LastCounter)
+                    return Audit(conn, AuditAction.ValidateAppFido2, Fail(AuditResultCode.U2FCounterInvalid, "Counter did not increase: the key may be cloned"), partner, user, "U2F sign");
+                conn.Execute("UPDATE [DeviceFIDOApp] SET [Last Counter]=@p0, [SessionIdB64]=NULL, [ChallengeHashB64]=NULL, [Last Update Date]=UTC_TIMESTAMP() WHERE [Id]=@p1", counter, key.Id);
+                return Audit(conn, AuditAction.ValidateAppFido2, true, partner, user, "Security key sign-in");
+            }
+            catch (Exception ex)
+            {
+                return Audit(conn, AuditAction.ValidateAppFido2, Fail(AuditResultCode.U2FSignatureInvalid, "Signature data invalid: " + ex.Message), partner, user, "U2F sign");
+            }
+        }
+
+        public bool DeleteSecurityKey(Connection conn, string loginName, string password, string userLogin, string appId) =>
+            DeleteSecurityKey(conn, loginName, password, userLogin, appId, null, DeleteSecurityKeyIndicatorEnum.KeyHandle);
+
+        /// <summary>Deletes one of the user's keys (by key handle or public key), or all of them when keyName is empty.</summary>
+        public bool DeleteSecurityKey(Connection conn, string loginName, string password, string userLogin, string appId, string keyName, DeleteSecurityKeyIndicatorEnum indicator)
+        {
+            var partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.DeleteKeyU2F | ApiPermissionsEnum.FidoDataApi, AuditAction.DeleteKeyU2F);
+            if (partner == null)
+                return false;
+            var user = RequireUser(conn, partner, userLogin);
+            if (user == null)
+                return Audit(conn, AuditAction.DeleteKeyU2F, false, partner, null, "Delete security key");
+            var column = indicator == DeleteSecurityKeyIndicatorEnum.PublicKey ? "[AppIdECC256PublicCertB64]" : "[KeyHandleB64]";
+            int deleted = conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND (@p1 IS NULL OR " + column + "=@p1)",
+                user.Id, keyName.IsNullOrEmpty() ? null : keyName);
+            if (deleted == 0)
+                return Audit(conn, AuditAction.DeleteKeyU2F, Fail(AuditResultCode.NoDevicesDefined, "No such security key"), partner, user, "Delete security key");
+            return Audit(conn, AuditAction.DeleteKeyU2F, true, partner, user, deleted + " security key(s) deleted");
+        }
+
+        /// <summary>Deletes the tenant's registrations never finished (pending over a day).</summary>
+        public bool DeleteStaleKeys(int partnerId)
+        {
+            Ok();
+            var conn = new Connection();
+            try
+            {
+                if (!conn.Connect(false))
+                    return Fail(AuditResultCode.DatabaseError, conn.GetLastError());
+                conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner Id]=@p0 AND [State]=0 AND [Last Update Date] < @p1", partnerId, DateTime.UtcNow.AddDays(-1));
+                return true;
+            }
+            finally
+            {
+                conn.CloseConnection();
+            }
+        }
+    }
+}

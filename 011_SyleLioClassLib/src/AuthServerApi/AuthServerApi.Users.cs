@@ -1,0 +1,317 @@
+using System;
+using System.Data;
+using System.Linq;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Enums;
+using SyleLioClassLib.Extensions;
+
+namespace SyleLioClassLib
+{
+    /// <summary>Users: find, validate password, update, delete, passwords, enrolment.</summary>
+    public partial class AuthServerApi
+    {
+        public TablePartnerUser FindUser(Connection conn, TablePartner partner, string userLogin)
+        {
+            Ok();
+            var user = RequireUser(conn, partner, userLogin);
+            Audit(conn, AuditAction.FindUser, user != null, partner, user, "Find user " + userLogin);
+            return user;
+        }
+
+        /// <summary>Like FindUser; discoverable also finds the user by an SSO name of its activations.</summary>
+        public TablePartnerUser FindUserEx(Connection conn, TablePartner partner, string userLogin, bool discoverable)
+        {
+            Ok();
+            var user = LoadUser(conn, partner, userLogin);
+            if (user == null && discoverable && !userLogin.IsNullOrEmpty())
+            {
+                user = RowMapper.First<TablePartnerUser>(conn.Select(
+                    "SELECT u.* FROM [PartnerUser] u JOIN [PartnerUserSSOActivation] a ON a.[Partner User Id]=u.[Id] WHERE u.[Partner Id]=@p0 AND a.[SSO Name]=@p1",
+                    partner.Id, userLogin));
+            }
+            if (user == null)
+                Fail(AuditResultCode.PartnerUserNotFound, "User not found: " + userLogin);
+            Audit(conn, AuditAction.FindUser, user != null, partner, user, "Find user " + userLogin);
+            return user;
+        }
+
+        /// <summary>The tenant's users as a DataSet (table 0: Id, Login Name, First Name, Last Name, Email).</summary>
+        public DataSet FindUsers(Connection conn, TablePartner partner, string filter, FindUserFilterTypeEnum filterType)
+        {
+            Ok();
+            string where;
+            object value = filter ?? string.Empty;
+            switch (filterType)
+            {
+                case FindUserFilterTypeEnum.FindUsersStartsWith:
+                    where = "[Login Name] LIKE @p1";
+                    value = (filter ?? string.Empty).Replace("%", "\\%").Replace("_", "\\_") + "%";
+                    break;
+                case FindUserFilterTypeEnum.FindUsersEmailAddress:
+                    where = "[Email]=@p1";
+                    break;
+                case FindUserFilterTypeEnum.FindUsersRawQuery:
+                    where = "([Login Name] LIKE @p1 OR [Email] LIKE @p1 OR [First Name] LIKE @p1 OR [Last Name] LIKE @p1)";
+                    value = "%" + (filter ?? string.Empty).Replace("%", "\\%").Replace("_", "\\_") + "%";
+                    break;
+                default:
+                    where = "@p1 IS NOT NULL";
+                    break;
+            }
+            var table = conn.Select("SELECT [Id],[Login Name],[First Name],[Last Name],[Email] FROM [PartnerUser] WHERE [Partner Id]=@p0 AND " + where + " ORDER BY [Login Name]", partner.Id, value);
+            var set = new DataSet();
+            set.Tables.Add(table);
+            Audit(conn, AuditAction.FindUsers, true, partner, null, "Find users: " + table.Rows.Count);
+            return set;
+        }
+
+        /// <summary>Checks the user's password (stored as the tenant's key provider writes it). Disabled users fail.</summary>
+        public TablePartnerUser ValidateUser(Connection conn, TablePartner partner, string userLogin, string password)
+        {
+            Ok();
+            var user = RequireUser(conn, partner, userLogin);
+            if (user == null)
+            {
+                Audit(conn, AuditAction.LoginFailed, false, partner, null, "Validate user " + userLogin);
+                return null;
+            }
+            string stored;
+            try
+            {
+                stored = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Reveal(user.LoginPassword);
+            }
+            catch (Exception ex)
+            {
+                Fail(AuditResultCode.PartnerUserLoginFailed, ex.Message);
+                Audit(conn, AuditAction.LoginFailed, false, partner, user, "Validate user");
+                return null;
+            }
+            if (user.DisabledDate.HasValue)
+                Fail(AuditResultCode.InvalidPartnerUserLogin, "User is disabled");
+            else if (stored.IsNullOrEmpty() || password == null || !string.Equals(stored, password, StringComparison.Ordinal))
+                Fail(AuditResultCode.PartnerUserLoginFailed, "Invalid user name or password");
+            else if (!user.PasswordRecoveryToken.IsNullOrEmpty())
+                Fail(AuditResultCode.PinResetMode, "A password reset is pending");
+            else if (PasswordExpired(conn, partner, user))
+                Fail(AuditResultCode.PartnerUserPasswordExpired, "The password has expired and must be changed");
+            bool ok = ErrorCode == AuditResultCode.Success;
+            if (ok)
+                conn.Execute("UPDATE [PartnerUser] SET [Last Login Date]=UTC_TIMESTAMP(), [FailedUsernamePasswordLoginAttempts]=0 WHERE [Id]=@p0", user.Id);
+            else
+                conn.Execute("UPDATE [PartnerUser] SET [FailedUsernamePasswordLoginAttempts]=COALESCE([FailedUsernamePasswordLoginAttempts],0)+1 WHERE [Id]=@p0", user.Id);
+            Audit(conn, ok ? AuditAction.OTPValidation : AuditAction.LoginFailed, ok, partner, user, "Validate user " + userLogin);
+            return ok ? user : null;
+        }
+
+        /// <summary>
+        /// The password must be changed: its expiry date has passed, or the tenant's passwords
+        /// expire ([Password Expiration Days]) and the user never set one (first login).
+        /// </summary>
+        protected static bool PasswordExpired(Connection conn, TablePartner partner, TablePartnerUser user)
+        {
+            if (user.PasswordExpirationDate.HasValue)
+                return user.PasswordExpirationDate.Value < DateTime.UtcNow;
+            return new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id)?.PasswordExpirationDays != null;
+        }
+
+        /// <summary>Saves the fields a caller changed (names, e-mail, mobile, password; disabled date when asked).</summary>
+        public bool UpdateUser(Connection conn, TablePartner partner, TablePartnerUser changes, bool updateDisabledDate, string ssoProvider)
+        {
+            Ok();
+            var user = changes.Id > 0 ? new InterfacePartnerUser().GetPartnerUser(conn, changes.Id) : LoadUser(conn, partner, changes.LoginName);
+            if (user == null || user.PartnerId != partner.Id)
+                return Audit(conn, AuditAction.UpdateUser, Fail(AuditResultCode.PartnerUserNotFound, "User not found"), partner, null, "Update user");
+            var password = changes.LoginPassword.IsNullOrEmpty() ? user.LoginPassword
+                : new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(changes.LoginPassword);
+            conn.Execute("UPDATE [PartnerUser] SET [First Name]=@p0,[Last Name]=@p1,[Email]=@p2,[Cell Phone]=@p3,[Login Password]=@p4,[Disabled Date]=@p5 WHERE [Id]=@p6",
+                changes.FirstName ?? user.FirstName, changes.LastName ?? user.LastName, changes.Email ?? user.Email, changes.CellPhone ?? user.CellPhone,
+                password, updateDisabledDate ? changes.DisabledDate : user.DisabledDate, user.Id);
+            return Audit(conn, AuditAction.UpdateUser, true, partner, user, "User updated " + user.LoginName);
+        }
+
+        /// <summary>Deletes the user; removeRelated also deletes its tokens, keys and sessions (else tokens are unassigned).</summary>
+        public bool DeleteUser(Connection conn, TablePartner partner, string userLogin, bool removeRelated)
+        {
+            Ok();
+            var user = RequireUser(conn, partner, userLogin);
+            if (user == null)
+                return Audit(conn, AuditAction.DeleteUser, false, partner, null, "Delete user " + userLogin);
+            if (removeRelated)
+            {
+                conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0", user.Id);
+                conn.Execute("DELETE FROM [MobilePushNotification] WHERE [Partner User Id]=@p0", user.Id);
+                conn.Execute("DELETE FROM [Device] WHERE [Assigned Partner User Id]=@p0", user.Id);
+            }
+            else
+                conn.Execute("UPDATE [Device] SET [Assigned Partner User Id]=NULL WHERE [Assigned Partner User Id]=@p0", user.Id);
+            conn.Execute("DELETE FROM [PartnerUserSSOActivation] WHERE [Partner User Id]=@p0", user.Id);
+            conn.Execute("DELETE FROM [PartnerGroupsUser] WHERE [Partner User Id]=@p0", user.Id);
+            conn.Execute("DELETE FROM [PartnerUser] WHERE [Id]=@p0", user.Id);
+            return Audit(conn, AuditAction.DeleteUser, true, partner, user, "User deleted " + user.LoginName);
+        }
+
+        protected void SetPassword(Connection conn, TablePartner partner, TablePartnerUser user, string password)
+        {
+            var stored = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(password);
+            var days = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id)?.PasswordExpirationDays;
+            conn.Execute("UPDATE [PartnerUser] SET [Login Password]=@p0, [Password Expiration Date]=@p1, [Password Recovery Token]=NULL, [Password Recovery Token Expiration Date]=NULL WHERE [Id]=@p2",
+                stored, days.HasValue ? (object)DateTime.UtcNow.AddDays(days.Value) : null, user.Id);
+        }
+
+        /// <summary>Sets a user's password (directory Local/Unspecified only) and mails the user unless told not to.</summary>
+        public bool ChangeUserPassword(Connection conn, TablePartner partner, string userLogin, string fromEmail, string fromName, string subject, string body,
+            string password, bool html, AuthenticationDirectoryEnum directory, bool skipNotification = false)
+        {
+            Ok();
+            var user = RequireUser(conn, partner, userLogin);
+            if (user == null)
+                return Audit(conn, AuditAction.ChangeUserPassword, false, partner, null, "Change password");
+            if (directory == AuthenticationDirectoryEnum.Remote || directory == AuthenticationDirectoryEnum.ReadOnly)
+                return Audit(conn, AuditAction.ChangeUserPassword, Fail(AuditResultCode.RoleViolation, "The password is kept by the directory and can't be changed here"), partner, user, "Change password");
+            if (password.IsNullOrEmpty())
+                return Audit(conn, AuditAction.ChangeUserPassword, Fail(AuditResultCode.PartnerUserLoginFailed, "New password missing"), partner, user, "Change password");
+            SetPassword(conn, partner, user, password);
+            if (!skipNotification && !user.Email.IsNullOrEmpty())
+                SendEmail(fromEmail ?? partner.EmailFromAddress, fromName, user.Email,
+                    subject.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_CHANGED_SUBJECT") : subject,
+                    body.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_CHANGED_BODY").Replace("%1", user.LoginName) : body, html);
+            Ok();
+            return Audit(conn, AuditAction.ChangeUserPassword, true, partner, user, "Password changed");
+        }
+
+        /// <summary>
+        /// Mails the user (found by login name or e-mail) a link to url with a recovery token
+        /// (rid) and the user's id (mid), valid 24 hours.
+        /// </summary>
+        public bool SendPasswordRecoveryEmail(Connection conn, TablePartner partner, string userLoginOrEmail, string subject, string body, string url, bool html)
+        {
+            Ok();
+            var user = RequireUser(conn, partner, userLoginOrEmail);
+            if (user == null)
+                return Audit(conn, AuditAction.PasswordRecovery, false, partner, null, "Password recovery");
+            var token = NewId();
+            conn.Execute("UPDATE [PartnerUser] SET [Password Recovery Token]=@p0, [Password Recovery Token Expiration Date]=@p1 WHERE [Id]=@p2",
+                token, DateTime.UtcNow.AddHours(24), user.Id);
+            var link = url + (url.Contains("?") ? "&" : "?") + "rid=" + token + "&mid=" + user.Id;
+            var text = body.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_RECOVERY_BODY").Replace("%1", link)
+                : body.Contains("%1") ? body.Replace("%1", link) : body + " " + link;
+            var settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
+            bool ok = SendEmail(settings?.SendForgotPasswordEmailFromAddress ?? partner.EmailFromAddress, settings?.SendForgotPasswordEmailFromName, user.Email,
+                subject.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_RECOVERY_SUBJECT") : subject, text, html);
+            if (!ok)
+                ErrorCode = AuditResultCode.PartnerUserSendPasswordEmailFailed;
+            return Audit(conn, AuditAction.PasswordRecovery, ok, partner, user, "Password recovery mail sent");
+        }
+
+        /// <summary>Sets the new password of the user a recovery link names (rid token, mid user id) while the token is valid.</summary>
+        public bool PasswordRecoveryChangePassword(Connection conn, TablePartner partner, string fromEmail, string fromName, string subject, string body,
+            string recoveryId, string userId, string password, bool html)
+        {
+            Ok();
+            int.TryParse(userId, out var id);
+            var user = new InterfacePartnerUser().GetPartnerUser(conn, id);
+            if (user == null || user.PartnerId != partner.Id || user.PasswordRecoveryToken.IsNullOrEmpty() || user.PasswordRecoveryToken != recoveryId)
+                return Audit(conn, AuditAction.PasswordRecovery, Fail(AuditResultCode.PartnerUserPasswordRecoveryTokenNotFound, "Invalid recovery link"), partner, user, "Password recovery");
+            if (user.PasswordRecoveryTokenExpirationDate.HasValue && user.PasswordRecoveryTokenExpirationDate.Value < DateTime.UtcNow)
+                return Audit(conn, AuditAction.PasswordRecovery, Fail(AuditResultCode.PartnerUserPasswordRecoveryExpiredToken, "The recovery link has expired"), partner, user, "Password recovery");
+            return ChangeUserPassword(conn, partner, user.LoginName, fromEmail, fromName, subject, body, password, html, AuthenticationDirectoryEnum.Local);
+        }
+
+        /// <summary>The ways the user can prove identity: "otp" (enabled OTP token), "sms", "email", "push", "u2f".</summary>
+        public bool GetVerifiedMethods(Connection conn, string loginName, string password, TablePartner partner, string userLogin, string referenceId, out string[] methods)
+        {
+            methods = null;
+            Ok();
+            var user = RequireUser(conn, partner, userLogin);
+            if (user == null)
+                return Audit(conn, AuditAction.GetVerifiedMethods, false, partner, null, "Verified methods");
+            var list = new System.Collections.Generic.List<string>();
+            var devices = UserDevices(conn, user).Where(d => d.Status.GetValueOrDefault() == 0 && (referenceId.IsNullOrEmpty() || d.PrintedSerialNumber == referenceId)).ToArray();
+            if (devices.Any(d => !d.SecretKey.IsNullOrEmpty()))
+                list.Add("otp");
+            if (devices.Length > 0 && !user.CellPhone.IsNullOrEmpty())
+                list.Add("sms");
+            if (devices.Length > 0 && !user.Email.IsNullOrEmpty())
+                list.Add("email");
+            if (Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [MobilePushNotification] WHERE [Partner User Id]=@p0", user.Id)) > 0)
+                list.Add("push");
+            if (Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND [State]=1", user.Id)) > 0)
+                list.Add("u2f");
+            methods = list.ToArray();
+            return Audit(conn, AuditAction.GetVerifiedMethods, true, partner, user, "Verified methods: " + string.Join(",", methods));
+        }
+
+        /// <summary>
+        /// Enrols a user and/or a token (option 0: user only, 1: token for an existing user, 2:
+        /// both). The token is the stock token with printed serial number partnerDeviceId, or
+        /// else a new one of deviceType/otpType with the key given (hex) or generated. deviceId
+        /// returns the token's [Unique Identifier].
+        /// </summary>
+        public bool EnrollUser(Connection conn, TablePartner partner, string firstName, string lastName, string loginName, string loginPassword, string email,
+            string cellPhone, string deviceType, string otpType, string otpLength, string otpWindow, string otpPin, string secretKeyHex,
+            string unused1, string unused2, string unused3, DeviceEnabledStatusEnum deviceStatus, UserStatusEnum userStatus, string groupName, string unused4,
+            string partnerData, string partnerDeviceId, ref string deviceId, int option, MobileUsage mobileUsage, string clientDeviceId, string clientDeviceOs,
+            bool singleUse, ref string singleUseStatus, NotificationTransportEnum notification)
+        {
+            Ok();
+            if (loginName.IsNullOrEmpty())
+                return Audit(conn, AuditAction.EnrollUser, Fail(AuditResultCode.InvalidPartnerUserLogin, "Login name missing"), partner, null, "Enrol");
+            var user = LoadUser(conn, partner, loginName);
+            if (option == 0 || option == 2)
+            {
+                if (user != null && option == 0)
+                    return Audit(conn, AuditAction.EnrollUser, Fail(AuditResultCode.InvalidPartnerUserLogin, "User already exists: " + loginName), partner, user, "Enrol");
+                if (user == null)
+                {
+                    var stored = loginPassword.IsNullOrEmpty() ? null : new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(loginPassword);
+                    int? groupId = null;
+                    if (!groupName.IsNullOrEmpty())
+                        groupId = conn.Scalar("SELECT [Id] FROM [PartnerGroups] WHERE [Partner Id]=@p0 AND [Group Name]=@p1", partner.Id, groupName) is object g ? Convert.ToInt32(g) : (int?)null;
+                    var id = conn.Insert("INSERT INTO [PartnerUser] ([Partner Id],[Login Name],[Login Password],[First Name],[Last Name],[Email],[Cell Phone],[Created Date],[Disabled Date],[Group Id],[Bypass MFA],[VIP]) " +
+                                         "VALUES (@p0,@p1,@p2,@p3,@p4,@p5,@p6,UTC_TIMESTAMP(),@p7,@p8,0,0)",
+                        partner.Id, loginName, stored, firstName, lastName, email, cellPhone,
+                        userStatus == UserStatusEnum.Disabled ? (object)DateTime.UtcNow : null, groupId);
+                    if (groupId.HasValue)
+                        conn.Execute("INSERT INTO [PartnerGroupsUser] ([Partner Id],[Group Id],[Partner User Id]) VALUES (@p0,@p1,@p2)", partner.Id, groupId.Value, id);
+                    user = new InterfacePartnerUser().GetPartnerUser(conn, id);
+                }
+            }
+            if (user == null)
+                return Audit(conn, AuditAction.EnrollUser, Fail(AuditResultCode.PartnerUserNotFound, "User not found: " + loginName), partner, null, "Enrol");
+            if (option == 0)
+                return Audit(conn, AuditAction.EnrollUser, true, partner, user, "User enrolled " + loginName);
+
+            TableDevice device = partnerDeviceId.IsNullOrEmpty() ? null : FindDevice(conn, partner.Id, partnerDeviceId);
+            if (device != null)
+            {
+                if (device.AssignedPartnerUserId.HasValue && device.AssignedPartnerUserId != user.Id)
+                    return Audit(conn, AuditAction.EnrollUser, Fail(AuditResultCode.DeviceInvalid, "The token is assigned to another user"), partner, user, "Enrol");
+                conn.Execute("UPDATE [Device] SET [Assigned Partner User Id]=@p0, [Status]=@p1 WHERE [Id]=@p2", user.Id, (short)deviceStatus, device.Id);
+                deviceId = device.UniqueIdentifier;
+                return Audit(conn, AuditAction.EnrollUser, true, partner, user, "Token assigned " + device.PrintedSerialNumber);
+            }
+            device = CreateToken(conn, partner, user, deviceType.IsNullOrEmpty() ? (short)DeviceType.Mobile : short.Parse(deviceType),
+                otpType.IsNullOrEmpty() ? (int)OTPType.TOTP : int.Parse(otpType), otpLength.IsNullOrEmpty() ? 6 : int.Parse(otpLength),
+                otpWindow.IsNullOrEmpty() ? (short?)null : short.Parse(otpWindow), secretKeyHex, otpPin, partnerDeviceId, deviceStatus, mobileUsage);
+            deviceId = device.UniqueIdentifier;
+            return Audit(conn, AuditAction.EnrollUser, true, partner, user, "Token enrolled " + device.PrintedSerialNumber);
+        }
+
+        /// <summary>Creates a token for the user with the key given (hex) or a new random 20-byte key.</summary>
+        protected TableDevice CreateToken(Connection conn, TablePartner partner, TablePartnerUser user, short deviceType, int otpType, int otpLength, short? window,
+            string secretKeyHex, string pin, string printedSerialNumber, DeviceEnabledStatusEnum status, MobileUsage usage)
+        {
+            var keyHex = secretKeyHex.IsNullOrEmpty() ? NewId(20).ToUpperInvariant() : secretKeyHex.ToUpperInvariant();
+            var stored = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(keyHex);
+            var uniqueId = NewId();
+            var serial = Convert.ToInt32(conn.Scalar("SELECT COALESCE(MAX([Serial Number]),0)+1 FROM [Device]"));
+            var psn = printedSerialNumber.IsNullOrEmpty() ? (partner.PrintedSerialNumberPrefix ?? "SL") + serial.ToString("D8") : printedSerialNumber;
+            var id = conn.Insert("INSERT INTO [Device] ([Partner Id],[Serial Number],[OTP Length],[Serial Number Derivation Method],[Secret Key],[Starting Counter],[Secret Key Derivation Method],[OTP Type],[Printed Serial Number],[Assigned Partner User Id],[Next Counter],[OTP Window Size],[PIN],[Unique Identifier],[Device Type],[Status],[Usage],[MobileUsageFlags],[Failed OTP Requests]) " +
+                                 "VALUES (@p0,@p1,@p2,0,@p3,'0',0,@p4,@p5,@p6,'0',@p7,@p8,@p9,@p10,@p11,@p12,@p13,0)",
+                partner.Id, serial, otpLength, stored, otpType, psn, user.Id, window, pin, uniqueId, deviceType, (short)status,
+                usage?.ToString(), (int)(usage?.Flags ?? MobileUsage.FlagsEnum.OfflineAllowed));
+            return new InterfaceDevice().GetDevice(conn, id);
+        }
+    }
+}

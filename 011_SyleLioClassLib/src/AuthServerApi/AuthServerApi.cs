@@ -1,0 +1,247 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Enums;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Models;
+using SyleLioClassLib.Services.Audit;
+
+namespace SyleLioClassLib
+{
+    /// <summary>
+    /// The AuthServer API's business logic, shared by its HTML, JSON and SOAP doors. Every call
+    /// first authorises the partner system (IsApiRequestAuthorized); a failed call returns
+    /// false/null and leaves the reason in ErrorCode (an AuditResultCode) and ErrorMsg.
+    /// </summary>
+    public partial class AuthServerApi
+    {
+        public AuditResultCode ErrorCode { get; set; } = AuditResultCode.Success;
+        public string ErrorMsg { get; set; } = string.Empty;
+        /// <summary>The request as received (secrets masked), written into the audit row of the call.</summary>
+        public string ApiRequestData { get; set; }
+        public IpAddressData IpAddressData { get; set; } = new IpAddressData();
+        /// <summary>The server's answer to an OCRA mutual challenge, after CreateServerChallenge/ValidateOtp.</summary>
+        public string OcraServerCode { get; private set; } = string.Empty;
+        /// <summary>The offline codes ValidateOtpOfflineCodes handed out ("code,code,...").</summary>
+        public string OfflineCodes { get; private set; } = string.Empty;
+        /// <summary>The activation link SendDeviceActivation/ProvisionGoogleDeviceQR made.</summary>
+        public string SpMobileRemoteInstantActivationLink { get; private set; } = string.Empty;
+
+        /// <summary>Name of the API key that authorised the last call (the tenant login when it was the tenant's own).</summary>
+        private string _apiKeyName;
+
+        public string GetSystemMessage(string key) => SyleLioMessageUtility.GetSystemMessage(key);
+
+        protected bool Fail(AuditResultCode code, string message)
+        {
+            ErrorCode = code;
+            ErrorMsg = message ?? string.Empty;
+            return false;
+        }
+
+        protected T Fail<T>(AuditResultCode code, string message) where T : class
+        {
+            Fail(code, message);
+            return null;
+        }
+
+        protected void Ok()
+        {
+            ErrorCode = AuditResultCode.Success;
+            ErrorMsg = string.Empty;
+        }
+
+        public void WriteAuditRecord(AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message, int partnerId, int partnerUserId)
+        {
+            AuditService.WriteAuditRecord(new TablePartnerUserAudit
+            {
+                Action = action?.Id ?? 0,
+                ResultCode = code?.Code ?? 0,
+                Severity = (short)severity,
+                Type = (short)type,
+                Result = message,
+                PartnerId = partnerId,
+                PartnerUserId = partnerUserId,
+                IPv4 = IpAddressData?.IPv4,
+                IPv6 = IpAddressData?.IPv6,
+                ApiKeyName = _apiKeyName,
+                RequestData = ApiRequestData
+            });
+        }
+
+        /// <summary>Audits the outcome of a business call: success when ErrorCode is Success.</summary>
+        protected bool Audit(Connection conn, AuditAction action, bool ok, TablePartner partner, TablePartnerUser user, string message)
+        {
+            AuditService.WriteAuditRecord(conn, new TablePartnerUserAudit
+            {
+                Action = action.Id,
+                ResultCode = ok ? 0 : ErrorCode.Code,
+                Severity = (short)(ok ? AuditSeverity.Success : AuditSeverity.Warning),
+                Type = (short)AuditType.PartnerUser,
+                Result = ok ? message : (message + " " + ErrorMsg).Trim(),
+                PartnerId = partner?.Id ?? user?.PartnerId ?? -1,
+                PartnerUserId = user?.Id ?? -1,
+                IPv4 = IpAddressData?.IPv4,
+                IPv6 = IpAddressData?.IPv6,
+                ApiKeyName = _apiKeyName,
+                RequestData = ApiRequestData
+            });
+            return ok;
+        }
+
+        // ---- partner authorisation -------------------------------------------------------
+
+        /// <summary>
+        /// Checks a partner system's credentials: the tenant's own AuthServer login
+        /// ([Partner].[Auth Server Login Name]/[Password]) may call everything, an API key of
+        /// [PartnerApi] ([Access Login]/[Access Key]) what its [Access Rights] grant: any one of
+        /// the required flags (all of them for Everything). Each call writes an audit row (the
+        /// action given, success or the refusal). Returns the tenant, or null (ErrorCode
+        /// PartnerLoginFailed / ApiAccessViolation).
+        /// </summary>
+        public TablePartner IsApiRequestAuthorized(Connection conn, string loginName, string password, ApiPermissionsEnum permissions, AuditAction auditAction)
+        {
+            Ok();
+            _apiKeyName = loginName;
+            if (loginName.IsNullOrEmpty() || password.IsNullOrEmpty())
+            {
+                Fail(AuditResultCode.PartnerLoginFailed, "Partner login name or password missing");
+                WriteAuditRecord(auditAction ?? AuditAction.LoginFailed, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, -1, -1);
+                return null;
+            }
+
+            var partner = RowMapper.First<TablePartner>(conn.Select(
+                "SELECT * FROM [Partner] WHERE [Auth Server Login Name]=@p0 AND [Auth Server Login Password]=@p1", loginName, password));
+            if (partner != null)
+            {
+                WriteAuditRecord(auditAction, AuditResultCode.Success, AuditSeverity.Info, AuditType.System, "API request authorized", partner.Id, -1);
+                return partner;
+            }
+
+            var key = conn.Select("SELECT [Id],[Partner Id],[Access Rights] FROM [PartnerApi] WHERE [Access Login]=@p0 AND [Access Key]=@p1", loginName, password);
+            if (key.Rows.Count == 0)
+            {
+                Fail(AuditResultCode.PartnerLoginFailed, "Invalid partner login name or password");
+                WriteAuditRecord(auditAction ?? AuditAction.LoginFailed, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, -1, -1);
+                return null;
+            }
+
+            var row = key.Rows[0];
+            var partnerId = Convert.ToInt32(row["Partner Id"]);
+            var granted = ApiPermissionsEnum.None;
+            foreach (var item in Convert.ToString(row["Access Rights"]).Split(';', ','))
+            {
+                if (int.TryParse(item.Trim(), out var right))
+                    granted |= (ApiPermissionsEnum)right;
+            }
+            bool allowed = permissions == ApiPermissionsEnum.Everything
+                ? granted == ApiPermissionsEnum.Everything
+                : granted.HasAny(permissions);
+            if (!allowed)
+            {
+                Fail(AuditResultCode.ApiAccessViolation, "The API key is not permitted to make this request");
+                WriteAuditRecord(auditAction ?? AuditAction.LoginFailed, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, partnerId, -1);
+                return null;
+            }
+
+            conn.Execute("UPDATE [PartnerApi] SET [Last Accessed Date]=UTC_TIMESTAMP(), [Last Accessed IP]=@p0 WHERE [Id]=@p1", IpAddressData?.ToString(), row["Id"]);
+            partner = new InterfacePartner().GetPartner(conn, partnerId);
+            if (partner == null)
+                return Fail<TablePartner>(AuditResultCode.PartnerNotFound, "Partner not found");
+            WriteAuditRecord(auditAction, AuditResultCode.Success, AuditSeverity.Info, AuditType.System, "API request authorized", partner.Id, -1);
+            return partner;
+        }
+
+        /// <summary>
+        /// Authorisation of a call the mobile app makes for a tenant (no partner credentials): the
+        /// tenant must exist; with login/password given they are checked as above.
+        /// </summary>
+        public TablePartner IsApiRequestAuthorizedForMobile(Connection conn, int partnerId, ApiPermissionsEnum permissions, AuditAction auditAction,
+            string loginName = null, string password = null)
+        {
+            if (!loginName.IsNullOrEmpty())
+            {
+                var byLogin = IsApiRequestAuthorized(conn, loginName, password, permissions, auditAction);
+                if (byLogin != null && byLogin.Id != partnerId)
+                {
+                    Fail(AuditResultCode.ApiAccessViolation, "The credentials belong to another tenant");
+                    WriteAuditRecord(auditAction, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, partnerId, -1);
+                    return null;
+                }
+                return byLogin;
+            }
+            Ok();
+            var partner = new InterfacePartner().GetPartner(conn, partnerId);
+            if (partner == null)
+            {
+                Fail(AuditResultCode.PartnerNotFound, "Partner not found");
+                WriteAuditRecord(auditAction, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, partnerId, -1);
+                return null;
+            }
+            WriteAuditRecord(auditAction, AuditResultCode.Success, AuditSeverity.Info, AuditType.System, "Mobile request authorized", partnerId, -1);
+            return partner;
+        }
+
+        /// <summary>The tenant a mobile token (its [Unique Identifier]) belongs to.</summary>
+        public TablePartner GetPartner(Connection conn, string deviceUniqueId)
+        {
+            var device = FindDevice(conn, null, deviceUniqueId);
+            if (device?.PartnerId == null)
+                return Fail<TablePartner>(AuditResultCode.DeviceInvalid, "Unknown device");
+            return new InterfacePartner().GetPartner(conn, device.PartnerId.Value);
+        }
+
+        // ---- helpers -----------------------------------------------------------------------
+
+        /// <summary>A user of the tenant by login name (also matches the e-mail address).</summary>
+        protected TablePartnerUser LoadUser(Connection conn, TablePartner partner, string loginName)
+        {
+            if (partner == null || loginName.IsNullOrEmpty())
+                return null;
+            return RowMapper.First<TablePartnerUser>(conn.Select(
+                "SELECT * FROM [PartnerUser] WHERE [Partner Id]=@p0 AND ([Login Name]=@p1 OR [Email]=@p1) ORDER BY ([Login Name]=@p1) DESC, [Id]",
+                partner.Id, loginName));
+        }
+
+        protected TablePartnerUser RequireUser(Connection conn, TablePartner partner, string loginName)
+        {
+            var user = LoadUser(conn, partner, loginName);
+            if (user == null)
+                Fail(AuditResultCode.PartnerUserNotFound, "User not found: " + loginName);
+            return user;
+        }
+
+        protected TableDevice FindDevice(Connection conn, int? partnerId, string uniqueIdOrSerial)
+        {
+            if (uniqueIdOrSerial.IsNullOrEmpty())
+                return null;
+            return RowMapper.First<TableDevice>(conn.Select(
+                "SELECT * FROM [Device] WHERE ([Unique Identifier]=@p0 OR [Printed Serial Number]=@p0) AND (@p1 IS NULL OR [Partner Id]=@p1) ORDER BY [Id]",
+                uniqueIdOrSerial, partnerId));
+        }
+
+        protected TableDevice[] UserDevices(Connection conn, TablePartnerUser user) =>
+            new InterfaceDevice().FindDeviceByPrintedSerialNumber(conn, user.Id, null) ?? new TableDevice[0];
+
+        protected static string NewId(int bytes = 16)
+        {
+            var data = new byte[bytes];
+            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+                rng.GetBytes(data);
+            return data.ToHex().ToLowerInvariant();
+        }
+
+        protected static string RandomDigits(int count)
+        {
+            var data = new byte[count];
+            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+                rng.GetBytes(data);
+            var chars = new char[count];
+            for (int i = 0; i < count; i++)
+                chars[i] = (char)('0' + data[i] % 10);
+            return new string(chars);
+        }
+    }
+}

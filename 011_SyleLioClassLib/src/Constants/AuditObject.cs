@@ -1,0 +1,22 @@
+namespace SyleLioClassLib.Constants
+{
+    public enum AuditObjectAction
+    {
+        View = 0,
+        Add = 1,
+        Update = 2,
+        Delete = 3
+    }
+
+    /// <summary>What kind of object a modified-object audit row is about.</summary>
+    public enum AuditObjectType
+    {
+        Unknown = 0,
+        User = 1,
+        Device = 2,
+        Tenant = 3,
+        Settings = 4,
+        ApiKey = 5,
+        Group = 6
+    }
+}

@@ -1,0 +1,47 @@
+namespace SyleLioClassLib.Constants
+{
+    /// <summary>What a mobile token may do ([Device].[Usage] holds "flags,offlineCodes").</summary>
+    public class MobileUsage
+    {
+        [Flags]
+        public enum FlagsEnum
+        {
+            None = 0,
+            Oath = 1,
+            Push = 2,
+            OfflineAllowed = 4,
+            Fido = 8,
+            MFA_Device = Oath | Push,
+            RequestDevice = 16
+        }
+
+        public FlagsEnum Flags { get; set; }
+        public int OfflineCodes { get; set; }
+
+        public MobileUsage(FlagsEnum flags) : this(flags, 0)
+        {
+        }
+
+        public MobileUsage(FlagsEnum flags, int offlineCodes)
+        {
+            Flags = flags;
+            OfflineCodes = offlineCodes;
+        }
+
+        public bool IsPushOnly() => (Flags & FlagsEnum.Push) != 0 && (Flags & (FlagsEnum.Oath | FlagsEnum.OfflineAllowed)) == 0;
+        public bool IsOathOnly() => (Flags & FlagsEnum.Push) == 0;
+
+        public override string ToString() => (int)Flags + "," + OfflineCodes;
+
+        public static MobileUsage Parse(string usage)
+        {
+            var parts = (usage ?? string.Empty).Split(',');
+            int.TryParse(parts[0], out var flags);
+            int offline = 0;
+            if (parts.Length > 1)
+                int.TryParse(parts[1], out offline);
+            return new MobileUsage(string.IsNullOrEmpty(usage) ? FlagsEnum.OfflineAllowed : (FlagsEnum)flags, offline);
+        }
+    }
+
+}

@@ -1,0 +1,158 @@
+using System;
+using System.Configuration;
+using System.Data;
+using MySqlConnector;
+
+namespace SyleLioClassLib.Database
+{
+    /// <summary>
+    /// A connection to the MFA database (MariaDB). Server, database and login come from the
+    /// appSettings Connection.Server ("host" or "host,port"), Connection.Database,
+    /// Connection.Username and Connection.Password. Each session adds MSSQL to its sql_mode, so
+    /// T-SQL names in brackets ([Partner Id]) run unchanged. Values are always bound as
+    /// parameters @p0, @p1, ... in the order given.
+    /// </summary>
+    public partial class Connection : IDisposable
+    {
+        /// <summary>When set (tests, tools), used instead of the appSettings.</summary>
+        public static string ConnectionStringOverride { get; set; }
+
+        private MySqlConnection _connection;
+        private string _lastError = string.Empty;
+
+        public MySqlConnection DbConnection => _connection;
+
+        public static string BuildConnectionString()
+        {
+            if (!string.IsNullOrEmpty(ConnectionStringOverride))
+                return ConnectionStringOverride;
+
+            var settings = ConfigurationManager.AppSettings;
+            var server = settings["Connection.Server"];
+            if (string.IsNullOrEmpty(server))
+                return null;
+
+            var builder = new MySqlConnectionStringBuilder();
+            var parts = server.Split(',', ':');
+            builder.Server = parts[0].Trim();
+            if (parts.Length > 1 && uint.TryParse(parts[1].Trim(), out var port))
+                builder.Port = port;
+            builder.Database = settings["Connection.Database"] ?? "MfaDb";
+            builder.UserID = settings["Connection.Username"];
+            builder.Password = settings["Connection.Password"];
+            builder.AllowUserVariables = true;
+            builder.ConvertZeroDateTime = true;
+            return builder.ConnectionString;
+        }
+
+        public bool Connect() => Connect(false);
+
+        /// <summary>
+        /// Prepares the connection; with open = true it is opened at once. False when no
+        /// connection is configured or the server can't be reached (GetLastError tells why).
+        /// </summary>
+        public bool Connect(bool open)
+        {
+            try
+            {
+                var connectionString = BuildConnectionString();
+                if (string.IsNullOrEmpty(connectionString))
+                {
+                    _lastError = "No database connection configured (appSetting Connection.Server).";
+                    return false;
+                }
+                _connection = new MySqlConnection(connectionString);
+                if (open)
+                    OpenConnection();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                _lastError = ex.Message;
+                _connection = null;
+                return false;
+            }
+        }
+
+        public void OpenConnection()
+        {
+            if (_connection == null && !Connect(false))
+                throw new InvalidOperationException(_lastError);
+            if (_connection.State == ConnectionState.Open)
+                return;
+            _connection.Open();
+            using (var cmd = new MySqlCommand("SET SESSION sql_mode = CONCAT(@@sql_mode, ',MSSQL')", _connection))
+                cmd.ExecuteNonQuery();
+        }
+
+        public void CloseConnection()
+        {
+            try
+            {
+                _connection?.Close();
+            }
+            catch (Exception ex)
+            {
+                _lastError = ex.Message;
+            }
+        }
+
+        public void Dispose()
+        {
+            CloseConnection();
+            _connection?.Dispose();
+            _connection = null;
+        }
+
+        public string GetLastError() => _lastError;
+
+        internal void SetLastError(string error) => _lastError = error;
+
+        private MySqlCommand Command(string sql, object[] args)
+        {
+            OpenConnection();
+            var cmd = new MySqlCommand(sql, _connection);
+            for (int i = 0; i < args.Length; i++)
+                cmd.Parameters.AddWithValue("@p" + i, args[i] ?? DBNull.Value);
+            return cmd;
+        }
+
+        /// <summary>Runs a query and returns its rows.</summary>
+        public DataTable Select(string sql, params object[] args)
+        {
+            using (var cmd = Command(sql, args))
+            using (var reader = cmd.ExecuteReader())
+            {
+                var table = new DataTable();
+                table.Load(reader);
+                return table;
+            }
+        }
+
+        /// <summary>Runs a statement and returns the number of rows it changed.</summary>
+        public int Execute(string sql, params object[] args)
+        {
+            using (var cmd = Command(sql, args))
+                return cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>Runs an INSERT and returns the new row's identity.</summary>
+        public int Insert(string sql, params object[] args)
+        {
+            using (var cmd = Command(sql, args))
+            {
+                cmd.ExecuteNonQuery();
+                return (int)cmd.LastInsertedId;
+            }
+        }
+
+        public object Scalar(string sql, params object[] args)
+        {
+            using (var cmd = Command(sql, args))
+            {
+                var value = cmd.ExecuteScalar();
+                return value == DBNull.Value ? null : value;
+            }
+        }
+    }
+}

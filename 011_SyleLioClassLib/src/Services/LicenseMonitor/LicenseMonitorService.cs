@@ -1,0 +1,51 @@
+using System;
+using System.Data;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Services.Audit;
+
+namespace SyleLioClassLib.Services.LicenseMonitor
+{
+    /// <summary>
+    /// Finds tenants whose subscription ([PartnerSettings].[Expiration Date]) has run out or runs
+    /// out within the warning period and records each in the audit trail.
+    /// </summary>
+    public class LicenseMonitorService
+    {
+        public int WarningDays { get; set; } = 30;
+
+        public bool CheckAndNotifyLicenseExpiration(Connection conn, out string resultMessage)
+        {
+            try
+            {
+                var rows = conn.Select("SELECT [Partner Id], [Expiration Date] FROM [PartnerSettings] WHERE [Expiration Date] IS NOT NULL AND [Expiration Date] < @p0",
+                    DateTime.UtcNow.AddDays(WarningDays));
+                int expired = 0, expiring = 0;
+                foreach (DataRow row in rows.Rows)
+                {
+                    var partnerId = Convert.ToInt32(row[0]);
+                    var date = Convert.ToDateTime(row[1]);
+                    bool isExpired = date < DateTime.UtcNow;
+                    if (isExpired) expired++; else expiring++;
+                    AuditService.WriteAuditRecord(conn, new TablePartnerUserAudit
+                    {
+                        Action = AuditAction.ServerConfiguration.Id,
+                        ResultCode = AuditResultCode.SystemTrace.Code,
+                        Severity = (short)(isExpired ? AuditSeverity.High : AuditSeverity.Warning),
+                        Type = (short)AuditType.System,
+                        PartnerId = partnerId,
+                        PartnerUserId = -1,
+                        Result = (isExpired ? "Subscription expired on " : "Subscription expires on ") + date.ToString("yyyy-MM-dd")
+                    });
+                }
+                resultMessage = $"{expired} expired, {expiring} expiring within {WarningDays} days";
+                return true;
+            }
+            catch (Exception ex)
+            {
+                resultMessage = ex.Message;
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+
+namespace SyleLioClassLib.Utility
+{
+    /// <summary>
+    /// Reads the server's licence file. This build holds no key to verify a licence with, so a
+    /// missing file reports "not found" and any file present reports that it could not be verified:
+    /// the licence check never passes.
+    /// </summary>
+    public class MfaServerLicense
+    {
+        public enum LicenseStatusEnum
+        {
+            NotLoaded = 0,
+            NotFound = 1,
+            Invalid = 2,
+            Valid = 3
+        }
+
+        public class LicenseDataInfo
+        {
+            public ProductData Product { get; set; }
+            public CompanyData Company { get; set; }
+            public LicensingData Licensing { get; set; }
+        }
+
+        public class ProductData
+        {
+            public string Name { get; set; }
+            public string Edition { get; set; }
+            public string Version { get; set; }
+            public int MaxTokens { get; set; }
+            public int MaxUsers { get; set; }
+            public bool MultiTenantInstall { get; set; }
+            public string[] ComponentList { get; set; }
+            public string[] PlatformList { get; set; }
+        }
+
+        public class CompanyData
+        {
+            public string Name { get; set; }
+            public string Contact { get; set; }
+            public string Email { get; set; }
+        }
+
+        public class LicensingData
+        {
+            public DateTime IssueDate { get; set; }
+            public string LicenseKey { get; set; }
+            public bool BypassHostNameValidation { get; set; }
+        }
+
+        public string FilePath { get; }
+        public string LastError { get; private set; } = string.Empty;
+        public LicenseStatusEnum LicenseStatus { get; private set; } = LicenseStatusEnum.NotLoaded;
+        public int LicenseVersion { get; private set; }
+        public DateTime ExpirationDate { get; private set; } = DateTime.MinValue;
+        public bool HasExpirationDate { get; private set; }
+        public int MaxUsers { get; private set; }
+        public bool HostedInstall { get; private set; }
+        public bool IsCloudDeployment { get; private set; }
+        public bool CommunityEdition { get; private set; }
+        public bool Evaluation { get; private set; }
+        public bool EvaluationExpired { get; private set; }
+        public short DaysUsed { get; private set; }
+        public short MaxDays { get; private set; }
+        public LicenseDataInfo LicenseData { get; private set; }
+
+        public MfaServerLicense(string filePath)
+        {
+            FilePath = filePath;
+        }
+
+        public bool IsValid => LicenseStatus == LicenseStatusEnum.Valid;
+
+        public bool ReadLicenseFile()
+        {
+            if (string.IsNullOrEmpty(FilePath) || !File.Exists(FilePath))
+            {
+                LicenseStatus = LicenseStatusEnum.NotFound;
+                LastError = "No licence file found (" + FilePath + ").";
+                return false;
+            }
+            LicenseStatus = LicenseStatusEnum.Invalid;
+            LastError = "The licence file could not be verified.";
+            return false;
+        }
+    }
+}

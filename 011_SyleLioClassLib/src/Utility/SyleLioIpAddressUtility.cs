@@ -1,0 +1,20 @@
+using System.Web;
+using SyleLioClassLib.Models;
+
+namespace SyleLioClassLib.Utility
+{
+    public static class SyleLioIpAddressUtility
+    {
+        /// <summary>The client's address: the first X-Forwarded-For entry when a proxy sent one, else the peer.</summary>
+        public static IpAddressData GetIPAddress(HttpContext context)
+        {
+            var request = context?.Request;
+            if (request == null)
+                return new IpAddressData();
+            var forwarded = request.ServerVariables["HTTP_X_FORWARDED_FOR"];
+            if (!string.IsNullOrEmpty(forwarded))
+                return new IpAddressData(forwarded.Split(',')[0]);
+            return new IpAddressData(request.UserHostAddress);
+        }
+    }
+}

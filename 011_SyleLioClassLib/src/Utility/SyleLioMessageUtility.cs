@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Web;
+
+namespace SyleLioClassLib
+{
+    /// <summary>Texts looked up by key, from the embedded Resources/SystemMessages.txt ("key=text" lines).</summary>
+    public static class SyleLioMessageUtility
+    {
+        private static readonly Lazy<Dictionary<string, string>> _messages = new Lazy<Dictionary<string, string>>(() =>
+        {
+            var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            using (var stream = typeof(SyleLioMessageUtility).Assembly.GetManifestResourceStream("SyleLioClassLib.Resources.SystemMessages.txt"))
+            using (var reader = new StreamReader(stream))
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    var eq = line.IndexOf('=');
+                    if (line.StartsWith("#") || eq < 1)
+                        continue;
+                    map[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                }
+            }
+            return map;
+        });
+
+        /// <summary>The text of a key; an unknown key is returned as it is.</summary>
+        public static string GetSystemMessage(string key) =>
+            key != null && _messages.Value.TryGetValue(key, out var text) ? text : key ?? string.Empty;
+
+        public static string GetHtmlEncodedSystemMessage(string key) => HttpUtility.HtmlEncode(GetSystemMessage(key));
+    }
+}

@@ -1,0 +1,121 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using SyleLioClassLib.Configuration;
+using SyleLioClassLib.Database;
+
+namespace SyleLioClassLib
+{
+    public static class Util
+    {
+        private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        /// <summary>Seconds since 1970-01-01 UTC.</summary>
+        public static long GetCurrentUnixTime() => (long)(DateTime.UtcNow - Epoch).TotalSeconds;
+
+        /// <summary>A PIN (or password used as PIN) is 4 to 16 digits.</summary>
+        public static bool IsPasswordPinOk(string pin) =>
+            !string.IsNullOrEmpty(pin) && pin.Length >= 4 && pin.Length <= 16 && pin.All(char.IsDigit);
+
+        /// <summary>Whether a VPN/RADIUS login may set a new PIN (appSetting Server.AllowVpnResetPin).</summary>
+        public static bool IsVpnResetPinAllowed() => SyleLioConfiguration.GetConfigParameterBool("Server.AllowVpnResetPin", false);
+
+        public static string CreateFullUserName(string firstName, string lastName, string loginName)
+        {
+            var name = ((firstName ?? string.Empty) + " " + (lastName ?? string.Empty)).Trim();
+            return name.Length == 0 ? loginName : name;
+        }
+
+        /// <summary>
+        /// Signature of the links sent in SMS/voice messages: base64url(HMAC-SHA256 over
+        /// "id|dt", keyed by the tenant's AuthServer password).
+        /// </summary>
+        public static string CreateSmsSignature(string id, TablePartner partner, string dt)
+        {
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(partner?.AuthServerLoginPassword ?? string.Empty)))
+            {
+                var hash = hmac.ComputeHash(Encoding.UTF8.GetBytes((id ?? string.Empty) + "|" + (dt ?? string.Empty)));
+                return Convert.ToBase64String(hash).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            }
+        }
+
+        public static bool VerifySmsSignature(string id, TablePartner partner, string dt, string sig)
+        {
+            if (partner == null || string.IsNullOrEmpty(sig))
+                return false;
+            var expected = CreateSmsSignature(id, partner, dt);
+            return expected.Length == sig.Length && expected.Zip(sig, (a, b) => a ^ b).Aggregate(0, (x, y) => x | y) == 0;
+        }
+    }
+
+    public static class SyleLioUserRoleUtility
+    {
+        /// <summary>
+        /// The administrator role of a user: [Super Admin Privilege] "Y" is a super admin, else
+        /// [Admin Privilege] A/S = tenant admin, H = helpdesk admin, P = helpdesk plus, U = user manager.
+        /// </summary>
+        public static Enums.AdminRoleEnum GetAdminRole(TablePartnerUser user)
+        {
+            if (user == null)
+                return Enums.AdminRoleEnum.None;
+            if (string.Equals(user.SuperAdminPrivilege, "Y", StringComparison.OrdinalIgnoreCase))
+                return Enums.AdminRoleEnum.SuperAdmin;
+            switch ((user.AdminPrivilege ?? string.Empty).Trim().ToUpperInvariant())
+            {
+                case "A":
+                case "Y":
+                case "S":
+                    return Enums.AdminRoleEnum.PartnerAdmin;
+                case "H":
+                    return Enums.AdminRoleEnum.HelpdeskAdmin;
+                case "P":
+                    return Enums.AdminRoleEnum.HelpdeskPlus;
+                case "U":
+                    return Enums.AdminRoleEnum.UserManager;
+                default:
+                    return Enums.AdminRoleEnum.None;
+            }
+        }
+    }
+
+    /// <summary>A phone number in E.164 form.</summary>
+    public class PhoneNumber
+    {
+        private static readonly System.Collections.Generic.Dictionary<string, string> CountryCodes =
+            new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            { { "US", "1" }, { "CA", "1" }, { "GB", "44" }, { "DE", "49" }, { "FR", "33" } };
+
+        public string E164 { get; private set; }
+
+        /// <summary>
+        /// Reads a number typed as "+CC..." or, without a leading +, in the default region. Returns
+        /// an error text instead of a number when it can't be a phone number.
+        /// </summary>
+        public static (PhoneNumber phoneNumber, string error, string pretty) TryCreate(string input, string defaultRegion)
+        {
+            if (string.IsNullOrWhiteSpace(input))
+                return (null, "empty", null);
+            var text = input.Trim();
+            if (text.Any(c => char.IsLetter(c)))
+                return (null, "contains letters", null);
+            var digits = new string(text.Where(char.IsDigit).ToArray());
+            string e164;
+            if (text.StartsWith("+"))
+                e164 = "+" + digits;
+            else if (text.StartsWith("00"))
+                e164 = "+" + digits.Substring(2);
+            else
+            {
+                if (!CountryCodes.TryGetValue(defaultRegion ?? "US", out var cc))
+                    cc = "1";
+                if (cc == "1" && digits.Length == 11 && digits.StartsWith("1"))
+                    digits = digits.Substring(1);
+                e164 = "+" + cc + digits.TrimStart('0');
+            }
+            if (e164.Length < 8 || e164.Length > 16)
+                return (null, "wrong number of digits", null);
+            return (new PhoneNumber { E164 = e164 }, null, e164);
+        }
+    }
+}
