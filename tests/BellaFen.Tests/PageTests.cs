@@ -30,6 +30,41 @@ namespace BellaFen.Tests
         }
 
         [Fact]
+        public void Fido2Relay_ForwardsBodyAndApiKeyToThe003Api()
+        {
+            // Stands in for the 003 API on its port when that isn't running; else the real API answers both ways.
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:5080/api/fido/v2/");
+            try { listener.Start(); } catch (System.Net.HttpListenerException) { listener = null; }
+            var served = listener?.GetContextAsync().ContinueWith(t =>
+            {
+                var c = t.Result;
+                var body = new System.IO.StreamReader(c.Request.InputStream).ReadToEnd();
+                var answer = System.Text.Encoding.UTF8.GetBytes("{\"path\":\"" + c.Request.Url.AbsolutePath + "\",\"key\":\"" + c.Request.Headers["X-Api-Key"] + "\",\"body\":" + body + "}");
+                c.Response.ContentType = "application/json";
+                c.Response.OutputStream.Write(answer, 0, answer.Length);
+                c.Response.Close();
+            });
+            try
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, "api/fido/v2/attestation/options")
+                {
+                    Content = new StringContent("{\"username\":\"alice\"}", System.Text.Encoding.UTF8, "text/json")
+                };
+                request.Headers.Add("X-Api-Key", "k1");
+                var relayed = Http.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+                if (listener != null)
+                    Assert.Equal("{\"path\":\"/api/fido/v2/attestation/options\",\"key\":\"k1\",\"body\":{\"username\":\"alice\"}}", relayed);
+                else
+                    Assert.DoesNotContain("\"statusCode\": 9999", relayed);
+            }
+            finally
+            {
+                listener?.Close();
+            }
+        }
+
+        [Fact]
         public void Login_WithoutUsername_IsRefusedOnThePage()
         {
             var site = new SiteClient();

@@ -30,6 +30,13 @@ namespace BellaFen.Tests
             return Read(_http.PostAsync(Url, new FormUrlEncodedContent(form)).Result);
         }
 
+        /// <summary>Clicks an image button (the browser posts the click position).</summary>
+        public string ClickImage(string name, params (string Name, string Value)[] fields) =>
+            PostBack(fields.Concat(new[] { (name + ".x", "1"), (name + ".y", "1") }).ToArray());
+
+        /// <summary>Raises a control's postback event, as __doPostBack(target, argument) does.</summary>
+        public string Raise(string target, string argument) => PostBack(("__EVENTTARGET", target), ("__EVENTARGUMENT", argument));
+
         /// <summary>The input fields of the page's form (text boxes, hidden fields, checked boxes), buttons left out.</summary>
         public Dictionary<string, string> FormFields()
         {
@@ -38,7 +45,8 @@ namespace BellaFen.Tests
             {
                 var name = Attribute(input.Value, "name");
                 var type = Attribute(input.Value, "type") ?? "text";
-                if (name == null || type == "submit" || type == "image" || type == "button" || (type == "checkbox" && !input.Value.Contains("checked")))
+                if (name == null || type == "submit" || type == "image" || type == "button" || input.Value.Contains("disabled=")
+                    || (type == "checkbox" && !input.Value.Contains("checked")))
                     continue;
                 fields[name] = HttpUtility.HtmlDecode(Attribute(input.Value, "value") ?? string.Empty);
             }
