@@ -16,7 +16,7 @@ namespace FidoMdsDb.Tests
     /// </summary>
     public sealed class FidoMdsFixture
     {
-        public const string ConnectionString = "Server=127.0.0.1;Port=3307;User ID=mfa;Password=mfa;Database=fidomds";
+        public const string ConnectionString = "Server=127.0.0.1;Port=3307;User ID=mfa;Password=mfa;Database=fidomds;GuidFormat=None";
 
         public FidoMdsFixture()
         {

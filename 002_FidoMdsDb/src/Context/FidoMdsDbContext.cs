@@ -1,14 +1,13 @@
 using FidoMdsDb.Entity;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
-using MySqlConnector;
-using Pomelo.EntityFrameworkCore.MySql.Infrastructure.Internal;
 
 namespace FidoMdsDb.Context;
 
 /// <summary>
 /// The FIDO metadata-service tables. The snapshot's schema "fidomds" is, on MariaDB, the database
-/// the connection names (Database=fidomds), so the tables carry no schema here.
+/// the connection names (Database=fidomds), so the tables carry no schema here. The connection
+/// string needs GuidFormat=None: Pomelo otherwise takes the char(36) aaguid columns for Guids and
+/// fails to build the model.
 /// </summary>
 public class FidoMdsDbContext : DbContext
 {
@@ -27,24 +26,6 @@ public class FidoMdsDbContext : DbContext
     public virtual DbSet<RogueListEntry> RogueListEntry { get; set; }
     public virtual DbSet<StatusReport> StatusReport { get; set; }
 
-    /// <summary>
-    /// The navigations are virtual and read after GetByAaguid without Include: they load lazily.
-    /// </summary>
-    protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
-    {
-        optionsBuilder.UseLazyLoadingProxies();
-
-        // Pomelo takes a char(36) column for a Guid unless the connection names another GuidFormat;
-        // the aaguid columns are char(36) strings.
-        MySqlOptionsExtension mySql = optionsBuilder.Options.FindExtension<MySqlOptionsExtension>();
-        if (mySql?.ConnectionString != null)
-        {
-            MySqlConnectionStringBuilder connection = new MySqlConnectionStringBuilder(mySql.ConnectionString) { GuidFormat = MySqlGuidFormat.None };
-            ((IDbContextOptionsBuilderInfrastructure)optionsBuilder).AddOrUpdateExtension(
-                (MySqlOptionsExtension)mySql.WithConnectionString(connection.ConnectionString));
-        }
-    }
-
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<MetadataBlobPayload>()
@@ -57,12 +38,22 @@ public class FidoMdsDbContext : DbContext
             b.HasMany(e => e.RogueListEntries).WithOne().HasForeignKey("MetadataBlobPayloadEntryId").OnDelete(DeleteBehavior.Cascade);
             b.HasMany(e => e.StatusReports).WithOne().HasForeignKey("MetadataBlobPayloadEntryId").OnDelete(DeleteBehavior.Cascade);
             b.HasOne(e => e.MetadataStatement).WithMany().HasForeignKey("MetadataStatementId").OnDelete(DeleteBehavior.Cascade);
+
+            // Callers read an entry's reports and metadata statement right after GetByAaguid, with no
+            // Include: an entry always loads with them.
+            b.Navigation(e => e.AttestationCertificateKeyIdentifiers).AutoInclude();
+            b.Navigation(e => e.BiometricStatusReports).AutoInclude();
+            b.Navigation(e => e.RogueListEntries).AutoInclude();
+            b.Navigation(e => e.StatusReports).AutoInclude();
+            b.Navigation(e => e.MetadataStatement).AutoInclude();
         });
 
         modelBuilder.Entity<MetadataStatement>(b =>
         {
             b.HasMany(e => e.AttestationRootCertificates).WithOne().HasForeignKey("MetadataStatementId").OnDelete(DeleteBehavior.Cascade);
             b.HasMany(e => e.AuthenticationAlgorithms).WithOne().HasForeignKey("MetadataStatementId").OnDelete(DeleteBehavior.Cascade);
+            b.Navigation(e => e.AttestationRootCertificates).AutoInclude();
+            b.Navigation(e => e.AuthenticationAlgorithms).AutoInclude();
         });
     }
 }
