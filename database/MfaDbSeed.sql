@@ -13,7 +13,9 @@
 --   [Password Expiration Date] is NULL, so 008 default.aspx (and 009's SSO login) send the user to
 --   changepassword.aspx before anything else.
 -- * Reference data the code reads as given: AuthenticationMethod (003 SolvoVex.Constant.AuthenticationMethod),
---   DashboardItem and DashboardChartType (the portal's dashboard).
+--   ApiPermission (SyleLioClassLib's ApiPermissionsEnum), DashboardItem and DashboardChartType (the portal's
+--   dashboard). ApiEndpoint stays empty: no code maps 003 endpoints to permissions (PartnerApi.IsApiKeyValidForEndpoint
+--   has no callers).
 -- No API key (PartnerApi row) is seeded: a tenant admin adds one in the portal (ClientDetailKeys.aspx).
 
 SET NAMES utf8mb4;
@@ -64,3 +66,17 @@ INSERT INTO `DashboardItem` (`Id`, `Name`, `Description`) VALUES
     (6, 'Authentications by week', 'Authentications per week over a date range'),
     (7, 'Authentications by month', 'Authentications per month over a date range'),
     (8, 'Authentications by API key and IP', 'Authentications per API key and client address');
+
+-- the API permissions an API key can be granted: Id = the flag of SyleLioClassLib.Enums.ApiPermissionsEnum that
+-- [PartnerApi].[Access Rights] lists (';'-separated)
+INSERT INTO `ApiPermission` (`Id`, `Name`) VALUES
+    (1, 'Authenticate'), (2, 'GetUserStatus'), (4, 'CreateUser'), (8, 'UpdateUser'), (16, 'ActivateDevice'),
+    (32, 'SendReSyncDevice'), (64, 'AssignDevice'), (128, 'DeleteDevice'), (256, 'FindDevice'),
+    (512, 'DeviceStatusOTPUpdate'), (1024, 'ModifyUserTokens'), (2048, 'PartnerQRDeviceProvision'),
+    (4096, 'SendOneTimePassword'), (8192, 'SendOneTimePasswordSms'), (16384, 'EmailOnly'),
+    (32768, 'CallOnly'), (65536, 'SendOneTimePasswordPush'), (131072, 'TransactionProcessing'),
+    (262144, 'AuthorizeResponse'), (524288, 'OTP_PIN'), (1048576, 'ChangeUserPasswordApi'),
+    (2097152, 'SESSION_TOKEN'), (4194304, 'DirectorySync'), (8388608, 'EventLogSynchronization'),
+    (16777216, 'AdminSettings'), (33554432, 'SecurityProviderApi'), (67108864, 'UserDataApi'),
+    (134217728, 'FidoDataApi'), (268435456, 'ValidateAppU2F'), (536870912, 'EnrollAppFido2'),
+    (1073741824, 'RestApiUsage');
