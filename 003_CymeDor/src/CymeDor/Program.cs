@@ -28,6 +28,17 @@ builder.Services.AddDbContext<FidoMdsDbContext>(options =>
 builder.Services.AddScoped<IOtpService, OtpService>();
 builder.Services.AddScoped<IAdminTokenService, AdminTokenService>();
 builder.Services.AddScoped<IAdminUserService, AdminUserService>();
+builder.Services.AddScoped<IFido2Service, Fido2Service>();
+builder.Services.AddScoped<IFido2RegistrationService, Fido2RegistrationService>();
+builder.Services.AddScoped<IFido2AuthenticationService, Fido2AuthenticationService>();
+builder.Services.AddScoped<IUafRegistrationService, UafRegistrationService>();
+builder.Services.AddScoped<IUafAuthenticationService, UafAuthenticationService>();
+builder.Services.AddScoped<IMobileAppService, MobileAppService>();
+builder.Services.AddScoped<IPushService, PushService>();
+if (!string.IsNullOrWhiteSpace(appSettings.FIDO.Common.FcmEndPoint))
+{
+    PushNotification.Push.FCM.FcmSend.EndPoint = appSettings.FIDO.Common.FcmEndPoint;
+}
 
 builder.Services.AddControllers(options =>
 {

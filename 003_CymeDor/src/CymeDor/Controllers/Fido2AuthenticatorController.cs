@@ -3,9 +3,12 @@ namespace CymeDor.Controllers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
 using CymeDor.Attributes;
+using DalsaRo.Configuration;
+using SolvoVex.Context;
 using SolvoVex.Entity;
 
 /// <summary>FIDO 2.0 Web Services controller.</summary>
@@ -15,6 +18,10 @@ using SolvoVex.Entity;
 [Consumes("application/json")]
 public class Fido2AuthenticatorController : SyleLioBaseController
 {
+    public Fido2AuthenticatorController(IHttpContextAccessor accessor, SolvoVexContext dbContext, IAppSettings config) : base(accessor, dbContext, config)
+    {
+    }
+
     /// <summary>
     /// Get all FIDO Authenticators for the session token.
     /// </summary>

@@ -17,6 +17,7 @@ using SolvoVex;
 using SolvoVex.Constant;
 using SolvoVex.Context;
 using SolvoVex.Entity;
+using SessionType = CymeDor.Constants.FIDO2.SessionType;
 using System;
 using System.Collections.Generic;
 using System.IdentityModel.Tokens.Jwt;
@@ -184,7 +185,7 @@ namespace CymeDor.Services
                 throw new ArgumentException("Invalid input");
             }
 
-            if (device.OtpType == OtpType.FidoMso && !response.AttestationObject.AuthenticatorData.IsUserVerified())
+            if (device.OtpType == (int)OtpType.FidoMso && !response.AttestationObject.AuthenticatorData.IsUserVerified())
             {
                 _mfaDbCtx.Remove(fido2Device);
                 _mfaDbCtx.SaveChanges();
@@ -327,7 +328,7 @@ namespace CymeDor.Services
             _mfaDbCtx.SaveChanges();
 
             //Success
-            var authenticationMethod = device.OtpType == OtpType.FidoMso ? 10 : 8;
+            var authenticationMethod = device.OtpType == (int)OtpType.FidoMso ? 10 : 8;
             var auth = _mfaDbCtx.AuthenticationMethod.FirstOrDefault(b => b.Id == authenticationMethod);
             Log.Audit(_mfaDbCtx, new PartnerUserAudit(device.PartnerId ?? -1, device.AssignedPartnerUserId ?? -1, DateTime.Now)
             {
@@ -629,7 +630,7 @@ namespace CymeDor.Services
             }
 
             _log.InfoWithContext($"Fido2Authentication - LoginName: {partnerUser.LoginName} IP: {ipAddress} has been authenticated.");
-            var authenticationMethod = device.OtpType == OtpType.FidoMso ? 10 : 8;
+            var authenticationMethod = device.OtpType == (int)OtpType.FidoMso ? 10 : 8;
             var auth = _mfaDbCtx.AuthenticationMethod.FirstOrDefault(b => b.Id == authenticationMethod);
             Log.Audit(_mfaDbCtx, new PartnerUserAudit(device.PartnerId ?? -1, device.AssignedPartnerUserId ?? -1, DateTime.Now)
             {

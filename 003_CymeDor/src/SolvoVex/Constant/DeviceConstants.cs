@@ -53,6 +53,14 @@ public class MobileUsage
     {
         return Enum.GetValues<MobileUsageFlags>().Where(flag => _flags.HasFlag(flag)).Select(flag => flag.ToString()).ToList();
     }
+
+    public bool HasOath() => _flags.HasFlag(MobileUsageFlags.Oath);
+
+    public bool IsPushCapable() => _flags.HasFlag(MobileUsageFlags.Push);
+
+    public bool HasPushFido() => _flags.HasFlag(MobileUsageFlags.PushFido);
+
+    public bool RequireCredentials() => _flags.HasFlag(MobileUsageFlags.RequireCredentials);
 }
 
 /// <summary>
@@ -116,6 +124,12 @@ public static class DeviceTypeUtil
 
 public static class SendPushMessageDeliveryMethodUtil
 {
+    /// <summary>The delivery method of its name (any case), or null.</summary>
+    public static PushDeliveryMethod? ConvertToEnum(string deliveryMethod)
+    {
+        return Enum.TryParse(deliveryMethod, true, out PushDeliveryMethod method) && Enum.IsDefined(method) ? method : null;
+    }
+
     /// <summary>
     /// The name of the push delivery method stored (as its number) in PartnerUser.PushTokenType.
     /// </summary>

@@ -119,7 +119,9 @@ public enum DeviceType: int
     /// <summary> Hardware TOTP token (a Fob) </summary> 
     PelreZa_TOTP_Hardware_FOB = Fob,
     /// <summary> TOTP soft token of the product's mobile app </summary> 
-    PelreZa_TOTP_Software_Token = SyleLioAuthenticatorMobile
+    PelreZa_TOTP_Software_Token = SyleLioAuthenticatorMobile,
+    /// <summary> The product's mobile app token </summary> 
+    Mobile = SyleLioAuthenticatorMobile
 }
 
 /// <summary>
@@ -206,6 +208,15 @@ public enum OtpType : int
     Ocra = OCRA,
     OcraPin = OCRAAndPIN,
     MatrixOTP = Matrix,
+    /// <summary> Names the mobile app provisioning uses </summary> 
+    EventChallenge = OCRA,
+    EventChallengePin = OCRAAndPIN,
+    EventPin = OffLine,
+    TimeBased = Time,
+    TimeBasedPin = TimeAndPasssword,
+    TimeBasedFixed = DynamicCvcTime,
+    /// <summary> A passwordless FIDO2 token (TokenFidoType.Fido2Passwordless) </summary> 
+    FidoMso = (int)TokenFidoType.Fido2Passwordless,
 }
 
 /// <summary>

@@ -15,7 +15,7 @@ using SolvoVex.Constant;
 using SolvoVex.Context;
 
 namespace SolvoVex.Entity {
-  public class Device {
+  public partial class Device {
     private long _startingCounterValue = -1;   // lazy init flag
     private long _nextCounterValue = -1;       // lazy init flag
     private long _maxUsesValue = -1;           // lazy init flag
