@@ -164,7 +164,7 @@ namespace CymeDor.Services
                     var expirationDate = DateTime.Now;
                     expirationDate = expirationDate.AddSeconds(secondsOtpValid);
 
-                    var twilioClient = new TwilioRestClient(tenant.SmsGatewayUserName, tenant.SmsGatewayPassword);
+                    var twilioClient = new TwilioRestClient(tenant.SmsGatewayUserName, tenant.SmsGatewayPassword, httpClient: CymeDor.Utility.TwilioGateway.HttpClient(appSettings));
 
                     //Sends the OTP to the customer's trusted number.
                     String fromNumber = tenant.SmsGatewayProviderSpecific2;
@@ -320,7 +320,8 @@ namespace CymeDor.Services
                     var call = CallResource.Create(
                         to: new Twilio.Types.PhoneNumber(identifiedUser.CellPhone),
                         from: new Twilio.Types.PhoneNumber(tenant.SmsGatewayProviderSpecific2),
-                        url: new Uri(voicecall_ws_url));
+                        url: new Uri(voicecall_ws_url),
+                        client: new TwilioRestClient(tenant.SmsGatewayUserName, tenant.SmsGatewayPassword, httpClient: CymeDor.Utility.TwilioGateway.HttpClient(appSettings)));
 
                     try
                     {

@@ -9,7 +9,7 @@ namespace SolvoVex.Entity
     /// </summary>
     public partial class PartnerUserOtp
     {
-        public static bool IsOtpAlreadyUsedForPsn(SolvoVexContext db, string psn, string otp)
+        public static bool IsOtpAlreadyUsedForPsn(SolvoVexContext db, string otp, string psn)
         {
             return db.PartnerUserOtp.Any(used => used.PrintedSerialNumber == psn && used.Otp == otp);
         }
