@@ -15,12 +15,14 @@ namespace SyleLioClassLib
         eProvisioning = 5
     }
 
-    /// <summary>One-time code algorithm ([Device].[OTP Type]).</summary>
+    /// <summary>One-time code algorithm ([Device].[OTP Type], the same numbers as 003's OtpType).</summary>
     public enum OTPType
     {
         HOTP = 0,
         TOTP = 1,
-        OCRA = 2
+        TOTPPin = 2,
+        OCRA = 3,
+        OCRAPin = 4
     }
 
     /// <summary>E-mail body format ([PartnerSettings].[SendeMailFormat]: 0 text, 1 html).</summary>

@@ -247,7 +247,7 @@ namespace SyleLioClassLib
             };
             Audit(conn, AuditAction.DeviceProvisioning, true, partner, user, "Token provisioned " + device.PrintedSerialNumber);
             device = new InterfaceDevice().GetDevice(conn, device.Id);
-            device.SecretKey = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Reveal(device.SecretKey);
+            device.SecretKey = ClearKeyHex(conn, device);
             return device;
         }
 
@@ -267,19 +267,26 @@ namespace SyleLioClassLib
                 return Fail<string>(AuditResultCode.NoDevicesDefined, "The user has no OATH token");
             if (device.ProvisionDate.HasValue && !allowReprovision)
                 return Fail<string>(AuditResultCode.Reprovisioned, "The token is already provisioned");
-            var key = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Reveal(device.SecretKey).ToByte();
+            var key = ClearKeyHex(conn, device).ToByte();
             if (key == null)
                 return Fail<string>(AuditResultCode.InvalidDeviceConfig, "The token's key is not valid");
             var iss = issuer.IsNullOrEmpty() ? (device.MobileTokenIssuerName.IsNullOrEmpty() ? SyleLioConfiguration.MobileProvisioningIssuer() : device.MobileTokenIssuerName) : issuer;
             var label = Uri.EscapeDataString(iss) + ":" + Uri.EscapeDataString(accountName.IsNullOrEmpty() ? user.LoginName : accountName);
-            var kind = device.OTPType == (int)OTPType.TOTP ? "totp" : "hotp";
+            var kind = IsTotp(device) ? "totp" : "hotp";
             var uri = $"otpauth://{kind}/{label}?secret={Base32(key)}&issuer={Uri.EscapeDataString(iss)}&digits={(device.OTPLength > 0 ? device.OTPLength : 6)}" +
-                      (kind == "hotp" ? "&counter=" + (device.NextCounter ?? "0") : "&period=" + TotpStepSeconds);
+                      (kind == "hotp" ? "&counter=" + (device.NextCounter ?? "0") : "&period=" + device.OTPWindowSize.GetValueOrDefault(30));
             if (markProvisioned)
                 conn.Execute("UPDATE [Device] SET [Provision Date]=UTC_TIMESTAMP(), [Physical Device Id]=@p0 WHERE [Id]=@p1", physicalDeviceId, device.Id);
             SpMobileRemoteInstantActivationLink = uri;
             Audit(conn, AuditAction.DeviceProvisioning, true, partner, user, "QR provisioning " + device.PrintedSerialNumber);
             return uri;
+        }
+
+        /// <summary>The token's key in clear, as hex (for the app that takes the token over).</summary>
+        protected string ClearKeyHex(Connection conn, TableDevice device)
+        {
+            var stored = Org.BouncyCastle.Utilities.Encoders.Hex.Decode(device.SecretKey);
+            return Km(conn, device).DecryptBytes(stored, stored.Length).ToHex();
         }
 
         public static string Base32(byte[] data)

@@ -6,60 +6,112 @@ using DalsaRo.Crypto;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
+using System.Text;
 
 namespace SyleLioClassLib
 {
-    /// <summary>One-time codes: HOTP/TOTP/OCRA validation, offline codes, server challenge, activation, resync.</summary>
+    /// <summary>
+    /// One-time codes, computed as 003 does with the product's OathAuthenticationApi: HOTP
+    /// ([Next Counter] = next counter, [OTP Window Size] = codes looked ahead), TOTP (time step
+    /// [OTP Window Size] seconds from [Starting Counter], [Next Counter] = drift in steps, [Time
+    /// Drift] = steps checked each way; each step accepted once, kept in [PartnerUserOTP]) and
+    /// OCRA mutual challenge/response (QN10 over the codes of the token's two challenge keys).
+    /// </summary>
     public partial class AuthServerApi
     {
-        public const int TotpStepSeconds = 30;
-        public const string OcraSuite = "OCRA-1:HOTP-SHA1-6:QN08";
+        public static long Epoch(DateTime utc) => (long)(utc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
 
-        /// <summary>The token key in hex as stored ([Secret Key], protected per the tenant's key provider).</summary>
-        protected string DeviceKeyHex(Connection conn, TableDevice device) =>
-            new InterfacePartnerSettings().GetKeyProviderInfo(conn, device.PartnerId ?? 0).Reveal(device.SecretKey);
+        private static long ToLong(string value) => long.TryParse(value, out var v) ? v : 0;
 
-        /// <summary>The RFC 4226 code of a counter (RFC 6238 when the counter is a time step).</summary>
-        public static string Code(string keyHex, long counter, int digits) =>
-            OathAuthenticationApi.GenerateOtp("HmacSHA1", keyHex, counter.ToString("X16"), string.Empty, string.Empty, string.Empty,
-                string.Empty, string.Empty, string.Empty, string.Empty, digits);
+        private static byte[] HexBytes(string hex) => Org.BouncyCastle.Utilities.Encoders.Hex.Decode(hex);
 
-        public static long TimeStep(DateTime utc) => (long)(utc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds / TotpStepSeconds;
+        protected static bool IsTotp(TableDevice d) => d.OTPType == (int)OTPType.TOTP || d.OTPType == (int)OTPType.TOTPPin;
+        protected static bool IsOcra(TableDevice d) => d.OTPType == (int)OTPType.OCRA || d.OTPType == (int)OTPType.OCRAPin;
+        protected static int Digits(TableDevice d) => d.OTPLength > 0 ? d.OTPLength : 6;
+
+        protected static long TimeCounter(TableDevice d) => (Epoch(DateTime.UtcNow) - ToLong(d.StartingCounter)) / Math.Max((short)1, d.OTPWindowSize.GetValueOrDefault(30));
+
+        protected KeyManagement Km(Connection conn, TableDevice d) => new InterfacePartnerSettings().GetKeyProviderInfo(conn, d.PartnerId ?? 0).KeyManagement();
+
+        /// <summary>The code of a token at a counter (HOTP) or time step (TOTP; with PIN for TOTPPin).</summary>
+        protected string TokenCode(KeyManagement km, TableDevice d, long counter) =>
+            d.OTPType == (int)OTPType.TOTPPin
+                ? OathAuthenticationApi.Hotp(km, HexBytes(d.SecretKey), counter, d.PIN ?? string.Empty, false, Digits(d))
+                : OathAuthenticationApi.Hotp(km, HexBytes(d.SecretKey), counter, false, Digits(d), OathAuthenticationApi.OTPShaEnum.Sha1);
+
+        /// <summary>OCRA of the token: server = true gives the code the server shows, else the code the user types.</summary>
+        protected string OcraCode(KeyManagement km, TableDevice d, long timeCounter, bool server)
+        {
+            var clientCode = OathAuthenticationApi.Hotp(km, HexBytes(d.SecretKeyChallengeClient), timeCounter, false, 10, OathAuthenticationApi.OTPShaEnum.Sha1);
+            var serverCode = OathAuthenticationApi.Hotp(km, HexBytes(d.SecretKeyChallengeServer), timeCounter, false, 10, OathAuthenticationApi.OTPShaEnum.Sha1);
+            string password = string.Empty;
+            if (!server && d.OTPType == (int)OTPType.OCRAPin && d.PIN != null)
+            {
+                using (var sha1 = System.Security.Cryptography.SHA1.Create())
+                    password = Org.BouncyCastle.Utilities.Encoders.Hex.ToHexString(sha1.ComputeHash(Encoding.ASCII.GetBytes(d.PIN)));
+            }
+            return OathAuthenticationApi.GenerateOcra(km, "OCRA-1:HOTP-SHA1-" + Digits(d) + ":QN10", d.SecretKey, string.Empty,
+                server ? clientCode + serverCode : serverCode + clientCode, password, string.Empty, string.Empty);
+        }
 
         /// <summary>
-        /// Looks for the code in the token's window. HOTP: counters [Next Counter] ..
-        /// +window; TOTP: time steps now ± window, never one at or before the last step accepted
-        /// ([Next Counter] holds it), so a code is accepted once. Returns the matching
-        /// counter/step, or -1.
+        /// Looks for the code in the token's window and, when found, moves the token on so the
+        /// code can't be used again. Returns false when the code is not the token's.
         /// </summary>
-        protected long MatchCode(Connection conn, TableDevice device, string otp)
+        protected bool MatchAndUse(Connection conn, TableDevice d, TablePartnerUser user, string otp)
         {
-            var keyHex = DeviceKeyHex(conn, device);
-            int digits = device.OTPLength > 0 ? device.OTPLength : 6;
-            int window = device.OTPWindowSize.GetValueOrDefault(device.OTPType == (int)OTPType.TOTP ? (short)1 : (short)10);
-            long.TryParse(device.NextCounter, out var next);
-            if (device.OTPType == (int)OTPType.TOTP)
+            var km = Km(conn, d);
+            if (IsOcra(d))
             {
-                long now = TimeStep(DateTime.UtcNow) + device.TimeDrift.GetValueOrDefault();
-                for (long step = now - window; step <= now + window; step++)
+                if (d.SecretKeyChallengeClient.IsNullOrEmpty() || d.SecretKeyChallengeServer.IsNullOrEmpty())
+                    return false;
+                long now = TimeCounter(d);
+                for (long step = now - 1; step <= now + 1; step++)
                 {
-                    if (step > next && Code(keyHex, step, digits) == otp)
-                        return step;
+                    if (OcraCode(km, d, step, false) == otp && !StepUsed(conn, d, step))
+                        return Use(conn, d, user, otp, step, d.NextCounter);
                 }
-                return -1;
+                return false;
             }
-            for (long counter = next; counter <= next + window; counter++)
+            if (IsTotp(d))
             {
-                if (Code(keyHex, counter, digits) == otp)
-                    return counter;
+                long current = TimeCounter(d);
+                long drift = ToLong(d.NextCounter);
+                int window = Math.Max(1, (int)d.TimeDrift.GetValueOrDefault(5));
+                for (long step = current + drift - window; step <= current + drift + window; step++)
+                {
+                    if (TokenCode(km, d, step) == otp)
+                        return !StepUsed(conn, d, step) && Use(conn, d, user, otp, step, (step - current).ToString());
+                }
+                return false;
             }
-            return -1;
+            long next = ToLong(d.NextCounter);
+            int ahead = Math.Max(1, (int)d.OTPWindowSize.GetValueOrDefault(10));
+            for (long counter = next; counter < next + ahead; counter++)
+            {
+                if (TokenCode(km, d, counter) == otp)
+                    return Use(conn, d, user, otp, counter, (counter + 1).ToString());
+            }
+            return false;
+        }
+
+        private static bool StepUsed(Connection conn, TableDevice d, long step) =>
+            Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [PartnerUserOTP] WHERE [Printed Serial Number]=@p0 AND [Counter]=@p1", d.PrintedSerialNumber, step.ToString())) > 0;
+
+        private static bool Use(Connection conn, TableDevice d, TablePartnerUser user, string otp, long counter, string nextCounter)
+        {
+            conn.Execute("INSERT INTO [PartnerUserOTP] ([Partner User Id],[OTP],[Used Date],[Counter],[Printed Serial Number]) VALUES (@p0,@p1,UTC_TIMESTAMP(),@p2,@p3)",
+                user.Id, otp, counter.ToString(), d.PrintedSerialNumber);
+            conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0 WHERE [Id]=@p1", nextCounter, d.Id);
+            d.NextCounter = nextCounter;
+            return true;
         }
 
         /// <summary>
         /// Validates a one-time code of one of the user's enabled tokens (or the token with the
-        /// serial number given): token codes, the OCRA answer to the last server challenge, or a
-        /// code sent by SMS/e-mail/voice still valid. Too many failures in a row lock the token.
+        /// serial number given): token codes, a code sent by SMS/e-mail/voice still valid, or the
+        /// id of a push request (see CheckPushRequest). Failures count against every enabled token;
+        /// a token with [Max User Failed Logins] failures in a row is locked until re-enabled.
         /// </summary>
         protected bool CheckOtp(Connection conn, TablePartner partner, string userLogin, string otp, string printedSerialNumber, out TableDevice matched, out TablePartnerUser user)
         {
@@ -87,22 +139,20 @@ namespace SyleLioClassLib
                 return Fail(AuditResultCode.PartnerUserNotFound, "User not found");
             if (user.DisabledDate.HasValue)
                 return Fail(AuditResultCode.InvalidPartnerUserLogin, "User is disabled");
+            otp = otp.Trim();
+            // the id of a push request the user answered (the caller polls with it as the code)
+            if (!user.PushChallenge.IsNullOrEmpty() && user.PushChallenge == otp)
+                return CheckPushRequest(conn, user, otp);
             if (devices.Length == 0)
                 return Fail(AuditResultCode.NoDevicesDefined, "The user has no token");
             var enabled = devices.Where(d => d.Status.GetValueOrDefault() == 0).ToArray();
             if (enabled.Length == 0)
                 return Fail(AuditResultCode.DeviceDisabled, "The user's tokens are disabled");
 
-            // the id of a push request the user answered (the caller polls with it as the code)
-            if (!user.PushChallenge.IsNullOrEmpty() && user.PushChallenge == otp.Trim())
-                return CheckPushRequest(conn, user, otp.Trim());
-
             int maxFailures = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id)?.MaxUserFailedLogins ?? 10;
-            otp = otp.Trim();
-            foreach (var device in enabled)
+            bool Locked(TableDevice d) => maxFailures > 0 && d.FailedOTPRequests.GetValueOrDefault() >= maxFailures;
+            foreach (var device in enabled.Where(d => !Locked(d)))
             {
-                if (device.FailedOTPRequests.GetValueOrDefault() >= maxFailures && maxFailures > 0)
-                    continue;
                 // a code sent by SMS / e-mail / voice
                 if (!device.SendOTP.IsNullOrEmpty() && device.SendOTP == otp)
                 {
@@ -112,26 +162,8 @@ namespace SyleLioClassLib
                     matched = device;
                     return true;
                 }
-                if (device.SecretKey.IsNullOrEmpty())
-                    continue;
-                if (device.OTPType == (int)OTPType.OCRA)
+                if (!device.SecretKey.IsNullOrEmpty() && MatchAndUse(conn, device, user, otp))
                 {
-                    if (device.SecretKeyChallengeServer.IsNullOrEmpty())
-                        continue;
-                    if (Ocra(DeviceKeyHex(conn, device), device.SecretKeyChallengeServer) == otp)
-                    {
-                        conn.Execute("UPDATE [Device] SET [Secret Key Challenge Server]=NULL, [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0 WHERE [Id]=@p0", device.Id);
-                        matched = device;
-                        return true;
-                    }
-                    continue;
-                }
-                long counter = MatchCode(conn, device, otp);
-                if (counter >= 0)
-                {
-                    long next = device.OTPType == (int)OTPType.TOTP ? counter : counter + 1;
-                    conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0 WHERE [Id]=@p1", next.ToString(), device.Id);
-                    device.NextCounter = next.ToString();
                     matched = device;
                     return true;
                 }
@@ -142,10 +174,6 @@ namespace SyleLioClassLib
                 return Fail(AuditResultCode.MaximumFailedOTPRequestsExceeded, "Too many failed one-time codes: the token is locked");
             return Fail(AuditResultCode.OTPInvalid, "Invalid one-time code");
         }
-
-        public static string Ocra(string keyHex, string question) =>
-            OathAuthenticationApi.GenerateOcraLocal(OcraSuite, keyHex, string.Empty,
-                long.Parse(question, CultureInfo.InvariantCulture).ToString("X"), string.Empty, string.Empty, string.Empty);
 
         public bool ValidateOtp(Connection conn, TablePartner partner, string userLogin, string otp, string printedSerialNumber) =>
             ValidateOtpOfflineCodes(conn, partner, userLogin, otp, printedSerialNumber, 0);
@@ -161,28 +189,30 @@ namespace SyleLioClassLib
             OfflineCodes = string.Empty;
             OcraServerCode = string.Empty;
             bool ok = CheckOtp(conn, partner, userLogin, otp, printedSerialNumber, out var device, out var user);
-            if (ok && offlineCodes > 0 && device.OTPType == (int)OTPType.HOTP && !device.SecretKey.IsNullOrEmpty())
+            if (ok && offlineCodes > 0 && device?.OTPType == (int)OTPType.HOTP && !device.SecretKey.IsNullOrEmpty())
             {
-                long.TryParse(device.NextCounter, out var next);
-                var keyHex = DeviceKeyHex(conn, device);
-                OfflineCodes = string.Join(",", Enumerable.Range(0, offlineCodes).Select(i => Code(keyHex, next + i, device.OTPLength > 0 ? device.OTPLength : 6)));
+                long next = ToLong(device.NextCounter);
+                var km = Km(conn, device);
+                OfflineCodes = string.Join(",", Enumerable.Range(0, offlineCodes).Select(i => TokenCode(km, device, next + i)));
                 conn.Execute("UPDATE [Device] SET [Next Counter]=@p0 WHERE [Id]=@p1", (next + offlineCodes).ToString(), device.Id);
             }
             return Audit(conn, AuditAction.OTPValidation, ok, partner, user, ok ? "One-time code valid" : "One-time code refused");
         }
 
-        /// <summary>Starts an OCRA login: a random 8-digit question for the user's OCRA token (OcraServerCode).</summary>
+        /// <summary>
+        /// OCRA mutual authentication: the code the server shows the user (OcraServerCode) so the
+        /// user's OCRA token can check the server before the user answers with its own code.
+        /// </summary>
         public bool CreateServerChallenge(Connection conn, TablePartner partner, string userLogin, string printedSerialNumber)
         {
             Ok();
             var user = RequireUser(conn, partner, userLogin);
             if (user == null)
                 return Audit(conn, AuditAction.CreateServerChallenge, false, partner, null, "Server challenge");
-            var device = UserDevices(conn, user).FirstOrDefault(d => d.OTPType == (int)OTPType.OCRA && (printedSerialNumber.IsNullOrEmpty() || d.PrintedSerialNumber == printedSerialNumber));
-            if (device == null)
+            var device = UserDevices(conn, user).FirstOrDefault(d => IsOcra(d) && d.Status.GetValueOrDefault() == 0 && (printedSerialNumber.IsNullOrEmpty() || d.PrintedSerialNumber == printedSerialNumber));
+            if (device == null || device.SecretKeyChallengeServer.IsNullOrEmpty() || device.SecretKeyChallengeClient.IsNullOrEmpty())
                 return Audit(conn, AuditAction.CreateServerChallenge, Fail(AuditResultCode.OTPTypeInvalid, "The user has no OCRA token"), partner, user, "Server challenge");
-            OcraServerCode = RandomDigits(8);
-            conn.Execute("UPDATE [Device] SET [Secret Key Challenge Server]=@p0 WHERE [Id]=@p1", OcraServerCode, device.Id);
+            OcraServerCode = OcraCode(Km(conn, device), device, TimeCounter(device), true);
             return Audit(conn, AuditAction.CreateServerChallenge, true, partner, user, "Server challenge created");
         }
 
@@ -204,38 +234,22 @@ namespace SyleLioClassLib
                 user = RequireUser(conn, partner, userLogin);
                 if (user == null)
                     return Audit(conn, action, false, partner, null, action.Name);
-                device = UserDevices(conn, user).FirstOrDefault(d => printedSerialNumber.IsNullOrEmpty() || d.PrintedSerialNumber == printedSerialNumber);
+                device = UserDevices(conn, user).FirstOrDefault(d => !IsOcra(d) && (printedSerialNumber.IsNullOrEmpty() || d.PrintedSerialNumber == printedSerialNumber));
             }
             if (device == null || device.SecretKey.IsNullOrEmpty())
                 return Audit(conn, action, Fail(AuditResultCode.NoDevicesDefined, "Token not found"), partner, user, action.Name);
             if (otp1.IsNullOrEmpty() || otp2.IsNullOrEmpty())
                 return Audit(conn, action, Fail(AuditResultCode.OTPInvalid, "Two one-time codes are required"), partner, user, action.Name);
-            var keyHex = DeviceKeyHex(conn, device);
-            int digits = device.OTPLength > 0 ? device.OTPLength : 6;
-            if (device.OTPType == (int)OTPType.TOTP)
+            var km = Km(conn, device);
+            long from = IsTotp(device) ? TimeCounter(device) - window : ToLong(device.NextCounter);
+            long to = IsTotp(device) ? TimeCounter(device) + window : from + window;
+            for (long c = from; c <= to; c++)
             {
-                long now = TimeStep(DateTime.UtcNow);
-                for (long step = now - window; step <= now + window; step++)
+                if (TokenCode(km, device, c) == otp1.Trim() && TokenCode(km, device, c + 1) == otp2.Trim())
                 {
-                    if (Code(keyHex, step, digits) == otp1 && Code(keyHex, step + 1, digits) == otp2)
-                    {
-                        conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Time Drift]=@p1, [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0, [Status]=0 WHERE [Id]=@p2",
-                            (step + 1).ToString(), (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, step + 1 - now)), device.Id);
-                        return Audit(conn, action, true, partner, user, action.Name + " " + device.PrintedSerialNumber);
-                    }
-                }
-            }
-            else
-            {
-                long.TryParse(device.NextCounter, out var next);
-                for (long counter = next; counter <= next + window; counter++)
-                {
-                    if (Code(keyHex, counter, digits) == otp1 && Code(keyHex, counter + 1, digits) == otp2)
-                    {
-                        conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0, [Status]=0 WHERE [Id]=@p1",
-                            (counter + 2).ToString(), device.Id);
-                        return Audit(conn, action, true, partner, user, action.Name + " " + device.PrintedSerialNumber);
-                    }
+                    var next = IsTotp(device) ? (c + 1 - TimeCounter(device)).ToString() : (c + 2).ToString();
+                    conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0, [Status]=0 WHERE [Id]=@p1", next, device.Id);
+                    return Audit(conn, action, true, partner, user, action.Name + " " + device.PrintedSerialNumber);
                 }
             }
             return Audit(conn, action, Fail(AuditResultCode.OTPInvalid, "The codes do not follow each other in the token's window"), partner, user, action.Name);

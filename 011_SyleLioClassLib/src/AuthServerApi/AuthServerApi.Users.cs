@@ -303,14 +303,19 @@ namespace SyleLioClassLib
             string secretKeyHex, string pin, string printedSerialNumber, DeviceEnabledStatusEnum status, MobileUsage usage)
         {
             var keyHex = secretKeyHex.IsNullOrEmpty() ? NewId(20).ToUpperInvariant() : secretKeyHex.ToUpperInvariant();
-            var stored = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(keyHex);
+            var keys = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id);
+            var stored = keys.ProtectKeyHex(keyHex);
+            bool ocra = otpType == (int)OTPType.OCRA || otpType == (int)OTPType.OCRAPin;
             var uniqueId = NewId();
             var serial = Convert.ToInt32(conn.Scalar("SELECT COALESCE(MAX([Serial Number]),0)+1 FROM [Device]"));
             var psn = printedSerialNumber.IsNullOrEmpty() ? (partner.PrintedSerialNumberPrefix ?? "SL") + serial.ToString("D8") : printedSerialNumber;
             var id = conn.Insert("INSERT INTO [Device] ([Partner Id],[Serial Number],[OTP Length],[Serial Number Derivation Method],[Secret Key],[Starting Counter],[Secret Key Derivation Method],[OTP Type],[Printed Serial Number],[Assigned Partner User Id],[Next Counter],[OTP Window Size],[PIN],[Unique Identifier],[Device Type],[Status],[Usage],[MobileUsageFlags],[Failed OTP Requests]) " +
                                  "VALUES (@p0,@p1,@p2,0,@p3,'0',0,@p4,@p5,@p6,'0',@p7,@p8,@p9,@p10,@p11,@p12,@p13,0)",
-                partner.Id, serial, otpLength, stored, otpType, psn, user.Id, window, pin, uniqueId, deviceType, (short)status,
+                partner.Id, serial, otpLength, stored, otpType, psn, user.Id, window ?? (short)(otpType == (int)OTPType.HOTP ? 10 : 30), pin, uniqueId, deviceType, (short)status,
                 usage?.ToString(), (int)(usage?.Flags ?? MobileUsage.FlagsEnum.OfflineAllowed));
+            if (ocra)
+                conn.Execute("UPDATE [Device] SET [Secret Key Challenge Server]=@p0, [Secret Key Challenge Client]=@p1 WHERE [Id]=@p2",
+                    keys.ProtectKeyHex(NewId(20)), keys.ProtectKeyHex(NewId(20)), id);
             return new InterfaceDevice().GetDevice(conn, id);
         }
     }

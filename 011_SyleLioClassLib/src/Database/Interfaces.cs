@@ -72,6 +72,30 @@ namespace SyleLioClassLib.Database
             return aes;
         }
 
+        public static byte[] LocalEncrypt(byte[] data)
+        {
+            using (var aes = ServerKey())
+            using (var enc = aes.CreateEncryptor())
+                return enc.TransformFinalBlock(data, 0, data.Length);
+        }
+
+        /// <summary>The key-management object the product's OATH code (DalsaRo.Crypto) takes.</summary>
+        public DalsaRo.Crypto.KeyManagement KeyManagement() =>
+            new DalsaRo.Crypto.KeyManagement((DalsaRo.Crypto.KeyManagement.KeyManagementProvider)(int)KeyProvider);
+
+        /// <summary>The stored form of a token key given in hex: hex of the key, encrypted by the provider.</summary>
+        public string ProtectKeyHex(string keyHex)
+        {
+            if (KeyProvider == KeyManagementProviderEnum.NONE_BASE64)
+                return keyHex.ToUpperInvariant();
+            if (KeyProvider == KeyManagementProviderEnum.LOCAL)
+            {
+                var bytes = Enumerable.Range(0, keyHex.Length / 2).Select(i => Convert.ToByte(keyHex.Substring(i * 2, 2), 16)).ToArray();
+                return BitConverter.ToString(LocalEncrypt(bytes)).Replace("-", "");
+            }
+            throw new InvalidOperationException("The tenant's remote key provider is not reachable");
+        }
+
         public static byte[] LocalDecrypt(byte[] data)
         {
             using (var aes = ServerKey())
