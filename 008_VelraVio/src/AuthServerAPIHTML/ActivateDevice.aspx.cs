@@ -7,6 +7,7 @@ using SyleLioClassLib.Database;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Utility;
+using Enums = SyleLioClassLib.Enums;
 
 
 namespace AuthServerAPIHTML

@@ -12,8 +12,6 @@ using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Enums;
-using SyleLioClassLib.Offline;
-using SyleLioClassLib.Async;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Utility;
 using VelraVio;

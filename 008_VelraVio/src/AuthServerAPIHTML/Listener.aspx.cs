@@ -6,6 +6,7 @@ using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Services.Notification;
 using SyleLioClassLib.Utility;
+using Enums = SyleLioClassLib.Enums;
 using System;
 using System.Web;
 using System.Web.UI;

@@ -10,13 +10,8 @@ using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.jwt;
-using SyleLioClassLib.Logging;
 using SyleLioClassLib.Utility;
 using System.Security.Cryptography;
-using SyleLioClassLib.Fido.Controllers;
-using SyleLioClassLib.Fido.Entity;
-using System.Web.Mvc;
 using System.Security.Cryptography.X509Certificates;
 
 namespace AuthServerAPIHTML

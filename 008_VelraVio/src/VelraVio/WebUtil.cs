@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Web;
 using System.Web.UI;
+using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using QRCoder;
 using SyleLioClassLib.Configuration;
@@ -103,6 +104,29 @@ namespace VelraVio
             using (var qrCodeData = qrGen.CreateQrCode(qrCodeText, QRCodeGenerator.ECCLevel.Q))
             {
                 image.ImageUrl = "data:image/png;base64," + Convert.ToBase64String(new PngByteQRCode(qrCodeData).GetGraphic(5));
+            }
+        }
+
+        /// <summary>
+        /// Appends the site's version (?v=...) to the stylesheet and script URLs among the controls,
+        /// so browsers fetch them again after an update.
+        /// </summary>
+        public static void SetLinkAndScriptFileVersion(ControlCollection controls)
+        {
+            string version = typeof(WebUtil).Assembly.GetName().Version.ToString();
+            foreach (Control control in controls)
+            {
+                if (control is HtmlLink link && !link.Href.IsNullOrEmpty() && !link.Href.Contains("?v="))
+                    link.Href += (link.Href.Contains("?") ? "&v=" : "?v=") + version;
+                else if (control is HtmlGenericControl script && script.TagName.Equals("script", StringComparison.OrdinalIgnoreCase))
+                {
+                    string src = script.Attributes["src"];
+                    if (!src.IsNullOrEmpty() && !src.Contains("?v="))
+                        script.Attributes["src"] = src + (src.Contains("?") ? "&v=" : "?v=") + version;
+                }
+
+                if (control.HasControls())
+                    SetLinkAndScriptFileVersion(control.Controls);
             }
         }
     }

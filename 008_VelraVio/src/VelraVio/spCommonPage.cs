@@ -1,14 +1,10 @@
 using SyleLioClassLib;
-using SyleLioClassLib.Actions;
-using SyleLioClassLib.AuthServerAPI.Database.tables;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Models;
-using SyleLioClassLib.Page;
-using SyleLioClassLib.Resources;
 using SyleLioClassLib.Services.Audit;
 using SyleLioClassLib.Utility;
 using SoltaVex.Logger;

@@ -8,7 +8,6 @@ using System.Web.UI.HtmlControls;
 using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SoltaVexLib;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Configuration;
 

@@ -1,15 +1,8 @@
 using System;
 using VelraVio;
 using SyleLioClassLib.Constants;
-using SyleLioClassLib.Services.Security;
-using SyleLioClassLib.Util;
 using SyleLioClassLib.Services.Audit;
-using SyleLioClassLib.Entities;
-using Microsoft.ApplicationInsights;
 using SyleLioClassLib.Models;
-using SyleLioClassLib.Resources;
-using SyleLioClassLib.Services.Misc;
-using SyleLioClassLib.Services.DataAccess;
 using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

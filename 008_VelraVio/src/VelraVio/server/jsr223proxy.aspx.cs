@@ -3,12 +3,8 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using VelraVio;
-using SyleLioClassLib.Util;
-using Microsoft.ApplicationInsights;
 using SyleLioClassLib.Models;
 using SyleLioClassLib.Constants;
-using SyleLioClassLib.Resources;
-using SyleLioClassLib.Services.Misc;
 using SyleLioClassLib.Services.Audit;
 
 namespace VelraVio.server

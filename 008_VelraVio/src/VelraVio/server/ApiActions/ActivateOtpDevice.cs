@@ -7,7 +7,6 @@ using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Models;
-using SyleLioClassLib.Models.API.JsonResponse;
 using System;
 
 namespace VelraVio.server.ApiActions

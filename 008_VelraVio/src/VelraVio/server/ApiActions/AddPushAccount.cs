@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using VelraVio.Common;
 using VelraVio.Fido;
 using SyleLioClassLib;
 using SyleLioClassLib.Constants;

@@ -4,12 +4,9 @@ using VelraVio.Fido;
 using System.IO;
 using SyleLioClassLib;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Database.Utilities;
 using VelraVio.server.Models;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Constants;
-using SyleLioClassLib.Database.Models;
-using VelraVio.Fido.server;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Models;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using SyleLioClassLib.Database;
-using SyleLioClassLib.Logic;
 using SyleLioClassLib.Models;
 using SyleLioClassLib.Constants;
 using Newtonsoft.Json;

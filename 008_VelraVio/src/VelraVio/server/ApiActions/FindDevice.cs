@@ -1,11 +1,8 @@
-using Microsoft.ApplicationInsights;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Web;
-using System.Web.Mvc;
 using VelraVio.server.Models;
-using VelraVio.server.DefaultTelementry;
 using VelraVio.Fido;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;

@@ -4,6 +4,8 @@ using SyleLioClassLib.Database;
 using SyleLioClassLib;
 using System.Web;
 using SyleLioClassLib.Models;
+using Constants = SyleLioClassLib.Constants;
+using ApiResponse = System.Object;
 
 
 namespace VelraVio.server.ApiActions

@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using SyleLioClassLib.Database;
 using SyleLioClassLib;
 using SyleLioClassLib.Extensions;
+using ApiResponse = System.Object;
 
 
 namespace VelraVio.server.ApiActions

@@ -7,6 +7,7 @@ using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Models;
 using VelraVio.server.Models;
+using ApiResponse = System.Object;
 
 
 namespace VelraVio.server.ApiActions

@@ -4,6 +4,8 @@ using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Models;
 using System;
+using Constants = SyleLioClassLib.Constants;
+using Enums = SyleLioClassLib.Enums;
 
 namespace VelraVio.server.ApiActions
 {

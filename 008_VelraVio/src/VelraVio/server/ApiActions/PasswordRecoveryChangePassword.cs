@@ -5,7 +5,8 @@ using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Models;
 using System;
-using static SyleLioClassLib.Constants;
+using SyleLioClassLib.Constants;
+using Enums = SyleLioClassLib.Enums;
 namespace VelraVio.server.ApiActions
 {
     /// <summary>

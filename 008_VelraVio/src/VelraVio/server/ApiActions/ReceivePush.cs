@@ -1,11 +1,9 @@
 using Newtonsoft.Json.Linq;
 using VelraVio.Fido;
-using VelraVio.Models.Certs;
 using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Models;
-using SyleLioClassLib.Response;
 using System;
 
 namespace VelraVio.server.ApiActions

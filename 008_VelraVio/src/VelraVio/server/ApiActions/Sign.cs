@@ -6,6 +6,8 @@ using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Models;
+using Constants = SyleLioClassLib.Constants;
+using Enums = SyleLioClassLib.Enums;
 
 namespace VelraVio.server.ApiActions
 {

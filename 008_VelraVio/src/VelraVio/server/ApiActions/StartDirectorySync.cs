@@ -1,12 +1,11 @@
 using Newtonsoft.Json.Linq;
-using SyleLioClassLib.AuthServerApi;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
-using SoltaVexLib.RestClient;
 using SyleLioClassLib.Models;
 using VelraVio.Fido;
 using SyleLioClassLib;
+using static SyleLioClassLib.AuthServerApi;
 
 namespace VelraVio.server.ApiActions
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Timers;
 using Newtonsoft.Json.Linq;
-using AdminApp.Classes;
 using SyleLioClassLib;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Enums;

@@ -4,10 +4,8 @@ using Newtonsoft.Json.Linq;
 using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
-using SyleLioClassLib.Classes;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Models;
-using SyleLioClassLib.QrCoding;
 using SyleLioClassLib.Extensions;
 using VelraVio.Fido;
 

@@ -5,6 +5,7 @@ using System.Web;
 using System.Web.Script.Serialization;
 using SyleLioClassLib.Extensions;
 using Newtonsoft.Json.Linq;
+using Constants = SyleLioClassLib.Constants;
 
 namespace VelraVio.server.ApiActions
 {

@@ -23,7 +23,7 @@ namespace VelraVio.server.ApiActions
         {
             // The name from the request body, if any, replaces the username passed in. All later
             // checks and traces use the result.
-            username = (string)this.GetUsername(json, username);
+            username = (string)GetUsername(json, username);
             object obj;
             IpAddressData local = sp.GetIpAddressData();
             // The caller's IP data as a string; every trace entry in this method carries it as

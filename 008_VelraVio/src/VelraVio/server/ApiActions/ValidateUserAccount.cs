@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.ApplicationInsights.DataContracts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using VelraVio.Fido;
 using VelraVio.server.Models;
-using VelraVio.server.Utility;
-using VelraVio.server.Utility.Push_Notification;
 using SyleLioClassLib;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
@@ -14,7 +11,6 @@ using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Models;
 using SyleLioClassLib.Utility;
-using ServerException = SyleLioClassLib.ServerException;
 
 namespace VelraVio.server.ApiActions {
     public class ValidateUserAccount : ApiAction, IApiAction {

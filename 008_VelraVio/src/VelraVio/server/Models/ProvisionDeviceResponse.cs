@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using SyleLioClassLib.Database;
-using SyleLioClassLib.AuthServerApi;
+using static SyleLioClassLib.AuthServerApi;
 
 //used by both Push and OATH token devices
 namespace VelraVio.server.Models

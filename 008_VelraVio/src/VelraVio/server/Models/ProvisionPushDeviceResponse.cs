@@ -2,7 +2,7 @@ namespace VelraVio.server.Models
 {
     using Newtonsoft.Json;
     using SyleLioClassLib;
-    using SyleLioClassLib.AuthServerApi;
+    using static SyleLioClassLib.AuthServerApi;
     using SyleLioClassLib.Configuration;
     using SyleLioClassLib.Extensions;
 

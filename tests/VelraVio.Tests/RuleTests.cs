@@ -1,0 +1,43 @@
+using System.Net.Http.Headers;
+using System.Text;
+
+namespace VelraVio.Tests;
+
+/// <summary>The rules the doors rest on: partner credentials, API permissions, OTP windows and replay, sessions.</summary>
+public class RuleTests
+{
+    [Fact]
+    public void MissingOrWrongPartnerCredentialsAreRefusedAndAudited()
+    {
+        Assert.Equal("8000", Site.Html("FindUser", "PUL=nobody", key: "")[0]);
+
+        var missing = Site.Json(Site.Push, "find_user", new { username = "nobody" }, key: null);
+        Assert.NotEqual(0, Site.Code(missing));
+
+        var marker = Guid.NewGuid().ToString("N");
+        var auth = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(Site.Login + ":wrong-key")));
+        var wrong = Site.Post(Site.U2F, $"{{\"type\":\"find_user\",\"username\":\"{marker}\"}}", auth);
+        Assert.Equal(9101, Site.Code(wrong));
+        Assert.Equal("1", Site.Sql($"SELECT COUNT(*) FROM `PartnerUserAudit` WHERE `ResultCode`=9101 AND `ApiKeyName`='{Site.Login}' AND `RequestData` LIKE '%{marker}%'"));
+    }
+
+    [Fact]
+    public void ApiKeyMayOnlyMakeTheCallsItsRightsAllow()
+    {
+        Site.Enroll("rule-perm");
+        var find = Site.Json(Site.Oath, "find_user", new { username = "rule-perm" }, Site.LimitedLogin, Site.LimitedKey);
+        Assert.Equal(0, Site.Code(find));
+        var add = Site.Json(Site.Oath, "add_user", new { username = "rule-perm2", firstName = "A", lastName = "B" }, Site.LimitedLogin, Site.LimitedKey);
+        Assert.Equal(9131, Site.Code(add));
+    }
+
+    [Fact]
+    public void OtpIsRefusedWhenReplayedOrOutsideTheWindow()
+    {
+        Site.Enroll("rule-otp");
+        Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "validate_oath_otp", new { username = "rule-otp", otp = Site.Hotp(0) })));
+        Assert.NotEqual(0, Site.Code(Site.Json(Site.Oath, "validate_oath_otp", new { username = "rule-otp", otp = Site.Hotp(0) })));
+        Assert.NotEqual(0, Site.Code(Site.Json(Site.Oath, "validate_oath_otp", new { username = "rule-otp", otp = Site.Hotp(50) })));
+        Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "validate_oath_otp", new { username = "rule-otp", otp = Site.Hotp(3) })));
+    }
+}

@@ -1,0 +1,110 @@
+using System.Diagnostics;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace VelraVio.Tests;
+
+/// <summary>
+/// The 008 site on 127.0.0.1:8080, the API logins the tests give tenant 1 ([PartnerApi] rows written
+/// into the private MariaDB of tools/db.sh; the JSON doors lower-case login and key), and users
+/// enrolled through the site's own EnrollUser door.
+/// </summary>
+public static class Site
+{
+    public const string Url = "http://127.0.0.1:8080/";
+    public const string Login = "sitetests";
+    public const string Key = "sitetests-key";
+    /// <summary>A key that may only find users (ApiPermissionsEnum.GetUserStatus = 1 &lt;&lt; 1).</summary>
+    public const string LimitedLogin = "sitetests-find";
+    public const string LimitedKey = "sitetests-find-key";
+    public const string Password = "Secret1!";
+    /// <summary>An 80-bit OATH key ("1234567890"), the length the EnrollUser door takes.</summary>
+    public const string KeyHex = "31323334353637383930";
+
+    private static readonly HttpClient Http = new() { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(60) };
+
+    static Site()
+    {
+        Sql($@"INSERT INTO `PartnerApi` (`Partner Id`,`Created Date`,`Created By Partner User Id`,`Description`,`Access Login`,`Access Key`,`Access Rights`)
+              SELECT 1, NOW(6), 1, 'site tests', '{Login}', '{Key}', '2147483647' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM `PartnerApi` WHERE `Access Login`='{Login}');
+            INSERT INTO `PartnerApi` (`Partner Id`,`Created Date`,`Created By Partner User Id`,`Description`,`Access Login`,`Access Key`,`Access Rights`)
+              SELECT 1, NOW(6), 1, 'site tests', '{LimitedLogin}', '{LimitedKey}', '2' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM `PartnerApi` WHERE `Access Login`='{LimitedLogin}');");
+    }
+
+    /// <summary>GET of an HTML door with the partner login in PLN/PLP; the lines of its textarea.</summary>
+    public static string[] Html(string page, string query, string login = Login, string key = Key)
+    {
+        var body = Http.GetStringAsync($"AuthServer/{page}.aspx?PLN={Uri.EscapeDataString(login)}&PLP={Uri.EscapeDataString(key)}&{query}").Result;
+        var start = body.IndexOf("<textarea rows=80 cols=20>", StringComparison.Ordinal);
+        Assert.True(start >= 0, body);
+        var text = System.Net.WebUtility.HtmlDecode(body.Substring(start + 26, body.IndexOf("</textarea>", StringComparison.Ordinal) - start - 26));
+        return text.Trim('\n').Split('\n');
+    }
+
+    /// <summary>POST of a JSON request to a JSON door, with the partner login in the body.</summary>
+    public static JsonObject Json(string door, string type, object fields = null, string login = Login, string key = Key)
+    {
+        var request = fields == null ? new JsonObject() : JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(fields)).AsObject();
+        request["type"] = type;
+        if (login != null) request["spAccountLoginName"] = login;
+        if (key != null) request["spAccountLoginKey"] = key;
+        return Post(door, request.ToJsonString());
+    }
+
+    public static JsonObject Post(string door, string body, AuthenticationHeaderValue auth = null)
+    {
+        using var message = new HttpRequestMessage(HttpMethod.Post, door) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+        message.Headers.Authorization = auth;
+        using var response = Http.Send(message);
+        var text = response.Content.ReadAsStringAsync().Result;
+        return JsonNode.Parse(text).AsObject();
+    }
+
+    public static HttpResponseMessage Get(string path) => Http.GetAsync(path).Result;
+
+    public const string Oath = "AuthServer/REST/OATH/OATHServer.aspx";
+    public const string U2F = "AuthServer/REST/U2F/U2FServer.aspx";
+    public const string Push = "AuthServer/REST/PUSH/PushServer.aspx";
+    public const string Mobile = "AuthServer/REST/MobileApiServer.aspx";
+
+    public static int Code(JsonObject response) => (int)response["errorCode"];
+
+    /// <summary>Enrols user LOGIN (password Secret1!) with an HOTP token of KeyHex through the EnrollUser door; its token id.</summary>
+    public static string Enroll(string login)
+    {
+        Sql($"DELETE FROM `Device` WHERE `Assigned Partner User Id` IN (SELECT `Id` FROM `PartnerUser` WHERE `Login Name`='{login}'); DELETE FROM `PartnerUser` WHERE `Login Name`='{login}';");
+        var lines = Html("EnrollUser", $"UFN=Test&ULN=User&ULO={login}&ULP={Uri.EscapeDataString(Password)}&UEM={login}@localhost&UCP=%2B12015550123&DT=1&PWT=0&PWL=6&PWW=10&SKYH={KeyHex}&psn=PSN-{login}");
+        Assert.True(lines[0] == "0000", string.Join(" | ", lines));
+        return lines[2];
+    }
+
+    public static string Sql(string sql)
+    {
+        var psi = new ProcessStartInfo("mysql", "-h127.0.0.1 -P3307 -umfa -pmfa -N -B MfaDb")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+        };
+        using var p = Process.Start(psi);
+        p.StandardInput.Write(sql);
+        p.StandardInput.Close();
+        var output = p.StandardOutput.ReadToEnd();
+        var error = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        if (p.ExitCode != 0)
+            throw new InvalidOperationException(error);
+        return output.Trim();
+    }
+
+    /// <summary>RFC 4226 code of the key at a counter.</summary>
+    public static string Hotp(long counter)
+    {
+        var message = BitConverter.GetBytes(counter);
+        Array.Reverse(message);
+        var hash = HMACSHA1.HashData(Convert.FromHexString(KeyHex), message);
+        var offset = hash[^1] & 0x0f;
+        var binary = ((hash[offset] & 0x7f) << 24) | (hash[offset + 1] << 16) | (hash[offset + 2] << 8) | hash[offset + 3];
+        return (binary % 1000000).ToString("D6");
+    }
+}
