@@ -15,4 +15,14 @@ dotnet build Security.sln -nologo -v:q
 # 010 self-service site (tests/BellaFen.Tests) on 127.0.0.1:8082
 tools/site.sh 010 8082 && pids+=("$(cat .run/site010/fastcgi.pid)" "$(cat .run/site010/nginx.pid)")
 
+# 003 CymeDor API (tests/CymeDor.Tests) on 127.0.0.1:5080, with the stand-ins it sends to: Twilio REST API
+# (stubs/TwilioApi, 8090) and SMTP sink (stubs/SmtpSink, 8025, recording into .run/smtp-sink.jsonl)
+python3 stubs/TwilioApi/twilio_api.py 8090 & pids+=($!)
+: > .run/smtp-sink.jsonl; /usr/bin/python3 stubs/SmtpSink/smtp_sink.py 8025 .run/smtp-sink.jsonl & pids+=($!)
+(cd 003_CymeDor/src/CymeDor/bin/Debug/net10.0 && exec dotnet CymeDor.dll --urls http://127.0.0.1:5080) > .run/cymedor.log 2>&1 & pids+=($!)
+for port in 8090 8025 5080; do
+  for i in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.5; done
+done
+curl -sf -o /dev/null http://127.0.0.1:5080/api/Home || { echo "CymeDor did not start, see .run/cymedor.log" >&2; exit 1; }
+
 dotnet test Security.sln --no-build -nologo
