@@ -4,7 +4,7 @@ using System.Web.Services;
 using System.Web.Script.Serialization;
 using SyleLioClassLib;
 using SyleLioClassLib.Utility;
-using SyleLioClassLib.CloudMfaService;
+using Enums = SyleLioClassLib.Enums;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;

@@ -7,6 +7,7 @@ using SyleLioClassLib.Extensions;
 using PribeRio;
 using SyleLioClassLib;
 using SyleLioClassLib.Models;
+using Constants = SyleLioClassLib.Constants;
 using System.ServiceModel.Channels;
 
 namespace DalriTra

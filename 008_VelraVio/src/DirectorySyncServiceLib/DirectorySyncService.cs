@@ -4,7 +4,7 @@ using System.ServiceModel.Channels;
 using System.Runtime.Serialization;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
-using SyleLioClassLib.AuthServerAPI.Database.tables;
+using Constants = SyleLioClassLib.Constants;
 using SyleLioClassLib;
 using Util = SyleLioClassLib.Util;
 using SyncDirectoryUser = SyleLioClassLib.AuthServerApi.SyncDirectoryUser;

@@ -5,6 +5,7 @@ using System.ServiceModel.Channels;
 using SyleLioClassLib;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Database;
+using Constants = SyleLioClassLib.Constants;
 
 
 namespace EvbeVan

@@ -5,17 +5,10 @@ using System.Security.Cryptography.X509Certificates;
 using SyleLioClassLib;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Constants;
-using SyleLioClassLib.CRL;
-using SyleLioClassLib.Crypto;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Fido2;
-using SyleLioClassLib.Fido2.Db.Fido2Main;
-using SyleLioClassLib.Fido2.Enums;
-using SyleLioClassLib.Fido2.Fido2Audit.Enums;
 using SyleLioClassLib.Models;
-using Constants = SyleLioClassLib.Fido2.Constants;
 using Util = SyleLioClassLib.Util;
 
 namespace PribeRio
@@ -629,7 +622,7 @@ namespace PribeRio
             }
 
             var partnerSettings = new InterfacePartnerSettings();
-            KeyManagement keyManagement = partnerSettings.GetKeyProviderInfo(conn, tablePartner.Id);
+            KeyProviderInfo keyManagement = partnerSettings.GetKeyProviderInfo(conn, tablePartner.Id);
 
             if (!password.IsNullOrEmpty())
             {

@@ -150,3 +150,21 @@ namespace SyleLioClassLib
                 mobileUsage, clientDeviceId, clientDeviceOs, singleUse, ref singleUseStatus, notification);
     }
 }
+
+namespace SyleLioClassLib.Extensions
+{
+    public static class SoapNumberExtensions
+    {
+        /// <summary>The SOAP doors copy a token's OTP window (a short already) with ToInt16, as they do string fields.</summary>
+        public static short ToInt16(this short value) => value;
+    }
+}
+
+namespace SyleLioClassLib.Configuration
+{
+    public static partial class SyleLioConfiguration
+    {
+        /// <summary>Sender of the mails the SOAP doors send (appSetting System.DefaultFromEmailAddress).</summary>
+        public static string DefaultFromEmailAddress => GetAppSetting("System.DefaultFromEmailAddress");
+    }
+}

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="AuthServerAPISOA.AuthServerService" CodeBehind="AuthServerService.asmx.cs" %>
