@@ -131,6 +131,29 @@ namespace SyleLioClassLib.Tests
             Assert.Equal(9105, api.ErrorCode.Code);
         }
 
+        [Fact]
+        public void CodesSentBySmsAndEmailReachTheGatewaysAndValidateOnce()
+        {
+            _t.Enrol("send", "pw", OTPType.TOTP, null);
+            _t.Conn.Execute("UPDATE [Partner] SET [SMS Gateway User Name]='AC1', [SMS Gateway Password]='tok', [SMS Gateway Provider Specific2]='+15550001' WHERE [Id]=@p0", _t.Partner.Id);
+            var partner = new Database.InterfacePartner().GetPartner(_t.Conn, _t.Partner.Id);
+            var api = _t.Api();
+            using (var http = new System.Net.WebClient())
+            {
+                Assert.True(api.SendOtp(_t.Conn, partner, "send", null, "+15550199", (short)DeliveryMethodEnum.DeliverySms, false, null, null), api.ErrorMsg);
+                var sms = JArray.Parse(http.DownloadString("http://127.0.0.1:8090/sent")).Last;
+                Assert.Equal("+15550199", (string)sms["To"]);
+                var code = System.Text.RegularExpressions.Regex.Match((string)sms["Body"], "[0-9]{6}").Value;
+                Assert.True(api.ValidateOtp(_t.Conn, partner, "send", code, null), api.ErrorMsg);
+                Assert.False(api.ValidateOtp(_t.Conn, partner, "send", code, null));
+            }
+            Assert.True(api.SendOtp(_t.Conn, partner, "send", null, null, (short)DeliveryMethodEnum.DeliveryEmail, false, "Code %1", null), api.ErrorMsg);
+            _t.Conn.Execute("UPDATE [Device] SET [SendOTP Expiration Date]=@p0 WHERE [Partner Id]=@p1", DateTime.UtcNow.AddMinutes(-1), _t.Partner.Id);
+            var sent = Convert.ToString(_t.Conn.Scalar("SELECT [SendOTP] FROM [Device] WHERE [Partner Id]=@p0 AND [SendOTP] IS NOT NULL", _t.Partner.Id));
+            Assert.False(api.ValidateOtp(_t.Conn, partner, "send", sent, null));
+            Assert.Same(AuditResultCode.SendOTPExpired, api.ErrorCode);
+        }
+
         private static string B64(byte[] data) => AuthServerApi.B64Url(data);
 
         private static byte[] Sign(AsymmetricKeyParameter key, byte[] data)

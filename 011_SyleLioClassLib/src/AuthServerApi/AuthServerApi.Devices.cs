@@ -192,11 +192,11 @@ namespace SyleLioClassLib
             public MobileUsage MobileUsage { get; set; }
         }
 
-        /// <summary>The activation link of a token: the app opens it to provision the token.</summary>
+        /// <summary>The activation link of a token (Authorization.ServerURL is the AuthServer folder's URL): the app opens it to provision the token.</summary>
         protected static string ActivationLink(TableDevice device, string serverEndpoint)
         {
             var server = (serverEndpoint.IsNullOrEmpty() ? SyleLioConfiguration.AuthorizationServerUrl : serverEndpoint) ?? string.Empty;
-            return server.TrimEnd('/') + "/AuthServer/ProvisionDevice.aspx?DID=" + device.UniqueIdentifier.UrlEncode();
+            return server.TrimEnd('/') + "/ProvisionDevice.aspx?DID=" + device.UniqueIdentifier.UrlEncode();
         }
 
         /// <summary>
