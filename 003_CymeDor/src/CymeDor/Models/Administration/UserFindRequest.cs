@@ -6,5 +6,5 @@ public class UserFindRequest
     public string? QueryFilter { get; set; }
 
     /// <summary>"username" (default) or "email".</summary>
-    public string? QueryFilterBy { get; set; }
+    public string? QueryFilterBy { get; set; } = "username";
 }

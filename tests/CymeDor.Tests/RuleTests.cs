@@ -1,0 +1,101 @@
+using System.Net;
+using Xunit;
+
+namespace CymeDor.Tests;
+
+/// <summary>The rules the jobs rest on: OTP windows and replay, password formats, role checks.</summary>
+public class RuleTests
+{
+    private readonly Api _api = new();
+
+    private void Validate(string psn, string otp, HttpStatusCode expected) =>
+        _api.Post("api/auth/otp/validate", new { username = _api.Admin, psn, otp }, null, expected);
+
+    [Fact]
+    public void Totp_AcceptsCodesWithinDriftOnceAndRefusesOthers()
+    {
+        var psn = "TW-" + _api.Id;
+        var secret = _api.CreateToken(psn, 1, 30, 2);
+        Validate(psn, Api.Totp(secret, 4), HttpStatusCode.BadRequest);
+        Validate(psn, Api.Totp(secret, -1), HttpStatusCode.OK);
+        Validate(psn, Api.Totp(secret, -1), HttpStatusCode.BadRequest);
+        Validate(psn, Api.Totp(secret), HttpStatusCode.OK);
+    }
+
+    [Fact]
+    public void Hotp_LooksAheadWithinWindowAndRefusesReplay()
+    {
+        var psn = "HW-" + _api.Id;
+        var secret = _api.CreateToken(psn, 0, 5);
+        Validate(psn, Api.Hotp(secret, 5), HttpStatusCode.BadRequest);
+        Validate(psn, Api.Hotp(secret, 3), HttpStatusCode.OK);
+        Validate(psn, Api.Hotp(secret, 3), HttpStatusCode.BadRequest);
+        Validate(psn, Api.Hotp(secret, 2), HttpStatusCode.BadRequest);
+        Validate(psn, Api.Hotp(secret, 4), HttpStatusCode.OK);
+    }
+
+    [Fact]
+    public void ExpiredTenant_IsAuditedOnValidation()
+    {
+        var psn = "EX-" + _api.Id;
+        var secret = _api.CreateToken(psn, 1, 30, 2);
+        Api.Exec("UPDATE `PartnerSettings` SET `Expiration Date` = NOW() - INTERVAL 1 DAY WHERE `Partner Id` = @t", ("t", _api.TenantId));
+        Validate(psn, Api.Totp(secret), HttpStatusCode.OK);
+        Assert.Equal(1L, Api.Scalar("SELECT COUNT(*) FROM `PartnerUserAudit` WHERE `Partner Id` = @t AND `ResultCode` = @c",
+            ("t", _api.TenantId), ("c", (int)CymeDor.Constants.ResponseStatusCode.PartnerExpired)));
+    }
+
+    /// <summary>
+    /// A stored hash is compared with the typed password hashed the same way; the typed password
+    /// names its format by the same prefix, and one in another format is refused.
+    /// </summary>
+    [Theory]
+    [InlineData("{SHA512}")]
+    [InlineData("{MD5}")]
+    public void StoredHashedPassword_SignsInOnlyInItsFormat(string prefix)
+    {
+        var typed = System.Text.Encoding.ASCII.GetBytes("Typed-Pw1");
+        var hash = prefix == "{MD5}" ? System.Security.Cryptography.MD5.HashData(typed) : System.Security.Cryptography.SHA512.HashData(typed);
+        var user = "fmt-" + _api.Id;
+        _api.AddUser(user, prefix + Convert.ToBase64String(hash));
+        _api.Login(user, prefix + "Typed-Pw1");
+        _api.Login(user, prefix + "Other-Pw1", HttpStatusCode.BadRequest);
+        _api.Login(user, "Typed-Pw1", HttpStatusCode.BadRequest);
+    }
+
+    [Fact]
+    public void SaltedPassword_SplitsHashAndSaltAndHashesTypedTextWithTheSalt()
+    {
+        var salt = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 };
+        var hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.ASCII.GetBytes("Typed-Pw1").Concat(salt).ToArray());
+        var stored = SolvoVex.Entity.PartnerUser.GetPartnerUserPassword("{SSHA256}" + Convert.ToBase64String(hash.Concat(salt).ToArray()));
+        Assert.Equal(salt, stored.PasswordHashSalt);
+        Assert.Equal(Convert.ToBase64String(hash), stored.PasswordText);
+        Assert.Equal(stored.PasswordText, SolvoVex.Entity.PartnerUser.HashLoginPasswordB64(stored, "Typed-Pw1"));
+        Assert.NotEqual(stored.PasswordText, SolvoVex.Entity.PartnerUser.HashLoginPasswordB64(stored, "Other-Pw1"));
+    }
+
+    [Fact]
+    public void PlainAndResetPasswords()
+    {
+        var user = "plain-" + _api.Id;
+        _api.AddUser(user, "Typed-Pw1");
+        _api.Login(user, "Typed-Pw1");
+        _api.Login(user, "typed-pw1", HttpStatusCode.BadRequest);
+        _api.AddUser("reset-" + _api.Id, "{RESET}Typed-Pw1");
+        _api.Login("reset-" + _api.Id, "{RESET}Typed-Pw1", HttpStatusCode.BadRequest);
+    }
+
+    [Fact]
+    public void RoleChecks_NoKey401_NoToken401_WrongRole403()
+    {
+        _api.Post("api/auth/user/authenticate", new { username = _api.Admin, password = "Admin-Pw1" }, null, HttpStatusCode.Unauthorized, apiKey: false);
+        _api.Post("api/admin/user/find", new { queryFilter = _api.Admin }, null, HttpStatusCode.Unauthorized);
+        _api.Post("api/admin/user/find", new { queryFilter = _api.Admin }, _api.AdminToken + "x", HttpStatusCode.Unauthorized);
+        var user = "role-" + _api.Id;
+        _api.AddUser(user, "pw", "1");
+        var token = (string)_api.Login(user, "pw")["data"]["token"];
+        _api.Post("api/admin/token/find", new { psn = "none" }, token, HttpStatusCode.Forbidden);
+        _api.Post("api/auth/otp/sync", new { username = user, psn = "none", otp1 = "1", otp2 = "2" }, token, HttpStatusCode.Forbidden);
+    }
+}
