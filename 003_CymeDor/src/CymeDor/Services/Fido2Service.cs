@@ -68,6 +68,7 @@ namespace CymeDor.Services
                 }, "ProcessAttestationResponse");
                 return new FidoServiceResponse(true, "Invalid ClientData Challenge value.");
             }
+            _mfaDbCtx.Entry(fido2Device).Reference(d => d.Device).Load();
             if (!fido2Device.DeviceId.HasValue || fido2Device.Device == null)
             {
                 _mfaDbCtx.Remove(fido2Device);

@@ -1,0 +1,78 @@
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace CymeDor.Fido.Tests;
+
+[Collection("fido")]
+public class Fido2Tests
+{
+    private readonly FidoFixture _fx;
+
+    public Fido2Tests(FidoFixture fx)
+    {
+        _fx = fx;
+    }
+
+    private async Task<SoftAuthenticator> Register(HttpClient client, bool rsa, string format)
+    {
+        var key = new SoftAuthenticator(rsa);
+        JObject options = await FidoFixture.Post(client, "api/fido/v2/attestation/options", new { fidoType = 25 });
+        Assert.Equal(FidoFixture.RpId, (string)options["rp"]["id"]);
+        JObject result = await FidoFixture.Post(client, "api/fido/v2/attestation/result", key.Attest((string)options["challenge"], FidoFixture.Origin, format));
+        Assert.True("ok" == (string)result["status"], result.ToString());
+        return key;
+    }
+
+    private async Task<JObject> SignIn(SoftAuthenticator key, uint counter, string sessionType = "legacy", string origin = FidoFixture.Origin,
+        string challenge = null, bool badSignature = false)
+    {
+        HttpClient client = _fx.KeyClient();
+        JObject options = await FidoFixture.Post(client, "api/fido/v2/assertion/options", new { username = _fx.UserName, fidoType = 25 });
+        return await FidoFixture.Post(client, "api/fido/v2/assertion/result/" + sessionType,
+            key.Assert(challenge ?? (string)options["challenge"], origin, counter, badSignature));
+    }
+
+    [Fact]
+    public async Task Es256PackedSelfAttestationRegistersAndSignsIn()
+    {
+        SoftAuthenticator key = await Register(await _fx.SignedInClient(), rsa: false, format: "packed");
+        JObject result = await SignIn(key, 1);
+        Assert.Equal("ok", (string)result["status"]);
+        Assert.False(string.IsNullOrEmpty((string)result["responseData"]["sessionToken"]));
+    }
+
+    [Fact]
+    public async Task Rs256NoneAttestationRegistersAndSignsInWithJwt()
+    {
+        SoftAuthenticator key = await Register(await _fx.SignedInClient(), rsa: true, format: "none");
+        JObject result = await SignIn(key, 1, "jwt");
+        Assert.Equal("ok", (string)result["status"]);
+        Assert.Equal(3, ((string)result["responseData"]["jwt"]).Split('.').Length);
+    }
+
+    [Fact]
+    public async Task AssertionChecksChallengeOriginSignatureAndCounter()
+    {
+        SoftAuthenticator key = await Register(await _fx.SignedInClient(), rsa: false, format: "packed");
+        Assert.Equal("failed", (string)(await SignIn(key, 1, challenge: SoftAuthenticator.B64(new byte[32])))["status"]);
+        Assert.Equal("failed", (string)(await SignIn(key, 2, origin: "https://attacker.example"))["status"]);
+        Assert.Equal("failed", (string)(await SignIn(key, 3, badSignature: true))["status"]);
+        Assert.Equal("ok", (string)(await SignIn(key, 5))["status"]);
+        JObject replay = await SignIn(key, 5);
+        Assert.Equal("failed", (string)replay["status"]);
+        Assert.Equal("Invalid signature count", (string)replay["errorMessage"]);
+    }
+
+    [Fact]
+    public async Task RegistrationRejectsWrongOrigin()
+    {
+        HttpClient client = await _fx.SignedInClient();
+        JObject options = await FidoFixture.Post(client, "api/fido/v2/attestation/options", new { fidoType = 25 });
+        JObject result = await FidoFixture.Post(client, "api/fido/v2/attestation/result",
+            new SoftAuthenticator().Attest((string)options["challenge"], "https://attacker.example"));
+        Assert.Equal(400, (int)result["httpStatus"]);
+        Assert.Equal("failed", (string)result["status"]);
+    }
+}
