@@ -64,6 +64,15 @@ public static class Site
 
     public static HttpResponseMessage Get(string path) => Http.GetAsync(path).Result;
 
+    public static string Send(HttpRequestMessage request)
+    {
+        using var response = Http.Send(request);
+        return response.Content.ReadAsStringAsync().Result;
+    }
+
+    /// <summary>A request to a stand-in (GET /sent lists what it recorded, DELETE /sent forgets it).</summary>
+    public static string Stub(string url, HttpMethod method = null) => Send(new HttpRequestMessage(method ?? HttpMethod.Get, url));
+
     public const string Oath = "AuthServer/REST/OATH/OATHServer.aspx";
     public const string U2F = "AuthServer/REST/U2F/U2FServer.aspx";
     public const string Push = "AuthServer/REST/PUSH/PushServer.aspx";
@@ -74,9 +83,11 @@ public static class Site
     /// <summary>Enrols user LOGIN (password Secret1!) with an HOTP token of KeyHex through the EnrollUser door; its token id.</summary>
     public static string Enroll(string login)
     {
-        Sql($"DELETE FROM `Device` WHERE `Assigned Partner User Id` IN (SELECT `Id` FROM `PartnerUser` WHERE `Login Name`='{login}'); DELETE FROM `PartnerUser` WHERE `Login Name`='{login}';");
+        Sql($"DELETE FROM `Device` WHERE `Printed Serial Number`='PSN-{login}' OR `Assigned Partner User Id` IN (SELECT `Id` FROM `PartnerUser` WHERE `Login Name`='{login}'); DELETE FROM `PartnerUser` WHERE `Login Name`='{login}';");
         var lines = Html("EnrollUser", $"UFN=Test&ULN=User&ULO={login}&ULP={Uri.EscapeDataString(Password)}&UEM={login}@localhost&UCP=%2B12015550123&DT=1&PWT=0&PWL=6&PWW=10&SKYH={KeyHex}&psn=PSN-{login}");
         Assert.True(lines[0] == "0000", string.Join(" | ", lines));
+        // The tenant expires passwords; a user without an expiry date must change it first.
+        Sql($"UPDATE `PartnerUser` SET `Password Expiration Date`=NOW(6) + INTERVAL 30 DAY WHERE `Login Name`='{login}';");
         return lines[2];
     }
 

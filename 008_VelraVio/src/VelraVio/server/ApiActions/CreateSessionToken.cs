@@ -70,7 +70,7 @@ namespace VelraVio.server.ApiActions
             {
                 if (json["sessionTokenDurationMinutes"] != null)
                 {
-                    sessionDurationMinutes = json["sessionTokenDurationMinutes"].ToString().ToInt16();
+                    sessionDurationMinutes = ((string)json["sessionTokenDurationMinutes"].ToString()).ToInt16();
                 }
 
                 var jsonString = (string)json.ToString();

@@ -45,7 +45,7 @@ namespace VelraVio.server.ApiActions
             string psn;
             bool disableDevice;
 
-            disableDevice = _requestType.Equals(server_response.ENABLE_DEVICE, StringComparison.OrdinalIgnoreCase);
+            disableDevice = _requestType.Equals(server_response.DISABLE_DEVICE, StringComparison.OrdinalIgnoreCase);
             // The name in the JSON body is resolved against the caller-supplied name. Only the
             // resolved value is validated below.
             username = GetUsername(json, username);
