@@ -4,25 +4,25 @@ using System.Linq;
 
 namespace SyleLioClassLib
 {
-    /// <summary>Kind of a token ([Device].[Device Type]).</summary>
-    public enum DeviceType : short
+    /// <summary>Kinds of token ([Device].[Device Type], a short the callers compare with these).</summary>
+    public static class DeviceType
     {
-        Hardware = 0,
-        Mobile = 1,
-        SMS = 2,
-        Email = 3,
-        U2F = 4,
-        eProvisioning = 5
+        public const short Hardware = 0;
+        public const short Mobile = 1;
+        public const short SMS = 2;
+        public const short Email = 3;
+        public const short U2F = 4;
+        public const short eProvisioning = 5;
     }
 
-    /// <summary>One-time code algorithm ([Device].[OTP Type], the same numbers as 003's OtpType).</summary>
-    public enum OTPType
+    /// <summary>One-time code algorithms ([Device].[OTP Type], an int; the same numbers as 003's OtpType).</summary>
+    public static class OTPType
     {
-        HOTP = 0,
-        TOTP = 1,
-        TOTPPin = 2,
-        OCRA = 3,
-        OCRAPin = 4
+        public const int HOTP = 0;
+        public const int TOTP = 1;
+        public const int TOTPPin = 2;
+        public const int OCRA = 3;
+        public const int OCRAPin = 4;
     }
 
     /// <summary>E-mail body format ([PartnerSettings].[SendeMailFormat]: 0 text, 1 html).</summary>

@@ -27,12 +27,12 @@ namespace SyleLioClassLib.Tests
         public AuthServerApi Api() => new AuthServerApi { ApiRequestData = "{}" };
 
         /// <summary>Enrols a user with a token of the given type and hex key; returns the token's unique id.</summary>
-        public string Enrol(string user, string password, OTPType type, string keyHex)
+        public string Enrol(string user, string password, int type, string keyHex)
         {
             string deviceId = null, single = null;
             var api = Api();
             Assert.True(api.EnrollUser(Conn, Partner, "First", "Last", user, password, user + "@example.test", "+15550100", ((short)DeviceType.Mobile).ToString(),
-                ((int)type).ToString(), "6", null, null, keyHex, "", "", "", Enums.DeviceEnabledStatusEnum.Enabled, Enums.UserStatusEnum.Enabled, null, "",
+                type.ToString(), "6", null, null, keyHex, "", "", "", Enums.DeviceEnabledStatusEnum.Enabled, Enums.UserStatusEnum.Enabled, null, "",
                 null, null, ref deviceId, 2, new Constants.MobileUsage(Constants.MobileUsage.FlagsEnum.OfflineAllowed, 0), "", "", false, ref single,
                 Enums.NotificationTransportEnum.NotificationSMS), api.ErrorMsg);
             return deviceId;

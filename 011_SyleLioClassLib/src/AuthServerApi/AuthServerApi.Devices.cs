@@ -252,34 +252,52 @@ namespace SyleLioClassLib
         }
 
         /// <summary>
-        /// The otpauth:// URI (key in base32) an authenticator app scans to take the user's token
-        /// (the one with [Unique Identifier] deviceId, or the user's first OATH token).
+        /// The otpauth:// URI (key in base32) an authenticator app scans to take over a token:
+        /// the one with [Unique Identifier] or serial number deviceId (the user's first OATH token
+        /// when empty; userLogin may be null when deviceId names the token). With useChartImage
+        /// and a chart URL (customChartUrl, else appSetting QRCode.CustomChartUrl) the answer is that
+        /// URL with the URI appended; else the URI itself (SpMobileRemoteInstantActivationLink
+        /// always). ErrorCode is Reprovisioned when the token had been provisioned before.
         /// </summary>
-        public string ProvisionGoogleDeviceQR(Connection conn, TablePartner partner, string userLogin, string deviceId, string accountName,
-            string physicalDeviceId, bool markProvisioned, string issuer, bool includeImage, bool allowReprovision)
+        public string ProvisionGoogleDeviceQR(Connection conn, TablePartner partner, string userLogin, string deviceId, string physicalDeviceId,
+            string accountName, bool useChartImage, string customChartUrl, bool markProvisioned, bool showAccountName)
         {
             Ok();
-            var user = RequireUser(conn, partner, userLogin);
-            if (user == null)
-                return null;
-            var device = UserDevices(conn, user).FirstOrDefault(d => (deviceId.IsNullOrEmpty() || d.UniqueIdentifier == deviceId || d.PrintedSerialNumber == deviceId) && !d.SecretKey.IsNullOrEmpty());
-            if (device == null)
-                return Fail<string>(AuditResultCode.NoDevicesDefined, "The user has no OATH token");
-            if (device.ProvisionDate.HasValue && !allowReprovision)
-                return Fail<string>(AuditResultCode.Reprovisioned, "The token is already provisioned");
+            TablePartnerUser user = null;
+            TableDevice device;
+            if (!userLogin.IsNullOrEmpty())
+            {
+                user = RequireUser(conn, partner, userLogin);
+                if (user == null)
+                    return null;
+                device = UserDevices(conn, user).FirstOrDefault(d => (deviceId.IsNullOrEmpty() || d.UniqueIdentifier == deviceId || d.PrintedSerialNumber == deviceId) && !d.SecretKey.IsNullOrEmpty() && !IsOcra(d));
+            }
+            else
+            {
+                device = FindDevice(conn, partner.Id, deviceId);
+                if (device?.AssignedPartnerUserId != null)
+                    user = new InterfacePartnerUser().GetPartnerUser(conn, device.AssignedPartnerUserId.Value);
+            }
+            if (device == null || device.SecretKey.IsNullOrEmpty())
+                return Fail<string>(AuditResultCode.NoDevicesDefined, "No OATH token to provision");
             var key = ClearKeyHex(conn, device).ToByte();
             if (key == null)
                 return Fail<string>(AuditResultCode.InvalidDeviceConfig, "The token's key is not valid");
-            var iss = issuer.IsNullOrEmpty() ? (device.MobileTokenIssuerName.IsNullOrEmpty() ? SyleLioConfiguration.MobileProvisioningIssuer() : device.MobileTokenIssuerName) : issuer;
-            var label = Uri.EscapeDataString(iss) + ":" + Uri.EscapeDataString(accountName.IsNullOrEmpty() ? user.LoginName : accountName);
+            var iss = device.MobileTokenIssuerName.IsNullOrEmpty() ? SyleLioConfiguration.MobileProvisioningIssuer() : device.MobileTokenIssuerName;
+            var account = !accountName.IsNullOrEmpty() ? accountName : user?.LoginName ?? device.PrintedSerialNumber;
+            var label = Uri.EscapeDataString(iss) + (showAccountName ? ":" + Uri.EscapeDataString(account) : string.Empty);
             var kind = IsTotp(device) ? "totp" : "hotp";
-            var uri = $"otpauth://{kind}/{label}?secret={Base32(key)}&issuer={Uri.EscapeDataString(iss)}&digits={(device.OTPLength > 0 ? device.OTPLength : 6)}" +
+            var uri = $"otpauth://{kind}/{label}?secret={Base32(key)}&issuer={Uri.EscapeDataString(iss)}&digits={Digits(device)}" +
                       (kind == "hotp" ? "&counter=" + (device.NextCounter ?? "0") : "&period=" + device.OTPWindowSize.GetValueOrDefault(30));
-            if (markProvisioned)
-                conn.Execute("UPDATE [Device] SET [Provision Date]=UTC_TIMESTAMP(), [Physical Device Id]=@p0 WHERE [Id]=@p1", physicalDeviceId, device.Id);
+            bool before = device.ProvisionDate.HasValue;
+            conn.Execute("UPDATE [Device] SET [Provision Date]=UTC_TIMESTAMP(), [Physical Device Id]=COALESCE(@p0,[Physical Device Id]) WHERE [Id]=@p1",
+                physicalDeviceId.IsNullOrEmpty() ? null : physicalDeviceId, device.Id);
             SpMobileRemoteInstantActivationLink = uri;
             Audit(conn, AuditAction.DeviceProvisioning, true, partner, user, "QR provisioning " + device.PrintedSerialNumber);
-            return uri;
+            if (before)
+                Fail(AuditResultCode.Reprovisioned, "The token was provisioned before");
+            var chart = customChartUrl.IsNullOrEmpty() ? SyleLioConfiguration.CustomChartUrl : customChartUrl;
+            return useChartImage && !chart.IsNullOrEmpty() ? chart + Uri.EscapeDataString(uri) : uri;
         }
 
         /// <summary>The token's key in clear, as hex (for the app that takes the token over).</summary>
@@ -330,7 +348,7 @@ namespace SyleLioClassLib
             var settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
             bool ok = method == SendDeviceActivationMethodsEnum.Sms
                 ? SendSms(partner, user.CellPhone, text)
-                : SendEmail(settings?.SendActivationEmailFromAddress ?? partner.EmailFromAddress, settings?.SendActivationEmailFromName, user.Email,
+                : SendEmail(partner, settings?.SendActivationEmailFromAddress ?? partner.EmailFromAddress, settings?.SendActivationEmailFromName, user.Email,
                     settings?.SendActivationEmailSubject ?? GetSystemMessage("ASAPI_DEVICE_ACTIVATION_SUBJECT"), text, false);
             return Audit(conn, AuditAction.SendDeviceActivation, ok, partner, user, "Activation sent " + device.PrintedSerialNumber);
         }

@@ -18,8 +18,15 @@ namespace SyleLioClassLib
     /// <summary>Messages to users: e-mail (SMTP of web.config's mailSettings), SMS and voice calls (Twilio), push (the push relay).</summary>
     public partial class AuthServerApi
     {
-        /// <summary>Sends an e-mail through the SMTP server system.net/mailSettings names.</summary>
-        protected bool SendEmail(string from, string fromName, string to, string subject, string body, bool html)
+        /// <summary>
+        /// Sends an e-mail through the SMTP server system.net/mailSettings names, else the
+        /// tenant's [SMTP Server] ("host:port", with its user name and password), else appSetting
+        /// Smtp.Server ("host:port").
+        /// </summary>
+        protected bool SendEmail(string from, string fromName, string to, string subject, string body, bool html) =>
+            SendEmail(null, from, fromName, to, subject, body, html);
+
+        protected bool SendEmail(TablePartner partner, string from, string fromName, string to, string subject, string body, bool html)
         {
             if (to.IsNullOrEmpty())
                 return Fail(AuditResultCode.EmailSendError, "No e-mail address");
@@ -28,6 +35,18 @@ namespace SyleLioClassLib
                 using (var message = new MailMessage())
                 using (var client = new SmtpClient())
                 {
+                    if (string.IsNullOrEmpty(client.Host))
+                    {
+                        var server = !string.IsNullOrEmpty(partner?.SMTPServer) ? partner.SMTPServer : SyleLioConfiguration.GetAppSetting("Smtp.Server");
+                        if (string.IsNullOrEmpty(server))
+                            return Fail(AuditResultCode.EmailSendError, "No SMTP server configured");
+                        var parts = server.Split(':', ',');
+                        client.Host = parts[0].Trim();
+                        if (parts.Length > 1 && int.TryParse(parts[1], out var port))
+                            client.Port = port;
+                        if (!string.IsNullOrEmpty(partner?.SMTPServer) && !string.IsNullOrEmpty(partner.SMTPServerUsername))
+                            client.Credentials = new System.Net.NetworkCredential(partner.SMTPServerUsername, partner.SMTPServerPassword);
+                    }
                     message.From = from.IsNullOrEmpty() ? new MailAddress("noreply@localhost") : new MailAddress(from, fromName ?? string.Empty);
                     message.To.Add(to);
                     message.Subject = subject ?? string.Empty;
@@ -177,7 +196,7 @@ namespace SyleLioClassLib
                 : template.Contains("%1") ? template.Replace("%1", code) : template + " " + code;
             bool ok;
             if (email)
-                ok = SendEmail(settings?.SendOTPEmailFromAddress ?? partner.EmailFromAddress, settings?.SendOTPEmailFromName ?? partner.EmailFromName,
+                ok = SendEmail(partner, settings?.SendOTPEmailFromAddress ?? partner.EmailFromAddress, settings?.SendOTPEmailFromName ?? partner.EmailFromName,
                     alternateAddress.IsNullOrEmpty() ? user.Email : alternateAddress,
                     settings?.SendOTPEmailSubject ?? GetSystemMessage("ASAPI_OTP_EMAIL_SUBJECT"), text, EmailFormat.Find(settings?.SendeMailFormat) == EmailFormat.Html);
             else if (deliveryMethod == (short)DeliveryMethodEnum.DeliveryPhoneCall)

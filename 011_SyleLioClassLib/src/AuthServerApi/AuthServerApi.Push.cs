@@ -193,7 +193,7 @@ namespace SyleLioClassLib
             if (pushSms)
                 ok &= SendSms(partner, user.CellPhone, text);
             if (pushEmail)
-                ok &= SendEmail(partner.EmailFromAddress, partner.EmailFromName, user.Email, text, text, false);
+                ok &= SendEmail(partner, partner.EmailFromAddress, partner.EmailFromName, user.Email, text, text, false);
             return Audit(conn, AuditAction.TransactionStatus, ok, partner, user, text);
         }
     }

@@ -173,7 +173,7 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.ChangeUserPassword, Fail(AuditResultCode.PartnerUserLoginFailed, "New password missing"), partner, user, "Change password");
             SetPassword(conn, partner, user, password);
             if (!skipNotification && !user.Email.IsNullOrEmpty())
-                SendEmail(fromEmail ?? partner.EmailFromAddress, fromName, user.Email,
+                SendEmail(partner, fromEmail ?? partner.EmailFromAddress, fromName, user.Email,
                     subject.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_CHANGED_SUBJECT") : subject,
                     body.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_CHANGED_BODY").Replace("%1", user.LoginName) : body, html);
             Ok();
@@ -197,7 +197,7 @@ namespace SyleLioClassLib
             var text = body.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_RECOVERY_BODY").Replace("%1", link)
                 : body.Contains("%1") ? body.Replace("%1", link) : body + " " + link;
             var settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
-            bool ok = SendEmail(settings?.SendForgotPasswordEmailFromAddress ?? partner.EmailFromAddress, settings?.SendForgotPasswordEmailFromName, user.Email,
+            bool ok = SendEmail(partner, settings?.SendForgotPasswordEmailFromAddress ?? partner.EmailFromAddress, settings?.SendForgotPasswordEmailFromName, user.Email,
                 subject.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_RECOVERY_SUBJECT") : subject, text, html);
             if (!ok)
                 ErrorCode = AuditResultCode.PartnerUserSendPasswordEmailFailed;

@@ -7,6 +7,7 @@ using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Models;
 using SyleLioClassLib.Services.Audit;
+using SyleLioClassLib.Utility;
 
 namespace SyleLioClassLib
 {

@@ -63,6 +63,9 @@ namespace SyleLioClassLib.Database
         public string PushChallenge { get; set; }
         public short BypassMFA { get; set; }
         public short VIP { get; set; }
+        public int? FailedUsernamePasswordLoginAttempts { get; set; }
+        /// <summary>1 once the user finished the portal's onboarding tour.</summary>
+        public int OnboardingTourCompleted { get; set; }
 
         /// <summary>Saves the pending push request fields (SMSEmail, PushToken, PushTokenType, PushChallenge).</summary>
         public void UpdatePushRequestInfo(Connection conn)

@@ -3,6 +3,7 @@ namespace SyleLioClassLib.Enums
     /// <summary>Administrator role of a user ([PartnerUser].[Admin Privilege] / [Super Admin Privilege]).</summary>
     public enum AdminRoleEnum
     {
+        Unknown = -1,
         None = 0,
         UserManager = 1,
         HelpdeskAdmin = 2,
@@ -11,7 +12,9 @@ namespace SyleLioClassLib.Enums
         SuperAdmin = 5,
         MobileDeviceUser = 6,
         STdefaultEndUserRole = 7,
-        API = 8
+        API = 8,
+        Auditor = 9,
+        Administrator = PartnerAdmin
     }
 
     public enum AuthServerTransactionStatusEnum
@@ -80,7 +83,7 @@ namespace SyleLioClassLib.Enums
         REMOTE = 2,
         // the remote providers a tenant may name (all reached through EncyptionEndPoint)
         FileEnc = LOCAL,
-        WcfEnc = REMOTE,
+        WcfEnc = NONE_BASE64,
         AwsKms = 3,
         Pkcs11 = 4,
         AzrKms = 5,

@@ -14,5 +14,7 @@ namespace SyleLioClassLib.Models
         public string DomainName { get; set; }
         public bool OtpValidated { get; set; }
         public bool PasswordChangeRequired { get; set; }
+        /// <summary>The server runs as a hosted (cloud) install.</summary>
+        public bool HostedInstall { get; set; }
     }
 }

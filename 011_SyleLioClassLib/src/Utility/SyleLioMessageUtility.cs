@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Web;
 
-namespace SyleLioClassLib
+namespace SyleLioClassLib.Utility
 {
     /// <summary>Texts looked up by key, from the embedded Resources/SystemMessages.txt ("key=text" lines).</summary>
     public static class SyleLioMessageUtility
@@ -31,5 +31,8 @@ namespace SyleLioClassLib
             key != null && _messages.Value.TryGetValue(key, out var text) ? text : key ?? string.Empty;
 
         public static string GetHtmlEncodedSystemMessage(string key) => HttpUtility.HtmlEncode(GetSystemMessage(key));
+
+        /// <summary>Help texts are looked up like the other texts.</summary>
+        public static string GetSystemHelpMessage(string key) => GetSystemMessage(key);
     }
 }

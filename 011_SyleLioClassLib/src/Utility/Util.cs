@@ -21,7 +21,7 @@ namespace SyleLioClassLib
         /// <summary>Whether a VPN/RADIUS login may set a new PIN (appSetting Server.AllowVpnResetPin).</summary>
         public static bool IsVpnResetPinAllowed() => SyleLioConfiguration.GetConfigParameterBool("Server.AllowVpnResetPin", false);
 
-        public static string CreateFullUserName(string firstName, string lastName, string loginName)
+        public static string CreateFullUserName(string firstName, string lastName, string loginName = null)
         {
             var name = ((firstName ?? string.Empty) + " " + (lastName ?? string.Empty)).Trim();
             return name.Length == 0 ? loginName : name;
@@ -76,46 +76,6 @@ namespace SyleLioClassLib
                 default:
                     return Enums.AdminRoleEnum.None;
             }
-        }
-    }
-
-    /// <summary>A phone number in E.164 form.</summary>
-    public class PhoneNumber
-    {
-        private static readonly System.Collections.Generic.Dictionary<string, string> CountryCodes =
-            new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-            { { "US", "1" }, { "CA", "1" }, { "GB", "44" }, { "DE", "49" }, { "FR", "33" } };
-
-        public string E164 { get; private set; }
-
-        /// <summary>
-        /// Reads a number typed as "+CC..." or, without a leading +, in the default region. Returns
-        /// an error text instead of a number when it can't be a phone number.
-        /// </summary>
-        public static (PhoneNumber phoneNumber, string error, string pretty) TryCreate(string input, string defaultRegion)
-        {
-            if (string.IsNullOrWhiteSpace(input))
-                return (null, "empty", null);
-            var text = input.Trim();
-            if (text.Any(c => char.IsLetter(c)))
-                return (null, "contains letters", null);
-            var digits = new string(text.Where(char.IsDigit).ToArray());
-            string e164;
-            if (text.StartsWith("+"))
-                e164 = "+" + digits;
-            else if (text.StartsWith("00"))
-                e164 = "+" + digits.Substring(2);
-            else
-            {
-                if (!CountryCodes.TryGetValue(defaultRegion ?? "US", out var cc))
-                    cc = "1";
-                if (cc == "1" && digits.Length == 11 && digits.StartsWith("1"))
-                    digits = digits.Substring(1);
-                e164 = "+" + cc + digits.TrimStart('0');
-            }
-            if (e164.Length < 8 || e164.Length > 16)
-                return (null, "wrong number of digits", null);
-            return (new PhoneNumber { E164 = e164 }, null, e164);
         }
     }
 }
