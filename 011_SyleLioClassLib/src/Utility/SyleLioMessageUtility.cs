@@ -32,6 +32,10 @@ namespace SyleLioClassLib.Utility
 
         public static string GetHtmlEncodedSystemMessage(string key) => HttpUtility.HtmlEncode(GetSystemMessage(key));
 
+        /// <summary>The text made safe inside a JavaScript string that sits in an HTML attribute.</summary>
+        public static string GetHtmlEncodedJavaScriptSystemMessage(string key) =>
+            HttpUtility.HtmlEncode(HttpUtility.JavaScriptStringEncode(GetSystemMessage(key)));
+
         /// <summary>Help texts are looked up like the other texts.</summary>
         public static string GetSystemHelpMessage(string key) => GetSystemMessage(key);
     }
