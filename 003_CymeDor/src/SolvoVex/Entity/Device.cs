@@ -402,9 +402,9 @@ namespace SolvoVex.Entity {
     public static List<Device> GetFidoDeviceListForUser(SolvoVexContext db, KeyManagement kms, PartnerUser user) {
 
 
-      // This matches OtpType 8 directly. When no token matches, a Fido2SecondFactor token is
-      // created and saved, and it is returned as a single-item list.
-      var fidoDeviceList = db.Device.Where(device => device.PartnerId == user.PartnerId && device.AssignedPartnerUserId == user.Id && device.DeviceType == 12 && device.OtpType == 8 && device.Status == DeviceEnabledStatus.Enabled
+      // This matches legacy U2F tokens (OtpType 8) and the Fido2SecondFactor tokens that are
+      // created and saved when none matches; a new one is returned as a single-item list.
+      var fidoDeviceList = db.Device.Where(device => device.PartnerId == user.PartnerId && device.AssignedPartnerUserId == user.Id && device.DeviceType == 12 && (device.OtpType == 8 || device.OtpType == (int)TokenFidoType.Fido2SecondFactor) && device.Status == DeviceEnabledStatus.Enabled
                                     ).ToList();
       if (fidoDeviceList.Any()) {
         return fidoDeviceList;
