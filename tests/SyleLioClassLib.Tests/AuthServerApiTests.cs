@@ -154,6 +154,30 @@ namespace SyleLioClassLib.Tests
             Assert.Same(AuditResultCode.SendOTPExpired, api.ErrorCode);
         }
 
+        [Fact]
+        public void PushRequestIdPollsPendingThenApprovedOnceAndCancelledRequestsFail()
+        {
+            var tokenId = _t.Enrol("push", "pw", OTPType.TOTP, null);
+            _t.Conn.Execute("UPDATE [Partner] SET [SMS Gateway User Name]='AC1', [SMS Gateway Password]='tok', [SMS Gateway Provider Specific2]='+15550001' WHERE [Id]=@p0", _t.Partner.Id);
+            var partner = new Database.InterfacePartner().GetPartner(_t.Conn, _t.Partner.Id);
+            var api = _t.Api();
+            Assert.NotNull(api.ProvisionDevice(_t.Conn, "push", "pw", tokenId, "phone-1", true, "", "push-token-1", 1, "Phone", "example.test", out var mobile));
+            Assert.Equal("push", mobile.Username);
+
+            Assert.True(api.SendPushMessage(_t.Conn, partner, "push", null, (short)NotificationTransportEnum.NotificationSMS, "App", "acct", "login", null, null, null, out var id), api.ErrorMsg);
+            Assert.False(api.ValidateOtp(_t.Conn, partner, "push", id, null));
+            Assert.Equal(9116, api.ErrorCode.Code);
+            Assert.False(api.ValidatePushMessageToken(_t.Conn, partner, id, "someone-else", true));
+            Assert.True(api.ValidatePushMessageToken(_t.Conn, partner, id, "push-token-1", true), api.ErrorMsg);
+            Assert.True(api.ValidateOtp(_t.Conn, partner, "push", id, null), api.ErrorMsg);
+            Assert.False(api.IsUserPushAuthenticated(_t.Conn, partner, "push", id));
+
+            Assert.True(api.SendPushMessage(_t.Conn, partner, "push", null, (short)NotificationTransportEnum.NotificationSMS, "App", "acct", "login", null, null, null, out var id2), api.ErrorMsg);
+            Assert.True(api.CancelPushMessage(_t.Conn, _t.Login, _t.Password, "push", id2, false, false), api.ErrorMsg);
+            Assert.False(api.IsUserPushAuthenticated(_t.Conn, partner, "push", id2));
+            Assert.Same(AuditResultCode.PushDeclined, api.ErrorCode);
+        }
+
         private static string B64(byte[] data) => AuthServerApi.B64Url(data);
 
         private static byte[] Sign(AsymmetricKeyParameter key, byte[] data)

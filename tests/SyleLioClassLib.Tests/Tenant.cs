@@ -41,7 +41,7 @@ namespace SyleLioClassLib.Tests
         public void Dispose()
         {
             Conn.Execute("DELETE FROM [PartnerUserOTP] WHERE [Partner User Id] IN (SELECT [Id] FROM [PartnerUser] WHERE [Partner Id]=@p0)", Partner.Id);
-            foreach (var table in new[] { "[DeviceFIDOApp]", "[Device]", "[PartnerUserSSOActivation]", "[PartnerUser]", "[PartnerApi]", "[PartnerSettings]", "[PartnerUserAudit]" })
+            foreach (var table in new[] { "[MobilePushNotification]", "[PartnerUserTransaction]", "[DeviceFIDOApp]", "[Device]", "[PartnerUserSSOActivation]", "[PartnerUser]", "[PartnerApi]", "[PartnerSettings]", "[PartnerUserAudit]" })
                 Conn.Execute("DELETE FROM " + table + " WHERE [Partner Id]=@p0", Partner.Id);
             Conn.Execute("DELETE FROM [Partner] WHERE [Id]=@p0", Partner.Id);
             Conn.Dispose();
