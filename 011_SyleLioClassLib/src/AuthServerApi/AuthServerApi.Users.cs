@@ -309,8 +309,8 @@ namespace SyleLioClassLib
             var uniqueId = NewId();
             var serial = Convert.ToInt32(conn.Scalar("SELECT COALESCE(MAX([Serial Number]),0)+1 FROM [Device]"));
             var psn = printedSerialNumber.IsNullOrEmpty() ? (partner.PrintedSerialNumberPrefix ?? "SL") + serial.ToString("D8") : printedSerialNumber;
-            var id = conn.Insert("INSERT INTO [Device] ([Partner Id],[Serial Number],[OTP Length],[Serial Number Derivation Method],[Secret Key],[Starting Counter],[Secret Key Derivation Method],[OTP Type],[Printed Serial Number],[Assigned Partner User Id],[Next Counter],[OTP Window Size],[PIN],[Unique Identifier],[Device Type],[Status],[Usage],[MobileUsageFlags],[Failed OTP Requests]) " +
-                                 "VALUES (@p0,@p1,@p2,0,@p3,'0',0,@p4,@p5,@p6,'0',@p7,@p8,@p9,@p10,@p11,@p12,@p13,0)",
+            var id = conn.Insert("INSERT INTO [Device] ([Partner Id],[Serial Number],[OTP Length],[Serial Number Derivation Method],[Secret Key],[Starting Counter],[Secret Key Derivation Method],[OTP Type],[Printed Serial Number],[Assigned Partner User Id],[Next Counter],[OTP Window Size],[PIN],[Unique Identifier],[Device Type],[Status],[Usage],[MobileUsageFlags],[Failed OTP Requests],[Max Uses]) " +
+                                 "VALUES (@p0,@p1,@p2,0,@p3,'0',0,@p4,@p5,@p6,'0',@p7,@p8,@p9,@p10,@p11,@p12,@p13,0,'9999999999')",
                 partner.Id, serial, otpLength, stored, otpType, psn, user.Id, window ?? (short)(otpType == (int)OTPType.HOTP ? 10 : 30), pin, uniqueId, deviceType, (short)status,
                 usage?.ToString(), (int)(usage?.Flags ?? MobileUsage.FlagsEnum.OfflineAllowed));
             if (ocra)

@@ -157,7 +157,8 @@ namespace SyleLioClassLib
 
         /// <summary>
         /// Authorisation of a call the mobile app makes for a tenant (no partner credentials): the
-        /// tenant must exist; with login/password given they are checked as above.
+        /// tenant must exist; with login/password given they are checked as above (and, when
+        /// partnerId is given (&gt; 0), must be that tenant's).
         /// </summary>
         public TablePartner IsApiRequestAuthorizedForMobile(Connection conn, int partnerId, ApiPermissionsEnum permissions, AuditAction auditAction,
             string loginName = null, string password = null)
@@ -165,7 +166,7 @@ namespace SyleLioClassLib
             if (!loginName.IsNullOrEmpty())
             {
                 var byLogin = IsApiRequestAuthorized(conn, loginName, password, permissions, auditAction);
-                if (byLogin != null && byLogin.Id != partnerId)
+                if (byLogin != null && partnerId > 0 && byLogin.Id != partnerId)
                 {
                     Fail(AuditResultCode.ApiAccessViolation, "The credentials belong to another tenant");
                     WriteAuditRecord(auditAction, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, partnerId, -1);
