@@ -75,4 +75,17 @@ public class Fido2Tests
         Assert.Equal(400, (int)result["httpStatus"]);
         Assert.Equal("failed", (string)result["status"]);
     }
+
+    [Fact]
+    public async Task SessionListsAndDeletesItsAuthenticators()
+    {
+        SoftAuthenticator key = await Register(await _fx.SignedInClient(), rsa: false, format: "none");
+        HttpClient client = _fx.KeyClient();
+        client.DefaultRequestHeaders.Add("sessionToken", (string)(await SignIn(key, 1))["responseData"]["sessionToken"]);
+        JArray list = JArray.Parse(await (await client.PostAsync("api/fido/v2/authenticator/list", null)).Content.ReadAsStringAsync());
+        Assert.Contains(list, a => (string)a["keyHandle"] == key.Id);
+        Assert.True((await client.GetAsync("api/fido/v2/authenticator/delete?keyHandle=" + key.Id)).IsSuccessStatusCode);
+        list = JArray.Parse(await (await client.PostAsync("api/fido/v2/authenticator/list", null)).Content.ReadAsStringAsync());
+        Assert.DoesNotContain(list, a => (string)a["keyHandle"] == key.Id);
+    }
 }
