@@ -69,14 +69,16 @@ namespace SyleLioClassLib
             return Audit(conn, AuditAction.SendPushMessage, ok, partner, user, "Push request sent");
         }
 
-        /// <summary>The phone's answer to a push request: token is the phone's registered push token.</summary>
+        /// <summary>The phone's answer to a push request (token: the phone's registered push token, when it sends one).</summary>
         public bool ValidatePushMessageToken(Connection conn, TablePartner partner, string requestId, string deviceToken, bool authenticated)
         {
             Ok();
             var user = requestId.IsNullOrEmpty() ? null : new InterfacePartnerUser().FindPartnerUserByPushToken(conn, partner.Id, requestId);
             if (user == null)
                 return Audit(conn, AuditAction.PushAuthValidation, Fail(AuditResultCode.PushExpiredFailure, "No pending push request with this id"), partner, null, "Push answer");
-            var known = Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [MobilePushNotification] WHERE [Partner User Id]=@p0 AND [Token]=@p1", user.Id, deviceToken));
+            // the app's push answer carries no token (the request id, a random secret it was sent,
+            // stands for it); an answer that names a token must come from the user's phone
+            var known = deviceToken.IsNullOrEmpty() ? 1 : Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [MobilePushNotification] WHERE [Partner User Id]=@p0 AND [Token]=@p1", user.Id, deviceToken));
             if (known == 0)
                 return Audit(conn, AuditAction.PushAuthValidation, Fail(AuditResultCode.NoPushTokenForUser, "The answer does not come from the user's phone"), partner, user, "Push answer");
             if (!long.TryParse(user.SMSEmail, out var expiry) || DateTime.FromBinary(expiry) <= DateTime.Now)
