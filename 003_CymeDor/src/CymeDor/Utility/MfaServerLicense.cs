@@ -1,9 +1,11 @@
+using System.Data.SqlTypes;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using DalsaRo.Configuration;
 using Newtonsoft.Json;
 using SolvoVex.Context;
+using SolvoVex.Entity;
 
 namespace CymeDor.Utility;
 
@@ -72,11 +74,11 @@ public class MfaServerLicense
     }
 
     /// <summary>
-    /// True while the enabled users of all tenants stay below the licensed number, so one more may
-    /// be added.
+    /// True while the tenant's enabled users stay below the licensed number, so one more may be
+    /// added.
     /// </summary>
     public bool IsWithinMaxUserLimit(SolvoVexContext db, int partnerId)
     {
-        return IsValid() && db.PartnerUser.Count(user => user.DisabledDate == null) < _license.MaxUsers;
+        return IsValid() && PartnerUser.CountPartnerUsersEnabled(db, partnerId, SqlDateTime.Null, SqlDateTime.Null) < _license.MaxUsers;
     }
 }
