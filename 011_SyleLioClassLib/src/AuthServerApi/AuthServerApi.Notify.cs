@@ -173,11 +173,12 @@ namespace SyleLioClassLib
         }
 
         /// <summary>
-        /// Sends the user a fresh one-time code by SMS, e-mail or voice call
-        /// (deliveryMethod: DeliveryMethodEnum); ValidateOtp accepts it until it expires.
+        /// Sends the user a fresh one-time code (digits, or letters and digits with alphaNumeric) by
+        /// SMS, e-mail or voice call (deliveryMethod: DeliveryMethodEnum) to the user's number or
+        /// address or alternateAddress; ValidateOtp accepts it until it expires.
         /// </summary>
         public bool SendOtp(Connection conn, TablePartner partner, string userLogin, string printedSerialNumber, string alternateAddress,
-            short deliveryMethod, bool ivr, string message, string templateName)
+            short deliveryMethod, bool alphaNumeric, string message, string templateName)
         {
             Ok();
             var user = RequireUser(conn, partner, userLogin);
@@ -188,7 +189,7 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.SendOTP, Fail(AuditResultCode.NoDevicesAvailable, "The user has no enabled token"), partner, user, "Send one-time code");
             var settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
             bool email = deliveryMethod == (short)DeliveryMethodEnum.DeliveryEmail;
-            var code = RandomDigits(device.OTPLength > 0 ? device.OTPLength : 6);
+            var code = alphaNumeric ? RandomAlphaNumeric(device.OTPLength > 0 ? device.OTPLength : 6) : RandomDigits(device.OTPLength > 0 ? device.OTPLength : 6);
             conn.Execute("UPDATE [Device] SET [SendOTP]=@p0, [SendOTP Expiration Date]=@p1 WHERE [Id]=@p2",
                 code, DateTime.UtcNow.AddSeconds(OtpLifetimeSeconds(conn, partner, email)), device.Id);
             var template = !message.IsNullOrEmpty() ? message : (email ? settings?.SendOTPEmailBody : settings?.SendOTPSMSMessage);
@@ -200,7 +201,7 @@ namespace SyleLioClassLib
                     alternateAddress.IsNullOrEmpty() ? user.Email : alternateAddress,
                     settings?.SendOTPEmailSubject ?? GetSystemMessage("ASAPI_OTP_EMAIL_SUBJECT"), text, EmailFormat.Find(settings?.SendeMailFormat) == EmailFormat.Html);
             else if (deliveryMethod == (short)DeliveryMethodEnum.DeliveryPhoneCall)
-                ok = SendVoice(conn, partner, user, alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress, string.Join(";", code.Select(c => c.ToString())), ivr);
+                ok = SendVoice(conn, partner, user, alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress, string.Join(";", code.Select(c => c.ToString())), false);
             else
                 ok = SendSms(partner, alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress, text);
             return Audit(conn, AuditAction.SendOTP, ok, partner, user, "One-time code sent");

@@ -22,10 +22,11 @@ namespace SyleLioClassLib
 
         /// <summary>
         /// Starts a push request for the user (deliveryMethod: NotificationTransportEnum: push to
-        /// the app, SMS asking for Y/N, or a voice call asking for a key). pushAuthKey is its id.
+        /// the app, SMS asking for Y/N, or a voice call asking for a key) about action on account in
+        /// appName (for relyingParty); pushAuthKey is its id.
         /// </summary>
         public bool SendPushMessage(Connection conn, TablePartner partner, string userLogin, string printedSerialNumber, short deliveryMethod,
-            string appName, string account, string action, string question, string voiceMessage, string alternateAddress, out string pushAuthKey,
+            string appName, string account, string action, string relyingParty, string voiceMessage, string alternateAddress, out string pushAuthKey,
             string templateName = null)
         {
             Ok();
@@ -35,7 +36,7 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.SendPushMessage, false, partner, null, "Push request");
             var requestId = NewId();
             var transport = (NotificationTransportEnum)deliveryMethod;
-            var text = question.IsNullOrEmpty() ? $"{appName} {action} {account}".Trim() : question;
+            var text = $"{appName} {action} {account}".Trim() + (relyingParty.IsNullOrEmpty() ? string.Empty : " - " + relyingParty);
             string type;
             bool ok;
             if (transport == NotificationTransportEnum.NotificationSMS)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
@@ -233,6 +234,15 @@ namespace SyleLioClassLib
             using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
                 rng.GetBytes(data);
             return data.ToHex().ToLowerInvariant();
+        }
+
+        protected static string RandomAlphaNumeric(int count)
+        {
+            const string chars = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+            var data = new byte[count];
+            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+                rng.GetBytes(data);
+            return new string(data.Select(b => chars[b % chars.Length]).ToArray());
         }
 
         protected static string RandomDigits(int count)
