@@ -34,6 +34,25 @@ public class RuleTests
         Validate(psn, Api.Hotp(secret, 4), HttpStatusCode.OK);
     }
 
+    /// <summary>
+    /// A tenant on the local key provider stores passwords encrypted and opens stored token keys
+    /// with the server key; codes of the key the token create handed out validate.
+    /// </summary>
+    [Fact]
+    public void LocalKeyProvider_OpensPasswordsAndTokenKeys()
+    {
+        Api.Exec("UPDATE `PartnerSettings` SET `EncyptionType` = 1 WHERE `Partner Id` = @t", ("t", _api.TenantId));
+        var user = "local-" + _api.Id;
+        _api.AddUser(user, "pw");
+        _api.Admin_("api/admin/user/change-password", new { username = user, password = "Local-Pw1" });
+        Assert.NotEqual("Local-Pw1", Api.Scalar("SELECT `Login Password` FROM `PartnerUser` WHERE `Login Name` = @u", ("u", user)));
+        _api.Login(user, "Local-Pw1");
+        var psn = "LK-" + _api.Id;
+        var secret = _api.CreateToken(psn, 0, 5);
+        Assert.NotEqual(secret, Api.Scalar("SELECT `Secret Key` FROM `Device` WHERE `Printed Serial Number` = @p", ("p", psn)));
+        Validate(psn, Api.Hotp(secret, 0), HttpStatusCode.OK);
+    }
+
     [Fact]
     public void ExpiredTenant_IsAuditedOnValidation()
     {

@@ -6,8 +6,10 @@ namespace DalsaRo.Crypto;
 
 /// <summary>
 /// Protects stored secrets (token keys, login passwords) with the tenant's key provider. None
-/// keeps them as given; SyleLioLocal encrypts with AES-256-CBC under the key and IV of the
-/// "KeyManagement" settings; the other providers are remote key stores (HSM, KMS).
+/// keeps them as given; SyleLioLocal encrypts with AES-256 in CFB-8 mode under the key and IV of
+/// the "KeyManagement" settings, which keeps the length, so any stored bytes open to a secret of
+/// the same length (token creation stores random bytes and hands out what they open to); the
+/// other providers are remote key stores (HSM, KMS).
 /// </summary>
 public class KeyManagement
 {
@@ -56,14 +58,14 @@ public class KeyManagement
     public byte[] LocalDec(byte[] data, int length)
     {
         using var aes = LocalAes();
-        var clear = aes.DecryptCbc(data, aes.IV, PaddingMode.PKCS7);
+        var clear = aes.DecryptCfb(data, aes.IV, PaddingMode.None, 8);
         return clear.Length > length ? clear.Take(length).ToArray() : clear;
     }
 
     public byte[] LocalEnc(byte[] data)
     {
         using var aes = LocalAes();
-        return aes.EncryptCbc(data, aes.IV, PaddingMode.PKCS7);
+        return aes.EncryptCfb(data, aes.IV, PaddingMode.None, 8);
     }
 
     public string LocalEncVariableStringDataToBase64(string data)
@@ -74,7 +76,7 @@ public class KeyManagement
     public string LocalDecVariableStringFromBase64(string data)
     {
         using var aes = LocalAes();
-        return Encoding.UTF8.GetString(aes.DecryptCbc(Convert.FromBase64String(data), aes.IV, PaddingMode.PKCS7));
+        return Encoding.UTF8.GetString(aes.DecryptCfb(Convert.FromBase64String(data), aes.IV, PaddingMode.None, 8));
     }
 
     /// <summary>
