@@ -47,11 +47,6 @@ namespace ElsaRix.JSON.Type
             set => Bytes = value == null ? null : Decode(value);
         }
 
-        public bool IsNullOrEmpty()
-        {
-            return _bytes == null || _bytes.Length == 0;
-        }
-
         public static Base64UrlData Random(int length)
         {
             var bytes = new byte[length];
@@ -81,6 +76,15 @@ namespace ElsaRix.JSON.Type
         public override string ToString()
         {
             return Base64UrlEncoded;
+        }
+    }
+
+    public static class Base64UrlDataExtensions
+    {
+        /// <summary>True for no data object, or one without bytes (null-safe, so a missing JSON member counts as empty).</summary>
+        public static bool IsNullOrEmpty(this Base64UrlData data)
+        {
+            return data == null || data.Bytes == null || data.Bytes.Length == 0;
         }
     }
 }

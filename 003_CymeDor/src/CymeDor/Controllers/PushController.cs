@@ -26,6 +26,7 @@ public class PushController : SyleLioBaseController
     }
 
     [HttpPost("send")]
+    [MfaServerAuthorize]
     public IActionResult SendPushMessage([FromBody] SendPushMessageRequest request)
     {
         var response = _pushService.SendPushMessage(request, AuthenticatedUser);
@@ -34,6 +35,7 @@ public class PushController : SyleLioBaseController
     }
 
     [HttpPost("cancel")]
+    [MfaServerAuthorize]
     public IActionResult CancelPushMessage([FromBody] CancelPushMessageRequest request)
     {
         var response = _pushService.CancelPushMessage(request, AuthenticatedUser);
@@ -52,6 +54,7 @@ public class PushController : SyleLioBaseController
     }
 
     [HttpPost("is-user-authenticated")]
+    [MfaServerAuthorize]
     public IActionResult IsUserAuthenticated([FromBody] IsUserPushAuthenticatedRequest request)
     {
         var response = _pushService.IsUserAuthenticated(request, AuthenticatedUser);

@@ -1,0 +1,114 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace CymeDor.Fido.Tests;
+
+/// <summary>Mobile-app provisioning of a push token, then push authentications answered by that phone.</summary>
+[Collection("fido")]
+public class MobilePushTests
+{
+    private readonly FidoFixture _fx;
+
+    public MobilePushTests(FidoFixture fx)
+    {
+        _fx = fx;
+    }
+
+    private class Phone
+    {
+        public readonly ECDsa Key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        public string TokenId, FcmToken, ProvisionToken;
+
+        public string Sign(params object[] parts) => SoftAuthenticator.B64(Key.SignData(parts.SelectMany(p => p as byte[] ?? Encoding.ASCII.GetBytes((string)p)).ToArray(),
+            HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
+    }
+
+    private static byte[] Bytes(string base64Url)
+    {
+        string s = base64Url.Replace('-', '+').Replace('_', '/');
+        return Convert.FromBase64String(s.PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
+    }
+
+    /// <summary>A push-capable mobile token of the test user (as an admin's token create leaves it), not yet provisioned.</summary>
+    private async Task<Phone> NewToken()
+    {
+        var phone = new Phone { TokenId = "tuid" + Guid.NewGuid().ToString("N"), FcmToken = "fcm" + Guid.NewGuid().ToString("N"), ProvisionToken = "prov" + Guid.NewGuid().ToString("N") };
+        await FidoFixture.Scalar(@"INSERT INTO `Device` (`Partner Id`, `Printed Serial Number`, `Assigned Partner User Id`, `Unique Identifier`,
+                `Secret Key Expiration`, `Device Type`, `OTP Type`, `OTP Length`, `Status`, `MobileUsageFlags`, `Push Provision Token`)
+            VALUES (@p, @s, @u, @t, DATE_ADD(NOW(6), INTERVAL 1 YEAR), 9, 1, 6, 0, 2, @k)",
+            ("@p", _fx.TenantId), ("@s", "FT" + phone.TokenId.Substring(4, 8)), ("@u", _fx.UserId), ("@t", phone.TokenId), ("@k", phone.ProvisionToken));
+        return phone;
+    }
+
+    private async Task<Phone> ProvisionedPhone(HttpClient client)
+    {
+        Phone phone = await NewToken();
+        JObject pre = await FidoFixture.Post(client, "api/mobile/token/pre-provision", new { tuid = phone.TokenId });
+        Assert.True(200 == (int)pre["httpStatus"], pre.ToString());
+        byte[] publicKey = phone.Key.ExportSubjectPublicKeyInfo();
+        JObject provisioned = await FidoFixture.Post(client, "api/mobile/token/provision", new
+        {
+            tuid = phone.TokenId,
+            pushDevice = new { name = "Test phone", fcm = new { token = phone.FcmToken } },
+            pushAttestation = new
+            {
+                publicKey = SoftAuthenticator.B64(publicKey),
+                signature = phone.Sign(phone.TokenId, phone.FcmToken, "Test phone", publicKey, Bytes((string)pre["data"]["push"]["challenge"]))
+            }
+        });
+        Assert.True(200 == (int)provisioned["httpStatus"], provisioned.ToString());
+        Assert.Equal(phone.ProvisionToken, (string)provisioned["data"]["push"]["provisionToken"]);
+        return phone;
+    }
+
+    [Fact]
+    public async Task ProvisionsUpdatesAndRemovesAPushToken()
+    {
+        HttpClient client = _fx.CreateClient();
+        Phone phone = await ProvisionedPhone(client);
+
+        JObject ask = await FidoFixture.Post(client, "api/mobile/token/update", new { tuid = phone.TokenId, provisionToken = phone.ProvisionToken, newToken = "fcm-new" });
+        Assert.Equal(428, (int)ask["httpStatus"]);
+        byte[] challenge = Bytes((string)ask["data"]["challenge"]);
+        JObject updated = await FidoFixture.Post(client, "api/mobile/token/update", new
+        {
+            tuid = phone.TokenId, provisionToken = phone.ProvisionToken, newToken = "fcm-new",
+            signature = phone.Sign(phone.TokenId, phone.ProvisionToken, "fcm-new", challenge)
+        });
+        Assert.True(200 == (int)updated["httpStatus"], updated.ToString());
+        Assert.Equal("fcm-new", await FidoFixture.Scalar("SELECT `Token` FROM `MobilePushNotification` WHERE `Partner User Id` = @u ORDER BY `Id` DESC LIMIT 1", ("@u", _fx.UserId)));
+
+        ask = await FidoFixture.Post(client, "api/mobile/token/remove", new { tuid = phone.TokenId, provisionToken = phone.ProvisionToken });
+        Assert.True(ask["data"] != null, ask.ToString());
+        challenge = Bytes((string)ask["data"]["challenge"]);
+        JObject forged = await FidoFixture.Post(client, "api/mobile/token/remove", new
+        {
+            tuid = phone.TokenId, provisionToken = phone.ProvisionToken, signature = phone.Sign(phone.TokenId, "other", challenge)
+        });
+        Assert.Equal(412, (int)forged["httpStatus"]);
+        ask = await FidoFixture.Post(client, "api/mobile/token/remove", new { tuid = phone.TokenId, provisionToken = phone.ProvisionToken });
+        challenge = Bytes((string)ask["data"]["challenge"]);
+        JObject removed = await FidoFixture.Post(client, "api/mobile/token/remove", new
+        {
+            tuid = phone.TokenId, provisionToken = phone.ProvisionToken, signature = phone.Sign(phone.TokenId, phone.ProvisionToken, challenge)
+        });
+        Assert.True(200 == (int)removed["httpStatus"], removed.ToString());
+    }
+
+    [Fact]
+    public async Task CancelsAPreProvisionedToken()
+    {
+        HttpClient client = _fx.CreateClient();
+        Phone phone = await NewToken();
+        JObject pre = await FidoFixture.Post(client, "api/mobile/token/pre-provision", new { tuid = phone.TokenId });
+        Assert.Equal(400, (int)(await FidoFixture.Post(client, "api/mobile/token/pre-provision-cancel", new { tuid = phone.TokenId, challenge = SoftAuthenticator.B64(new byte[32]) }))["httpStatus"]);
+        JObject cancelled = await FidoFixture.Post(client, "api/mobile/token/pre-provision-cancel", new { tuid = phone.TokenId, challenge = (string)pre["data"]["push"]["challenge"] });
+        Assert.True(200 == (int)cancelled["httpStatus"], cancelled.ToString());
+    }
+}
