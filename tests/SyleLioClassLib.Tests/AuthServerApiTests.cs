@@ -161,7 +161,7 @@ namespace SyleLioClassLib.Tests
             _t.Conn.Execute("UPDATE [Partner] SET [SMS Gateway User Name]='AC1', [SMS Gateway Password]='tok', [SMS Gateway Provider Specific2]='+15550001' WHERE [Id]=@p0", _t.Partner.Id);
             var partner = new Database.InterfacePartner().GetPartner(_t.Conn, _t.Partner.Id);
             var api = _t.Api();
-            Assert.NotNull(api.ProvisionDevice(_t.Conn, "push", "pw", tokenId, "phone-1", true, "", "push-token-1", 1, "Phone", "example.test", out var mobile));
+            Assert.NotNull(api.ProvisionDevice(_t.Conn, "push", "pw", tokenId, "phone-1", true, "push-token-1", null, 1, "Phone", "example.test", out var mobile));
             Assert.Equal("push", mobile.Username);
 
             Assert.True(api.SendPushMessage(_t.Conn, partner, "push", null, (short)NotificationTransportEnum.NotificationSMS, "App", "acct", "login", null, null, null, out var id), api.ErrorMsg);

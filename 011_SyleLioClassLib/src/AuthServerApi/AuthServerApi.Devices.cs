@@ -202,10 +202,11 @@ namespace SyleLioClassLib
         /// <summary>
         /// The mobile app provisions a token: the user's login and activation code (the token's
         /// [PIN], or else the user's password), the token's [Unique Identifier] (deviceId) and the
-        /// phone's id. With isPush the phone's push token (pushToken, pushType) is registered.
+        /// phone's id. With isPush and a push token the phone is registered for push
+        /// ([MobilePushNotification]: pushToken, apnsTopic, pushType, deviceName, relying party).
         /// </summary>
         public TableDevice ProvisionDevice(Connection conn, string userLogin, string activationCode, string deviceId, string physicalDeviceId, bool isPush,
-            string token, string pushToken, int pushType, string deviceName, string relyingPartyDomain, out ProvisionMobile provisionMobile)
+            string pushToken, string apnsTopic, int pushType, string deviceName, string relyingPartyDomain, out ProvisionMobile provisionMobile)
         {
             Ok();
             provisionMobile = null;
@@ -230,8 +231,8 @@ namespace SyleLioClassLib
             if (isPush && !pushToken.IsNullOrEmpty())
             {
                 conn.Execute("DELETE FROM [MobilePushNotification] WHERE [Device Id]=@p0", device.Id);
-                conn.Execute("INSERT INTO [MobilePushNotification] ([Partner Id],[Push Type],[Partner User],[Relying Partner Endpoint],[Device],[Token],[Create Date],[Device Id],[Partner User Id]) VALUES (@p0,@p1,@p2,@p3,@p4,@p5,UTC_TIMESTAMP(),@p6,@p7)",
-                    partner.Id, pushType, user.LoginName, relyingPartyDomain, deviceName, pushToken, device.Id, user.Id);
+                conn.Execute("INSERT INTO [MobilePushNotification] ([Partner Id],[Push Type],[Partner User],[Relying Partner Endpoint],[Device],[Token],[Create Date],[Device Id],[Partner User Id],[ApnsTopic]) VALUES (@p0,@p1,@p2,@p3,@p4,@p5,UTC_TIMESTAMP(),@p6,@p7,@p8)",
+                    partner.Id, pushType, user.LoginName, relyingPartyDomain, deviceName, pushToken, device.Id, user.Id, apnsTopic);
             }
             var usage = MobileUsage.Parse(device.Usage);
             if (isPush)
