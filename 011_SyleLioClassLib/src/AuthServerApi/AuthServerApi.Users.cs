@@ -244,9 +244,9 @@ namespace SyleLioClassLib
 
         /// <summary>
         /// Enrols a user and/or a token (option 0: user only, 1: token for an existing user, 2:
-        /// both). The token is the stock token with printed serial number partnerDeviceId, or
-        /// else a new one of deviceType/otpType with the key given (hex) or generated. deviceId
-        /// returns the token's [Unique Identifier].
+        /// both). The token is the stock token with printed serial number partnerDeviceId (or the
+        /// serial number / unique id deviceId names), or else a new one of deviceType/otpType with
+        /// the key given (hex) or generated. deviceId returns the token's [Unique Identifier].
         /// </summary>
         public bool EnrollUser(Connection conn, TablePartner partner, string firstName, string lastName, string loginName, string loginPassword, string email,
             string cellPhone, string deviceType, string otpType, string otpLength, string otpWindow, string otpPin, string secretKeyHex,
@@ -283,6 +283,8 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.EnrollUser, true, partner, user, "User enrolled " + loginName);
 
             TableDevice device = partnerDeviceId.IsNullOrEmpty() ? null : FindDevice(conn, partner.Id, partnerDeviceId);
+            if (device == null && !deviceId.IsNullOrEmpty())
+                device = FindDevice(conn, partner.Id, deviceId);
             if (device != null)
             {
                 if (device.AssignedPartnerUserId.HasValue && device.AssignedPartnerUserId != user.Id)
