@@ -53,6 +53,26 @@ public class RuleTests
         Validate(psn, Api.Hotp(secret, 0), HttpStatusCode.OK);
     }
 
+    /// <summary>
+    /// An OCRA token answers the time-based challenge its client and server keys give (the client
+    /// side computed as the API computes it).
+    /// </summary>
+    [Fact]
+    public void Ocra_AcceptsTheCurrentClientChallengeResponse()
+    {
+        var psn = "OC-" + _api.Id;
+        var token = _api.Admin_("api/admin/token/create", new
+        {
+            psn, type = 8, status = 0, version = "1", oath = new { type = 3, digits = 6, timeStep = 30, timeDrift = 0 }
+        }, HttpStatusCode.Created)["data"].ToObject<SolvoVex.Entity.Device>();
+        var settings = new DalsaRo.Configuration.AppSettings();
+        var none = new DalsaRo.Crypto.KeyManagement(DalsaRo.Crypto.KeyManagement.KeyManagementProvider.None, settings);
+        while (DateTimeOffset.UtcNow.ToUnixTimeSeconds() % 30 > 25) Thread.Sleep(500); // the challenge holds for one 30 s step
+        var response = new CymeDor.Services.OtpService(null, settings).CalculateClientChallenge(none, token);
+        Validate(psn, "12345", HttpStatusCode.BadRequest);
+        Validate(psn, response, HttpStatusCode.OK);
+    }
+
     [Fact]
     public void ExpiredTenant_IsAuditedOnValidation()
     {
