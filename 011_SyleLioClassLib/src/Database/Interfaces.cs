@@ -49,7 +49,8 @@ namespace SyleLioClassLib.Database
 
     /// <summary>
     /// How a tenant's secrets (passwords, token keys) are stored: as typed (None), or encrypted
-    /// with the server's key (appSettings System.Key and System.IV, base64 AES) as base64 text.
+    /// with the server's key (appSettings System.Key and System.IV, base64; the same values as
+    /// 003's KeyManagement SyleLioLocal key and IV) as base64 text (token keys: hex).
     /// </summary>
     public class KeyProviderInfo
     {
@@ -60,16 +61,22 @@ namespace SyleLioClassLib.Database
             KeyProvider = (KeyManagementProviderEnum)(settings?.EncyptionType ?? 0);
         }
 
-        private static Aes ServerKey()
+        /// <summary>AES-256 in CFB-8 mode without padding (the length is kept), as 003's local key provider.</summary>
+        private static SymmetricAlgorithm ServerKey()
         {
             var key = SyleLioConfiguration.GetAppSetting("System.Key");
             var iv = SyleLioConfiguration.GetAppSetting("System.IV");
             if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(iv))
                 throw new InvalidOperationException("System.Key/System.IV are not configured");
-            var aes = Aes.Create();
-            aes.Key = Convert.FromBase64String(key);
-            aes.IV = Convert.FromBase64String(iv);
-            return aes;
+            return new RijndaelManaged
+            {
+                BlockSize = 128,
+                Mode = CipherMode.CFB,
+                FeedbackSize = 8,
+                Padding = PaddingMode.None,
+                Key = Convert.FromBase64String(key),
+                IV = Convert.FromBase64String(iv)
+            };
         }
 
         public static byte[] LocalEncrypt(byte[] data)
