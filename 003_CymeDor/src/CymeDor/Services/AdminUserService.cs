@@ -243,7 +243,7 @@ namespace CymeDor.Services
                                 }
 
                                 var resp = _adminTokenService.TokenCreate(token, authenticatedUser);
-                                if (resp.Status.Code == 0)
+                                if (resp.Status.Code != 0)
                                 {
                                     transaction.Rollback();
                                     return resp;
