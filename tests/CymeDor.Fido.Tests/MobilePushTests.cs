@@ -111,4 +111,60 @@ public class MobilePushTests
         JObject cancelled = await FidoFixture.Post(client, "api/mobile/token/pre-provision-cancel", new { tuid = phone.TokenId, challenge = (string)pre["data"]["push"]["challenge"] });
         Assert.True(200 == (int)cancelled["httpStatus"], cancelled.ToString());
     }
+
+    private async Task<string> SendPush(HttpClient client)
+    {
+        await FidoFixture.Scalar("UPDATE `PartnerUser` SET `Push Token` = 'registered' WHERE `Id` = @u", ("@u", _fx.UserId));
+        JObject sent = await FidoFixture.Post(client, "api/push/send", new { username = _fx.UserName, deliveryMethod = "pushapp", appName = "Portal", authnReason = "sign-in" });
+        Assert.True(201 == (int)sent["httpStatus"], sent.ToString());
+        return System.Text.RegularExpressions.Regex.Match((string)sent["status"]["message"], @"\[SENDPUSH\]\[([^\]]+)\]").Groups[1].Value;
+    }
+
+    private static object Answer(Phone phone, string appReqId, int authnResponse, byte[] challenge) => new
+    {
+        appReqId, tuid = phone.TokenId, token = phone.FcmToken, authnResponse,
+        signature = phone.Sign(appReqId, phone.TokenId, phone.FcmToken, authnResponse == 1 ? "accepted" : "rejected", challenge)
+    };
+
+    [Fact]
+    public async Task PhoneAcceptsAndDeclinesSignedPushes()
+    {
+        HttpClient client = await _fx.SignedInClient();
+        Phone phone = await ProvisionedPhone(client);
+        byte[] challenge = RandomNumberGenerator.GetBytes(32);
+
+        string appReqId = await SendPush(client);
+        JObject waiting = await FidoFixture.Post(client, "api/push/is-user-authenticated", new { username = _fx.UserName });
+        Assert.Contains("Waiting for user", (string)waiting["status"]["message"]);
+        await FidoFixture.Scalar("UPDATE `PartnerUser` SET `PushChallenge` = @c WHERE `Id` = @u", ("@c", SoftAuthenticator.B64(challenge)), ("@u", _fx.UserId));
+        Assert.Equal(412, (int)(await FidoFixture.Post(client, "api/push/response", Answer(phone, appReqId, 1, new byte[32])))["httpStatus"]);
+        JObject accepted = await FidoFixture.Post(client, "api/push/response", Answer(phone, appReqId, 1, challenge));
+        Assert.True(200 == (int)accepted["httpStatus"], accepted.ToString());
+
+        appReqId = await SendPush(client);
+        await FidoFixture.Scalar("UPDATE `PartnerUser` SET `PushChallenge` = @c WHERE `Id` = @u", ("@c", SoftAuthenticator.B64(challenge)), ("@u", _fx.UserId));
+        JObject declined = await FidoFixture.Post(client, "api/push/response", Answer(phone, appReqId, 2, challenge));
+        Assert.Equal("Push rejected by user.", (string)declined["status"]["message"]);
+    }
+
+    [Fact]
+    public async Task ExpiredPushIsRefusedAndCancelTellsTheOtherDevices()
+    {
+        HttpClient client = await _fx.SignedInClient();
+        Phone phone = await ProvisionedPhone(client);
+
+        string appReqId = await SendPush(client);
+        await FidoFixture.Scalar("UPDATE `PartnerUser` SET `SMSEmail` = @t WHERE `Id` = @u", ("@t", DateTime.Now.AddSeconds(-1).ToBinary().ToString()), ("@u", _fx.UserId));
+        JObject expired = await FidoFixture.Post(client, "api/push/response", new { appReqId, authnResponse = 1 });
+        Assert.Equal(400, (int)expired["httpStatus"]);
+        Assert.Contains("Expired", (string)expired["status"]["message"]);
+
+        await SendPush(client);
+        string salt = (string)await FidoFixture.Scalar("SELECT `Salt` FROM `PartnerUser` WHERE `Id` = @u", ("@u", _fx.UserId));
+        JObject cancelled = await FidoFixture.Post(client, "api/push/cancel", new { username = _fx.UserName, authnUserReqId = salt });
+        Assert.True(200 == (int)cancelled["httpStatus"], cancelled.ToString());
+        string relayed = await new HttpClient().GetStringAsync("http://127.0.0.1:8091/sent");
+        Assert.Contains(phone.FcmToken, relayed);
+        Assert.Contains("tap_auth_push_update", relayed);
+    }
 }

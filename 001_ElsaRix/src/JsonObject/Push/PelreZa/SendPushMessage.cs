@@ -17,6 +17,12 @@ namespace ElsaRix.JsonObject.Push.PelreZa
 
         [JsonProperty("payload")]
         public SendPushMessagePayload Payload { get; set; }
+
+        /// <summary>The JSON request the push relay takes.</summary>
+        public override string ToString()
+        {
+            return JsonConvert.SerializeObject(this);
+        }
     }
 
     public class SendPushMessagePayload
