@@ -96,13 +96,16 @@ public class DoorTests
     }
 
     [Fact]
-    public void PushIsApprovedByThePhonesReplyOrCancelled()
+    public void PushAskedBySmsIsApprovedByTheSmsReplyOrCancelled()
     {
         Site.Enroll("door-push");
+        var phone = "+1201555" + Random.Shared.Next(1000, 9999);
+        Site.Sql($"UPDATE `PartnerUser` SET `Cell Phone`='{phone}' WHERE `Login Name`='door-push';");
         var id = (string)Site.Json(Site.Push, "send_push_message", new { username = "door-push", appName = "tests" })["authnUserReqId"];
         Assert.Equal(9116, Site.Code(Site.Json(Site.Push, "is_user_push_authenticated", new { username = "door-push", authnUserReqId = id })));
-        var reply = Site.Post("AuthServer/MessageReceiver.aspx?Id=1", $"{{\"type\":\"tap_auth_response\",\"appReqId\":\"{id}\",\"errorCode\":0}}");
-        Assert.Equal(0, Site.Code(reply));
+        var accountSid = Site.Sql("SELECT `SMS Gateway User Name` FROM `Partner` WHERE `Id`=1;");
+        var twiml = Site.Get($"AuthServer/MessageReceiver.aspx?AccountSid={accountSid}&From={Uri.EscapeDataString(phone)}&Body=Y").Content.ReadAsStringAsync().Result;
+        Assert.Contains("<Sms>", twiml);
         Assert.Equal(0, Site.Code(Site.Json(Site.Push, "is_user_push_authenticated", new { username = "door-push", authnUserReqId = id })));
 
         var cancelled = (string)Site.Json(Site.Push, "send_push_message", new { username = "door-push", appName = "tests" })["authnUserReqId"];
@@ -140,5 +143,16 @@ public class DoorTests
         var sync = Site.Json(Site.Oath, "event_log_sync_start");
         Assert.Equal(0, Site.Code(sync));
         Assert.Equal("piped", (string)sync["format"]);
+    }
+
+    [Fact]
+    public void SecurityKeyIsRegisteredSignsInAndIsDeleted()
+    {
+        Site.Enroll("door-u2f");
+        var key = new SoftKey();
+        Assert.Equal(0, Site.Code(key.Register("door-u2f")));
+        Assert.Equal(0, Site.Code(key.SignIn("door-u2f", 1)));
+        Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "delete_all_keys", new { username = "door-u2f", appId = SoftKey.AppId })));
+        Assert.Empty(Site.Json(Site.U2F, "pre_sign", new { username = "door-u2f", appId = SoftKey.AppId })["SignRequest"].AsArray());
     }
 }

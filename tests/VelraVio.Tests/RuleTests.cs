@@ -40,4 +40,17 @@ public class RuleTests
         Assert.NotEqual(0, Site.Code(Site.Json(Site.Oath, "validate_oath_otp", new { username = "rule-otp", otp = Site.Hotp(50) })));
         Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "validate_oath_otp", new { username = "rule-otp", otp = Site.Hotp(3) })));
     }
+
+    [Fact]
+    public void SecurityKeySignInNeedsItsOwnSignatureAndARisingCounter()
+    {
+        Site.Enroll("rule-u2f");
+        var key = new SoftKey();
+        Assert.Equal(0, Site.Code(key.Register("rule-u2f")));
+        Assert.Equal(0, Site.Code(key.SignIn("rule-u2f", 5)));
+        Assert.Equal(9136, Site.Code(key.SignIn("rule-u2f", 5)));
+        using var other = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        Assert.Equal(9080, Site.Code(key.SignIn("rule-u2f", 6, other)));
+        Assert.Equal(0, Site.Code(key.SignIn("rule-u2f", 7)));
+    }
 }

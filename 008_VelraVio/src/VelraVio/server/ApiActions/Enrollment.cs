@@ -30,7 +30,7 @@ namespace VelraVio.server.ApiActions
             string securityKeyName = string.Empty;
 
             // Check for possible psn ......
-            username = GetUsername(username, json);
+            username = GetUsername(json, username);
             var ip = sp.GetIpAddressData();
             var ipAddress = ip.ToString();
             // The psn field fills securityKeyName, and the securityKeyName field fills
