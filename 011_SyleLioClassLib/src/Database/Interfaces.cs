@@ -170,12 +170,12 @@ namespace SyleLioClassLib.Database
         /// <summary>The user a voice/SMS link names by its [IV] value.</summary>
         public TablePartnerUser FindPartnerUserByIv(Connection conn, string iv) => One(conn, "[IV]=@p0", iv);
 
-        /// <summary>The user with a pending push request whose phone number is number (partnerId -1: any tenant).</summary>
+        /// <summary>The user with an internal id ([SMSEmail], set while a push/SMS request is open) whose phone number is number (partnerId -1: any tenant).</summary>
         public TablePartnerUser FindPartnerUserByMobileNumberInternalIdNotNull(Connection conn, int partnerId, string number)
         {
             var digits = new string((number ?? string.Empty).Where(char.IsDigit).ToArray());
             return Try(() => RowMapper.All<TablePartnerUser>(conn.Select(
-                    "SELECT * FROM [PartnerUser] WHERE [Push Token] IS NOT NULL AND (@p0 = -1 OR [Partner Id]=@p0) ORDER BY [Id]", partnerId))
+                    "SELECT * FROM [PartnerUser] WHERE [SMSEmail] IS NOT NULL AND (@p0 = -1 OR [Partner Id]=@p0) ORDER BY [Id]", partnerId))
                 .FirstOrDefault(u => !string.IsNullOrEmpty(u.CellPhone) && digits.Length > 0 &&
                                      new string(u.CellPhone.Where(char.IsDigit).ToArray()).EndsWith(digits.Length > 10 ? digits.Substring(digits.Length - 10) : digits)));
         }
