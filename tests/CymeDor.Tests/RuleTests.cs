@@ -74,6 +74,16 @@ public class RuleTests
     }
 
     [Fact]
+    public void SentCode_IsRefusedOnceExpiredAndThenCleared()
+    {
+        var psn = "SX-" + _api.Id;
+        _api.CreateToken(psn, 1, 30, 2);
+        Api.Exec("UPDATE `Device` SET `SendOTP` = '424242', `SendOTP Expiration Date` = NOW() - INTERVAL 1 MINUTE WHERE `Printed Serial Number` = @p", ("p", psn));
+        Validate(psn, "424242", HttpStatusCode.BadRequest);
+        Assert.Equal(DBNull.Value, Api.Scalar("SELECT `SendOTP` FROM `Device` WHERE `Printed Serial Number` = @p", ("p", psn)));
+    }
+
+    [Fact]
     public void ExpiredTenant_IsAuditedOnValidation()
     {
         var psn = "EX-" + _api.Id;
