@@ -29,7 +29,7 @@ public class FidoFixture : WebApplicationFactory<Program>, IAsyncLifetime
     public int UserId;
     public string ApiKey => $"fido{Suffix}:key{Suffix}";
     public string UserName => $"fidouser{Suffix}";
-    private Process _relay;
+    private readonly System.Collections.Generic.List<Process> _standIns = new();
 
     /// <summary>The test server leaves the client address empty; a real connection has one.</summary>
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -64,14 +64,15 @@ public class FidoFixture : WebApplicationFactory<Program>, IAsyncLifetime
                 `Last Name`, `Admin Privilege`, `Super Admin Privilege`, `Created Date`, `Cell Phone`)
             VALUES (@p, @u, 'Secret1!', 'Fido', 'User', 'N', 'N', NOW(6), '+15550100'); SELECT LAST_INSERT_ID();",
             ("@p", TenantId), ("@u", UserName));
-        StartRelay();
+        StartStandIn("PushRelay/push_relay.py", 8091);
+        StartStandIn("TwilioApi/twilio_api.py", 8090);
     }
 
     public new async Task DisposeAsync()
     {
-        if (_relay != null && !_relay.HasExited)
+        foreach (Process standIn in _standIns)
         {
-            _relay.Kill();
+            standIn.Kill();
         }
         await base.DisposeAsync();
     }
@@ -115,29 +116,31 @@ public class FidoFixture : WebApplicationFactory<Program>, IAsyncLifetime
         return json;
     }
 
-    private void StartRelay()
+    /// <summary>Starts a stand-in of stubs/ on its port unless something already listens there.</summary>
+    private void StartStandIn(string script, int port)
+    {
+        if (Listening(port))
+        {
+            return;
+        }
+        string path = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../stubs", script));
+        _standIns.Add(Process.Start(new ProcessStartInfo("python3", $"\"{path}\" {port}") { UseShellExecute = false }));
+        for (int i = 0; i < 50 && !Listening(port); i++)
+        {
+            System.Threading.Thread.Sleep(100);
+        }
+    }
+
+    private static bool Listening(int port)
     {
         try
         {
-            using var probe = new TcpClient("127.0.0.1", 8091);
-            return;
+            using var probe = new TcpClient("127.0.0.1", port);
+            return true;
         }
         catch (SocketException)
         {
-        }
-        string script = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/PushRelay/push_relay.py"));
-        _relay = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" 8091") { UseShellExecute = false });
-        for (int i = 0; i < 50; i++)
-        {
-            try
-            {
-                using var probe = new TcpClient("127.0.0.1", 8091);
-                return;
-            }
-            catch (SocketException)
-            {
-                System.Threading.Thread.Sleep(100);
-            }
+            return false;
         }
     }
 }

@@ -167,4 +167,19 @@ public class MobilePushTests
         Assert.Contains(phone.FcmToken, relayed);
         Assert.Contains("tap_auth_push_update", relayed);
     }
+
+    [Fact]
+    public async Task SmsAndVoicePushesGoThroughTwilio()
+    {
+        await FidoFixture.Scalar(@"UPDATE `Partner` SET `SMS Gateway Provider` = 2, `SMS Gateway User Name` = 'ACfido', `SMS Gateway Password` = 'secret',
+            `SMS Gateway Provider Specific2` = '+15550199' WHERE `Id` = @p", ("@p", _fx.TenantId));
+        HttpClient client = await _fx.SignedInClient();
+        JObject sms = await FidoFixture.Post(client, "api/push/send", new { username = _fx.UserName, deliveryMethod = "pq", appName = "Portal" });
+        Assert.True(200 == (int)sms["httpStatus"], sms.ToString());
+        JObject voice = await FidoFixture.Post(client, "api/push/send", new { username = _fx.UserName, deliveryMethod = "pv", appName = "Portal", voiceCallSendMessage = "Press # to approve" });
+        Assert.True(200 == (int)voice["httpStatus"], voice.ToString());
+        JArray sent = JArray.Parse(await new HttpClient().GetStringAsync("http://127.0.0.1:8090/sent"));
+        Assert.Contains(sent, m => (string)m["To"] == "+15550100" && ((string)m["Body"] ?? "").Contains("approve or deny"));
+        Assert.Contains(sent, m => (string)m["To"] == "+15550100" && ((string)m["Url"] ?? "").Contains("Listener.aspx?id="));
+    }
 }

@@ -954,12 +954,12 @@ namespace CymeDor.Services
                     else
                     {
                         if (_config.Authorization.ProxyServerURL != null) pushUrl = _config.Authorization.ProxyServerURL;
-                        if (_config.Authorization.ServerURL != null) pushUrl = _config.Authorization.ProxyServerURL;
+                        if (_config.Authorization.ServerURL != null) pushUrl = _config.Authorization.ServerURL;
                     }
 
                     pushUrl = pushUrl.EndsWith("/") ? pushUrl : pushUrl + "/";
 
-                    var twilioRestClient = new TwilioRestClient(partner.SmsGatewayUserName, partner.SmsGatewayPassword);
+                    var twilioRestClient = new TwilioRestClient(partner.SmsGatewayUserName, partner.SmsGatewayPassword, httpClient: TwilioGateway.HttpClient(_config));
                     var senderNumber = CommonUtility.StripSpecialCharsFromPhone(partner.SmsGatewayProviderSpecific2);
                     var receiverNumber = CommonUtility.StripSpecialCharsFromPhone(tokenUser.CellPhone);
                     if (deliveryMethod == PushDeliveryMethod.PushSmsQuestion)
@@ -994,7 +994,7 @@ namespace CymeDor.Services
                         Twilio.TwilioClient.Init(partner.SmsGatewayUserName, partner.SmsGatewayPassword);
                         CallResource.Create(new PhoneNumber(tokenUser.CellPhone),
                             new PhoneNumber(partner.SmsGatewayProviderSpecific2),
-                            url: new Uri(pushUrl));
+                            url: new Uri(pushUrl), client: twilioRestClient);
 
                         try
                         {
