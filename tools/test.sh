@@ -20,6 +20,8 @@ tools/site.sh 010 8082 && pids+=("$(cat .run/site010/fastcgi.pid)" "$(cat .run/s
 # 003 CymeDor API (tests/CymeDor.Tests) on 127.0.0.1:5080, with the stand-ins it sends to: Twilio REST API
 # (stubs/TwilioApi, 8090) and SMTP sink (stubs/SmtpSink, 8025, recording into .run/smtp-sink.jsonl)
 python3 stubs/TwilioApi/twilio_api.py 8090 & pids+=($!)
+# push relay and FCM stand-in (stubs/PushRelay, 8091) for CymeDor's push and FIDO push (tests/CymeDor.Fido.Tests)
+python3 stubs/PushRelay/push_relay.py 8091 & pids+=($!)
 : > .run/smtp-sink.jsonl; /usr/bin/python3 stubs/SmtpSink/smtp_sink.py 8025 .run/smtp-sink.jsonl & pids+=($!)
 (cd 003_CymeDor/src/CymeDor/bin/Debug/net10.0 && exec dotnet CymeDor.dll --urls http://127.0.0.1:5080) > .run/cymedor.log 2>&1 & pids+=($!)
 for port in 8090 8025 5080; do
