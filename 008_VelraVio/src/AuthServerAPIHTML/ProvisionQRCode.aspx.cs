@@ -62,8 +62,8 @@ namespace AuthServerAPIHTML
                     sb.Append('\n');
                     return;
                 }
-                string qr = api.ProvisionGoogleDeviceQR(conn, tp, partnerUserLogin, deviceId, accountName,
-                    physicalDeviceId, true, null, false, true);
+                string qr = api.ProvisionGoogleDeviceQR(conn, tp, partnerUserLogin, deviceId, physicalDeviceId,
+                    accountName, true, null, false, true);
                 if (qr != null)
                 {
                     // return OK
