@@ -35,7 +35,7 @@ namespace BellaFen.Tests
             // Stands in for the 003 API on its port when that isn't running; else the real API answers both ways.
             var listener = new System.Net.HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:5080/api/fido/v2/");
-            try { listener.Start(); } catch (System.Net.HttpListenerException) { listener = null; }
+            try { listener.Start(); } catch (System.Exception) { listener = null; }
             var served = listener?.GetContextAsync().ContinueWith(t =>
             {
                 var c = t.Result;
@@ -55,8 +55,8 @@ namespace BellaFen.Tests
                 var relayed = Http.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
                 if (listener != null)
                     Assert.Equal("{\"path\":\"/api/fido/v2/attestation/options\",\"key\":\"k1\",\"body\":{\"username\":\"alice\"}}", relayed);
-                else
-                    Assert.DoesNotContain("\"statusCode\": 9999", relayed);
+                else // the 003 API refuses a request without a signed-in session
+                    Assert.Contains("(401)", relayed);
             }
             finally
             {
