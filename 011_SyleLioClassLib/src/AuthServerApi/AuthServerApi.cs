@@ -55,9 +55,13 @@ namespace SyleLioClassLib
             ErrorMsg = string.Empty;
         }
 
-        public void WriteAuditRecord(AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message, int partnerId, int partnerUserId)
+        public void WriteAuditRecord(AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message, int partnerId, int partnerUserId) =>
+            WriteAuditRecord(null, action, code, severity, type, message, partnerId, partnerUserId);
+
+        /// <summary>An audit row of this call (its API key name and request data), on conn or else a connection of its own.</summary>
+        protected void WriteAuditRecord(Connection conn, AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message, int partnerId, int partnerUserId)
         {
-            AuditService.WriteAuditRecord(new TablePartnerUserAudit
+            var row = new TablePartnerUserAudit
             {
                 Action = action?.Id ?? 0,
                 ResultCode = code?.Code ?? 0,
@@ -70,7 +74,11 @@ namespace SyleLioClassLib
                 IPv6 = IpAddressData?.IPv6,
                 ApiKeyName = _apiKeyName,
                 RequestData = ApiRequestData
-            });
+            };
+            if (conn == null)
+                AuditService.WriteAuditRecord(row);
+            else
+                AuditService.WriteAuditRecord(conn, row);
         }
 
         /// <summary>Audits the outcome of a business call: success when ErrorCode is Success.</summary>
@@ -110,7 +118,7 @@ namespace SyleLioClassLib
             if (loginName.IsNullOrEmpty() || password.IsNullOrEmpty())
             {
                 Fail(AuditResultCode.PartnerLoginFailed, "Partner login name or password missing");
-                WriteAuditRecord(auditAction ?? AuditAction.LoginFailed, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, -1, -1);
+                WriteAuditRecord(conn, auditAction ?? AuditAction.LoginFailed, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, -1, -1);
                 return null;
             }
 
@@ -118,7 +126,7 @@ namespace SyleLioClassLib
                 "SELECT * FROM [Partner] WHERE [Auth Server Login Name]=@p0 AND [Auth Server Login Password]=@p1", loginName, password));
             if (partner != null)
             {
-                WriteAuditRecord(auditAction, AuditResultCode.Success, AuditSeverity.Info, AuditType.System, "API request authorized", partner.Id, -1);
+                WriteAuditRecord(conn, auditAction, AuditResultCode.Success, AuditSeverity.Info, AuditType.System, "API request authorized", partner.Id, -1);
                 return partner;
             }
 
@@ -126,7 +134,7 @@ namespace SyleLioClassLib
             if (key.Rows.Count == 0)
             {
                 Fail(AuditResultCode.PartnerLoginFailed, "Invalid partner login name or password");
-                WriteAuditRecord(auditAction ?? AuditAction.LoginFailed, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, -1, -1);
+                WriteAuditRecord(conn, auditAction ?? AuditAction.LoginFailed, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, -1, -1);
                 return null;
             }
 
@@ -144,7 +152,7 @@ namespace SyleLioClassLib
             if (!allowed)
             {
                 Fail(AuditResultCode.ApiAccessViolation, "The API key is not permitted to make this request");
-                WriteAuditRecord(auditAction ?? AuditAction.LoginFailed, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, partnerId, -1);
+                WriteAuditRecord(conn, auditAction ?? AuditAction.LoginFailed, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, partnerId, -1);
                 return null;
             }
 
@@ -152,7 +160,7 @@ namespace SyleLioClassLib
             partner = new InterfacePartner().GetPartner(conn, partnerId);
             if (partner == null)
                 return Fail<TablePartner>(AuditResultCode.PartnerNotFound, "Partner not found");
-            WriteAuditRecord(auditAction, AuditResultCode.Success, AuditSeverity.Info, AuditType.System, "API request authorized", partner.Id, -1);
+            WriteAuditRecord(conn, auditAction, AuditResultCode.Success, AuditSeverity.Info, AuditType.System, "API request authorized", partner.Id, -1);
             return partner;
         }
 
@@ -170,7 +178,7 @@ namespace SyleLioClassLib
                 if (byLogin != null && partnerId > 0 && byLogin.Id != partnerId)
                 {
                     Fail(AuditResultCode.ApiAccessViolation, "The credentials belong to another tenant");
-                    WriteAuditRecord(auditAction, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, partnerId, -1);
+                    WriteAuditRecord(conn, auditAction, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, partnerId, -1);
                     return null;
                 }
                 return byLogin;
@@ -180,10 +188,10 @@ namespace SyleLioClassLib
             if (partner == null)
             {
                 Fail(AuditResultCode.PartnerNotFound, "Partner not found");
-                WriteAuditRecord(auditAction, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, partnerId, -1);
+                WriteAuditRecord(conn, auditAction, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, partnerId, -1);
                 return null;
             }
-            WriteAuditRecord(auditAction, AuditResultCode.Success, AuditSeverity.Info, AuditType.System, "Mobile request authorized", partnerId, -1);
+            WriteAuditRecord(conn, auditAction, AuditResultCode.Success, AuditSeverity.Info, AuditType.System, "Mobile request authorized", partnerId, -1);
             return partner;
         }
 
