@@ -99,7 +99,8 @@ namespace SyleLioClassLib
 
         /// <summary>
         /// Finishes a registration: checks the client data against the pending challenge and the
-        /// attestation signature over (0, SHA256(appId), SHA256(clientData), key handle, public key).
+        /// attestation signature over (0, SHA256(appId), SHA256(clientData), key handle, public key);
+        /// an empty appId is the one the registration was started for.
         /// </summary>
         public bool EnrollAppU2F(Connection conn, TablePartner partner, string userLogin, string appId, string securityLevel, string registrationData,
             string sessionId, string clientData, string version)
@@ -113,6 +114,8 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.EnrollAppFido2, Fail(AuditResultCode.SessionTokenInvalid, "No registration pending for this session"), partner, user, "U2F registration");
             if (!CheckClientData(clientData, "navigator.id.finishEnrollment", pending.ChallengeHashB64, out var clientBytes))
                 return Audit(conn, AuditAction.EnrollAppFido2, false, partner, user, "U2F registration");
+            if (appId.IsNullOrEmpty())
+                appId = pending.AppIdFriendlyName ?? string.Empty;
             try
             {
                 var data = FromB64Url(registrationData);
@@ -126,11 +129,11 @@ namespace SyleLioClassLib
                 var certBytes = rest.Take(certLength).ToArray();
                 var signature = rest.Skip(certLength).ToArray();
                 var cert = new X509CertificateParser().ReadCertificate(certBytes);
-                var signed = Concat(new byte[] { 0 }, Sha256(Encoding.UTF8.GetBytes(appId ?? pending.AppIdFriendlyName)), Sha256(clientBytes), keyHandle, publicKey);
+                var signed = Concat(new byte[] { 0 }, Sha256(Encoding.UTF8.GetBytes(appId)), Sha256(clientBytes), keyHandle, publicKey);
                 if (!VerifyEcdsa(cert.GetPublicKey(), signed, signature))
                     return Audit(conn, AuditAction.EnrollAppFido2, Fail(AuditResultCode.U2FSignatureInvalid, "Attestation signature invalid"), partner, user, "U2F registration");
                 conn.Execute("UPDATE [DeviceFIDOApp] SET [State]=1, [KeyHandleB64]=@p0, [AppIdECC256PublicCertB64]=@p1, [AttestationDERCert]=@p2, [AppIdHashB64]=@p3, [Version]=@p4, [SessionIdB64]=NULL, [ChallengeHashB64]=NULL, [Last Update Date]=UTC_TIMESTAMP(), [Supported Transports]='usb' WHERE [Id]=@p5",
-                    B64Url(keyHandle), B64Url(publicKey), Convert.ToBase64String(certBytes), B64Url(Sha256(Encoding.UTF8.GetBytes(appId ?? string.Empty))), version ?? U2FVersion, pending.Id);
+                    B64Url(keyHandle), B64Url(publicKey), Convert.ToBase64String(certBytes), B64Url(Sha256(Encoding.UTF8.GetBytes(appId))), version ?? U2FVersion, pending.Id);
                 return Audit(conn, AuditAction.EnrollAppFido2, true, partner, user, "Security key registered");
             }
             catch (Exception ex)
