@@ -142,9 +142,9 @@ public class FidoPushController : SyleLioBaseController
         {
             response.ResponseCode = 1200;
             response.ResponseMessage = "UAF Authentication";
-            // The cast assumes the service's Data is an IFidoRequest on success; any other type
-            // throws InvalidCastException.
-            pushRequest.FidoRequest = (IFidoRequest)serviceResponse.Data;
+            // On success the service's Data is the UAF message (an array of requests); the push
+            // carries its one authentication request.
+            pushRequest.FidoRequest = ((IFidoRequest[])serviceResponse.Data)[0];
             // The 1200 code and message set above are overwritten by the fresh response this
             // returns.
             response = await SendPushRequestAsync("CATEGORY_UAF", pushRequest, ApiKeyTenant);
