@@ -95,8 +95,10 @@ namespace SyleLioClassLib
             return false;
         }
 
+        /// <summary>A time step already used with this token by the user it is assigned to.</summary>
         private static bool StepUsed(Connection conn, TableDevice d, long step) =>
-            Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [PartnerUserOTP] WHERE [Printed Serial Number]=@p0 AND [Counter]=@p1", d.PrintedSerialNumber, step.ToString())) > 0;
+            Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [PartnerUserOTP] WHERE [Printed Serial Number]=@p0 AND [Counter]=@p1 AND [Partner User Id]=@p2",
+                d.PrintedSerialNumber, step.ToString(), d.AssignedPartnerUserId)) > 0;
 
         private static bool Use(Connection conn, TableDevice d, TablePartnerUser user, string otp, long counter, string nextCounter)
         {
