@@ -146,13 +146,98 @@ public class DoorTests
     }
 
     [Fact]
-    public void SecurityKeyIsRegisteredSignsInAndIsDeleted()
+    public void SecurityKeyIsRegisteredSignsInThroughBothDoorsAndIsDeleted()
     {
         Site.Enroll("door-u2f");
         var key = new SoftKey();
         Assert.Equal(0, Site.Code(key.Register("door-u2f")));
         Assert.Equal(0, Site.Code(key.SignIn("door-u2f", 1)));
-        Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "delete_all_keys", new { username = "door-u2f", appId = SoftKey.AppId })));
+        Assert.Equal(0, Site.Code(key.SignIn("door-u2f", 2, html: true)));
+        Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "delete_stale_keys", new { username = "door-u2f" })));
+        Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "delete_key", new { username = "door-u2f", appId = SoftKey.AppId, securityKeyName = key.Handle })));
         Assert.Empty(Site.Json(Site.U2F, "pre_sign", new { username = "door-u2f", appId = SoftKey.AppId })["SignRequest"].AsArray());
+    }
+
+    [Fact]
+    public void TokenIsProvisionedByQrCodeAndByThePhoneWhichRegistersForPush()
+    {
+        var tokenId = Site.Enroll("door-prov");
+        Assert.StartsWith("otpauth://hotp/", Site.Html("ProvisionQRCode", "PUL=door-prov")[2]);
+        var html = Site.Html("ProvisionDevice", $"PUL=door-prov&PUP={Uri.EscapeDataString(Site.Password)}&DID={tokenId}&PID=phone-1");
+        Assert.Equal("0000", html[0]);
+        Assert.Contains(Site.KeyHex, html);
+
+        var provisioned = Site.Json(Site.Push, "provision_device", new { deviceId = tokenId, pw = Site.Password, token = "push-1", pushType = "1", deviceName = "phone" }, null, null);
+        Assert.Equal(0, Site.Code(provisioned));
+        var provisionToken = (string)provisioned["provisionToken"];
+        Assert.Equal(0, Site.Code(Site.Json(Site.Push, "update_push_user_device", new { deviceId = tokenId, provisionToken, oldToken = "push-1", newToken = "push-2", pushType = "1" }, null, null)));
+        Assert.Equal("push-2", Site.Sql($"SELECT `Token` FROM `MobilePushNotification` WHERE `Device Id`=(SELECT `Id` FROM `Device` WHERE `Unique Identifier`='{tokenId}');"));
+        Assert.Equal(0, Site.Code(Site.Json(Site.Push, "delete_push_user_device", new { deviceId = tokenId, provisionToken }, null, null)));
+        Assert.Equal("0", Site.Sql($"SELECT COUNT(*) FROM `MobilePushNotification` WHERE `Device Id`=(SELECT `Id` FROM `Device` WHERE `Unique Identifier`='{tokenId}');"));
+    }
+
+    [Fact]
+    public void OtpIsValidatedInPinModeAndHandsOutOfflineCodes()
+    {
+        Site.Enroll("door-pin");
+        Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "validate_otp_pin_mode", new { username = "door-pin", otp = Site.Hotp(0), pin = "123456" })));
+        var lines = Site.Html("ValidateOtp", $"PUL=door-pin&O={Site.Hotp(1)}&OCODES=3");
+        Assert.Equal("0000", lines[0]);
+        Assert.Equal(3, lines[3].Split(',').Length);
+    }
+
+    [Fact]
+    public void OcraTokenGetsAServerChallenge()
+    {
+        Site.Enroll("door-ocra", "DT=1&PWT=3&PWL=6&PWW=10");
+        var lines = Site.Html("CreateServerChallenge", "PUL=door-ocra");
+        Assert.Equal("0000", lines[0]);
+        Assert.Matches(@"^\d{6}$", lines[2]);
+    }
+
+    [Fact]
+    public void HtmlDoorsSendAnOtpAndAPushBySmsAndRecordATransaction()
+    {
+        Site.Enroll("door-html");
+        Site.Stub("http://127.0.0.1:8090/sent", HttpMethod.Delete);
+        Assert.Equal("0000", Site.Html("SendOTP", "PUL=door-html&ENM=0")[0]);
+        Assert.Equal("0000", Site.Html("SendPush", "PUL=door-html&ANM=tests&ENM=0")[0]);
+        Assert.Equal(2, JsonNode.Parse(Site.Stub("http://127.0.0.1:8090/sent")).AsArray().Count(m => (string)m["kind"] == "Messages"));
+
+        var reference = "REF-" + Guid.NewGuid().ToString("N")[..8];
+        Assert.Equal("0000", Site.Html("UpdateTransactionStatus", $"PUL=door-html&APC=123456&RC={reference}&PSMS=0&PEML=0&APT=1")[0]);
+        Assert.Equal("Y", Site.Sql($"SELECT `Approved` FROM `PartnerUserTransaction` WHERE `Transaction Reference Code`='{reference}';"));
+    }
+
+    [Fact]
+    public void MobileAppProvisionsItsSsoAccountAndApps()
+    {
+        Site.Enroll("door-sso");
+        var uniqueId = Guid.NewGuid().ToString("N");
+        Site.Sql($"INSERT INTO `PartnerUserSSOActivation` (`Partner Id`,`Partner User Id`,`Password`,`Unique Id`) SELECT 1, `Id`, '654321', '{uniqueId}' FROM `PartnerUser` WHERE `Login Name`='door-sso';");
+        Assert.Equal("0000", Site.Html("ProvisionSSO", $"PIN=654321&DID={uniqueId}&PID=phone-1")[0]);
+        Assert.Equal("0000", Site.Html("ProvisionSSOApps", $"PIN=654321&DID={uniqueId}&PID=phone-1")[0]);
+    }
+
+    [Fact]
+    public void PasswordIsRecoveredByEmailAndChanged()
+    {
+        Site.Enroll("door-pw");
+        Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "send_password_recovery", new { account = "door-pw", resetPasswordUrl = "http://127.0.0.1:8082/reset.aspx" })));
+        var link = System.Text.RegularExpressions.Regex.Match(Site.Mails().Last(m => m.Contains("door-pw@localhost")), @"rid=(\w+)&mid=(\d+)");
+        Assert.Equal(Site.Sql("SELECT `Password Recovery Token` FROM `PartnerUser` WHERE `Login Name`='door-pw';"), link.Groups[1].Value);
+        Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "password_recovery_change_password", new { rid = link.Groups[1].Value, mid = link.Groups[2].Value, pw = "Recovered1!" })));
+        Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "change_user_password", new { username = "door-pw", pw = "Changed1!" })));
+        Site.Sql("UPDATE `PartnerUser` SET `Password Expiration Date`=NOW(6) + INTERVAL 30 DAY WHERE `Login Name`='door-pw';");
+        Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "validate_user", new { username = "door-pw", pw = "Changed1!" })));
+    }
+
+    [Fact]
+    public void DirectorySyncAddsTheUsersItIsSent()
+    {
+        Site.Sql("DELETE FROM `PartnerUser` WHERE `Login Name`='door-sync-ad';");
+        var sync = Site.Json(Site.Oath, "directory_sync_start", new { last = true, group = 0, adusers = new[] { new { Username = "door-sync-ad", GivenName = "Dir", SirName = "User", Email = "door-sync-ad@localhost", Status = "enabled" } } });
+        Assert.True(Site.Code(sync) == 0, sync.ToJsonString());
+        Assert.Equal("1", Site.Sql("SELECT COUNT(*) FROM `PartnerUser` WHERE `Login Name`='door-sync-ad';"));
     }
 }

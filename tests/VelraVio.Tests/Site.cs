@@ -37,9 +37,10 @@ public static class Site
     public static string[] Html(string page, string query, string login = Login, string key = Key)
     {
         var body = Http.GetStringAsync($"AuthServer/{page}.aspx?PLN={Uri.EscapeDataString(login)}&PLP={Uri.EscapeDataString(key)}&{query}").Result;
-        var start = body.IndexOf("<textarea rows=80 cols=20>", StringComparison.Ordinal);
+        var start = body.IndexOf("<textarea", StringComparison.Ordinal);
         Assert.True(start >= 0, body);
-        var text = System.Net.WebUtility.HtmlDecode(body.Substring(start + 26, body.IndexOf("</textarea>", StringComparison.Ordinal) - start - 26));
+        start = body.IndexOf('>', start) + 1;
+        var text = System.Net.WebUtility.HtmlDecode(body.Substring(start, body.IndexOf("</textarea>", StringComparison.Ordinal) - start));
         return text.Trim('\n').Split('\n');
     }
 
@@ -81,14 +82,23 @@ public static class Site
     public static int Code(JsonObject response) => (int)response["errorCode"];
 
     /// <summary>Enrols user LOGIN (password Secret1!) with an HOTP token of KeyHex through the EnrollUser door; its token id.</summary>
-    public static string Enroll(string login)
+    public static string Enroll(string login, string token = "DT=1&PWT=0&PWL=6&PWW=10")
     {
         Sql($"DELETE FROM `Device` WHERE `Printed Serial Number`='PSN-{login}' OR `Assigned Partner User Id` IN (SELECT `Id` FROM `PartnerUser` WHERE `Login Name`='{login}'); DELETE FROM `PartnerUser` WHERE `Login Name`='{login}';");
-        var lines = Html("EnrollUser", $"UFN=Test&ULN=User&ULO={login}&ULP={Uri.EscapeDataString(Password)}&UEM={login}@localhost&UCP=%2B12015550123&DT=1&PWT=0&PWL=6&PWW=10&SKYH={KeyHex}&psn=PSN-{login}");
+        var lines = Html("EnrollUser", $"UFN=Test&ULN=User&ULO={login}&ULP={Uri.EscapeDataString(Password)}&UEM={login}@localhost&UCP=%2B12015550123&{token}&SKYH={KeyHex}&psn=PSN-{login}");
         Assert.True(lines[0] == "0000", string.Join(" | ", lines));
         // The tenant expires passwords; a user without an expiry date must change it first.
         Sql($"UPDATE `PartnerUser` SET `Password Expiration Date`=NOW(6) + INTERVAL 30 DAY WHERE `Login Name`='{login}';");
         return lines[2];
+    }
+
+    /// <summary>The messages the SMTP sink of tools/test.sh recorded (.run/smtp-sink.jsonl of the repo), newest last.</summary>
+    public static string[] Mails()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "Security.sln")))
+            dir = dir.Parent;
+        return File.ReadAllLines(Path.Combine(dir.FullName, ".run", "smtp-sink.jsonl"));
     }
 
     public static string Sql(string sql)

@@ -33,14 +33,28 @@ public sealed class SoftKey
         return Site.Json(Site.U2F, "enroll", new { username, sessionId = (string)request["sessionId"], clientData = B64(client), registrationData = B64(registration) });
     }
 
-    /// <summary>pre_sign then sign with the counter given; signer signs instead of this key when given.</summary>
-    public JsonObject SignIn(string username, uint counter, ECDsa signer = null)
+    /// <summary>pre_sign then sign with the counter given (through the HTML doors when html); signer signs instead of this key when given.</summary>
+    public JsonObject SignIn(string username, uint counter, ECDsa signer = null, bool html = false)
     {
-        var request = Site.Json(Site.U2F, "pre_sign", new { username, appId = AppId })["SignRequest"].AsArray().First(r => (string)r["keyHandle"] == Handle);
-        var client = Client("navigator.id.getAssertion", (string)request["challenge"]);
+        string challenge, sessionId;
+        if (html)
+        {
+            var lines = Site.Html("PreSign", $"PUL={username}&AID={Uri.EscapeDataString(AppId)}");
+            var at = Array.IndexOf(lines, Handle);
+            (challenge, sessionId) = (lines[at - 1], lines[at + 1]);
+        }
+        else
+        {
+            var request = Site.Json(Site.U2F, "pre_sign", new { username, appId = AppId })["SignRequest"].AsArray().First(r => (string)r["keyHandle"] == Handle);
+            (challenge, sessionId) = ((string)request["challenge"], (string)request["sessionId"]);
+        }
+        var client = Client("navigator.id.getAssertion", challenge);
         var head = new byte[] { 1, (byte)(counter >> 24), (byte)(counter >> 16), (byte)(counter >> 8), (byte)counter };
         var signed = SHA256.HashData(Encoding.UTF8.GetBytes(AppId)).Concat(head).Concat(SHA256.HashData(client)).ToArray();
         var signature = (signer ?? _key).SignData(signed, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
-        return Site.Json(Site.U2F, "sign", new { username, sessionId = (string)request["sessionId"], keyHandle = Handle, clientData = B64(client), signatureData = B64(head.Concat(signature).ToArray()) });
+        var signData = B64(head.Concat(signature).ToArray());
+        if (html)
+            return new JsonObject { ["errorCode"] = int.Parse(Site.Html("Sign", $"PUL={username}&BD={B64(client)}&SD={signData}&SID={sessionId}")[0]) };
+        return Site.Json(Site.U2F, "sign", new { username, sessionId, keyHandle = Handle, clientData = B64(client), signatureData = signData });
     }
 }
