@@ -10,14 +10,21 @@ namespace BellaFen.Tests
     /// </summary>
     public class JobTests
     {
-        /// <summary>default.aspx: password, then the typed OTP of the token, lands on main.aspx.</summary>
-        private static SiteClient SignIn(string login, short deviceType = 0)
+        /// <summary>default.aspx: the password step, leaving the page at the second factor.</summary>
+        private static SiteClient Password(string login, short deviceType = 0)
         {
             Door.AddUser(login, deviceType);
             var site = new SiteClient();
             site.Get("default.aspx");
             site.PostBack(("tbxUser_Name", login), ("tbxPassword", Door.Password), ("btnLogin", "Log in"));
             Assert.Contains("Complete your login with a second factor.", site.Messages());
+            return site;
+        }
+
+        /// <summary>default.aspx: password, then the typed OTP of the token, lands on main.aspx.</summary>
+        private static SiteClient SignIn(string login, short deviceType = 0)
+        {
+            var site = Password(login, deviceType);
             site.PostBack(("tbxOTP", Door.Hotp(0)), ("btnLogin", "Validate OTP"));
             Assert.EndsWith("main.aspx", site.Url);
             return site;
@@ -34,6 +41,63 @@ namespace BellaFen.Tests
             other.PostBack(("tbxUser_Name", "bf-signin"), ("tbxPassword", Door.Password), ("btnLogin", "Log in"));
             other.PostBack(("tbxOTP", "000000"), ("btnLogin", "Validate OTP"));
             Assert.Contains("The OTP is not valid.", other.Messages());
+        }
+
+        [Fact]
+        public void SignIn_WithAnOtpSentByVoiceSmsAndEmail()
+        {
+            var site = Password("bf-sent");
+            foreach (var button in new[] { "btnSendVoiceOTP", "btnSendSMSOTP", "btnEMailOTP" })
+            {
+                site.ClickImage(button);
+                Assert.Contains("Sent. Enter the OTP you received.", site.Messages());
+            }
+            var sent = Door.Sql("SELECT `SendOTP` FROM `Device` WHERE `Printed Serial Number`='PSN-bf-sent';");
+            site.PostBack(("tbxOTP", sent), ("btnLogin", "Validate OTP"));
+            Assert.EndsWith("main.aspx", site.Url);
+        }
+
+        [Fact]
+        public void SmsPush_IsPolledUntilTheUserAnswers()
+        {
+            var site = Password("bf-push");
+            var pushing = System.Threading.Tasks.Task.Run(() => site.ClickImage("btSMSPush"));
+            string requestId = string.Empty;
+            for (var i = 0; i < 50 && requestId.Length == 0; i++, System.Threading.Thread.Sleep(200))
+                requestId = Door.Sql("SELECT COALESCE(`Push Token`, '') FROM `PartnerUser` WHERE `Login Name`='bf-push';");
+            Assert.False(pushing.IsCompleted);
+            var answer = new System.Net.Http.StringContent("{\"type\":\"receive_push_response\",\"spAccountLoginName\":\"" + Door.Login + "\",\"spAccountLoginKey\":\"" + Door.Key
+                + "\",\"authnUserReqId\":\"" + requestId + "\",\"response\":\"yes\"}", System.Text.Encoding.UTF8, "application/json");
+            Assert.Contains("\"errorCode\": 0", new System.Net.Http.HttpClient().PostAsync(Door.Endpoint, answer).Result.Content.ReadAsStringAsync().Result);
+            Assert.True(pushing.Wait(30000));
+            Assert.Contains("Sent. Enter the OTP you received.", site.Messages());
+        }
+
+        [Fact]
+        public void ForgotPassword_MailsTheAccountSetupText_AndTheRecoveryLinkSetsANewPin()
+        {
+            Door.AddUser("bf-forgot");
+            var site = new SiteClient();
+            site.Get("forgotpassword.aspx");
+            site.PostBack(("tbxEmail", "bf-forgot@localhost"), ("btnSend", "Send"));
+            Assert.Contains("A recovery e-mail has been sent.", site.Messages());
+
+            var mail = System.IO.File.ReadAllLines(SinkFile()).Last(l => l.Contains("bf-forgot@localhost"));
+            Assert.Contains("\"subject\": \"Password recovery\"", mail);
+            var link = System.Text.RegularExpressions.Regex.Match(mail, "forgotpassword_recovery\\.aspx\\?rid=[^&]+&mid=\\d+").Value;
+            site.Get(link);
+            site.PostBack(("tbxNewPassword", "975310"), ("tbxConfirmPassword", "975310"), ("btnSend", "Update"));
+            Assert.Contains("Your password has been changed. You can log in now.", site.Messages());
+            Assert.True(Door.Api().ValidateUser("bf-forgot", "975310", out _, out _));
+        }
+
+        /// <summary>The mails the SMTP sink stand-in (stubs/SmtpSink) recorded: .run/smtp-sink.jsonl of the repository.</summary>
+        private static string SinkFile()
+        {
+            var dir = new System.IO.DirectoryInfo(System.AppDomain.CurrentDomain.BaseDirectory);
+            while (!System.IO.File.Exists(System.IO.Path.Combine(dir.FullName, ".run", "smtp-sink.jsonl")))
+                dir = dir.Parent;
+            return System.IO.Path.Combine(dir.FullName, ".run", "smtp-sink.jsonl");
         }
 
         [Fact]
@@ -65,6 +129,13 @@ namespace BellaFen.Tests
             site.PostBack(("btnDeleteToken", "Delete device"));
             Assert.Contains(site.Messages(), m => m.EndsWith("has been deleted."));
             Assert.Single(Door.Api().FindUser("bf-main").Devices);
+
+            site.PostBack(("btnOffline", "New offline token"));
+            site.PostBack(("btnNewFidoU2F", "New security key token"));
+            Assert.Contains(Door.Api().FindUser("bf-main").Devices, d => d.DeviceType == 12);
+            site.PostBack(("btnRefreshTokenList", "Refresh"));
+            Assert.Contains("Showing 3 of 3 tokens", site.Html);
+            Assert.Contains("\"d\":\"", site.PageMethod("main.aspx", "CreateFidoServerSessionToken"));
 
             site.PostBack(("btnLogout", "Log off"));
             Assert.Contains("default.aspx?u=bf-main", site.Url);

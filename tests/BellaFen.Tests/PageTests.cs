@@ -49,7 +49,7 @@ namespace BellaFen.Tests
             {
                 var request = new HttpRequestMessage(HttpMethod.Post, "api/fido/v2/attestation/options")
                 {
-                    Content = new StringContent("{\"username\":\"alice\"}", System.Text.Encoding.UTF8, "text/json")
+                    Content = new StringContent("{\"username\":\"alice\"}", System.Text.Encoding.UTF8, "application/fido+json")
                 };
                 request.Headers.Add("X-Api-Key", "k1");
                 var relayed = Http.SendAsync(request).Result.Content.ReadAsStringAsync().Result;

@@ -53,6 +53,10 @@ namespace BellaFen.Tests
             return fields;
         }
 
+        /// <summary>Calls a [WebMethod] of a page as its client script does (JSON POST to page/Method).</summary>
+        public string PageMethod(string page, string method) =>
+            _http.PostAsync(page + "/" + method, new StringContent("{}", System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+
         /// <summary>The texts of the message bars the page shows.</summary>
         public string[] Messages() =>
             Regex.Matches(Html, "id=\"lblErrorMsgBoxLabel\\d+\"[^>]*>([^<]*)<").Cast<Match>().Select(m => HttpUtility.HtmlDecode(m.Groups[1].Value)).ToArray();

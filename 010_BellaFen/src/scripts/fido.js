@@ -1,9 +1,10 @@
 // FIDO2 (WebAuthn) security keys through the site's relay api/fido/v2/{type}/{subtype} (posted as
-// text/json: Mono answers application/json posts to a page as page-method calls), signed with the
-// session token the page method CreateFidoServerSessionToken hands out.
+// application/fido+json: Mono answers application/json posts to a page as page-method calls, and the
+// 003 API takes +json types), signed with the session token the page method
+// CreateFidoServerSessionToken hands out.
 
 function fidoPost(url, body, token, contentType) {
-  var headers = { 'Content-Type': (contentType || 'text/json') + '; charset=utf-8' };
+  var headers = { 'Content-Type': (contentType || 'application/fido+json') + '; charset=utf-8' };
   if (token) headers['Authorization'] = 'Bearer ' + token;
   return fetch(url, { method: 'POST', headers: headers, body: JSON.stringify(body) })
     .then(function (r) { return r.json(); });
