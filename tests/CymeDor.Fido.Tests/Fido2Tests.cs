@@ -88,4 +88,12 @@ public class Fido2Tests
         list = JArray.Parse(await (await client.PostAsync("api/fido/v2/authenticator/list", null)).Content.ReadAsStringAsync());
         Assert.DoesNotContain(list, a => (string)a["keyHandle"] == key.Id);
     }
+
+    [Fact]
+    public async Task FidoU2fAndPackedFullAttestationsRegister()
+    {
+        HttpClient client = await _fx.SignedInClient();
+        await Register(client, rsa: false, format: "fido-u2f");
+        await Register(client, rsa: false, format: "packed-x5c");
+    }
 }
