@@ -101,6 +101,21 @@ namespace BellaFen.Tests
         }
 
         [Fact]
+        public void SignIn_WithExpiredPassword_GoesToThePinResetProvenByAnOtp()
+        {
+            Door.AddUser("bf-expired");
+            Door.Sql("UPDATE `PartnerUser` SET `Password Expiration Date`=DATE_SUB(NOW(6), INTERVAL 1 DAY) WHERE `Login Name`='bf-expired';");
+            var site = new SiteClient();
+            site.Get("default.aspx");
+            site.PostBack(("tbxUser_Name", "bf-expired"), ("tbxPassword", Door.Password), ("btnLogin", "Log in"));
+            Assert.EndsWith("changepasswordo.aspx", site.Url);
+            Assert.Contains("You must change your PIN.", site.Messages());
+            site.PostBack(("tbxNewPassword", "135724"), ("tbxConfirmPassword", "135724"), ("tbxOtp", Door.Hotp(0)), ("btnAction", "Reset"));
+            Assert.Contains("Your PIN has been changed.", site.Messages());
+            Assert.Equal("135724", Door.Sql("SELECT `Login Password` FROM `PartnerUser` WHERE `Login Name`='bf-expired';"));
+        }
+
+        [Fact]
         public void SignIn_WithSessionToken_AndPolicyRefusesUserWithoutTokens()
         {
             Door.AddUser("bf-token");
@@ -142,13 +157,16 @@ namespace BellaFen.Tests
         }
 
         [Fact]
-        public void Activate_SoftToken_ShowsQrCode_AndVerifiesAnOtp()
+        public void Activate_SoftToken_ShowsQrCodeAndInstantLink_SendsActivationSms_AndVerifiesAnOtp()
         {
-            Door.AddUser("bf-activate", deviceType: 8);
+            Door.AddUser("bf-activate", deviceType: 9);
             var site = new SiteClient();
             site.Get("activate.aspx?tokenId=TOK-bf-activate");
             site.PostBack(("btnAction", "Activate device"));
-            Assert.Contains("id=\"ImgQRCode\"", site.Html);
+            Assert.Contains("id=\"ImgQRCode\" src=\"data:image/png;base64,", site.Html);
+            Assert.Contains("http://127.0.0.1:8082/activate.aspx?tokenId=", site.Html);
+            site.ClickImage("btnSendKeyCodeSMS");
+            Assert.Contains("The activation SMS has been sent.", site.Messages());
             site.PostBack(("tbxOtp", Door.Hotp(0)), ("btnVerify", "Verify OTP"));
             Assert.Contains("The OTP is valid: your token is activated.", site.Messages());
         }

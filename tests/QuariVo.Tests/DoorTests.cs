@@ -28,7 +28,7 @@ namespace QuariVo.Tests
         }
 
         [Fact]
-        public void Otp_IsAcceptedOnce_AndThePasswordChanges()
+        public void Otp_IsAcceptedOnce_PasswordChanges_AndPinResetsWithAnOtp()
         {
             Door.AddUser("qv-otp");
             var api = Door.Api();
@@ -37,6 +37,8 @@ namespace QuariVo.Tests
 
             Assert.True(api.ChangeUserPassword("qv-otp", "135724", "", "", "", "", false, AuthenticationDirectory.None), api.ErrorMsg);
             Assert.True(api.ValidateUser("qv-otp", "135724", out _, out _), api.ErrorMsg);
+            Assert.True(api.ValidateOtpPinMode("qv-otp", Door.Hotp(1), "246813", string.Empty), api.ErrorMsg);
+            Assert.True(api.ValidateUser("qv-otp", "246813", out _, out _), api.ErrorMsg);
         }
 
         [Fact]
