@@ -154,7 +154,7 @@ public class DoorTests
         Assert.Equal(0, Site.Code(key.SignIn("door-u2f", 1)));
         Assert.Equal(0, Site.Code(key.SignIn("door-u2f", 2, html: true)));
         Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "delete_stale_keys", new { username = "door-u2f" })));
-        Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "delete_key", new { username = "door-u2f", appId = SoftKey.AppId, securityKeyName = key.Handle })));
+        Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "delete_key", new { username = "door-u2f", appId = SoftKey.AppId, securityKeyName = key.Handle, securityKeyType = "keyHandle" })));
         Assert.Empty(Site.Json(Site.U2F, "pre_sign", new { username = "door-u2f", appId = SoftKey.AppId })["SignRequest"].AsArray());
     }
 
@@ -227,9 +227,9 @@ public class DoorTests
         var link = System.Text.RegularExpressions.Regex.Match(Site.Mails().Last(m => m.Contains("door-pw@localhost")), @"rid=(\w+)&mid=(\d+)");
         Assert.Equal(Site.Sql("SELECT `Password Recovery Token` FROM `PartnerUser` WHERE `Login Name`='door-pw';"), link.Groups[1].Value);
         Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "password_recovery_change_password", new { rid = link.Groups[1].Value, mid = link.Groups[2].Value, pw = "Recovered1!" })));
-        Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "change_user_password", new { username = "door-pw", pw = "Changed1!" })));
+        Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "change_user_password", new { username = "door-pw", pw = "24681357" })));
         Site.Sql("UPDATE `PartnerUser` SET `Password Expiration Date`=NOW(6) + INTERVAL 30 DAY WHERE `Login Name`='door-pw';");
-        Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "validate_user", new { username = "door-pw", pw = "Changed1!" })));
+        Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "validate_user", new { username = "door-pw", pw = "24681357" })));
     }
 
     [Fact]

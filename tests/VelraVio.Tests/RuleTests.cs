@@ -53,4 +53,16 @@ public class RuleTests
         Assert.Equal(9080, Site.Code(key.SignIn("rule-u2f", 6, other)));
         Assert.Equal(0, Site.Code(key.SignIn("rule-u2f", 7)));
     }
+
+    [Fact]
+    public void DoorsOfASignedInSessionOrOfTwilioRefuseCallersWithoutOne()
+    {
+        var fido = Site.Post("Fido/server.aspx", "{\"type\":\"find_user\",\"username\":\"rule-otp\"}");
+        Assert.Contains(Site.Code(fido), new[] { 6666, 6667 });
+
+        Site.Enroll("rule-hook");
+        var id = (string)Site.Json(Site.Push, "send_push_message", new { username = "rule-hook", appName = "tests" })["authnUserReqId"];
+        Site.Get($"AuthServer/Logger.aspx?id={id}&sig=forged");
+        Assert.Equal("1", Site.Sql($"SELECT COUNT(*) FROM `PartnerUserAudit` WHERE `ResultCode`=9143 AND `Result` LIKE '%bad sig forged%' AND `Partner User Id`=(SELECT `Id` FROM `PartnerUser` WHERE `Login Name`='rule-hook');"));
+    }
 }

@@ -83,11 +83,10 @@ namespace VelraVio.Fido
                             if (requestType.Equals(server_response.PROVISION_OATH_DEVICE, StringComparison.OrdinalIgnoreCase)) // mobile call - no session
                             {
                                 // Provisioning passes empty customer and key values and no user
-                                // name, and the result is serialized to JSON here. The other
-                                // branch gets a string back from the processor and writes it
-                                // unchanged.
+                                // name; like the other branch, it writes the processor's JSON
+                                // text unchanged.
                                 dynamic x = RestApiProcessor.ProcessRequest(JsonWebRequest, string.Empty, string.Empty, requestType, this);
-                                myResponse = ((JObject)JToken.FromObject(x)).ToString();
+                                myResponse = x;
                             }
                             else
                             {
