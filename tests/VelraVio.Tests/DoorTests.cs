@@ -55,6 +55,7 @@ public class DoorTests
     {
         Site.Enroll("door-dev");
         var psn = "PSN-door-dev";
+        Assert.Contains("otp", Site.Json(Site.Oath, "get_verified_methods", new { username = "door-dev" })["methods"].AsArray().Select(m => (string)m));
         Assert.Equal("door-dev", (string)Site.Json(Site.Oath, "find_device", new { psn })["username"]);
         Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "disable_device", new { username = "door-dev", psn })));
         Assert.NotEqual(0, Site.Code(Site.Json(Site.Oath, "validate_oath_otp", new { username = "door-dev", otp = Site.Hotp(0) })));
@@ -90,6 +91,7 @@ public class DoorTests
     {
         Site.Enroll("door-session");
         var token = (string)Site.Json(Site.Mobile, "create_session_token", new { username = "door-session", pw = Site.Password, sessionTokenDurationMinutes = "5" })["sessionToken"];
+        Assert.Equal("door-session", (string)Site.Json(Site.Mobile, "find_account_by_mobile_session_token", new { sessionToken = token })["username"]);
         Assert.Equal(0, Site.Code(Site.Json(Site.Mobile, "is_session_token_valid", new { sessionToken = token })));
         Assert.Equal(0, Site.Code(Site.Json(Site.Mobile, "expire_session_token", new { sessionToken = token })));
         Assert.Equal(9123, Site.Code(Site.Json(Site.Mobile, "is_session_token_valid", new { sessionToken = token })));
@@ -153,6 +155,9 @@ public class DoorTests
         Assert.Equal(0, Site.Code(key.Register("door-u2f")));
         Assert.Equal(0, Site.Code(key.SignIn("door-u2f", 1)));
         Assert.Equal(0, Site.Code(key.SignIn("door-u2f", 2, html: true)));
+        var keyId = Site.Sql($"SELECT `Id` FROM `DeviceFIDOApp` WHERE `KeyHandleB64`='{key.Handle}';");
+        Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "update_fido_device_name", new { username = "door-u2f", deviceId = keyId, userDefinedName = "desk key" })));
+        Assert.Contains("desk key", Site.Html("PreSign", $"PUL=door-u2f&AID={Uri.EscapeDataString(SoftKey.AppId)}"));
         Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "delete_stale_keys", new { username = "door-u2f" })));
         Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "delete_key", new { username = "door-u2f", appId = SoftKey.AppId, securityKeyName = key.Handle, securityKeyType = "keyHandle" })));
         Assert.Empty(Site.Json(Site.U2F, "pre_sign", new { username = "door-u2f", appId = SoftKey.AppId })["SignRequest"].AsArray());
@@ -174,6 +179,8 @@ public class DoorTests
         Assert.Equal("push-2", Site.Sql($"SELECT `Token` FROM `MobilePushNotification` WHERE `Device Id`=(SELECT `Id` FROM `Device` WHERE `Unique Identifier`='{tokenId}');"));
         Assert.Equal(0, Site.Code(Site.Json(Site.Push, "delete_push_user_device", new { deviceId = tokenId, provisionToken }, null, null)));
         Assert.Equal("0", Site.Sql($"SELECT COUNT(*) FROM `MobilePushNotification` WHERE `Device Id`=(SELECT `Id` FROM `Device` WHERE `Unique Identifier`='{tokenId}');"));
+        Assert.StartsWith("data:image/png;base64,", (string)Site.Json(Site.Oath, "get_oath_device_qrcode", new { username = "door-prov", tokenId, format = "base64" })["QRCodeURL"]);
+        Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "send_device_activation", new { username = "door-prov", psn = "PSN-door-prov", deliveryMethod = "email" })));
     }
 
     [Fact]

@@ -83,7 +83,7 @@ namespace VelraVio.server.ApiActions
                             return responseObj;
                         }
 
-                        bool success = authServerApi.UpdateFIDODeviceUserDefinedName(partner.Id, 0, deviceId, userDefinedName);
+                        bool success = authServerApi.UpdateFIDODeviceUserDefinedName(tableAppInstanceLogin.Id, 0, deviceId, userDefinedName);
                         if (!success)
                         {
                             // A failed update is traced here and again by the final response
