@@ -90,10 +90,11 @@ public class Fido2Tests
     }
 
     [Fact]
-    public async Task FidoU2fAndPackedFullAttestationsRegister()
+    public async Task FidoU2fPackedFullAndTpmAttestationsRegister()
     {
         HttpClient client = await _fx.SignedInClient();
         await Register(client, rsa: false, format: "fido-u2f");
         await Register(client, rsa: false, format: "packed-x5c");
+        await Register(client, rsa: false, format: "tpm");
     }
 }
