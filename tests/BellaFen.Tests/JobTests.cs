@@ -57,11 +57,14 @@ namespace BellaFen.Tests
             Assert.EndsWith("main.aspx", site.Url);
         }
 
-        [Fact]
-        public void SmsPush_IsPolledUntilTheUserAnswers()
+        [Theory]
+        [InlineData("btSMSPush")]
+        [InlineData("btPush")]
+        public void Push_IsPolledUntilTheUserAnswers(string button)
         {
             var site = Password("bf-push");
-            var pushing = System.Threading.Tasks.Task.Run(() => site.ClickImage("btSMSPush"));
+            Door.Sql("INSERT INTO `MobilePushNotification` (`Partner Id`,`Push Type`,`Token`,`Partner User Id`) SELECT 1, 1, 'phone-token', `Id` FROM `PartnerUser` WHERE `Login Name`='bf-push';");
+            var pushing = System.Threading.Tasks.Task.Run(() => site.ClickImage(button));
             string requestId = string.Empty;
             for (var i = 0; i < 50 && requestId.Length == 0; i++, System.Threading.Thread.Sleep(200))
                 requestId = Door.Sql("SELECT COALESCE(`Push Token`, '') FROM `PartnerUser` WHERE `Login Name`='bf-push';");
@@ -141,6 +144,8 @@ namespace BellaFen.Tests
 
             site.PostBack(("btnDisable", "Disable device"));
             Assert.Contains("The token has been disabled.", site.Messages());
+            site.PostBack(("btnDisable", "Enable device"));
+            Assert.Contains("The token has been enabled.", site.Messages());
             site.PostBack(("btnDeleteToken", "Delete device"));
             Assert.Contains(site.Messages(), m => m.EndsWith("has been deleted."));
             Assert.Single(Door.Api().FindUser("bf-main").Devices);
@@ -154,6 +159,28 @@ namespace BellaFen.Tests
 
             site.PostBack(("btnLogout", "Log off"));
             Assert.Contains("default.aspx?u=bf-main", site.Url);
+        }
+
+        [Fact]
+        public void Main_SecurityKeyGrid_RenameAndDeleteDialogs()
+        {
+            var site = SignIn("bf-keys", deviceType: 12);
+            Door.Sql("UPDATE `Device` SET `OTP Type`=25 WHERE `Printed Serial Number`='PSN-bf-keys';");
+            var keyId = Door.Sql(@"INSERT INTO `DeviceFIDOApp` (`Partner Id`,`Partner User Id`,`Device Id`,`KeyHandleB64`,`AppIdECC256PublicCertB64`,`AppId Friendly Name`,`Version`,`State`,`User Defined Name`)
+                SELECT 1, `Assigned Partner User Id`, `Id`, 'kh-bf-keys', 'Key A', 'http://127.0.0.1:8082', 'U2F_V2', 1, 'Key A' FROM `Device` WHERE `Printed Serial Number`='PSN-bf-keys';
+                SELECT LAST_INSERT_ID();");
+
+            site.Raise("scriptEventCommand", "Edit:" + keyId);
+            Assert.Matches("id=\"dlgSecurityKeyName\"[^>]*>", site.Html);
+            Assert.DoesNotMatch("id=\"dlgSecurityKeyName\"[^>]*display:none", site.Html);
+            site.PostBack(("dlgSecurityKeyName$tbxSecurityKeyName", "Key B"), ("dlgSecurityKeyName$btnSetSecurityKeyName", "OK"));
+            Assert.Equal("Key B", Door.Sql("SELECT `User Defined Name` FROM `DeviceFIDOApp` WHERE `Id`=" + keyId + ";"));
+
+            Door.Sql("UPDATE `DeviceFIDOApp` SET `AppIdECC256PublicCertB64`='Key B' WHERE `Id`=" + keyId + ";");
+            site.Raise("scriptEventCommand", "Delete:" + keyId);
+            Assert.Contains("Delete this security key?", site.Html);
+            site.PostBack(("DeleteDialog$btnConfirm", "OK"));
+            Assert.Equal("0", Door.Sql("SELECT COUNT(*) FROM `DeviceFIDOApp` WHERE `Id`=" + keyId + ";"));
         }
 
         [Fact]
