@@ -36,26 +36,32 @@ public class MobilePushTests
     }
 
     /// <summary>A push-capable mobile token of the test user (as an admin's token create leaves it), not yet provisioned.</summary>
-    private async Task<Phone> NewToken()
+    private async Task<Phone> NewToken(int usageFlags = 2)
     {
         var phone = new Phone { TokenId = "tuid" + Guid.NewGuid().ToString("N"), FcmToken = "fcm" + Guid.NewGuid().ToString("N"), ProvisionToken = "prov" + Guid.NewGuid().ToString("N") };
         await FidoFixture.Scalar(@"INSERT INTO `Device` (`Partner Id`, `Printed Serial Number`, `Assigned Partner User Id`, `Unique Identifier`,
                 `Secret Key Expiration`, `Device Type`, `OTP Type`, `OTP Length`, `Status`, `MobileUsageFlags`, `Push Provision Token`)
-            VALUES (@p, @s, @u, @t, DATE_ADD(NOW(6), INTERVAL 1 YEAR), 9, 1, 6, 0, 2, @k)",
-            ("@p", _fx.TenantId), ("@s", "FT" + phone.TokenId.Substring(4, 8)), ("@u", _fx.UserId), ("@t", phone.TokenId), ("@k", phone.ProvisionToken));
+            VALUES (@p, @s, @u, @t, DATE_ADD(NOW(6), INTERVAL 1 YEAR), 9, 1, 6, 0, @f, @k)",
+            ("@p", _fx.TenantId), ("@s", "FT" + phone.TokenId.Substring(4, 8)), ("@u", _fx.UserId), ("@t", phone.TokenId), ("@k", phone.ProvisionToken), ("@f", usageFlags));
         return phone;
     }
 
-    private async Task<Phone> ProvisionedPhone(HttpClient client)
+    private async Task<Phone> ProvisionedPhone(HttpClient client, SoftAuthenticator fidoKey = null)
     {
-        Phone phone = await NewToken();
-        JObject pre = await FidoFixture.Post(client, "api/mobile/token/pre-provision", new { tuid = phone.TokenId });
+        // push (2), or push with a FIDO key (256) answering pushes with assertions (512)
+        Phone phone = await NewToken(fidoKey == null ? 2 : 2 | 256 | 512);
+        JObject pre = await FidoFixture.Post(client, "api/mobile/token/pre-provision", new { tuid = phone.TokenId, fidoAvailable = fidoKey != null });
         Assert.True(200 == (int)pre["httpStatus"], pre.ToString());
         byte[] publicKey = phone.Key.ExportSubjectPublicKeyInfo();
         JObject provisioned = await FidoFixture.Post(client, "api/mobile/token/provision", new
         {
             tuid = phone.TokenId,
-            pushDevice = new { name = "Test phone", fcm = new { token = phone.FcmToken } },
+            pushDevice = new
+            {
+                name = "Test phone", fcm = new { token = phone.FcmToken },
+                fidoAttestationResponse = fidoKey == null ? null
+                    : JObject.FromObject(fidoKey.Attest((string)pre["data"]["push"]["publicKeyCredentialCreationOptions"]["challenge"], FidoFixture.Origin, "none"))["response"]
+            },
             pushAttestation = new
             {
                 publicKey = SoftAuthenticator.B64(publicKey),
@@ -181,5 +187,26 @@ public class MobilePushTests
         JArray sent = JArray.Parse(await new HttpClient().GetStringAsync("http://127.0.0.1:8090/sent"));
         Assert.Contains(sent, m => (string)m["To"] == "+15550100" && ((string)m["Body"] ?? "").Contains("approve or deny"));
         Assert.Contains(sent, m => (string)m["To"] == "+15550100" && ((string)m["Url"] ?? "").Contains("Listener.aspx?id="));
+    }
+
+    [Fact]
+    public async Task PhoneWithAFidoKeyAnswersAPushWithAnAssertion()
+    {
+        HttpClient client = await _fx.SignedInClient();
+        var key = new SoftAuthenticator();
+        Phone phone = await ProvisionedPhone(client, key);
+        string appReqId = await SendPush(client);
+        JObject options = await FidoFixture.Post(_fx.KeyClient(), "api/fido/v2/assertion/options", new { username = _fx.UserName, fidoType = 201 });
+        Assert.Contains(options["allowCredentials"], c => (string)c["id"] == key.Id);
+        byte[] challenge = RandomNumberGenerator.GetBytes(32);
+        await FidoFixture.Scalar("UPDATE `PartnerUser` SET `PushChallenge` = @c WHERE `Id` = @u", ("@c", SoftAuthenticator.B64(challenge)), ("@u", _fx.UserId));
+        JObject answer = JObject.FromObject(Answer(phone, appReqId, 1, challenge));
+        answer["fidoCredential"] = JObject.FromObject(key.Assert((string)options["challenge"], FidoFixture.Origin, 1, badSignature: true));
+        Assert.Equal(412, (int)(await FidoFixture.Post(client, "api/push/response", answer))["httpStatus"]);
+        // a challenge serves one answer: the next one asks again
+        options = await FidoFixture.Post(_fx.KeyClient(), "api/fido/v2/assertion/options", new { username = _fx.UserName, fidoType = 201 });
+        answer["fidoCredential"] = JObject.FromObject(key.Assert((string)options["challenge"], FidoFixture.Origin, 2));
+        JObject accepted = await FidoFixture.Post(client, "api/push/response", answer);
+        Assert.True(200 == (int)accepted["httpStatus"], accepted.ToString());
     }
 }
