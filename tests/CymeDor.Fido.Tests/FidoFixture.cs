@@ -29,6 +29,7 @@ public class FidoFixture : WebApplicationFactory<Program>, IAsyncLifetime
     public int UserId;
     public string ApiKey => $"fido{Suffix}:key{Suffix}";
     public string UserName => $"fidouser{Suffix}";
+    public readonly string CellPhone = "+1555" + Random.Shared.Next(1000000, 9999999);
     private readonly System.Collections.Generic.List<Process> _standIns = new();
 
     /// <summary>The test server leaves the client address empty; a real connection has one.</summary>
@@ -62,8 +63,8 @@ public class FidoFixture : WebApplicationFactory<Program>, IAsyncLifetime
             VALUES (@p, NOW(6), 0, @l, @k);", ("@p", TenantId), ("@l", "fido" + Suffix), ("@k", "key" + Suffix));
         UserId = (int)await Scalar(@"INSERT INTO `PartnerUser` (`Partner Id`, `Login Name`, `Login Password`, `First Name`,
                 `Last Name`, `Admin Privilege`, `Super Admin Privilege`, `Created Date`, `Cell Phone`)
-            VALUES (@p, @u, 'Secret1!', 'Fido', 'User', 'N', 'N', NOW(6), '+15550100'); SELECT LAST_INSERT_ID();",
-            ("@p", TenantId), ("@u", UserName));
+            VALUES (@p, @u, 'Secret1!', 'Fido', 'User', 'N', 'N', NOW(6), @c); SELECT LAST_INSERT_ID();",
+            ("@p", TenantId), ("@u", UserName), ("@c", CellPhone));
         StartStandIn("PushRelay/push_relay.py", 8091);
         StartStandIn("TwilioApi/twilio_api.py", 8090);
     }

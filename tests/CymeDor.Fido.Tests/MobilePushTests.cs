@@ -185,8 +185,8 @@ public class MobilePushTests
         JObject voice = await FidoFixture.Post(client, "api/push/send", new { username = _fx.UserName, deliveryMethod = "pv", appName = "Portal", voiceCallSendMessage = "Press # to approve" });
         Assert.True(200 == (int)voice["httpStatus"], voice.ToString());
         JArray sent = JArray.Parse(await new HttpClient().GetStringAsync("http://127.0.0.1:8090/sent"));
-        Assert.Contains(sent, m => (string)m["To"] == "+15550100" && ((string)m["Body"] ?? "").Contains("approve or deny"));
-        Assert.Contains(sent, m => (string)m["To"] == "+15550100" && ((string)m["Url"] ?? "").Contains("Listener.aspx?id="));
+        Assert.Contains(sent, m => (string)m["To"] == _fx.CellPhone && ((string)m["Body"] ?? "").Contains("approve or deny"));
+        Assert.Contains(sent, m => (string)m["To"] == _fx.CellPhone && ((string)m["Url"] ?? "").Contains("Listener.aspx?id="));
     }
 
     [Fact]
