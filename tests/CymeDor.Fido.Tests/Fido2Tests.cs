@@ -44,12 +44,27 @@ public class Fido2Tests
     }
 
     [Fact]
-    public async Task Rs256NoneAttestationRegistersAndSignsInWithJwt()
+    public async Task Rs256NoneAttestationSignsInWithJwtOfflineCredentialOrNoSession()
     {
         SoftAuthenticator key = await Register(await _fx.SignedInClient(), rsa: true, format: "none");
-        JObject result = await SignIn(key, 1, "jwt");
+        var settings = (DalsaRo.Configuration.IAppSettings)_fx.Services.GetService(typeof(DalsaRo.Configuration.IAppSettings));
+        settings.FIDO.V2.AllowOfflineFido2 = true;
+        JObject result;
+        try
+        {
+            result = await SignIn(key, 1, "jwt");
+        }
+        finally
+        {
+            settings.FIDO.V2.AllowOfflineFido2 = false;
+        }
         Assert.Equal("ok", (string)result["status"]);
         Assert.Equal(3, ((string)result["responseData"]["jwt"]).Split('.').Length);
+        Assert.Equal("RS256", (string)result["offlineCredential"]["algorithm"]);
+        JObject none = await SignIn(key, 2, "none");
+        Assert.Equal("ok", (string)none["status"]);
+        Assert.Null(none["responseData"]);
+        Assert.Null(none["offlineCredential"]);
     }
 
     [Fact]
