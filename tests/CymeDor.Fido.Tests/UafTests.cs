@@ -1,3 +1,4 @@
+using System;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -99,6 +100,48 @@ public class UafTests
         JToken message = Assert.Single(sent, m => (string)m["body"]?["message"]?["token"] == "fcm-uaf-" + _fx.Suffix)["body"]["message"];
         Assert.Equal("HIGH", (string)message["android"]["priority"]);
         Assert.Contains("\"op\":\"Auth\"", (string)message["android"]["data"]["pushRequest"].ToString().Replace(" ", "").Replace("\r", "").Replace("\n", ""));
+    }
+
+    [Fact]
+    public async Task FidoPushAsksTheFidoServerForTheU2fSignRequestAndPushesIt()
+    {
+        // the FIDO server page (the 008 site's Fido/server.aspx) answering the pre_sign
+        int port = new Random().Next(20000, 30000);
+        using var server = new System.Net.HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        Task<(string auth, string body)> asked = Task.Run(async () =>
+        {
+            var context = await server.GetContextAsync();
+            string body = await new System.IO.StreamReader(context.Request.InputStream).ReadToEndAsync();
+            byte[] answer = Encoding.UTF8.GetBytes("{\"type\":\"u2f_sign_request\",\"SignRequest\":[{\"keyHandle\":\"a2g\",\"appId\":\"app\"}],\"errorCode\":0}");
+            context.Response.ContentType = "application/json";
+            await context.Response.OutputStream.WriteAsync(answer);
+            context.Response.Close();
+            return (context.Request.Headers["Authorization"], body);
+        });
+        await FidoFixture.Scalar("INSERT INTO `MobilePushNotification` (`Partner Id`, `Push Type`, `Partner User`, `Token`, `Partner User Id`) VALUES (@p, 0, @u, @t, @i)",
+            ("@p", _fx.TenantId), ("@u", _fx.UserName), ("@t", "apns-u2f-" + _fx.Suffix), ("@i", _fx.UserId));
+        var settings = (DalsaRo.Configuration.IAppSettings)_fx.Services.GetService(typeof(DalsaRo.Configuration.IAppSettings));
+        string configured = settings.FIDO.Common.FidoServerUrl;
+        settings.FIDO.Common.FidoServerUrl = $"http://127.0.0.1:{port}/Fido/server.aspx";
+        JObject pushed;
+        try
+        {
+            pushed = await FidoFixture.Post(_fx.KeyClient(), "api/fido/push/u2f", new { authnAccount = _fx.UserName, appName = "Portal", authnReason = "sign-in" });
+        }
+        finally
+        {
+            settings.FIDO.Common.FidoServerUrl = configured;
+        }
+        Assert.True(0 == (int?)pushed["errorCode"], pushed.ToString());
+        (string auth, string body) = await asked;
+        Assert.StartsWith("Basic ", auth);
+        Assert.Equal("pre_sign", (string)JObject.Parse(body)["type"]);
+        JArray sent = JArray.Parse(await new HttpClient().GetStringAsync("http://127.0.0.1:8091/sent"));
+        JToken message = Assert.Single(sent, m => (string)m["body"]?["message"]?["token"] == "apns-u2f-" + _fx.Suffix)["body"]["message"];
+        Assert.Equal("CATEGORY_U2F", (string)message["apns"]["payload"]["aps"]["category"]);
+        Assert.Equal("u2f_sign_request", (string)message["apns"]["payload"]["pushRequest"]["fidoRequest"]["type"]);
     }
 
     private static byte[] Tlv(ushort tag, byte[] value)
