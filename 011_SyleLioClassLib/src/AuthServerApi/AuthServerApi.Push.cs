@@ -10,20 +10,20 @@ namespace SyleLioClassLib
     /// <summary>
     /// Push approval, kept in [PartnerUser] as MessageReceiver (the SMS/IVR reply) reads it: while
     /// a request is pending [Push Token] holds its id, [SMSEmail] its expiry (DateTime.ToBinary,
-    /// local time) and [Push Token Type] its transport (0 SMS, 4 voice/IVR, 3 app); [PushChallenge]
+    /// local time) and [Push Token Type] its transport (0 SMS, 2 app, 4 voice/IVR); [PushChallenge]
     /// keeps the id. A "yes" clears [Push Token] and moves the expiry on by the code lifetime; a
     /// "no" or a cancel clears them all.
     /// </summary>
     public partial class AuthServerApi
     {
         public const string PushTypeSms = "0";
-        public const string PushTypeApp = "3";
+        public const string PushTypeApp = "2";
         public const string PushTypeVoice = "4";
 
         /// <summary>
-        /// Starts a push request for the user (deliveryMethod: NotificationTransportEnum: push to
-        /// the app, SMS asking for Y/N, or a voice call asking for a key) about action on account in
-        /// appName (for relyingParty); pushAuthKey is its id.
+        /// Starts a push request for the user (deliveryMethod: 0 = a question by SMS answered Y/N,
+        /// 2 = a push to the app through the relay, 4 = a voice call asking for a key) about action
+        /// on account in appName (for relyingParty); pushAuthKey is its id.
         /// </summary>
         public bool SendPushMessage(Connection conn, TablePartner partner, string userLogin, string printedSerialNumber, short deliveryMethod,
             string appName, string account, string action, string relyingParty, string voiceMessage, string alternateAddress, out string pushAuthKey,
@@ -35,18 +35,16 @@ namespace SyleLioClassLib
             if (user == null)
                 return Audit(conn, AuditAction.SendPushMessage, false, partner, null, "Push request");
             var requestId = NewId();
-            var transport = (NotificationTransportEnum)deliveryMethod;
+
             var text = $"{appName} {action} {account}".Trim() + (relyingParty.IsNullOrEmpty() ? string.Empty : " - " + relyingParty);
-            string type;
+            string type = deliveryMethod.ToString();
             bool ok;
-            if (transport == NotificationTransportEnum.NotificationSMS)
+            if (type == PushTypeSms)
             {
-                type = PushTypeSms;
                 ok = SendSms(partner, alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress, text + " Reply Y to approve or N to deny.");
             }
-            else if (transport == NotificationTransportEnum.VoiceCall)
+            else if (type == PushTypeVoice)
             {
-                type = PushTypeVoice;
                 ok = SendVoice(conn, partner, user, alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress,
                     voiceMessage.IsNullOrEmpty() ? text : voiceMessage, true);
             }

@@ -115,18 +115,19 @@ namespace SyleLioClassLib
             return new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id)?.PasswordExpirationDays != null;
         }
 
-        /// <summary>Saves the fields a caller changed (names, e-mail, mobile, password; disabled date when asked).</summary>
+        /// <summary>Saves the fields a caller changed (names, e-mail, mobile, a new password; disabled date when asked).</summary>
         public bool UpdateUser(Connection conn, TablePartner partner, TablePartnerUser changes, bool updateDisabledDate, string ssoProvider)
         {
             Ok();
             var user = changes.Id > 0 ? new InterfacePartnerUser().GetPartnerUser(conn, changes.Id) : LoadUser(conn, partner, changes.LoginName);
             if (user == null || user.PartnerId != partner.Id)
                 return Audit(conn, AuditAction.UpdateUser, Fail(AuditResultCode.PartnerUserNotFound, "User not found"), partner, null, "Update user");
-            var password = changes.LoginPassword.IsNullOrEmpty() ? user.LoginPassword
-                : new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(changes.LoginPassword);
-            conn.Execute("UPDATE [PartnerUser] SET [First Name]=@p0,[Last Name]=@p1,[Email]=@p2,[Cell Phone]=@p3,[Login Password]=@p4,[Disabled Date]=@p5 WHERE [Id]=@p6",
+            conn.Execute("UPDATE [PartnerUser] SET [First Name]=@p0,[Last Name]=@p1,[Email]=@p2,[Cell Phone]=@p3,[Disabled Date]=@p4 WHERE [Id]=@p5",
                 changes.FirstName ?? user.FirstName, changes.LastName ?? user.LastName, changes.Email ?? user.Email, changes.CellPhone ?? user.CellPhone,
-                password, updateDisabledDate ? changes.DisabledDate : user.DisabledDate, user.Id);
+                updateDisabledDate ? changes.DisabledDate : user.DisabledDate, user.Id);
+            // a new password (or PIN) as typed: stored per the key provider, its expiry moved on
+            if (!changes.LoginPassword.IsNullOrEmpty() && changes.LoginPassword != user.LoginPassword)
+                SetPassword(conn, partner, user, changes.LoginPassword);
             return Audit(conn, AuditAction.UpdateUser, true, partner, user, "User updated " + user.LoginName);
         }
 

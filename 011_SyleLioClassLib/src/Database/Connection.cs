@@ -25,7 +25,7 @@ namespace SyleLioClassLib.Database
         public static string BuildConnectionString()
         {
             if (!string.IsNullOrEmpty(ConnectionStringOverride))
-                return ConnectionStringOverride;
+                return new MySqlConnectionStringBuilder(ConnectionStringOverride) { AutoEnlist = false }.ConnectionString;
 
             var settings = ConfigurationManager.AppSettings;
             var server = settings["Connection.Server"];
@@ -42,6 +42,9 @@ namespace SyleLioClassLib.Database
             builder.Password = settings["Connection.Password"];
             builder.AllowUserVariables = true;
             builder.ConvertZeroDateTime = true;
+            // nothing takes part in System.Transactions: under Mono's WCF an ambient transaction
+            // would otherwise open an XA branch that is never ended
+            builder.AutoEnlist = false;
             return builder.ConnectionString;
         }
 
