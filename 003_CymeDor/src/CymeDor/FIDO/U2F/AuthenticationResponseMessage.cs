@@ -26,7 +26,7 @@ namespace CymeDor.FIDO.U2F
 
             // counter
             Array.Copy(signData, dataIdx, CounterBytes, 0, 4);
-            Counter = (UInt32)System.BitConverter.ToUInt32(signData, dataIdx);
+            Counter = (UInt32)(signData[dataIdx] << 24 | signData[dataIdx + 1] << 16 | signData[dataIdx + 2] << 8 | signData[dataIdx + 3]);
             dataIdx += 4;
 
 
