@@ -44,6 +44,10 @@ case "$site" in
     copy_markup "$src/VelraVio" "$www"
     copy_markup "$src/AuthServerAPIHTML" "$www/AuthServer"
     copy_markup "$src/AuthServerAPIREST" "$www/AuthServer/REST"
+    # SOAP doors: the .svc/.asmx files under AuthServer/, their assemblies in bin/ (before the doors' own, which are copied last)
+    for p in AuthServerAPISOA PribeRio DalriTra EvbeVan DirectorySyncServiceLib EventLogSyncServiceLib; do
+      copy_markup "$src/$p" "$www/AuthServer"; copy_bin "$src/$p/$p.csproj"
+    done
     copy_bin "$src/AuthServerAPIHTML/AuthServerAPIHTML.csproj"
     copy_bin "$src/AuthServerAPIREST/AuthServerAPIREST.csproj"
     ;;
