@@ -40,16 +40,29 @@ namespace VelraVio.Soap.Tests
         [Fact]
         public void EventLogPulledOneAtATime()
         {
-            static XElement Call(string op) => Wcf("AuthServer/EventLogSyncService.svc", "IEventLogSyncService", op, Creds());
-            Scalar("UPDATE PartnerSettings SET EventSpoolerSuccess = '1', EventSpoolerError = '1', EventSpoolerWarning = '1', EventSpoolerActionRequired = '1', EventSpoolerInfo = '1' WHERE `Partner Id` = 1");
-            var first = Call("PullEventLog").Ok();
-            Assert.False(string.IsNullOrEmpty(first.Field("Message")));
-            int id = Convert.ToInt32(Scalar("SELECT LastEventLogSyncId FROM PartnerSettings WHERE `Partner Id` = 1"));
-            Assert.NotNull(Scalar("SELECT RemoteSyncDate FROM PartnerUserAudit WHERE Id = @i", ("@i", id)));
-            Call("PullEventLog").Ok();
-            Assert.True(Convert.ToInt32(Scalar("SELECT LastEventLogSyncId FROM PartnerSettings WHERE `Partner Id` = 1")) > id);
-            var count = Call("GetCount").Ok();
-            Assert.Equal("0", count.Field("Count"));
+            // a tenant of its own, so that no other test's audit rows come between
+            string login = NewLogin("evt"), password = Guid.NewGuid().ToString("N");
+            int partner = Convert.ToInt32(Scalar("INSERT INTO Partner (`Partner Name`, `Last Updated`, `Auth Server Login Name`, `Auth Server Login Password`, `Domain Name`) " +
+                "VALUES (@l, UTC_TIMESTAMP(), @l, @p, @l); SELECT LAST_INSERT_ID()", ("@l", login), ("@p", password)));
+            Scalar("INSERT INTO PartnerSettings (`Partner Id`, EventSpoolerSuccess, EventSpoolerError, EventSpoolerWarning, EventSpoolerActionRequired, EventSpoolerInfo) " +
+                "VALUES (@i, '1', '1', '1', '1', '1')", ("@i", partner));
+            XElement Call(string op) => Wcf("AuthServer/EventLogSyncService.svc", "IEventLogSyncService", op,
+                ("authServerPartnerLoginName", login), ("authServerPartnerLoginPassword", password));
+            int Mark() => Convert.ToInt32(Scalar("SELECT LastEventLogSyncId FROM PartnerSettings WHERE `Partner Id` = @i", ("@i", partner)));
+            try
+            {
+                // each pull hands out the oldest row not handed out yet: here the audit row of its own authorisation
+                Assert.Contains("API request authorized", Call("PullEventLog").Ok().Field("Message"));
+                int first = Mark();
+                Assert.NotNull(Scalar("SELECT RemoteSyncDate FROM PartnerUserAudit WHERE Id = @i", ("@i", first)));
+                Call("PullEventLog").Ok();
+                Assert.True(Mark() > first);
+                Assert.Equal("0", Call("GetCount").Ok().Field("Count"));
+            }
+            finally
+            {
+                Scalar("DELETE FROM PartnerUserAudit WHERE `Partner Id` = @i; DELETE FROM PartnerSettings WHERE `Partner Id` = @i; DELETE FROM Partner WHERE Id = @i", ("@i", partner));
+            }
         }
     }
 }
