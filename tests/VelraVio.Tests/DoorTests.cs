@@ -37,11 +37,14 @@ public class DoorTests
     }
 
     [Fact]
-    public void UserIsAddedFoundUpdatedCheckedAndDeleted()
+    public void UserAndTokenAreAddedFoundUpdatedCheckedAndDeleted()
     {
-        Site.Sql("DELETE FROM `PartnerUser` WHERE `Login Name`='door-user';");
+        Site.Sql("DELETE FROM `Device` WHERE `Printed Serial Number`='PSN-door-user'; DELETE FROM `PartnerUser` WHERE `Login Name`='door-user';");
         Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "add_user", new { username = "door-user", firstName = "Door", lastName = "User", email = "door-user@localhost", pw = Site.Password })));
         Site.Sql("UPDATE `PartnerUser` SET `Password Expiration Date`=NOW(6) + INTERVAL 30 DAY WHERE `Login Name`='door-user';");
+        var device = Site.Json(Site.U2F, "add_oath_device", new { username = "door-user", secretKeyHex = Site.KeyHex, otpType = "0", psn = "PSN-door-user" });
+        Assert.False(string.IsNullOrEmpty((string)device["deviceId"]), device.ToJsonString());
+        Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "validate_oath_otp", new { username = "door-user", otp = Site.Hotp(0) })));
         Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "update_user", new { username = "door-user", lastName = "Changed" })));
         Assert.Equal("Changed", (string)Site.Json(Site.U2F, "find_user", new { username = "door-user" })["lastName"]);
         Assert.Contains("door-user", Site.Json(Site.U2F, "find_users", new { queryFilter = "door-user", queryFilterType = "0" }).ToJsonString());
@@ -71,16 +74,14 @@ public class DoorTests
     public void OtpSentBySmsValidatesAndAVoiceCallIsAnsweredWithTwiml()
     {
         Site.Enroll("door-sms");
-        Site.Stub("http://127.0.0.1:8090/sent", HttpMethod.Delete);
+        var phone = Site.Phone("door-sms");
         Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "send_oath_otp", new { username = "door-sms", deliveryMethod = "sms" })));
-        var sms = (string)JsonNode.Parse(Site.Stub("http://127.0.0.1:8090/sent")).AsArray().First(m => (string)m["kind"] == "Messages")["Body"];
+        var sms = (string)Site.Twilio(phone).First(m => (string)m["kind"] == "Messages")["Body"];
         var code = System.Text.RegularExpressions.Regex.Match(sms, @"\d{6}").Value;
         Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "validate_oath_otp", new { username = "door-sms", otp = code })));
 
         Assert.Equal(0, Site.Code(Site.Json(Site.Oath, "send_oath_otp", new { username = "door-sms", deliveryMethod = "call" })));
-        var sent = JsonNode.Parse(Site.Stub("http://127.0.0.1:8090/sent")).AsArray();
-
-        var twiml = Site.Get((string)sent.First(m => (string)m["kind"] == "Calls")["Url"]).Content.ReadAsStringAsync().Result;
+        var twiml = Site.Get((string)Site.Twilio(phone).First(m => (string)m["kind"] == "Calls")["Url"]).Content.ReadAsStringAsync().Result;
         Assert.StartsWith("<?xml", twiml);
         Assert.Contains("<Say>", twiml);
         Assert.Contains("<Hangup />", twiml);
@@ -98,17 +99,25 @@ public class DoorTests
     }
 
     [Fact]
-    public void PushAskedBySmsIsApprovedByTheSmsReplyOrCancelled()
+    public void PushIsApprovedByTheSmsReplyOrThePhonesAppOrCancelled()
     {
         Site.Enroll("door-push");
-        var phone = "+1201555" + Random.Shared.Next(1000, 9999);
-        Site.Sql($"UPDATE `PartnerUser` SET `Cell Phone`='{phone}' WHERE `Login Name`='door-push';");
+        var phone = Site.Phone("door-push");
         var id = (string)Site.Json(Site.Push, "send_push_message", new { username = "door-push", appName = "tests" })["authnUserReqId"];
         Assert.Equal(9116, Site.Code(Site.Json(Site.Push, "is_user_push_authenticated", new { username = "door-push", authnUserReqId = id })));
         var accountSid = Site.Sql("SELECT `SMS Gateway User Name` FROM `Partner` WHERE `Id`=1;");
         var twiml = Site.Get($"AuthServer/MessageReceiver.aspx?AccountSid={accountSid}&From={Uri.EscapeDataString(phone)}&Body=Y").Content.ReadAsStringAsync().Result;
         Assert.Contains("<Sms>", twiml);
         Assert.Equal(0, Site.Code(Site.Json(Site.Push, "is_user_push_authenticated", new { username = "door-push", authnUserReqId = id })));
+
+        var tokenId = Site.Sql("SELECT `Unique Identifier` FROM `Device` WHERE `Printed Serial Number`='PSN-door-push';");
+        var pushToken = "push-" + Guid.NewGuid().ToString("N");
+        Assert.Equal(0, Site.Code(Site.Json(Site.Push, "provision_device", new { deviceId = tokenId, pw = Site.Password, token = pushToken, pushType = "1", deviceName = "phone" }, null, null)));
+        var appId = (string)Site.Json(Site.Push, "send_push_message", new { username = "door-push", appName = "tests", deliveryMethod = "pushapp" })["authnUserReqId"];
+        Assert.Contains(pushToken, Site.Stub("http://127.0.0.1:8091/sent"));
+        var reply = Site.Post("AuthServer/MessageReceiver.aspx?Id=1", $"{{\"type\":\"tap_auth_response\",\"appReqId\":\"{appId}\",\"errorCode\":0,\"token\":\"{pushToken}\"}}");
+        Assert.Equal(0, Site.Code(reply));
+        Assert.Equal(0, Site.Code(Site.Json(Site.Push, "is_user_push_authenticated", new { username = "door-push", authnUserReqId = appId })));
 
         var cancelled = (string)Site.Json(Site.Push, "send_push_message", new { username = "door-push", appName = "tests" })["authnUserReqId"];
         Assert.Equal(0, Site.Code(Site.Json(Site.Push, "cancel_push_message", new { username = "door-push", authnUserReqId = cancelled })));
@@ -206,10 +215,10 @@ public class DoorTests
     public void HtmlDoorsSendAnOtpAndAPushBySmsAndRecordATransaction()
     {
         Site.Enroll("door-html");
-        Site.Stub("http://127.0.0.1:8090/sent", HttpMethod.Delete);
+        var phone = Site.Phone("door-html");
         Assert.Equal("0000", Site.Html("SendOTP", "PUL=door-html&ENM=0")[0]);
         Assert.Equal("0000", Site.Html("SendPush", "PUL=door-html&ANM=tests&ENM=0")[0]);
-        Assert.Equal(2, JsonNode.Parse(Site.Stub("http://127.0.0.1:8090/sent")).AsArray().Count(m => (string)m["kind"] == "Messages"));
+        Assert.Equal(2, Site.Twilio(phone).Count(m => (string)m["kind"] == "Messages"));
 
         var reference = "REF-" + Guid.NewGuid().ToString("N")[..8];
         Assert.Equal("0000", Site.Html("UpdateTransactionStatus", $"PUL=door-html&APC=123456&RC={reference}&PSMS=0&PEML=0&APT=1")[0]);

@@ -71,8 +71,8 @@ public static class Site
         return response.Content.ReadAsStringAsync().Result;
     }
 
-    /// <summary>A request to a stand-in (GET /sent lists what it recorded, DELETE /sent forgets it).</summary>
-    public static string Stub(string url, HttpMethod method = null) => Send(new HttpRequestMessage(method ?? HttpMethod.Get, url));
+    /// <summary>What a stand-in recorded (GET /sent).</summary>
+    public static string Stub(string url) => Send(new HttpRequestMessage(HttpMethod.Get, url));
 
     public const string Oath = "AuthServer/REST/OATH/OATHServer.aspx";
     public const string U2F = "AuthServer/REST/U2F/U2FServer.aspx";
@@ -100,6 +100,18 @@ public static class Site
             dir = dir.Parent;
         return File.ReadAllLines(Path.Combine(dir.FullName, ".run", "smtp-sink.jsonl"));
     }
+
+    /// <summary>Gives the user a cell phone number of its own (the stand-ins are shared by all test projects); the number.</summary>
+    public static string Phone(string login)
+    {
+        var phone = "+1201555" + Random.Shared.Next(1000, 9999);
+        Sql($"UPDATE `PartnerUser` SET `Cell Phone`='{phone}' WHERE `Login Name`='{login}';");
+        return phone;
+    }
+
+    /// <summary>What the Twilio stand-in was sent for the number.</summary>
+    public static JsonNode[] Twilio(string phone) =>
+        JsonNode.Parse(Stub("http://127.0.0.1:8090/sent")).AsArray().Where(m => (string)m["To"] == phone).ToArray();
 
     public static string Sql(string sql)
     {
