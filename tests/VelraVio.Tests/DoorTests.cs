@@ -256,4 +256,17 @@ public class DoorTests
         Assert.True(Site.Code(sync) == 0, sync.ToJsonString());
         Assert.Equal("1", Site.Sql("SELECT COUNT(*) FROM `PartnerUser` WHERE `Login Name`='door-sync-ad';"));
     }
+
+    [Fact]
+    public void PushByVoiceCallIsApprovedByAKeyPressOnTheListenersGather()
+    {
+        Site.Enroll("door-ivr");
+        var phone = Site.Phone("door-ivr");
+        var id = (string)Site.Json(Site.Push, "send_push_message", new { username = "door-ivr", appName = "tests", deliveryMethod = "pushvoice" })["authnUserReqId"];
+        var twiml = Site.Get((string)Site.Twilio(phone).First(m => (string)m["kind"] == "Calls")["Url"]).Content.ReadAsStringAsync().Result;
+        var action = System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(twiml, "<Gather [^>]*action=\"([^\"]+)\"").Groups[1].Value);
+        var accountSid = Site.Sql("SELECT `SMS Gateway User Name` FROM `Partner` WHERE `Id`=1;");
+        Assert.Contains("approved", Site.Get($"{action}&Digits=1&AccountSid={accountSid}").Content.ReadAsStringAsync().Result);
+        Assert.Equal(0, Site.Code(Site.Json(Site.Push, "is_user_push_authenticated", new { username = "door-ivr", authnUserReqId = id })));
+    }
 }
