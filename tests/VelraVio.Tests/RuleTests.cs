@@ -65,4 +65,15 @@ public class RuleTests
         Site.Get($"AuthServer/Logger.aspx?id={id}&sig=forged");
         Assert.Equal("1", Site.Sql($"SELECT COUNT(*) FROM `PartnerUserAudit` WHERE `ResultCode`=9143 AND `Result` LIKE '%bad sig forged%' AND `Partner User Id`=(SELECT `Id` FROM `PartnerUser` WHERE `Login Name`='rule-hook');"));
     }
+
+    [Fact]
+    public void SessionTokenIsRefusedOnceItsTimeIsUp()
+    {
+        Site.Enroll("rule-session");
+        var token = (string)Site.Json(Site.Mobile, "create_session_token", new { username = "rule-session", pw = Site.Password, sessionTokenType = "1" })["sessionToken"];
+        Assert.Equal(0, Site.Code(Site.Json(Site.Mobile, "is_session_token_valid", new { sessionToken = token })));
+        Site.Sql($"UPDATE `PartnerUserSSOActivation` SET `Session Token Expiration`=UTC_TIMESTAMP() - INTERVAL 1 MINUTE WHERE `SSO Mobile Session Token`='{token}';");
+        Assert.Equal(9123, Site.Code(Site.Json(Site.Mobile, "is_session_token_valid", new { sessionToken = token })));
+        Assert.Equal(9123, Site.Code(Site.Json(Site.Mobile, "find_account_by_mobile_session_token", new { sessionToken = token })));
+    }
 }
