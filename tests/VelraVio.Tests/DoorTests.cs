@@ -169,6 +169,9 @@ public class DoorTests
         Assert.Contains("desk key", Site.Html("PreSign", $"PUL=door-u2f&AID={Uri.EscapeDataString(SoftKey.AppId)}"));
         Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "delete_stale_keys", new { username = "door-u2f" })));
         Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "delete_key", new { username = "door-u2f", appId = SoftKey.AppId, securityKeyName = key.Handle, securityKeyType = "keyHandle" })));
+        Assert.Equal(0, Site.Code(new SoftKey().Register("door-u2f")));
+        Assert.Equal(0, Site.Code(new SoftKey().Register("door-u2f")));
+        Assert.Equal(0, Site.Code(Site.Json(Site.U2F, "delete_all_keys", new { username = "door-u2f", appId = SoftKey.AppId })));
         Assert.Empty(Site.Json(Site.U2F, "pre_sign", new { username = "door-u2f", appId = SoftKey.AppId })["SignRequest"].AsArray());
     }
 
