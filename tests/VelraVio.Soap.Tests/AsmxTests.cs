@@ -22,7 +22,7 @@ namespace VelraVio.Soap.Tests
                 ("deviceID", deviceId), ("physicalDeviceId", "phone-1")).Ok();
             string key = device.Field("SecretKey");
             Assert.Equal("http://127.0.0.1:8080/AuthServer/", device.Field("Auth_Server_URL"));
-            Assert.StartsWith("otpauth://hotp/", Asmx(Path, "ProvisionQRCode", Creds().With(("authServerPartnerUserLoginName", login), ("deviceName", "phone-1"))).Ok().Field("QRCodeURLCode"));
+            Assert.Contains("otpauth://hotp/", Asmx(Path, "ProvisionQRCode", Creds().With(("authServerPartnerUserLoginName", login), ("deviceName", "phone-1"))).Ok().Field("QRCodeURLCode"));
 
             (string, object)[] User(params (string, object)[] more) => Creds("Auth").With(("AuthServerPartnerUserLoginName", login)).With(more);
             Asmx(Path, "ActivateDevice", User(("Otp1", Hotp(key, 0)), ("Otp2", Hotp(key, 1)))).Ok();

@@ -31,7 +31,7 @@ namespace VelraVio.Soap.Tests
             Assert.NotEqual(0, Call("ValidateUser", User(("AuthServerPartnerUserPassword", pw), ("noAuth", false))).Code());
             var user = Call("ValidateUser", User(("AuthServerPartnerUserPassword", "Pin-2468"), ("noAuth", false))).Ok();
             Assert.Equal("0", user.Field("DeviceOTPType"));
-            Assert.StartsWith("otpauth://hotp/", Call("ProvisionQRCode", ("AuthServerPartnerLoginName", Partner.Value.Login), ("authServerPartnerLoginPassword", Partner.Value.Password),
+            Assert.Contains("otpauth://hotp/", Call("ProvisionQRCode", ("AuthServerPartnerLoginName", Partner.Value.Login), ("authServerPartnerLoginPassword", Partner.Value.Password),
                 ("authServerPartnerUserLoginName", login), ("deviceID", deviceId),
                 ("accountName", "Bo")).Ok().Field("QRCodeURLCode"));
         }

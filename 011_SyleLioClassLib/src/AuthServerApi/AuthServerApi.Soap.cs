@@ -100,12 +100,12 @@ namespace SyleLioClassLib
         }
 
         /// <summary>
-        /// The QR provisioning form of PribeRio: ProvisionGoogleDeviceQR marking the token
-        /// provisioned for physicalDeviceId, reprovisioning allowed.
+        /// The QR provisioning form of PribeRio: the other arguments as AuthServerAPISOA passes
+        /// them (default chart URL, account name shown).
         /// </summary>
         public string ProvisionGoogleDeviceQR(Connection conn, TablePartner partner, string userLogin, string deviceId, string physicalDeviceId, string accountName,
-            bool markProvisioned) =>
-            ProvisionGoogleDeviceQR(conn, partner, userLogin, deviceId, accountName, physicalDeviceId, markProvisioned, null, false, true);
+            bool useChartImage) =>
+            ProvisionGoogleDeviceQR(conn, partner, userLogin, deviceId, physicalDeviceId, accountName, useChartImage, null, false, true);
 
         // EnrollUser as the SOAP doors call it. The user they create gets no portal role (the role
         // they name is always an end-user one), so the role is not stored.
