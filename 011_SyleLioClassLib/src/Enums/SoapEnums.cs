@@ -39,12 +39,12 @@ namespace SyleLioClassLib.Enums
         AdminPortalUser = 1
     }
 
-    /// <summary>A push request's delivery method (the NotificationTransportEnum numbers).</summary>
+    /// <summary>A push request's delivery method, as SendPushMessage numbers it (0 SMS question, 2 app push, 4 voice call).</summary>
     public enum ECommunicationTransport
     {
-        SMS = NotificationTransportEnum.NotificationSMS,
-        Email = NotificationTransportEnum.NotificationEmail,
-        Voice = NotificationTransportEnum.VoiceCall,
-        FirebaseCloudMessaging = NotificationTransportEnum.NotificationPush
+        SMS = 0,
+        Email = 1,
+        FirebaseCloudMessaging = 2,
+        Voice = 4
     }
 }
