@@ -54,7 +54,7 @@ namespace VelraVio.server.ApiActions
             }
 
             string secretKeyHex = GetJsonItem(request, "secretKeyHex");
-            if (!secretKeyHex.IsNullOrEmpty() && (secretKeyHex.ToByte() == null || secretKeyHex.Length != 20))
+            if (!secretKeyHex.IsNullOrEmpty() && secretKeyHex.ToByte() == null)
             {
                 returnObject = FormatError(requestType, "secretKeyHex is invalid", AuditResultCode.DiagnosticTrace, trace);
                 WriteTraceRequestError(username, requestType + ": Invalid - secretKeyHex", ipAddress, partner);
