@@ -175,6 +175,7 @@ namespace BellaFen.Tests
             Assert.DoesNotMatch("id=\"dlgSecurityKeyName\"[^>]*display:none", site.Html);
             site.PostBack(("dlgSecurityKeyName$tbxSecurityKeyName", "Key B"), ("dlgSecurityKeyName$btnSetSecurityKeyName", "OK"));
             Assert.Equal("Key B", Door.Sql("SELECT `User Defined Name` FROM `DeviceFIDOApp` WHERE `Id`=" + keyId + ";"));
+            Assert.Matches("<td>Key B</td>", site.Html);
 
             Door.Sql("UPDATE `DeviceFIDOApp` SET `AppIdECC256PublicCertB64`='Key B' WHERE `Id`=" + keyId + ";");
             site.Raise("scriptEventCommand", "Delete:" + keyId);
