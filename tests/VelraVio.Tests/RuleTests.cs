@@ -18,6 +18,9 @@ public class RuleTests
         var auth = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(Site.Login + ":wrong-key")));
         var wrong = Site.Post(Site.U2F, $"{{\"type\":\"find_user\",\"username\":\"{marker}\"}}", auth);
         Assert.Equal(9101, Site.Code(wrong));
+        Site.Enroll("rule-creds");
+        var right = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(Site.Login + ":" + Site.Key)));
+        Assert.Equal(0, Site.Code(Site.Post(Site.U2F, "{\"type\":\"get_verified_methods\",\"username\":\"rule-creds\"}", right)));
         Assert.Equal("1", Site.Sql($"SELECT COUNT(*) FROM `PartnerUserAudit` WHERE `ResultCode`=9101 AND `ApiKeyName`='{Site.Login}' AND `RequestData` LIKE '%{marker}%'"));
     }
 
@@ -57,7 +60,7 @@ public class RuleTests
     [Fact]
     public void DoorsOfASignedInSessionOrOfTwilioRefuseCallersWithoutOne()
     {
-        var fido = Site.Post("Fido/server.aspx", "{\"type\":\"find_user\",\"username\":\"rule-otp\"}");
+        var fido = Site.Post("Fido/server.aspx", "{\"type\":\"find_user\",\"username\":\"rule-creds\"}");
         Assert.Contains(Site.Code(fido), new[] { 6666, 6667 });
 
         Site.Enroll("rule-hook");
