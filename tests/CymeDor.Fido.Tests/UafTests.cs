@@ -97,7 +97,7 @@ public class UafTests
         JObject pushed = await FidoFixture.Post(_fx.KeyClient(), "api/fido/push/uaf", new { authnAccount = _fx.UserName, appName = "Portal", authnReason = "sign-in" });
         Assert.True(0 == (int?)pushed["errorCode"], pushed.ToString());
         JArray sent = JArray.Parse(await new HttpClient().GetStringAsync("http://127.0.0.1:8091/sent"));
-        JToken message = Assert.Single(sent, m => (string)m["body"]?["message"]?["token"] == "fcm-uaf-" + _fx.Suffix)["body"]["message"];
+        JToken message = Assert.Single(sent, m => (string)m.SelectToken("body.message.token") == "fcm-uaf-" + _fx.Suffix)["body"]["message"];
         Assert.Equal("HIGH", (string)message["android"]["priority"]);
         Assert.Contains("\"op\":\"Auth\"", (string)message["android"]["data"]["pushRequest"].ToString().Replace(" ", "").Replace("\r", "").Replace("\n", ""));
     }
@@ -139,7 +139,7 @@ public class UafTests
         Assert.StartsWith("Basic ", auth);
         Assert.Equal("pre_sign", (string)JObject.Parse(body)["type"]);
         JArray sent = JArray.Parse(await new HttpClient().GetStringAsync("http://127.0.0.1:8091/sent"));
-        JToken message = Assert.Single(sent, m => (string)m["body"]?["message"]?["token"] == "apns-u2f-" + _fx.Suffix)["body"]["message"];
+        JToken message = Assert.Single(sent, m => (string)m.SelectToken("body.message.token") == "apns-u2f-" + _fx.Suffix)["body"]["message"];
         Assert.Equal("CATEGORY_U2F", (string)message["apns"]["payload"]["aps"]["category"]);
         Assert.Equal("u2f_sign_request", (string)message["apns"]["payload"]["pushRequest"]["fidoRequest"]["type"]);
     }

@@ -5,8 +5,8 @@ using System.Security.Cryptography;
 namespace QuariVo.Tests
 {
     /// <summary>
-    /// The 008 site's JSON door that tools/test.sh serves on 127.0.0.1:8080, the API login the tests give
-    /// tenant 1 ([PartnerApi]; the door lower-cases login and key), and users with an HOTP token of the
+    /// The 008 site's JSON door that tools/test.sh serves on 127.0.0.1:8080, the API login and SMS/voice gateway account
+    /// the tests give tenant 1 ([PartnerApi]; the door lower-cases login and key; the gateway is kept where set), and users with an HOTP token of the
     /// RFC 4226 test key, written straight into the private MariaDB of tools/db.sh.
     /// </summary>
     public static class Door
@@ -25,6 +25,7 @@ namespace QuariVo.Tests
             Sql($@"INSERT INTO `PartnerApi` (`Partner Id`,`Created By Partner User Id`,`Description`,`Access Login`,`Access Key`,`Access Rights`)
                 SELECT 1, 1, 'tests', '{Login}', '{Key}', '2147483647' FROM DUAL
                 WHERE NOT EXISTS (SELECT 1 FROM `PartnerApi` WHERE `Access Login`='{Login}');
+              UPDATE `Partner` SET `SMS Gateway User Name`=COALESCE(NULLIF(`SMS Gateway User Name`,''),'ACtests'), `SMS Gateway Password`=COALESCE(NULLIF(`SMS Gateway Password`,''),'tests-secret'), `SMS Gateway Provider Specific2`=COALESCE(NULLIF(`SMS Gateway Provider Specific2`,''),'+15550000000') WHERE `Id`=1;
               DELETE FROM `Device` WHERE `Assigned Partner User Id` IN (SELECT `Id` FROM `PartnerUser` WHERE `Login Name`='{login}');
               DELETE FROM `PartnerUser` WHERE `Login Name`='{login}';
               INSERT INTO `PartnerUser` (`Partner Id`,`Login Name`,`Login Password`,`First Name`,`Last Name`,`Email`,`Cell Phone`,`Created Date`,`Password Expiration Date`)

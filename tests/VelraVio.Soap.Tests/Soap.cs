@@ -17,6 +17,11 @@ namespace VelraVio.Soap.Tests
         static readonly XNamespace Tempuri = "http://tempuri.org/";
         static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(SiteUrl), Timeout = TimeSpan.FromSeconds(120) };
 
+        /// <summary>The system tenant's SMS/voice gateway account (the Twilio stand-in takes any), where none is set.</summary>
+        static Soap() =>
+            Scalar("UPDATE Partner SET `SMS Gateway User Name` = COALESCE(NULLIF(`SMS Gateway User Name`, ''), 'ACtests'), `SMS Gateway Password` = COALESCE(NULLIF(`SMS Gateway Password`, ''), 'tests-secret'), "
+                + "`SMS Gateway Provider Specific2` = COALESCE(NULLIF(`SMS Gateway Provider Specific2`, ''), '+15550000000') WHERE Id = 1");
+
         /// <summary>The system tenant's own AuthServer login (seeded; its password is made at load time).</summary>
         public static readonly Lazy<(string Login, string Password)> Partner = new Lazy<(string, string)>(() =>
         {

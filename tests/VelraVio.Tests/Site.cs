@@ -7,8 +7,8 @@ using System.Text.Json.Nodes;
 namespace VelraVio.Tests;
 
 /// <summary>
-/// The 008 site on 127.0.0.1:8080, the API logins the tests give tenant 1 ([PartnerApi] rows written
-/// into the private MariaDB of tools/db.sh; the JSON doors lower-case login and key), and users
+/// The 008 site on 127.0.0.1:8080, the API logins and SMS/voice gateway account the tests give tenant 1 ([PartnerApi]
+/// rows and [Partner] columns, kept where set, written into the private MariaDB of tools/db.sh; the JSON doors lower-case login and key), and users
 /// enrolled through the site's own EnrollUser door.
 /// </summary>
 public static class Site
@@ -30,7 +30,8 @@ public static class Site
         Sql($@"INSERT INTO `PartnerApi` (`Partner Id`,`Created Date`,`Created By Partner User Id`,`Description`,`Access Login`,`Access Key`,`Access Rights`)
               SELECT 1, NOW(6), 1, 'site tests', '{Login}', '{Key}', '2147483647' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM `PartnerApi` WHERE `Access Login`='{Login}');
             INSERT INTO `PartnerApi` (`Partner Id`,`Created Date`,`Created By Partner User Id`,`Description`,`Access Login`,`Access Key`,`Access Rights`)
-              SELECT 1, NOW(6), 1, 'site tests', '{LimitedLogin}', '{LimitedKey}', '2' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM `PartnerApi` WHERE `Access Login`='{LimitedLogin}');");
+              SELECT 1, NOW(6), 1, 'site tests', '{LimitedLogin}', '{LimitedKey}', '2' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM `PartnerApi` WHERE `Access Login`='{LimitedLogin}');
+            UPDATE `Partner` SET `SMS Gateway User Name`=COALESCE(NULLIF(`SMS Gateway User Name`,''),'ACtests'), `SMS Gateway Password`=COALESCE(NULLIF(`SMS Gateway Password`,''),'tests-secret'), `SMS Gateway Provider Specific2`=COALESCE(NULLIF(`SMS Gateway Provider Specific2`,''),'+15550000000') WHERE `Id`=1;");
     }
 
     /// <summary>GET of an HTML door with the partner login in PLN/PLP; the lines of its textarea.</summary>
