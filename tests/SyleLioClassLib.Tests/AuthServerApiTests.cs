@@ -132,6 +132,43 @@ namespace SyleLioClassLib.Tests
         }
 
         [Fact]
+        public void ANewPasswordOrPinMovesTheExpiryOnByTheTenantsDays()
+        {
+            _t.Enrol("renew", "Old1", OTPType.HOTP, "3132333435363738393031323334353637383930");
+            var api = _t.Api();
+            object Expiry() => _t.Conn.Scalar("SELECT [Password Expiration Date] FROM [PartnerUser] WHERE [Partner Id]=@p0 AND [Login Name]='renew'", _t.Partner.Id);
+            void Expire(object days)
+            {
+                _t.Conn.Execute("UPDATE [PartnerSettings] SET [Password Expiration Days]=@p0 WHERE [Partner Id]=@p1", days, _t.Partner.Id);
+                _t.Conn.Execute("UPDATE [PartnerUser] SET [Password Expiration Date]=@p0 WHERE [Partner Id]=@p1 AND [Login Name]='renew'", DateTime.UtcNow.AddDays(-1), _t.Partner.Id);
+            }
+
+            Expire(30); // change_user_password
+            Assert.True(api.ChangeUserPassword(_t.Conn, _t.Partner, "renew", null, null, null, null, "New1", false, AuthenticationDirectoryEnum.Local, true), api.ErrorMsg);
+            Assert.NotNull(api.ValidateUser(_t.Conn, _t.Partner, "renew", "New1"));
+            Assert.InRange((DateTime)Expiry(), DateTime.UtcNow.AddDays(29), DateTime.UtcNow.AddDays(31));
+
+            Expire(null); // validate_otp_pin_mode sets the PIN through UpdateUser
+            var user = api.FindUser(_t.Conn, _t.Partner, "renew");
+            user.LoginPassword = "4321";
+            Assert.True(api.UpdateUser(_t.Conn, _t.Partner, user, false, null), api.ErrorMsg);
+            Assert.NotNull(api.ValidateUser(_t.Conn, _t.Partner, "renew", "4321"));
+            Assert.Null(Expiry());
+        }
+
+        [Fact]
+        public void QrProvisioningRecordsTheProvisioningDateOnlyWhenAskedTo()
+        {
+            _t.Enrol("qr", "pw", OTPType.HOTP, "3132333435363738393031323334353637383930");
+            var api = _t.Api();
+            object Provisioned() => _t.Conn.Scalar("SELECT d.[Provision Date] FROM [Device] d JOIN [PartnerUser] u ON u.[Id]=d.[Assigned Partner User Id] WHERE u.[Partner Id]=@p0 AND u.[Login Name]='qr'", _t.Partner.Id);
+            Assert.StartsWith("otpauth://hotp/", api.ProvisionGoogleDeviceQR(_t.Conn, _t.Partner, "qr", null, null, null, false, null, false, true));
+            Assert.Null(Provisioned());
+            Assert.StartsWith("otpauth://hotp/", api.ProvisionGoogleDeviceQR(_t.Conn, _t.Partner, "qr", null, null, null, false, null, true, true));
+            Assert.IsType<DateTime>(Provisioned());
+        }
+
+        [Fact]
         public void CodesSentBySmsAndEmailReachTheGatewaysAndValidateOnce()
         {
             _t.Enrol("send", "pw", OTPType.TOTP, null);

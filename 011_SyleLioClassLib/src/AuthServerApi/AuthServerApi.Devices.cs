@@ -258,7 +258,8 @@ namespace SyleLioClassLib
         /// when empty; userLogin may be null when deviceId names the token). With useChartImage
         /// and a chart URL (customChartUrl, else appSetting QRCode.CustomChartUrl) the answer is that
         /// URL with the URI appended; else the URI itself (SpMobileRemoteInstantActivationLink
-        /// always). ErrorCode is Reprovisioned when the token had been provisioned before.
+        /// always). markProvisioned records the provisioning date. ErrorCode is Reprovisioned
+        /// when the token had been provisioned before.
         /// </summary>
         public string ProvisionGoogleDeviceQR(Connection conn, TablePartner partner, string userLogin, string deviceId, string physicalDeviceId,
             string accountName, bool useChartImage, string customChartUrl, bool markProvisioned, bool showAccountName)
@@ -291,8 +292,8 @@ namespace SyleLioClassLib
             var uri = $"otpauth://{kind}/{label}?secret={Base32(key)}&issuer={Uri.EscapeDataString(iss)}&digits={Digits(device)}" +
                       (kind == "hotp" ? "&counter=" + (device.NextCounter ?? "0") : "&period=" + device.OTPWindowSize.GetValueOrDefault(30));
             bool before = device.ProvisionDate.HasValue;
-            conn.Execute("UPDATE [Device] SET [Provision Date]=UTC_TIMESTAMP(), [Physical Device Id]=COALESCE(@p0,[Physical Device Id]) WHERE [Id]=@p1",
-                physicalDeviceId.IsNullOrEmpty() ? null : physicalDeviceId, device.Id);
+            conn.Execute("UPDATE [Device] SET [Provision Date]=CASE WHEN @p2 THEN UTC_TIMESTAMP() ELSE [Provision Date] END, [Physical Device Id]=COALESCE(@p0,[Physical Device Id]) WHERE [Id]=@p1",
+                physicalDeviceId.IsNullOrEmpty() ? null : physicalDeviceId, device.Id, markProvisioned);
             SpMobileRemoteInstantActivationLink = uri;
             Audit(conn, AuditAction.DeviceProvisioning, true, partner, user, "QR provisioning " + device.PrintedSerialNumber);
             if (before)
