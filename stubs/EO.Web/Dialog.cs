@@ -1,6 +1,6 @@
 // Stand-in for EO.Web.Dialog (Essential Objects' pop-up dialog), which can't be had here: a <div>
 // holding the controls declared inside it (its ContentContainer), shown when InitialState is
-// Visible for this response and hidden otherwise.
+// Visible (also named Open and Opened by the pages) for this response and hidden otherwise.
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
@@ -9,7 +9,9 @@ namespace EO.Web
     public enum DialogState
     {
         Hidden,
-        Visible
+        Visible,
+        Open = Visible,
+        Opened = Visible
     }
 
     [ParseChildren(false), PersistChildren(true)]

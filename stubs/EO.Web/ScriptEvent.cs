@@ -1,6 +1,8 @@
 // Stand-in for EO.Web.ScriptEvent (Essential Objects' client-to-server event), which can't be had
 // here: client script calls eo_TriggerServerEvent(id, commandName, commandArgument), which posts
-// back to this control; it raises Command with that name and argument.
+// back to this control; it raises Command with that name and argument. The id may be the
+// control's own id or its unique id (a page inside a master page): a hidden marker names the
+// unique id for the script.
 using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -13,10 +15,15 @@ namespace EO.Web
 
         public void RaisePostBackEvent(string eventArgument)
         {
-            var separator = (eventArgument ?? string.Empty).IndexOf(':');
-            var name = separator < 0 ? eventArgument : eventArgument.Substring(0, separator);
-            var argument = separator < 0 ? string.Empty : eventArgument.Substring(separator + 1);
-            Command?.Invoke(this, new CommandEventArgs(name, argument));
+            // The argument is "name:argument".
+            string text = eventArgument ?? string.Empty;
+            int separator = text.IndexOf(':');
+            string name = separator < 0 ? text : text.Substring(0, separator);
+            string argument = separator < 0 ? string.Empty : text.Substring(separator + 1);
+            if (Command != null)
+            {
+                Command(this, new CommandEventArgs(name, argument));
+            }
         }
 
         protected override void OnPreRender(EventArgs e)
@@ -24,7 +31,20 @@ namespace EO.Web
             base.OnPreRender(e);
             Page.ClientScript.GetPostBackEventReference(this, string.Empty);
             Page.ClientScript.RegisterClientScriptBlock(typeof(ScriptEvent), "eo_TriggerServerEvent",
-                "function eo_TriggerServerEvent(id, name, arg) { __doPostBack(id, name + ':' + arg); }", true);
+                "function eo_TriggerServerEvent(id, name, arg) {\n" +
+                "  var markers = document.querySelectorAll('[data-eo-scriptevent]');\n" +
+                "  for (var i = 0; i < markers.length; i++) {\n" +
+                "    var uniqueId = markers[i].getAttribute('data-eo-scriptevent');\n" +
+                "    if (markers[i].id == id || uniqueId.slice(-id.length - 1) == '$' + id) { id = uniqueId; break; }\n" +
+                "  }\n" +
+                "  __doPostBack(id, name + ':' + arg);\n" +
+                "}", true);
+        }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            // The marker the script finds the control by.
+            writer.Write("<span id=\"" + ClientID + "\" data-eo-scriptevent=\"" + UniqueID + "\" style=\"display:none\"></span>");
         }
     }
 }
