@@ -4,7 +4,6 @@ using System.Linq;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
-using SyleLioClassLib.Extensions;
 
 namespace SyleLioClassLib
 {
@@ -148,23 +147,5 @@ namespace SyleLioClassLib
             EnrollUser(conn, partner, firstName, lastName, loginName, loginPassword, email, cellPhone, deviceType, otpType, otpLength, otpWindow, otpPin,
                 null, null, null, null, deviceStatus, userStatus, groupName, unused4, partnerData, partnerDeviceId, ref deviceId, option,
                 mobileUsage, clientDeviceId, clientDeviceOs, singleUse, ref singleUseStatus, notification);
-    }
-}
-
-namespace SyleLioClassLib.Extensions
-{
-    public static class SoapNumberExtensions
-    {
-        /// <summary>The SOAP doors copy a token's OTP window (a short already) with ToInt16, as they do string fields.</summary>
-        public static short ToInt16(this short value) => value;
-    }
-}
-
-namespace SyleLioClassLib.Configuration
-{
-    public static partial class SyleLioConfiguration
-    {
-        /// <summary>Sender of the mails the SOAP doors send (appSetting System.DefaultFromEmailAddress).</summary>
-        public static string DefaultFromEmailAddress => GetAppSetting("System.DefaultFromEmailAddress");
     }
 }

@@ -1,16 +1,8 @@
 using System.Collections.Generic;
 using SyleLioClassLib.Database;
-using SyleLioClassLib.Enums;
 
 namespace SyleLioClassLib.Services.Notification.Models
 {
-    public class NotificationTemplate
-    {
-        public NotificationTemplateEnum Template { get; set; }
-        public NotificationTransportEnum Transport { get; set; }
-        public string Body { get; set; }
-    }
-
     /// <summary>The values a template's {Name} placeholders are filled with.</summary>
     public class PlaceholderBuilder
     {

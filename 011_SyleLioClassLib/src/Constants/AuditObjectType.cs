@@ -1,13 +1,5 @@
 namespace SyleLioClassLib.Constants
 {
-    public enum AuditObjectAction
-    {
-        View = 0,
-        Add = 1,
-        Update = 2,
-        Delete = 3
-    }
-
     /// <summary>What kind of object a modified-object audit row is about.</summary>
     public enum AuditObjectType
     {

@@ -1,0 +1,14 @@
+namespace SyleLioClassLib.Constants
+{
+    /// <summary>Who an audit row is about ([PartnerUserAudit].[Type]).</summary>
+    public enum AuditType : short
+    {
+        System = 0,
+        PartnerUser = 1,
+        Administrator = 2,
+        SuperAdmin = 3,
+        ServerFunction = 4,
+        QueueWriter = 5,
+        Transaction = 6
+    }
+}

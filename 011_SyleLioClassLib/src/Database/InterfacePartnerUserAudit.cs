@@ -1,0 +1,49 @@
+using System;
+
+namespace SyleLioClassLib.Database
+{
+    // Data access only the SOAP doors of the 008 site call (PribeRio, DalriTra, EventLogSyncServiceLib).
+
+    public class InterfacePartnerUserAudit : InterfaceBase
+    {
+        /// <summary>
+        /// The tenant's oldest audit row not yet handed out (RemoteSyncDate null) whose severity
+        /// the flags select ("1"): success (Success), error (Error, High, Severe), warning
+        /// (Warning, Medium), action required (Attention), info (Info, Debug). Null when none.
+        /// Runs on a connection of its own.
+        /// </summary>
+        public TablePartnerUserAudit SelectPartnerUserAuditListRemote(int partnerId, string success, string error, string warning, string actionRequired, string info)
+        {
+            var severities = new System.Collections.Generic.List<short>();
+            void Add(string flag, params Constants.AuditSeverity[] values)
+            {
+                if (flag == "1")
+                    foreach (var v in values)
+                        severities.Add((short)v);
+            }
+            Add(success, Constants.AuditSeverity.Success);
+            Add(error, Constants.AuditSeverity.Error, Constants.AuditSeverity.High, Constants.AuditSeverity.Severe);
+            Add(warning, Constants.AuditSeverity.Warning, Constants.AuditSeverity.Medium);
+            Add(actionRequired, Constants.AuditSeverity.Attention);
+            Add(info, Constants.AuditSeverity.Info, Constants.AuditSeverity.Debug);
+            if (severities.Count == 0)
+                return null;
+            var conn = new Connection();
+            try
+            {
+                return Try(() =>
+                {
+                    if (!conn.Connect(true))
+                        throw new InvalidOperationException(conn.GetLastError());
+                    return RowMapper.First<TablePartnerUserAudit>(conn.Select(
+                        "SELECT * FROM [PartnerUserAudit] WHERE [Partner Id]=@p0 AND [RemoteSyncDate] IS NULL AND FIND_IN_SET([Severity], @p1) > 0 ORDER BY [Id] LIMIT 1",
+                        partnerId, string.Join(",", severities)));
+                });
+            }
+            finally
+            {
+                conn.CloseConnection();
+            }
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using SyleLioClassLib.Enums;
+
+namespace SyleLioClassLib.Database
+{
+    public partial class InterfacePartnerUserSsoActivation : InterfaceBase
+    {
+        public TablePartnerUserSSOActivation FindAccountByMobileSessionToken(Connection conn, string sessionToken) =>
+            string.IsNullOrEmpty(sessionToken) ? null :
+            Try(() => RowMapper.First<TablePartnerUserSSOActivation>(conn.Select("SELECT * FROM [PartnerUserSSOActivation] WHERE [SSO Mobile Session Token]=@p0", sessionToken)));
+
+        public TablePartnerUserSSOActivation GetPartnerUseSsoActivationByPartnerUserId(Connection conn, int partnerId, int partnerUserId) =>
+            Try(() => RowMapper.First<TablePartnerUserSSOActivation>(conn.Select(
+                "SELECT * FROM [PartnerUserSSOActivation] WHERE [Partner Id]=@p0 AND [Partner User Id]=@p1 AND [SSO Mobile Session Token] IS NULL ORDER BY [Id] DESC", partnerId, partnerUserId)));
+
+        /// <summary>Creates a session token for the user that expires after durationMinutes.</summary>
+        public TablePartnerUserSSOActivation CreateSecureSsoSession(Connection conn, int partnerId, int partnerUserId, short durationMinutes,
+            SecureSSOSessionTokenTypeEnum tokenType, string ipAddress, string ssoName = null)
+        {
+            var token = NewToken();
+            var expiration = DateTime.UtcNow.AddMinutes(durationMinutes);
+            var id = conn.Insert("INSERT INTO [PartnerUserSSOActivation] ([Partner Id],[Partner User Id],[Provision Date],[Provision Client IP Address],[SSO Name],[SSO Mobile Session Token],[Session Token Type],[Session Token Expiration]) " +
+                                 "VALUES (@p0,@p1,UTC_TIMESTAMP(),@p2,@p3,@p4,@p5,@p6)",
+                partnerId, partnerUserId, ipAddress, ssoName, token, (short)tokenType, expiration);
+            return new TablePartnerUserSSOActivation
+            {
+                Id = id, PartnerId = partnerId, PartnerUserId = partnerUserId, ProvisionClientIPAddress = ipAddress, SSOName = ssoName,
+                SSOMobileSessionToken = token, SessionTokenType = (short)tokenType, SessionTokenExpiration = expiration
+            };
+        }
+
+        internal static string NewToken()
+        {
+            var bytes = new byte[32];
+            using (var rng = RandomNumberGenerator.Create())
+                rng.GetBytes(bytes);
+            return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
+        }
+    }
+}

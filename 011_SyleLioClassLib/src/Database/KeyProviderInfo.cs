@@ -1,0 +1,108 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using SyleLioClassLib.Configuration;
+using SyleLioClassLib.Enums;
+
+namespace SyleLioClassLib.Database
+{
+    /// <summary>
+    /// How a tenant's secrets (passwords, token keys) are stored: as typed (None), or encrypted
+    /// with the server's key (appSettings System.Key and System.IV, base64; the same values as
+    /// 003's KeyManagement SyleLioLocal key and IV) as base64 text (token keys: hex).
+    /// </summary>
+    public class KeyProviderInfo
+    {
+        public KeyManagementProviderEnum KeyProvider { get; }
+
+        public KeyProviderInfo(TablePartnerSettings settings)
+        {
+            KeyProvider = (KeyManagementProviderEnum)(settings?.EncyptionType ?? 0);
+        }
+
+        /// <summary>AES-256 in CFB-8 mode without padding (the length is kept), as 003's local key provider.</summary>
+        private static SymmetricAlgorithm ServerKey()
+        {
+            var key = SyleLioConfiguration.GetAppSetting("System.Key");
+            var iv = SyleLioConfiguration.GetAppSetting("System.IV");
+            if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(iv))
+                throw new InvalidOperationException("System.Key/System.IV are not configured");
+            return new RijndaelManaged
+            {
+                BlockSize = 128,
+                Mode = CipherMode.CFB,
+                FeedbackSize = 8,
+                Padding = PaddingMode.None,
+                Key = Convert.FromBase64String(key),
+                IV = Convert.FromBase64String(iv)
+            };
+        }
+
+        public static byte[] LocalEncrypt(byte[] data)
+        {
+            using (var aes = ServerKey())
+            using (var enc = aes.CreateEncryptor())
+                return enc.TransformFinalBlock(data, 0, data.Length);
+        }
+
+        /// <summary>The key-management object the product's OATH code (DalsaRo.Crypto) takes.</summary>
+        public DalsaRo.Crypto.KeyManagement KeyManagement() =>
+            new DalsaRo.Crypto.KeyManagement((DalsaRo.Crypto.KeyManagement.KeyManagementProvider)(int)KeyProvider);
+
+        /// <summary>The stored form of a token key given in hex: hex of the key, encrypted by the provider.</summary>
+        public string ProtectKeyHex(string keyHex)
+        {
+            if (KeyProvider == KeyManagementProviderEnum.NONE_BASE64)
+                return keyHex.ToUpperInvariant();
+            if (KeyProvider == KeyManagementProviderEnum.LOCAL)
+            {
+                var bytes = Enumerable.Range(0, keyHex.Length / 2).Select(i => Convert.ToByte(keyHex.Substring(i * 2, 2), 16)).ToArray();
+                return BitConverter.ToString(LocalEncrypt(bytes)).Replace("-", "");
+            }
+            throw new InvalidOperationException("The tenant's remote key provider is not reachable");
+        }
+
+        public static byte[] LocalDecrypt(byte[] data)
+        {
+            using (var aes = ServerKey())
+            using (var dec = aes.CreateDecryptor())
+                return dec.TransformFinalBlock(data, 0, data.Length);
+        }
+
+        public string LocalDecVariableStringFromBase64(string value) =>
+            Encoding.UTF8.GetString(LocalDecrypt(Convert.FromBase64String(value)));
+
+        public string LocalEncVariableStringToBase64(string value)
+        {
+            using (var aes = ServerKey())
+            using (var enc = aes.CreateEncryptor())
+            {
+                var data = Encoding.UTF8.GetBytes(value);
+                return Convert.ToBase64String(enc.TransformFinalBlock(data, 0, data.Length));
+            }
+        }
+
+        /// <summary>No remote key service is reachable from this server: the call fails.</summary>
+        public string RemoteDecVariableStringFromBase64(string value) =>
+            throw new InvalidOperationException("The tenant's remote key provider is not reachable");
+
+        /// <summary>The stored form of a secret typed in clear.</summary>
+        public string Protect(string value)
+        {
+            if (string.IsNullOrEmpty(value) || KeyProvider == KeyManagementProviderEnum.NONE_BASE64)
+                return value;
+            if (KeyProvider == KeyManagementProviderEnum.LOCAL)
+                return LocalEncVariableStringToBase64(value);
+            throw new InvalidOperationException("The tenant's remote key provider is not reachable");
+        }
+
+        /// <summary>The clear text of a stored secret.</summary>
+        public string Reveal(string value)
+        {
+            if (string.IsNullOrEmpty(value) || KeyProvider == KeyManagementProviderEnum.NONE_BASE64)
+                return value;
+            return KeyProvider == KeyManagementProviderEnum.LOCAL ? LocalDecVariableStringFromBase64(value) : RemoteDecVariableStringFromBase64(value);
+        }
+    }
+}

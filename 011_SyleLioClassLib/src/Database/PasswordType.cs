@@ -1,0 +1,9 @@
+using SyleLioClassLib.Enums;
+
+namespace SyleLioClassLib.Database
+{
+    public class PasswordType
+    {
+        public PartnerUserPasswordFormatEnum PasswordFormat { get; set; }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+
+namespace SyleLioClassLib.Database
+{
+    /// <summary>A row of [PartnerUserSSOActivation]: a mobile/SSO activation or a session token.</summary>
+    public partial class TablePartnerUserSSOActivation
+    {
+        public int Id { get; set; }
+        public int PartnerId { get; set; }
+        public int PartnerUserId { get; set; }
+        public string Recovery { get; set; }
+        public string Password { get; set; }
+        public DateTime? ProvisionDate { get; set; }
+        public string ProvisionClientIPAddress { get; set; }
+        public string UniqueId { get; set; }
+        public int? SecureSSOOption { get; set; }
+        public string SSOName { get; set; }
+        public string SSOMobileSessionToken { get; set; }
+        public short? SessionTokenType { get; set; }
+        public DateTime? SessionTokenExpiration { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SyleLioClassLib.Enums
+{
+    public enum AuthServerTransactionStatusEnum
+    {
+        Pending = 0,
+        Approved = 1,
+        Denied = 2,
+        Rejected = Denied
+    }
+}

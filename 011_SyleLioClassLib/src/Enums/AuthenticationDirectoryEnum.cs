@@ -1,0 +1,11 @@
+namespace SyleLioClassLib.Enums
+{
+    /// <summary>Where a user's password is checked.</summary>
+    public enum AuthenticationDirectoryEnum
+    {
+        Unspecified = 0,
+        Local = 1,
+        Remote = 2,
+        ReadOnly = 3
+    }
+}

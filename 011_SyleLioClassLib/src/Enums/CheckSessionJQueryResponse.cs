@@ -1,0 +1,12 @@
+namespace SyleLioClassLib.Enums
+{
+    /// <summary>Answer of a jQuery session check of the portal.</summary>
+    public enum CheckSessionJQueryResponse
+    {
+        OK = 0,
+        ALLOW = OK,
+        SessionError = 1,
+        DISALLOW = SessionError,
+        IPMismatch = 2
+    }
+}

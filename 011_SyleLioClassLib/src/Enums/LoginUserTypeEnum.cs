@@ -1,0 +1,12 @@
+namespace SyleLioClassLib.Enums
+{
+    // Enums only the SOAP doors of the 008 site (AuthServerAPISOA, PribeRio, DalriTra,
+    // EventLogSyncServiceLib) name.
+
+    /// <summary>Whose credentials ValidateUser checks: an end user, or an administrator of the portal.</summary>
+    public enum LoginUserTypeEnum
+    {
+        EndUser = 0,
+        AdminPortalUser = 1
+    }
+}

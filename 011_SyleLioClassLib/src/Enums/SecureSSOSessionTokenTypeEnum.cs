@@ -1,0 +1,13 @@
+namespace SyleLioClassLib.Enums
+{
+    /// <summary>Kind of a session token ([PartnerUserSSOActivation].[Session Token Type]).</summary>
+    public enum SecureSSOSessionTokenTypeEnum : short
+    {
+        SSO = 0,
+        Mobile = 1,
+        MobilePrivilege = 2,
+        FidoServer = 3,
+        OneTime = 4,
+        ACTIVE_DIRECTORY = 5
+    }
+}
