@@ -1,0 +1,9 @@
+namespace SyleLioClassLib.Enums
+{
+    /// <summary>Which device types a device-type drop-down offers.</summary>
+    public enum DeviceTypeOptionsEnum
+    {
+        ShowAll = 0,
+        Restricted = 1
+    }
+}
