@@ -1,0 +1,8 @@
+namespace SyleLioClassLib.Enums
+{
+    /// <summary>The kind of a trace audit row ([PartnerUserAudit].[Type]); Trace: a row the system writes (AuditType.System).</summary>
+    public enum AuditActionTypeEnum : short
+    {
+        Trace = 0
+    }
+}
