@@ -69,6 +69,13 @@ namespace SyleLioClassLib.Constants
         public static readonly AuditResultCode PushSendError = new AuditResultCode(9141, "PushSendError");
         public static readonly AuditResultCode NoKeysFound = new AuditResultCode(9091, "NoKeysFound");
         public static readonly AuditResultCode U2FNoUserPresence = new AuditResultCode(9097, "U2FNoUserPresence");
+        // SAML identity provider (009): what a refused or failed SAML exchange records
+        public static readonly AuditResultCode SSOAcsUrlMismatch = new AuditResultCode(9150, "SSOAcsUrlMismatch");
+        public static readonly AuditResultCode SSOAuthnRequestSignatureInvalid = new AuditResultCode(9151, "SSOAuthnRequestSignatureInvalid");
+        public static readonly AuditResultCode SSOAuthnRequestSignatureRequired = new AuditResultCode(9152, "SSOAuthnRequestSignatureRequired");
+        public static readonly AuditResultCode SSOCertificateError = new AuditResultCode(9153, "SSOCertificateError");
+        public static readonly AuditResultCode SSOLogoutDestinationMismatch = new AuditResultCode(9154, "SSOLogoutDestinationMismatch");
+        public static readonly AuditResultCode SSOReplayAttackDetected = new AuditResultCode(9155, "SSOReplayAttackDetected");
         public static readonly AuditResultCode DatabaseError = new AuditResultCode(9900, "DatabaseError");
         public static readonly AuditResultCode DiagnosticTrace = new AuditResultCode(9901, "DiagnosticTrace");
         public static readonly AuditResultCode SystemTrace = new AuditResultCode(9902, "SystemTrace");

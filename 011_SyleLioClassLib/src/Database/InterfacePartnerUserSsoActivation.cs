@@ -15,6 +15,17 @@ namespace SyleLioClassLib.Database
             Try(() => RowMapper.First<TablePartnerUserSSOActivation>(conn.Select(
                 "SELECT * FROM [PartnerUserSSOActivation] WHERE [Partner Id]=@p0 AND [Partner User Id]=@p1 AND [SSO Mobile Session Token] IS NULL ORDER BY [Id] DESC", partnerId, partnerUserId)));
 
+        /// <summary>The activation row with the given [Unique Id] (the mobile app's activation key), or null.</summary>
+        public TablePartnerUserSSOActivation FindAccountByUniqueIdentifier(Connection conn, string uniqueId)
+        {
+            // No key, no row
+            if (string.IsNullOrEmpty(uniqueId))
+            {
+                return null;
+            }
+            return Try(() => RowMapper.First<TablePartnerUserSSOActivation>(conn.Select("SELECT * FROM [PartnerUserSSOActivation] WHERE [Unique Id]=@p0", uniqueId)));
+        }
+
         /// <summary>Creates a session token for the user that expires after durationMinutes.</summary>
         public TablePartnerUserSSOActivation CreateSecureSsoSession(Connection conn, int partnerId, int partnerUserId, short durationMinutes,
             SecureSSOSessionTokenTypeEnum tokenType, string ipAddress, string ssoName = null)
