@@ -19,6 +19,18 @@ namespace SyleLioClassLib
     /// </summary>
     public partial class AuthServerApi
     {
+        /// <summary>A portal administrator checks a token's code: a token given to no user may be checked too.</summary>
+        public bool AdminCheckOtp { get; set; }
+
+        /// <summary>A portal administrator asks (resync with one code, temporary codes).</summary>
+        public bool AdminAuthRequest { get; set; }
+
+        /// <summary>When above 0, the codes a resync of a counter token looks ahead.</summary>
+        public short EventWindowOverrideUnits { get; set; }
+
+        /// <summary>When above 0, the time steps a resync of a time token looks each way.</summary>
+        public short TimeWindowOverrideUnits { get; set; }
+
         public static long Epoch(DateTime utc) => (long)(utc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
 
         private static long ToLong(string value) => long.TryParse(value, out var v) ? v : 0;
@@ -102,7 +114,9 @@ namespace SyleLioClassLib
 
         private static bool Use(Connection conn, TableDevice d, TablePartnerUser user, string otp, long counter, string nextCounter)
         {
-            conn.Execute("INSERT INTO [PartnerUserOTP] ([Partner User Id],[OTP],[Used Date],[Counter],[Printed Serial Number]) VALUES (@p0,@p1,UTC_TIMESTAMP(),@p2,@p3)",
+            // a token given to no user (an administrator's check) keeps no record of used codes
+            if (user != null)
+                conn.Execute("INSERT INTO [PartnerUserOTP] ([Partner User Id],[OTP],[Used Date],[Counter],[Printed Serial Number]) VALUES (@p0,@p1,UTC_TIMESTAMP(),@p2,@p3)",
                 user.Id, otp, counter.ToString(), d.PrintedSerialNumber);
             conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0 WHERE [Id]=@p1", nextCounter, d.Id);
             d.NextCounter = nextCounter;
@@ -125,9 +139,10 @@ namespace SyleLioClassLib
             if (userLogin.IsNullOrEmpty())
             {
                 var d = FindDevice(conn, partner.Id, printedSerialNumber);
-                if (d?.AssignedPartnerUserId == null)
+                if (d == null || (d.AssignedPartnerUserId == null && !AdminCheckOtp))
                     return Fail(AuditResultCode.DeviceInvalid, "Token not found: " + printedSerialNumber);
-                user = new InterfacePartnerUser().GetPartnerUser(conn, d.AssignedPartnerUserId.Value);
+                if (d.AssignedPartnerUserId != null)
+                    user = new InterfacePartnerUser().GetPartnerUser(conn, d.AssignedPartnerUserId.Value);
                 devices = new[] { d };
             }
             else
@@ -137,13 +152,13 @@ namespace SyleLioClassLib
                     return false;
                 devices = UserDevices(conn, user).Where(d => printedSerialNumber.IsNullOrEmpty() || d.PrintedSerialNumber == printedSerialNumber).ToArray();
             }
-            if (user == null)
+            if (user == null && !(AdminCheckOtp && devices.Length == 1 && devices[0].AssignedPartnerUserId == null))
                 return Fail(AuditResultCode.PartnerUserNotFound, "User not found");
-            if (user.DisabledDate.HasValue)
+            if (user != null && user.DisabledDate.HasValue)
                 return Fail(AuditResultCode.InvalidPartnerUserLogin, "User is disabled");
             otp = otp.Trim();
             // the id of a push request the user answered (the caller polls with it as the code)
-            if (!user.PushChallenge.IsNullOrEmpty() && user.PushChallenge == otp)
+            if (user != null && !user.PushChallenge.IsNullOrEmpty() && user.PushChallenge == otp)
                 return CheckPushRequest(conn, user, otp);
             if (devices.Length == 0)
                 return Fail(AuditResultCode.NoDevicesDefined, "The user has no token");
@@ -155,6 +170,16 @@ namespace SyleLioClassLib
             bool Locked(TableDevice d) => maxFailures > 0 && d.FailedOTPRequests.GetValueOrDefault() >= maxFailures;
             foreach (var device in enabled.Where(d => !Locked(d)))
             {
+                // a temporary code an administrator issued (CreateTemporaryOtp): good once, until it expires
+                if (!device.TempOTP.IsNullOrEmpty() && device.TempOTP == otp)
+                {
+                    conn.Execute("UPDATE [Device] SET [TempOTP]=NULL, [TempOTP Expiration Date]=NULL WHERE [Id]=@p0", device.Id);
+                    if (device.TempOTPExpirationDate.HasValue && device.TempOTPExpirationDate.Value < DateTime.Now)
+                        return Fail(AuditResultCode.SendOTPExpired, "The temporary code has expired");
+                    conn.Execute("UPDATE [Device] SET [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0 WHERE [Id]=@p0", device.Id);
+                    matched = device;
+                    return true;
+                }
                 // a code sent by SMS / e-mail / voice
                 if (!device.SendOTP.IsNullOrEmpty() && device.SendOTP == otp)
                 {
@@ -240,21 +265,56 @@ namespace SyleLioClassLib
             }
             if (device == null || device.SecretKey.IsNullOrEmpty())
                 return Audit(conn, action, Fail(AuditResultCode.NoDevicesDefined, "Token not found"), partner, user, action.Name);
-            if (otp1.IsNullOrEmpty() || otp2.IsNullOrEmpty())
+            // an administrator may resync with one code; without one, two codes that follow each other are needed
+            bool oneCode = AdminAuthRequest && otp2.IsNullOrEmpty();
+            if (otp1.IsNullOrEmpty() || (otp2.IsNullOrEmpty() && !oneCode))
                 return Audit(conn, action, Fail(AuditResultCode.OTPInvalid, "Two one-time codes are required"), partner, user, action.Name);
+            // the window the administrator gave
+            if (IsTotp(device) && TimeWindowOverrideUnits > 0)
+                window = TimeWindowOverrideUnits;
+            else if (!IsTotp(device) && EventWindowOverrideUnits > 0)
+                window = EventWindowOverrideUnits;
             var km = Km(conn, device);
             long from = IsTotp(device) ? TimeCounter(device) - window : ToLong(device.NextCounter);
             long to = IsTotp(device) ? TimeCounter(device) + window : from + window;
             for (long c = from; c <= to; c++)
             {
-                if (TokenCode(km, device, c) == otp1.Trim() && TokenCode(km, device, c + 1) == otp2.Trim())
+                if (TokenCode(km, device, c) == otp1.Trim() && (oneCode || TokenCode(km, device, c + 1) == otp2.Trim()))
                 {
-                    var next = IsTotp(device) ? (c + 1 - TimeCounter(device)).ToString() : (c + 2).ToString();
+                    var next = oneCode ? (IsTotp(device) ? (c - TimeCounter(device)).ToString() : (c + 1).ToString())
+                        : IsTotp(device) ? (c + 1 - TimeCounter(device)).ToString() : (c + 2).ToString();
                     conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0, [Status]=0 WHERE [Id]=@p1", next, device.Id);
                     return Audit(conn, action, true, partner, user, action.Name + " " + device.PrintedSerialNumber);
                 }
             }
             return Audit(conn, action, Fail(AuditResultCode.OTPInvalid, "The codes do not follow each other in the token's window"), partner, user, action.Name);
+        }
+    
+        /// <summary>
+        /// A temporary code for the tenant's token (an administrator's, for a user without the
+        /// token at hand): digits of the token's code length, good once until expirationDate
+        /// (server time). Null when the token is not found.
+        /// </summary>
+        public string CreateTemporaryOtp(Connection conn, int partnerId, int adminPartnerUserId, string printedSerialNumber, DateTime expirationDate,
+            int lifetimeSeconds)
+        {
+            Ok();
+            TablePartner partner = new InterfacePartner().GetPartner(conn, partnerId);
+            // the tenant's token
+            TableDevice device = FindDevice(conn, partnerId, printedSerialNumber);
+            if (device == null)
+            {
+                Audit(conn, AuditAction.OTPValidation, Fail(AuditResultCode.DeviceInvalid, "Token not found: " + printedSerialNumber), partner, null,
+                    "Temporary code");
+                return null;
+            }
+            // the code, kept on the token until it is used or expires
+            string otp = RandomDigits(Digits(device));
+            conn.Execute("UPDATE [Device] SET [TempOTP]=@p0, [TempOTP Expiration Date]=@p1 WHERE [Id]=@p2", otp, expirationDate, device.Id);
+            TablePartnerUser admin = new InterfacePartnerUser().GetPartnerUser(conn, adminPartnerUserId);
+            Audit(conn, AuditAction.OTPValidation, true, partner, admin,
+                "Temporary code for " + device.PrintedSerialNumber + " valid " + lifetimeSeconds + " s");
+            return otp;
         }
     }
 }

@@ -6,9 +6,12 @@ namespace SyleLioClassLib.Constants
         Unknown = 0,
         User = 1,
         Device = 2,
+        Token = Device,
         Tenant = 3,
+        Partner = Tenant,
         Settings = 4,
         ApiKey = 5,
-        Group = 6
+        Group = 6,
+        Batch = 7
     }
 }

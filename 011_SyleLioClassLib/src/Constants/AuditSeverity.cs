@@ -5,6 +5,9 @@ namespace SyleLioClassLib.Constants
     {
         Success = 0,
         Info = 1,
+        InfoLow = Info,
+        Normal = Info,
+        AUDIT_SEVERITY_INFO = Info,
         Information = Info,
         Informational = Info,
         Debug = 2,
@@ -14,7 +17,10 @@ namespace SyleLioClassLib.Constants
         Medium = 5,
         Error = 6,
         error = Error,
+        Exception = Error,
+        AUDIT_SEVERITY_ERROR = Error,
         High = 7,
-        Severe = 8
+        Severe = 8,
+        Critical = Severe
     }
 }

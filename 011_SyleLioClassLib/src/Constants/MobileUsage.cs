@@ -8,6 +8,7 @@ namespace SyleLioClassLib.Constants
         {
             None = 0,
             Oath = 1,
+            Otp = Oath,
             Push = 2,
             OfflineAllowed = 4,
             Fido = 8,

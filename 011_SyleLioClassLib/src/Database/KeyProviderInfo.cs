@@ -16,6 +16,11 @@ namespace SyleLioClassLib.Database
     {
         public KeyManagementProviderEnum KeyProvider { get; }
 
+        /// <summary>No settings: secrets are kept as typed (provider NONE).</summary>
+        public KeyProviderInfo() : this(null)
+        {
+        }
+
         public KeyProviderInfo(TablePartnerSettings settings)
         {
             KeyProvider = (KeyManagementProviderEnum)(settings?.EncyptionType ?? 0);

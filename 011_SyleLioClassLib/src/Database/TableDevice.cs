@@ -34,6 +34,13 @@ namespace SyleLioClassLib.Database
         public DateTime? ProvisionDate { get; set; }
         public short? Status { get; set; }
         public short? TimeDrift { get; set; }
+        /// <summary>A matrix card's grid values, row by row, joined by '-'.</summary>
+        public string MatrixCardValue { get; set; }
+        public short? MatrixRows { get; set; }
+        public short? MatrixColumns { get; set; }
+        /// <summary>For a copy of a token (duplicate_device), the printed serial number of its source.</summary>
+        public string MatrixOptions { get; set; }
+        public string MatrixRowHeader { get; set; }
         public string TempOTP { get; set; }
         public string SendOTP { get; set; }
         public DateTime? TempOTPExpirationDate { get; set; }
