@@ -24,6 +24,8 @@ namespace SyleLioClassLib.Constants
 
         public override string ToString() => Name;
 
+        /// <summary>No action filter (the audit trail's "all").</summary>
+        public static readonly AuditAction All = new AuditAction(-1, "All");
         public static readonly AuditAction AdminLogin = new AuditAction(1, "AdminLogin");
         public static readonly AuditAction AdminLogoff = new AuditAction(2, "AdminLogoff");
         public static readonly AuditAction LoginFailed = new AuditAction(3, "LoginFailed");

@@ -12,6 +12,12 @@ namespace SyleLioClassLib.Constants
         Settings = 4,
         ApiKey = 5,
         Group = 6,
-        Batch = 7
+        Batch = 7,
+        AuditLog = 8,
+        Sso = 9,
+        SsoAppTemplate = 10,
+        SsoPolicy = 11,
+        SsoRole = 12,
+        SsoOidcApp = 13
     }
 }

@@ -3,6 +3,8 @@ namespace SyleLioClassLib.Constants
     /// <summary>Severity of an audit row ([PartnerUserAudit].[Severity]).</summary>
     public enum AuditSeverity : short
     {
+        /// <summary>No severity filter (the audit trail's "all").</summary>
+        All = -1,
         Success = 0,
         Info = 1,
         InfoLow = Info,

@@ -3,6 +3,8 @@ namespace SyleLioClassLib.Constants
     /// <summary>Who an audit row is about ([PartnerUserAudit].[Type]).</summary>
     public enum AuditType : short
     {
+        /// <summary>No type filter (the audit trail's "all").</summary>
+        All = -1,
         System = 0,
         PartnerUser = 1,
         Administrator = 2,

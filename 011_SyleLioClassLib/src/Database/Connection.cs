@@ -22,6 +22,15 @@ namespace SyleLioClassLib.Database
 
         public MySqlConnection DbConnection => _connection;
 
+        /// <summary>The open MySqlConnector connection, for pages that run their own commands on it.</summary>
+        public MySqlConnection SqlConn
+        {
+            get
+            {
+                return _connection;
+            }
+        }
+
         public static string BuildConnectionString()
         {
             if (!string.IsNullOrEmpty(ConnectionStringOverride))

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace SyleLioClassLib.Database
 {
@@ -45,5 +46,29 @@ namespace SyleLioClassLib.Database
                 conn.CloseConnection();
             }
         }
-    }
+
+        /// <summary>The API key names the tenant's audit rows hold (every tenant's for -1), sorted.</summary>
+        public System.Collections.Generic.List<string> GetDistinctApiKeyNames(Connection conn, int partnerId)
+        {
+            return Try(() =>
+            {
+                System.Data.DataTable rows = conn.Select(
+                    "SELECT DISTINCT [ApiKeyName] FROM [PartnerUserAudit] WHERE [ApiKeyName] IS NOT NULL AND [ApiKeyName] <> '' " +
+                    "AND (@p0 = -1 OR [Partner Id] = @p0) ORDER BY [ApiKeyName]", partnerId);
+                return rows.Rows.Cast<System.Data.DataRow>().Select(row => Convert.ToString(row[0])).ToList();
+            });
+        }
+
+        /// <summary>The caller addresses (IPv4, else IPv6) the tenant's audit rows hold (every tenant's for -1), sorted.</summary>
+        public System.Collections.Generic.List<string> GetDistinctIpAddresses(Connection conn, int partnerId)
+        {
+            return Try(() =>
+            {
+                System.Data.DataTable rows = conn.Select(
+                    "SELECT DISTINCT COALESCE(NULLIF([IPv4], ''), [IPv6]) AS [Address] FROM [PartnerUserAudit] " +
+                    "WHERE COALESCE(NULLIF([IPv4], ''), [IPv6]) <> '' AND (@p0 = -1 OR [Partner Id] = @p0) ORDER BY [Address]", partnerId);
+                return rows.Rows.Cast<System.Data.DataRow>().Select(row => Convert.ToString(row[0])).ToList();
+            });
+        }
+}
 }

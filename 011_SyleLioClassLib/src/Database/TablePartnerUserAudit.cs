@@ -18,5 +18,14 @@ namespace SyleLioClassLib.Database
         public string IPv6 { get; set; }
         public string ApiKeyName { get; set; }
         public string RequestData { get; set; }
+
+        /// <summary>The rows of an audit query the caller wrote, as a data set.</summary>
+        public static System.Data.DataSet GetDataSet(Connection conn, string sql)
+        {
+            // the query's one table
+            System.Data.DataSet dataSet = new System.Data.DataSet();
+            dataSet.Tables.Add(conn.Select(sql));
+            return dataSet;
+        }
     }
 }

@@ -14,6 +14,7 @@ namespace SyleLioClassLib.Enums
         STdefaultEndUserRole = 7,
         API = 8,
         Auditor = 9,
-        Administrator = PartnerAdmin
+        Administrator = PartnerAdmin,
+        Admin = PartnerAdmin
     }
 }

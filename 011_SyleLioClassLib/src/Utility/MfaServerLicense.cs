@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using SyleLioClassLib.Configuration;
 
 namespace SyleLioClassLib.Utility
 {
@@ -70,6 +71,17 @@ namespace SyleLioClassLib.Utility
         public MfaServerLicense(string filePath)
         {
             FilePath = filePath;
+        }
+
+        /// <summary>
+        /// The licence file of this installation: appSettings IGNORE.MfaServerLicence.FilePath /
+        /// .Filename, by default site.lic in the program's bin folder.
+        /// </summary>
+        public MfaServerLicense()
+            : this(System.IO.Path.Combine(
+                string.IsNullOrEmpty(SyleLioConfiguration.MfaServerLicenseFilePath) ? (AppDomain.CurrentDomain.RelativeSearchPath ?? AppDomain.CurrentDomain.BaseDirectory) : SyleLioConfiguration.MfaServerLicenseFilePath,
+                string.IsNullOrEmpty(SyleLioConfiguration.MfaServerLicenseFileName) ? "site.lic" : SyleLioConfiguration.MfaServerLicenseFileName))
+        {
         }
 
         public bool IsValid => LicenseStatus == LicenseStatusEnum.Valid;

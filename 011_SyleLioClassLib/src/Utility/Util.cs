@@ -47,5 +47,32 @@ namespace SyleLioClassLib
             var expected = CreateSmsSignature(id, partner, dt);
             return expected.Length == sig.Length && expected.Zip(sig, (a, b) => a ^ b).Aggregate(0, (x, y) => x | y) == 0;
         }
+
+        /// <summary>
+        /// Splits a time of day kept as "H:M" on a 24-hour clock (an SSO policy's start and end
+        /// times) into a 12-hour clock hour, the minute and whether it is after noon; "13:5" gives
+        /// 1, 5, true and "12:0" gives 12, 0, true. Text that is no such time leaves the values as
+        /// they are.
+        /// </summary>
+        public static void SplitTimeField(string timeField, ref short hour, ref short minute, ref bool afterNoon)
+        {
+            // the two numbers of "H:M"
+            if (string.IsNullOrEmpty(timeField))
+            {
+                return;
+            }
+            string[] parts = timeField.Split(':');
+            short hour24;
+            short minuteOfHour;
+            if (parts.Length != 2 || !short.TryParse(parts[0], out hour24) || !short.TryParse(parts[1], out minuteOfHour))
+            {
+                return;
+            }
+
+            // noon and later are after noon; hours 13 to 23 become 1 to 11, and 0 becomes 12
+            afterNoon = hour24 >= 12;
+            hour = (short)(hour24 % 12 == 0 ? 12 : hour24 % 12);
+            minute = minuteOfHour;
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.Data;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Services.Audit;
+using SyleLioClassLib.Utility;
 
 namespace SyleLioClassLib.Services.LicenseMonitor
 {
@@ -13,6 +14,30 @@ namespace SyleLioClassLib.Services.LicenseMonitor
     public class LicenseMonitorService
     {
         public int WarningDays { get; set; } = 30;
+
+        /// <summary>The days before the licence's expiry on which the admins are told.</summary>
+        private static readonly int[] AlertDays = { 90, 60, 30, 14, 7, 3, 1 };
+
+        /// <summary>Whether this many days before expiry is one of the alert days.</summary>
+        public bool ShouldSendNotification(int daysUntilExpiration)
+        {
+            return Array.IndexOf(AlertDays, daysUntilExpiration) >= 0;
+        }
+
+        /// <summary>
+        /// Calendar days until the installation's licence expires; int.MaxValue when it has no
+        /// expiry or can't be read.
+        /// </summary>
+        public int GetDaysUntilExpiration()
+        {
+            // an unreadable licence has no date to count to
+            MfaServerLicense license = new MfaServerLicense();
+            if (!license.ReadLicenseFile() || !license.HasExpirationDate)
+            {
+                return int.MaxValue;
+            }
+            return (license.ExpirationDate.Date - DateTime.Now.Date).Days;
+        }
 
         public bool CheckAndNotifyLicenseExpiration(Connection conn, out string resultMessage)
         {
