@@ -2,8 +2,12 @@
 # Assembles a WebForms site folder (markup, web.config, Global.asax, bin/ with every DLL) under
 # .run/siteSITE/www and serves it on 127.0.0.1:PORT: fastcgi-mono-server4 on 127.0.0.1:PORT+1000
 # behind nginx with its own config, pid and log files under .run/siteSITE/.
-#   tools/site.sh SITE PORT     SITE: 008 | 009 | 010 (builds the site's project if it isn't built)
-#   tools/site.sh stop SITE     stops that site
+#   tools/site.sh SITE PORT [test]   SITE: 008 | 009 | 010 (builds the site's project if it isn't built)
+#   tools/site.sh stop SITE [test]   stops that site
+# With "test" (008 only) the copy is the portal's test copy (.run/site008test, port 8083 in the tests): it
+# also loads the test-only module of tests/VelraVio.Portal.TestModule, which puts a signed-in portal
+# session into Session for a request with the header X-Test-Partner-User (DESIGN "Portal tests behind
+# the licence"). The site without "test" never loads it.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
@@ -15,12 +19,14 @@ stop_site() {
   done
 }
 
-if [ "${1:-}" = stop ]; then stop_site "${2:?usage: tools/site.sh stop SITE}"; exit 0; fi
-site=${1:?usage: tools/site.sh SITE PORT}
-port=${2:?usage: tools/site.sh SITE PORT}
-run="$root/.run/site$site"
+if [ "${1:-}" = stop ]; then stop_site "${2:?usage: tools/site.sh stop SITE [test]}${3:-}"; exit 0; fi
+site=${1:?usage: tools/site.sh SITE PORT [test]}
+port=${2:?usage: tools/site.sh SITE PORT [test]}
+variant=${3:-}
+[ -z "$variant" ] || [ "$variant:$site" = test:008 ] || { echo "only the 008 site has a test copy" >&2; exit 2; }
+run="$root/.run/site$site$variant"
 www="$run/www"
-stop_site "$site"
+stop_site "$site$variant"
 rm -rf "$www"
 mkdir -p "$www/bin" "$run/tmp"
 
@@ -50,6 +56,12 @@ case "$site" in
     done
     copy_bin "$src/AuthServerAPIHTML/AuthServerAPIHTML.csproj"
     copy_bin "$src/AuthServerAPIREST/AuthServerAPIREST.csproj"
+    if [ "$variant" = test ]; then
+      # The test copy: the test-only session module in bin/ and registered in its web.config.
+      copy_bin tests/VelraVio.Portal.TestModule/VelraVio.Portal.TestModule.csproj
+      sed -i 's|</httpModules>|  <add name="TestSessionModule" type="VelraVio.Portal.TestModule.TestSessionModule, VelraVio.Portal.TestModule" />\n    </httpModules>|' "$www/web.config"
+      grep -q TestSessionModule "$www/web.config" || { echo "web.config has no httpModules section" >&2; exit 1; }
+    fi
     ;;
   010)
     src=010_BellaFen/src

@@ -14,6 +14,9 @@ dotnet build Security.sln -nologo -v:q
 # Services the tests call: one line (or block) per part, each appends its pid to pids.
 # 008 site (tests/VelraVio.Tests; also the AuthServer the 010 site calls) on 127.0.0.1:8080
 tools/site.sh 008 8080 && pids+=("$(cat .run/site008/fastcgi.pid)" "$(cat .run/site008/nginx.pid)")
+# the 008 site's test copy (tests/VelraVio.Portal.Tests: the portal pages behind the login) on 127.0.0.1:8083, with the
+# test-only session module of tests/VelraVio.Portal.TestModule
+tools/site.sh 008 8083 test && pids+=("$(cat .run/site008test/fastcgi.pid)" "$(cat .run/site008test/nginx.pid)")
 # 010 self-service site (tests/BellaFen.Tests) on 127.0.0.1:8082
 tools/site.sh 010 8082 && pids+=("$(cat .run/site010/fastcgi.pid)" "$(cat .run/site010/nginx.pid)")
 

@@ -8,6 +8,7 @@ using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Utility;
+using SyleLioClassLib.Models;
 using SyleLioClassLib;
 
 namespace VelraVio 

@@ -467,6 +467,18 @@ namespace VelraVio
             DisplayFormErrorMsg(msgs, colors, placeHolder, showImage, overwriteExistingMessage);
         }
 
+        /// <summary>An error line (red) in the master page's message box.</summary>
+        public void DisplayFormErrorMsg(string item)
+        {
+            DisplayFormErrorMsg(item, Color.Red);
+        }
+
+        /// <summary>Error lines (red) in the master page's message box.</summary>
+        public void DisplayFormErrorMsg(ArrayList items)
+        {
+            DisplayFormErrorMsg(items, Color.Red);
+        }
+
         public IpAddressData GetIpAddressData()
         {
             return SyleLioIpAddressUtility.GetIPAddress(Context);
@@ -515,6 +527,12 @@ namespace VelraVio
                 usbox.Attributes.Add("title", "Logoff");
             }
         }
+        /// <summary>The tab of the master page, with no menu.</summary>
+        public void SetCurrentTab(string tabName)
+        {
+            SetCurrentTab(tabName, null);
+        }
+
         public string GetLoggedInDomain()
         {
             return (m_ospSession.DomainName);

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using SyleLioClassLib.Database;
 
 namespace SyleLioClassLib.Models
@@ -16,5 +17,55 @@ namespace SyleLioClassLib.Models
         public bool PasswordChangeRequired { get; set; }
         /// <summary>The server runs as a hosted (cloud) install.</summary>
         public bool HostedInstall { get; set; }
+
+        /// <summary>The tenant the admin works on; -1 for a super admin (every tenant).</summary>
+        public int PartnerId { get; set; }
+
+        /// <summary>The admin's time zone id (the user's own, else the tenant's; null when neither has one).</summary>
+        public string TimeZone { get; set; }
+
+        /// <summary>Short date pattern of the admin's culture at sign-in.</summary>
+        public string DateFormat { get; set; }
+
+        /// <summary>Long time pattern of the admin's culture at sign-in.</summary>
+        public string TimeFormat { get; set; }
+
+        /// <summary>The tenant's key provider (how its secrets are stored), set by the start page.</summary>
+        public KeyProviderInfo KeyManager { get; set; }
+
+        /// <summary>The tenant's directory authentication type (PartnerSettings [Directory Auth Type]).</summary>
+        public short DirAuthType { get; set; }
+
+        /// <summary>Grid column format of a date and time in the admin's formats.</summary>
+        public string DateTimeGridColumnDataFormat
+        {
+            get
+            {
+                return "{0:" + DateFormat + " " + TimeFormat + "}";
+            }
+        }
+
+        /// <summary>
+        /// Fills the session's settings for the signed-in CurrentUser: the date and time formats of
+        /// the request's culture and the time zone of the user or, failing that, of its tenant.
+        /// </summary>
+        public void Initialize(Connection conn)
+        {
+            // Formats of the culture the request runs in.
+            DateFormat = Thread.CurrentThread.CurrentUICulture.DateTimeFormat.ShortDatePattern;
+            TimeFormat = Thread.CurrentThread.CurrentUICulture.DateTimeFormat.LongTimePattern;
+            PartnerId = CurrentUser.PartnerId;
+
+            // The user's own time zone wins over the tenant's.
+            TimeZone = string.IsNullOrEmpty(CurrentUser.TimeZone) ? null : CurrentUser.TimeZone;
+            if (TimeZone == null)
+            {
+                TablePartnerSettings partnerSettings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, CurrentUser.PartnerId);
+                if (partnerSettings != null && !string.IsNullOrEmpty(partnerSettings.TimeZone))
+                {
+                    TimeZone = partnerSettings.TimeZone;
+                }
+            }
+        }
     }
 }
