@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="DeviceReport.aspx.cs" Inherits="VelraVio.DeviceReport" %>
