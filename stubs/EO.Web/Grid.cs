@@ -3,7 +3,8 @@
 // (each row's key, raw cell values, cell HTML and check box state) is kept in view state, so a
 // postback that does not bind again shows the same rows and hands them to the page as Items and
 // CheckedItems. A CheckBoxColumn renders one check box a row (name UniqueID$check, value the row
-// index); a postback carries the ticked ones, as a browser posts them.
+// index); a postback carries the ticked ones, as a browser posts them. A TextBoxColumn renders a
+// text box a row (name UniqueID$cellROW_COLUMN); a postback's texts are the cells' values.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,6 +22,9 @@ namespace EO.Web
 
         /// <summary>The ticked rows of this request, read once from the posted form.</summary>
         private bool[] _checkedRows;
+
+        /// <summary>The rows were bound in this request: the posted texts are no longer theirs.</summary>
+        private bool _boundThisRequest;
 
         public Grid() : base(HtmlTextWriterTag.Table)
         {
@@ -197,6 +201,7 @@ namespace EO.Web
         public override void DataBind()
         {
             OnDataBinding(EventArgs.Empty);
+            _boundThisRequest = true;
             List<object> keys = new List<object>();
             List<object[]> values = new List<object[]>();
             List<string[]> rows = new List<string[]>();
@@ -299,7 +304,13 @@ namespace EO.Web
                         continue;
                     }
                     writer.RenderBeginTag(HtmlTextWriterTag.Td);
-                    if (column is CheckBoxColumn)
+                    if (column is TextBoxColumn)
+                    {
+                        // an editing column: the cell's value in a text box
+                        writer.Write("<input type=\"text\" name=\"" + UniqueID + "$cell" + rowIndex + "_" + columnIndex + "\" value=\"" +
+                            HttpUtility.HtmlAttributeEncode(Convert.ToString(CreateItem(rowIndex).Cells[columnIndex].Value)) + "\" />");
+                    }
+                    else if (column is CheckBoxColumn)
                     {
                         writer.Write("<input type=\"checkbox\" class=\"eo-grid-check\" name=\"" + UniqueID + "$check\" value=\"" + rowIndex + "\"" + (checkedRows[rowIndex] ? " checked=\"checked\"" : string.Empty) + " />");
                     }
@@ -314,6 +325,17 @@ namespace EO.Web
             writer.Write("<tr style=\"display:none\"><td><input type=\"hidden\" name=\"" + UniqueID + "$rows\" value=\"" + rows.Length + "\" /></td></tr>");
         }
 
+        /// <summary>The text posted for an editing cell, or null when this request did not post the grid's rows.</summary>
+        private string PostedCell(int rowIndex, int columnIndex)
+        {
+            HttpRequest request = Context == null ? null : Context.Request;
+            if (_boundThisRequest || Page == null || !Page.IsPostBack || request == null || request.Form[UniqueID + "$rows"] == null)
+            {
+                return null;
+            }
+            return request.Form[UniqueID + "$cell" + rowIndex + "_" + columnIndex];
+        }
+
         /// <summary>The row at an index, as the page reads it (key and raw cell values).</summary>
         private GridItem CreateItem(int rowIndex)
         {
@@ -323,6 +345,15 @@ namespace EO.Web
                 if (_columns[columnIndex] is CheckBoxColumn)
                 {
                     values[columnIndex] = CheckedRows[rowIndex];
+                }
+                else if (_columns[columnIndex] is TextBoxColumn)
+                {
+                    // the text the browser posted for an editing cell
+                    string posted = PostedCell(rowIndex, columnIndex);
+                    if (posted != null)
+                    {
+                        values[columnIndex] = posted;
+                    }
                 }
             }
             return new GridItem(rowIndex, RowKeys[rowIndex], values, CheckedRows[rowIndex]);

@@ -1,5 +1,6 @@
-// Stand-in for EO.Web.TextBoxColumn (see Grid.cs): a column of text values; here it shows its
-// DataField value as text, as a plain GridColumn does.
+// Stand-in for EO.Web.TextBoxColumn (see Grid.cs): an editing column of text values; the grid
+// renders each cell as a text box and hands the texts a postback carries to the page as the
+// cells' values.
 namespace EO.Web
 {
     public class TextBoxColumn : GridColumn
