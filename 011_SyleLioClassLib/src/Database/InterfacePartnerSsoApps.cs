@@ -52,6 +52,20 @@ namespace SyleLioClassLib.Database
             });
         }
 
+        /// <summary>
+        /// The app whose [SSO SP Issuer] is the service provider's entity id, in the tenant; with no tenant
+        /// (a logout request that came without a session) the first such app of any tenant.
+        /// </summary>
+        public TablePartnerSSOApps GetPartnerSsoAppByPartnerIdBySpIssuer(Connection conn, int? partnerId, string spIssuer)
+        {
+            return Try(() =>
+            {
+                // a null tenant matches every tenant
+                DataTable rows = conn.Select("SELECT * FROM [PartnerSSOApps] WHERE (@p0 IS NULL OR [PartnerId]=@p0) AND [SSO SP Issuer]=@p1 ORDER BY [Id]", partnerId, spIssuer);
+                return RowMapper.First<TablePartnerSSOApps>(rows);
+            });
+        }
+
         /// <summary>The tenant's app of this name (the name is unique within a tenant).</summary>
         public TablePartnerSSOApps GetPartnerSsoAppByPartnerIdByAppName(Connection conn, int partnerId, string appName)
         {

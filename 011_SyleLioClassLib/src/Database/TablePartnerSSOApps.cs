@@ -14,7 +14,7 @@ namespace SyleLioClassLib.Database
         public int SSOAppId { get; set; }
         public string SSOAppName { get; set; }
         public short SSOSubjectType { get; set; }
-        public short SSOSubjectSource { get; set; }
+        public short? SSOSubjectSource { get; set; }
         public string SSOSPLoginURL { get; set; }
         public string SSOSPLogoutURL { get; set; }
         public string SSOAttributeListValuePairs { get; set; }

@@ -74,6 +74,78 @@ namespace SyleLioClassLib.Saml2Util
         }
 
         /// <summary>
+        /// The tenant's IdP metadata (an EntityDescriptor): entity id siteRoot/meta/DOMAIN, the signing
+        /// certificate (base64 DER), single sign-on at siteRoot/login/DOMAIN and single logout at
+        /// siteRoot/SAML/SLOService.aspx (HTTP-Redirect and HTTP-POST), the NameID formats the IdP sends and
+        /// the support contact. Requests need not be signed.
+        /// </summary>
+        public static string ExportIdentityProviderMetadata(string siteRoot, string domainName, string base64Certificate, string supportEmail)
+        {
+            const string signatureNamespace = "http://www.w3.org/2000/09/xmldsig#";
+            string[] bindings = { "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect", "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST" };
+            string[] nameIdFormats =
+            {
+                "urn:oasis:names:tc:SAML:1.1:nameid-format:emailAddress",
+                "urn:oasis:names:tc:SAML:1.1:nameid-format:unspecified",
+                "urn:oasis:names:tc:SAML:2.0:nameid-format:persistent",
+                "urn:oasis:names:tc:SAML:2.0:nameid-format:transient"
+            };
+            XmlDocument document = new XmlDocument();
+
+            // the entity and its IdP role
+            XmlElement entity = document.CreateElement("md", "EntityDescriptor", MetadataNamespace);
+            entity.SetAttribute("entityID", siteRoot + "/meta/" + domainName);
+            document.AppendChild(entity);
+            XmlElement identityProvider = document.CreateElement("md", "IDPSSODescriptor", MetadataNamespace);
+            identityProvider.SetAttribute("WantAuthnRequestsSigned", "false");
+            identityProvider.SetAttribute("protocolSupportEnumeration", "urn:oasis:names:tc:SAML:2.0:protocol");
+            entity.AppendChild(identityProvider);
+
+            // the signing certificate
+            XmlElement keyDescriptor = document.CreateElement("md", "KeyDescriptor", MetadataNamespace);
+            keyDescriptor.SetAttribute("use", "signing");
+            XmlElement keyInfo = document.CreateElement("ds", "KeyInfo", signatureNamespace);
+            XmlElement x509Data = document.CreateElement("ds", "X509Data", signatureNamespace);
+            XmlElement x509Certificate = document.CreateElement("ds", "X509Certificate", signatureNamespace);
+            x509Certificate.InnerText = base64Certificate;
+            x509Data.AppendChild(x509Certificate);
+            keyInfo.AppendChild(x509Data);
+            keyDescriptor.AppendChild(keyInfo);
+            identityProvider.AppendChild(keyDescriptor);
+
+            // single logout, the NameID formats, then single sign-on, in the schema's order
+            foreach (string binding in bindings)
+            {
+                XmlElement logoutService = document.CreateElement("md", "SingleLogoutService", MetadataNamespace);
+                logoutService.SetAttribute("Binding", binding);
+                logoutService.SetAttribute("Location", siteRoot + "/SAML/SLOService.aspx");
+                identityProvider.AppendChild(logoutService);
+            }
+            foreach (string format in nameIdFormats)
+            {
+                XmlElement nameIdFormat = document.CreateElement("md", "NameIDFormat", MetadataNamespace);
+                nameIdFormat.InnerText = format;
+                identityProvider.AppendChild(nameIdFormat);
+            }
+            foreach (string binding in bindings)
+            {
+                XmlElement signOnService = document.CreateElement("md", "SingleSignOnService", MetadataNamespace);
+                signOnService.SetAttribute("Binding", binding);
+                signOnService.SetAttribute("Location", siteRoot + "/login/" + domainName);
+                identityProvider.AppendChild(signOnService);
+            }
+
+            // the support contact
+            XmlElement contact = document.CreateElement("md", "ContactPerson", MetadataNamespace);
+            contact.SetAttribute("contactType", "support");
+            XmlElement email = document.CreateElement("md", "EmailAddress", MetadataNamespace);
+            email.InnerText = supportEmail;
+            contact.AppendChild(email);
+            entity.AppendChild(contact);
+            return document.OuterXml;
+        }
+
+        /// <summary>
         /// Reads a service provider's metadata (an EntityDescriptor, or the first one with an
         /// SPSSODescriptor inside an EntitiesDescriptor). Throws when the text is no such metadata.
         /// </summary>
