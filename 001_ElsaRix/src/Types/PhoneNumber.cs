@@ -26,6 +26,14 @@ namespace ElsaRix.Types
         }
 
         /// <summary>
+        /// The number in international format for display, e.g. +1 201-555-0123.
+        /// </summary>
+        public string Display
+        {
+            get { return Util.Format(_number, PhoneNumberFormat.INTERNATIONAL); }
+        }
+
+        /// <summary>
         /// Parses the input. The error is null when the number is valid; the third item is then the
         /// number in international format.
         /// </summary>

@@ -5,7 +5,7 @@ namespace SyleLioClassLib.Database
 {
     // Data access only the SOAP doors of the 008 site call (PribeRio, DalriTra, EventLogSyncServiceLib).
 
-    public class InterfacePartnerUserAudit : InterfaceBase
+    public partial class InterfacePartnerUserAudit : InterfaceBase
     {
         /// <summary>
         /// The tenant's oldest audit row not yet handed out (RemoteSyncDate null) whose severity

@@ -12,6 +12,20 @@ namespace SyleLioClassLib.Database
         public string Password { get; set; }
         public DateTime? ProvisionDate { get; set; }
         public string ProvisionClientIPAddress { get; set; }
+
+        /// <summary>The same column under the name the portal's user page writes.</summary>
+        public string ProvisionClientIpAddress
+        {
+            get
+            {
+                return ProvisionClientIPAddress;
+            }
+            set
+            {
+                ProvisionClientIPAddress = value;
+            }
+        }
+
         public string UniqueId { get; set; }
         public int? SecureSSOOption { get; set; }
         public string SSOName { get; set; }

@@ -15,6 +15,24 @@ namespace SyleLioClassLib.Enums
         Gcp = 6,
         HashVault = 7,
         AzrKeyVault = 8,
-        AwsKmsWrap = 9
+        AwsKmsWrap = 9,
+        // the names the portal's user pages switch on (each switch names distinct values)
+        None = NONE_BASE64,
+        Local = LOCAL,
+        Server = LOCAL,
+        RemoteApi = REMOTE,
+        AwsKeyManagementService = AwsKms,
+        AwsKeyManagement = AwsKms,
+        AwsCloudHsm = Pkcs11,
+        AzureManagedHsm = AzrKms,
+        AzureKeyManagement = AzrKms,
+        GoogleCloudKeyManagement = Gcp,
+        AwsKeyVault = HashVault,
+        AzureKeyVault = AzrKeyVault,
+        AwsPublicPrivateKeyManagement = AwsKmsWrap,
+        FortanixDsm = 10,
+        BlackBerryDsm = 11,
+        SafeNetDsm = 12,
+        GoogleCloudSecretManager = 13
     }
 }

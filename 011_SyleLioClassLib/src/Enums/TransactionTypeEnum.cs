@@ -8,6 +8,9 @@ namespace SyleLioClassLib.Enums
     {
         No = 0,
         Yes = 1,
-        Rollback = 2
+        Rollback = 2,
+        // the names the portal's pages use
+        Begin = Yes,
+        Commit = No
     }
 }

@@ -7,7 +7,7 @@ using SyleLioClassLib.Database;
 
 namespace SyleLioClassLib
 {
-    public static class Util
+    public static partial class Util
     {
         private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
