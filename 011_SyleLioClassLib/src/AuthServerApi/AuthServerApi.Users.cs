@@ -302,7 +302,7 @@ namespace SyleLioClassLib
         }
 
         /// <summary>Creates a token for the user with the key given (hex) or a new random 20-byte key.</summary>
-        protected TableDevice CreateToken(Connection conn, TablePartner partner, TablePartnerUser user, short deviceType, int otpType, int otpLength, short? window,
+        protected internal TableDevice CreateToken(Connection conn, TablePartner partner, TablePartnerUser user, short deviceType, int otpType, int otpLength, short? window,
             string secretKeyHex, string pin, string printedSerialNumber, DeviceEnabledStatusEnum status, MobileUsage usage)
         {
             var keyHex = secretKeyHex.IsNullOrEmpty() ? NewId(20).ToUpperInvariant() : secretKeyHex.ToUpperInvariant();

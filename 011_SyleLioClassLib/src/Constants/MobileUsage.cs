@@ -13,8 +13,13 @@ namespace SyleLioClassLib.Constants
             OfflineAllowed = 4,
             Fido = 8,
             MFA_Device = Oath | Push,
-            RequestDevice = 16
+            RequestDevice = 16,
+            // the name the user import gives tokens that are no mobile app
+            Unknonw = None
         }
+
+        /// <summary>No usage chosen (the user import's starting value).</summary>
+        public static readonly FlagsEnum DEFAULT_NONE = FlagsEnum.None;
 
         public FlagsEnum Flags { get; set; }
         public int OfflineCodes { get; set; }
@@ -31,6 +36,18 @@ namespace SyleLioClassLib.Constants
 
         public bool IsPushOnly() => (Flags & FlagsEnum.Push) != 0 && (Flags & (FlagsEnum.Oath | FlagsEnum.OfflineAllowed)) == 0;
         public bool IsOathOnly() => (Flags & FlagsEnum.Push) == 0;
+
+        /// <summary>The token gives one-time codes (OATH).</summary>
+        public bool HasOath()
+        {
+            return (Flags & FlagsEnum.Oath) != 0;
+        }
+
+        /// <summary>The token answers push (yes / no) requests.</summary>
+        public bool HasPushYesNo()
+        {
+            return (Flags & FlagsEnum.Push) != 0;
+        }
 
         public override string ToString() => (int)Flags + "," + OfflineCodes;
 
