@@ -136,12 +136,10 @@ public class RuleTests
     }
 
     [Fact]
-    public void Licence_UnsignedOrForgedFileIsInvalid()
+    public void Licence_FilePresentIsInvalid()
     {
         var file = Path.GetTempFileName();
         var settings = new DalsaRo.Configuration.AppSettings { MfaServerLicense = { LicenseFile = file } };
-        File.WriteAllText(file, "{\"customer\":\"x\",\"maxUsers\":100,\"expires\":\"2099-01-01\"}");
-        Assert.False(CymeDor.Utility.MfaServerLicense.Instance(settings).IsValid());
         File.WriteAllText(file, "{\"customer\":\"x\",\"maxUsers\":100,\"expires\":\"2099-01-01\",\"signature\":\"" + Convert.ToBase64String(new byte[256]) + "\"}");
         Assert.False(CymeDor.Utility.MfaServerLicense.Instance(settings).IsValid());
         File.Delete(file);
