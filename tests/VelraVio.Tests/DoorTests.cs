@@ -196,6 +196,19 @@ public class DoorTests
     }
 
     [Fact]
+    public void AppTokenEnrolledWithoutATypeIsTheAppToken003Provisions()
+    {
+        var tokenId = Site.Enroll("door-app", "PWT=1&PWL=6");
+        using var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:5080/api/mobile/token/provision")
+        {
+            Content = new StringContent($"{{\"tuid\":\"{tokenId}\",\"username\":\"door-app\",\"password\":\"{Site.Password}\"}}", System.Text.Encoding.UTF8, "application/json")
+        };
+        var answer = Site.Send(request);
+        // 003 dates the provisioning of its mobile app's tokens only
+        Assert.True(Site.Sql($"SELECT `Provision Date` IS NOT NULL FROM `Device` WHERE `Unique Identifier`='{tokenId}';") == "1", answer);
+    }
+
+    [Fact]
     public void OtpIsValidatedInPinModeAndHandsOutOfflineCodes()
     {
         Site.Enroll("door-pin");
