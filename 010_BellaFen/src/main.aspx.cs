@@ -574,8 +574,8 @@ namespace BellaFen
                 DisplayErrorMsg(phErrorMsgBox, GetSystemMessage("DeleteStaleKeysFailed") + " " + msg, Color.Red, false);
             }
 
-            // Keys with State -1 (none) are not shown.
-            var query = keys.Where(key => key.State != -1);
+            // Only keys with State -1 are shown.
+            var query = keys.Where(key => key.State == -1);
 
             // arr holds the materialised keys whose fields are updated in the loop below.
             U2FKeys[] arr = query as U2FKeys[] ?? query.ToArray();

@@ -167,7 +167,7 @@ namespace BellaFen.Tests
             var site = SignIn("bf-keys", deviceType: 12);
             Door.Sql("UPDATE `Device` SET `OTP Type`=25 WHERE `Printed Serial Number`='PSN-bf-keys';");
             var keyId = Door.Sql(@"INSERT INTO `DeviceFIDOApp` (`Partner Id`,`Partner User Id`,`Device Id`,`KeyHandleB64`,`AppIdECC256PublicCertB64`,`AppId Friendly Name`,`Version`,`State`,`User Defined Name`)
-                SELECT 1, `Assigned Partner User Id`, `Id`, 'kh-bf-keys', 'Key A', 'http://127.0.0.1:8082', 'U2F_V2', 1, 'Key A' FROM `Device` WHERE `Printed Serial Number`='PSN-bf-keys';
+                SELECT 1, `Assigned Partner User Id`, `Id`, 'kh-bf-keys', 'Key A', 'http://127.0.0.1:8082', 'U2F_V2', -1, 'Key A' FROM `Device` WHERE `Printed Serial Number`='PSN-bf-keys';
                 SELECT LAST_INSERT_ID();");
 
             site.Raise("scriptEventCommand", "Edit:" + keyId);

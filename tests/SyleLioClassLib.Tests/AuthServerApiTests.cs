@@ -215,6 +215,41 @@ namespace SyleLioClassLib.Tests
             Assert.Same(AuditResultCode.PushDeclined, api.ErrorCode);
         }
 
+        [Fact]
+        public void ResyncKeepsADisabledTokenDisabled()
+        {
+            _t.Enrol("resync", "pw", OTPType.HOTP, "3132333435363738393031323334353637383930");
+            _t.Conn.Execute("UPDATE [Device] SET [Status]=1 WHERE [Partner Id]=@p0", _t.Partner.Id);
+            var api = _t.Api();
+            // RFC 4226 appendix D codes of counters 3 and 4
+            Assert.True(api.ReSyncTokenDevice(_t.Conn, _t.Partner, "resync", "969429", "338314", null), api.ErrorMsg);
+            Assert.Equal(1, Convert.ToInt32(_t.Conn.Scalar("SELECT [Status] FROM [Device] d JOIN [PartnerUser] u ON u.[Id]=d.[Assigned Partner User Id] WHERE u.[Partner Id]=@p0 AND u.[Login Name]='resync'", _t.Partner.Id)));
+        }
+
+        [Fact]
+        public void ProvisioningATokenOfAnUnknownUserAnswersAnError()
+        {
+            var tokenId = _t.Enrol("gone", "pw", OTPType.TOTP, null);
+            _t.Conn.Execute("UPDATE [Device] SET [Partner Id]=NULL, [Assigned Partner User Id]=-1 WHERE [Unique Identifier]=@p0", tokenId);
+            var api = _t.Api();
+            var device = api.ProvisionDevice(_t.Conn, "gone", "pw", tokenId, "phone-1", false, null, null, 0, null, null, out _);
+            _t.Conn.Execute("DELETE FROM [Device] WHERE [Unique Identifier]=@p0", tokenId);
+            Assert.Null(device);
+            Assert.Same(AuditResultCode.PartnerUserNotFound, api.ErrorCode);
+        }
+
+        [Fact]
+        public void DeletingOneOfTwoKeysByNameLeavesTheOther()
+        {
+            _t.Enrol("keys", "pw", OTPType.TOTP, null);
+            var userId = new Database.InterfacePartnerUser().FindPartnerUserByLoginName(_t.Conn, _t.Partner.Id, "keys").Id;
+            // a key whose public key is empty, and one named pk-two
+            _t.Conn.Execute("INSERT INTO [DeviceFIDOApp] ([Partner Id],[Partner User Id],[AppIdECC256PublicCertB64],[State]) VALUES (@p0,@p1,'',-1),(@p0,@p1,'pk-two',-1)", _t.Partner.Id, userId);
+            var api = _t.Api();
+            Assert.True(api.DeleteSecurityKey(_t.Conn, _t.Login, _t.Password, "keys", null, "", DeleteSecurityKeyIndicatorEnum.PublicKey), api.ErrorMsg);
+            Assert.Equal("pk-two", _t.Conn.Scalar("SELECT [AppIdECC256PublicCertB64] FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0", userId));
+        }
+
         private static string B64(byte[] data) => AuthServerApi.B64Url(data);
 
         private static byte[] Sign(AsymmetricKeyParameter key, byte[] data)

@@ -47,10 +47,10 @@ namespace SyleLioClassLib
             var session = SessionOf(conn, partner, userLogin, token);
             if (session == null)
                 return false;
-            if (!session.SessionTokenExpiration.HasValue || session.SessionTokenExpiration.Value < DateTime.UtcNow)
+            if (!session.SessionTokenExpiration.HasValue || session.SessionTokenExpiration.Value < DateTime.Now)
                 return Fail(AuditResultCode.SessionTokenInvalid, "The session token has expired");
             if (session.SessionTokenType == (short)SecureSSOSessionTokenTypeEnum.OneTime)
-                conn.Execute("UPDATE [PartnerUserSSOActivation] SET [Session Token Expiration]=UTC_TIMESTAMP() WHERE [Id]=@p0", session.Id);
+                conn.Execute("UPDATE [PartnerUserSSOActivation] SET [Session Token Expiration]=NOW() WHERE [Id]=@p0", session.Id);
             return true;
         }
 
@@ -60,7 +60,7 @@ namespace SyleLioClassLib
             var session = SessionOf(conn, partner, userLogin, token);
             if (session == null)
                 return Audit(conn, AuditAction.ExpireSessionToken, false, partner, null, "Expire session token");
-            conn.Execute("UPDATE [PartnerUserSSOActivation] SET [Session Token Expiration]=UTC_TIMESTAMP() WHERE [Id]=@p0", session.Id);
+            conn.Execute("UPDATE [PartnerUserSSOActivation] SET [Session Token Expiration]=NOW() WHERE [Id]=@p0", session.Id);
             return Audit(conn, AuditAction.ExpireSessionToken, true, partner, null, "Session token expired");
         }
 
@@ -79,7 +79,7 @@ namespace SyleLioClassLib
         {
             Ok();
             var session = new InterfacePartnerUserSsoActivation().FindAccountByMobileSessionToken(conn, token);
-            if (session == null || (session.SessionTokenExpiration.HasValue && session.SessionTokenExpiration.Value < DateTime.UtcNow))
+            if (session == null || (session.SessionTokenExpiration.HasValue && session.SessionTokenExpiration.Value < DateTime.Now))
                 return Fail<TablePartnerUserSSOActivation>(AuditResultCode.SessionTokenInvalid, "Unknown or expired session token");
             return session;
         }
@@ -214,9 +214,9 @@ namespace SyleLioClassLib
             if (device == null || !device.AssignedPartnerUserId.HasValue)
                 return Fail<TableDevice>(AuditResultCode.DeviceInvalid, "Unknown token");
             var user = new InterfacePartnerUser().GetPartnerUser(conn, device.AssignedPartnerUserId.Value);
-            var partner = new InterfacePartner().GetPartner(conn, device.PartnerId ?? user.PartnerId);
             if (user == null || (!userLogin.IsNullOrEmpty() && !string.Equals(user.LoginName, userLogin, StringComparison.OrdinalIgnoreCase)))
                 return Fail<TableDevice>(AuditResultCode.PartnerUserNotFound, "The token belongs to another user");
+            var partner = new InterfacePartner().GetPartner(conn, device.PartnerId ?? user.PartnerId);
             bool codeOk = !device.PIN.IsNullOrEmpty() ? device.PIN == activationCode
                 : new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Reveal(user.LoginPassword) == activationCode;
             if (activationCode.IsNullOrEmpty() || !codeOk)
@@ -226,12 +226,12 @@ namespace SyleLioClassLib
                 return null;
             }
             var provisionToken = NewId();
-            conn.Execute("UPDATE [Device] SET [Physical Device Id]=@p0, [Provision Date]=UTC_TIMESTAMP(), [Push Provision Token]=@p1, [Push Provision Date]=UTC_TIMESTAMP() WHERE [Id]=@p2",
+            conn.Execute("UPDATE [Device] SET [Physical Device Id]=@p0, [Provision Date]=NOW(), [Push Provision Token]=@p1, [Push Provision Date]=NOW() WHERE [Id]=@p2",
                 physicalDeviceId, provisionToken, device.Id);
             if (isPush && !pushToken.IsNullOrEmpty())
             {
                 conn.Execute("DELETE FROM [MobilePushNotification] WHERE [Device Id]=@p0", device.Id);
-                conn.Execute("INSERT INTO [MobilePushNotification] ([Partner Id],[Push Type],[Partner User],[Relying Partner Endpoint],[Device],[Token],[Create Date],[Device Id],[Partner User Id],[ApnsTopic]) VALUES (@p0,@p1,@p2,@p3,@p4,@p5,UTC_TIMESTAMP(),@p6,@p7,@p8)",
+                conn.Execute("INSERT INTO [MobilePushNotification] ([Partner Id],[Push Type],[Partner User],[Relying Partner Endpoint],[Device],[Token],[Create Date],[Device Id],[Partner User Id],[ApnsTopic]) VALUES (@p0,@p1,@p2,@p3,@p4,@p5,NOW(),@p6,@p7,@p8)",
                     partner.Id, pushType, user.LoginName, relyingPartyDomain, deviceName, pushToken, device.Id, user.Id, apnsTopic);
             }
             var usage = MobileUsage.Parse(device.Usage);
@@ -292,7 +292,7 @@ namespace SyleLioClassLib
             var uri = $"otpauth://{kind}/{label}?secret={Base32(key)}&issuer={Uri.EscapeDataString(iss)}&digits={Digits(device)}" +
                       (kind == "hotp" ? "&counter=" + (device.NextCounter ?? "0") : "&period=" + device.OTPWindowSize.GetValueOrDefault(30));
             bool before = device.ProvisionDate.HasValue;
-            conn.Execute("UPDATE [Device] SET [Provision Date]=CASE WHEN @p2 THEN UTC_TIMESTAMP() ELSE [Provision Date] END, [Physical Device Id]=COALESCE(@p0,[Physical Device Id]) WHERE [Id]=@p1",
+            conn.Execute("UPDATE [Device] SET [Provision Date]=CASE WHEN @p2 THEN NOW() ELSE [Provision Date] END, [Physical Device Id]=COALESCE(@p0,[Physical Device Id]) WHERE [Id]=@p1",
                 physicalDeviceId.IsNullOrEmpty() ? null : physicalDeviceId, device.Id, markProvisioned);
             SpMobileRemoteInstantActivationLink = uri;
             Audit(conn, AuditAction.DeviceProvisioning, true, partner, user, "QR provisioning " + device.PrintedSerialNumber);
@@ -373,7 +373,7 @@ namespace SyleLioClassLib
             var activation = SsoActivation(conn, pin, deviceId);
             if (activation == null)
                 return null;
-            conn.Execute("UPDATE [PartnerUserSSOActivation] SET [Provision Date]=UTC_TIMESTAMP(), [Provision Client IP Address]=@p0, [Recovery]=@p1 WHERE [Id]=@p2",
+            conn.Execute("UPDATE [PartnerUserSSOActivation] SET [Provision Date]=NOW(), [Provision Client IP Address]=@p0, [Recovery]=@p1 WHERE [Id]=@p2",
                 IpAddressData?.ToString(), physicalDeviceId, activation.Id);
             secureSsoOption = activation.SecureSSOOption ?? secureSsoOption;
             var user = new InterfacePartnerUser().GetPartnerUser(conn, activation.PartnerUserId);

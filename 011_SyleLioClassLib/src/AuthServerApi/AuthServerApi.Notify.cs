@@ -191,7 +191,7 @@ namespace SyleLioClassLib
             bool email = deliveryMethod == (short)DeliveryMethodEnum.DeliveryEmail;
             var code = alphaNumeric ? RandomAlphaNumeric(device.OTPLength > 0 ? device.OTPLength : 6) : RandomDigits(device.OTPLength > 0 ? device.OTPLength : 6);
             conn.Execute("UPDATE [Device] SET [SendOTP]=@p0, [SendOTP Expiration Date]=@p1 WHERE [Id]=@p2",
-                code, DateTime.UtcNow.AddSeconds(OtpLifetimeSeconds(conn, partner, email)), device.Id);
+                code, DateTime.Now.AddSeconds(OtpLifetimeSeconds(conn, partner, email)), device.Id);
             var template = !message.IsNullOrEmpty() ? message : (email ? settings?.SendOTPEmailBody : settings?.SendOTPSMSMessage);
             var text = template.IsNullOrEmpty() ? GetSystemMessage("ASAPI_OTP_MESSAGE").Replace("%1", code)
                 : template.Contains("%1") ? template.Replace("%1", code) : template + " " + code;

@@ -116,9 +116,9 @@ namespace SyleLioClassLib
         {
             // a token given to no user (an administrator's check) keeps no record of used codes
             if (user != null)
-                conn.Execute("INSERT INTO [PartnerUserOTP] ([Partner User Id],[OTP],[Used Date],[Counter],[Printed Serial Number]) VALUES (@p0,@p1,UTC_TIMESTAMP(),@p2,@p3)",
+                conn.Execute("INSERT INTO [PartnerUserOTP] ([Partner User Id],[OTP],[Used Date],[Counter],[Printed Serial Number]) VALUES (@p0,@p1,NOW(),@p2,@p3)",
                 user.Id, otp, counter.ToString(), d.PrintedSerialNumber);
-            conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0 WHERE [Id]=@p1", nextCounter, d.Id);
+            conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=NOW(), [Failed OTP Requests]=0 WHERE [Id]=@p1", nextCounter, d.Id);
             d.NextCounter = nextCounter;
             return true;
         }
@@ -183,9 +183,9 @@ namespace SyleLioClassLib
                 // a code sent by SMS / e-mail / voice
                 if (!device.SendOTP.IsNullOrEmpty() && device.SendOTP == otp)
                 {
-                    if (device.SendOTPExpirationDate.HasValue && device.SendOTPExpirationDate.Value < DateTime.UtcNow)
+                    if (device.SendOTPExpirationDate.HasValue && device.SendOTPExpirationDate.Value < DateTime.Now)
                         return Fail(AuditResultCode.SendOTPExpired, "The one-time code sent has expired");
-                    conn.Execute("UPDATE [Device] SET [SendOTP]=NULL, [SendOTP Expiration Date]=NULL, [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0 WHERE [Id]=@p0", device.Id);
+                    conn.Execute("UPDATE [Device] SET [SendOTP]=NULL, [SendOTP Expiration Date]=NULL, [Last OTP Validation]=NOW(), [Failed OTP Requests]=0 WHERE [Id]=@p0", device.Id);
                     matched = device;
                     return true;
                 }
@@ -247,7 +247,7 @@ namespace SyleLioClassLib
         public bool ActivateTokenDevice(Connection conn, TablePartner partner, string userLogin, string otp1, string otp2, string printedSerialNumber) =>
             TwoCodes(conn, partner, userLogin, otp1, otp2, printedSerialNumber, AuditAction.ActivateDevice, 20);
 
-        /// <summary>Resynchronises a token that drifted: two consecutive codes within a wide window set its counter.</summary>
+        /// <summary>Resynchronises a token that drifted: two consecutive codes within a wide window set its counter (its status is kept).</summary>
         public bool ReSyncTokenDevice(Connection conn, TablePartner partner, string userLogin, string otp1, string otp2, string printedSerialNumber) =>
             TwoCodes(conn, partner, userLogin, otp1, otp2, printedSerialNumber, AuditAction.ReSyncDevice, 1000);
 
@@ -283,7 +283,7 @@ namespace SyleLioClassLib
                 {
                     var next = oneCode ? (IsTotp(device) ? (c - TimeCounter(device)).ToString() : (c + 1).ToString())
                         : IsTotp(device) ? (c + 1 - TimeCounter(device)).ToString() : (c + 2).ToString();
-                    conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0, [Status]=0 WHERE [Id]=@p1", next, device.Id);
+                    conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=NOW(), [Failed OTP Requests]=0" + (action == AuditAction.ActivateDevice ? ", [Status]=0" : string.Empty) + " WHERE [Id]=@p1", next, device.Id);
                     return Audit(conn, action, true, partner, user, action.Name + " " + device.PrintedSerialNumber);
                 }
             }

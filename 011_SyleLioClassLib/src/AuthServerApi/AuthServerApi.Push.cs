@@ -92,7 +92,7 @@ namespace SyleLioClassLib
                 user.PushTokenType = null;
             }
             user.UpdatePushRequestInfo(conn);
-            conn.Execute("UPDATE [MobilePushNotification] SET [Last Used Date]=UTC_TIMESTAMP() WHERE [Partner User Id]=@p0 AND [Token]=@p1", user.Id, deviceToken);
+            conn.Execute("UPDATE [MobilePushNotification] SET [Last Used Date]=NOW() WHERE [Partner User Id]=@p0 AND [Token]=@p1", user.Id, deviceToken);
             return Audit(conn, AuditAction.PushAuthValidation, true, partner, user, authenticated ? "Push approved" : "Push denied");
         }
 
@@ -154,7 +154,7 @@ namespace SyleLioClassLib
             var device = FindDevice(conn, null, deviceId);
             if (device == null || device.PushProvisionToken.IsNullOrEmpty() || device.PushProvisionToken != provisionToken)
                 return Fail(AuditResultCode.DeviceInvalid, "Unknown device or wrong provision token");
-            int changed = conn.Execute("UPDATE [MobilePushNotification] SET [Token]=@p0, [Push Type]=@p1, [Last Used Date]=UTC_TIMESTAMP() WHERE [Device Id]=@p2 AND [Token]=@p3",
+            int changed = conn.Execute("UPDATE [MobilePushNotification] SET [Token]=@p0, [Push Type]=@p1, [Last Used Date]=NOW() WHERE [Device Id]=@p2 AND [Token]=@p3",
                 newToken, updateType, device.Id, oldToken);
             return changed > 0 || Fail(AuditResultCode.NoPushTokenForUser, "The old push token is not registered");
         }
@@ -185,10 +185,10 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.TransactionStatus, false, partner, null, "Transaction status");
             var approved = status == AuthServerTransactionStatusEnum.Approved ? "Y" : "N";
             var text = $"Transaction {referenceCode} {(approved == "Y" ? "approved" : "denied")}";
-            var updated = conn.Execute("UPDATE [PartnerUserTransaction] SET [Approved]=@p0, [Review Date]=UTC_TIMESTAMP(), [Approval Code]=@p1 WHERE [Partner Id]=@p2 AND [Partner User Id]=@p3 AND [Transaction Reference Code]=@p4",
+            var updated = conn.Execute("UPDATE [PartnerUserTransaction] SET [Approved]=@p0, [Review Date]=NOW(), [Approval Code]=@p1 WHERE [Partner Id]=@p2 AND [Partner User Id]=@p3 AND [Transaction Reference Code]=@p4",
                 approved, approvalCode, partner.Id, user.Id, referenceCode);
             if (updated == 0)
-                conn.Execute("INSERT INTO [PartnerUserTransaction] ([Partner Id],[Partner User Id],[Transaction Date],[Approval Code],[Review Date],[Approved],[Transaction Reference Code],[Message]) VALUES (@p0,@p1,UTC_TIMESTAMP(),@p2,UTC_TIMESTAMP(),@p3,@p4,@p5)",
+                conn.Execute("INSERT INTO [PartnerUserTransaction] ([Partner Id],[Partner User Id],[Transaction Date],[Approval Code],[Review Date],[Approved],[Transaction Reference Code],[Message]) VALUES (@p0,@p1,NOW(),@p2,NOW(),@p3,@p4,@p5)",
                     partner.Id, user.Id, approvalCode, approved, referenceCode, text);
             bool ok = true;
             if (pushSms)

@@ -49,7 +49,7 @@ namespace SyleLioClassLib
                 return null;
             }
             var code = RandomDigits(6);
-            var id = conn.Insert("INSERT INTO [PartnerUserTransaction] ([Partner Id],[Partner User Id],[Transaction Date],[Approval Code],[Transaction Reference Code],[Message]) VALUES (@p0,@p1,UTC_TIMESTAMP(),@p2,@p3,@p4)",
+            var id = conn.Insert("INSERT INTO [PartnerUserTransaction] ([Partner Id],[Partner User Id],[Transaction Date],[Approval Code],[Transaction Reference Code],[Message]) VALUES (@p0,@p1,NOW(),@p2,@p3,@p4)",
                 partner.Id, user.Id, code, referenceCode, message);
             var text = (message + " Approval code: " + code).Trim();
             bool ok = true;

@@ -64,11 +64,11 @@ namespace SyleLioClassLib
                         DeleteUser(conn, partner, user.LoginName, false);
                     continue;
                 }
-                object disabled = status == "disabled" ? (object)DateTime.UtcNow : null;
+                object disabled = status == "disabled" ? (object)DateTime.Now : null;
                 int id;
                 if (user == null)
                 {
-                    id = conn.Insert("INSERT INTO [PartnerUser] ([Partner Id],[Login Name],[First Name],[Last Name],[Email],[Cell Phone],[Created Date],[Disabled Date],[Group Id],[Bypass MFA],[VIP]) VALUES (@p0,@p1,@p2,@p3,@p4,@p5,UTC_TIMESTAMP(),@p6,@p7,0,0)",
+                    id = conn.Insert("INSERT INTO [PartnerUser] ([Partner Id],[Login Name],[First Name],[Last Name],[Email],[Cell Phone],[Created Date],[Disabled Date],[Group Id],[Bypass MFA],[VIP]) VALUES (@p0,@p1,@p2,@p3,@p4,@p5,NOW(),@p6,@p7,0,0)",
                         partner.Id, u.Username, u.GivenName, u.SirName, u.Email, u.MobileNumber, disabled, groupId > 0 ? (object)(int)groupId : null);
                     created++;
                 }
@@ -77,7 +77,7 @@ namespace SyleLioClassLib
                     id = user.Id;
                     conn.Execute("UPDATE [PartnerUser] SET [First Name]=@p0,[Last Name]=@p1,[Email]=@p2,[Cell Phone]=@p3,[Disabled Date]=@p4 WHERE [Id]=@p5",
                         u.GivenName ?? user.FirstName, u.SirName ?? user.LastName, u.Email ?? user.Email, u.MobileNumber ?? user.CellPhone,
-                        disabled == null ? null : (object)(user.DisabledDate ?? DateTime.UtcNow), id);
+                        disabled == null ? null : (object)(user.DisabledDate ?? DateTime.Now), id);
                     updated++;
                 }
                 if (groupId > 0 && Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [PartnerGroupsUser] WHERE [Group Id]=@p0 AND [Partner User Id]=@p1", (int)groupId, id)) == 0)
@@ -109,7 +109,7 @@ namespace SyleLioClassLib
                 Message = a.Result, PartnerUserId = a.PartnerUserId, IPv4 = a.IPv4, IPv6 = a.IPv6
             }).ToList();
             if (records.Count > 0 && !ignoreSyncStatus)
-                conn.Execute("UPDATE [PartnerSettings] SET [LastEventLogSyncId]=@p0, [LastEventLogSyncDate]=UTC_TIMESTAMP() WHERE [Partner Id]=@p1", records.Last().RecordId, partner.Id);
+                conn.Execute("UPDATE [PartnerSettings] SET [LastEventLogSyncId]=@p0, [LastEventLogSyncDate]=NOW() WHERE [Partner Id]=@p1", records.Last().RecordId, partner.Id);
             var result = new EventLogSyncResult
             {
                 Count = records.Count,

@@ -76,7 +76,7 @@ namespace SyleLioClassLib
         }
 
         protected List<TableDeviceFIDOApp> UserKeys(Connection conn, TablePartnerUser user, string appId) =>
-            RowMapper.All<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND [State]=1 AND (@p1 IS NULL OR [AppId Friendly Name]=@p1) ORDER BY [Id]",
+            RowMapper.All<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND [State]=-1 AND (@p1 IS NULL OR [AppId Friendly Name]=@p1) ORDER BY [Id]",
                 user.Id, appId.IsNullOrEmpty() ? null : appId));
 
         /// <summary>Starts registering a key: a new challenge (returned row); existing lists the user's registered keys.</summary>
@@ -91,7 +91,7 @@ namespace SyleLioClassLib
                 PartnerId = partner.Id, PartnerUserId = user.Id, AppIdFriendlyName = appId, Version = U2FVersion, State = 0,
                 ChallengeHashB64 = B64Url(Encoding.ASCII.GetBytes(NewId(32))), SessionIdB64 = NewId()
             };
-            row.Id = conn.Insert("INSERT INTO [DeviceFIDOApp] ([Partner Id],[Partner User Id],[AppId Friendly Name],[Version],[SessionIdB64],[State],[ChallengeHashB64],[Last Update Date],[Last Counter]) VALUES (@p0,@p1,@p2,@p3,@p4,0,@p5,UTC_TIMESTAMP(),0)",
+            row.Id = conn.Insert("INSERT INTO [DeviceFIDOApp] ([Partner Id],[Partner User Id],[AppId Friendly Name],[Version],[SessionIdB64],[State],[ChallengeHashB64],[Last Update Date],[Last Counter]) VALUES (@p0,@p1,@p2,@p3,@p4,0,@p5,NOW(),0)",
                 row.PartnerId, row.PartnerUserId, appId, U2FVersion, row.SessionIdB64, row.ChallengeHashB64);
             existing = UserKeys(conn, user, appId);
             return row;
@@ -132,7 +132,7 @@ namespace SyleLioClassLib
                 var signed = Concat(new byte[] { 0 }, Sha256(Encoding.UTF8.GetBytes(appId)), Sha256(clientBytes), keyHandle, publicKey);
                 if (!VerifyEcdsa(cert.GetPublicKey(), signed, signature))
                     return Audit(conn, AuditAction.EnrollAppFido2, Fail(AuditResultCode.U2FSignatureInvalid, "Attestation signature invalid"), partner, user, "U2F registration");
-                conn.Execute("UPDATE [DeviceFIDOApp] SET [State]=1, [KeyHandleB64]=@p0, [AppIdECC256PublicCertB64]=@p1, [AttestationDERCert]=@p2, [AppIdHashB64]=@p3, [Version]=@p4, [SessionIdB64]=NULL, [ChallengeHashB64]=NULL, [Last Update Date]=UTC_TIMESTAMP(), [Supported Transports]='usb' WHERE [Id]=@p5",
+                conn.Execute("UPDATE [DeviceFIDOApp] SET [State]=-1, [KeyHandleB64]=@p0, [AppIdECC256PublicCertB64]=@p1, [AttestationDERCert]=@p2, [AppIdHashB64]=@p3, [Version]=@p4, [SessionIdB64]=NULL, [ChallengeHashB64]=NULL, [Last Update Date]=NOW(), [Supported Transports]='usb' WHERE [Id]=@p5",
                     B64Url(keyHandle), B64Url(publicKey), Convert.ToBase64String(certBytes), B64Url(Sha256(Encoding.UTF8.GetBytes(appId))), version ?? U2FVersion, pending.Id);
                 return Audit(conn, AuditAction.EnrollAppFido2, true, partner, user, "Security key registered");
             }
@@ -187,7 +187,7 @@ namespace SyleLioClassLib
             var user = RequireUser(conn, partner, userLogin);
             if (user == null)
                 return Audit(conn, AuditAction.ValidateAppFido2, false, partner, null, "U2F sign");
-            var key = RowMapper.First<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [SessionIdB64]=@p0 AND [Partner User Id]=@p1 AND [State]=1", sessionId, user.Id));
+            var key = RowMapper.First<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [SessionIdB64]=@p0 AND [Partner User Id]=@p1 AND [State]=-1", sessionId, user.Id));
             if (key == null)
                 return Audit(conn, AuditAction.ValidateAppFido2, Fail(AuditResultCode.SessionTokenInvalid, "No sign-in pending for this session"), partner, user, "U2F sign");
             if (!CheckClientData(clientData, "navigator.id.getAssertion", key.ChallengeHashB64, out var clientBytes))
@@ -203,7 +203,7 @@ namespace SyleLioClassLib
                     return Audit(conn, AuditAction.ValidateAppFido2, Fail(AuditResultCode.U2FSignatureInvalid, "Signature invalid"), partner, user, "U2F sign");
                 if (counter <= key.LastCounter)
                     return Audit(conn, AuditAction.ValidateAppFido2, Fail(AuditResultCode.U2FCounterInvalid, "Counter did not increase: the key may be cloned"), partner, user, "U2F sign");
-                conn.Execute("UPDATE [DeviceFIDOApp] SET [Last Counter]=@p0, [SessionIdB64]=NULL, [ChallengeHashB64]=NULL, [Last Update Date]=UTC_TIMESTAMP() WHERE [Id]=@p1", counter, key.Id);
+                conn.Execute("UPDATE [DeviceFIDOApp] SET [Last Counter]=@p0, [SessionIdB64]=NULL, [ChallengeHashB64]=NULL, [Last Update Date]=NOW() WHERE [Id]=@p1", counter, key.Id);
                 return Audit(conn, AuditAction.ValidateAppFido2, true, partner, user, "Security key sign-in");
             }
             catch (Exception ex)
@@ -213,9 +213,9 @@ namespace SyleLioClassLib
         }
 
         public bool DeleteSecurityKey(Connection conn, string loginName, string password, string userLogin, string appId) =>
-            DeleteSecurityKey(conn, loginName, password, userLogin, appId, null, DeleteSecurityKeyIndicatorEnum.KeyHandle);
+            DeleteSecurityKey(conn, loginName, password, userLogin, appId, null, DeleteSecurityKeyIndicatorEnum.All);
 
-        /// <summary>Deletes one of the user's keys (by key handle or public key), or all of them when keyName is empty.</summary>
+        /// <summary>Deletes the one key of the user that keyName names (by key handle or public key), or with All every key of the user (for appId where one is given).</summary>
         public bool DeleteSecurityKey(Connection conn, string loginName, string password, string userLogin, string appId, string keyName, DeleteSecurityKeyIndicatorEnum indicator)
         {
             var partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.DeleteKeyU2F | ApiPermissionsEnum.FidoDataApi, AuditAction.DeleteKeyU2F);
@@ -225,8 +225,9 @@ namespace SyleLioClassLib
             if (user == null)
                 return Audit(conn, AuditAction.DeleteKeyU2F, false, partner, null, "Delete security key");
             var column = indicator == DeleteSecurityKeyIndicatorEnum.PublicKey ? "[AppIdECC256PublicCertB64]" : "[KeyHandleB64]";
-            int deleted = conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND (@p1 IS NULL OR " + column + "=@p1)",
-                user.Id, keyName.IsNullOrEmpty() ? null : keyName);
+            int deleted = indicator == DeleteSecurityKeyIndicatorEnum.All
+                ? conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND (@p1 IS NULL OR [AppId Friendly Name]=@p1)", user.Id, appId.IsNullOrEmpty() ? null : appId)
+                : conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND " + column + "=@p1", user.Id, keyName);
             if (deleted == 0)
                 return Audit(conn, AuditAction.DeleteKeyU2F, Fail(AuditResultCode.NoDevicesDefined, "No such security key"), partner, user, "Delete security key");
             return Audit(conn, AuditAction.DeleteKeyU2F, true, partner, user, deleted + " security key(s) deleted");
@@ -241,7 +242,7 @@ namespace SyleLioClassLib
             {
                 if (!conn.Connect(false))
                     return Fail(AuditResultCode.DatabaseError, conn.GetLastError());
-                conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner Id]=@p0 AND [State]=0 AND [Last Update Date] < @p1", partnerId, DateTime.UtcNow.AddDays(-1));
+                conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner Id]=@p0 AND [State]=0 AND [Last Update Date] < @p1", partnerId, DateTime.Now.AddDays(-1));
                 return true;
             }
             finally

@@ -97,7 +97,7 @@ namespace SyleLioClassLib
                 Fail(AuditResultCode.PartnerUserPasswordExpired, "The password has expired and must be changed");
             bool ok = ErrorCode == AuditResultCode.Success;
             if (ok)
-                conn.Execute("UPDATE [PartnerUser] SET [Last Login Date]=UTC_TIMESTAMP(), [FailedUsernamePasswordLoginAttempts]=0 WHERE [Id]=@p0", user.Id);
+                conn.Execute("UPDATE [PartnerUser] SET [Last Login Date]=NOW(), [FailedUsernamePasswordLoginAttempts]=0 WHERE [Id]=@p0", user.Id);
             else
                 conn.Execute("UPDATE [PartnerUser] SET [FailedUsernamePasswordLoginAttempts]=COALESCE([FailedUsernamePasswordLoginAttempts],0)+1 WHERE [Id]=@p0", user.Id);
             Audit(conn, ok ? AuditAction.OTPValidation : AuditAction.LoginFailed, ok, partner, user, "Validate user " + userLogin);
@@ -111,7 +111,7 @@ namespace SyleLioClassLib
         protected static bool PasswordExpired(Connection conn, TablePartner partner, TablePartnerUser user)
         {
             if (user.PasswordExpirationDate.HasValue)
-                return user.PasswordExpirationDate.Value < DateTime.UtcNow;
+                return user.PasswordExpirationDate.Value < DateTime.Now;
             return new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id)?.PasswordExpirationDays != null;
         }
 
@@ -157,7 +157,7 @@ namespace SyleLioClassLib
             var stored = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(password);
             var days = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id)?.PasswordExpirationDays;
             conn.Execute("UPDATE [PartnerUser] SET [Login Password]=@p0, [Password Expiration Date]=@p1, [Password Recovery Token]=NULL, [Password Recovery Token Expiration Date]=NULL WHERE [Id]=@p2",
-                stored, days.HasValue ? (object)DateTime.UtcNow.AddDays(days.Value) : null, user.Id);
+                stored, days.HasValue ? (object)DateTime.Now.AddDays(days.Value) : null, user.Id);
         }
 
         /// <summary>Sets a user's password (directory Local/Unspecified only) and mails the user unless told not to.</summary>
@@ -193,7 +193,7 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.PasswordRecovery, false, partner, null, "Password recovery");
             var token = NewId();
             conn.Execute("UPDATE [PartnerUser] SET [Password Recovery Token]=@p0, [Password Recovery Token Expiration Date]=@p1 WHERE [Id]=@p2",
-                token, DateTime.UtcNow.AddHours(24), user.Id);
+                token, DateTime.Now.AddHours(24), user.Id);
             var link = url + (url.Contains("?") ? "&" : "?") + "rid=" + token + "&mid=" + user.Id;
             var text = body.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_RECOVERY_BODY").Replace("%1", link)
                 : body.Contains("%1") ? body.Replace("%1", link) : body + " " + link;
@@ -214,7 +214,7 @@ namespace SyleLioClassLib
             var user = new InterfacePartnerUser().GetPartnerUser(conn, id);
             if (user == null || user.PartnerId != partner.Id || user.PasswordRecoveryToken.IsNullOrEmpty() || user.PasswordRecoveryToken != recoveryId)
                 return Audit(conn, AuditAction.PasswordRecovery, Fail(AuditResultCode.PartnerUserPasswordRecoveryTokenNotFound, "Invalid recovery link"), partner, user, "Password recovery");
-            if (user.PasswordRecoveryTokenExpirationDate.HasValue && user.PasswordRecoveryTokenExpirationDate.Value < DateTime.UtcNow)
+            if (user.PasswordRecoveryTokenExpirationDate.HasValue && user.PasswordRecoveryTokenExpirationDate.Value < DateTime.Now)
                 return Audit(conn, AuditAction.PasswordRecovery, Fail(AuditResultCode.PartnerUserPasswordRecoveryExpiredToken, "The recovery link has expired"), partner, user, "Password recovery");
             return ChangeUserPassword(conn, partner, user.LoginName, fromEmail, fromName, subject, body, password, html, AuthenticationDirectoryEnum.Local);
         }
@@ -237,7 +237,7 @@ namespace SyleLioClassLib
                 list.Add("email");
             if (Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [MobilePushNotification] WHERE [Partner User Id]=@p0", user.Id)) > 0)
                 list.Add("push");
-            if (Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND [State]=1", user.Id)) > 0)
+            if (Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND [State]=-1", user.Id)) > 0)
                 list.Add("u2f");
             methods = list.ToArray();
             return Audit(conn, AuditAction.GetVerifiedMethods, true, partner, user, "Verified methods: " + string.Join(",", methods));
@@ -270,9 +270,9 @@ namespace SyleLioClassLib
                     if (!groupName.IsNullOrEmpty())
                         groupId = conn.Scalar("SELECT [Id] FROM [PartnerGroups] WHERE [Partner Id]=@p0 AND [Group Name]=@p1", partner.Id, groupName) is object g ? Convert.ToInt32(g) : (int?)null;
                     var id = conn.Insert("INSERT INTO [PartnerUser] ([Partner Id],[Login Name],[Login Password],[First Name],[Last Name],[Email],[Cell Phone],[Created Date],[Disabled Date],[Group Id],[Bypass MFA],[VIP]) " +
-                                         "VALUES (@p0,@p1,@p2,@p3,@p4,@p5,@p6,UTC_TIMESTAMP(),@p7,@p8,0,0)",
+                                         "VALUES (@p0,@p1,@p2,@p3,@p4,@p5,@p6,NOW(),@p7,@p8,0,0)",
                         partner.Id, loginName, stored, firstName, lastName, email, cellPhone,
-                        userStatus == UserStatusEnum.Disabled ? (object)DateTime.UtcNow : null, groupId);
+                        userStatus == UserStatusEnum.Disabled ? (object)DateTime.Now : null, groupId);
                     if (groupId.HasValue)
                         conn.Execute("INSERT INTO [PartnerGroupsUser] ([Partner Id],[Group Id],[Partner User Id]) VALUES (@p0,@p1,@p2)", partner.Id, groupId.Value, id);
                     user = new InterfacePartnerUser().GetPartnerUser(conn, id);

@@ -156,7 +156,7 @@ namespace SyleLioClassLib
                 return null;
             }
 
-            conn.Execute("UPDATE [PartnerApi] SET [Last Accessed Date]=UTC_TIMESTAMP(), [Last Accessed IP]=@p0 WHERE [Id]=@p1", IpAddressData?.ToString(), row["Id"]);
+            conn.Execute("UPDATE [PartnerApi] SET [Last Accessed Date]=NOW(), [Last Accessed IP]=@p0 WHERE [Id]=@p1", IpAddressData?.ToString(), row["Id"]);
             partner = new InterfacePartner().GetPartner(conn, partnerId);
             if (partner == null)
                 return Fail<TablePartner>(AuditResultCode.PartnerNotFound, "Partner not found");

@@ -31,9 +31,9 @@ namespace SyleLioClassLib.Database
             SecureSSOSessionTokenTypeEnum tokenType, string ipAddress, string ssoName = null)
         {
             var token = NewToken();
-            var expiration = DateTime.UtcNow.AddMinutes(durationMinutes);
+            var expiration = DateTime.Now.AddMinutes(durationMinutes);
             var id = conn.Insert("INSERT INTO [PartnerUserSSOActivation] ([Partner Id],[Partner User Id],[Provision Date],[Provision Client IP Address],[SSO Name],[SSO Mobile Session Token],[Session Token Type],[Session Token Expiration]) " +
-                                 "VALUES (@p0,@p1,UTC_TIMESTAMP(),@p2,@p3,@p4,@p5,@p6)",
+                                 "VALUES (@p0,@p1,NOW(),@p2,@p3,@p4,@p5,@p6)",
                 partnerId, partnerUserId, ipAddress, ssoName, token, (short)tokenType, expiration);
             return new TablePartnerUserSSOActivation
             {

@@ -8,7 +8,7 @@ namespace SolvoVex.Entity
         public enum StateType
         {
             DEVREQUESTED = 0,
-            FinishedEnrollment = 1,
+            FinishedEnrollment = -1,
             FailedVerification = 2
         }
 

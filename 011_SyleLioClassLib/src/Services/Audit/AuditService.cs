@@ -63,7 +63,7 @@ namespace SyleLioClassLib.Services.Audit
             try
             {
                 conn.Execute("INSERT INTO [PartnerUserAudit] ([Action],[Result],[ResultCode],[Severity],[Date],[Type],[Partner User Id],[Partner Id],[IPv4],[IPv6],[ApiKeyName],[RequestData]) " +
-                             "VALUES (@p0,@p1,@p2,@p3,UTC_TIMESTAMP(),@p4,@p5,@p6,@p7,@p8,@p9,@p10)",
+                             "VALUES (@p0,@p1,@p2,@p3,NOW(),@p4,@p5,@p6,@p7,@p8,@p9,@p10)",
                     audit.Action, audit.Result ?? string.Empty, audit.ResultCode, audit.Severity, audit.Type,
                     audit.PartnerUserId, audit.PartnerId, audit.IPv4, audit.IPv6, audit.ApiKeyName, audit.RequestData);
                 return true;

@@ -44,13 +44,13 @@ namespace SyleLioClassLib.Services.LicenseMonitor
             try
             {
                 var rows = conn.Select("SELECT [Partner Id], [Expiration Date] FROM [PartnerSettings] WHERE [Expiration Date] IS NOT NULL AND [Expiration Date] < @p0",
-                    DateTime.UtcNow.AddDays(WarningDays));
+                    DateTime.Now.AddDays(WarningDays));
                 int expired = 0, expiring = 0;
                 foreach (DataRow row in rows.Rows)
                 {
                     var partnerId = Convert.ToInt32(row[0]);
                     var date = Convert.ToDateTime(row[1]);
-                    bool isExpired = date < DateTime.UtcNow;
+                    bool isExpired = date < DateTime.Now;
                     if (isExpired) expired++; else expiring++;
                     AuditService.WriteAuditRecord(conn, new TablePartnerUserAudit
                     {
