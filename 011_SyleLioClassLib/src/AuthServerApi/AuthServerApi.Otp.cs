@@ -176,7 +176,7 @@ namespace SyleLioClassLib
                     conn.Execute("UPDATE [Device] SET [TempOTP]=NULL, [TempOTP Expiration Date]=NULL WHERE [Id]=@p0", device.Id);
                     if (device.TempOTPExpirationDate.HasValue && device.TempOTPExpirationDate.Value < DateTime.Now)
                         return Fail(AuditResultCode.SendOTPExpired, "The temporary code has expired");
-                    conn.Execute("UPDATE [Device] SET [Last OTP Validation]=UTC_TIMESTAMP(), [Failed OTP Requests]=0 WHERE [Id]=@p0", device.Id);
+                    conn.Execute("UPDATE [Device] SET [Last OTP Validation]=NOW(), [Failed OTP Requests]=0 WHERE [Id]=@p0", device.Id);
                     matched = device;
                     return true;
                 }
