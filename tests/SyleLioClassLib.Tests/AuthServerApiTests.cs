@@ -178,8 +178,8 @@ namespace SyleLioClassLib.Tests
             using (var http = new System.Net.WebClient())
             {
                 Assert.True(api.SendOtp(_t.Conn, partner, "send", null, "+15550199", (short)DeliveryMethodEnum.DeliverySms, false, null, null), api.ErrorMsg);
-                var sms = JArray.Parse(http.DownloadString("http://127.0.0.1:8090/sent")).Last;
-                Assert.Equal("+15550199", (string)sms["To"]);
+                // the stand-in is shared by the test projects running beside this one: the last message to this number
+                var sms = JArray.Parse(http.DownloadString("http://127.0.0.1:8090/sent")).Last(m => (string)m["To"] == "+15550199");
                 var code = System.Text.RegularExpressions.Regex.Match((string)sms["Body"], "[0-9]{6}").Value;
                 Assert.True(api.ValidateOtp(_t.Conn, partner, "send", code, null), api.ErrorMsg);
                 Assert.False(api.ValidateOtp(_t.Conn, partner, "send", code, null));
