@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="AuditExport.aspx.cs" Inherits="VelraVio.AuditExport" %>
