@@ -1,6 +1,8 @@
 using System;
 using System.Configuration;
+using System.Collections.Generic;
 using System.Data;
+using System.Text.RegularExpressions;
 using MySqlConnector;
 
 namespace SyleLioClassLib.Database
@@ -123,10 +125,47 @@ namespace SyleLioClassLib.Database
         private MySqlCommand Command(string sql, object[] args)
         {
             OpenConnection();
-            var cmd = new MySqlCommand(sql, _connection);
+            var cmd = new MySqlCommand(MariaDbSql(sql), _connection);
             for (int i = 0; i < args.Length; i++)
                 cmd.Parameters.AddWithValue("@p" + i, args[i] ?? DBNull.Value);
             return cmd;
+        }
+
+        /// <summary>A term of a string chain: a [bracketed name] or a 'literal'.</summary>
+        private const string ChainTerm = @"(?:\[[^\]]+\]|'(?:[^']|'')*')";
+
+        /// <summary>Two or more terms joined by +.</summary>
+        private static readonly Regex StringChain = new Regex(ChainTerm + @"(?:\s*\+\s*" + ChainTerm + ")+");
+
+        /// <summary>SELECT TOP n / TOP(n) of a statement.</summary>
+        private static readonly Regex SelectTop = new Regex(@"^(\s*SELECT\s+)TOP\s*\(?\s*(\d+)\s*\)?\s+", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// The first commit's T-SQL in the form MariaDB takes: SELECT TOP n gives LIMIT n at the
+        /// end, and names and literals joined by + (with a literal among them) are joined by
+        /// CONCAT, as SQL Server joins strings with +.
+        /// </summary>
+        private static string MariaDbSql(string sql)
+        {
+            // TOP n becomes a LIMIT at the end of the statement
+            Match top = SelectTop.Match(sql);
+            if (top.Success)
+            {
+                sql = top.Groups[1].Value + sql.Substring(top.Length).TrimEnd().TrimEnd(';') + " LIMIT " + top.Groups[2].Value;
+            }
+            // strings joined by + become CONCAT(...)
+            return StringChain.Replace(sql, chain =>
+            {
+                MatchCollection terms = Regex.Matches(chain.Value, ChainTerm);
+                bool hasLiteral = false;
+                List<string> parts = new List<string>();
+                foreach (Match term in terms)
+                {
+                    hasLiteral |= term.Value.StartsWith("'");
+                    parts.Add(term.Value);
+                }
+                return hasLiteral ? "CONCAT(" + string.Join(", ", parts) + ")" : chain.Value;
+            });
         }
 
         /// <summary>Runs a query and returns its rows.</summary>
