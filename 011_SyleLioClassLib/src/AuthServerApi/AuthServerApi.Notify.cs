@@ -178,7 +178,7 @@ namespace SyleLioClassLib
         /// address or alternateAddress; ValidateOtp accepts it until it expires.
         /// </summary>
         public bool SendOtp(Connection conn, TablePartner partner, string userLogin, string printedSerialNumber, string alternateAddress,
-            short deliveryMethod, bool alphaNumeric, string message, string templateName)
+            short deliveryMethod, bool alphaNumeric = false, string message = null, string templateName = null)
         {
             Ok();
             var user = RequireUser(conn, partner, userLogin);

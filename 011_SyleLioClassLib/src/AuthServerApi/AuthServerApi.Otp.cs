@@ -202,7 +202,7 @@ namespace SyleLioClassLib
             return Fail(AuditResultCode.OTPInvalid, "Invalid one-time code");
         }
 
-        public bool ValidateOtp(Connection conn, TablePartner partner, string userLogin, string otp, string printedSerialNumber) =>
+        public bool ValidateOtp(Connection conn, TablePartner partner, string userLogin, string otp, string printedSerialNumber = null) =>
             ValidateOtpOfflineCodes(conn, partner, userLogin, otp, printedSerialNumber, 0);
 
         /// <summary>

@@ -72,5 +72,29 @@ namespace SyleLioClassLib.Configuration
 
         public static TablePartnerSettings GetPartnerSettings(Connection conn, int partnerId) =>
             new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partnerId);
+
+        /// <summary>A secret of the server's configuration (connection, keys, salt): an appSetting.</summary>
+        public static string GetAppSecrets(string key)
+        {
+            return GetAppSetting(key);
+        }
+
+        /// <summary>Whether users set a PIN instead of a password (appSetting System.AllowVpnPinReset).</summary>
+        public static bool AllowVpnPinReset()
+        {
+            return GetConfigParameterBool("System.AllowVpnPinReset", false);
+        }
+
+        /// <summary>Whether such a PIN may hold letters (appSetting System.AllowVpnPinAllowAlpha).</summary>
+        public static bool AllowVpnPinAllowAlpha()
+        {
+            return GetConfigParameterBool("System.AllowVpnPinAllowAlpha", false);
+        }
+
+        /// <summary>The least length of such a PIN (appSetting System.AllowVpnPinResetPinLength; 0 when unset).</summary>
+        public static int AllowVpnPinResetPinLength()
+        {
+            return GetConfigParameterInt("System.AllowVpnPinResetPinLength", 0);
+        }
     }
 }

@@ -69,5 +69,8 @@ namespace SyleLioClassLib.Constants
         public static readonly AuditAction ViewObject = new AuditAction(41, "ViewObject");
         public static readonly AuditAction TransactionStatus = new AuditAction(42, "TransactionStatus");
         public static readonly AuditAction ProvisionSSO = new AuditAction(43, "ProvisionSSO");
+        // the SSO / identity-provider site's sign-in and sign-out
+        public static readonly AuditAction IdentityProviderLogin = new AuditAction(44, "IdentityProviderLogin");
+        public static readonly AuditAction IdentityProviderLogoff = new AuditAction(45, "IdentityProviderLogoff");
     }
 }

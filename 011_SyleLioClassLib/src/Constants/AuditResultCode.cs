@@ -79,5 +79,9 @@ namespace SyleLioClassLib.Constants
         public static readonly AuditResultCode DatabaseError = new AuditResultCode(9900, "DatabaseError");
         public static readonly AuditResultCode DiagnosticTrace = new AuditResultCode(9901, "DiagnosticTrace");
         public static readonly AuditResultCode SystemTrace = new AuditResultCode(9902, "SystemTrace");
+        // the SSO / identity-provider site
+        public static readonly AuditResultCode PartnerUserLoginFailedInvalidDomain = new AuditResultCode(9144, "PartnerUserLoginFailedInvalidDomain");
+        public static readonly AuditResultCode PartnerUserForgetPasswordFailed = new AuditResultCode(9145, "PartnerUserForgetPasswordFailed");
+        public static readonly AuditResultCode SSOInternalError = new AuditResultCode(9146, "SSOInternalError");
     }
 }

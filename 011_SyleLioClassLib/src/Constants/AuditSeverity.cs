@@ -23,6 +23,17 @@ namespace SyleLioClassLib.Constants
         AUDIT_SEVERITY_ERROR = Error,
         High = 7,
         Severe = 8,
-        Critical = Severe
+        Critical = Severe,
+        // the SSO site's names (syslog levels) for the same scale
+        LOG_INFO = Info,
+        INFORMATIONAL = Info,
+        LOG_WARNING = Warning,
+        LOG_NOTICE = Attention,
+        ERROR = Error,
+        LOG_ERR = Error,
+        Major = High,
+        LOG_CRIT = High,
+        GENERAL_ALERT = Severe,
+        Emergency = Severe
     }
 }

@@ -11,6 +11,13 @@ namespace SyleLioClassLib.Constants
         SuperAdmin = 3,
         ServerFunction = 4,
         QueueWriter = 5,
-        Transaction = 6
+        Transaction = 6,
+        // the SSO site's names of the same kinds
+        SyleLioGeneric = System,
+        SystemTrace = System,
+        Auth = PartnerUser,
+        Partner = PartnerUser,
+        Administration = Administrator,
+        Operation = ServerFunction
     }
 }

@@ -16,6 +16,13 @@ namespace SyleLioClassLib.Database
                 "SELECT * FROM [Device] WHERE [Assigned Partner User Id]=@p0 AND (@p1 IS NULL OR [Printed Serial Number]=@p1) ORDER BY [Id]",
                 partnerUserId, printedSerialNumber)).ToArray());
 
+        /// <summary>The user's first token of this [Device Type] (null when the user has none).</summary>
+        public TableDevice FindDeviceByDeviceType(Connection conn, int partnerUserId, int deviceType)
+        {
+            return Try(() => RowMapper.First<TableDevice>(conn.Select(
+                "SELECT * FROM [Device] WHERE [Assigned Partner User Id]=@p0 AND [Device Type]=@p1 ORDER BY [Id]", partnerUserId, deviceType)));
+        }
+
         public TableDevice GetDevice(Connection conn, int id) =>
             Try(() => RowMapper.First<TableDevice>(conn.Select("SELECT * FROM [Device] WHERE [Id]=@p0", id)));
 

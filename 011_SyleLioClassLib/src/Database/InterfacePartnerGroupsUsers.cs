@@ -122,5 +122,19 @@ namespace SyleLioClassLib.Database
                 return false;
             }
         }
+
+        /// <summary>The names of the user's groups (column "Group Name"), by name; null when the query fails.</summary>
+        public DataSet GetPartnerUserGroupNamesList(Connection conn, int partnerId, int partnerUserId)
+        {
+            return Try(() =>
+            {
+                // the groups of the user's membership rows
+                DataSet dataSet = new DataSet();
+                dataSet.Tables.Add(conn.Select(
+                    "SELECT g.[Group Name] FROM [PartnerGroups] g JOIN [PartnerGroupsUser] gu ON gu.[Group Id]=g.[Id] " +
+                    "WHERE gu.[Partner Id]=@p0 AND gu.[Partner User Id]=@p1 ORDER BY g.[Group Name]", partnerId, partnerUserId));
+                return dataSet;
+            });
+        }
     }
 }

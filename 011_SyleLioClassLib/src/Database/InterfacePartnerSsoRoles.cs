@@ -75,5 +75,19 @@ namespace SyleLioClassLib.Database
                 return true;
             });
         }
+
+        /// <summary>The names of the user's SSO roles (column "Name"), by name; null when the query fails.</summary>
+        public DataSet GetPartnerUserSsoRolesList(Connection conn, int partnerId, int partnerUserId)
+        {
+            return Try(() =>
+            {
+                // the roles the user is a member of
+                DataSet dataSet = new DataSet();
+                dataSet.Tables.Add(conn.Select(
+                    "SELECT r.[Name] FROM [PartnerSSORoles] r JOIN [PartnerSSORolesUsers] ru ON ru.[Role Id]=r.[Id] " +
+                    "WHERE r.[Partner Id]=@p0 AND ru.[Partner User Id]=@p1 ORDER BY r.[Name]", partnerId, partnerUserId));
+                return dataSet;
+            });
+        }
     }
 }

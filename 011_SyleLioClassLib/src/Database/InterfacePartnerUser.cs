@@ -1,5 +1,9 @@
+using System;
 using System.Linq;
+using SyleLioClassLib.Constants;
 using SyleLioClassLib.Enums;
+using SyleLioClassLib.Models;
+using SyleLioClassLib.Services.Audit;
 
 namespace SyleLioClassLib.Database
 {
@@ -9,6 +13,152 @@ namespace SyleLioClassLib.Database
             Try(() => RowMapper.First<TablePartnerUser>(conn.Select("SELECT * FROM [PartnerUser] WHERE " + where, args)));
 
         public TablePartnerUser GetPartnerUser(Connection conn, int partnerUserId) => One(conn, "[Id]=@p0", partnerUserId);
+
+        /// <summary>The user of this id, read on a connection of its own (null when not found or the database fails).</summary>
+        public TablePartnerUser Get(int partnerUserId)
+        {
+            Connection conn = new Connection();
+            try
+            {
+                // connect, then read the row
+                if (!conn.Connect(false))
+                {
+                    LastError = conn.GetLastError();
+                    return null;
+                }
+                return GetPartnerUser(conn, partnerUserId);
+            }
+            finally
+            {
+                conn.CloseConnection();
+            }
+        }
+
+        /// <summary>The tenant's user by login name or, when alsoByEmail, by login name or e-mail address.</summary>
+        public TablePartnerUser FindPartnerUser(Connection conn, int partnerId, string loginName, bool alsoByEmail)
+        {
+            // by e-mail too when asked
+            if (alsoByEmail)
+            {
+                return FindPartnerUserByEmailOrLoginName(conn, partnerId, loginName);
+            }
+            return FindPartnerUser(conn, partnerId, loginName);
+        }
+
+        /// <summary>The tenant's user with this e-mail address (the first one, when several share it).</summary>
+        public TablePartnerUser FindPartnerUserByEmail(Connection conn, int partnerId, string email)
+        {
+            return One(conn, "[Partner Id]=@p0 AND [Email]=@p1 ORDER BY [Id]", partnerId, email);
+        }
+
+        /// <summary>The tenant's user whose login name, or else e-mail address, is this identifier.</summary>
+        public TablePartnerUser FindPartnerUserByEmailOrLoginName(Connection conn, int partnerId, string identifier)
+        {
+            // the login name first, then the e-mail address
+            TablePartnerUser user = FindPartnerUserByLoginName(conn, partnerId, identifier);
+            if (user == null)
+            {
+                user = FindPartnerUserByEmail(conn, partnerId, identifier);
+            }
+            return user;
+        }
+
+        /// <summary>
+        /// Signs a user of the tenant on with login name and password: null (and GetLastError) when
+        /// the user is unknown, disabled, the password is wrong (checkPassword) or an AdminPortalUser
+        /// holds no administrator role. Failed passwords are counted on the user
+        /// ([FailedUsernamePasswordLoginAttempts]); with audit each outcome is written to the audit trail.
+        /// </summary>
+        public TablePartnerUser LogonPartnerUser(Connection conn, int partnerId, string loginName, string password, bool checkPassword,
+            LoginUserTypeEnum loginType, bool audit, IpAddressData ipAddressData)
+        {
+            // the user, by login name
+            TablePartnerUser user = FindPartnerUserByLoginName(conn, partnerId, loginName);
+            string failure = null;
+            AuditResultCode code = AuditResultCode.PartnerUserLoginFailed;
+            if (user == null)
+            {
+                failure = "User not found: " + loginName;
+                code = AuditResultCode.PartnerUserNotFound;
+            }
+            else if (user.DisabledDate.HasValue)
+            {
+                failure = "User is disabled";
+                code = AuditResultCode.InvalidPartnerUserLogin;
+            }
+            else if (checkPassword)
+            {
+                // the stored password as the tenant's key provider keeps it
+                string stored = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partnerId).Reveal(user.LoginPassword);
+                if (string.IsNullOrEmpty(stored) || password == null || !string.Equals(stored, password, StringComparison.Ordinal))
+                {
+                    failure = "Invalid user name or password";
+                    conn.Execute("UPDATE [PartnerUser] SET [FailedUsernamePasswordLoginAttempts]=COALESCE([FailedUsernamePasswordLoginAttempts],0)+1 WHERE [Id]=@p0", user.Id);
+                }
+            }
+
+            // a portal administrator's sign-on needs an administrator role
+            if (failure == null && loginType == LoginUserTypeEnum.AdminPortalUser && SyleLioUserRoleUtility.GetAdminRole(user) == AdminRoleEnum.None)
+            {
+                failure = "The user is not an administrator";
+                code = AuditResultCode.RoleViolation;
+            }
+
+            // a good sign-on clears the failed count
+            if (failure == null)
+            {
+                conn.Execute("UPDATE [PartnerUser] SET [FailedUsernamePasswordLoginAttempts]=0 WHERE [Id]=@p0", user.Id);
+                code = AuditResultCode.Success;
+            }
+            LastError = failure ?? string.Empty;
+
+            // the outcome in the audit trail
+            if (audit)
+            {
+                AuditService.WriteAuditRecord(failure == null ? AuditAction.AdminLogin : AuditAction.LoginFailed, code,
+                    failure == null ? AuditSeverity.Info : AuditSeverity.Warning, AuditType.PartnerUser,
+                    failure ?? "User name and password validated", partnerId, user?.Id ?? -1, ipAddressData);
+            }
+            return failure == null ? user : null;
+        }
+
+        /// <summary>
+        /// Checks the user's second factor: with push, otp is the id of the user's push request, and
+        /// it passes once the phone has approved it (resultCode PushBadTooEarly while it is not
+        /// answered yet, PushExpiredFailure or PushDeclined when it never will be); otherwise otp is a
+        /// one-time code of the user's token (smsPushQuestionInProgress: the code answers an SMS
+        /// question). state is 1 when it passed, else 0.
+        /// </summary>
+        public bool ValidatePartnerUserOtp(Connection conn, TablePartnerUser user, string otp, bool smsPushQuestionInProgress, bool push,
+            IpAddressData ipAddressData, ref AuditResultCode resultCode, ref int state)
+        {
+            state = 0;
+            TablePartner partner = new InterfacePartner().GetPartner(conn, user.PartnerId);
+            if (partner == null)
+            {
+                resultCode = AuditResultCode.PartnerNotFound;
+                LastError = "Partner not found";
+                return false;
+            }
+
+            // the AuthServer API checks the request or the code
+            AuthServerApi api = new AuthServerApi();
+            api.IpAddressData = ipAddressData ?? new IpAddressData();
+            bool passed = push
+                ? api.IsUserPushAuthenticated(conn, partner, user.LoginName, otp)
+                : api.ValidateOtp(conn, partner, user.LoginName, otp, null);
+            if (passed)
+            {
+                resultCode = AuditResultCode.Success;
+                state = 1;
+                return true;
+            }
+
+            // a push request not answered yet
+            resultCode = api.ErrorCode == AuditResultCode.PushFailure ? AuditResultCode.PushBadTooEarly : api.ErrorCode;
+            LastError = api.ErrorMsg;
+            return false;
+        }
 
         public TablePartnerUser FindPartnerUserByLoginName(Connection conn, int partnerId, string loginName) =>
             One(conn, "[Partner Id]=@p0 AND [Login Name]=@p1", partnerId, loginName);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Data;
 
 namespace SyleLioClassLib.Database
 {
@@ -24,6 +25,27 @@ namespace SyleLioClassLib.Database
                         partnerId, policyId, Convert.ToInt32(roleId));
                 }
                 return true;
+            });
+        }
+
+        /// <summary>
+        /// The tenant's apps the user may open: the apps of the policies given to one of the user's
+        /// roles, each once (columns PartnerSSOAppsId, PartnerSSOAppsSSOAppName, PartnerSSOAppsSSOAppId), by name.
+        /// </summary>
+        public DataSet GetDistinctPartnerSsoUserAppsByPartnerIdByPartnerUserId(Connection conn, int partnerId, int partnerUserId)
+        {
+            return Try(() =>
+            {
+                // user -> roles -> policies -> apps
+                DataSet dataSet = new DataSet();
+                dataSet.Tables.Add(conn.Select(
+                    "SELECT DISTINCT a.[Id] AS PartnerSSOAppsId, a.[SSO App Name] AS PartnerSSOAppsSSOAppName, a.[SSO App Id] AS PartnerSSOAppsSSOAppId " +
+                    "FROM [PartnerSSOApps] a " +
+                    "JOIN [PartnerSSOAppsPoliciesApps] pa ON pa.[SSO App Id]=a.[SSO App Id] AND pa.[Partner Id]=a.[PartnerId] " +
+                    "JOIN [PartnerUserSSO] us ON us.[App Policy Id]=pa.[SSO Apps Policies Id] AND us.[Partner Id]=a.[PartnerId] " +
+                    "JOIN [PartnerSSORolesUsers] ru ON ru.[Role Id]=us.[Partner Group Id] " +
+                    "WHERE a.[PartnerId]=@p0 AND ru.[Partner User Id]=@p1 ORDER BY a.[SSO App Name]", partnerId, partnerUserId));
+                return dataSet;
             });
         }
     }

@@ -28,7 +28,7 @@ namespace SyleLioClassLib.Database
 
         /// <summary>Creates a session token for the user that expires after durationMinutes.</summary>
         public TablePartnerUserSSOActivation CreateSecureSsoSession(Connection conn, int partnerId, int partnerUserId, short durationMinutes,
-            SecureSSOSessionTokenTypeEnum tokenType, string ipAddress, string ssoName = null)
+            SecureSSOSessionTokenTypeEnum tokenType, string ipAddress = null, string ssoName = null)
         {
             var token = NewToken();
             var expiration = DateTime.Now.AddMinutes(durationMinutes);
@@ -40,6 +40,19 @@ namespace SyleLioClassLib.Database
                 Id = id, PartnerId = partnerId, PartnerUserId = partnerUserId, ProvisionClientIPAddress = ipAddress, SSOName = ssoName,
                 SSOMobileSessionToken = token, SessionTokenType = (short)tokenType, SessionTokenExpiration = expiration
             };
+        }
+
+        /// <summary>Gives the session another durationMinutes from now (20, as the sign-in page creates it).</summary>
+        public bool RenewSecureSsoSession(Connection conn, TablePartnerUserSSOActivation activation, int durationMinutes = 20)
+        {
+            // the new expiry, on the row and the object
+            DateTime expiration = DateTime.UtcNow.AddMinutes(durationMinutes);
+            bool renewed = Try(() => conn.Execute("UPDATE [PartnerUserSSOActivation] SET [Session Token Expiration]=@p0 WHERE [Id]=@p1", expiration, activation.Id) > 0);
+            if (renewed)
+            {
+                activation.SessionTokenExpiration = expiration;
+            }
+            return renewed;
         }
 
         internal static string NewToken()

@@ -1,4 +1,5 @@
 using System;
+using SyleLioClassLib.Constants;
 
 namespace SyleLioClassLib.Database
 {
@@ -51,5 +52,14 @@ namespace SyleLioClassLib.Database
         public string MobileTokenIssuerName { get; set; }
         public string TokenAlias { get; set; }
         public int MobileUsageFlags { get; set; }
+
+        /// <summary>What the token may do, read from [Usage].</summary>
+        public MobileUsage MobileUsage
+        {
+            get
+            {
+                return MobileUsage.Parse(Usage);
+            }
+        }
     }
 }

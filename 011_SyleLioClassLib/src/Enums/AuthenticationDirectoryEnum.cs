@@ -6,6 +6,8 @@ namespace SyleLioClassLib.Enums
         Unspecified = 0,
         Local = 1,
         Remote = 2,
-        ReadOnly = 3
+        ReadOnly = 3,
+        // the SSO site's name of the tenant's own (local) password store
+        SP_LDAP = Local
     }
 }

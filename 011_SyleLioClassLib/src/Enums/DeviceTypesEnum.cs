@@ -17,6 +17,14 @@ namespace SyleLioClassLib.Enums
         Voice = 10,
         Fido = 12,
         // a YubiKey's OATH application, kept apart from the other hardware tokens
-        Yubikey = 16
+        Yubikey = 16,
+        // the SSO site's names: no token known, the matrix card, the product's phone app, a security key
+        Unknown = -1,
+        Matrix = MatrixCard,
+        MatrixcodeCalculator = MatrixCard,
+        MobileLocal = SurePassIdMobileApp,
+        SmartPhone = SurePassIdMobileApp,
+        TotpApp = SurePassIdMobileApp,
+        FidoU2fHid = Fido
     }
 }

@@ -6,6 +6,9 @@ namespace SyleLioClassLib.Enums
         NONE_BASE64 = 0,
         LOCAL = 1,
         REMOTE = 2,
+        // the SSO site's names: secrets as typed, and the server's local key
+        NONE = NONE_BASE64,
+        LocalKms = LOCAL,
         // the remote providers a tenant may name (all reached through EncyptionEndPoint)
         FileEnc = LOCAL,
         WcfEnc = NONE_BASE64,

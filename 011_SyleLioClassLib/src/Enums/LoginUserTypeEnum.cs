@@ -7,6 +7,9 @@ namespace SyleLioClassLib.Enums
     public enum LoginUserTypeEnum
     {
         EndUser = 0,
-        AdminPortalUser = 1
+        AdminPortalUser = 1,
+        // the SSO site's names: its web portal's users, and administrators of the portal
+        WebPortal = EndUser,
+        PortalAdmin = AdminPortalUser
     }
 }

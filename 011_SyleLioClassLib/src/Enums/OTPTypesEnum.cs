@@ -12,6 +12,8 @@ namespace SyleLioClassLib.Enums
         OATH_C_SHA1 = 0,
         OATH_T_SHA1 = 1,
         SHA1 = OATH_T_SHA1,
+        // the OCRA challenge/response token (OTPType.OCRA)
+        OCRA = 3,
         OATH_C_SHA256 = 14,
         OATH_T_SHA256 = 15,
         OATH_C = 100,

@@ -8,6 +8,9 @@ namespace SyleLioClassLib.Enums
         MobilePrivilege = 2,
         FidoServer = 3,
         OneTime = 4,
-        ACTIVE_DIRECTORY = 5
+        ACTIVE_DIRECTORY = 5,
+        // the SSO site's names: the session its push / FIDO page methods and the mobile app sign in with
+        Push = Mobile,
+        MobileAppSession = Mobile
     }
 }

@@ -79,5 +79,27 @@ namespace SyleLioClassLib.Extensions
                     return NotificationTransportEnum.NotificationSMS;
             }
         }
+
+        /// <summary>
+        /// The value made safe inside a single-quoted script string: backslashes, quotes, tabs and
+        /// returns escaped, line feeds turned into blanks.
+        /// </summary>
+        public static string FormatDataForJScript(this string value)
+        {
+            return value.Replace("\\", "\\\\").Replace("\n", " ").Replace("\t", "\\t").Replace("\r", "\\r").Replace("'", "\\'");
+        }
+
+        /// <summary>At least 8 characters with a digit, a lower case and an upper case letter (the product's password rule).</summary>
+        public static bool IsPasswordStrong(this string value)
+        {
+            return value != null && System.Text.RegularExpressions.Regex.IsMatch(value, "^.*(?=.{8,})(?=.*\\d)(?=.*[a-z])(?=.*[A-Z]).*$");
+        }
+
+        /// <summary>True when the value is a whole number (an int).</summary>
+        public static bool IsStringAnInt(this string value)
+        {
+            int number;
+            return int.TryParse(value, out number);
+        }
     }
 }

@@ -27,10 +27,68 @@ namespace SyleLioClassLib
             return name.Length == 0 ? loginName : name;
         }
 
+        /// <summary>First and last name joined by the separator (the last name first when lastNameFirst).</summary>
+        public static string CreateFullUserName(string firstName, string lastName, string separator, bool lastNameFirst)
+        {
+            // the two names in the order asked, without blanks around them
+            string first = (firstName ?? string.Empty).Trim();
+            string last = (lastName ?? string.Empty).Trim();
+            if (lastNameFirst)
+            {
+                return (last + separator + first).Trim();
+            }
+            return (first + separator + last).Trim();
+        }
+
         /// <summary>
         /// Signature of the links sent in SMS/voice messages: base64url(HMAC-SHA256 over
         /// "id|dt", keyed by the tenant's AuthServer password).
         /// </summary>
+        /// <summary>
+        /// Checks a user's password with an LDAP bind to server ("host[:port][/base DN]"): userName is
+        /// a DN, or a name bound as uid=NAME under the base DN. ldapPath gets the path bound to (and the
+        /// directory's message when the bind fails), errorCode the directory's error code (49: wrong
+        /// credentials). An empty password is refused, since LDAP takes it for an anonymous bind.
+        /// </summary>
+        public static bool AuthenticateLdapUser(string server, string userName, string password, ref string ldapPath, ref int errorCode)
+        {
+            // the base DN after the host, and the name to bind as
+            string host = server ?? string.Empty;
+            int slash = host.IndexOf('/');
+            string baseDn = slash < 0 ? string.Empty : host.Substring(slash + 1);
+            string bindName = userName.Contains("=") || baseDn.Length == 0 ? userName : "uid=" + userName + "," + baseDn;
+            ldapPath = "LDAP://" + host;
+            if (string.IsNullOrEmpty(password))
+            {
+                errorCode = 49;
+                return false;
+            }
+
+            try
+            {
+                // reading the entry makes the bind happen
+                using (System.DirectoryServices.DirectoryEntry entry = new System.DirectoryServices.DirectoryEntry(ldapPath, bindName, password,
+                    System.DirectoryServices.AuthenticationTypes.None))
+                {
+                    entry.RefreshCache();
+                }
+                errorCode = 0;
+                return true;
+            }
+            catch (System.Runtime.InteropServices.COMException ex)
+            {
+                errorCode = ex.ErrorCode;
+                ldapPath += " " + ex.Message;
+                return false;
+            }
+            catch (Exception ex)
+            {
+                errorCode = -1;
+                ldapPath += " " + ex.Message;
+                return false;
+            }
+        }
+
         public static string CreateSmsSignature(string id, TablePartner partner, string dt)
         {
             using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(partner?.AuthServerLoginPassword ?? string.Empty)))

@@ -1,0 +1,12 @@
+namespace SyleLioClassLib.Enums
+{
+    /// <summary>How AuthServerApi.SendOtp delivers a one-time code (the numbers of DeliveryMethodEnum).</summary>
+    public enum SendOtpDeliveryMethod : short
+    {
+        Sms = DeliveryMethodEnum.DeliverySms,
+        EMail = DeliveryMethodEnum.DeliveryEmail,
+        Email = EMail,
+        Voice = DeliveryMethodEnum.DeliveryPhoneCall,
+        VoiceCall = Voice
+    }
+}
