@@ -63,6 +63,11 @@ case "$site" in
       grep -q TestSessionModule "$www/web.config" || { echo "web.config has no httpModules section" >&2; exit 1; }
     fi
     ;;
+  009)
+    src=009_BeldeMex/src
+    copy_markup "$src" "$www"
+    copy_bin "$src/BeldeMex.csproj"
+    ;;
   010)
     src=010_BellaFen/src
     copy_markup "$src" "$www"

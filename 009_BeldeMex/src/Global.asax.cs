@@ -194,7 +194,7 @@ namespace BeldeMex
 
         protected void Session_End(Object sender, EventArgs e)
         {
-            SyleLioClassLib.spSession    session = (SyleLioClassLib.spSession)Session[SyleLioClassLib.spSession.SESSION_CONST];
+            SyleLioClassLib.Models.spSession    session = (SyleLioClassLib.Models.spSession)Session[SyleLioClassLib.Models.spSession.SESSION_CONST];
             if (session == null)
             {
                 return;

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 namespace BeldeMex
 {
     using SyleLioClassLib;
+    using SyleLioClassLib.Models;
     using SyleLioClassLib.Constants;
     using SyleLioClassLib.Configuration;
     using SyleLioClassLib.Database;

@@ -1,4 +1,5 @@
 using SyleLioClassLib;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Authentication;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Crypto;
@@ -1008,7 +1009,7 @@ namespace BeldeMex
             return sList;
         }
 
-        private bool GetServerChallenge(Connection conn, TableDevice device, KeyManagement km)
+        private bool GetServerChallenge(Connection conn, TableDevice device, KeyProviderInfo km)
         {
             if (device.DeviceType == (int)DeviceTypesEnum.Matrix || device.OTPType == (int)OTPTypesEnum.OCRA)
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Web.UI;
 using SyleLioClassLib;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Crypto;
@@ -82,7 +83,7 @@ namespace BeldeMex
 					conn.OpenConnection();
 
 					// Connect to key manager if enabled and decrypt password.
-					KeyManagement km = partnerSettingsInterface.GetKeyProviderInfo(conn, MOspSession.CurrentUser.PartnerId);
+					KeyProviderInfo km = partnerSettingsInterface.GetKeyProviderInfo(conn, MOspSession.CurrentUser.PartnerId);
 
 					// Get the user record from the database so we have the most updated info.
 					InterfacePartnerUser ipu = new InterfacePartnerUser();
@@ -311,7 +312,7 @@ namespace BeldeMex
 			}
 
 			// Check pin or password.
-			if (!SyleLioClassLib.Util.IsVpnResetPinAllowed())
+			if (!ssoWebUtil.IsVpnResetPinAllowed())
 			{
 				if (!IsPasswordOk())
 				{
@@ -324,12 +325,12 @@ namespace BeldeMex
 			{
 				if (!IsPinOk())
 				{
-					int pinLength = SyleLioClassLib.Util.GetVpnResetPinLength();
+					int pinLength = ssoWebUtil.GetVpnResetPinLength();
 					// "%1" in the message is replaced with the required PIN length, for example 6
 					// becomes "6".
 					string allowableCharacters = GetSystemMessage("frmTitlePartnerUserDetailUpdate_aspxMsgInvalidPin").Replace("%1", pinLength.ToString());
 
-					if (SyleLioClassLib.Util.GetVpnResetPinAllowAlpha())
+					if (ssoWebUtil.GetVpnResetPinAllowAlpha())
 					{
 						allowableCharacters = GetSystemMessage("frmTitlePartnerUserDetailUpdate_aspxMsgInvalidAlphaPin").Replace("%1", pinLength.ToString());
 					}
@@ -372,7 +373,7 @@ namespace BeldeMex
 
 		private bool IsPinOk()
 		{
-			return SyleLioClassLib.Util.IsPinOk(tbxNewPassword.Text);
+			return ssoWebUtil.IsPinOk(tbxNewPassword.Text);
 		}
 	}
 }

@@ -5,6 +5,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using SyleLioClassLib;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Crypto;
 using SyleLioClassLib.Database;

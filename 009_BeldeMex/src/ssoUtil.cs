@@ -18,10 +18,7 @@ using SyleLioClassLib.Models;
 using System.Text.RegularExpressions;
 using ComponentSpace.SAML2.Assertions;
 using ComponentSpace.SAML2;
-using SyleLioClassLib.Logging;
 using SyleLioClassLib.Policies;
-using SyleLioClassLib.Policies.Data;
-using SyleLioClassLib.Policies.Interfaces;
 using SyleLioClassLib.Utility;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -53,10 +50,16 @@ namespace BeldeMex
             InvalidAuthFlow = 7
         }
 
+        /// <summary>How a tenant's app may be started ([SSO Allowable Initiation], the numbers of SSOAppsStartOptionsEnum).</summary>
+        public enum SSOAllowableInitiation
+        {
+            IdpOnly = (int)SyleLioClassLib.Enums.SSOAppsStartOptionsEnum.IdpOnly
+        }
+
         public const string IDP_API_KEY_NAME = "SyleLioID SAML2 IdP";
         public const string IDP_API_KEY_NAME_MOBILE = "SyleLioID SAML2 IdP Mobile";
 
-        private static ElsaRix.Logger.SPLog _traceLog;
+        private static SoltaVex.Logger.SPLog _traceLog;
         private static readonly object _logInitLock = new object();
 
         /// <summary>
@@ -64,7 +67,7 @@ namespace BeldeMex
         /// the second check under the lock stops two threads that both saw null from each building
         /// a logger.
         /// </summary>
-        private static ElsaRix.Logger.SPLog GetTraceLog()
+        private static SoltaVex.Logger.SPLog GetTraceLog()
         {
             if (_traceLog != null)
             {
@@ -98,7 +101,7 @@ namespace BeldeMex
 
                 // Tracing is forced on here; whether anything is written is decided per call in
                 // WriteTraceFile through IsTraceOn.
-                _traceLog = new ElsaRix.Logger.SPLog
+                _traceLog = new SoltaVex.Logger.SPLog
                 {
                     TraceOn = true,
                     MessageTimestampFormat = "MM/dd/yyyy HH:mm:ss.fff",

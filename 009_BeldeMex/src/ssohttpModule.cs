@@ -1,4 +1,3 @@
-using SurePassClassLib.Extensions;
 using System;
 using System.Linq;
 using System.Web;

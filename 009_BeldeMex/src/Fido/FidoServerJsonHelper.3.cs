@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
-using ComponentSpace.Saml2;
 using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;

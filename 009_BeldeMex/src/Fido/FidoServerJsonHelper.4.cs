@@ -2,23 +2,11 @@ using SyleLioClassLib;
 using System;
 using System.Collections.Generic;
 using System.Web;
-using ComponentSpace.SAML2.Utility;
 using SyleLioClassLib.Extensions;
-using LanvaRa;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using SyleLioClassLib.Database;
-using static SyleLioClassLib.AuthServerApi;
-using ComponentSpace.SAML2.Configuration;
-using ComponentSpace.SAML2.Profiles.SSO.Idp;
-using static SyleLioClassLib.SyleLioException;
-using ElsaRixLib.JsonParser.ParserObjects;
-using ElsaRixLib;
-using SoltaVexLib;
-using System.Web.Mvc;
-using Microsoft.Win32;
-using static ElsaRixLib.SyleLioApi;
 
 namespace BeldeMex.Fido
 {

@@ -6,7 +6,6 @@ namespace BeldeMex.Fido
 {
 	public partial class FidoServerJsonHelper
 	{
-		private static string _serverAppId = string.Empty;
 
 		//FIDO messages for client and server message
 

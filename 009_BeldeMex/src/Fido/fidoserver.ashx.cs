@@ -9,7 +9,7 @@ namespace BeldeMex.Fido
     using System.Web.SessionState;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
-    using spSession = SyleLioClassLib.spSession;
+    using spSession = SyleLioClassLib.Models.spSession;
     using System.Net.Http;
 
     /// <inheritdoc cref="spCommonPage" />

@@ -6,6 +6,7 @@ using System.Web.UI.WebControls;
 using System.Text;
 using System.Drawing;
 using SyleLioClassLib;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
@@ -772,7 +773,7 @@ namespace BeldeMex.mobile
         /// <param name="devices"></param>
         private void EnterSecondFactor(Connection conn, spSession ospSession, InterfacePartnerSettings interfacePartnerSettings, TableDevice[] devices)
         {
-            KeyManagement km = interfacePartnerSettings.GetKeyProviderInfo(conn, ospSession.CurrentUser.PartnerId);
+            KeyProviderInfo km = interfacePartnerSettings.GetKeyProviderInfo(conn, ospSession.CurrentUser.PartnerId);
             GetServerChallenge(conn, devices[0], km);
             Session["PrimaryDeviceType"] = devices[0].DeviceType;
 
@@ -877,7 +878,7 @@ namespace BeldeMex.mobile
             return loginMethods;
         }
 
-        private bool GetServerChallenge(Connection conn, TableDevice device, KeyManagement km)
+        private bool GetServerChallenge(Connection conn, TableDevice device, KeyProviderInfo km)
         {
             if (device.DeviceType == (int)DeviceTypesEnum.MatrixcodeCalculator || device.OTPType == (int)OtpAuthenticationOption.Ocra)
             {

@@ -11,6 +11,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using SyleLioClassLib;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Extensions;
@@ -164,7 +165,7 @@ namespace BeldeMex.mobile
                 else
                 {
                     conn.OpenConnection();
-                    TablePartnerSSOSetting dbSsoSetting = new InterfacePartnerSsoSettings().GetPartnerSsoSettingsByPartnerId(conn, MOspSession.CurrentUser.PartnerId);
+                    TablePartnerSSOSettings dbSsoSetting = new InterfacePartnerSsoSettings().GetPartnerSsoSettingsByPartnerId(conn, MOspSession.CurrentUser.PartnerId);
                     dsApp = new InterfacePartnerUserSso().GetDistinctPartnerSsoUserAppsByPartnerIdByPartnerUserId(conn, 
                         MOspSession.CurrentUser.PartnerId,
                         MOspSession.CurrentUser.Id);

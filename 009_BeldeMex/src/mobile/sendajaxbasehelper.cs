@@ -7,7 +7,6 @@ using SyleLioClassLib.Database;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Extensions;
-using BeldeMex.request;
 using BeldeMex;
 
 namespace BeldeMex.mobile

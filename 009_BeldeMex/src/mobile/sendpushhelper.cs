@@ -2,6 +2,7 @@ using System;
 using System.Web;
 using System.Drawing.Imaging;
 using SyleLioClassLib;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Database;
@@ -9,10 +10,7 @@ using SyleLioClassLib.Constants;
 using SyleLioClassLib.Authentication;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Extensions;
-using BeldeMex.session;
-using BeldeMex.request;
 using BeldeMex;
-using BeldeMex.pb.response;
 using System.Web.SessionState;
 
 namespace BeldeMex.mobile
