@@ -16,6 +16,8 @@
 --   ApiPermission (SyleLioClassLib's ApiPermissionsEnum), DashboardItem and DashboardChartType (the portal's
 --   dashboard). ApiEndpoint stays empty: no code maps 003 endpoints to permissions (PartnerApi.IsApiKeyValidForEndpoint
 --   has no callers).
+-- * The system notification templates (NotificationTemplate with PartnerId NULL): the e-mail, SMS and voice texts
+--   every tenant uses until it saves its own (clientcustomize.aspx, clienteditnotificationtemplate.aspx).
 -- No API key (PartnerApi row) is seeded: a tenant admin adds one in the portal (ClientDetailKeys.aspx).
 
 SET NAMES utf8mb4;
@@ -80,3 +82,42 @@ INSERT INTO `ApiPermission` (`Id`, `Name`) VALUES
     (16777216, 'AdminSettings'), (33554432, 'SecurityProviderApi'), (67108864, 'UserDataApi'),
     (134217728, 'FidoDataApi'), (268435456, 'ValidateAppU2F'), (536870912, 'EnrollAppFido2'),
     (1073741824, 'RestApiUsage');
+
+-- the system notification templates; TemplateCode = a name of SyleLioClassLib.Enums.NotificationTemplateEnum,
+-- NotificationType = NotificationTransportEnum (0 SMS, 1 e-mail, 2 voice), ContentFormat 0 text / 1 HTML;
+-- placeholders are written {{name}} (SyleLioClassLib's NotificationPlaceholders lists them)
+INSERT INTO `NotificationTemplate` (`PartnerId`, `TemplateCode`, `TemplateName`, `NotificationType`, `Subject`, `Body`,
+    `FromName`, `FromAddress`, `ContentFormat`, `Priority`, `IsActive`, `IsDefault`, `IsSystemTemplate`, `Version`, `CreatedDate`) VALUES
+    (NULL, 'OtpDelivery', 'Send OTP Email', 1, 'Your one-time passcode',
+     'Hello {{user.firstName}},\n\nyour one-time passcode is {{otp}}. It is valid for {{otpExpiration}} minutes.\n\n{{tenant.name}}',
+     'SyleLio ID', 'mfa@localhost', 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'UserEnrollment', 'User Enrollment Email', 1, 'Your {{tenant.name}} account',
+     'Hello {{user.firstName}},\n\nan account was made for you: user name {{user.loginName}}.\nSign in at {{loginUrl}}.\n\n{{tenant.name}}',
+     'SyleLio ID', 'mfa@localhost', 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'PasswordReset', 'Password Reset Email', 1, 'Reset your password',
+     'Hello {{user.firstName}},\n\nopen this link to choose a new password: {{resetUrl}}\n\n{{tenant.name}}',
+     'SyleLio ID', 'mfa@localhost', 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'DeviceActivation', 'Device Activation Email', 1, 'Activate your token',
+     'Hello {{user.firstName}},\n\nactivate your token {{token.serialNumber}} at {{activateTokenLink}} with the code {{tokenKey}}.\n\n{{tenant.name}}',
+     'SyleLio ID', 'mfa@localhost', 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'PasswordChanged', 'Password Changed Email', 1, 'Your password was changed',
+     'Hello {{user.firstName}},\n\nthe password of {{user.loginName}} was changed on {{currentDate}} at {{currentTime}}.\nIf you did not change it, contact {{supportEmail}}.\n\n{{tenant.name}}',
+     'SyleLio ID', 'mfa@localhost', 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'AccountLocked', 'Account Locked Email', 1, 'Your account is locked',
+     'Hello {{user.firstName}},\n\nyour account {{user.loginName}} was locked on {{lockDate}} after {{failedAttempts}} failed sign-ins.\nContact {{supportEmail}} to unlock it.\n\n{{tenant.name}}',
+     'SyleLio ID', 'mfa@localhost', 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'AccountUnlocked', 'Account Unlocked Email', 1, 'Your account is unlocked',
+     'Hello {{user.firstName}},\n\nyour account {{user.loginName}} is unlocked. You can sign in again at {{loginUrl}}.\n\n{{tenant.name}}',
+     'SyleLio ID', 'mfa@localhost', 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'LoginInformation', 'Login Information Email', 1, 'Your sign-in information',
+     'Hello {{user.firstName}},\n\nuser name: {{user.loginName}}\npassword: {{password}}\nsign in at {{loginUrl}}\n\n{{tenant.name}}',
+     'SyleLio ID', 'mfa@localhost', 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'TenantWelcomeLetter', 'Tenant Welcome Letter', 1, 'Welcome to SyleLio ID, {{tenant.name}}',
+     'Hello {{user.fullName}},\n\nyour tenant {{tenant.name}} (domain {{tenant.domain}}) is ready.\nAdministrator: {{user.loginName}}\nPassword: {{password}}\nSign in at {{loginUrl}}\nActivate your device: {{activateDeviceUrl}}\n\nSupport: {{supportEmail}}',
+     'SyleLio ID', 'mfa@localhost', 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'OtpDeliveryViaSms', 'Send OTP via SMS', 0, NULL, 'Your {{tenant.name}} passcode is {{otp}}', NULL, NULL, 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'YesNoPush', 'Push Yes/No Question SMS', 0, NULL, '{{appName}}: approve the sign-in of {{user.loginName}}? Reply Y or N', NULL, NULL, 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'DeviceActivationSms', 'Device Activation SMS', 0, NULL, 'Activate your {{tenant.name}} token: {{activateMobileTokenLink}}', NULL, NULL, 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'OtpDeliveryViaIvr', 'IVR OTP Delivery', 2, NULL, 'Hello {{user.firstName}}. Your passcode is {{otp}}. Goodbye!', NULL, NULL, 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'IvrAuthenticationSuccess', 'IVR Authentication Success', 2, NULL, 'Thank you {{user.firstName}}. Your request has been approved. Goodbye!', NULL, NULL, 0, 0, 1, 1, 1, 1, NOW(6)),
+    (NULL, 'IvrAuthenticationFailure', 'IVR Authentication Failure', 2, NULL, 'Your request has been denied. If you did not start it, call {{supportPhone}}. Goodbye!', NULL, NULL, 0, 0, 1, 1, 1, 1, NOW(6));

@@ -85,7 +85,7 @@ namespace SyleLioClassLib
             }
         }
 
-        protected bool SendSms(TablePartner partner, string to, string text)
+        protected internal bool SendSms(TablePartner partner, string to, string text)
         {
             if (to.IsNullOrEmpty())
                 return Fail(AuditResultCode.SMSSendError, "No mobile number");
@@ -108,7 +108,7 @@ namespace SyleLioClassLib
         /// Calls the user; Twilio fetches the call's script from Listener.aspx with the message
         /// (base64url) and a signature over the user's [IV] and the time.
         /// </summary>
-        protected bool SendVoice(Connection conn, TablePartner partner, TablePartnerUser user, string to, string text, bool ivr)
+        protected internal bool SendVoice(Connection conn, TablePartner partner, TablePartnerUser user, string to, string text, bool ivr)
         {
             if (to.IsNullOrEmpty())
                 return Fail(AuditResultCode.SMSSendError, "No phone number");

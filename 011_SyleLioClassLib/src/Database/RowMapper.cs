@@ -27,7 +27,7 @@ namespace SyleLioClassLib.Database
                 if (value == DBNull.Value)
                     continue;
                 var target = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
-                prop.SetValue(item, target == typeof(string) ? Convert.ToString(value) : Convert.ChangeType(value, target));
+                prop.SetValue(item, target == typeof(string) ? Convert.ToString(value) : target.IsEnum ? Enum.ToObject(target, value) : Convert.ChangeType(value, target));
             }
             return item;
         }

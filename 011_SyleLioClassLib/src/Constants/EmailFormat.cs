@@ -1,0 +1,23 @@
+namespace SyleLioClassLib.Constants
+{
+    /// <summary>E-mail body format ([PartnerSettings].[SendeMailFormat]: 0 text, 1 html).</summary>
+    public sealed class EmailFormat
+    {
+        public int Id { get; }
+
+        /// <summary>The name lists show.</summary>
+        public string Name { get; }
+
+        private EmailFormat(int id, string name)
+        {
+            Id = id;
+            Name = name;
+        }
+
+        public static readonly EmailFormat Text = new EmailFormat(0, "Text");
+        public static readonly EmailFormat Html = new EmailFormat(1, "HTML");
+
+        public static EmailFormat Find(int id) => id == 1 ? Html : Text;
+        public static EmailFormat Find(short? id) => Find((int)id.GetValueOrDefault());
+    }
+}
