@@ -96,5 +96,129 @@ namespace SyleLioClassLib.Configuration
         {
             return GetConfigParameterInt("System.AllowVpnPinResetPinLength", 0);
         }
+
+        /// <summary>Whether tenants of a hosted install may sign their users in against their own directory (appSetting Server.AllowAdImportForMultiTenant).</summary>
+        public static bool AllowAllowAdImportForMultiTenant
+        {
+            get
+            {
+                return GetConfigParameterBool("Server.AllowAdImportForMultiTenant", false);
+            }
+        }
+
+        // A tenant's policies: its settings row, else the server's appSetting default.
+
+        public static bool FidoPasswordlessEnabled(TablePartnerSettings settings)
+        {
+            return settings != null ? settings.FidoPasswordlessEnabled : GetConfigParameterBool("FIDO.PasswordlessEnabled", false);
+        }
+
+        public static bool FidoSecondFactorEnabled(TablePartnerSettings settings)
+        {
+            return settings != null ? settings.FidoSecondFactorEnabled : GetConfigParameterBool("FIDO.SecondFactorEnabled", false);
+        }
+
+        public static bool AllowAdminsToActivateFido2Tokens(TablePartnerSettings settings)
+        {
+            return settings != null && settings.AllowAdminsToActivateFido2Tokens;
+        }
+
+        public static bool Fido2AllowTemporaryOTP(TablePartnerSettings settings)
+        {
+            return settings != null && settings.Fido2AllowTemporaryOTP;
+        }
+
+        public static int Fido2DefaultSendOtpLength(TablePartnerSettings settings)
+        {
+            return settings != null ? settings.Fido2DefaultSendOtpLength : 6;
+        }
+
+        public static bool AlwaysAllowMobileTokenResets(TablePartnerSettings settings)
+        {
+            return settings != null && settings.AlwaysAllowMobileTokenResets;
+        }
+
+        public static int DefaultTokenExpirationIncrementDays(TablePartnerSettings settings)
+        {
+            return settings != null ? settings.DefaultTokenExpirationIncrementDays : 365;
+        }
+
+        public static int DefaultTotpTokenDriftUnits(TablePartnerSettings settings)
+        {
+            return settings != null ? settings.DefaultTotpTokenDriftUnits : 2;
+        }
+
+        /// <summary>The issuer name of the tenant's mobile tokens; without one the server's (appSetting Mobile.ProvisioningIssuer).</summary>
+        public static string MobileProvisioningIssuer(TablePartnerSettings settings)
+        {
+            return settings != null && !string.IsNullOrEmpty(settings.MobileProvisioningIssuer) ? settings.MobileProvisioningIssuer : MobileProvisioningIssuer();
+        }
+
+        public static bool ExceedTokenUsesWarningOnly(TablePartnerSettings settings)
+        {
+            return settings != null && settings.ExceedTokenUsesWarningOnly;
+        }
+
+        public static bool AllowLoginEmailName(TablePartnerSettings settings)
+        {
+            return settings != null && settings.AllowLoginEmailName;
+        }
+
+        public static bool AllowLoginSsoName(TablePartnerSettings settings)
+        {
+            return settings != null && settings.AllowLoginSsoName;
+        }
+
+        public static bool AllowVpnPinReset(TablePartnerSettings settings)
+        {
+            return settings != null ? settings.AllowVpnPinReset : AllowVpnPinReset();
+        }
+
+        public static bool AllowVpnPinAllowAlpha(TablePartnerSettings settings)
+        {
+            return settings != null ? settings.AllowVpnPinAllowAlpha : AllowVpnPinAllowAlpha();
+        }
+
+        public static int AllowVpnPinResetPinLength(TablePartnerSettings settings)
+        {
+            return settings != null ? settings.AllowVpnPinResetPinLength : AllowVpnPinResetPinLength();
+        }
+
+        public static bool CountPushTimeoutsAsRejected(TablePartnerSettings settings)
+        {
+            return settings != null && settings.CountPushTimeoutsAsRejected;
+        }
+
+        /// <summary>Seconds a call waits for the key press (appSetting Server.IvrTimeout without settings).</summary>
+        public static int IvrTimeOut(TablePartnerSettings settings)
+        {
+            return settings != null ? settings.IvrTimeOut : GetConfigParameterInt("Server.IvrTimeout", 30);
+        }
+
+        /// <summary>The key that cancels a call (appSetting Server.IvrCancelKey when the tenant names none).</summary>
+        public static string IvrCancelKey(TablePartnerSettings settings)
+        {
+            return settings != null && !string.IsNullOrEmpty(settings.IvrCancelKey) ? settings.IvrCancelKey : GetConfigParameter("Server.IvrCancelKey", "*");
+        }
+
+        public static int MaxAuditRecordCount(TablePartnerSettings settings)
+        {
+            return settings != null ? settings.MaxAuditRecordCount : 1000;
+        }
+
+        public static int MaxAuthenticationHistoryRecordCount(TablePartnerSettings settings)
+        {
+            return settings != null ? settings.MaxAuthenticationHistoryRecordCount : 1000;
+        }
+
+        public static bool LogEventOtpUsageInOtpTable(TablePartnerSettings settings)
+        {
+            return settings != null && settings.LogEventOtpUsageInOtpTable;
+        }
+
+        public static bool LogSuccessfulApiCheck(TablePartnerSettings settings)
+        {
+            return settings != null && settings.LogSuccessfulApiCheck;
+        }
     }
 }

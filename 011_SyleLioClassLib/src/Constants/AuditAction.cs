@@ -72,5 +72,7 @@ namespace SyleLioClassLib.Constants
         // the SSO / identity-provider site's sign-in and sign-out
         public static readonly AuditAction IdentityProviderLogin = new AuditAction(44, "IdentityProviderLogin");
         public static readonly AuditAction IdentityProviderLogoff = new AuditAction(45, "IdentityProviderLogoff");
+        public static readonly AuditAction EnrollCompany = new AuditAction(46, "EnrollCompany");
+        public static readonly AuditAction ApiAccessCheck = new AuditAction(47, "ApiAccessCheck");
     }
 }

@@ -18,6 +18,10 @@ namespace SyleLioClassLib.Constants
         SsoAppTemplate = 10,
         SsoPolicy = 11,
         SsoRole = 12,
-        SsoOidcApp = 13
+        SsoOidcApp = 13,
+        NotificationTemplate = 14,
+        // the names the portal's tenant pages use
+        PartnerApi = ApiKey,
+        PartnerSettings = Settings
     }
 }

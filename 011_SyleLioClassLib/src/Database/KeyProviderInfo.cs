@@ -26,6 +26,12 @@ namespace SyleLioClassLib.Database
             KeyProvider = (KeyManagementProviderEnum)(settings?.EncyptionType ?? 0);
         }
 
+        /// <summary>The key management of a provider chosen for a new tenant.</summary>
+        public KeyProviderInfo(KeyManagementProviderEnum keyProvider)
+        {
+            KeyProvider = keyProvider;
+        }
+
         /// <summary>AES-256 in CFB-8 mode without padding (the length is kept), as 003's local key provider.</summary>
         private static SymmetricAlgorithm ServerKey()
         {

@@ -8,7 +8,9 @@ namespace SyleLioClassLib.Database
         public int Id { get; set; }
         public string PartnerName { get; set; }
         public string MasterSeed { get; set; }
-        public DateTime? LastUpdated { get; set; }
+        public DateTime LastUpdated { get; set; }
+        public string LastUpdatedByFirstName { get; set; }
+        public string LastUpdatedByLastName { get; set; }
         public string AuthServerLoginName { get; set; }
         public string AuthServerLoginPassword { get; set; }
         public string PrintedSerialNumberPrefix { get; set; }
@@ -28,5 +30,9 @@ namespace SyleLioClassLib.Database
         public string SMSGatewayProviderSpecific1 { get; set; }
         public string SMSGatewayProviderSpecific2 { get; set; }
         public string DomainName { get; set; }
+        /// <summary>The addresses a tenant's API calls may come from, one a line (empty: any).</summary>
+        public string ServerIPList { get; set; }
+        /// <summary>The second factors the portal's login offers the tenant's admins, comma-separated (SENDSMS, PUSHAPP ...; NONE: none).</summary>
+        public string RadiusClientIPList { get; set; }
     }
 }

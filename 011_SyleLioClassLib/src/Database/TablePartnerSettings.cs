@@ -47,5 +47,30 @@ namespace SyleLioClassLib.Database
         public string SendIVRMessage { get; set; }
         public string SendIVRSuccess { get; set; }
         public string SendIVRFailure { get; set; }
+
+        // The tenant's policies of the portal's settings page (the columns' defaults as initial values).
+        public short? MaxFailedUsernamePasswordLoginAttempts { get; set; } = 5;
+        public bool FidoPasswordlessEnabled { get; set; }
+        public bool FidoSecondFactorEnabled { get; set; }
+        public bool AllowAdminsToActivateFido2Tokens { get; set; }
+        public bool Fido2AllowTemporaryOTP { get; set; }
+        public byte Fido2DefaultSendOtpLength { get; set; } = 6;
+        public bool AlwaysAllowMobileTokenResets { get; set; }
+        public short DefaultTokenExpirationIncrementDays { get; set; } = 365;
+        public byte DefaultTotpTokenDriftUnits { get; set; } = 2;
+        public string MobileProvisioningIssuer { get; set; }
+        public bool ExceedTokenUsesWarningOnly { get; set; }
+        public bool AllowLoginEmailName { get; set; }
+        public bool AllowLoginSsoName { get; set; }
+        public bool AllowVpnPinReset { get; set; }
+        public bool AllowVpnPinAllowAlpha { get; set; }
+        public byte AllowVpnPinResetPinLength { get; set; } = 4;
+        public bool CountPushTimeoutsAsRejected { get; set; }
+        public byte IvrTimeOut { get; set; } = 30;
+        public string IvrCancelKey { get; set; }
+        public short MaxAuditRecordCount { get; set; } = 1000;
+        public short MaxAuthenticationHistoryRecordCount { get; set; } = 1000;
+        public bool LogEventOtpUsageInOtpTable { get; set; }
+        public bool LogSuccessfulApiCheck { get; set; }
     }
 }

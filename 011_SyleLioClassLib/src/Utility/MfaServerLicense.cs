@@ -59,6 +59,8 @@ namespace SyleLioClassLib.Utility
         public DateTime ExpirationDate { get; private set; } = DateTime.MinValue;
         public bool HasExpirationDate { get; private set; }
         public int MaxUsers { get; private set; }
+        /// <summary>Tokens the licence allows; 0 while no licence was read (then MaxUsers counts).</summary>
+        public int MaxTokens { get; private set; }
         public bool HostedInstall { get; private set; }
         public bool IsCloudDeployment { get; private set; }
         public bool CommunityEdition { get; private set; }
@@ -97,6 +99,22 @@ namespace SyleLioClassLib.Utility
             LicenseStatus = LicenseStatusEnum.Invalid;
             LastError = "The licence file could not be verified.";
             return false;
+        }
+
+        /// <summary>
+        /// The licence file's text as it is stored (to show it); false, and LastError, when
+        /// there is no file. The text is not verified.
+        /// </summary>
+        public bool ReadLicenseFileRaw(ref string licenseText)
+        {
+            if (string.IsNullOrEmpty(FilePath) || !File.Exists(FilePath))
+            {
+                LicenseStatus = LicenseStatusEnum.NotFound;
+                LastError = "No licence file found (" + FilePath + ").";
+                return false;
+            }
+            licenseText = File.ReadAllText(FilePath);
+            return true;
         }
     }
 }
