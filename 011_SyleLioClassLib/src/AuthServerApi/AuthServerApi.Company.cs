@@ -49,7 +49,7 @@ namespace SyleLioClassLib
             };
             TablePartnerSettings settings = new InterfacePartnerSettings().GetDefaultSettings();
             settings.EncyptionType = (short)keyManagement.KeyProvider;
-            TablePartnerSSOSettings ssoSettings = new TablePartnerSSOSettings { AllowSSO = 1, AllowSingleFactor = 0, AllowChangePassword = 1, C1FAuthEngine = 0, C2FAuthEngine = 0 };
+            TablePartnerSSOSettings ssoSettings = new InterfacePartnerSsoSettings().GetDefaultSettings(keyManagement, domainName);
             if (!partnerInterface.InsertPartner(conn, keyManagement, partner, settings, ssoSettings))
             {
                 return Audit(conn, AuditAction.EnrollCompany, Fail(AuditResultCode.DatabaseError, partnerInterface.GetLastError()), enrollingPartner, null, "Enrol tenant");
