@@ -47,8 +47,8 @@ namespace SyleLioClassLib.Database
         {
             return Try(() =>
             {
-                // The creation time is the server's UTC time, as the other audit dates.
-                DateTime createdDate = DateTime.UtcNow;
+                // The creation time is the server's local time, as the other dates of the tables.
+                DateTime createdDate = DateTime.Now;
                 int id = conn.Insert(
                     "INSERT INTO [PartnerApi] ([Partner Id],[Created Date],[Created By Partner User Id],[Description],[Access Login],[Access Key],[Access Rights]) " +
                     "VALUES (@p0,@p1,@p2,@p3,@p4,@p5,@p6)",

@@ -112,7 +112,7 @@ namespace SyleLioClassLib.Services.Notification
                     "VALUES (@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8,@p9,@p10,@p11,@p12,1,@p13,@p14)",
                     partnerId, template.TemplateCode, template.TemplateName, (int)template.NotificationType, template.Subject, template.Body,
                     template.FromName, template.FromAddress, (int)template.ContentFormat, (int)template.Priority, template.IsActive,
-                    template.IsDefault, template.IsSystemTemplate, template.CreatedByUserId, template.CreatedDate ?? DateTime.UtcNow);
+                    template.IsDefault, template.IsSystemTemplate, template.CreatedByUserId, template.CreatedDate ?? DateTime.Now);
                 return GetTemplate(conn, id);
             });
         }
@@ -135,7 +135,7 @@ namespace SyleLioClassLib.Services.Notification
                     "[Priority]=@p6,[IsActive]=@p7,[IsDefault]=@p8,[ModifiedByUserId]=@p9,[ModifiedDate]=@p10,[Version]=[Version]+1 " +
                     "WHERE [Id]=@p11 AND [Version]=@p12",
                     template.TemplateName, template.Subject, template.Body, template.FromName, template.FromAddress, (int)template.ContentFormat,
-                    (int)template.Priority, template.IsActive, template.IsDefault, template.ModifiedByUserId, DateTime.UtcNow, template.Id, template.Version);
+                    (int)template.Priority, template.IsActive, template.IsDefault, template.ModifiedByUserId, DateTime.Now, template.Id, template.Version);
 
                 // No row: the template is gone or another save came first.
                 if (rows != 1)
@@ -192,7 +192,7 @@ namespace SyleLioClassLib.Services.Notification
                         "UPDATE [NotificationTemplate] SET [Subject]=@p0,[Body]=@p1,[FromName]=@p2,[FromAddress]=@p3,[ContentFormat]=@p4," +
                         "[ModifiedByUserId]=@p5,[ModifiedDate]=@p6,[Version]=[Version]+1 WHERE [Id]=@p7",
                         systemTemplate.Subject, systemTemplate.Body, systemTemplate.FromName, systemTemplate.FromAddress,
-                        (int)systemTemplate.ContentFormat, modifiedByUserId, DateTime.UtcNow, tenantTemplate.Id);
+                        (int)systemTemplate.ContentFormat, modifiedByUserId, DateTime.Now, tenantTemplate.Id);
                 }
                 if (rows == 0)
                 {
