@@ -14,5 +14,35 @@ namespace SyleLioClassLib.Extensions
 
         public static bool HasAny(this ApiPermissionsEnum granted, ApiPermissionsEnum required) =>
             required == ApiPermissionsEnum.None || (granted & required) != 0;
+
+        /// <summary>The flags a key's [Access Rights] grants (numbers separated by ';' or ',').</summary>
+        public static ApiPermissionsEnum FromAccessRights(string accessRights)
+        {
+            ApiPermissionsEnum granted = ApiPermissionsEnum.None;
+            foreach (string item in (accessRights ?? string.Empty).Split(';', ','))
+            {
+                int right;
+                if (int.TryParse(item.Trim(), out right))
+                {
+                    granted |= (ApiPermissionsEnum)right;
+                }
+            }
+            return granted;
+        }
+
+        /// <summary>The flags a permission template ticks for a new key.</summary>
+        public static ApiPermissionsEnum Permissions(this ApiPermissionTemplatesEnum template)
+        {
+            if (template == ApiPermissionTemplatesEnum.MfaApiAdmin)
+            {
+                return ApiPermissionsEnum.Everything;
+            }
+
+            // Sign-in, passcodes by every channel, push and the user look-up an authentication integration makes.
+            return ApiPermissionsEnum.Authenticate | ApiPermissionsEnum.GetUserStatus | ApiPermissionsEnum.SendOneTimePassword
+                   | ApiPermissionsEnum.SendOneTimePasswordSms | ApiPermissionsEnum.EmailOnly | ApiPermissionsEnum.CallOnly
+                   | ApiPermissionsEnum.SendOneTimePasswordPush | ApiPermissionsEnum.TransactionProcessing | ApiPermissionsEnum.AuthorizeResponse
+                   | ApiPermissionsEnum.SESSION_TOKEN;
+        }
     }
 }
