@@ -7,17 +7,16 @@ using System.Text;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using SurePassClassLib;
-using SurePassClassLib.Enums;
-using SurePassClassLib.Utility;
-using ElsaRixLib.SoltaVexLib;
-using SurePassClassLib.Database;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Configuration;
+using SyleLioClassLib;
+using SyleLioClassLib.Enums;
+using SyleLioClassLib.Utility;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Configuration;
 using VelraVio.utilities.eo;
-using SurePassClassLib.Extensions;
-using VelraVio.utilities;
-using SurePassClassLib.Crypto;
+using SyleLioClassLib.Extensions;
+using KeyManagement = SyleLioClassLib.Database.KeyProviderInfo;
+using Util = SyleLioClassLib.Util;
 
 namespace VelraVio
 {
@@ -45,11 +44,11 @@ namespace VelraVio
         {
             // The session and role check runs before anything else, on first load and on every
             // postback.
-            CheckSession(GetType().Name, SurePassUserRoleUtility.GetAdminRoleList());
+            CheckSession(GetType().Name, SyleLioUserRoleUtility.GetAdminRoleList());
 
             if (!IsPostBack)
             {
-                if (SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+                if (SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
                 {
                     // A super admin chooses the record through the query string or the session
                     // filter. An "Id" of "-1" forces add mode even when a filter partner is set in
@@ -89,7 +88,7 @@ namespace VelraVio
                 chkboxPushVoice.Text        = GetSystemMessage("frmTitleClientDetailAdd_aspxLabelPushIvr");
                 
                 //Super Admin only: set serial number prefix as Read/Write
-                if (!(SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)))
+                if (!(SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)))
                 {
                     tbxPrintedSerialNumberPrefixData.Enabled = false;
                 }
@@ -287,7 +286,7 @@ namespace VelraVio
 
         protected void btnClose_Click(object sender, EventArgs e)
         {
-            Response.Redirect(SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser) ? "clients.aspx" : "home.aspx");
+            Response.Redirect(SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser) ? "clients.aspx" : "home.aspx");
         }
 
         protected void btnConfirm_Click(object sender, EventArgs e)
@@ -617,7 +616,7 @@ namespace VelraVio
 
             // Only super admins can change the prefix, matching the disabled textbox for other
             // roles. The uniqueness check opens its own connection.
-            if (SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+            if (SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
             {
                 if (!IsSerialNumberPrefixGood()) { return false; }
                 partner.PrintedSerialNumberPrefix = tbxPrintedSerialNumberPrefixData.Text;
@@ -735,7 +734,7 @@ namespace VelraVio
                 ddlEncryptionType.PopulateEncryptionType(defaultEncryption, false, isKmsEncryptionAllowed);
 
                 // An empty configured default leaves every method unticked for a new partner.
-                var defaultLoginMethods = SurePassConfiguration.Login2FAMethods;
+                var defaultLoginMethods = SyleLioConfiguration.Login2FAMethods;
 
                 if (!defaultLoginMethods.IsNullOrEmpty())
                 {
@@ -754,9 +753,9 @@ namespace VelraVio
                         Set2FaLoginMethods(partner.RadiusClientIPList);
                     }
                 }
-                else if (!SurePassConfiguration.Login2FAMethods.IsNullOrEmpty())
+                else if (!SyleLioConfiguration.Login2FAMethods.IsNullOrEmpty())
                 {
-                    Set2FaLoginMethods(SurePassConfiguration.Login2FAMethods);
+                    Set2FaLoginMethods(SyleLioConfiguration.Login2FAMethods);
                 }
 
                 var isMsSqlKms = false;
@@ -830,7 +829,7 @@ namespace VelraVio
 
                     ddlLicenseType.PopulateLicenseType(licenseTypeId);
                     // Only super admins may change the licence type.
-                    ddlLicenseType.Enabled = SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
+                    ddlLicenseType.Enabled = SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
                 }
             }
         }
@@ -846,7 +845,7 @@ namespace VelraVio
                 {
                     // A non-super-admin never reaches add mode here. _id becomes their own
                     // partner, so IsUpdate below is true.
-                    if (!IsUpdate && !SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+                    if (!IsUpdate && !SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
                     {
                         _id = m_ospSession.PartnerId;
                     }
@@ -860,7 +859,7 @@ namespace VelraVio
                         if (partner != null)
                         {
                             // For non-super-admins the header omits the partner name.
-                            lblPageHeader.Text = !SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)
+                            lblPageHeader.Text = !SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)
                                 ? GetSystemMessage("frmTitleClientDetailUpdate_aspxLabelUpdateClient").Replace("%1", "")
                                 : GetSystemMessage("frmTitleClientDetailUpdate_aspxLabelUpdateClient").Replace("%1", partner.PartnerName);
 
@@ -902,7 +901,7 @@ namespace VelraVio
         {
             // The parent tab depends on the role: the client list for super admins, home for
             // others.
-            SetCurrentTab(SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)
+            SetCurrentTab(SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)
                 ? NavigationTabs.m_ClientTab
                 : NavigationTabs.m_HomeTab, NavigationTabs.m_ClientTabUpdate);
 

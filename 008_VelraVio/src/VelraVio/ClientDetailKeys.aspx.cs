@@ -2,17 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Net;
 using EO.Web;
-using SurePassClassLib;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Encryption;
-using SurePassClassLib.Enums;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.UI;
-using SurePassClassLib.Utility;
-using static SurePassClassLib.Utility.WebUtility;
+using SyleLioClassLib;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Enums;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Utility;
 
 
 namespace VelraVio {
@@ -32,10 +28,10 @@ namespace VelraVio {
         #region Form Methods
 
         protected void Page_Load(object sender, EventArgs e) {
-            CheckSession(GetType().Name, SurePassUserRoleUtility.GetAdminRoleList());
+            CheckSession(GetType().Name, SyleLioUserRoleUtility.GetAdminRoleList());
 
             if (!IsPostBack) {
-                if (!SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)) {
+                if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)) {
                     _partnerId = m_ospSession.PartnerId;
                 } else {
                     // A super admin must already have picked a partner; without one the request is
@@ -145,7 +141,7 @@ namespace VelraVio {
                                 _partnerId,
                                 ret ? AuditResultCode.Success : AuditResultCode.DatabaseError,
                                 ret ? AuditSeverity.Informational : AuditSeverity.Error,
-                                SurePassClassLib.Constants.AuditObjectType.PartnerApi,
+                                AuditObjectType.PartnerApi,
                                 AuditObjectAction.Update,
                                 partnerApi.Description, 
                                 ret ? string.Empty : partnerApiInterface.GetLastError());
@@ -360,7 +356,7 @@ namespace VelraVio {
                 if (conn.Connect(false)) {
                     // A non-super-admin with no partner set falls back to their own partner before
                     // any lookup.
-                    if ((_partnerId == -1) && !SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)) {
+                    if ((_partnerId == -1) && !SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)) {
                         _partnerId = m_ospSession.PartnerId;
                     }
 
@@ -414,7 +410,7 @@ namespace VelraVio {
         }
 
         private void SetPageTitle() {
-            SetCurrentTab(SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)
+            SetCurrentTab(SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)
                 ? NavigationTabs.m_ClientTab
                 : NavigationTabs.m_HomeTab, NavigationTabs.m_ClientTabUpdate);
 

@@ -11,7 +11,7 @@ using System.Web.UI.WebControls;
 using VelraVio.utilities.eo;
 using SyleLioClassLib;
 using SyleLioClassLib.Constants;
-using SyleLioClassLib.Crypto;
+using KeyManagement = SyleLioClassLib.Database.KeyProviderInfo;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;

@@ -7,7 +7,7 @@ using System.Drawing;
 
 using SyleLioClassLib;
 using SyleLioClassLib.Database;
-using SyleLioClassLib.Crypto;
+using KeyManagement = SyleLioClassLib.Database.KeyProviderInfo;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Constants;
@@ -190,7 +190,7 @@ namespace VelraVio
                             }
                         }
 
-                        var placeholders = new SyleLioId.Services.Notification.PlaceholderBuilder
+                        var placeholders = new PlaceholderBuilder
                         {
                             User = new TablePartnerUser { FirstName = tbxFirst_NameData.Text, LastName = tbxLast_NameData.Text, LoginName = tbxLogin_NameData.Text },
                             Tenant = new TablePartner { PartnerName = tbxPartner_Name.Text, DomainName = tbxDomain_Name.Text },
@@ -395,7 +395,7 @@ namespace VelraVio
                             }
                         }
 
-                        var placeholders = new SyleLioId.Services.Notification.PlaceholderBuilder
+                        var placeholders = new PlaceholderBuilder
                         {
                             User = new TablePartnerUser { FirstName = tbxFirst_NameData.Text, LastName = tbxLast_NameData.Text, LoginName = tbxLogin_NameData.Text },
                             Tenant = new TablePartner { PartnerName = tbxPartner_Name.Text, DomainName = tbxDomain_Name.Text },

@@ -1,4 +1,3 @@
-using OspSecurity;
 using SyleLioClassLib;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
@@ -15,23 +14,8 @@ using System.Text;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using System.Text.RegularExpressions;
-using QRCoder;
-using LogicNP.CryptoLicensing.Common;
-using System.Security.Cryptography;
-using ElsaRixLib;
-using Microsoft.ApplicationInsights;
-using Microsoft.ApplicationInsights.Extensibility;
-using System.DirectoryServices;
-using QRCoder.Exceptions;
-using System.Web.Services.Protocols;
-using ElsaRixLib.TwilioReference;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Extensions;
-using Microsoft.Win32;
-using ElsaRixLib.EsriReference;
-using SyleLioClassLib.ReportService;
-using PelreZa.Services.Notification;
 
 namespace VelraVio
 {
@@ -88,7 +72,7 @@ namespace VelraVio
             bool isSuperAdmin = SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
             // SuperAdmins reach this page from the client tab and other admins from the home tab,
             // so the highlighted tab follows the role.
-            NavigationTabs homeTab = isSuperAdmin ? NavigationTabs.m_ClientTab : NavigationTabs.m_HomeTab;
+            string homeTab = isSuperAdmin ? NavigationTabs.m_ClientTab : NavigationTabs.m_HomeTab;
             SetCurrentTab(homeTab, NavigationTabs.m_ClientTabUpdateSettingsEmail, null);
 
             if (!IsPostBack)
