@@ -10,7 +10,6 @@ using System.Web.UI.WebControls.WebParts;
 using SyleLioClassLib.Database;
 using SyleLioClassLib;
 using System.Globalization;
-using spMessageSubst;
 using System.Text;
 
 using SyleLioClassLib.Enums;

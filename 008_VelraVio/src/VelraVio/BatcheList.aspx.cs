@@ -12,12 +12,10 @@ using System.Web.UI.HtmlControls;
 using EO.Web;
 
 using SyleLioClassLib;
-using SyleLioClassLib.Model;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Enums;
-using SyleLioClassLib.Database.Db_SyleLioIdEf6;
 
 using VelraVio.utilities.eo;
 using SyleLioClassLib.Extensions;

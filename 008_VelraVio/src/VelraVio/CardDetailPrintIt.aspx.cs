@@ -11,6 +11,8 @@ using System.Globalization;
 using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Utility;
+using SyleLioClassLib.Models;
+using DeviceTypes = SyleLioClassLib.Enums.DeviceTypesEnum;
 
 namespace VelraVio
 {

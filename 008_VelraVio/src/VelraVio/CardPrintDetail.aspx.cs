@@ -10,6 +10,8 @@ using System.Text;
 
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Utility;
+using SyleLioClassLib.Enums;
+using DeviceTypes = SyleLioClassLib.Enums.DeviceTypesEnum;
 
 namespace VelraVio
 {
@@ -25,7 +27,7 @@ namespace VelraVio
         //--------------------------------------------------------------------
         protected void Page_Load(object sender, EventArgs e)
         {
-            string[] roleList = SyleLioUserRoleUtility.GetAdminRoleList();
+            AdminRoleEnum[] roleList = SyleLioUserRoleUtility.GetAdminRoleList();
 
             // Runs before anything else so that a user outside the admin roles never reaches the
             // device lookup below.

@@ -1,13 +1,11 @@
 using System;
 using System.Drawing;
 using System.Web.UI.WebControls;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Enums;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.UI;
-using SurePassClassLib.Utility;
-using static SurePassClassLib.Utility.WebUtility;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Enums;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Utility;
 
 namespace VelraVio {
     public partial class ClientCustomizeUaf : spCommonPage {
@@ -18,10 +16,10 @@ namespace VelraVio {
         private int _partnerId = -1;
 
         protected void Page_Load(object sender, EventArgs e) {
-            CheckSession(GetType().Name, SurePassUserRoleUtility.GetAdminRoleList());
+            CheckSession(GetType().Name, SyleLioUserRoleUtility.GetAdminRoleList());
             Title = GetSystemMessage("frmTitlePrefix") + " :: " + GetSystemMessage("frmTitleFidoUAF_aspx").Replace("%1", string.Empty);
 
-            IsSuperAdmin = SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
+            IsSuperAdmin = SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
             SetCurrentTab(IsSuperAdmin ? NavigationTabs.m_ClientTab : NavigationTabs.m_HomeTab, NavigationTabs.m_ClientTabUpdateSettingsUAF);
 
             if (!IsPostBack) {
@@ -161,7 +159,7 @@ namespace VelraVio {
                 if (conn.Connect(false)) {
                     conn.OpenConnection();
 
-                    SurePassControlUtility.PopulatePartner(
+                    SyleLioControlUtility.PopulatePartner(
                         conn,
                         ddlClient,
                         _partnerId,
@@ -196,7 +194,7 @@ namespace VelraVio {
 
                     // Only super admins see the partner name substituted into the header; others
                     // get the placeholder removed.
-                    lblPageHeader.Text = !SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)
+                    lblPageHeader.Text = !SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)
                         ? GetSystemMessage("GEN_LabelFidoUAF").Replace("%1", string.Empty)
                         : GetSystemMessage("GEN_LabelFidoUAF").Replace("%1",
                             WebUtil.GetPartnerName(conn, partnerId));

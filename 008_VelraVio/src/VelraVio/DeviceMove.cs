@@ -46,7 +46,7 @@ namespace VelraVio
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            CheckSession(this.GetType().Name, AdminRoleEnum.ApplicationOwner);
+            CheckSession(this.GetType().Name, SyleLioUserRoleUtility.GetAdminRoleApplicationOwnerList());
             if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
             {
                 WriteRoleViolationAudit(this.GetType().Name, "invalid request");
@@ -287,7 +287,7 @@ namespace VelraVio
 
                 device.AssignedPartnerUserId = destinationUserId == -1 ? (int?)null : destinationUserId;
                 device.PartnerId = _destinationPartnerId;
-                device.Status = (short)SyleLioClassLib.Enums.DeviceStatusEnum.Inventory;
+                device.Status = (short)SyleLioClassLib.Enums.DeviceEnabledStatusEnum.Inventory;
                 if (!interfaceDevice.UpdateDevice(conn, device, false))
                 {
                     DisplayFormErrorMsg(interfaceDevice.GetLastError(), System.Drawing.Color.Red, phErrorMsgBoxLocal, false);

@@ -5,14 +5,9 @@ using System.Linq;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using System.Web.WebPages;
 using System.Text;
 
-using log4net;
 using System.Net.Security;
-using System.Web.Services.Protocols;
-using System.Web.Services;
-using System.Data.SqlClient;
 using System.Security;
 using System.Globalization;
 using System.Security.Cryptography.X509Certificates;
@@ -24,6 +19,7 @@ using SyleLioClassLib.Constants;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Models;
 
 
 

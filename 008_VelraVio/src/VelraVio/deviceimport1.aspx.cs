@@ -197,8 +197,13 @@ namespace VelraVio
             }
             else
             {
-                // XML uploads are not read here. The stream is left for deviceimport3.aspx, and
-                // only the name, type and encryption are stored.
+                // An XML upload (PSKC) has no columns to map: its text goes to deviceimport3.aspx,
+                // which imports its key packages.
+                using (var sr = new StreamReader(FileUpload1.PostedFile.InputStream))
+                {
+                    Session["device_import_data"] = new ArrayList { sr.ReadToEnd() };
+                }
+                Session["device_import_data_map"] = null;
                 Response.Redirect("deviceimport3.aspx", false);
             }
         }

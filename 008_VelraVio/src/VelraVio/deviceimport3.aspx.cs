@@ -1,4 +1,3 @@
-using VelraVio.Utility;
 using System;
 using System.Web;
 using System.Web.Security;
@@ -10,16 +9,16 @@ using System.Collections;
 using System.Drawing;
 using System.Text;
 
-using SurePassClassLib;
-using SurePassClassLib.Database;
-using SurePassClassLib.Crypto;
-using SurePassClassLib.Utility;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Enums;
+using SyleLioClassLib;
+using SyleLioClassLib.Database;
+using KeyManagement = SyleLioClassLib.Database.KeyProviderInfo;
+using Util = SyleLioClassLib.Utility.Util;
+using SyleLioClassLib.Utility;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Enums;
 
-using SurePassClassLib.DataObjects;
 
-using SurePassClassLib.Extensions;
+using SyleLioClassLib.Extensions;
 
 namespace VelraVio
 {
@@ -36,7 +35,7 @@ namespace VelraVio
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            CheckSession(GetType().Name, SurePassUserRoleUtility.GetAdminRoleList());
+            CheckSession(GetType().Name, SyleLioUserRoleUtility.GetAdminRoleList());
 
             SetCurrentTab(NavigationTabs.m_DeviceTab, NavigationTabs.m_DeviceTabImport);
 
@@ -48,7 +47,7 @@ namespace VelraVio
             if (!IsPostBack)
             {
                 // determine if session user is super admin
-                IsSuperAdmin = SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
+                IsSuperAdmin = SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
 
                 // if not super then force the filter to partner value
                 if (!IsSuperAdmin)
@@ -173,7 +172,7 @@ namespace VelraVio
 
                 // if the user is a super admin then use the partner selected rather
                 // than the session partner
-                if (SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+                if (SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
                 {
                     // A super admin imports into the organization picked in the list, not the
                     // session one. The choice is saved so Page_Load preselects it on the next
@@ -203,7 +202,7 @@ namespace VelraVio
                         KeyManagement keyManager;
 
                         // if this is the super admin then we get our key handler for the selected organization
-                        if (!SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+                        if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
                         {
                             // fill in our key manager
                             keyManager = m_ospSession.KeyManager;
@@ -523,16 +522,16 @@ namespace VelraVio
             ddlOTP_LengthData.PopulateOtpLength(otpLength);
             ddlOTP_TypeData.PopulateOtpType(otpType);
             ddlOTP_HmacSha.PopulateOtpHmacSha();
-            ddlDeviceStatusData.PopulateDeviceEnabledStatus(((int)DeviceStatusTypesEnum.Enabled).ToString(), false);
+            ddlDeviceStatusData.PopulateDeviceEnabledStatus(((int)DeviceEnabledStatusEnum.Enabled).ToString(), false);
 
             // if this is the super admin then we create the organization list
-            if (SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+            if (SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
             {
                 lblClient.Text = GetSystemMessage(@"GEN_LabelPartner");
 
                 // _partnerId is -1 here unless a super admin filter was stored in session, and it
                 // sets the preselected organization.
-                SurePassControlUtility.PopulatePartner(conn, ddlClientData, _partnerId, false);
+                SyleLioControlUtility.PopulatePartner(conn, ddlClientData, _partnerId, false);
             }
 
             // window size

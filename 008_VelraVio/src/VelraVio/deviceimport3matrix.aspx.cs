@@ -5,7 +5,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using SyleLioClassLib.Database;
 using SyleLioClassLib;
-using SyleLioClassLib.Crypto;
+using KeyManagement = SyleLioClassLib.Database.KeyProviderInfo;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Enums;

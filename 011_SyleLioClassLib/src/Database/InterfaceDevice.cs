@@ -135,9 +135,16 @@ namespace SyleLioClassLib.Database
             try
             {
                 LastError = string.Empty;
-                if (importList == null || importListMap == null)
+                if (importList == null)
                 {
                     throw new InvalidOperationException("No import data: start the import again");
+                }
+                // an XML file (PSKC) gives a line a key package, with its serial number and key in that order
+                if (importListMap == null)
+                {
+                    ReadPskcKeyPackages(importList);
+                    importListMap = new ArrayList { (int)DeviceImportColumnsEnum.SerialNumber, (int)DeviceImportColumnsEnum.SecretKey };
+                    ignoreFirstRecord = false;
                 }
                 KeyProviderInfo keys = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partnerId);
                 // first read every line into a token, so nothing is stored when a line is bad
@@ -200,6 +207,41 @@ namespace SyleLioClassLib.Database
                 stats.UnexpectedException = true;
             }
             return stats;
+        }
+
+        /// <summary>
+        /// Turns the lines of a PSKC file (RFC 6030) into one "serial number,key in hex" line a key
+        /// package, in place (the import's summary counts them). Keys must be given in clear
+        /// (PlainValue, base64); the serial number is the device's SerialNo, else the key's Id.
+        /// </summary>
+        private static void ReadPskcKeyPackages(ArrayList importList)
+        {
+            // the file's text as one document
+            System.Xml.XmlDocument document = new System.Xml.XmlDocument();
+            document.LoadXml(string.Join("\n", importList.ToArray()));
+            System.Xml.XmlNamespaceManager names = new System.Xml.XmlNamespaceManager(document.NameTable);
+            names.AddNamespace("pskc", "urn:ietf:params:xml:ns:keyprov:pskc");
+            importList.Clear();
+            foreach (System.Xml.XmlNode package in document.SelectNodes("//pskc:KeyPackage", names))
+            {
+                // the serial number and the key in clear
+                System.Xml.XmlNode serial = package.SelectSingleNode("pskc:DeviceInfo/pskc:SerialNo", names) ??
+                                            package.SelectSingleNode("pskc:Key/@Id", names);
+                System.Xml.XmlNode secret = package.SelectSingleNode("pskc:Key/pskc:Data/pskc:Secret/pskc:PlainValue", names);
+                string keyHex = string.Empty;
+                if (secret != null)
+                {
+                    try
+                    {
+                        keyHex = Convert.FromBase64String(secret.InnerText.Trim()).ToHex();
+                    }
+                    catch (FormatException)
+                    {
+                        keyHex = "no base64";
+                    }
+                }
+                importList.Add((serial == null ? string.Empty : serial.InnerText.Trim().Replace(",", string.Empty)) + "," + keyHex);
+            }
         }
 
         /// <summary>The text of a line's column that the map names for the field ("" when none).</summary>

@@ -1,4 +1,6 @@
 using System.Linq;
+using SyleLioClassLib.Enums;
+using SyleLioClassLib.Utility;
 
 namespace SyleLioClassLib.Extensions
 {
@@ -13,6 +15,36 @@ namespace SyleLioClassLib.Extensions
         {
             // look the type up among the time based ones
             return TimeBasedOtpTypes.Contains(otpType);
+        }
+    
+        /// <summary>The name of a one-time code algorithm ([Device].[OTP Type]); the number itself when it has none.</summary>
+        public static string GetOtpTypeDisplayText(int otpType)
+        {
+            // the stored algorithms the portal makes or shows
+            switch (otpType)
+            {
+                case (int)OTPTypesEnum.OATH_C_SHA1:
+                    return SyleLioMessageUtility.GetSystemMessage("GEN_LabelOtpTypeEvent");
+                case (int)OTPTypesEnum.OATH_T_SHA1:
+                    return SyleLioMessageUtility.GetSystemMessage("GEN_LabelOtpTypeTime");
+                case OTPType.TOTPPin:
+                    return SyleLioMessageUtility.GetSystemMessage("GEN_LabelOtpTypeTimePin");
+                case OTPType.OCRA:
+                case OTPType.OCRAPin:
+                    return SyleLioMessageUtility.GetSystemMessage("GEN_LabelOtpTypeOcra");
+                // 003's Matrix
+                case 7:
+                    return SyleLioMessageUtility.GetSystemMessage("GEN_LabelOtpTypeMatrix");
+                // 003's FIDOU2F
+                case 8:
+                    return SyleLioMessageUtility.GetSystemMessage("GEN_LabelOtpTypeU2F");
+                case (int)OTPTypesEnum.OATH_C_SHA256:
+                    return SyleLioMessageUtility.GetSystemMessage("GEN_LabelOtpTypeEventSha256");
+                case (int)OTPTypesEnum.OATH_T_SHA256:
+                    return SyleLioMessageUtility.GetSystemMessage("GEN_LabelOtpTypeTimeSha256");
+                default:
+                    return otpType.ToString();
+            }
         }
     }
 }
