@@ -18,7 +18,7 @@ using VelraVio.utilities.eo;
 using SyleLioClassLib;
 using SyleLioClassLib.AuthServerAPI.Database.Interfaces.PartnerUser;
 using SyleLioClassLib.Constants;
-using SyleLioClassLib.Crypto;
+using KeyManagement = SyleLioClassLib.Database.KeyProviderInfo;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;

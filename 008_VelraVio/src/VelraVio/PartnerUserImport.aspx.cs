@@ -6,10 +6,7 @@ using System.Drawing;
 using System.IO;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using SyleLioClassLib.Interface;
-using SyleLioClassLib.SyleLio;
 using SyleLioClassLib.Utility;
-using SyleLioClassLib.User;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Enums;
 

@@ -3,7 +3,6 @@ using System.Data;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Resource.Localization;
 using System.Drawing;
 
 namespace VelraVio

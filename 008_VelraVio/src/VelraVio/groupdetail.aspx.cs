@@ -10,7 +10,6 @@ namespace VelraVio
   using System.Web.UI.WebControls;
   using System.Web.UI.WebControls.WebParts;
   using SyleLioClassLib;
-  using SyleLioClassLib.Allowed;
   using SyleLioClassLib.Constants;
   using SyleLioClassLib.Database;
   using SyleLioClassLib.Enums;

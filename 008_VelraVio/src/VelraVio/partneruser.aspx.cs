@@ -13,7 +13,6 @@ using System.Text;
 
 using SyleLioClassLib;
 using SyleLioClassLib.Database;
-using SyleLioClassLib.DataElements;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Utility;

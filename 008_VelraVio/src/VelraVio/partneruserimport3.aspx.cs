@@ -16,7 +16,7 @@ using VelraVio.Controls.sp;
 using System.Drawing;
 using SyleLioClassLib.Services.Notification;
 using SyleLioClassLib.Services.Notification.Models;
-using SyleLioClassLib.Crypto;
+using KeyManagement = SyleLioClassLib.Database.KeyProviderInfo;
 
 namespace VelraVio
 {

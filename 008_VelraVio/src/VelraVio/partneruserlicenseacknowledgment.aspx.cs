@@ -3,12 +3,12 @@ using System.Data;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using SurePassClassLib;
-using SurePassClassLib.AuthServerAPI.Database.Handlers.PartnerUser.LicenseAcknowledgment;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.Utility;
+using SyleLioClassLib;
+using SyleLioClassLib.AuthServerAPI.Database.Handlers.PartnerUser.LicenseAcknowledgment;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Utility;
 
 namespace VelraVio
 {
@@ -20,10 +20,10 @@ namespace VelraVio
 
 		protected void Page_Load(object sender, EventArgs e)
 		{
-			CheckSession(GetType().Name, SurePassUserRoleUtility.GetAdminRoleApplicationOwnerList());
+			CheckSession(GetType().Name, SyleLioUserRoleUtility.GetAdminRoleApplicationOwnerList());
 			SetCurrentTab(NavigationTabs.m_ClientTab, Page.Title);
 
-			if (!SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+			if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
 			{
 				WriteRoleViolationAudit(GetType().Name, string.Empty);
 				Response.Redirect("home.aspx", true);

@@ -37,6 +37,8 @@ namespace SyleLioClassLib.Constants
         public static readonly AuditAction DeleteUser = new AuditAction(9, "DeleteUser");
         public static readonly AuditAction ChangeUserPassword = new AuditAction(10, "ChangeUserPassword");
         public static readonly AuditAction PasswordRecovery = new AuditAction(11, "PasswordRecovery");
+        /// <summary>The name the portal's user pages give a password change mailed to the user.</summary>
+        public static readonly AuditAction ForgotPassword = PasswordRecovery;
         public static readonly AuditAction ActivateDevice = new AuditAction(12, "ActivateDevice");
         public static readonly AuditAction ReSyncDevice = new AuditAction(13, "ReSyncDevice");
         public static readonly AuditAction AssignDevice = new AuditAction(14, "AssignDevice");

@@ -5,6 +5,7 @@ namespace SyleLioClassLib.Constants
     {
         Unknown = 0,
         User = 1,
+        PartnerUser = User,
         Device = 2,
         Token = Device,
         Tenant = 3,

@@ -8,6 +8,7 @@ namespace SyleLioClassLib.Constants
         Success = 0,
         Info = 1,
         InfoLow = Info,
+        Low = Info,
         Normal = Info,
         AUDIT_SEVERITY_INFO = Info,
         Information = Info,
