@@ -73,16 +73,6 @@ namespace SyleLioClassLib
             return Guid.NewGuid().ToString("N").ToUpperInvariant();
         }
 
-        /// <summary>The user's first and last name joined by separator (lastNameFirst: last name first); blank parts left out.</summary>
-        public static string CreateFullUserName(string firstName, string lastName, string separator, bool lastNameFirst)
-        {
-            // the parts in the order asked for, the blank ones dropped
-            string first = (firstName ?? string.Empty).Trim();
-            string last = (lastName ?? string.Empty).Trim();
-            string[] parts = lastNameFirst ? new string[] { last, first } : new string[] { first, last };
-            return string.Join(separator ?? " ", parts.Where(part => part.Length > 0));
-        }
-
         /// <summary>The length of a user's PIN (appSetting Server.VpnResetPinLength, 6 when not set).</summary>
         public static int GetVpnResetPinLength()
         {
