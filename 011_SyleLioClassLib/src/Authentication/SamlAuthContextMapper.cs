@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Enums;
 
@@ -48,6 +51,61 @@ namespace SyleLioClassLib.Authentication
                 return "hwk";
             }
             return "otp";
+        }
+
+        /// <summary>The attribute value that stands for the sign-in's amr list in a SAML app's attribute pairs.</summary>
+        private const string AmrPlaceholder = "_amr";
+
+        /// <summary>
+        /// The amr list of a sign-in (RFC 8176): each recorded method once, trimmed and lower-cased, in the order
+        /// used, with "mfa" added when more than one method was used.
+        /// </summary>
+        public static IReadOnlyList<string> ResolveAmr(List<string> authMethods)
+        {
+            List<string> amr = new List<string>();
+
+            // each method once
+            foreach (string method in authMethods ?? new List<string>())
+            {
+                string value = (method ?? string.Empty).Trim().ToLowerInvariant();
+                if (value.Length > 0 && !amr.Contains(value))
+                {
+                    amr.Add(value);
+                }
+            }
+
+            // two methods or more make a multi-factor sign-in
+            if (amr.Count(method => method != "mfa") > 1 && !amr.Contains("mfa"))
+            {
+                amr.Add("mfa");
+            }
+            return amr;
+        }
+
+        /// <summary>
+        /// The SAML authentication context class of an amr list: REFEDS MFA for a multi-factor sign-in, password over
+        /// a protected transport for a password alone, else unspecified.
+        /// </summary>
+        public static string ResolveAcr(IReadOnlyList<string> amr)
+        {
+            // a multi-factor sign-in
+            if (amr != null && amr.Contains("mfa"))
+            {
+                return "https://refeds.org/profile/mfa";
+            }
+
+            // the password alone
+            if (amr != null && amr.Count == 1 && amr[0] == "pwd")
+            {
+                return "urn:oasis:names:tc:SAML:2.0:ac:classes:PasswordProtectedTransport";
+            }
+            return "urn:oasis:names:tc:SAML:2.0:ac:classes:unspecified";
+        }
+
+        /// <summary>True when a SAML app's attribute value is the amr placeholder ("_amr", case ignored).</summary>
+        public static bool IsAmrPlaceholderValue(string value)
+        {
+            return string.Equals((value ?? string.Empty).Trim(), AmrPlaceholder, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

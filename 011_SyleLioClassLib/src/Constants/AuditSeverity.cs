@@ -35,6 +35,11 @@ namespace SyleLioClassLib.Constants
         Major = High,
         LOG_CRIT = High,
         GENERAL_ALERT = Severe,
-        Emergency = Severe
+        Emergency = Severe,
+        // the SAML pages' names
+        Verbose = Debug,
+        WARNING = Warning,
+        Notice = Attention,
+        CRITICAL = Severe
     }
 }

@@ -18,6 +18,7 @@ namespace SyleLioClassLib.Constants
         Auth = PartnerUser,
         Partner = PartnerUser,
         Administration = Administrator,
-        Operation = ServerFunction
+        Operation = ServerFunction,
+        SystemUse = System
     }
 }

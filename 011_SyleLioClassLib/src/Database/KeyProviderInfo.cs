@@ -115,5 +115,11 @@ namespace SyleLioClassLib.Database
                 return value;
             return KeyProvider == KeyManagementProviderEnum.LOCAL ? LocalDecVariableStringFromBase64(value) : RemoteDecVariableStringFromBase64(value);
         }
+
+        /// <summary>The clear text of a secret stored by the tenant's key provider (009 decrypts the SSO certificate's password so).</summary>
+        public string DecryptVariableStringFromBase64(string value)
+        {
+            return Reveal(value);
+        }
     }
 }

@@ -15,6 +15,7 @@ namespace SyleLioClassLib.Enums
         API = 8,
         Auditor = 9,
         Administrator = PartnerAdmin,
-        Admin = PartnerAdmin
+        Admin = PartnerAdmin,
+        SuperUser = SuperAdmin
     }
 }

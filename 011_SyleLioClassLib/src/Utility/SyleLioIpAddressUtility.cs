@@ -5,8 +5,8 @@ namespace SyleLioClassLib.Utility
 {
     public static class SyleLioIpAddressUtility
     {
-        /// <summary>The client's address: the first X-Forwarded-For entry when a proxy sent one, else the peer.</summary>
-        public static IpAddressData GetIPAddress(HttpContext context)
+        /// <summary>The client's address (also as HttpContext.GetIPAddress()): the first X-Forwarded-For entry when a proxy sent one, else the peer.</summary>
+        public static IpAddressData GetIPAddress(this HttpContext context)
         {
             var request = context?.Request;
             if (request == null)
