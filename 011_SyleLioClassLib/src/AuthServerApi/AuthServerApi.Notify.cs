@@ -23,29 +23,42 @@ namespace SyleLioClassLib
         /// tenant's [SMTP Server] ("host:port", with its user name and password), else appSetting
         /// Smtp.Server ("host:port").
         /// </summary>
-        protected bool SendEmail(string from, string fromName, string to, string subject, string body, bool html) =>
-            SendEmail(null, from, fromName, to, subject, body, html);
+        protected bool SendEmail(string from, string fromName, string to, string subject, string body, bool html)
+        {
+            return SendEmail(null, from, fromName, to, subject, body, html);
+        }
 
         protected bool SendEmail(TablePartner partner, string from, string fromName, string to, string subject, string body, bool html)
         {
             if (to.IsNullOrEmpty())
+            {
                 return Fail(AuditResultCode.EmailSendError, "No e-mail address");
+            }
+
             try
             {
-                using (var message = new MailMessage())
-                using (var client = new SmtpClient())
+                using (MailMessage message = new MailMessage())
+                using (SmtpClient client = new SmtpClient())
                 {
                     if (string.IsNullOrEmpty(client.Host))
                     {
-                        var server = !string.IsNullOrEmpty(partner?.SMTPServer) ? partner.SMTPServer : SyleLioConfiguration.GetAppSetting("Smtp.Server");
+                        string server = !string.IsNullOrEmpty(partner?.SMTPServer) ? partner.SMTPServer : SyleLioConfiguration.GetAppSetting("Smtp.Server");
                         if (string.IsNullOrEmpty(server))
+                        {
                             return Fail(AuditResultCode.EmailSendError, "No SMTP server configured");
-                        var parts = server.Split(':', ',');
+                        }
+
+                        string[] parts = server.Split(':', ',');
                         client.Host = parts[0].Trim();
-                        if (parts.Length > 1 && int.TryParse(parts[1], out var port))
+                        if (parts.Length > 1 && int.TryParse(parts[1], out int port))
+                        {
                             client.Port = port;
+                        }
+
                         if (!string.IsNullOrEmpty(partner?.SMTPServer) && !string.IsNullOrEmpty(partner.SMTPServerUsername))
+                        {
                             client.Credentials = new System.Net.NetworkCredential(partner.SMTPServerUsername, partner.SMTPServerPassword);
+                        }
                     }
                     message.From = from.IsNullOrEmpty() ? new MailAddress("noreply@localhost") : new MailAddress(from, fromName ?? string.Empty);
                     message.To.Add(to);
@@ -65,10 +78,13 @@ namespace SyleLioClassLib
         /// <summary>A Twilio client for the tenant's gateway account, sent to the URL of appSetting Twilio.ApiUrl when set.</summary>
         protected static ITwilioRestClient TwilioClientFor(TablePartner partner)
         {
-            var baseUrl = SyleLioConfiguration.TwilioApiUrl;
+            string baseUrl = SyleLioConfiguration.TwilioApiUrl;
             if (baseUrl.IsNullOrEmpty())
+            {
                 return new TwilioRestClient(partner.SMSGatewayUserName, partner.SMSGatewayPassword);
-            var http = new System.Net.Http.HttpClient(new RedirectHandler(new Uri(baseUrl)) { InnerHandler = new HttpClientHandler() });
+            }
+
+            System.Net.Http.HttpClient http = new System.Net.Http.HttpClient(new RedirectHandler(new Uri(baseUrl)) { InnerHandler = new HttpClientHandler() });
             return new TwilioRestClient(partner.SMSGatewayUserName, partner.SMSGatewayPassword, httpClient: new SystemNetHttpClient(http));
         }
 
@@ -88,7 +104,10 @@ namespace SyleLioClassLib
         protected internal bool SendSms(TablePartner partner, string to, string text)
         {
             if (to.IsNullOrEmpty())
+            {
                 return Fail(AuditResultCode.SMSSendError, "No mobile number");
+            }
+
             try
             {
                 Twilio.Rest.Api.V2010.Account.MessageResource.Create(
@@ -111,7 +130,10 @@ namespace SyleLioClassLib
         protected internal bool SendVoice(Connection conn, TablePartner partner, TablePartnerUser user, string to, string text, bool ivr)
         {
             if (to.IsNullOrEmpty())
+            {
                 return Fail(AuditResultCode.SMSSendError, "No phone number");
+            }
+
             try
             {
                 if (user.IV.IsNullOrEmpty())
@@ -119,9 +141,9 @@ namespace SyleLioClassLib
                     user.IV = NewId(8);
                     conn.Execute("UPDATE [PartnerUser] SET [IV]=@p0 WHERE [Id]=@p1", user.IV, user.Id);
                 }
-                var dt = DateTime.UtcNow.ToString("o").ToUrlBase64();
-                var sig = Util.CreateSmsSignature(user.IV, partner, dt.FromUrlBase64());
-                var url = (SyleLioConfiguration.AuthorizationServerUrl ?? string.Empty).TrimEnd('/') + "/Listener.aspx?id=" + user.IV.UrlEncode() +
+                string dt = DateTime.UtcNow.ToString("o").ToUrlBase64();
+                string sig = Util.CreateSmsSignature(user.IV, partner, dt.FromUrlBase64());
+                string url = (SyleLioConfiguration.AuthorizationServerUrl ?? string.Empty).TrimEnd('/') + "/Listener.aspx?id=" + user.IV.UrlEncode() +
                           "&msg=" + text.ToUrlBase64() + "&sig=" + sig + "&dt=" + dt + (ivr ? "&i=1" : string.Empty);
                 Twilio.Rest.Api.V2010.Account.CallResource.Create(
                     to: new Twilio.Types.PhoneNumber(to),
@@ -139,12 +161,15 @@ namespace SyleLioClassLib
         /// <summary>Posts a push request to the push relay (appSetting Push.ServerEndPoint), which forwards it to the phone.</summary>
         protected bool SendPush(string deviceToken, string pushType, string requestId, string title, string message)
         {
-            var endpoint = SyleLioConfiguration.PushServerEndPoint;
+            string endpoint = SyleLioConfiguration.PushServerEndPoint;
             if (endpoint.IsNullOrEmpty())
+            {
                 return Fail(AuditResultCode.PushSendError, "No push server configured (Push.ServerEndPoint)");
+            }
+
             try
             {
-                var body = new Newtonsoft.Json.Linq.JObject
+                string body = new Newtonsoft.Json.Linq.JObject
                 {
                     ["token"] = deviceToken,
                     ["type"] = pushType,
@@ -152,11 +177,13 @@ namespace SyleLioClassLib
                     ["title"] = title,
                     ["message"] = message
                 }.ToString();
-                using (var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(15) })
+                using (System.Net.Http.HttpClient http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(15) })
                 {
-                    var response = http.PostAsync(endpoint, new StringContent(body, Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
+                    HttpResponseMessage response = http.PostAsync(endpoint, new StringContent(body, Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
                     if (!response.IsSuccessStatusCode)
+                    {
                         return Fail(AuditResultCode.PushSendError, "Push server answered " + (int)response.StatusCode);
+                    }
                 }
                 return true;
             }
@@ -168,7 +195,7 @@ namespace SyleLioClassLib
 
         protected int OtpLifetimeSeconds(Connection conn, TablePartner partner, bool email)
         {
-            var settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
+            TablePartnerSettings settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
             return (email ? settings?.EmailOTPLifeTimeSeconds : settings?.SMSOTPLifeTimeSeconds) ?? 300;
         }
 
@@ -181,29 +208,42 @@ namespace SyleLioClassLib
             short deliveryMethod, bool alphaNumeric = false, string message = null, string templateName = null)
         {
             Ok();
-            var user = RequireUser(conn, partner, userLogin);
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
+            {
                 return Audit(conn, AuditAction.SendOTP, false, partner, null, "Send one-time code");
-            var device = UserDevices(conn, user).FirstOrDefault(d => (printedSerialNumber.IsNullOrEmpty() || d.PrintedSerialNumber == printedSerialNumber) && d.Status.GetValueOrDefault() == 0);
+            }
+
+            TableDevice device = UserDevices(conn, user).FirstOrDefault(d => (printedSerialNumber.IsNullOrEmpty() || d.PrintedSerialNumber == printedSerialNumber) && d.Status.GetValueOrDefault() == 0);
             if (device == null)
+            {
                 return Audit(conn, AuditAction.SendOTP, Fail(AuditResultCode.NoDevicesAvailable, "The user has no enabled token"), partner, user, "Send one-time code");
-            var settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
+            }
+
+            TablePartnerSettings settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
             bool email = deliveryMethod == (short)DeliveryMethodEnum.DeliveryEmail;
-            var code = alphaNumeric ? RandomAlphaNumeric(device.OTPLength > 0 ? device.OTPLength : 6) : RandomDigits(device.OTPLength > 0 ? device.OTPLength : 6);
+            string code = alphaNumeric ? RandomAlphaNumeric(device.OTPLength > 0 ? device.OTPLength : 6) : RandomDigits(device.OTPLength > 0 ? device.OTPLength : 6);
             conn.Execute("UPDATE [Device] SET [SendOTP]=@p0, [SendOTP Expiration Date]=@p1 WHERE [Id]=@p2",
                 code, DateTime.Now.AddSeconds(OtpLifetimeSeconds(conn, partner, email)), device.Id);
-            var template = !message.IsNullOrEmpty() ? message : (email ? settings?.SendOTPEmailBody : settings?.SendOTPSMSMessage);
-            var text = template.IsNullOrEmpty() ? GetSystemMessage("ASAPI_OTP_MESSAGE").Replace("%1", code)
+            string template = !message.IsNullOrEmpty() ? message : (email ? settings?.SendOTPEmailBody : settings?.SendOTPSMSMessage);
+            string text = template.IsNullOrEmpty() ? GetSystemMessage("ASAPI_OTP_MESSAGE").Replace("%1", code)
                 : template.Contains("%1") ? template.Replace("%1", code) : template + " " + code;
             bool ok;
             if (email)
+            {
                 ok = SendEmail(partner, settings?.SendOTPEmailFromAddress ?? partner.EmailFromAddress, settings?.SendOTPEmailFromName ?? partner.EmailFromName,
                     alternateAddress.IsNullOrEmpty() ? user.Email : alternateAddress,
                     settings?.SendOTPEmailSubject ?? GetSystemMessage("ASAPI_OTP_EMAIL_SUBJECT"), text, EmailFormat.Find(settings?.SendeMailFormat) == EmailFormat.Html);
+            }
             else if (deliveryMethod == (short)DeliveryMethodEnum.DeliveryPhoneCall)
+            {
                 ok = SendVoice(conn, partner, user, alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress, string.Join(";", code.Select(c => c.ToString())), false);
+            }
             else
+            {
                 ok = SendSms(partner, alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress, text);
+            }
+
             return Audit(conn, AuditAction.SendOTP, ok, partner, user, "One-time code sent");
         }
     }

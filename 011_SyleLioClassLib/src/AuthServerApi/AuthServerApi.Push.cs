@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Linq;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
@@ -31,12 +32,15 @@ namespace SyleLioClassLib
         {
             Ok();
             pushAuthKey = null;
-            var user = RequireUser(conn, partner, userLogin);
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
+            {
                 return Audit(conn, AuditAction.SendPushMessage, false, partner, null, "Push request");
-            var requestId = NewId();
+            }
 
-            var text = $"{appName} {action} {account}".Trim() + (relyingParty.IsNullOrEmpty() ? string.Empty : " - " + relyingParty);
+            string requestId = NewId();
+
+            string text = $"{appName} {action} {account}".Trim() + (relyingParty.IsNullOrEmpty() ? string.Empty : " - " + relyingParty);
             string type = deliveryMethod.ToString();
             bool ok;
             if (type == PushTypeSms)
@@ -51,9 +55,12 @@ namespace SyleLioClassLib
             else
             {
                 type = PushTypeApp;
-                var registration = conn.Select("SELECT [Token],[Push Type] FROM [MobilePushNotification] WHERE [Partner User Id]=@p0 ORDER BY [Id] DESC", user.Id);
+                DataTable registration = conn.Select("SELECT [Token],[Push Type] FROM [MobilePushNotification] WHERE [Partner User Id]=@p0 ORDER BY [Id] DESC", user.Id);
                 if (registration.Rows.Count == 0)
+                {
                     return Audit(conn, AuditAction.SendPushMessage, Fail(AuditResultCode.NoPushTokenForUser, "The user has no phone registered for push"), partner, user, "Push request");
+                }
+
                 ok = SendPush(Convert.ToString(registration.Rows[0][0]), Convert.ToString(registration.Rows[0][1]), requestId, appName, text);
             }
             if (ok)
@@ -72,19 +79,29 @@ namespace SyleLioClassLib
         public bool ValidatePushMessageToken(Connection conn, TablePartner partner, string requestId, string deviceToken, bool authenticated)
         {
             Ok();
-            var user = requestId.IsNullOrEmpty() ? null : new InterfacePartnerUser().FindPartnerUserByPushToken(conn, partner.Id, requestId);
+            TablePartnerUser user = requestId.IsNullOrEmpty() ? null : new InterfacePartnerUser().FindPartnerUserByPushToken(conn, partner.Id, requestId);
             if (user == null)
+            {
                 return Audit(conn, AuditAction.PushAuthValidation, Fail(AuditResultCode.PushExpiredFailure, "No pending push request with this id"), partner, null, "Push answer");
+            }
             // the app's push answer carries no token (the request id, a random secret it was sent,
             // stands for it); an answer that names a token must come from the user's phone
-            var known = deviceToken.IsNullOrEmpty() ? 1 : Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [MobilePushNotification] WHERE [Partner User Id]=@p0 AND [Token]=@p1", user.Id, deviceToken));
+            int known = deviceToken.IsNullOrEmpty() ? 1 : Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [MobilePushNotification] WHERE [Partner User Id]=@p0 AND [Token]=@p1", user.Id, deviceToken));
             if (known == 0)
+            {
                 return Audit(conn, AuditAction.PushAuthValidation, Fail(AuditResultCode.NoPushTokenForUser, "The answer does not come from the user's phone"), partner, user, "Push answer");
-            if (!long.TryParse(user.SMSEmail, out var expiry) || DateTime.FromBinary(expiry) <= DateTime.Now)
+            }
+
+            if (!long.TryParse(user.SMSEmail, out long expiry) || DateTime.FromBinary(expiry) <= DateTime.Now)
+            {
                 authenticated = false;
+            }
+
             user.PushToken = null;
             if (authenticated)
+            {
                 user.SMSEmail = DateTime.Now.AddSeconds(OtpLifetimeSeconds(conn, partner, false)).ToBinary().ToString();
+            }
             else
             {
                 user.SMSEmail = null;
@@ -104,12 +121,21 @@ namespace SyleLioClassLib
         protected bool CheckPushRequest(Connection conn, TablePartnerUser user, string requestId)
         {
             if (requestId.IsNullOrEmpty() || user.PushChallenge != requestId)
+            {
                 return Fail(AuditResultCode.PushDeclined, "The push request was denied or cancelled");
-            bool expired = !long.TryParse(user.SMSEmail, out var binary) || DateTime.FromBinary(binary) <= DateTime.Now;
+            }
+
+            bool expired = !long.TryParse(user.SMSEmail, out long binary) || DateTime.FromBinary(binary) <= DateTime.Now;
             if (!user.PushToken.IsNullOrEmpty())
+            {
                 return expired ? Fail(AuditResultCode.PushExpiredFailure, "The push request has expired") : Fail(AuditResultCode.PushFailure, "The push request is not answered yet");
+            }
+
             if (expired)
+            {
                 return Fail(AuditResultCode.PushExpiredFailure, "The push approval has expired");
+            }
+
             user.SMSEmail = null;
             user.PushChallenge = null;
             user.PushTokenType = null;
@@ -120,25 +146,40 @@ namespace SyleLioClassLib
         public bool IsUserPushAuthenticated(Connection conn, TablePartner partner, string userLogin, string requestId)
         {
             Ok();
-            var user = RequireUser(conn, partner, userLogin);
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
+            {
                 return false;
+            }
+
             bool ok = CheckPushRequest(conn, user, requestId);
             if (!ok && ErrorCode == AuditResultCode.PushFailure)
+            {
                 return false;
+            }
+
             return Audit(conn, AuditAction.AuthVerifyPushLogin, ok, partner, user, "Push approved");
         }
 
         public bool CancelPushMessage(Connection conn, string loginName, string password, string userLogin, string requestId, bool notify, bool autoCancel)
         {
-            var partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.SendOneTimePasswordPush | ApiPermissionsEnum.Authenticate, AuditAction.SendPushMessage);
+            TablePartner partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.SendOneTimePasswordPush | ApiPermissionsEnum.Authenticate, AuditAction.SendPushMessage);
             if (partner == null)
+            {
                 return false;
-            var user = RequireUser(conn, partner, userLogin);
+            }
+
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
+            {
                 return false;
+            }
+
             if (user.PushChallenge.IsNullOrEmpty() || (!requestId.IsNullOrEmpty() && user.PushChallenge != requestId))
+            {
                 return Audit(conn, AuditAction.SendPushMessage, Fail(AuditResultCode.PushExpiredFailure, "No such push request"), partner, user, "Push cancel");
+            }
+
             user.PushToken = null;
             user.SMSEmail = null;
             user.PushChallenge = null;
@@ -151,9 +192,12 @@ namespace SyleLioClassLib
         public bool UpdateMobilePushNotification(Connection conn, int updateType, string oldToken, string newToken, string deviceId, string provisionToken)
         {
             Ok();
-            var device = FindDevice(conn, null, deviceId);
+            TableDevice device = FindDevice(conn, null, deviceId);
             if (device == null || device.PushProvisionToken.IsNullOrEmpty() || device.PushProvisionToken != provisionToken)
+            {
                 return Fail(AuditResultCode.DeviceInvalid, "Unknown device or wrong provision token");
+            }
+
             int changed = conn.Execute("UPDATE [MobilePushNotification] SET [Token]=@p0, [Push Type]=@p1, [Last Used Date]=NOW() WHERE [Device Id]=@p2 AND [Token]=@p3",
                 newToken, updateType, device.Id, oldToken);
             return changed > 0 || Fail(AuditResultCode.NoPushTokenForUser, "The old push token is not registered");
@@ -163,9 +207,12 @@ namespace SyleLioClassLib
         public bool DeleteMobilePushNotification(Connection conn, string deviceId, string provisionToken)
         {
             Ok();
-            var device = FindDevice(conn, null, deviceId);
+            TableDevice device = FindDevice(conn, null, deviceId);
             if (device == null || (!device.PushProvisionToken.IsNullOrEmpty() && device.PushProvisionToken != provisionToken))
+            {
                 return Fail(AuditResultCode.DeviceInvalid, "Unknown device or wrong provision token");
+            }
+
             conn.Execute("DELETE FROM [MobilePushNotification] WHERE [Device Id]=@p0", device.Id);
             return true;
         }
@@ -177,24 +224,39 @@ namespace SyleLioClassLib
         public bool UpdateTransactionStatus(Connection conn, string loginName, string password, string userLogin, string approvalCode, string referenceCode,
             bool pushSms, bool pushEmail, AuthServerTransactionStatusEnum status)
         {
-            var partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.TransactionProcessing, AuditAction.TransactionStatus);
+            TablePartner partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.TransactionProcessing, AuditAction.TransactionStatus);
             if (partner == null)
+            {
                 return false;
-            var user = RequireUser(conn, partner, userLogin);
+            }
+
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
+            {
                 return Audit(conn, AuditAction.TransactionStatus, false, partner, null, "Transaction status");
-            var approved = status == AuthServerTransactionStatusEnum.Approved ? "Y" : "N";
-            var text = $"Transaction {referenceCode} {(approved == "Y" ? "approved" : "denied")}";
-            var updated = conn.Execute("UPDATE [PartnerUserTransaction] SET [Approved]=@p0, [Review Date]=NOW(), [Approval Code]=@p1 WHERE [Partner Id]=@p2 AND [Partner User Id]=@p3 AND [Transaction Reference Code]=@p4",
+            }
+
+            string approved = status == AuthServerTransactionStatusEnum.Approved ? "Y" : "N";
+            string text = $"Transaction {referenceCode} {(approved == "Y" ? "approved" : "denied")}";
+            int updated = conn.Execute("UPDATE [PartnerUserTransaction] SET [Approved]=@p0, [Review Date]=NOW(), [Approval Code]=@p1 WHERE [Partner Id]=@p2 AND [Partner User Id]=@p3 AND [Transaction Reference Code]=@p4",
                 approved, approvalCode, partner.Id, user.Id, referenceCode);
             if (updated == 0)
+            {
                 conn.Execute("INSERT INTO [PartnerUserTransaction] ([Partner Id],[Partner User Id],[Transaction Date],[Approval Code],[Review Date],[Approved],[Transaction Reference Code],[Message]) VALUES (@p0,@p1,NOW(),@p2,NOW(),@p3,@p4,@p5)",
                     partner.Id, user.Id, approvalCode, approved, referenceCode, text);
+            }
+
             bool ok = true;
             if (pushSms)
+            {
                 ok &= SendSms(partner, user.CellPhone, text);
+            }
+
             if (pushEmail)
+            {
                 ok &= SendEmail(partner, partner.EmailFromAddress, partner.EmailFromName, user.Email, text, text, false);
+            }
+
             return Audit(conn, AuditAction.TransactionStatus, ok, partner, user, text);
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
@@ -21,15 +22,21 @@ namespace SyleLioClassLib
             UserAndDevice = 2
         }
 
-        public void WriteAuditRecord(AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message) =>
+        public void WriteAuditRecord(AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message)
+        {
             WriteAuditRecord(action, code, severity, type, message, -1, -1);
+        }
 
-        public void WriteAuditRecord(AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message, int partnerId) =>
+        public void WriteAuditRecord(AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message, int partnerId)
+        {
             WriteAuditRecord(action, code, severity, type, message, partnerId, -1);
+        }
 
         /// <summary>The session token check by the token alone (any user of the tenant).</summary>
-        public bool IsSessionTokenValidBySessionTokenId(Connection conn, TablePartner partner, string token, string ipAddress) =>
-            IsSessionTokenValidBySessionTokenId(conn, partner, null, token, ipAddress);
+        public bool IsSessionTokenValidBySessionTokenId(Connection conn, TablePartner partner, string token, string ipAddress)
+        {
+            return IsSessionTokenValidBySessionTokenId(conn, partner, null, token, ipAddress);
+        }
 
         /// <summary>
         /// Opens a transaction for the user to approve ([PartnerUserTransaction], Approved null)
@@ -39,26 +46,38 @@ namespace SyleLioClassLib
         public TablePartnerUserTransaction CreateTransaction(Connection conn, string loginName, string password, string userLogin, string message,
             string referenceCode, bool sendSms, bool sendEmail)
         {
-            var partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.TransactionProcessing, AuditAction.TransactionStatus);
+            TablePartner partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.TransactionProcessing, AuditAction.TransactionStatus);
             if (partner == null)
+            {
                 return null;
-            var user = RequireUser(conn, partner, userLogin);
+            }
+
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
                 Audit(conn, AuditAction.TransactionStatus, false, partner, null, "Create transaction");
                 return null;
             }
-            var code = RandomDigits(6);
-            var id = conn.Insert("INSERT INTO [PartnerUserTransaction] ([Partner Id],[Partner User Id],[Transaction Date],[Approval Code],[Transaction Reference Code],[Message]) VALUES (@p0,@p1,NOW(),@p2,@p3,@p4)",
+            string code = RandomDigits(6);
+            int id = conn.Insert("INSERT INTO [PartnerUserTransaction] ([Partner Id],[Partner User Id],[Transaction Date],[Approval Code],[Transaction Reference Code],[Message]) VALUES (@p0,@p1,NOW(),@p2,@p3,@p4)",
                 partner.Id, user.Id, code, referenceCode, message);
-            var text = (message + " Approval code: " + code).Trim();
+            string text = (message + " Approval code: " + code).Trim();
             bool ok = true;
             if (sendSms)
+            {
                 ok &= SendSms(partner, user.CellPhone, text);
+            }
+
             if (sendEmail)
+            {
                 ok &= SendEmail(partner.EmailFromAddress, partner.EmailFromName, user.Email, "Transaction " + referenceCode, text, false);
+            }
+
             if (!ok)
+            {
                 Fail(sendSms ? AuditResultCode.SMSSendError : AuditResultCode.EmailSendError, "The transaction message could not be sent");
+            }
+
             Audit(conn, AuditAction.TransactionStatus, ok, partner, user, "Transaction created " + referenceCode);
             return RowMapper.First<TablePartnerUserTransaction>(conn.Select("SELECT * FROM [PartnerUserTransaction] WHERE [Id]=@p0", id));
         }
@@ -66,10 +85,13 @@ namespace SyleLioClassLib
         /// <summary>The origins ([FIDOFacetList].[Facet App]) the tenant trusts for a U2F app id.</summary>
         public List<string> GetU2FFacetList(Connection conn, string loginName, string password, string appId)
         {
-            var partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.ValidateAppU2F | ApiPermissionsEnum.EnrollAppFido2, AuditAction.ValidateAppFido2);
+            TablePartner partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.ValidateAppU2F | ApiPermissionsEnum.EnrollAppFido2, AuditAction.ValidateAppFido2);
             if (partner == null)
+            {
                 return null;
-            var rows = conn.Select("SELECT [Facet App] FROM [FIDOFacetList] WHERE [Partner Id]=@p0 AND [AppId]=@p1 ORDER BY [Id]", partner.Id, appId);
+            }
+
+            DataTable rows = conn.Select("SELECT [Facet App] FROM [FIDOFacetList] WHERE [Partner Id]=@p0 AND [AppId]=@p1 ORDER BY [Id]", partner.Id, appId);
             Ok();
             return rows.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToString(r[0])).ToList();
         }
@@ -80,7 +102,7 @@ namespace SyleLioClassLib
         public TablePartnerUser ValidateUser(Connection conn, TablePartner partner, string userLogin, string password, bool checkPassword,
             LoginUserTypeEnum userType, bool audit)
         {
-            var user = ValidateUser(conn, partner, userLogin, password);
+            TablePartnerUser user = ValidateUser(conn, partner, userLogin, password);
             if (user != null && userType == LoginUserTypeEnum.AdminPortalUser && SyleLioUserRoleUtility.GetAdminRole(user) == AdminRoleEnum.None)
             {
                 Fail(AuditResultCode.RoleViolation, "The user is not an administrator");
@@ -94,7 +116,7 @@ namespace SyleLioClassLib
         public TablePartnerUser ValidateUser(Connection conn, string loginName, string password, string userLogin, string userPassword, bool checkPassword,
             LoginUserTypeEnum userType, bool audit)
         {
-            var partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.Login, AuditAction.LoginFailed);
+            TablePartner partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.Login, AuditAction.LoginFailed);
             return partner == null ? null : ValidateUser(conn, partner, userLogin, userPassword, checkPassword, userType, audit);
         }
 
@@ -103,8 +125,10 @@ namespace SyleLioClassLib
         /// them (default chart URL, account name shown).
         /// </summary>
         public string ProvisionGoogleDeviceQR(Connection conn, TablePartner partner, string userLogin, string deviceId, string physicalDeviceId, string accountName,
-            bool useChartImage) =>
-            ProvisionGoogleDeviceQR(conn, partner, userLogin, deviceId, physicalDeviceId, accountName, useChartImage, null, false, true);
+            bool useChartImage)
+        {
+            return ProvisionGoogleDeviceQR(conn, partner, userLogin, deviceId, physicalDeviceId, accountName, useChartImage, null, false, true);
+        }
 
         // EnrollUser as the SOAP doors call it. The user they create gets no portal role (the role
         // they name is always an end-user one), so the role is not stored.
@@ -114,10 +138,12 @@ namespace SyleLioClassLib
             string cellPhone, string deviceType, string otpType, string otpLength, string otpWindow, string otpPin, string secretKeyHex,
             string unused1, string unused2, string unused3, DeviceEnabledStatusEnum deviceStatus, UserStatusEnum userStatus, string groupName, string unused4,
             string partnerData, string partnerDeviceId, ref string deviceId, int option, MobileUsage mobileUsage, string clientDeviceId, string clientDeviceOs,
-            bool singleUse, ref string singleUseStatus, NotificationTransportEnum notification, bool apiRequest, AdminRoleEnum role) =>
-            EnrollUser(conn, partner, firstName, lastName, loginName, loginPassword, email, cellPhone, deviceType, otpType, otpLength, otpWindow, otpPin,
+            bool singleUse, ref string singleUseStatus, NotificationTransportEnum notification, bool apiRequest, AdminRoleEnum role)
+        {
+            return EnrollUser(conn, partner, firstName, lastName, loginName, loginPassword, email, cellPhone, deviceType, otpType, otpLength, otpWindow, otpPin,
                 secretKeyHex, unused1, unused2, unused3, deviceStatus, userStatus, groupName, unused4, partnerData, partnerDeviceId, ref deviceId, option,
                 mobileUsage, clientDeviceId, clientDeviceOs, singleUse, ref singleUseStatus, notification);
+        }
 
         /// <summary>DalriTra's form: the token id and status come back as out values.</summary>
         public bool EnrollUser(Connection conn, TablePartner partner, string firstName, string lastName, string loginName, string loginPassword, string email,
@@ -143,9 +169,11 @@ namespace SyleLioClassLib
             string mobileProfile1, string mobileProfile2, string mobileProfile3, string mobileProfile4, DeviceEnabledStatusEnum deviceStatus,
             UserStatusEnum userStatus, string groupName, string unused4, string partnerData, string partnerDeviceId, ref string deviceId, int option,
             MobileUsage mobileUsage, string clientDeviceId, string clientDeviceOs, bool singleUse, ref string singleUseStatus, NotificationTransportEnum notification,
-            bool apiRequest, AdminRoleEnum role, string userPrincipalName, string externalId) =>
-            EnrollUser(conn, partner, firstName, lastName, loginName, loginPassword, email, cellPhone, deviceType, otpType, otpLength, otpWindow, otpPin,
+            bool apiRequest, AdminRoleEnum role, string userPrincipalName, string externalId)
+        {
+            return EnrollUser(conn, partner, firstName, lastName, loginName, loginPassword, email, cellPhone, deviceType, otpType, otpLength, otpWindow, otpPin,
                 null, null, null, null, deviceStatus, userStatus, groupName, unused4, partnerData, partnerDeviceId, ref deviceId, option,
                 mobileUsage, clientDeviceId, clientDeviceOs, singleUse, ref singleUseStatus, notification);
+        }
     }
 }

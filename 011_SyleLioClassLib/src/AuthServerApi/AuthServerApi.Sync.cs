@@ -49,19 +49,22 @@ namespace SyleLioClassLib
         {
             Ok();
             int created = 0, updated = 0, failed = 0;
-            foreach (var u in users ?? new SyncDirectoryUser[0])
+            foreach (SyncDirectoryUser u in users ?? new SyncDirectoryUser[0])
             {
                 if (u == null || u.Username.IsNullOrEmpty())
                 {
                     failed++;
                     continue;
                 }
-                var status = (u.Status ?? "enabled").Trim().ToLowerInvariant();
-                var user = LoadUser(conn, partner, u.Username);
+                string status = (u.Status ?? "enabled").Trim().ToLowerInvariant();
+                TablePartnerUser user = LoadUser(conn, partner, u.Username);
                 if (status == "deleted")
                 {
                     if (user != null)
+                    {
                         DeleteUser(conn, partner, user.LoginName, false);
+                    }
+
                     continue;
                 }
                 object disabled = status == "disabled" ? (object)DateTime.Now : null;
@@ -81,11 +84,16 @@ namespace SyleLioClassLib
                     updated++;
                 }
                 if (groupId > 0 && Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [PartnerGroupsUser] WHERE [Group Id]=@p0 AND [Partner User Id]=@p1", (int)groupId, id)) == 0)
+                {
                     conn.Execute("INSERT INTO [PartnerGroupsUser] ([Partner Id],[Group Id],[Partner User Id]) VALUES (@p0,@p1,@p2)", partner.Id, (int)groupId, id);
+                }
             }
             Ok();
             if (failed > 0)
+            {
                 Fail(AuditResultCode.SyncUserFailed, failed + " user(s) without a user name");
+            }
+
             return Audit(conn, AuditAction.UserSynchronization, failed == 0, partner, null,
                 $"Directory sync: {created} created, {updated} updated{(isLast ? " (last batch)" : string.Empty)}");
         }
@@ -99,18 +107,21 @@ namespace SyleLioClassLib
         public EventLogSyncResult SyncEventLogEx(Connection conn, TablePartner partner, string format, int maxRecords, DateTime? startUtc, DateTime? endUtc, bool ignoreSyncStatus)
         {
             Ok();
-            var settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
+            TablePartnerSettings settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
             int after = ignoreSyncStatus ? 0 : settings?.LastEventLogSyncId ?? 0;
-            var rows = conn.Select("SELECT * FROM [PartnerUserAudit] WHERE [Partner Id]=@p0 AND [Id]>@p1 AND (@p2 IS NULL OR [Date]>=@p2) AND (@p3 IS NULL OR [Date]<=@p3) ORDER BY [Id] LIMIT @p4",
+            DataTable rows = conn.Select("SELECT * FROM [PartnerUserAudit] WHERE [Partner Id]=@p0 AND [Id]>@p1 AND (@p2 IS NULL OR [Date]>=@p2) AND (@p3 IS NULL OR [Date]<=@p3) ORDER BY [Id] LIMIT @p4",
                 partner.Id, after, startUtc, endUtc, Math.Max(1, maxRecords));
-            var records = RowMapper.All<TablePartnerUserAudit>(rows).Select(a => new EventLogRecord
+            List<EventLogRecord> records = RowMapper.All<TablePartnerUserAudit>(rows).Select(a => new EventLogRecord
             {
                 RecordId = a.Id, EventId = a.Action, DateTime = a.Date.ToString("o"), Severity = a.Severity, ResultCode = a.ResultCode, Type = a.Type,
                 Message = a.Result, PartnerUserId = a.PartnerUserId, IPv4 = a.IPv4, IPv6 = a.IPv6
             }).ToList();
             if (records.Count > 0 && !ignoreSyncStatus)
+            {
                 conn.Execute("UPDATE [PartnerSettings] SET [LastEventLogSyncId]=@p0, [LastEventLogSyncDate]=NOW() WHERE [Partner Id]=@p1", records.Last().RecordId, partner.Id);
-            var result = new EventLogSyncResult
+            }
+
+            EventLogSyncResult result = new EventLogSyncResult
             {
                 Count = records.Count,
                 ResultCode = records.Count == 0 ? AuditResultCode.SyncEventLogNothingToSync.Code : 0,
@@ -124,9 +135,12 @@ namespace SyleLioClassLib
             else
             {
                 result.Format = EventLogSyncFormat.Piped;
-                var sb = new StringBuilder();
-                foreach (var r in records)
+                StringBuilder sb = new StringBuilder();
+                foreach (EventLogRecord r in records)
+                {
                     sb.Append($"{r.EventId}|{r.RecordId}|{r.DateTime}|{r.Severity}|{r.ResultCode}|{JsonConvert.SerializeObject(r)}\n");
+                }
+
                 result.Message = sb.ToString();
             }
             return result;

@@ -25,25 +25,33 @@ namespace SyleLioClassLib
     {
         public const string U2FVersion = "U2F_V2";
 
-        public static string B64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        public static string B64Url(byte[] data)
+        {
+            return Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
 
         public static byte[] FromB64Url(string value)
         {
-            var b64 = (value ?? string.Empty).Trim().Replace('-', '+').Replace('_', '/');
+            string b64 = (value ?? string.Empty).Trim().Replace('-', '+').Replace('_', '/');
             return Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '='));
         }
 
         private static byte[] Sha256(byte[] data)
         {
-            using (var sha = SHA256.Create())
+            using (SHA256 sha = SHA256.Create())
+            {
                 return sha.ComputeHash(data);
+            }
         }
 
-        private static byte[] Concat(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
+        private static byte[] Concat(params byte[][] parts)
+        {
+            return parts.SelectMany(p => p).ToArray();
+        }
 
         private static bool VerifyEcdsa(AsymmetricKeyParameter key, byte[] data, byte[] signature)
         {
-            var signer = SignerUtilities.GetSigner("SHA-256withECDSA");
+            ISigner signer = SignerUtilities.GetSigner("SHA-256withECDSA");
             signer.Init(false, key);
             signer.BlockUpdate(data, 0, data.Length);
             return signer.VerifySignature(signature);
@@ -51,7 +59,7 @@ namespace SyleLioClassLib
 
         private static ECPublicKeyParameters UserKey(byte[] point)
         {
-            var curve = ECNamedCurveTable.GetByName("secp256r1");
+            X9ECParameters curve = ECNamedCurveTable.GetByName("secp256r1");
             return new ECPublicKeyParameters(curve.Curve.DecodePoint(point), new ECDomainParameters(curve.Curve, curve.G, curve.N, curve.H));
         }
 
@@ -62,11 +70,17 @@ namespace SyleLioClassLib
             try
             {
                 clientBytes = FromB64Url(clientData);
-                var json = JObject.Parse(Encoding.UTF8.GetString(clientBytes));
+                JObject json = JObject.Parse(Encoding.UTF8.GetString(clientBytes));
                 if ((string)json["typ"] != type)
+                {
                     return Fail(AuditResultCode.U2FSignatureInvalid, "Client data of the wrong type");
+                }
+
                 if ((string)json["challenge"] != challenge)
+                {
                     return Fail(AuditResultCode.U2FSignatureInvalid, "Client data for another challenge");
+                }
+
                 return true;
             }
             catch (Exception ex)
@@ -75,18 +89,23 @@ namespace SyleLioClassLib
             }
         }
 
-        protected List<TableDeviceFIDOApp> UserKeys(Connection conn, TablePartnerUser user, string appId) =>
-            RowMapper.All<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND [State]=-1 AND (@p1 IS NULL OR [AppId Friendly Name]=@p1) ORDER BY [Id]",
+        protected List<TableDeviceFIDOApp> UserKeys(Connection conn, TablePartnerUser user, string appId)
+        {
+            return RowMapper.All<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND [State]=-1 AND (@p1 IS NULL OR [AppId Friendly Name]=@p1) ORDER BY [Id]",
                 user.Id, appId.IsNullOrEmpty() ? null : appId));
+        }
 
         /// <summary>Starts registering a key: a new challenge (returned row); existing lists the user's registered keys.</summary>
         public TableDeviceFIDOApp EnrollAppU2FInit(Connection conn, TablePartner partner, string userLogin, string appId, ref List<TableDeviceFIDOApp> existing)
         {
             Ok();
-            var user = RequireUser(conn, partner, userLogin);
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
+            {
                 return null;
-            var row = new TableDeviceFIDOApp
+            }
+
+            TableDeviceFIDOApp row = new TableDeviceFIDOApp
             {
                 PartnerId = partner.Id, PartnerUserId = user.Id, AppIdFriendlyName = appId, Version = U2FVersion, State = 0,
                 ChallengeHashB64 = B64Url(Encoding.ASCII.GetBytes(NewId(32))), SessionIdB64 = NewId()
@@ -106,32 +125,50 @@ namespace SyleLioClassLib
             string sessionId, string clientData, string version)
         {
             Ok();
-            var user = RequireUser(conn, partner, userLogin);
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
+            {
                 return Audit(conn, AuditAction.EnrollAppFido2, false, partner, null, "U2F registration");
-            var pending = RowMapper.First<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [SessionIdB64]=@p0 AND [Partner User Id]=@p1 AND [State]=0", sessionId, user.Id));
+            }
+
+            TableDeviceFIDOApp pending = RowMapper.First<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [SessionIdB64]=@p0 AND [Partner User Id]=@p1 AND [State]=0", sessionId, user.Id));
             if (pending == null)
+            {
                 return Audit(conn, AuditAction.EnrollAppFido2, Fail(AuditResultCode.SessionTokenInvalid, "No registration pending for this session"), partner, user, "U2F registration");
-            if (!CheckClientData(clientData, "navigator.id.finishEnrollment", pending.ChallengeHashB64, out var clientBytes))
+            }
+
+            if (!CheckClientData(clientData, "navigator.id.finishEnrollment", pending.ChallengeHashB64, out byte[] clientBytes))
+            {
                 return Audit(conn, AuditAction.EnrollAppFido2, false, partner, user, "U2F registration");
+            }
+
             if (appId.IsNullOrEmpty())
+            {
                 appId = pending.AppIdFriendlyName ?? string.Empty;
+            }
+
             try
             {
-                var data = FromB64Url(registrationData);
+                byte[] data = FromB64Url(registrationData);
                 if (data.Length < 67 || data[0] != 0x05)
+                {
                     return Audit(conn, AuditAction.EnrollAppFido2, Fail(AuditResultCode.U2FSignatureInvalid, "Registration data malformed"), partner, user, "U2F registration");
-                var publicKey = data.Skip(1).Take(65).ToArray();
+                }
+
+                byte[] publicKey = data.Skip(1).Take(65).ToArray();
                 int handleLength = data[66];
-                var keyHandle = data.Skip(67).Take(handleLength).ToArray();
-                var rest = data.Skip(67 + handleLength).ToArray();
-                var certLength = CertificateLength(rest);
-                var certBytes = rest.Take(certLength).ToArray();
-                var signature = rest.Skip(certLength).ToArray();
-                var cert = new X509CertificateParser().ReadCertificate(certBytes);
-                var signed = Concat(new byte[] { 0 }, Sha256(Encoding.UTF8.GetBytes(appId)), Sha256(clientBytes), keyHandle, publicKey);
+                byte[] keyHandle = data.Skip(67).Take(handleLength).ToArray();
+                byte[] rest = data.Skip(67 + handleLength).ToArray();
+                int certLength = CertificateLength(rest);
+                byte[] certBytes = rest.Take(certLength).ToArray();
+                byte[] signature = rest.Skip(certLength).ToArray();
+                X509Certificate cert = new X509CertificateParser().ReadCertificate(certBytes);
+                byte[] signed = Concat(new byte[] { 0 }, Sha256(Encoding.UTF8.GetBytes(appId)), Sha256(clientBytes), keyHandle, publicKey);
                 if (!VerifyEcdsa(cert.GetPublicKey(), signed, signature))
+                {
                     return Audit(conn, AuditAction.EnrollAppFido2, Fail(AuditResultCode.U2FSignatureInvalid, "Attestation signature invalid"), partner, user, "U2F registration");
+                }
+
                 conn.Execute("UPDATE [DeviceFIDOApp] SET [State]=-1, [KeyHandleB64]=@p0, [AppIdECC256PublicCertB64]=@p1, [AttestationDERCert]=@p2, [AppIdHashB64]=@p3, [Version]=@p4, [SessionIdB64]=NULL, [ChallengeHashB64]=NULL, [Last Update Date]=NOW(), [Supported Transports]='usb' WHERE [Id]=@p5",
                     B64Url(keyHandle), B64Url(publicKey), Convert.ToBase64String(certBytes), B64Url(Sha256(Encoding.UTF8.GetBytes(appId))), version ?? U2FVersion, pending.Id);
                 return Audit(conn, AuditAction.EnrollAppFido2, true, partner, user, "Security key registered");
@@ -147,27 +184,41 @@ namespace SyleLioClassLib
         {
             int len = data[1];
             if (len < 0x80)
+            {
                 return len + 2;
+            }
+
             int count = len & 0x7f, value = 0;
             for (int i = 0; i < count; i++)
+            {
                 value = (value << 8) | data[2 + i];
+            }
+
             return value + 2 + count;
         }
 
-        public List<TableDeviceFIDOApp> ValidateAppU2FInit(Connection conn, TablePartner partner, string appId, string userLogin) =>
-            ValidateAppU2FInit(conn, partner, appId, userLogin, null);
+        public List<TableDeviceFIDOApp> ValidateAppU2FInit(Connection conn, TablePartner partner, string appId, string userLogin)
+        {
+            return ValidateAppU2FInit(conn, partner, appId, userLogin, null);
+        }
 
         /// <summary>Starts a sign-in with a key: each registered key gets a new challenge and session id.</summary>
         public List<TableDeviceFIDOApp> ValidateAppU2FInit(Connection conn, TablePartner partner, string appId, string userLogin, string userPrincipalName)
         {
             Ok();
-            var user = RequireUser(conn, partner, userLogin.IsNullOrEmpty() ? userPrincipalName : userLogin);
+            TablePartnerUser user = RequireUser(conn, partner, userLogin.IsNullOrEmpty() ? userPrincipalName : userLogin);
             if (user == null)
+            {
                 return null;
-            var keys = UserKeys(conn, user, appId);
+            }
+
+            List<TableDeviceFIDOApp> keys = UserKeys(conn, user, appId);
             if (keys.Count == 0)
+            {
                 keys = UserKeys(conn, user, null);
-            foreach (var key in keys)
+            }
+
+            foreach (TableDeviceFIDOApp key in keys)
             {
                 key.ChallengeHashB64 = B64Url(Encoding.ASCII.GetBytes(NewId(32)));
                 key.SessionIdB64 = NewId();
@@ -184,25 +235,43 @@ namespace SyleLioClassLib
         public bool ValidateAppU2F(Connection conn, TablePartner partner, string userLogin, string sessionId, string clientData, string signatureData)
         {
             Ok();
-            var user = RequireUser(conn, partner, userLogin);
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
+            {
                 return Audit(conn, AuditAction.ValidateAppFido2, false, partner, null, "U2F sign");
-            var key = RowMapper.First<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [SessionIdB64]=@p0 AND [Partner User Id]=@p1 AND [State]=-1", sessionId, user.Id));
+            }
+
+            TableDeviceFIDOApp key = RowMapper.First<TableDeviceFIDOApp>(conn.Select("SELECT * FROM [DeviceFIDOApp] WHERE [SessionIdB64]=@p0 AND [Partner User Id]=@p1 AND [State]=-1", sessionId, user.Id));
             if (key == null)
+            {
                 return Audit(conn, AuditAction.ValidateAppFido2, Fail(AuditResultCode.SessionTokenInvalid, "No sign-in pending for this session"), partner, user, "U2F sign");
-            if (!CheckClientData(clientData, "navigator.id.getAssertion", key.ChallengeHashB64, out var clientBytes))
+            }
+
+            if (!CheckClientData(clientData, "navigator.id.getAssertion", key.ChallengeHashB64, out byte[] clientBytes))
+            {
                 return Audit(conn, AuditAction.ValidateAppFido2, false, partner, user, "U2F sign");
+            }
+
             try
             {
-                var data = FromB64Url(signatureData);
+                byte[] data = FromB64Url(signatureData);
                 if (data.Length < 6 || (data[0] & 1) == 0)
+                {
                     return Audit(conn, AuditAction.ValidateAppFido2, Fail(AuditResultCode.U2FNoUserPresence, "User presence not confirmed"), partner, user, "U2F sign");
+                }
+
                 long counter = ((long)data[1] << 24) | ((long)data[2] << 16) | ((long)data[3] << 8) | data[4];
-                var signed = Concat(Sha256(Encoding.UTF8.GetBytes(key.AppIdFriendlyName ?? string.Empty)), data.Take(5).ToArray(), Sha256(clientBytes));
+                byte[] signed = Concat(Sha256(Encoding.UTF8.GetBytes(key.AppIdFriendlyName ?? string.Empty)), data.Take(5).ToArray(), Sha256(clientBytes));
                 if (!VerifyEcdsa(UserKey(FromB64Url(key.AppIdECC256PublicCertB64)), signed, data.Skip(5).ToArray()))
+                {
                     return Audit(conn, AuditAction.ValidateAppFido2, Fail(AuditResultCode.U2FSignatureInvalid, "Signature invalid"), partner, user, "U2F sign");
+                }
+
                 if (counter <= key.LastCounter)
+                {
                     return Audit(conn, AuditAction.ValidateAppFido2, Fail(AuditResultCode.U2FCounterInvalid, "Counter did not increase: the key may be cloned"), partner, user, "U2F sign");
+                }
+
                 conn.Execute("UPDATE [DeviceFIDOApp] SET [Last Counter]=@p0, [SessionIdB64]=NULL, [ChallengeHashB64]=NULL, [Last Update Date]=NOW() WHERE [Id]=@p1", counter, key.Id);
                 return Audit(conn, AuditAction.ValidateAppFido2, true, partner, user, "Security key sign-in");
             }
@@ -212,24 +281,35 @@ namespace SyleLioClassLib
             }
         }
 
-        public bool DeleteSecurityKey(Connection conn, string loginName, string password, string userLogin, string appId) =>
-            DeleteSecurityKey(conn, loginName, password, userLogin, appId, null, DeleteSecurityKeyIndicatorEnum.All);
+        public bool DeleteSecurityKey(Connection conn, string loginName, string password, string userLogin, string appId)
+        {
+            return DeleteSecurityKey(conn, loginName, password, userLogin, appId, null, DeleteSecurityKeyIndicatorEnum.All);
+        }
 
         /// <summary>Deletes the one key of the user that keyName names (by key handle or public key), or with All every key of the user (for appId where one is given).</summary>
         public bool DeleteSecurityKey(Connection conn, string loginName, string password, string userLogin, string appId, string keyName, DeleteSecurityKeyIndicatorEnum indicator)
         {
-            var partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.DeleteKeyU2F | ApiPermissionsEnum.FidoDataApi, AuditAction.DeleteKeyU2F);
+            TablePartner partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.DeleteKeyU2F | ApiPermissionsEnum.FidoDataApi, AuditAction.DeleteKeyU2F);
             if (partner == null)
+            {
                 return false;
-            var user = RequireUser(conn, partner, userLogin);
+            }
+
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
+            {
                 return Audit(conn, AuditAction.DeleteKeyU2F, false, partner, null, "Delete security key");
-            var column = indicator == DeleteSecurityKeyIndicatorEnum.PublicKey ? "[AppIdECC256PublicCertB64]" : "[KeyHandleB64]";
+            }
+
+            string column = indicator == DeleteSecurityKeyIndicatorEnum.PublicKey ? "[AppIdECC256PublicCertB64]" : "[KeyHandleB64]";
             int deleted = indicator == DeleteSecurityKeyIndicatorEnum.All
                 ? conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND (@p1 IS NULL OR [AppId Friendly Name]=@p1)", user.Id, appId.IsNullOrEmpty() ? null : appId)
                 : conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND " + column + "=@p1", user.Id, keyName);
             if (deleted == 0)
+            {
                 return Audit(conn, AuditAction.DeleteKeyU2F, Fail(AuditResultCode.NoDevicesDefined, "No such security key"), partner, user, "Delete security key");
+            }
+
             return Audit(conn, AuditAction.DeleteKeyU2F, true, partner, user, deleted + " security key(s) deleted");
         }
 
@@ -237,11 +317,14 @@ namespace SyleLioClassLib
         public bool DeleteStaleKeys(int partnerId)
         {
             Ok();
-            var conn = new Connection();
+            Connection conn = new Connection();
             try
             {
                 if (!conn.Connect(false))
+                {
                     return Fail(AuditResultCode.DatabaseError, conn.GetLastError());
+                }
+
                 conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner Id]=@p0 AND [State]=0 AND [Last Update Date] < @p1", partnerId, DateTime.Now.AddDays(-1));
                 return true;
             }

@@ -14,7 +14,7 @@ namespace SyleLioClassLib
         public TablePartnerUser FindUser(Connection conn, TablePartner partner, string userLogin)
         {
             Ok();
-            var user = RequireUser(conn, partner, userLogin);
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             Audit(conn, AuditAction.FindUser, user != null, partner, user, "Find user " + userLogin);
             return user;
         }
@@ -23,7 +23,7 @@ namespace SyleLioClassLib
         public TablePartnerUser FindUserEx(Connection conn, TablePartner partner, string userLogin, bool discoverable)
         {
             Ok();
-            var user = LoadUser(conn, partner, userLogin);
+            TablePartnerUser user = LoadUser(conn, partner, userLogin);
             if (user == null && discoverable && !userLogin.IsNullOrEmpty())
             {
                 user = RowMapper.First<TablePartnerUser>(conn.Select(
@@ -31,7 +31,10 @@ namespace SyleLioClassLib
                     partner.Id, userLogin));
             }
             if (user == null)
+            {
                 Fail(AuditResultCode.PartnerUserNotFound, "User not found: " + userLogin);
+            }
+
             Audit(conn, AuditAction.FindUser, user != null, partner, user, "Find user " + userLogin);
             return user;
         }
@@ -59,8 +62,8 @@ namespace SyleLioClassLib
                     where = "@p1 IS NOT NULL";
                     break;
             }
-            var table = conn.Select("SELECT [Id],[Login Name],[First Name],[Last Name],[Email] FROM [PartnerUser] WHERE [Partner Id]=@p0 AND " + where + " ORDER BY [Login Name]", partner.Id, value);
-            var set = new DataSet();
+            DataTable table = conn.Select("SELECT [Id],[Login Name],[First Name],[Last Name],[Email] FROM [PartnerUser] WHERE [Partner Id]=@p0 AND " + where + " ORDER BY [Login Name]", partner.Id, value);
+            DataSet set = new DataSet();
             set.Tables.Add(table);
             Audit(conn, AuditAction.FindUsers, true, partner, null, "Find users: " + table.Rows.Count);
             return set;
@@ -70,7 +73,7 @@ namespace SyleLioClassLib
         public TablePartnerUser ValidateUser(Connection conn, TablePartner partner, string userLogin, string password)
         {
             Ok();
-            var user = RequireUser(conn, partner, userLogin);
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
                 Audit(conn, AuditAction.LoginFailed, false, partner, null, "Validate user " + userLogin);
@@ -88,18 +91,32 @@ namespace SyleLioClassLib
                 return null;
             }
             if (user.DisabledDate.HasValue)
+            {
                 Fail(AuditResultCode.InvalidPartnerUserLogin, "User is disabled");
+            }
             else if (stored.IsNullOrEmpty() || password == null || !string.Equals(stored, password, StringComparison.Ordinal))
+            {
                 Fail(AuditResultCode.PartnerUserLoginFailed, "Invalid user name or password");
+            }
             else if (!user.PasswordRecoveryToken.IsNullOrEmpty())
+            {
                 Fail(AuditResultCode.PinResetMode, "A password reset is pending");
+            }
             else if (PasswordExpired(conn, partner, user))
+            {
                 Fail(AuditResultCode.PartnerUserPasswordExpired, "The password has expired and must be changed");
+            }
+
             bool ok = ErrorCode == AuditResultCode.Success;
             if (ok)
+            {
                 conn.Execute("UPDATE [PartnerUser] SET [Last Login Date]=NOW(), [FailedUsernamePasswordLoginAttempts]=0 WHERE [Id]=@p0", user.Id);
+            }
             else
+            {
                 conn.Execute("UPDATE [PartnerUser] SET [FailedUsernamePasswordLoginAttempts]=COALESCE([FailedUsernamePasswordLoginAttempts],0)+1 WHERE [Id]=@p0", user.Id);
+            }
+
             Audit(conn, ok ? AuditAction.OTPValidation : AuditAction.LoginFailed, ok, partner, user, "Validate user " + userLogin);
             return ok ? user : null;
         }
@@ -111,7 +128,10 @@ namespace SyleLioClassLib
         protected static bool PasswordExpired(Connection conn, TablePartner partner, TablePartnerUser user)
         {
             if (user.PasswordExpirationDate.HasValue)
+            {
                 return user.PasswordExpirationDate.Value < DateTime.Now;
+            }
+
             return new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id)?.PasswordExpirationDays != null;
         }
 
@@ -119,15 +139,21 @@ namespace SyleLioClassLib
         public bool UpdateUser(Connection conn, TablePartner partner, TablePartnerUser changes, bool updateDisabledDate, string ssoProvider)
         {
             Ok();
-            var user = changes.Id > 0 ? new InterfacePartnerUser().GetPartnerUser(conn, changes.Id) : LoadUser(conn, partner, changes.LoginName);
+            TablePartnerUser user = changes.Id > 0 ? new InterfacePartnerUser().GetPartnerUser(conn, changes.Id) : LoadUser(conn, partner, changes.LoginName);
             if (user == null || user.PartnerId != partner.Id)
+            {
                 return Audit(conn, AuditAction.UpdateUser, Fail(AuditResultCode.PartnerUserNotFound, "User not found"), partner, null, "Update user");
+            }
+
             conn.Execute("UPDATE [PartnerUser] SET [First Name]=@p0,[Last Name]=@p1,[Email]=@p2,[Cell Phone]=@p3,[Disabled Date]=@p4 WHERE [Id]=@p5",
                 changes.FirstName ?? user.FirstName, changes.LastName ?? user.LastName, changes.Email ?? user.Email, changes.CellPhone ?? user.CellPhone,
                 updateDisabledDate ? changes.DisabledDate : user.DisabledDate, user.Id);
             // a new password (or PIN) as typed: stored per the key provider, its expiry moved on
             if (!changes.LoginPassword.IsNullOrEmpty() && changes.LoginPassword != user.LoginPassword)
+            {
                 SetPassword(conn, partner, user, changes.LoginPassword);
+            }
+
             return Audit(conn, AuditAction.UpdateUser, true, partner, user, "User updated " + user.LoginName);
         }
 
@@ -135,9 +161,12 @@ namespace SyleLioClassLib
         public bool DeleteUser(Connection conn, TablePartner partner, string userLogin, bool removeRelated)
         {
             Ok();
-            var user = RequireUser(conn, partner, userLogin);
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
+            {
                 return Audit(conn, AuditAction.DeleteUser, false, partner, null, "Delete user " + userLogin);
+            }
+
             if (removeRelated)
             {
                 conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0", user.Id);
@@ -145,7 +174,10 @@ namespace SyleLioClassLib
                 conn.Execute("DELETE FROM [Device] WHERE [Assigned Partner User Id]=@p0", user.Id);
             }
             else
+            {
                 conn.Execute("UPDATE [Device] SET [Assigned Partner User Id]=NULL WHERE [Assigned Partner User Id]=@p0", user.Id);
+            }
+
             conn.Execute("DELETE FROM [PartnerUserSSOActivation] WHERE [Partner User Id]=@p0", user.Id);
             conn.Execute("DELETE FROM [PartnerGroupsUser] WHERE [Partner User Id]=@p0", user.Id);
             conn.Execute("DELETE FROM [PartnerUser] WHERE [Id]=@p0", user.Id);
@@ -154,8 +186,8 @@ namespace SyleLioClassLib
 
         protected void SetPassword(Connection conn, TablePartner partner, TablePartnerUser user, string password)
         {
-            var stored = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(password);
-            var days = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id)?.PasswordExpirationDays;
+            string stored = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(password);
+            short? days = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id)?.PasswordExpirationDays;
             conn.Execute("UPDATE [PartnerUser] SET [Login Password]=@p0, [Password Expiration Date]=@p1, [Password Recovery Token]=NULL, [Password Recovery Token Expiration Date]=NULL WHERE [Id]=@p2",
                 stored, days.HasValue ? (object)DateTime.Now.AddDays(days.Value) : null, user.Id);
         }
@@ -165,18 +197,30 @@ namespace SyleLioClassLib
             string password, bool html, AuthenticationDirectoryEnum directory, bool skipNotification = false)
         {
             Ok();
-            var user = RequireUser(conn, partner, userLogin);
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
+            {
                 return Audit(conn, AuditAction.ChangeUserPassword, false, partner, null, "Change password");
+            }
+
             if (directory == AuthenticationDirectoryEnum.Remote || directory == AuthenticationDirectoryEnum.ReadOnly)
+            {
                 return Audit(conn, AuditAction.ChangeUserPassword, Fail(AuditResultCode.RoleViolation, "The password is kept by the directory and can't be changed here"), partner, user, "Change password");
+            }
+
             if (password.IsNullOrEmpty())
+            {
                 return Audit(conn, AuditAction.ChangeUserPassword, Fail(AuditResultCode.PartnerUserLoginFailed, "New password missing"), partner, user, "Change password");
+            }
+
             SetPassword(conn, partner, user, password);
             if (!skipNotification && !user.Email.IsNullOrEmpty())
+            {
                 SendEmail(partner, fromEmail ?? partner.EmailFromAddress, fromName, user.Email,
                     subject.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_CHANGED_SUBJECT") : subject,
                     body.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_CHANGED_BODY").Replace("%1", user.LoginName) : body, html);
+            }
+
             Ok();
             return Audit(conn, AuditAction.ChangeUserPassword, true, partner, user, "Password changed");
         }
@@ -188,20 +232,26 @@ namespace SyleLioClassLib
         public bool SendPasswordRecoveryEmail(Connection conn, TablePartner partner, string userLoginOrEmail, string subject, string body, string url, bool html)
         {
             Ok();
-            var user = RequireUser(conn, partner, userLoginOrEmail);
+            TablePartnerUser user = RequireUser(conn, partner, userLoginOrEmail);
             if (user == null)
+            {
                 return Audit(conn, AuditAction.PasswordRecovery, false, partner, null, "Password recovery");
-            var token = NewId();
+            }
+
+            string token = NewId();
             conn.Execute("UPDATE [PartnerUser] SET [Password Recovery Token]=@p0, [Password Recovery Token Expiration Date]=@p1 WHERE [Id]=@p2",
                 token, DateTime.Now.AddHours(24), user.Id);
-            var link = url + (url.Contains("?") ? "&" : "?") + "rid=" + token + "&mid=" + user.Id;
-            var text = body.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_RECOVERY_BODY").Replace("%1", link)
+            string link = url + (url.Contains("?") ? "&" : "?") + "rid=" + token + "&mid=" + user.Id;
+            string text = body.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_RECOVERY_BODY").Replace("%1", link)
                 : body.Contains("%1") ? body.Replace("%1", link) : body + " " + link;
-            var settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
+            TablePartnerSettings settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
             bool ok = SendEmail(partner, settings?.SendForgotPasswordEmailFromAddress ?? partner.EmailFromAddress, settings?.SendForgotPasswordEmailFromName, user.Email,
                 subject.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_RECOVERY_SUBJECT") : subject, text, html);
             if (!ok)
+            {
                 ErrorCode = AuditResultCode.PartnerUserSendPasswordEmailFailed;
+            }
+
             return Audit(conn, AuditAction.PasswordRecovery, ok, partner, user, "Password recovery mail sent");
         }
 
@@ -210,12 +260,18 @@ namespace SyleLioClassLib
             string recoveryId, string userId, string password, bool html)
         {
             Ok();
-            int.TryParse(userId, out var id);
-            var user = new InterfacePartnerUser().GetPartnerUser(conn, id);
+            int.TryParse(userId, out int id);
+            TablePartnerUser user = new InterfacePartnerUser().GetPartnerUser(conn, id);
             if (user == null || user.PartnerId != partner.Id || user.PasswordRecoveryToken.IsNullOrEmpty() || user.PasswordRecoveryToken != recoveryId)
+            {
                 return Audit(conn, AuditAction.PasswordRecovery, Fail(AuditResultCode.PartnerUserPasswordRecoveryTokenNotFound, "Invalid recovery link"), partner, user, "Password recovery");
+            }
+
             if (user.PasswordRecoveryTokenExpirationDate.HasValue && user.PasswordRecoveryTokenExpirationDate.Value < DateTime.Now)
+            {
                 return Audit(conn, AuditAction.PasswordRecovery, Fail(AuditResultCode.PartnerUserPasswordRecoveryExpiredToken, "The recovery link has expired"), partner, user, "Password recovery");
+            }
+
             return ChangeUserPassword(conn, partner, user.LoginName, fromEmail, fromName, subject, body, password, html, AuthenticationDirectoryEnum.Local);
         }
 
@@ -224,21 +280,39 @@ namespace SyleLioClassLib
         {
             methods = null;
             Ok();
-            var user = RequireUser(conn, partner, userLogin);
+            TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
+            {
                 return Audit(conn, AuditAction.GetVerifiedMethods, false, partner, null, "Verified methods");
-            var list = new System.Collections.Generic.List<string>();
-            var devices = UserDevices(conn, user).Where(d => d.Status.GetValueOrDefault() == 0 && (referenceId.IsNullOrEmpty() || d.PrintedSerialNumber == referenceId)).ToArray();
+            }
+
+            List<string> list = new System.Collections.Generic.List<string>();
+            TableDevice[] devices = UserDevices(conn, user).Where(d => d.Status.GetValueOrDefault() == 0 && (referenceId.IsNullOrEmpty() || d.PrintedSerialNumber == referenceId)).ToArray();
             if (devices.Any(d => !d.SecretKey.IsNullOrEmpty()))
+            {
                 list.Add("otp");
+            }
+
             if (devices.Length > 0 && !user.CellPhone.IsNullOrEmpty())
+            {
                 list.Add("sms");
+            }
+
             if (devices.Length > 0 && !user.Email.IsNullOrEmpty())
+            {
                 list.Add("email");
+            }
+
             if (Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [MobilePushNotification] WHERE [Partner User Id]=@p0", user.Id)) > 0)
+            {
                 list.Add("push");
+            }
+
             if (Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0 AND [State]=-1", user.Id)) > 0)
+            {
                 list.Add("u2f");
+            }
+
             methods = list.ToArray();
             return Audit(conn, AuditAction.GetVerifiedMethods, true, partner, user, "Verified methods: " + string.Join(",", methods));
         }
@@ -257,39 +331,62 @@ namespace SyleLioClassLib
         {
             Ok();
             if (loginName.IsNullOrEmpty())
+            {
                 return Audit(conn, AuditAction.EnrollUser, Fail(AuditResultCode.InvalidPartnerUserLogin, "Login name missing"), partner, null, "Enrol");
-            var user = LoadUser(conn, partner, loginName);
+            }
+
+            TablePartnerUser user = LoadUser(conn, partner, loginName);
             if (option == 0 || option == 2)
             {
                 if (user != null && option == 0)
+                {
                     return Audit(conn, AuditAction.EnrollUser, Fail(AuditResultCode.InvalidPartnerUserLogin, "User already exists: " + loginName), partner, user, "Enrol");
+                }
+
                 if (user == null)
                 {
-                    var stored = loginPassword.IsNullOrEmpty() ? null : new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(loginPassword);
+                    string stored = loginPassword.IsNullOrEmpty() ? null : new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(loginPassword);
                     int? groupId = null;
                     if (!groupName.IsNullOrEmpty())
+                    {
                         groupId = conn.Scalar("SELECT [Id] FROM [PartnerGroups] WHERE [Partner Id]=@p0 AND [Group Name]=@p1", partner.Id, groupName) is object g ? Convert.ToInt32(g) : (int?)null;
-                    var id = conn.Insert("INSERT INTO [PartnerUser] ([Partner Id],[Login Name],[Login Password],[First Name],[Last Name],[Email],[Cell Phone],[Created Date],[Disabled Date],[Group Id],[Bypass MFA],[VIP]) " +
+                    }
+
+                    int id = conn.Insert("INSERT INTO [PartnerUser] ([Partner Id],[Login Name],[Login Password],[First Name],[Last Name],[Email],[Cell Phone],[Created Date],[Disabled Date],[Group Id],[Bypass MFA],[VIP]) " +
                                          "VALUES (@p0,@p1,@p2,@p3,@p4,@p5,@p6,NOW(),@p7,@p8,0,0)",
                         partner.Id, loginName, stored, firstName, lastName, email, cellPhone,
                         userStatus == UserStatusEnum.Disabled ? (object)DateTime.Now : null, groupId);
                     if (groupId.HasValue)
+                    {
                         conn.Execute("INSERT INTO [PartnerGroupsUser] ([Partner Id],[Group Id],[Partner User Id]) VALUES (@p0,@p1,@p2)", partner.Id, groupId.Value, id);
+                    }
+
                     user = new InterfacePartnerUser().GetPartnerUser(conn, id);
                 }
             }
             if (user == null)
+            {
                 return Audit(conn, AuditAction.EnrollUser, Fail(AuditResultCode.PartnerUserNotFound, "User not found: " + loginName), partner, null, "Enrol");
+            }
+
             if (option == 0)
+            {
                 return Audit(conn, AuditAction.EnrollUser, true, partner, user, "User enrolled " + loginName);
+            }
 
             TableDevice device = partnerDeviceId.IsNullOrEmpty() ? null : FindDevice(conn, partner.Id, partnerDeviceId);
             if (device == null && !deviceId.IsNullOrEmpty())
+            {
                 device = FindDevice(conn, partner.Id, deviceId);
+            }
+
             if (device != null)
             {
                 if (device.AssignedPartnerUserId.HasValue && device.AssignedPartnerUserId != user.Id)
+                {
                     return Audit(conn, AuditAction.EnrollUser, Fail(AuditResultCode.DeviceInvalid, "The token is assigned to another user"), partner, user, "Enrol");
+                }
+
                 conn.Execute("UPDATE [Device] SET [Assigned Partner User Id]=@p0, [Status]=@p1 WHERE [Id]=@p2", user.Id, (short)deviceStatus, device.Id);
                 deviceId = device.UniqueIdentifier;
                 return Audit(conn, AuditAction.EnrollUser, true, partner, user, "Token assigned " + device.PrintedSerialNumber);
@@ -305,20 +402,23 @@ namespace SyleLioClassLib
         protected internal TableDevice CreateToken(Connection conn, TablePartner partner, TablePartnerUser user, short deviceType, int otpType, int otpLength, short? window,
             string secretKeyHex, string pin, string printedSerialNumber, DeviceEnabledStatusEnum status, MobileUsage usage)
         {
-            var keyHex = secretKeyHex.IsNullOrEmpty() ? NewId(20).ToUpperInvariant() : secretKeyHex.ToUpperInvariant();
-            var keys = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id);
-            var stored = keys.ProtectKeyHex(keyHex);
+            string keyHex = secretKeyHex.IsNullOrEmpty() ? NewId(20).ToUpperInvariant() : secretKeyHex.ToUpperInvariant();
+            KeyProviderInfo keys = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id);
+            string stored = keys.ProtectKeyHex(keyHex);
             bool ocra = otpType == (int)OTPType.OCRA || otpType == (int)OTPType.OCRAPin;
-            var uniqueId = NewId();
-            var serial = Convert.ToInt32(conn.Scalar("SELECT COALESCE(MAX([Serial Number]),0)+1 FROM [Device]"));
-            var psn = printedSerialNumber.IsNullOrEmpty() ? (partner.PrintedSerialNumberPrefix ?? "SL") + serial.ToString("D8") : printedSerialNumber;
-            var id = conn.Insert("INSERT INTO [Device] ([Partner Id],[Serial Number],[OTP Length],[Serial Number Derivation Method],[Secret Key],[Starting Counter],[Secret Key Derivation Method],[OTP Type],[Printed Serial Number],[Assigned Partner User Id],[Next Counter],[OTP Window Size],[PIN],[Unique Identifier],[Device Type],[Status],[Usage],[MobileUsageFlags],[Failed OTP Requests],[Max Uses]) " +
+            string uniqueId = NewId();
+            int serial = Convert.ToInt32(conn.Scalar("SELECT COALESCE(MAX([Serial Number]),0)+1 FROM [Device]"));
+            string psn = printedSerialNumber.IsNullOrEmpty() ? (partner.PrintedSerialNumberPrefix ?? "SL") + serial.ToString("D8") : printedSerialNumber;
+            int id = conn.Insert("INSERT INTO [Device] ([Partner Id],[Serial Number],[OTP Length],[Serial Number Derivation Method],[Secret Key],[Starting Counter],[Secret Key Derivation Method],[OTP Type],[Printed Serial Number],[Assigned Partner User Id],[Next Counter],[OTP Window Size],[PIN],[Unique Identifier],[Device Type],[Status],[Usage],[MobileUsageFlags],[Failed OTP Requests],[Max Uses]) " +
                                  "VALUES (@p0,@p1,@p2,0,@p3,'0',0,@p4,@p5,@p6,'0',@p7,@p8,@p9,@p10,@p11,@p12,@p13,0,'9999999999')",
                 partner.Id, serial, otpLength, stored, otpType, psn, user.Id, window ?? (short)(otpType == (int)OTPType.HOTP ? 10 : 30), pin, uniqueId, deviceType, (short)status,
                 usage?.ToString(), (int)(usage?.Flags ?? MobileUsage.FlagsEnum.OfflineAllowed));
             if (ocra)
+            {
                 conn.Execute("UPDATE [Device] SET [Secret Key Challenge Server]=@p0, [Secret Key Challenge Client]=@p1 WHERE [Id]=@p2",
                     keys.ProtectKeyHex(NewId(20)), keys.ProtectKeyHex(NewId(20)), id);
+            }
+
             return new InterfaceDevice().GetDevice(conn, id);
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Security.Cryptography;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
@@ -34,7 +35,10 @@ namespace SyleLioClassLib
         /// <summary>Name of the API key that authorised the last call (the tenant login when it was the tenant's own).</summary>
         private string _apiKeyName;
 
-        public string GetSystemMessage(string key) => SyleLioMessageUtility.GetSystemMessage(key);
+        public string GetSystemMessage(string key)
+        {
+            return SyleLioMessageUtility.GetSystemMessage(key);
+        }
 
         protected bool Fail(AuditResultCode code, string message)
         {
@@ -55,13 +59,15 @@ namespace SyleLioClassLib
             ErrorMsg = string.Empty;
         }
 
-        public void WriteAuditRecord(AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message, int partnerId, int partnerUserId) =>
+        public void WriteAuditRecord(AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message, int partnerId, int partnerUserId)
+        {
             WriteAuditRecord(null, action, code, severity, type, message, partnerId, partnerUserId);
+        }
 
         /// <summary>An audit row of this call (its API key name and request data), on conn or else a connection of its own.</summary>
         protected void WriteAuditRecord(Connection conn, AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message, int partnerId, int partnerUserId)
         {
-            var row = new TablePartnerUserAudit
+            TablePartnerUserAudit row = new TablePartnerUserAudit
             {
                 Action = action?.Id ?? 0,
                 ResultCode = code?.Code ?? 0,
@@ -76,9 +82,13 @@ namespace SyleLioClassLib
                 RequestData = ApiRequestData
             };
             if (conn == null)
+            {
                 AuditService.WriteAuditRecord(row);
+            }
             else
+            {
                 AuditService.WriteAuditRecord(conn, row);
+            }
         }
 
         /// <summary>Audits the outcome of a business call: success when ErrorCode is Success.</summary>
@@ -122,7 +132,7 @@ namespace SyleLioClassLib
                 return null;
             }
 
-            var partner = RowMapper.First<TablePartner>(conn.Select(
+            TablePartner partner = RowMapper.First<TablePartner>(conn.Select(
                 "SELECT * FROM [Partner] WHERE [Auth Server Login Name]=@p0 AND [Auth Server Login Password]=@p1", loginName, password));
             if (partner != null)
             {
@@ -130,7 +140,7 @@ namespace SyleLioClassLib
                 return partner;
             }
 
-            var key = conn.Select("SELECT [Id],[Partner Id],[Access Rights] FROM [PartnerApi] WHERE [Access Login]=@p0 AND [Access Key]=@p1", loginName, password);
+            DataTable key = conn.Select("SELECT [Id],[Partner Id],[Access Rights] FROM [PartnerApi] WHERE [Access Login]=@p0 AND [Access Key]=@p1", loginName, password);
             if (key.Rows.Count == 0)
             {
                 Fail(AuditResultCode.PartnerLoginFailed, "Invalid partner login name or password");
@@ -138,13 +148,15 @@ namespace SyleLioClassLib
                 return null;
             }
 
-            var row = key.Rows[0];
-            var partnerId = Convert.ToInt32(row["Partner Id"]);
-            var granted = ApiPermissionsEnum.None;
-            foreach (var item in Convert.ToString(row["Access Rights"]).Split(';', ','))
+            DataRow row = key.Rows[0];
+            int partnerId = Convert.ToInt32(row["Partner Id"]);
+            ApiPermissionsEnum granted = ApiPermissionsEnum.None;
+            foreach (string item in Convert.ToString(row["Access Rights"]).Split(';', ','))
             {
-                if (int.TryParse(item.Trim(), out var right))
+                if (int.TryParse(item.Trim(), out int right))
+                {
                     granted |= (ApiPermissionsEnum)right;
+                }
             }
             bool allowed = permissions == ApiPermissionsEnum.Everything
                 ? granted == ApiPermissionsEnum.Everything
@@ -159,7 +171,10 @@ namespace SyleLioClassLib
             conn.Execute("UPDATE [PartnerApi] SET [Last Accessed Date]=NOW(), [Last Accessed IP]=@p0 WHERE [Id]=@p1", IpAddressData?.ToString(), row["Id"]);
             partner = new InterfacePartner().GetPartner(conn, partnerId);
             if (partner == null)
+            {
                 return Fail<TablePartner>(AuditResultCode.PartnerNotFound, "Partner not found");
+            }
+
             WriteAuditRecord(conn, auditAction, AuditResultCode.Success, AuditSeverity.Info, AuditType.System, "API request authorized", partner.Id, -1);
             return partner;
         }
@@ -174,7 +189,7 @@ namespace SyleLioClassLib
         {
             if (!loginName.IsNullOrEmpty())
             {
-                var byLogin = IsApiRequestAuthorized(conn, loginName, password, permissions, auditAction);
+                TablePartner byLogin = IsApiRequestAuthorized(conn, loginName, password, permissions, auditAction);
                 if (byLogin != null && partnerId > 0 && byLogin.Id != partnerId)
                 {
                     Fail(AuditResultCode.ApiAccessViolation, "The credentials belong to another tenant");
@@ -184,7 +199,7 @@ namespace SyleLioClassLib
                 return byLogin;
             }
             Ok();
-            var partner = new InterfacePartner().GetPartner(conn, partnerId);
+            TablePartner partner = new InterfacePartner().GetPartner(conn, partnerId);
             if (partner == null)
             {
                 Fail(AuditResultCode.PartnerNotFound, "Partner not found");
@@ -198,9 +213,12 @@ namespace SyleLioClassLib
         /// <summary>The tenant a mobile token (its [Unique Identifier]) belongs to.</summary>
         public TablePartner GetPartner(Connection conn, string deviceUniqueId)
         {
-            var device = FindDevice(conn, null, deviceUniqueId);
+            TableDevice device = FindDevice(conn, null, deviceUniqueId);
             if (device?.PartnerId == null)
+            {
                 return Fail<TablePartner>(AuditResultCode.DeviceInvalid, "Unknown device");
+            }
+
             return new InterfacePartner().GetPartner(conn, device.PartnerId.Value);
         }
 
@@ -210,7 +228,10 @@ namespace SyleLioClassLib
         protected TablePartnerUser LoadUser(Connection conn, TablePartner partner, string loginName)
         {
             if (partner == null || loginName.IsNullOrEmpty())
+            {
                 return null;
+            }
+
             return RowMapper.First<TablePartnerUser>(conn.Select(
                 "SELECT * FROM [PartnerUser] WHERE [Partner Id]=@p0 AND ([Login Name]=@p1 OR [Email]=@p1) ORDER BY ([Login Name]=@p1) DESC, [Id]",
                 partner.Id, loginName));
@@ -218,49 +239,69 @@ namespace SyleLioClassLib
 
         protected TablePartnerUser RequireUser(Connection conn, TablePartner partner, string loginName)
         {
-            var user = LoadUser(conn, partner, loginName);
+            TablePartnerUser user = LoadUser(conn, partner, loginName);
             if (user == null)
+            {
                 Fail(AuditResultCode.PartnerUserNotFound, "User not found: " + loginName);
+            }
+
             return user;
         }
 
         protected TableDevice FindDevice(Connection conn, int? partnerId, string uniqueIdOrSerial)
         {
             if (uniqueIdOrSerial.IsNullOrEmpty())
+            {
                 return null;
+            }
+
             return RowMapper.First<TableDevice>(conn.Select(
                 "SELECT * FROM [Device] WHERE ([Unique Identifier]=@p0 OR [Printed Serial Number]=@p0) AND (@p1 IS NULL OR [Partner Id]=@p1) ORDER BY [Id]",
                 uniqueIdOrSerial, partnerId));
         }
 
-        protected TableDevice[] UserDevices(Connection conn, TablePartnerUser user) =>
-            new InterfaceDevice().FindDeviceByPrintedSerialNumber(conn, user.Id, null) ?? new TableDevice[0];
+        protected TableDevice[] UserDevices(Connection conn, TablePartnerUser user)
+        {
+            return new InterfaceDevice().FindDeviceByPrintedSerialNumber(conn, user.Id, null) ?? new TableDevice[0];
+        }
 
         protected static string NewId(int bytes = 16)
         {
-            var data = new byte[bytes];
-            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+            byte[] data = new byte[bytes];
+            using (RandomNumberGenerator rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+            {
                 rng.GetBytes(data);
+            }
+
             return data.ToHex().ToLowerInvariant();
         }
 
         protected static string RandomAlphaNumeric(int count)
         {
             const string chars = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
-            var data = new byte[count];
-            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+            byte[] data = new byte[count];
+            using (RandomNumberGenerator rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+            {
                 rng.GetBytes(data);
+            }
+
             return new string(data.Select(b => chars[b % chars.Length]).ToArray());
         }
 
         protected static string RandomDigits(int count)
         {
-            var data = new byte[count];
-            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+            byte[] data = new byte[count];
+            using (RandomNumberGenerator rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+            {
                 rng.GetBytes(data);
-            var chars = new char[count];
+            }
+
+            char[] chars = new char[count];
             for (int i = 0; i < count; i++)
+            {
                 chars[i] = (char)('0' + data[i] % 10);
+            }
+
             return new string(chars);
         }
     }

@@ -3,6 +3,12 @@ namespace SyleLioClassLib.Configuration
     public static partial class SyleLioConfiguration
     {
         /// <summary>Sender of the mails the SOAP doors send (appSetting System.DefaultFromEmailAddress).</summary>
-        public static string DefaultFromEmailAddress => GetAppSetting("System.DefaultFromEmailAddress");
+        public static string DefaultFromEmailAddress
+        {
+            get
+            {
+                return GetAppSetting("System.DefaultFromEmailAddress");
+            }
+        }
     }
 }

@@ -10,56 +10,173 @@ namespace SyleLioClassLib.Configuration
     /// </summary>
     public static partial class SyleLioConfiguration
     {
-        public static string GetAppSetting(string key) => ConfigurationManager.AppSettings[key];
+        public static string GetAppSetting(string key)
+        {
+            return ConfigurationManager.AppSettings[key];
+        }
 
         public static string GetConfigParameter(string key, string defaultValue)
         {
-            var value = GetAppSetting(key);
+            string value = GetAppSetting(key);
             return string.IsNullOrEmpty(value) ? defaultValue : value;
         }
 
         public static bool GetConfigParameterBool(string key, bool defaultValue)
         {
-            var value = GetAppSetting(key);
+            string value = GetAppSetting(key);
             if (string.IsNullOrEmpty(value))
+            {
                 return defaultValue;
+            }
+
             value = value.Trim();
             return value.Equals("true", StringComparison.OrdinalIgnoreCase) || value.Equals("yes", StringComparison.OrdinalIgnoreCase) || value == "1";
         }
 
-        public static int GetConfigParameterInt(string key, int defaultValue) =>
-            int.TryParse(GetAppSetting(key), out var value) ? value : defaultValue;
+        public static int GetConfigParameterInt(string key, int defaultValue)
+        {
+            return int.TryParse(GetAppSetting(key), out int value) ? value : defaultValue;
+        }
 
         /// <summary>Public URL of this AuthServer, put into provisioning links and QR codes.</summary>
-        public static string AuthorizationServerUrl => GetAppSetting("Authorization.ServerURL");
+        public static string AuthorizationServerUrl
+        {
+            get
+            {
+                return GetAppSetting("Authorization.ServerURL");
+            }
+        }
+
         /// <summary>Base URL of the 003 API that server/apiproxy forwards to.</summary>
-        public static string ApiServerInternalBaseURL => GetConfigParameter("ApiServer.InternalBaseURL", GetAppSetting("ApiServer.BaseURL"));
+        public static string ApiServerInternalBaseURL
+        {
+            get
+            {
+                return GetConfigParameter("ApiServer.InternalBaseURL", GetAppSetting("ApiServer.BaseURL"));
+            }
+        }
+
         /// <summary>Paths matching this pattern are forwarded to the 003 API by server/apiproxy.</summary>
-        public static string ApiServerProxyRegex => GetConfigParameter("ApiServer.ProxyRegex", "^api/");
-        public static string AllowHttp => GetAppSetting("System.AllowHttp");
+        public static string ApiServerProxyRegex
+        {
+            get
+            {
+                return GetConfigParameter("ApiServer.ProxyRegex", "^api/");
+            }
+        }
+
+        public static string AllowHttp
+        {
+            get
+            {
+                return GetAppSetting("System.AllowHttp");
+            }
+        }
+
         /// <summary>U2F application id (facet) the keys are registered for.</summary>
-        public static string AppId => GetAppSetting("U2F.AppId");
-        public static string CustomChartUrl => GetAppSetting("QRCode.CustomChartUrl");
-        public static bool EnableAutoLicenseExpiration => GetConfigParameterBool("License.EnableAutoExpiration", false);
-        public static string SupportContactPhoneNumber => GetAppSetting("Support.ContactPhoneNumber");
-        public static string SupportToEmailAddress => GetAppSetting("Support.ToEmailAddress");
-        public static string AllowAnonymousOtpCall => GetAppSetting("Server.AllowAnonymousOtpCall");
-        public static string MfaServerLicenseFilePath => GetAppSetting("IGNORE.MfaServerLicence.FilePath");
-        public static string MfaServerLicenseFileName => GetAppSetting("IGNORE.MfaServerLicence.Filename");
+        public static string AppId
+        {
+            get
+            {
+                return GetAppSetting("U2F.AppId");
+            }
+        }
+
+        public static string CustomChartUrl
+        {
+            get
+            {
+                return GetAppSetting("QRCode.CustomChartUrl");
+            }
+        }
+
+        public static bool EnableAutoLicenseExpiration
+        {
+            get
+            {
+                return GetConfigParameterBool("License.EnableAutoExpiration", false);
+            }
+        }
+
+        public static string SupportContactPhoneNumber
+        {
+            get
+            {
+                return GetAppSetting("Support.ContactPhoneNumber");
+            }
+        }
+
+        public static string SupportToEmailAddress
+        {
+            get
+            {
+                return GetAppSetting("Support.ToEmailAddress");
+            }
+        }
+
+        public static string AllowAnonymousOtpCall
+        {
+            get
+            {
+                return GetAppSetting("Server.AllowAnonymousOtpCall");
+            }
+        }
+
+        public static string MfaServerLicenseFilePath
+        {
+            get
+            {
+                return GetAppSetting("IGNORE.MfaServerLicence.FilePath");
+            }
+        }
+
+        public static string MfaServerLicenseFileName
+        {
+            get
+            {
+                return GetAppSetting("IGNORE.MfaServerLicence.Filename");
+            }
+        }
+
         /// <summary>Base URL of the SMS/voice gateway's REST API (Twilio's own when empty).</summary>
-        public static string TwilioApiUrl => GetAppSetting("Twilio.ApiUrl");
+        public static string TwilioApiUrl
+        {
+            get
+            {
+                return GetAppSetting("Twilio.ApiUrl");
+            }
+        }
+
         /// <summary>Base URL of the push relay that forwards push requests to the phones.</summary>
-        public static string PushServerEndPoint => GetAppSetting("Push.ServerEndPoint");
-        public static int SessionTokenLifetimeMinutes => GetConfigParameterInt("Server.SessionTokenLifetimeMinutes", 60);
+        public static string PushServerEndPoint
+        {
+            get
+            {
+                return GetAppSetting("Push.ServerEndPoint");
+            }
+        }
 
-        public static string MobileProvisioningIssuer() => GetConfigParameter("Mobile.ProvisioningIssuer", "SyleLio");
+        public static int SessionTokenLifetimeMinutes
+        {
+            get
+            {
+                return GetConfigParameterInt("Server.SessionTokenLifetimeMinutes", 60);
+            }
+        }
 
-        public static bool FidoIsEnabled(TablePartnerSettings settings) =>
-            GetConfigParameterBool("FIDO.SecondFactorEnabled", false) || GetConfigParameterBool("FIDO.PasswordlessEnabled", false);
+        public static string MobileProvisioningIssuer()
+        {
+            return GetConfigParameter("Mobile.ProvisioningIssuer", "SyleLio");
+        }
+
+        public static bool FidoIsEnabled(TablePartnerSettings settings)
+        {
+            return GetConfigParameterBool("FIDO.SecondFactorEnabled", false) || GetConfigParameterBool("FIDO.PasswordlessEnabled", false);
+        }
 
         public static TablePartnerSettings GetPartnerSettings(int partnerId)
         {
-            var conn = new Connection();
+            Connection conn = new Connection();
             try
             {
                 return conn.Connect(false) ? GetPartnerSettings(conn, partnerId) : null;
@@ -70,8 +187,10 @@ namespace SyleLioClassLib.Configuration
             }
         }
 
-        public static TablePartnerSettings GetPartnerSettings(Connection conn, int partnerId) =>
-            new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partnerId);
+        public static TablePartnerSettings GetPartnerSettings(Connection conn, int partnerId)
+        {
+            return new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partnerId);
+        }
 
         /// <summary>A secret of the server's configuration (connection, keys, salt): an appSetting.</summary>
         public static string GetAppSecrets(string key)

@@ -20,9 +20,15 @@ namespace SyleLioClassLib.Constants
             _all.Add(this);
         }
 
-        public static AuditAction Find(int id) => _all.FirstOrDefault(a => a.Id == id);
+        public static AuditAction Find(int id)
+        {
+            return _all.FirstOrDefault(a => a.Id == id);
+        }
 
-        public override string ToString() => Name;
+        public override string ToString()
+        {
+            return Name;
+        }
 
         /// <summary>No action filter (the audit trail's "all").</summary>
         public static readonly AuditAction All = new AuditAction(-1, "All");

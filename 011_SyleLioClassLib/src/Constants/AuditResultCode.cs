@@ -22,9 +22,15 @@ namespace SyleLioClassLib.Constants
         }
 
         /// <summary>An unknown code maps to DiagnosticTrace.</summary>
-        public static AuditResultCode Find(int code) => _all.FirstOrDefault(c => c.Code == code) ?? DiagnosticTrace;
+        public static AuditResultCode Find(int code)
+        {
+            return _all.FirstOrDefault(c => c.Code == code) ?? DiagnosticTrace;
+        }
 
-        public override string ToString() => Code.ToString();
+        public override string ToString()
+        {
+            return Code.ToString();
+        }
 
         public static readonly AuditResultCode Success = new AuditResultCode(0, "Success");
         public static readonly AuditResultCode Failure = new AuditResultCode(9100, "Failure");

@@ -17,7 +17,14 @@ namespace SyleLioClassLib.Constants
         public static readonly EmailFormat Text = new EmailFormat(0, "Text");
         public static readonly EmailFormat Html = new EmailFormat(1, "HTML");
 
-        public static EmailFormat Find(int id) => id == 1 ? Html : Text;
-        public static EmailFormat Find(short? id) => Find((int)id.GetValueOrDefault());
+        public static EmailFormat Find(int id)
+        {
+            return id == 1 ? Html : Text;
+        }
+
+        public static EmailFormat Find(short? id)
+        {
+            return Find((int)id.GetValueOrDefault());
+        }
     }
 }

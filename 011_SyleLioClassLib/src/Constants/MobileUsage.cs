@@ -34,8 +34,15 @@ namespace SyleLioClassLib.Constants
             OfflineCodes = offlineCodes;
         }
 
-        public bool IsPushOnly() => (Flags & FlagsEnum.Push) != 0 && (Flags & (FlagsEnum.Oath | FlagsEnum.OfflineAllowed)) == 0;
-        public bool IsOathOnly() => (Flags & FlagsEnum.Push) == 0;
+        public bool IsPushOnly()
+        {
+            return (Flags & FlagsEnum.Push) != 0 && (Flags & (FlagsEnum.Oath | FlagsEnum.OfflineAllowed)) == 0;
+        }
+
+        public bool IsOathOnly()
+        {
+            return (Flags & FlagsEnum.Push) == 0;
+        }
 
         /// <summary>The token gives one-time codes (OATH).</summary>
         public bool HasOath()
@@ -49,15 +56,21 @@ namespace SyleLioClassLib.Constants
             return (Flags & FlagsEnum.Push) != 0;
         }
 
-        public override string ToString() => (int)Flags + "," + OfflineCodes;
+        public override string ToString()
+        {
+            return (int)Flags + "," + OfflineCodes;
+        }
 
         public static MobileUsage Parse(string usage)
         {
-            var parts = (usage ?? string.Empty).Split(',');
-            int.TryParse(parts[0], out var flags);
+            string[] parts = (usage ?? string.Empty).Split(',');
+            int.TryParse(parts[0], out int flags);
             int offline = 0;
             if (parts.Length > 1)
+            {
                 int.TryParse(parts[1], out offline);
+            }
+
             return new MobileUsage(string.IsNullOrEmpty(usage) ? FlagsEnum.OfflineAllowed : (FlagsEnum)flags, offline);
         }
     }

@@ -23,17 +23,21 @@ namespace DalsaRo.Crypto
 
         public KeyManagementProvider KeyMgmtProvider { get; }
 
-        public byte[] DecryptBytes(byte[] data, int length) =>
-            KeyMgmtProvider == KeyManagementProvider.None ? data
+        public byte[] DecryptBytes(byte[] data, int length)
+        {
+            return KeyMgmtProvider == KeyManagementProvider.None ? data
             : KeyMgmtProvider == KeyManagementProvider.SyleLioLocal ? LocalDec(data, length) : RemoteDec(data, length);
+        }
 
         public byte[] LocalDec(byte[] data, int length)
         {
-            var clear = KeyProviderInfo.LocalDecrypt(data);
+            byte[] clear = KeyProviderInfo.LocalDecrypt(data);
             return clear.Length > length ? clear.Take(length).ToArray() : clear;
         }
 
-        public byte[] RemoteDec(byte[] data, int length) =>
+        public byte[] RemoteDec(byte[] data, int length)
+        {
             throw new InvalidOperationException("The tenant's remote key provider is not reachable");
+        }
     }
 }

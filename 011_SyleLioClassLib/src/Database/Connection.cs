@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text.RegularExpressions;
 using MySqlConnector;
+using System.Collections.Specialized;
 
 namespace SyleLioClassLib.Database
 {
@@ -22,7 +23,13 @@ namespace SyleLioClassLib.Database
         private MySqlConnection _connection;
         private string _lastError = string.Empty;
 
-        public MySqlConnection DbConnection => _connection;
+        public MySqlConnection DbConnection
+        {
+            get
+            {
+                return _connection;
+            }
+        }
 
         /// <summary>The open MySqlConnector connection, for pages that run their own commands on it.</summary>
         public MySqlConnection SqlConn
@@ -36,18 +43,25 @@ namespace SyleLioClassLib.Database
         public static string BuildConnectionString()
         {
             if (!string.IsNullOrEmpty(ConnectionStringOverride))
+            {
                 return new MySqlConnectionStringBuilder(ConnectionStringOverride) { AutoEnlist = false }.ConnectionString;
+            }
 
-            var settings = ConfigurationManager.AppSettings;
-            var server = settings["Connection.Server"];
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            string server = settings["Connection.Server"];
             if (string.IsNullOrEmpty(server))
+            {
                 return null;
+            }
 
-            var builder = new MySqlConnectionStringBuilder();
-            var parts = server.Split(',', ':');
+            MySqlConnectionStringBuilder builder = new MySqlConnectionStringBuilder();
+            string[] parts = server.Split(',', ':');
             builder.Server = parts[0].Trim();
-            if (parts.Length > 1 && uint.TryParse(parts[1].Trim(), out var port))
+            if (parts.Length > 1 && uint.TryParse(parts[1].Trim(), out uint port))
+            {
                 builder.Port = port;
+            }
+
             builder.Database = settings["Connection.Database"] ?? "MfaDb";
             builder.UserID = settings["Connection.Username"];
             builder.Password = settings["Connection.Password"];
@@ -59,7 +73,10 @@ namespace SyleLioClassLib.Database
             return builder.ConnectionString;
         }
 
-        public bool Connect() => Connect(false);
+        public bool Connect()
+        {
+            return Connect(false);
+        }
 
         /// <summary>
         /// Prepares the connection; with open = true it is opened at once. False when no
@@ -69,7 +86,7 @@ namespace SyleLioClassLib.Database
         {
             try
             {
-                var connectionString = BuildConnectionString();
+                string connectionString = BuildConnectionString();
                 if (string.IsNullOrEmpty(connectionString))
                 {
                     _lastError = "No database connection configured (appSetting Connection.Server).";
@@ -77,7 +94,10 @@ namespace SyleLioClassLib.Database
                 }
                 _connection = new MySqlConnection(connectionString);
                 if (open)
+                {
                     OpenConnection();
+                }
+
                 return true;
             }
             catch (Exception ex)
@@ -91,12 +111,20 @@ namespace SyleLioClassLib.Database
         public void OpenConnection()
         {
             if (_connection == null && !Connect(false))
+            {
                 throw new InvalidOperationException(_lastError);
+            }
+
             if (_connection.State == ConnectionState.Open)
+            {
                 return;
+            }
+
             _connection.Open();
-            using (var cmd = new MySqlCommand("SET SESSION sql_mode = CONCAT(@@sql_mode, ',MSSQL')", _connection))
+            using (MySqlCommand cmd = new MySqlCommand("SET SESSION sql_mode = CONCAT(@@sql_mode, ',MSSQL')", _connection))
+            {
                 cmd.ExecuteNonQuery();
+            }
         }
 
         public void CloseConnection()
@@ -118,16 +146,25 @@ namespace SyleLioClassLib.Database
             _connection = null;
         }
 
-        public string GetLastError() => _lastError;
+        public string GetLastError()
+        {
+            return _lastError;
+        }
 
-        internal void SetLastError(string error) => _lastError = error;
+        internal void SetLastError(string error)
+        {
+            _lastError = error;
+        }
 
         private MySqlCommand Command(string sql, object[] args)
         {
             OpenConnection();
-            var cmd = new MySqlCommand(MariaDbSql(sql), _connection);
+            MySqlCommand cmd = new MySqlCommand(MariaDbSql(sql), _connection);
             for (int i = 0; i < args.Length; i++)
+            {
                 cmd.Parameters.AddWithValue("@p" + i, args[i] ?? DBNull.Value);
+            }
+
             return cmd;
         }
 
@@ -171,10 +208,10 @@ namespace SyleLioClassLib.Database
         /// <summary>Runs a query and returns its rows.</summary>
         public DataTable Select(string sql, params object[] args)
         {
-            using (var cmd = Command(sql, args))
-            using (var reader = cmd.ExecuteReader())
+            using (MySqlCommand cmd = Command(sql, args))
+            using (MySqlDataReader reader = cmd.ExecuteReader())
             {
-                var table = new DataTable();
+                DataTable table = new DataTable();
                 table.Load(reader);
                 return table;
             }
@@ -183,14 +220,16 @@ namespace SyleLioClassLib.Database
         /// <summary>Runs a statement and returns the number of rows it changed.</summary>
         public int Execute(string sql, params object[] args)
         {
-            using (var cmd = Command(sql, args))
+            using (MySqlCommand cmd = Command(sql, args))
+            {
                 return cmd.ExecuteNonQuery();
+            }
         }
 
         /// <summary>Runs an INSERT and returns the new row's identity.</summary>
         public int Insert(string sql, params object[] args)
         {
-            using (var cmd = Command(sql, args))
+            using (MySqlCommand cmd = Command(sql, args))
             {
                 cmd.ExecuteNonQuery();
                 return (int)cmd.LastInsertedId;
@@ -199,9 +238,9 @@ namespace SyleLioClassLib.Database
 
         public object Scalar(string sql, params object[] args)
         {
-            using (var cmd = Command(sql, args))
+            using (MySqlCommand cmd = Command(sql, args))
             {
-                var value = cmd.ExecuteScalar();
+                object value = cmd.ExecuteScalar();
                 return value == DBNull.Value ? null : value;
             }
         }

@@ -7,7 +7,10 @@ namespace SyleLioClassLib.Database
     {
         protected string LastError = string.Empty;
 
-        public string GetLastError() => LastError;
+        public string GetLastError()
+        {
+            return LastError;
+        }
 
         protected T Try<T>(Func<T> query)
         {

@@ -5,7 +5,9 @@ namespace SyleLioClassLib.Database
     public partial class InterfaceDevice
     {
         /// <summary>All tokens assigned to the user.</summary>
-        public TableDevice[] FindDeviceByPrintedSerialNumber(Connection conn, int partnerUserId) =>
-            FindDeviceByPrintedSerialNumber(conn, partnerUserId, null);
+        public TableDevice[] FindDeviceByPrintedSerialNumber(Connection conn, int partnerUserId)
+        {
+            return FindDeviceByPrintedSerialNumber(conn, partnerUserId, null);
+        }
     }
 }

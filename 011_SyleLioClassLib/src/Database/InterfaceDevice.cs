@@ -11,10 +11,12 @@ namespace SyleLioClassLib.Database
     public partial class InterfaceDevice : InterfaceBase
     {
         /// <summary>The tokens assigned to a user; printedSerialNumber null gives all of them.</summary>
-        public TableDevice[] FindDeviceByPrintedSerialNumber(Connection conn, int partnerUserId, string printedSerialNumber) =>
-            Try(() => RowMapper.All<TableDevice>(conn.Select(
+        public TableDevice[] FindDeviceByPrintedSerialNumber(Connection conn, int partnerUserId, string printedSerialNumber)
+        {
+            return Try(() => RowMapper.All<TableDevice>(conn.Select(
                 "SELECT * FROM [Device] WHERE [Assigned Partner User Id]=@p0 AND (@p1 IS NULL OR [Printed Serial Number]=@p1) ORDER BY [Id]",
                 partnerUserId, printedSerialNumber)).ToArray());
+        }
 
         /// <summary>The user's first token of this [Device Type] (null when the user has none).</summary>
         public TableDevice FindDeviceByDeviceType(Connection conn, int partnerUserId, int deviceType)
@@ -23,8 +25,10 @@ namespace SyleLioClassLib.Database
                 "SELECT * FROM [Device] WHERE [Assigned Partner User Id]=@p0 AND [Device Type]=@p1 ORDER BY [Id]", partnerUserId, deviceType)));
         }
 
-        public TableDevice GetDevice(Connection conn, int id) =>
-            Try(() => RowMapper.First<TableDevice>(conn.Select("SELECT * FROM [Device] WHERE [Id]=@p0", id)));
+        public TableDevice GetDevice(Connection conn, int id)
+        {
+            return Try(() => RowMapper.First<TableDevice>(conn.Select("SELECT * FROM [Device] WHERE [Id]=@p0", id)));
+        }
 
         /// <summary>The token with this id, or null (GetLastError tells why).</summary>
         public TableDevice FindDeviceById(Connection conn, int id)

@@ -5,11 +5,15 @@ namespace SyleLioClassLib.Database
 {
     public partial class InterfacePartner : InterfaceBase
     {
-        public TablePartner GetPartner(Connection conn, int partnerId) =>
-            Try(() => RowMapper.First<TablePartner>(conn.Select("SELECT * FROM [Partner] WHERE [Id]=@p0", partnerId)));
+        public TablePartner GetPartner(Connection conn, int partnerId)
+        {
+            return Try(() => RowMapper.First<TablePartner>(conn.Select("SELECT * FROM [Partner] WHERE [Id]=@p0", partnerId)));
+        }
 
-        public TablePartner FindPartnerByAuthServerLoginName(Connection conn, string loginName) =>
-            Try(() => RowMapper.First<TablePartner>(conn.Select("SELECT * FROM [Partner] WHERE [Auth Server Login Name]=@p0", loginName)));
+        public TablePartner FindPartnerByAuthServerLoginName(Connection conn, string loginName)
+        {
+            return Try(() => RowMapper.First<TablePartner>(conn.Select("SELECT * FROM [Partner] WHERE [Auth Server Login Name]=@p0", loginName)));
+        }
 
         /// <summary>The tenant whose domain is domainName; null when there is none.</summary>
         public TablePartner GetDomain(Connection conn, string domainName)

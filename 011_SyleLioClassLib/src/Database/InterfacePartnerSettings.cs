@@ -5,11 +5,15 @@ namespace SyleLioClassLib.Database
 {
     public partial class InterfacePartnerSettings : InterfaceBase
     {
-        public TablePartnerSettings FindPartnerSettingsByPartnerId(Connection conn, int partnerId) =>
-            Try(() => RowMapper.First<TablePartnerSettings>(conn.Select("SELECT * FROM [PartnerSettings] WHERE [Partner Id]=@p0", partnerId)));
+        public TablePartnerSettings FindPartnerSettingsByPartnerId(Connection conn, int partnerId)
+        {
+            return Try(() => RowMapper.First<TablePartnerSettings>(conn.Select("SELECT * FROM [PartnerSettings] WHERE [Partner Id]=@p0", partnerId)));
+        }
 
-        public KeyProviderInfo GetKeyProviderInfo(Connection conn, int partnerId) =>
-            new KeyProviderInfo(FindPartnerSettingsByPartnerId(conn, partnerId));
+        public KeyProviderInfo GetKeyProviderInfo(Connection conn, int partnerId)
+        {
+            return new KeyProviderInfo(FindPartnerSettingsByPartnerId(conn, partnerId));
+        }
 
         /// <summary>The settings a new tenant starts with.</summary>
         public TablePartnerSettings GetDefaultSettings()

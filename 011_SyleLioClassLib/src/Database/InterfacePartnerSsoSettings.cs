@@ -18,8 +18,10 @@ namespace SyleLioClassLib.Database
         /// <summary>How long a new SAML2 signing certificate is valid.</summary>
         private const int CertificateYears = 5;
 
-        public TablePartnerSSOSettings GetPartnerSsoSettingsByPartnerId(Connection conn, int partnerId) =>
-            Try(() => RowMapper.First<TablePartnerSSOSettings>(conn.Select("SELECT * FROM [PartnerSSOSettings] WHERE [Partner Id]=@p0", partnerId)));
+        public TablePartnerSSOSettings GetPartnerSsoSettingsByPartnerId(Connection conn, int partnerId)
+        {
+            return Try(() => RowMapper.First<TablePartnerSSOSettings>(conn.Select("SELECT * FROM [PartnerSSOSettings] WHERE [Partner Id]=@p0", partnerId)));
+        }
 
         /// <summary>The settings row of this id.</summary>
         public TablePartnerSSOSettings GetPartnerSsoSettings(Connection conn, int id)

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using SyleLioClassLib.Constants;
 
 namespace SyleLioClassLib.Database
 {
@@ -15,12 +16,16 @@ namespace SyleLioClassLib.Database
         /// </summary>
         public TablePartnerUserAudit SelectPartnerUserAuditListRemote(int partnerId, string success, string error, string warning, string actionRequired, string info)
         {
-            var severities = new System.Collections.Generic.List<short>();
+            List<short> severities = new System.Collections.Generic.List<short>();
             void Add(string flag, params Constants.AuditSeverity[] values)
             {
                 if (flag == "1")
-                    foreach (var v in values)
+                {
+                    foreach (AuditSeverity v in values)
+                    {
                         severities.Add((short)v);
+                    }
+                }
             }
             Add(success, Constants.AuditSeverity.Success);
             Add(error, Constants.AuditSeverity.Error, Constants.AuditSeverity.High, Constants.AuditSeverity.Severe);
@@ -28,14 +33,20 @@ namespace SyleLioClassLib.Database
             Add(actionRequired, Constants.AuditSeverity.Attention);
             Add(info, Constants.AuditSeverity.Info, Constants.AuditSeverity.Debug);
             if (severities.Count == 0)
+            {
                 return null;
-            var conn = new Connection();
+            }
+
+            Connection conn = new Connection();
             try
             {
                 return Try(() =>
                 {
                     if (!conn.Connect(true))
+                    {
                         throw new InvalidOperationException(conn.GetLastError());
+                    }
+
                     return RowMapper.First<TablePartnerUserAudit>(conn.Select(
                         "SELECT * FROM [PartnerUserAudit] WHERE [Partner Id]=@p0 AND [RemoteSyncDate] IS NULL AND FIND_IN_SET([Severity], @p1) > 0 ORDER BY [Id] LIMIT 1",
                         partnerId, string.Join(",", severities)));

@@ -5,7 +5,9 @@ namespace SyleLioClassLib.Database
     public partial class InterfacePartnerUserSsoActivation
     {
         /// <summary>As FindAccountByMobileSessionToken; the caller's address is not part of the match.</summary>
-        public TablePartnerUserSSOActivation FindAccountByMobileSessionToken(Connection conn, string sessionToken, string mobileIp) =>
-            FindAccountByMobileSessionToken(conn, sessionToken);
+        public TablePartnerUserSSOActivation FindAccountByMobileSessionToken(Connection conn, string sessionToken, string mobileIp)
+        {
+            return FindAccountByMobileSessionToken(conn, sessionToken);
+        }
     }
 }

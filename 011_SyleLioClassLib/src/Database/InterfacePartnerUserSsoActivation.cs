@@ -7,13 +7,17 @@ namespace SyleLioClassLib.Database
 {
     public partial class InterfacePartnerUserSsoActivation : InterfaceBase
     {
-        public TablePartnerUserSSOActivation FindAccountByMobileSessionToken(Connection conn, string sessionToken) =>
-            string.IsNullOrEmpty(sessionToken) ? null :
+        public TablePartnerUserSSOActivation FindAccountByMobileSessionToken(Connection conn, string sessionToken)
+        {
+            return string.IsNullOrEmpty(sessionToken) ? null :
             Try(() => RowMapper.First<TablePartnerUserSSOActivation>(conn.Select("SELECT * FROM [PartnerUserSSOActivation] WHERE [SSO Mobile Session Token]=@p0", sessionToken)));
+        }
 
-        public TablePartnerUserSSOActivation GetPartnerUseSsoActivationByPartnerUserId(Connection conn, int partnerId, int partnerUserId) =>
-            Try(() => RowMapper.First<TablePartnerUserSSOActivation>(conn.Select(
+        public TablePartnerUserSSOActivation GetPartnerUseSsoActivationByPartnerUserId(Connection conn, int partnerId, int partnerUserId)
+        {
+            return Try(() => RowMapper.First<TablePartnerUserSSOActivation>(conn.Select(
                 "SELECT * FROM [PartnerUserSSOActivation] WHERE [Partner Id]=@p0 AND [Partner User Id]=@p1 AND [SSO Mobile Session Token] IS NULL ORDER BY [Id] DESC", partnerId, partnerUserId)));
+        }
 
         /// <summary>The activation row with the given [Unique Id] (the mobile app's activation key), or null.</summary>
         public TablePartnerUserSSOActivation FindAccountByUniqueIdentifier(Connection conn, string uniqueId)
@@ -30,9 +34,9 @@ namespace SyleLioClassLib.Database
         public TablePartnerUserSSOActivation CreateSecureSsoSession(Connection conn, int partnerId, int partnerUserId, short durationMinutes,
             SecureSSOSessionTokenTypeEnum tokenType, string ipAddress = null, string ssoName = null)
         {
-            var token = NewToken();
-            var expiration = DateTime.Now.AddMinutes(durationMinutes);
-            var id = conn.Insert("INSERT INTO [PartnerUserSSOActivation] ([Partner Id],[Partner User Id],[Provision Date],[Provision Client IP Address],[SSO Name],[SSO Mobile Session Token],[Session Token Type],[Session Token Expiration]) " +
+            string token = NewToken();
+            DateTime expiration = DateTime.Now.AddMinutes(durationMinutes);
+            int id = conn.Insert("INSERT INTO [PartnerUserSSOActivation] ([Partner Id],[Partner User Id],[Provision Date],[Provision Client IP Address],[SSO Name],[SSO Mobile Session Token],[Session Token Type],[Session Token Expiration]) " +
                                  "VALUES (@p0,@p1,NOW(),@p2,@p3,@p4,@p5,@p6)",
                 partnerId, partnerUserId, ipAddress, ssoName, token, (short)tokenType, expiration);
             return new TablePartnerUserSSOActivation
@@ -57,9 +61,12 @@ namespace SyleLioClassLib.Database
 
         internal static string NewToken()
         {
-            var bytes = new byte[32];
-            using (var rng = RandomNumberGenerator.Create())
+            byte[] bytes = new byte[32];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+            {
                 rng.GetBytes(bytes);
+            }
+
             return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
         }
     }

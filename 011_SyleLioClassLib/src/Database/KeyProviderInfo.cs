@@ -35,10 +35,13 @@ namespace SyleLioClassLib.Database
         /// <summary>AES-256 in CFB-8 mode without padding (the length is kept), as 003's local key provider.</summary>
         private static SymmetricAlgorithm ServerKey()
         {
-            var key = SyleLioConfiguration.GetAppSetting("System.Key");
-            var iv = SyleLioConfiguration.GetAppSetting("System.IV");
+            string key = SyleLioConfiguration.GetAppSetting("System.Key");
+            string iv = SyleLioConfiguration.GetAppSetting("System.IV");
             if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(iv))
+            {
                 throw new InvalidOperationException("System.Key/System.IV are not configured");
+            }
+
             return new RijndaelManaged
             {
                 BlockSize = 128,
@@ -52,23 +55,30 @@ namespace SyleLioClassLib.Database
 
         public static byte[] LocalEncrypt(byte[] data)
         {
-            using (var aes = ServerKey())
-            using (var enc = aes.CreateEncryptor())
+            using (SymmetricAlgorithm aes = ServerKey())
+            using (ICryptoTransform enc = aes.CreateEncryptor())
+            {
                 return enc.TransformFinalBlock(data, 0, data.Length);
+            }
         }
 
         /// <summary>The key-management object the product's OATH code (DalsaRo.Crypto) takes.</summary>
-        public DalsaRo.Crypto.KeyManagement KeyManagement() =>
-            new DalsaRo.Crypto.KeyManagement((DalsaRo.Crypto.KeyManagement.KeyManagementProvider)(int)KeyProvider);
+        public DalsaRo.Crypto.KeyManagement KeyManagement()
+        {
+            return new DalsaRo.Crypto.KeyManagement((DalsaRo.Crypto.KeyManagement.KeyManagementProvider)(int)KeyProvider);
+        }
 
         /// <summary>The stored form of a token key given in hex: hex of the key, encrypted by the provider.</summary>
         public string ProtectKeyHex(string keyHex)
         {
             if (KeyProvider == KeyManagementProviderEnum.NONE_BASE64)
+            {
                 return keyHex.ToUpperInvariant();
+            }
+
             if (KeyProvider == KeyManagementProviderEnum.LOCAL)
             {
-                var bytes = Enumerable.Range(0, keyHex.Length / 2).Select(i => Convert.ToByte(keyHex.Substring(i * 2, 2), 16)).ToArray();
+                byte[] bytes = Enumerable.Range(0, keyHex.Length / 2).Select(i => Convert.ToByte(keyHex.Substring(i * 2, 2), 16)).ToArray();
                 return BitConverter.ToString(LocalEncrypt(bytes)).Replace("-", "");
             }
             throw new InvalidOperationException("The tenant's remote key provider is not reachable");
@@ -76,35 +86,47 @@ namespace SyleLioClassLib.Database
 
         public static byte[] LocalDecrypt(byte[] data)
         {
-            using (var aes = ServerKey())
-            using (var dec = aes.CreateDecryptor())
+            using (SymmetricAlgorithm aes = ServerKey())
+            using (ICryptoTransform dec = aes.CreateDecryptor())
+            {
                 return dec.TransformFinalBlock(data, 0, data.Length);
+            }
         }
 
-        public string LocalDecVariableStringFromBase64(string value) =>
-            Encoding.UTF8.GetString(LocalDecrypt(Convert.FromBase64String(value)));
+        public string LocalDecVariableStringFromBase64(string value)
+        {
+            return Encoding.UTF8.GetString(LocalDecrypt(Convert.FromBase64String(value)));
+        }
 
         public string LocalEncVariableStringToBase64(string value)
         {
-            using (var aes = ServerKey())
-            using (var enc = aes.CreateEncryptor())
+            using (SymmetricAlgorithm aes = ServerKey())
+            using (ICryptoTransform enc = aes.CreateEncryptor())
             {
-                var data = Encoding.UTF8.GetBytes(value);
+                byte[] data = Encoding.UTF8.GetBytes(value);
                 return Convert.ToBase64String(enc.TransformFinalBlock(data, 0, data.Length));
             }
         }
 
         /// <summary>No remote key service is reachable from this server: the call fails.</summary>
-        public string RemoteDecVariableStringFromBase64(string value) =>
+        public string RemoteDecVariableStringFromBase64(string value)
+        {
             throw new InvalidOperationException("The tenant's remote key provider is not reachable");
+        }
 
         /// <summary>The stored form of a secret typed in clear.</summary>
         public string Protect(string value)
         {
             if (string.IsNullOrEmpty(value) || KeyProvider == KeyManagementProviderEnum.NONE_BASE64)
+            {
                 return value;
+            }
+
             if (KeyProvider == KeyManagementProviderEnum.LOCAL)
+            {
                 return LocalEncVariableStringToBase64(value);
+            }
+
             throw new InvalidOperationException("The tenant's remote key provider is not reachable");
         }
 
@@ -112,7 +134,10 @@ namespace SyleLioClassLib.Database
         public string Reveal(string value)
         {
             if (string.IsNullOrEmpty(value) || KeyProvider == KeyManagementProviderEnum.NONE_BASE64)
+            {
                 return value;
+            }
+
             return KeyProvider == KeyManagementProviderEnum.LOCAL ? LocalDecVariableStringFromBase64(value) : RemoteDecVariableStringFromBase64(value);
         }
 

@@ -5,7 +5,9 @@ namespace SyleLioClassLib.Database
     public static class KeyProviderInfoExtensions
     {
         /// <summary>The stored form of a secret under the server's local key (LocalEncVariableStringToBase64).</summary>
-        public static string LocalEncVariableStringDataToBase64(this KeyProviderInfo keys, string value) =>
-            keys.LocalEncVariableStringToBase64(value);
+        public static string LocalEncVariableStringDataToBase64(this KeyProviderInfo keys, string value)
+        {
+            return keys.LocalEncVariableStringToBase64(value);
+        }
     }
 }

@@ -12,31 +12,44 @@ namespace SyleLioClassLib.Database
     /// </summary>
     internal static class RowMapper
     {
-        private static string Key(string name) => name.Replace(" ", "").Replace("_", "").ToLowerInvariant();
+        private static string Key(string name)
+        {
+            return name.Replace(" ", "").Replace("_", "").ToLowerInvariant();
+        }
 
         public static T Map<T>(DataRow row) where T : new()
         {
-            var item = new T();
-            var props = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            T item = new T();
+            Dictionary<string, PropertyInfo> props = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(p => p.CanWrite).GroupBy(p => Key(p.Name)).ToDictionary(g => g.Key, g => g.First());
             foreach (DataColumn column in row.Table.Columns)
             {
-                if (!props.TryGetValue(Key(column.ColumnName), out var prop))
+                if (!props.TryGetValue(Key(column.ColumnName), out PropertyInfo prop))
+                {
                     continue;
-                var value = row[column];
+                }
+
+                object value = row[column];
                 if (value == DBNull.Value)
+                {
                     continue;
-                var target = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
+                }
+
+                Type target = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
                 prop.SetValue(item, target == typeof(string) ? Convert.ToString(value) : target.IsEnum ? Enum.ToObject(target, value) : Convert.ChangeType(value, target));
             }
             return item;
         }
 
-        public static T First<T>(DataTable table) where T : new() =>
-            table.Rows.Count == 0 ? default(T) : Map<T>(table.Rows[0]);
+        public static T First<T>(DataTable table) where T : new()
+        {
+            return table.Rows.Count == 0 ? default(T) : Map<T>(table.Rows[0]);
+        }
 
-        public static List<T> All<T>(DataTable table) where T : new() =>
-            table.Rows.Cast<DataRow>().Select(Map<T>).ToList();
+        public static List<T> All<T>(DataTable table) where T : new()
+        {
+            return table.Rows.Cast<DataRow>().Select(Map<T>).ToList();
+        }
 
         /// <summary>
         /// Inserts item as a row of table: every column of the table a readable property of T

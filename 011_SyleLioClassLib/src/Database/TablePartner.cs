@@ -25,7 +25,17 @@ namespace SyleLioClassLib.Database
         public string LicensedOptions { get; set; }
         public string SMSSid { get; set; }
         public string SMSGatewayUserName { get; set; }
-        public string SMSGatewayUsername { get => SMSGatewayUserName; set => SMSGatewayUserName = value; }
+        public string SMSGatewayUsername
+        {
+            get
+            {
+                return SMSGatewayUserName;
+            }
+            set
+            {
+                SMSGatewayUserName = value;
+            }
+        }
         public string SMSGatewayPassword { get; set; }
         public string SMSGatewayProviderSpecific1 { get; set; }
         public string SMSGatewayProviderSpecific2 { get; set; }

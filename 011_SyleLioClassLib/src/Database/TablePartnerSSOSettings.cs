@@ -14,7 +14,17 @@ namespace SyleLioClassLib.Database
         public string C2FEndpoint { get; set; }
         public string C1FEndpoint { get; set; }
         /// <summary>The engine that checks a single-factor (password only) login.</summary>
-        public int? SingleFactorAuthEngine { get => C1FAuthEngine; set => C1FAuthEngine = value; }
+        public int? SingleFactorAuthEngine
+        {
+            get
+            {
+                return C1FAuthEngine;
+            }
+            set
+            {
+                C1FAuthEngine = value;
+            }
+        }
 
         /// <summary>The SAML2 signing certificate with its private key: base64 of a PKCS#12 file.</summary>
         public string SSOCert { get; set; }

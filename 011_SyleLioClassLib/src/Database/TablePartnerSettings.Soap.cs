@@ -12,10 +12,12 @@ namespace SyleLioClassLib.Database
         public string EventSpoolerInfo { get; set; }
 
         /// <summary>Saves the event-log sync mark and selection.</summary>
-        public bool Update(Connection conn) =>
-            conn.Execute("UPDATE [PartnerSettings] SET [LastEventLogSyncId]=@p0, [LastEventLogSyncDate]=@p1, [EventSpoolerSuccess]=@p2, [EventSpoolerError]=@p3, " +
+        public bool Update(Connection conn)
+        {
+            return conn.Execute("UPDATE [PartnerSettings] SET [LastEventLogSyncId]=@p0, [LastEventLogSyncDate]=@p1, [EventSpoolerSuccess]=@p2, [EventSpoolerError]=@p3, " +
                          "[EventSpoolerWarning]=@p4, [EventSpoolerActionRequired]=@p5, [EventSpoolerInfo]=@p6 WHERE [Id]=@p7",
                 LastEventLogSyncId, LastEventLogSyncDate, EventSpoolerSuccess, EventSpoolerError, EventSpoolerWarning, EventSpoolerActionRequired,
                 EventSpoolerInfo, Id) > 0;
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace SyleLioClassLib.Database
         /// <summary>Saves RemoteSyncDate, on a connection of its own.</summary>
         public bool Update()
         {
-            var conn = new Connection();
+            Connection conn = new Connection();
             try
             {
                 return conn.Connect(true) && conn.Execute("UPDATE [PartnerUserAudit] SET [RemoteSyncDate]=@p0 WHERE [Id]=@p1", RemoteSyncDate, Id) > 0;

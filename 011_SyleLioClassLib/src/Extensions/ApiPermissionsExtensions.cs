@@ -12,8 +12,10 @@ namespace SyleLioClassLib.Extensions
         public const ApiPermissionsEnum ImpliedPermissionsForPush =
             ApiPermissionsEnum.SendOneTimePasswordPush | ApiPermissionsEnum.SendFCMPushMessage | ApiPermissionsEnum.SendPushAppTransactionPermission | ApiPermissionsEnum.Authenticate;
 
-        public static bool HasAny(this ApiPermissionsEnum granted, ApiPermissionsEnum required) =>
-            required == ApiPermissionsEnum.None || (granted & required) != 0;
+        public static bool HasAny(this ApiPermissionsEnum granted, ApiPermissionsEnum required)
+        {
+            return required == ApiPermissionsEnum.None || (granted & required) != 0;
+        }
 
         /// <summary>The flags a key's [Access Rights] grants (numbers separated by ';' or ',').</summary>
         public static ApiPermissionsEnum FromAccessRights(string accessRights)

@@ -3,6 +3,9 @@ namespace SyleLioClassLib.Extensions
     public static class SoapNumberExtensions
     {
         /// <summary>The SOAP doors copy a token's OTP window (a short already) with ToInt16, as they do string fields.</summary>
-        public static short ToInt16(this short value) => value;
+        public static short ToInt16(this short value)
+        {
+            return value;
+        }
     }
 }

@@ -16,8 +16,8 @@ namespace SyleLioClassLib.Extensions
                 return value;
             }
 
-            var retVal = new StringBuilder(value.Length);
-            for (var index = 0; index < value.Length; index++)
+            StringBuilder retVal = new StringBuilder(value.Length);
+            for (int index = 0; index < value.Length; index++)
             {
                 retVal.Append(index < start ? value[index] : maskChar);
             }

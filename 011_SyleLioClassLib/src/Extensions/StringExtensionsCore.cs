@@ -7,50 +7,87 @@ namespace SyleLioClassLib.Extensions
 {
     public static partial class StringExtensions
     {
-        public static bool IsNullOrEmpty(this string value) => string.IsNullOrEmpty(value);
+        public static bool IsNullOrEmpty(this string value)
+        {
+            return string.IsNullOrEmpty(value);
+        }
 
-        public static bool IsNotNullOrEmpty(this string value) => !string.IsNullOrEmpty(value);
+        public static bool IsNotNullOrEmpty(this string value)
+        {
+            return !string.IsNullOrEmpty(value);
+        }
 
-        public static short ToInt16(this string value) => short.Parse(value.Trim());
+        public static short ToInt16(this string value)
+        {
+            return short.Parse(value.Trim());
+        }
 
-        public static int ToInt32(this string value) => int.Parse(value.Trim());
+        public static int ToInt32(this string value)
+        {
+            return int.Parse(value.Trim());
+        }
 
-        public static long ToInt64(this string value) => long.Parse(value.Trim());
+        public static long ToInt64(this string value)
+        {
+            return long.Parse(value.Trim());
+        }
 
         /// <summary>Like ToInt32, but empty or non-numeric text gives 0.</summary>
-        public static int ConvertIdToInt32(this string value) => int.TryParse(value?.Trim(), out var id) ? id : 0;
+        public static int ConvertIdToInt32(this string value)
+        {
+            return int.TryParse(value?.Trim(), out int id) ? id : 0;
+        }
 
         /// <summary>The bytes of a hex string; null when it is not hex.</summary>
         public static byte[] ToByte(this string hex)
         {
             if (hex == null || hex.Length % 2 != 0)
+            {
                 return null;
-            var bytes = new byte[hex.Length / 2];
+            }
+
+            byte[] bytes = new byte[hex.Length / 2];
             for (int i = 0; i < bytes.Length; i++)
             {
                 if (!byte.TryParse(hex.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber, null, out bytes[i]))
+                {
                     return null;
+                }
             }
             return bytes;
         }
 
-        public static string ToHex(this byte[] bytes) => bytes == null ? null : BitConverter.ToString(bytes).Replace("-", "");
+        public static string ToHex(this byte[] bytes)
+        {
+            return bytes == null ? null : BitConverter.ToString(bytes).Replace("-", "");
+        }
 
-        public static string UrlEncode(this string value) => HttpUtility.UrlEncode(value);
+        public static string UrlEncode(this string value)
+        {
+            return HttpUtility.UrlEncode(value);
+        }
 
-        public static string HtmlEncode(this string value) => HttpUtility.HtmlEncode(value);
+        public static string HtmlEncode(this string value)
+        {
+            return HttpUtility.HtmlEncode(value);
+        }
 
-        public static string ToUrlBase64(this string value) =>
-            value == null ? null : Convert.ToBase64String(Encoding.UTF8.GetBytes(value)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        public static string ToUrlBase64(this string value)
+        {
+            return value == null ? null : Convert.ToBase64String(Encoding.UTF8.GetBytes(value)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
 
         /// <summary>The text of a base64url value; null when it isn't one.</summary>
         public static string FromUrlBase64(this string value)
         {
             if (value == null)
+            {
                 return null;
+            }
+
             try
             {
-                var b64 = value.Replace('-', '+').Replace('_', '/');
+                string b64 = value.Replace('-', '+').Replace('_', '/');
                 b64 = b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=');
                 return Encoding.UTF8.GetString(Convert.FromBase64String(b64));
             }

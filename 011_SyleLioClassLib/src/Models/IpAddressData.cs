@@ -16,13 +16,20 @@ namespace SyleLioClassLib.Models
         public IpAddressData(string address)
         {
             if (string.IsNullOrEmpty(address))
+            {
                 return;
-            if (IPAddress.TryParse(address.Trim(), out var ip) && ip.AddressFamily == AddressFamily.InterNetworkV6)
+            }
+
+            if (IPAddress.TryParse(address.Trim(), out IPAddress ip) && ip.AddressFamily == AddressFamily.InterNetworkV6)
             {
                 if (ip.IsIPv4MappedToIPv6)
+                {
                     IPv4 = ip.MapToIPv4().ToString();
+                }
                 else
+                {
                     IPv6 = ip.ToString();
+                }
             }
             else
             {
@@ -30,6 +37,9 @@ namespace SyleLioClassLib.Models
             }
         }
 
-        public override string ToString() => IPv4 ?? IPv6 ?? string.Empty;
+        public override string ToString()
+        {
+            return IPv4 ?? IPv6 ?? string.Empty;
+        }
     }
 }

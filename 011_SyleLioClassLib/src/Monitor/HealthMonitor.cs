@@ -10,13 +10,17 @@ namespace SyleLioClassLib.Monitor
         public static void CheckHeartBeat(HttpContext context)
         {
             string error = null;
-            var conn = new Connection();
+            Connection conn = new Connection();
             try
             {
                 if (!conn.Connect(false))
+                {
                     error = conn.GetLastError();
+                }
                 else
+                {
                     conn.Scalar("SELECT COUNT(*) FROM [Partner]");
+                }
             }
             catch (Exception ex)
             {
@@ -26,7 +30,7 @@ namespace SyleLioClassLib.Monitor
             {
                 conn.CloseConnection();
             }
-            var response = context.Response;
+            HttpResponse response = context.Response;
             response.Clear();
             response.ContentType = "text/plain";
             response.StatusCode = error == null ? 200 : 503;

@@ -86,7 +86,13 @@ namespace SyleLioClassLib.Utility
         {
         }
 
-        public bool IsValid => LicenseStatus == LicenseStatusEnum.Valid;
+        public bool IsValid
+        {
+            get
+            {
+                return LicenseStatus == LicenseStatusEnum.Valid;
+            }
+        }
 
         public bool ReadLicenseFile()
         {

@@ -8,12 +8,18 @@ namespace SyleLioClassLib.Utility
         /// <summary>The client's address (also as HttpContext.GetIPAddress()): the first X-Forwarded-For entry when a proxy sent one, else the peer.</summary>
         public static IpAddressData GetIPAddress(this HttpContext context)
         {
-            var request = context?.Request;
+            HttpRequest request = context?.Request;
             if (request == null)
+            {
                 return new IpAddressData();
-            var forwarded = request.ServerVariables["HTTP_X_FORWARDED_FOR"];
+            }
+
+            string forwarded = request.ServerVariables["HTTP_X_FORWARDED_FOR"];
             if (!string.IsNullOrEmpty(forwarded))
+            {
                 return new IpAddressData(forwarded.Split(',')[0]);
+            }
+
             return new IpAddressData(request.UserHostAddress);
         }
     }

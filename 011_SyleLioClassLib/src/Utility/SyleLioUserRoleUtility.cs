@@ -12,9 +12,15 @@ namespace SyleLioClassLib
         public static Enums.AdminRoleEnum GetAdminRole(TablePartnerUser user)
         {
             if (user == null)
+            {
                 return Enums.AdminRoleEnum.None;
+            }
+
             if (string.Equals(user.SuperAdminPrivilege, "Y", StringComparison.OrdinalIgnoreCase))
+            {
                 return Enums.AdminRoleEnum.SuperAdmin;
+            }
+
             switch ((user.AdminPrivilege ?? string.Empty).Trim().ToUpperInvariant())
             {
                 case "A":

@@ -12,18 +12,26 @@ namespace SyleLioClassLib
         private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         /// <summary>Seconds since 1970-01-01 UTC.</summary>
-        public static long GetCurrentUnixTime() => (long)(DateTime.UtcNow - Epoch).TotalSeconds;
+        public static long GetCurrentUnixTime()
+        {
+            return (long)(DateTime.UtcNow - Epoch).TotalSeconds;
+        }
 
         /// <summary>A PIN (or password used as PIN) is 4 to 16 digits.</summary>
-        public static bool IsPasswordPinOk(string pin) =>
-            !string.IsNullOrEmpty(pin) && pin.Length >= 4 && pin.Length <= 16 && pin.All(char.IsDigit);
+        public static bool IsPasswordPinOk(string pin)
+        {
+            return !string.IsNullOrEmpty(pin) && pin.Length >= 4 && pin.Length <= 16 && pin.All(char.IsDigit);
+        }
 
         /// <summary>Whether a VPN/RADIUS login may set a new PIN (appSetting Server.AllowVpnResetPin).</summary>
-        public static bool IsVpnResetPinAllowed() => SyleLioConfiguration.GetConfigParameterBool("Server.AllowVpnResetPin", false);
+        public static bool IsVpnResetPinAllowed()
+        {
+            return SyleLioConfiguration.GetConfigParameterBool("Server.AllowVpnResetPin", false);
+        }
 
         public static string CreateFullUserName(string firstName, string lastName, string loginName = null)
         {
-            var name = ((firstName ?? string.Empty) + " " + (lastName ?? string.Empty)).Trim();
+            string name = ((firstName ?? string.Empty) + " " + (lastName ?? string.Empty)).Trim();
             return name.Length == 0 ? loginName : name;
         }
 
@@ -91,9 +99,9 @@ namespace SyleLioClassLib
 
         public static string CreateSmsSignature(string id, TablePartner partner, string dt)
         {
-            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(partner?.AuthServerLoginPassword ?? string.Empty)))
+            using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(partner?.AuthServerLoginPassword ?? string.Empty)))
             {
-                var hash = hmac.ComputeHash(Encoding.UTF8.GetBytes((id ?? string.Empty) + "|" + (dt ?? string.Empty)));
+                byte[] hash = hmac.ComputeHash(Encoding.UTF8.GetBytes((id ?? string.Empty) + "|" + (dt ?? string.Empty)));
                 return Convert.ToBase64String(hash).TrimEnd('=').Replace('+', '-').Replace('/', '_');
             }
         }
@@ -101,8 +109,11 @@ namespace SyleLioClassLib
         public static bool VerifySmsSignature(string id, TablePartner partner, string dt, string sig)
         {
             if (partner == null || string.IsNullOrEmpty(sig))
+            {
                 return false;
-            var expected = CreateSmsSignature(id, partner, dt);
+            }
+
+            string expected = CreateSmsSignature(id, partner, dt);
             return expected.Length == sig.Length && expected.Zip(sig, (a, b) => a ^ b).Aggregate(0, (x, y) => x | y) == 0;
         }
 

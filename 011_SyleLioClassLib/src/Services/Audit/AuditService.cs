@@ -32,20 +32,26 @@ namespace SyleLioClassLib.Services.Audit
             AuditAction action, AuditSeverity severity, AuditType type, string objectName, string msg, IpAddressData ipAddressData,
             int partnerId = -1, int partnerUserId = -1, string additional = null)
         {
-            var text = $"{auditObjectAction} {auditObjectType}: {objectName} {msg}";
+            string text = $"{auditObjectAction} {auditObjectType}: {objectName} {msg}";
             if (!string.IsNullOrEmpty(additional))
+            {
                 text += " " + additional;
+            }
+
             WriteAuditRecord(action, resultCode, severity, type, text, partnerId, partnerUserId, ipAddressData);
         }
 
         /// <summary>Never throws: an audit failure must not break the call it records.</summary>
         public static bool WriteAuditRecord(TablePartnerUserAudit audit)
         {
-            var conn = new Connection();
+            Connection conn = new Connection();
             try
             {
                 if (!conn.Connect(false))
+                {
                     return false;
+                }
+
                 return WriteAuditRecord(conn, audit);
             }
             catch (Exception)

@@ -43,15 +43,23 @@ namespace SyleLioClassLib.Services.LicenseMonitor
         {
             try
             {
-                var rows = conn.Select("SELECT [Partner Id], [Expiration Date] FROM [PartnerSettings] WHERE [Expiration Date] IS NOT NULL AND [Expiration Date] < @p0",
+                DataTable rows = conn.Select("SELECT [Partner Id], [Expiration Date] FROM [PartnerSettings] WHERE [Expiration Date] IS NOT NULL AND [Expiration Date] < @p0",
                     DateTime.Now.AddDays(WarningDays));
                 int expired = 0, expiring = 0;
                 foreach (DataRow row in rows.Rows)
                 {
-                    var partnerId = Convert.ToInt32(row[0]);
-                    var date = Convert.ToDateTime(row[1]);
+                    int partnerId = Convert.ToInt32(row[0]);
+                    DateTime date = Convert.ToDateTime(row[1]);
                     bool isExpired = date < DateTime.Now;
-                    if (isExpired) expired++; else expiring++;
+                    if (isExpired)
+                    {
+                        expired++;
+                    }
+                    else
+                    {
+                        expiring++;
+                    }
+
                     AuditService.WriteAuditRecord(conn, new TablePartnerUserAudit
                     {
                         Action = AuditAction.ServerConfiguration.Id,
