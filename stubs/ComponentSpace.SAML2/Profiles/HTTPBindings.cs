@@ -34,8 +34,8 @@ namespace ComponentSpace.SAML2.Profiles
                 throw new ArgumentException("The HTTP-Redirect request carries no SAML message.");
             }
 
-            // Inflate the raw DEFLATE data
-            byte[] deflated = Convert.FromBase64String(base64Message);
+            // Inflate the raw DEFLATE data ('+' that a query decoding turned into ' ' is read back as '+')
+            byte[] deflated = Convert.FromBase64String(base64Message.Replace(' ', '+'));
             using (DeflateStream inflater = new DeflateStream(new MemoryStream(deflated), CompressionMode.Decompress))
             using (StreamReader reader = new StreamReader(inflater, Encoding.UTF8))
             {
