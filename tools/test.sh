@@ -19,6 +19,8 @@ tools/site.sh 008 8080 && pids+=("$(cat .run/site008/fastcgi.pid)" "$(cat .run/s
 tools/site.sh 008 8083 test && pids+=("$(cat .run/site008test/fastcgi.pid)" "$(cat .run/site008test/nginx.pid)")
 # a private slapd on 127.0.0.1:3389 (tests/VelraVio.Portal.Tests: the user import from Active Directory by LDAP)
 tools/ldap.sh && pids+=("$(cat .run/ldap/slapd.pid)")
+# 009 SSO site (tests/BeldeMex.Tests) on 127.0.0.1:8081
+tools/site.sh 009 8081 && pids+=("$(cat .run/site009/fastcgi.pid)" "$(cat .run/site009/nginx.pid)")
 # 010 self-service site (tests/BellaFen.Tests) on 127.0.0.1:8082
 tools/site.sh 010 8082 && pids+=("$(cat .run/site010/fastcgi.pid)" "$(cat .run/site010/nginx.pid)")
 

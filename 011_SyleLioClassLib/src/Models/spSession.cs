@@ -18,6 +18,9 @@ namespace SyleLioClassLib.Models
         /// <summary>The server runs as a hosted (cloud) install.</summary>
         public bool HostedInstall { get; set; }
 
+        /// <summary>The session token the SSO site's sign-in made for the user (its push and FIDO page methods hand it on).</summary>
+        public string SessionToken { get; set; }
+
         /// <summary>The tenant the admin works on; -1 for a super admin (every tenant).</summary>
         public int PartnerId { get; set; }
 

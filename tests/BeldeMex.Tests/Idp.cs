@@ -1,0 +1,129 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+
+namespace BeldeMex.Tests;
+
+/// <summary>
+/// Test data of the 009 site, written straight into the private MariaDB of tools/db.sh: users of tenant 1 (domain
+/// "system", password Secret1!, a TOTP token of the RFC 6238 test key), the SSO apps they may open, and what the
+/// stand-ins of tools/test.sh recorded (Twilio 8090, SMTP sink .run/smtp-sink.jsonl).
+/// </summary>
+public static class Idp
+{
+    public const string Domain = "system";
+    public const string Password = "Secret1!";
+    /// <summary>The 20-byte key of RFC 6238's SHA-1 test vectors ("12345678901234567890").</summary>
+    public const string KeyHex = "3132333435363738393031323334353637383930";
+
+    static Idp()
+    {
+        // tenant 1 sends SMS and voice calls through the Twilio stand-in with an account of its own (kept where set)
+        Sql(@"UPDATE `Partner` SET `SMS Gateway User Name`=COALESCE(NULLIF(`SMS Gateway User Name`,''),'ACtests'), `SMS Gateway Password`=COALESCE(NULLIF(`SMS Gateway Password`,''),'tests-secret'),
+              `SMS Gateway Provider Specific2`=COALESCE(NULLIF(`SMS Gateway Provider Specific2`,''),'+15550000000') WHERE `Id`=1;");
+    }
+
+    /// <summary>(Re)creates user LOGIN of tenant 1 with one enabled TOTP token (serial PSN-LOGIN) and a phone number of its own; its id.</summary>
+    public static int AddUser(string login, string adminPrivilege = null)
+    {
+        var phone = "+1201556" + Random.Shared.Next(1000, 9999);
+        Sql($@"DELETE FROM `Device` WHERE `Assigned Partner User Id` IN (SELECT `Id` FROM `PartnerUser` WHERE `Login Name`='{login}');
+              DELETE FROM `PartnerSSORolesUsers` WHERE `Partner User Id` IN (SELECT `Id` FROM `PartnerUser` WHERE `Login Name`='{login}');
+              DELETE FROM `PartnerUser` WHERE `Login Name`='{login}';
+              INSERT INTO `PartnerUser` (`Partner Id`,`Login Name`,`Login Password`,`First Name`,`Last Name`,`Email`,`Cell Phone`,`Admin Privilege`,`Created Date`,`Password Expiration Date`)
+                VALUES (1,'{login}','{Password}','Test','{login}','{login}@localhost','{phone}',{(adminPrivilege == null ? "NULL" : "'" + adminPrivilege + "'")},NOW(6),DATE_ADD(NOW(6), INTERVAL 30 DAY));
+              INSERT INTO `Device` (`Partner Id`,`OTP Length`,`Secret Key`,`OTP Type`,`Printed Serial Number`,`Assigned Partner User Id`,`Starting Counter`,`Next Counter`,
+                `OTP Window Size`,`Time Drift`,`Unique Identifier`,`Device Type`,`Status`,`Provision Date`,`Failed OTP Requests`)
+                VALUES (1,6,'{KeyHex}',1,'PSN-{login}',LAST_INSERT_ID(),'0','0',30,2,'TOK-{login}',0,0,NOW(6),0);");
+        return int.Parse(Sql($"SELECT `Id` FROM `PartnerUser` WHERE `Login Name`='{login}';"));
+    }
+
+    /// <summary>
+    /// Gives the user an SSO app of tenant 1 named NAME, through a role of the user and an access policy whose access
+    /// type today is the one given (1 any time, 0 none); the app's [SSO App Id].
+    /// </summary>
+    public static int AddApp(int userId, string name, int accessTypeToday = 1)
+    {
+        var day = DateTime.Now.DayOfWeek.ToString();
+        return int.Parse(Sql($@"DELETE FROM `PartnerSSOApps` WHERE `PartnerId`=1 AND `SSO App Name`='{name}';
+              DELETE FROM `PartnerSSORoles` WHERE `Partner Id`=1 AND `Name`='role-{name}';
+              DELETE FROM `PartnerSSOAppsPolicies` WHERE `Partner Id`=1 AND `App Policy Name`='policy-{name}';
+              INSERT INTO `PartnerSSOApps` (`PartnerId`,`SSO App Id`,`SSO App Name`,`SSO SP Issuer`,`SSO Assertion Consumer Service URL`,`Stock App Id`,`SSO Allowable Initiation`)
+                VALUES (1,0,'{name}','https://sp.test/{name}','https://sp.test/{name}/acs',-1,2);
+              SET @app = LAST_INSERT_ID();
+              UPDATE `PartnerSSOApps` SET `SSO App Id`=@app WHERE `Id`=@app;
+              INSERT INTO `PartnerSSORoles` (`Partner Id`,`Name`) VALUES (1,'role-{name}');
+              SET @role = LAST_INSERT_ID();
+              INSERT INTO `PartnerSSORolesUsers` (`Partner Id`,`Role Id`,`Partner User Id`) VALUES (1,@role,{userId});
+              INSERT INTO `PartnerSSOAppsPolicies` (`Partner Id`,`App Policy Name`,`Partner User Identity Type`,`{day} Access Type`) VALUES (1,'policy-{name}',0,{accessTypeToday});
+              SET @policy = LAST_INSERT_ID();
+              INSERT INTO `PartnerSSOAppsPoliciesApps` (`Partner Id`,`SSO App Id`,`SSO Apps Policies Id`) VALUES (1,@app,@policy);
+              INSERT INTO `PartnerUserSSO` (`Partner Id`,`App Policy Id`,`Partner Group Id`) VALUES (1,@policy,@role);
+              SELECT @app;"));
+    }
+
+    /// <summary>The TOTP code of the test key now (30-second steps from 0).</summary>
+    public static string Totp()
+    {
+        var message = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
+        Array.Reverse(message);
+        var hash = HMACSHA1.HashData(Convert.FromHexString(KeyHex), message);
+        var offset = hash[^1] & 0x0f;
+        var binary = ((hash[offset] & 0x7f) << 24) | (hash[offset + 1] << 16) | (hash[offset + 2] << 8) | hash[offset + 3];
+        return (binary % 1000000).ToString("D6");
+    }
+
+    /// <summary>Signs LOGIN in on the desktop sign-in page up to the second factor.</summary>
+    public static SiteClient ToSecondFactor(string login, string page = "SSOLogin.aspx")
+    {
+        var site = new SiteClient();
+        site.Get(page + "?d=" + Domain);
+        site.PostBack(("tbxUser_Name", login), ("tbxPassword", Password), ("btnLogin", "Log in"));
+        Assert.Contains("Enter the one-time code of your token.", site.Messages());
+        return site;
+    }
+
+    /// <summary>Signs LOGIN in with password and TOTP; the session, on the app portal.</summary>
+    public static SiteClient SignIn(string login)
+    {
+        var site = ToSecondFactor(login);
+        site.PostBack(("tbxOTPPassword", Totp()), ("btnLogin", "Log in"));
+        Assert.EndsWith("/default.aspx", site.Url);
+        return site;
+    }
+
+    /// <summary>The mails the SMTP sink of tools/test.sh recorded to this address, newest last.</summary>
+    public static JsonNode[] Mails(string to)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "Security.sln")))
+            dir = dir.Parent;
+        return File.ReadAllLines(Path.Combine(dir.FullName, ".run", "smtp-sink.jsonl")).Select(l => JsonNode.Parse(l))
+            .Where(m => m["to"].ToJsonString().Contains(to)).ToArray();
+    }
+
+    /// <summary>What the Twilio stand-in was sent for the user's phone.</summary>
+    public static JsonNode[] Twilio(string login)
+    {
+        var phone = Sql($"SELECT `Cell Phone` FROM `PartnerUser` WHERE `Login Name`='{login}';");
+        var sent = new HttpClient().GetStringAsync("http://127.0.0.1:8090/sent").Result;
+        return JsonNode.Parse(sent).AsArray().Where(m => (string)m["To"] == phone).ToArray();
+    }
+
+    public static string Sql(string sql)
+    {
+        var psi = new ProcessStartInfo("mysql", "-h127.0.0.1 -P3307 -umfa -pmfa -N -B MfaDb")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+        };
+        using var p = Process.Start(psi);
+        p.StandardInput.Write(sql);
+        p.StandardInput.Close();
+        var output = p.StandardOutput.ReadToEnd();
+        var error = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        if (p.ExitCode != 0)
+            throw new InvalidOperationException(error);
+        return output.Trim();
+    }
+}
