@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Text;
 using System.Web;
@@ -7,7 +8,9 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using QRCoder;
 using SyleLioClassLib.Configuration;
+using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
+using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Utility;
 
@@ -128,6 +131,84 @@ namespace VelraVio
                 if (control.HasControls())
                     SetLinkAndScriptFileVersion(control.Controls);
             }
+        }
+    
+        /// <summary>
+        /// Deletes the items a page's delete dialog confirmed (the ids, of the tenant partnerId for
+        /// a super admin) through ServerJsonHelper, as the grid scripts' delete does, and audits
+        /// the deletion with the items' names. False with the error when nothing could be deleted.
+        /// </summary>
+        public static bool DeleteItems(DeleteDialogItemEnum deleteType, int partnerId, ArrayList ids, ArrayList auditNames, bool keepCheckDevices, out string errorMessage, spCommonPage page)
+        {
+            errorMessage = string.Empty;
+            if (ids == null || ids.Count == 0)
+            {
+                errorMessage = "nothing to delete";
+                return false;
+            }
+
+            Connection conn = new Connection();
+            try
+            {
+                if (!conn.Connect(false))
+                {
+                    errorMessage = conn.GetLastError();
+                    return false;
+                }
+                conn.OpenConnection();
+
+                // The same deleters the portal's JSON delete calls.
+                ServerResponse response = ServerJsonHelper.DeleteItems(conn, deleteType, ids, partnerId, keepCheckDevices, page);
+                if (response.errorCode != 0)
+                {
+                    errorMessage = response.errorMessage;
+                    return false;
+                }
+
+                // One audit row names what went.
+                string names = auditNames == null ? string.Join(", ", ids.ToArray()) : string.Join(", ", auditNames.ToArray());
+                page.WriteAuditRecord(AuditAction.DeleteObject, AuditResultCode.Success, AuditSeverity.Info,
+                    "Deleted " + deleteType + ": " + names, page.m_ospSession.CurrentUser);
+                return true;
+            }
+            catch (Exception exception)
+            {
+                errorMessage = exception.Message;
+                return false;
+            }
+            finally
+            {
+                conn.CloseConnection();
+            }
+        }
+
+        /// <summary>The rows a grid shows a page, and (when given) the height of a row in pixels.</summary>
+        public static void SetPagerSize(EO.Web.Grid grid, int pageSize, int itemHeight = 0)
+        {
+            grid.PageSize = pageSize;
+            if (itemHeight > 0)
+            {
+                grid.ItemHeight = itemHeight;
+            }
+        }
+
+        /// <summary>A page index saved before the rows changed is moved to the last page when it lies past it.</summary>
+        public static void AdjustSavedPageSize(EO.Web.Grid grid)
+        {
+            if (grid.CurrentPage >= grid.PageCount)
+            {
+                grid.CurrentPage = grid.PageCount - 1;
+            }
+            if (grid.CurrentPage < 0)
+            {
+                grid.CurrentPage = 0;
+            }
+        }
+
+        /// <summary>The most rows a list or report loads (appSetting Server.MaxRecordCount, default 5000).</summary>
+        public static int GetMaxRecordCount()
+        {
+            return SyleLioConfiguration.GetConfigParameterInt("Server.MaxRecordCount", 5000);
         }
     }
 }

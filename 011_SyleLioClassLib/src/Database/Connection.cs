@@ -182,7 +182,7 @@ namespace SyleLioClassLib.Database
         /// end, and names and literals joined by + (with a literal among them) are joined by
         /// CONCAT, as SQL Server joins strings with +.
         /// </summary>
-        private static string MariaDbSql(string sql)
+        internal static string MariaDbSql(string sql)
         {
             // TOP n becomes a LIMIT at the end of the statement
             Match top = SelectTop.Match(sql);

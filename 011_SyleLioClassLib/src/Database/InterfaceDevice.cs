@@ -10,6 +10,21 @@ namespace SyleLioClassLib.Database
 {
     public partial class InterfaceDevice : InterfaceBase
     {
+        /// <summary>Deletes the tokens (of the tenant; partnerId -1: of any tenant) with their push registrations; their FIDO keys go with them.</summary>
+        public bool DeleteDevice(Connection conn, int partnerId, int[] ids)
+        {
+            return Try(() =>
+            {
+                // one parameter an id, the tenant after them
+                string inList = string.Join(",", ids.Select((id, index) => "@p" + index));
+                object[] args = ids.Cast<object>().Concat(new object[] { partnerId }).ToArray();
+                string tenant = " AND (@p" + ids.Length + "=-1 OR [Partner Id]=@p" + ids.Length + ")";
+                conn.Execute("DELETE FROM [MobilePushNotification] WHERE [Device Id] IN (" + inList + ")" + tenant, args);
+                conn.Execute("DELETE FROM [Device] WHERE [Id] IN (" + inList + ")" + tenant, args);
+                return true;
+            });
+        }
+
         /// <summary>The tokens assigned to a user; printedSerialNumber null gives all of them.</summary>
         public TableDevice[] FindDeviceByPrintedSerialNumber(Connection conn, int partnerUserId, string printedSerialNumber)
         {

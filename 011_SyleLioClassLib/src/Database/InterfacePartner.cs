@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Linq;
 
 namespace SyleLioClassLib.Database
@@ -84,6 +85,37 @@ namespace SyleLioClassLib.Database
             {
                 partner.LastUpdated = DateTime.Now;
                 return RowMapper.UpdateRow(conn, "Partner", partner, partner.Id) == 1;
+            });
+        }
+
+        /// <summary>Deletes the tenants with every row of theirs (each table's [Partner Id] rows; rows of their users follow them).</summary>
+        public bool DeletePartner(Connection conn, int[] ids)
+        {
+            return Try(() =>
+            {
+                // every table of the database that has a [Partner Id] column
+                DataTable tables = conn.Select("SELECT TABLE_NAME FROM information_schema.COLUMNS WHERE TABLE_SCHEMA=DATABASE() AND COLUMN_NAME='Partner Id'");
+                foreach (int id in ids)
+                {
+                    foreach (DataRow table in tables.Rows)
+                    {
+                        conn.Execute("DELETE FROM [" + table[0] + "] WHERE [Partner Id]=@p0", id);
+                    }
+                    conn.Execute("DELETE FROM [Partner] WHERE [Id]=@p0", id);
+                }
+                return true;
+            });
+        }
+
+        /// <summary>The tenants a statement selects (null: every tenant by name, with Id, Partner Name and Domain Name), as a data set of one table.</summary>
+        public DataSet GetPartnerList(Connection conn, string sql = null)
+        {
+            return Try(() =>
+            {
+                // run the query into a data set of one table
+                DataSet dataSet = new DataSet();
+                dataSet.Tables.Add(conn.Select(sql ?? "SELECT [Id], [Partner Name], [Domain Name] FROM [Partner] ORDER BY [Partner Name]"));
+                return dataSet;
             });
         }
     }

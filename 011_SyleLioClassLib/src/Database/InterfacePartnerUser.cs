@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Linq;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Enums;
@@ -163,6 +164,18 @@ namespace SyleLioClassLib.Database
             resultCode = api.ErrorCode == AuditResultCode.PushFailure ? AuditResultCode.PushBadTooEarly : api.ErrorCode;
             LastError = api.ErrorMsg;
             return false;
+        }
+
+        /// <summary>The rows a statement on the users selects, as a data set of one table.</summary>
+        public DataSet GetPartnerUserList(Connection conn, string sql)
+        {
+            return Try(() =>
+            {
+                // run the query into a data set of one table
+                DataSet dataSet = new DataSet();
+                dataSet.Tables.Add(conn.Select(sql));
+                return dataSet;
+            });
         }
 
         public TablePartnerUser FindPartnerUserByLoginName(Connection conn, int partnerId, string loginName)

@@ -46,6 +46,23 @@ namespace SyleLioClassLib.Database
                 SMSEmail, PushToken, PushTokenType, PushChallenge, Id);
         }
 
+        /// <summary>The user's administrator role (SyleLioUserRoleUtility.GetAdminRole).</summary>
+        public Enums.AdminRoleEnum GetAdminRole()
+        {
+            return SyleLioUserRoleUtility.GetAdminRole(this);
+        }
+
+        public bool IsUserSuperAdmin()
+        {
+            return SyleLioUserRoleUtility.IsUserSuperAdmin(this);
+        }
+
+        /// <summary>Saves OnboardingTourCompleted.</summary>
+        public void UpdateOnboardingTourCompleted(Connection conn)
+        {
+            conn.Execute("UPDATE [PartnerUser] SET [OnboardingTourCompleted]=@p0 WHERE [Id]=@p1", OnboardingTourCompleted, Id);
+        }
+
         public void UpdateSmsInternalId(Connection conn)
         {
             conn.Execute("UPDATE [PartnerUser] SET [SMSEmail]=@p0 WHERE [Id]=@p1", SMSEmail, Id);

@@ -5,8 +5,11 @@ namespace SyleLioClassLib.Enums
     {
         OK = 0,
         ALLOW = OK,
+        GoodToGo = OK,
         SessionError = 1,
         DISALLOW = SessionError,
-        IPMismatch = 2
+        NoSession = SessionError,
+        IPMismatch = 2,
+        BadFood = IPMismatch
     }
 }

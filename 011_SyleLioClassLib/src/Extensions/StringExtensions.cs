@@ -1,4 +1,6 @@
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
 
 namespace SyleLioClassLib.Extensions
 {
@@ -23,6 +25,30 @@ namespace SyleLioClassLib.Extensions
             }
 
             return retVal.ToString();
+        }
+
+        /// <summary>The text as the inside of a JavaScript string literal (quotes, backslashes and line breaks escaped).</summary>
+        public static string JavaScriptStringEncode(this string value)
+        {
+            return HttpUtility.JavaScriptStringEncode(value);
+        }
+
+        /// <summary>
+        /// Whether a filter text may go into an SQL statement: no statement separator, comment or
+        /// statement keyword (drop, delete, insert, update, exec, union ...) that would change
+        /// what the statement does.
+        /// </summary>
+        public static bool IsValidSqlString(this string value)
+        {
+            if (value == null)
+            {
+                return true;
+            }
+            if (value.Contains(";") || value.Contains("--") || value.Contains("/*") || value.Contains("*/"))
+            {
+                return false;
+            }
+            return !Regex.IsMatch(value, @"\b(drop|delete|insert|update|exec|execute|truncate|alter|create|union|shutdown|grant|revoke)\b|xp_", RegexOptions.IgnoreCase);
         }
     }
 }

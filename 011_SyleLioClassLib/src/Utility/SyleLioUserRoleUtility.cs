@@ -37,5 +37,47 @@ namespace SyleLioClassLib
                     return Enums.AdminRoleEnum.None;
             }
         }
+
+        /// <summary>Every administrator role of the portal (the roles a page open to all administrators admits).</summary>
+        public static Enums.AdminRoleEnum[] GetAdminRoleList()
+        {
+            return new[]
+            {
+                Enums.AdminRoleEnum.SuperAdmin,
+                Enums.AdminRoleEnum.PartnerAdmin,
+                Enums.AdminRoleEnum.UserManager,
+                Enums.AdminRoleEnum.HelpdeskAdmin,
+                Enums.AdminRoleEnum.HelpdeskPlus
+            };
+        }
+
+        /// <summary>The roles that own the application: super admins, tenant admins and user managers (no helpdesk roles).</summary>
+        public static Enums.AdminRoleEnum[] GetAdminRoleApplicationOwnerList()
+        {
+            return new[]
+            {
+                Enums.AdminRoleEnum.SuperAdmin,
+                Enums.AdminRoleEnum.PartnerAdmin,
+                Enums.AdminRoleEnum.UserManager
+            };
+        }
+
+        public static bool IsUserSuperAdmin(TablePartnerUser user)
+        {
+            return GetAdminRole(user) == Enums.AdminRoleEnum.SuperAdmin;
+        }
+
+        /// <summary>A tenant administrator (not a super admin).</summary>
+        public static bool IsUserAdmin(TablePartnerUser user)
+        {
+            return GetAdminRole(user) == Enums.AdminRoleEnum.PartnerAdmin;
+        }
+
+        /// <summary>One of the helpdesk roles (helpdesk admin or helpdesk plus).</summary>
+        public static bool IsUserHelpDeskSupport(TablePartnerUser user)
+        {
+            Enums.AdminRoleEnum role = GetAdminRole(user);
+            return role == Enums.AdminRoleEnum.HelpdeskAdmin || role == Enums.AdminRoleEnum.HelpdeskPlus;
+        }
     }
 }

@@ -29,6 +29,17 @@ namespace SyleLioClassLib
             return SyleLioConfiguration.GetConfigParameterBool("Server.AllowVpnResetPin", false);
         }
 
+        /// <summary>Runs a statement (T-SQL turned into MariaDB's form) with a time limit in seconds; the rows it changed.</summary>
+        public static int ExecSql(Connection conn, string sql, int timeoutSeconds)
+        {
+            conn.OpenConnection();
+            using (MySqlConnector.MySqlCommand command = new MySqlConnector.MySqlCommand(Connection.MariaDbSql(sql), conn.SqlConn))
+            {
+                command.CommandTimeout = timeoutSeconds;
+                return command.ExecuteNonQuery();
+            }
+        }
+
         public static string CreateFullUserName(string firstName, string lastName, string loginName = null)
         {
             string name = ((firstName ?? string.Empty) + " " + (lastName ?? string.Empty)).Trim();
