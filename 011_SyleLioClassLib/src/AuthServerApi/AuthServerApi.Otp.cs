@@ -6,8 +6,8 @@ using DalsaRo.Crypto;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
-using System.Text;
 using System.Security.Cryptography;
+using System.Text;
 
 namespace SyleLioClassLib
 {
@@ -32,14 +32,21 @@ namespace SyleLioClassLib
         /// <summary>When above 0, the time steps a resync of a time token looks each way.</summary>
         public short TimeWindowOverrideUnits { get; set; }
 
+        /// <summary>Seconds since 1970-01-01 UTC of a UTC time.</summary>
         public static long Epoch(DateTime utc)
         {
             return (long)(utc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
         }
 
+        /// <summary>The number a counter column holds (0 when it holds none).</summary>
         private static long ToLong(string value)
         {
-            return long.TryParse(value, out long v) ? v : 0;
+            long number;
+            if (long.TryParse(value, out number))
+            {
+                return number;
+            }
+            return 0;
         }
 
         private static byte[] HexBytes(string hex)
@@ -47,125 +54,163 @@ namespace SyleLioClassLib
             return Org.BouncyCastle.Utilities.Encoders.Hex.Decode(hex);
         }
 
-        protected static bool IsTotp(TableDevice d)
+        protected static bool IsTotp(TableDevice device)
         {
-            return d.OTPType == (int)OTPType.TOTP || d.OTPType == (int)OTPType.TOTPPin;
+            return device.OTPType == (int)OTPType.TOTP || device.OTPType == (int)OTPType.TOTPPin;
         }
 
-        protected static bool IsOcra(TableDevice d)
+        protected static bool IsOcra(TableDevice device)
         {
-            return d.OTPType == (int)OTPType.OCRA || d.OTPType == (int)OTPType.OCRAPin;
+            return device.OTPType == (int)OTPType.OCRA || device.OTPType == (int)OTPType.OCRAPin;
         }
 
-        protected static int Digits(TableDevice d)
+        /// <summary>The token's code length (6 when it has none).</summary>
+        protected static int Digits(TableDevice device)
         {
-            return d.OTPLength > 0 ? d.OTPLength : 6;
+            if (device.OTPLength > 0)
+            {
+                return device.OTPLength;
+            }
+            return 6;
         }
 
-        protected static long TimeCounter(TableDevice d)
+        /// <summary>The token's current time step, counted from its [Starting Counter].</summary>
+        protected static long TimeCounter(TableDevice device)
         {
-            return (Epoch(DateTime.UtcNow) - ToLong(d.StartingCounter)) / Math.Max((short)1, d.OTPWindowSize.GetValueOrDefault(30));
+            return (Epoch(DateTime.UtcNow) - ToLong(device.StartingCounter)) / Math.Max((short)1, device.OTPWindowSize.GetValueOrDefault(30));
         }
 
-        protected KeyManagement Km(Connection conn, TableDevice d)
+        /// <summary>The key management of the tenant the token belongs to (its keys are stored by it).</summary>
+        protected KeyManagement GetDeviceKeyManagement(Connection conn, TableDevice device)
         {
-            return new InterfacePartnerSettings().GetKeyProviderInfo(conn, d.PartnerId ?? 0).KeyManagement();
+            return new InterfacePartnerSettings().GetKeyProviderInfo(conn, device.PartnerId ?? 0).KeyManagement();
         }
 
         /// <summary>The code of a token at a counter (HOTP) or time step (TOTP; with PIN for TOTPPin).</summary>
-        protected string TokenCode(KeyManagement km, TableDevice d, long counter)
+        protected string TokenCode(KeyManagement keyManagement, TableDevice device, long counter)
         {
-            return d.OTPType == (int)OTPType.TOTPPin
-                ? OathAuthenticationApi.Hotp(km, HexBytes(d.SecretKey), counter, d.PIN ?? string.Empty, false, Digits(d))
-                : OathAuthenticationApi.Hotp(km, HexBytes(d.SecretKey), counter, false, Digits(d), OathAuthenticationApi.OTPShaEnum.Sha1);
+            // a TOTP with PIN token hashes its PIN in
+            if (device.OTPType == (int)OTPType.TOTPPin)
+            {
+                return OathAuthenticationApi.Hotp(keyManagement, HexBytes(device.SecretKey), counter, device.PIN ?? string.Empty, false, Digits(device));
+            }
+            return OathAuthenticationApi.Hotp(keyManagement, HexBytes(device.SecretKey), counter, false, Digits(device), OathAuthenticationApi.OTPShaEnum.Sha1);
         }
 
         /// <summary>OCRA of the token: server = true gives the code the server shows, else the code the user types.</summary>
-        protected string OcraCode(KeyManagement km, TableDevice d, long timeCounter, bool server)
+        protected string OcraCode(KeyManagement keyManagement, TableDevice device, long timeCounter, bool server)
         {
-            string clientCode = OathAuthenticationApi.Hotp(km, HexBytes(d.SecretKeyChallengeClient), timeCounter, false, 10, OathAuthenticationApi.OTPShaEnum.Sha1);
-            string serverCode = OathAuthenticationApi.Hotp(km, HexBytes(d.SecretKeyChallengeServer), timeCounter, false, 10, OathAuthenticationApi.OTPShaEnum.Sha1);
+            // the codes of the token's two challenge keys at this time step
+            string clientCode = OathAuthenticationApi.Hotp(keyManagement, HexBytes(device.SecretKeyChallengeClient), timeCounter, false, 10, OathAuthenticationApi.OTPShaEnum.Sha1);
+            string serverCode = OathAuthenticationApi.Hotp(keyManagement, HexBytes(device.SecretKeyChallengeServer), timeCounter, false, 10, OathAuthenticationApi.OTPShaEnum.Sha1);
+
+            // the user's answer of an OCRA with PIN token takes the SHA-1 of the PIN
             string password = string.Empty;
-            if (!server && d.OTPType == (int)OTPType.OCRAPin && d.PIN != null)
+            if (!server && device.OTPType == (int)OTPType.OCRAPin && device.PIN != null)
             {
                 using (SHA1 sha1 = System.Security.Cryptography.SHA1.Create())
                 {
-                    password = Org.BouncyCastle.Utilities.Encoders.Hex.ToHexString(sha1.ComputeHash(Encoding.ASCII.GetBytes(d.PIN)));
+                    password = Org.BouncyCastle.Utilities.Encoders.Hex.ToHexString(sha1.ComputeHash(Encoding.ASCII.GetBytes(device.PIN)));
                 }
             }
-            return OathAuthenticationApi.GenerateOcra(km, "OCRA-1:HOTP-SHA1-" + Digits(d) + ":QN10", d.SecretKey, string.Empty,
-                server ? clientCode + serverCode : serverCode + clientCode, password, string.Empty, string.Empty);
+
+            // the server's code puts the client's challenge first, the user's the server's
+            string question;
+            if (server)
+            {
+                question = clientCode + serverCode;
+            }
+            else
+            {
+                question = serverCode + clientCode;
+            }
+            return OathAuthenticationApi.GenerateOcra(keyManagement, "OCRA-1:HOTP-SHA1-" + Digits(device) + ":QN10", device.SecretKey, string.Empty,
+                question, password, string.Empty, string.Empty);
         }
 
         /// <summary>
         /// Looks for the code in the token's window and, when found, moves the token on so the
         /// code can't be used again. Returns false when the code is not the token's.
         /// </summary>
-        protected bool MatchAndUse(Connection conn, TableDevice d, TablePartnerUser user, string otp)
+        protected bool MatchAndUse(Connection conn, TableDevice device, TablePartnerUser user, string otp)
         {
-            KeyManagement km = Km(conn, d);
-            if (IsOcra(d))
+            KeyManagement keyManagement = GetDeviceKeyManagement(conn, device);
+
+            // OCRA: the user's answer at the current time step or one beside it
+            if (IsOcra(device))
             {
-                if (d.SecretKeyChallengeClient.IsNullOrEmpty() || d.SecretKeyChallengeServer.IsNullOrEmpty())
+                if (device.SecretKeyChallengeClient.IsNullOrEmpty() || device.SecretKeyChallengeServer.IsNullOrEmpty())
                 {
                     return false;
                 }
 
-                long now = TimeCounter(d);
+                long now = TimeCounter(device);
                 for (long step = now - 1; step <= now + 1; step++)
                 {
-                    if (OcraCode(km, d, step, false) == otp && !StepUsed(conn, d, step))
+                    if (OcraCode(keyManagement, device, step, false) == otp && !IsTimeStepUsed(conn, device, step))
                     {
-                        return Use(conn, d, user, otp, step, d.NextCounter);
+                        return RecordCodeUsed(conn, device, user, otp, step, device.NextCounter);
                     }
                 }
                 return false;
             }
-            if (IsTotp(d))
+
+            // TOTP: the steps around the current one moved by the token's drift, each step taken once
+            if (IsTotp(device))
             {
-                long current = TimeCounter(d);
-                long drift = ToLong(d.NextCounter);
-                int window = Math.Max(1, (int)d.TimeDrift.GetValueOrDefault(5));
+                long current = TimeCounter(device);
+                long drift = ToLong(device.NextCounter);
+                int window = Math.Max(1, (int)device.TimeDrift.GetValueOrDefault(5));
                 for (long step = current + drift - window; step <= current + drift + window; step++)
                 {
-                    if (TokenCode(km, d, step) == otp)
+                    if (TokenCode(keyManagement, device, step) == otp)
                     {
-                        return !StepUsed(conn, d, step) && Use(conn, d, user, otp, step, (step - current).ToString());
+                        return !IsTimeStepUsed(conn, device, step) && RecordCodeUsed(conn, device, user, otp, step, (step - current).ToString());
                     }
                 }
                 return false;
             }
-            long next = ToLong(d.NextCounter);
-            int ahead = Math.Max(1, (int)d.OTPWindowSize.GetValueOrDefault(10));
+
+            // HOTP: the codes ahead of the next counter
+            long next = ToLong(device.NextCounter);
+            int ahead = Math.Max(1, (int)device.OTPWindowSize.GetValueOrDefault(10));
             for (long counter = next; counter < next + ahead; counter++)
             {
-                if (TokenCode(km, d, counter) == otp)
+                if (TokenCode(keyManagement, device, counter) == otp)
                 {
-                    return Use(conn, d, user, otp, counter, (counter + 1).ToString());
+                    return RecordCodeUsed(conn, device, user, otp, counter, (counter + 1).ToString());
                 }
             }
             return false;
         }
 
         /// <summary>A time step already used with this token by the user it is assigned to.</summary>
-        private static bool StepUsed(Connection conn, TableDevice d, long step)
+        private static bool IsTimeStepUsed(Connection conn, TableDevice device, long step)
         {
             return Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [PartnerUserOTP] WHERE [Printed Serial Number]=@p0 AND [Counter]=@p1 AND [Partner User Id]=@p2",
-                d.PrintedSerialNumber, step.ToString(), d.AssignedPartnerUserId)) > 0;
+                device.PrintedSerialNumber, step.ToString(), device.AssignedPartnerUserId)) > 0;
         }
 
-        private static bool Use(Connection conn, TableDevice d, TablePartnerUser user, string otp, long counter, string nextCounter)
+        /// <summary>Records the code as used and moves the token's counter on to nextCounter.</summary>
+        private static bool RecordCodeUsed(Connection conn, TableDevice device, TablePartnerUser user, string otp, long counter, string nextCounter)
         {
             // a token given to no user (an administrator's check) keeps no record of used codes
             if (user != null)
             {
                 conn.Execute("INSERT INTO [PartnerUserOTP] ([Partner User Id],[OTP],[Used Date],[Counter],[Printed Serial Number]) VALUES (@p0,@p1,NOW(),@p2,@p3)",
-                user.Id, otp, counter.ToString(), d.PrintedSerialNumber);
+                    user.Id, otp, counter.ToString(), device.PrintedSerialNumber);
             }
 
-            conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=NOW(), [Failed OTP Requests]=0 WHERE [Id]=@p1", nextCounter, d.Id);
-            d.NextCounter = nextCounter;
+            // the token's next counter (HOTP) or drift (TOTP); a good code clears its failures
+            conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=NOW(), [Failed OTP Requests]=0 WHERE [Id]=@p1", nextCounter, device.Id);
+            device.NextCounter = nextCounter;
             return true;
+        }
+
+        /// <summary>A token locked by maxFailures failed codes in a row (0: never locked).</summary>
+        private static bool IsLockedByFailures(TableDevice device, int maxFailures)
+        {
+            return maxFailures > 0 && device.FailedOTPRequests.GetValueOrDefault() >= maxFailures;
         }
 
         /// <summary>
@@ -183,21 +228,22 @@ namespace SyleLioClassLib
                 return Fail(AuditResultCode.OTPInvalid, "One-time code missing");
             }
 
+            // the token named by its serial number, or the user's tokens
             TableDevice[] devices;
             if (userLogin.IsNullOrEmpty())
             {
-                TableDevice d = FindDevice(conn, partner.Id, printedSerialNumber);
-                if (d == null || (d.AssignedPartnerUserId == null && !AdminCheckOtp))
+                TableDevice namedDevice = FindDevice(conn, partner.Id, printedSerialNumber);
+                if (namedDevice == null || (namedDevice.AssignedPartnerUserId == null && !AdminCheckOtp))
                 {
                     return Fail(AuditResultCode.DeviceInvalid, "Token not found: " + printedSerialNumber);
                 }
 
-                if (d.AssignedPartnerUserId != null)
+                if (namedDevice.AssignedPartnerUserId != null)
                 {
-                    user = new InterfacePartnerUser().GetPartnerUser(conn, d.AssignedPartnerUserId.Value);
+                    user = new InterfacePartnerUser().GetPartnerUser(conn, namedDevice.AssignedPartnerUserId.Value);
                 }
 
-                devices = new[] { d };
+                devices = new TableDevice[] { namedDevice };
             }
             else
             {
@@ -207,8 +253,10 @@ namespace SyleLioClassLib
                     return false;
                 }
 
-                devices = UserDevices(conn, user).Where(d => printedSerialNumber.IsNullOrEmpty() || d.PrintedSerialNumber == printedSerialNumber).ToArray();
+                devices = UserDevices(conn, user).Where(device => printedSerialNumber.IsNullOrEmpty() || device.PrintedSerialNumber == printedSerialNumber).ToArray();
             }
+
+            // a user is needed, unless an administrator checks a token given to no user
             if (user == null && !(AdminCheckOtp && devices.Length == 1 && devices[0].AssignedPartnerUserId == null))
             {
                 return Fail(AuditResultCode.PartnerUserNotFound, "User not found");
@@ -231,19 +279,16 @@ namespace SyleLioClassLib
                 return Fail(AuditResultCode.NoDevicesDefined, "The user has no token");
             }
 
-            TableDevice[] enabled = devices.Where(d => d.Status.GetValueOrDefault() == 0).ToArray();
+            // only enabled tokens take codes
+            TableDevice[] enabled = devices.Where(device => device.Status.GetValueOrDefault() == 0).ToArray();
             if (enabled.Length == 0)
             {
                 return Fail(AuditResultCode.DeviceDisabled, "The user's tokens are disabled");
             }
 
+            // each enabled token not locked by failures is tried in turn
             int maxFailures = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id)?.MaxUserFailedLogins ?? 10;
-            bool Locked(TableDevice d)
-            {
-                return maxFailures > 0 && d.FailedOTPRequests.GetValueOrDefault() >= maxFailures;
-            }
-
-            foreach (TableDevice device in enabled.Where(d => !Locked(d)))
+            foreach (TableDevice device in enabled.Where(candidate => !IsLockedByFailures(candidate, maxFailures)))
             {
                 // a temporary code an administrator issued (CreateTemporaryOtp): good once, until it expires
                 if (!device.TempOTP.IsNullOrEmpty() && device.TempOTP == otp)
@@ -270,18 +315,21 @@ namespace SyleLioClassLib
                     matched = device;
                     return true;
                 }
+                // a code of the token itself
                 if (!device.SecretKey.IsNullOrEmpty() && MatchAndUse(conn, device, user, otp))
                 {
                     matched = device;
                     return true;
                 }
             }
+
+            // no token took the code: each enabled token counts a failure
             foreach (TableDevice device in enabled)
             {
                 conn.Execute("UPDATE [Device] SET [Failed OTP Requests]=COALESCE([Failed OTP Requests],0)+1 WHERE [Id]=@p0", device.Id);
             }
 
-            if (enabled.All(d => maxFailures > 0 && d.FailedOTPRequests.GetValueOrDefault() + 1 >= maxFailures))
+            if (enabled.All(device => maxFailures > 0 && device.FailedOTPRequests.GetValueOrDefault() + 1 >= maxFailures))
             {
                 return Fail(AuditResultCode.MaximumFailedOTPRequestsExceeded, "Too many failed one-time codes: the token is locked");
             }
@@ -304,15 +352,21 @@ namespace SyleLioClassLib
             Ok();
             OfflineCodes = string.Empty;
             OcraServerCode = string.Empty;
-            bool ok = CheckOtp(conn, partner, userLogin, otp, printedSerialNumber, out TableDevice device, out TablePartnerUser user);
-            if (ok && offlineCodes > 0 && device?.OTPType == (int)OTPType.HOTP && !device.SecretKey.IsNullOrEmpty())
+
+            // the code itself
+            TableDevice device;
+            TablePartnerUser user;
+            bool valid = CheckOtp(conn, partner, userLogin, otp, printedSerialNumber, out device, out user);
+
+            // the next codes of an HOTP token, handed out and skipped by its counter
+            if (valid && offlineCodes > 0 && device?.OTPType == (int)OTPType.HOTP && !device.SecretKey.IsNullOrEmpty())
             {
                 long next = ToLong(device.NextCounter);
-                KeyManagement km = Km(conn, device);
-                OfflineCodes = string.Join(",", Enumerable.Range(0, offlineCodes).Select(i => TokenCode(km, device, next + i)));
+                KeyManagement keyManagement = GetDeviceKeyManagement(conn, device);
+                OfflineCodes = string.Join(",", Enumerable.Range(0, offlineCodes).Select(index => TokenCode(keyManagement, device, next + index)));
                 conn.Execute("UPDATE [Device] SET [Next Counter]=@p0 WHERE [Id]=@p1", (next + offlineCodes).ToString(), device.Id);
             }
-            return Audit(conn, AuditAction.OTPValidation, ok, partner, user, ok ? "One-time code valid" : "One-time code refused");
+            return Audit(conn, AuditAction.OTPValidation, valid, partner, user, valid ? "One-time code valid" : "One-time code refused");
         }
 
         /// <summary>
@@ -328,33 +382,46 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.CreateServerChallenge, false, partner, null, "Server challenge");
             }
 
-            TableDevice device = UserDevices(conn, user).FirstOrDefault(d => IsOcra(d) && d.Status.GetValueOrDefault() == 0 && (printedSerialNumber.IsNullOrEmpty() || d.PrintedSerialNumber == printedSerialNumber));
+            // the user's enabled OCRA token (the one named, when a serial number is given)
+            TableDevice device = UserDevices(conn, user).FirstOrDefault(candidate => IsOcra(candidate) && candidate.Status.GetValueOrDefault() == 0
+                && (printedSerialNumber.IsNullOrEmpty() || candidate.PrintedSerialNumber == printedSerialNumber));
             if (device == null || device.SecretKeyChallengeServer.IsNullOrEmpty() || device.SecretKeyChallengeClient.IsNullOrEmpty())
             {
                 return Audit(conn, AuditAction.CreateServerChallenge, Fail(AuditResultCode.OTPTypeInvalid, "The user has no OCRA token"), partner, user, "Server challenge");
             }
 
-            OcraServerCode = OcraCode(Km(conn, device), device, TimeCounter(device), true);
+            // the server's code at the current time step
+            OcraServerCode = OcraCode(GetDeviceKeyManagement(conn, device), device, TimeCounter(device), true);
             return Audit(conn, AuditAction.CreateServerChallenge, true, partner, user, "Server challenge created");
         }
 
         /// <summary>Activates a token: two consecutive codes prove it; it is then marked validated and its counter set after them.</summary>
         public bool ActivateTokenDevice(Connection conn, TablePartner partner, string userLogin, string otp1, string otp2, string printedSerialNumber)
         {
-            return TwoCodes(conn, partner, userLogin, otp1, otp2, printedSerialNumber, AuditAction.ActivateDevice, 20);
+            return ValidateConsecutiveCodes(conn, partner, userLogin, otp1, otp2, printedSerialNumber, AuditAction.ActivateDevice, 20);
         }
 
         /// <summary>Resynchronises a token that drifted: two consecutive codes within a wide window set its counter (its status is kept).</summary>
         public bool ReSyncTokenDevice(Connection conn, TablePartner partner, string userLogin, string otp1, string otp2, string printedSerialNumber)
         {
-            return TwoCodes(conn, partner, userLogin, otp1, otp2, printedSerialNumber, AuditAction.ReSyncDevice, 1000);
+            return ValidateConsecutiveCodes(conn, partner, userLogin, otp1, otp2, printedSerialNumber, AuditAction.ReSyncDevice, 1000);
         }
 
-        private bool TwoCodes(Connection conn, TablePartner partner, string userLogin, string otp1, string otp2, string printedSerialNumber, AuditAction action, int window)
+        /// <summary>
+        /// Finds two consecutive codes of the token in the window and sets its counter after them
+        /// (activation also enables it); an administrator may give one code only.
+        /// </summary>
+        private bool ValidateConsecutiveCodes(Connection conn, TablePartner partner, string userLogin, string otp1, string otp2, string printedSerialNumber,
+            AuditAction action, int window)
         {
             Ok();
+            // the token named by its serial number, or the user's first one that is not OCRA
             TablePartnerUser user = null;
-            TableDevice device = printedSerialNumber.IsNullOrEmpty() ? null : FindDevice(conn, partner.Id, printedSerialNumber);
+            TableDevice device = null;
+            if (!printedSerialNumber.IsNullOrEmpty())
+            {
+                device = FindDevice(conn, partner.Id, printedSerialNumber);
+            }
             if (!userLogin.IsNullOrEmpty())
             {
                 user = RequireUser(conn, partner, userLogin);
@@ -363,7 +430,8 @@ namespace SyleLioClassLib
                     return Audit(conn, action, false, partner, null, action.Name);
                 }
 
-                device = UserDevices(conn, user).FirstOrDefault(d => !IsOcra(d) && (printedSerialNumber.IsNullOrEmpty() || d.PrintedSerialNumber == printedSerialNumber));
+                device = UserDevices(conn, user).FirstOrDefault(candidate => !IsOcra(candidate)
+                    && (printedSerialNumber.IsNullOrEmpty() || candidate.PrintedSerialNumber == printedSerialNumber));
             }
             if (device == null || device.SecretKey.IsNullOrEmpty())
             {
@@ -385,22 +453,49 @@ namespace SyleLioClassLib
                 window = EventWindowOverrideUnits;
             }
 
-            KeyManagement km = Km(conn, device);
-            long from = IsTotp(device) ? TimeCounter(device) - window : ToLong(device.NextCounter);
-            long to = IsTotp(device) ? TimeCounter(device) + window : from + window;
-            for (long c = from; c <= to; c++)
+            // the counters (HOTP) or time steps (TOTP) to look at
+            KeyManagement keyManagement = GetDeviceKeyManagement(conn, device);
+            long from;
+            long to;
+            if (IsTotp(device))
             {
-                if (TokenCode(km, device, c) == otp1.Trim() && (oneCode || TokenCode(km, device, c + 1) == otp2.Trim()))
+                from = TimeCounter(device) - window;
+                to = TimeCounter(device) + window;
+            }
+            else
+            {
+                from = ToLong(device.NextCounter);
+                to = from + window;
+            }
+            for (long counter = from; counter <= to; counter++)
+            {
+                if (TokenCode(keyManagement, device, counter) == otp1.Trim() && (oneCode || TokenCode(keyManagement, device, counter + 1) == otp2.Trim()))
                 {
-                    string next = oneCode ? (IsTotp(device) ? (c - TimeCounter(device)).ToString() : (c + 1).ToString())
-                        : IsTotp(device) ? (c + 1 - TimeCounter(device)).ToString() : (c + 2).ToString();
-                    conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=NOW(), [Failed OTP Requests]=0" + (action == AuditAction.ActivateDevice ? ", [Status]=0" : string.Empty) + " WHERE [Id]=@p1", next, device.Id);
+                    // the counter after the last code given (HOTP), or the drift it shows (TOTP)
+                    long lastCounter = oneCode ? counter : counter + 1;
+                    string next;
+                    if (IsTotp(device))
+                    {
+                        next = (lastCounter - TimeCounter(device)).ToString();
+                    }
+                    else
+                    {
+                        next = (lastCounter + 1).ToString();
+                    }
+
+                    // only activation enables the token; a resync keeps its status
+                    string statusColumn = string.Empty;
+                    if (action == AuditAction.ActivateDevice)
+                    {
+                        statusColumn = ", [Status]=0";
+                    }
+                    conn.Execute("UPDATE [Device] SET [Next Counter]=@p0, [Last OTP Validation]=NOW(), [Failed OTP Requests]=0" + statusColumn + " WHERE [Id]=@p1", next, device.Id);
                     return Audit(conn, action, true, partner, user, action.Name + " " + device.PrintedSerialNumber);
                 }
             }
             return Audit(conn, action, Fail(AuditResultCode.OTPInvalid, "The codes do not follow each other in the token's window"), partner, user, action.Name);
         }
-    
+
         /// <summary>
         /// A temporary code for the tenant's token (an administrator's, for a user without the
         /// token at hand): digits of the token's code length, good once until expirationDate

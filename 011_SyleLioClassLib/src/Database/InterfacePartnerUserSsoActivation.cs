@@ -10,7 +10,7 @@ namespace SyleLioClassLib.Database
         public TablePartnerUserSSOActivation FindAccountByMobileSessionToken(Connection conn, string sessionToken)
         {
             return string.IsNullOrEmpty(sessionToken) ? null :
-            Try(() => RowMapper.First<TablePartnerUserSSOActivation>(conn.Select("SELECT * FROM [PartnerUserSSOActivation] WHERE [SSO Mobile Session Token]=@p0", sessionToken)));
+                Try(() => RowMapper.First<TablePartnerUserSSOActivation>(conn.Select("SELECT * FROM [PartnerUserSSOActivation] WHERE [SSO Mobile Session Token]=@p0", sessionToken)));
         }
 
         public TablePartnerUserSSOActivation GetPartnerUseSsoActivationByPartnerUserId(Connection conn, int partnerId, int partnerUserId)
