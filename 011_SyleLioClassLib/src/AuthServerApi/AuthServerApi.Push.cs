@@ -38,19 +38,34 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.SendPushMessage, false, partner, null, "Push request");
             }
 
+            // the request's id and what it asks
             string requestId = NewId();
+            string text = $"{appName} {action} {account}".Trim();
+            if (!relyingParty.IsNullOrEmpty())
+            {
+                text += " - " + relyingParty;
+            }
 
-            string text = $"{appName} {action} {account}".Trim() + (relyingParty.IsNullOrEmpty() ? string.Empty : " - " + relyingParty);
+            // the question by SMS, a voice call or a push to the user's app
+            string phone = alternateAddress;
+            if (phone.IsNullOrEmpty())
+            {
+                phone = user.CellPhone;
+            }
             string type = deliveryMethod.ToString();
-            bool ok;
+            bool sent;
             if (type == PushTypeSms)
             {
-                ok = SendSms(partner, alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress, text + " Reply Y to approve or N to deny.");
+                sent = SendSms(partner, phone, text + " Reply Y to approve or N to deny.");
             }
             else if (type == PushTypeVoice)
             {
-                ok = SendVoice(conn, partner, user, alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress,
-                    voiceMessage.IsNullOrEmpty() ? text : voiceMessage, true);
+                string spoken = voiceMessage;
+                if (spoken.IsNullOrEmpty())
+                {
+                    spoken = text;
+                }
+                sent = SendVoice(conn, partner, user, phone, spoken, true);
             }
             else
             {
@@ -61,9 +76,11 @@ namespace SyleLioClassLib
                     return Audit(conn, AuditAction.SendPushMessage, Fail(AuditResultCode.NoPushTokenForUser, "The user has no phone registered for push"), partner, user, "Push request");
                 }
 
-                ok = SendPush(Convert.ToString(registration.Rows[0][0]), Convert.ToString(registration.Rows[0][1]), requestId, appName, text);
+                sent = SendPush(Convert.ToString(registration.Rows[0][0]), Convert.ToString(registration.Rows[0][1]), requestId, appName, text);
             }
-            if (ok)
+
+            // a request sent waits for its answer until the code lifetime runs out
+            if (sent)
             {
                 user.PushToken = requestId;
                 user.PushTokenType = type;
@@ -72,31 +89,43 @@ namespace SyleLioClassLib
                 user.UpdatePushRequestInfo(conn);
                 pushAuthKey = requestId;
             }
-            return Audit(conn, AuditAction.SendPushMessage, ok, partner, user, "Push request sent");
+            return Audit(conn, AuditAction.SendPushMessage, sent, partner, user, "Push request sent");
         }
 
         /// <summary>The phone's answer to a push request (token: the phone's registered push token, when it sends one).</summary>
         public bool ValidatePushMessageToken(Connection conn, TablePartner partner, string requestId, string deviceToken, bool authenticated)
         {
             Ok();
-            TablePartnerUser user = requestId.IsNullOrEmpty() ? null : new InterfacePartnerUser().FindPartnerUserByPushToken(conn, partner.Id, requestId);
+            // the user whose request this is
+            TablePartnerUser user = null;
+            if (!requestId.IsNullOrEmpty())
+            {
+                user = new InterfacePartnerUser().FindPartnerUserByPushToken(conn, partner.Id, requestId);
+            }
             if (user == null)
             {
                 return Audit(conn, AuditAction.PushAuthValidation, Fail(AuditResultCode.PushExpiredFailure, "No pending push request with this id"), partner, null, "Push answer");
             }
             // the app's push answer carries no token (the request id, a random secret it was sent,
             // stands for it); an answer that names a token must come from the user's phone
-            int known = deviceToken.IsNullOrEmpty() ? 1 : Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [MobilePushNotification] WHERE [Partner User Id]=@p0 AND [Token]=@p1", user.Id, deviceToken));
+            int known = 1;
+            if (!deviceToken.IsNullOrEmpty())
+            {
+                known = Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [MobilePushNotification] WHERE [Partner User Id]=@p0 AND [Token]=@p1", user.Id, deviceToken));
+            }
             if (known == 0)
             {
                 return Audit(conn, AuditAction.PushAuthValidation, Fail(AuditResultCode.NoPushTokenForUser, "The answer does not come from the user's phone"), partner, user, "Push answer");
             }
 
-            if (!long.TryParse(user.SMSEmail, out long expiry) || DateTime.FromBinary(expiry) <= DateTime.Now)
+            // an answer after the request expired denies it
+            long expiry;
+            if (!long.TryParse(user.SMSEmail, out expiry) || DateTime.FromBinary(expiry) <= DateTime.Now)
             {
                 authenticated = false;
             }
 
+            // approved: the approval holds for the code lifetime; denied: the request is gone
             user.PushToken = null;
             if (authenticated)
             {
@@ -109,6 +138,7 @@ namespace SyleLioClassLib
                 user.PushTokenType = null;
             }
             user.UpdatePushRequestInfo(conn);
+            // the phone was used now
             conn.Execute("UPDATE [MobilePushNotification] SET [Last Used Date]=NOW() WHERE [Partner User Id]=@p0 AND [Token]=@p1", user.Id, deviceToken);
             return Audit(conn, AuditAction.PushAuthValidation, true, partner, user, authenticated ? "Push approved" : "Push denied");
         }
@@ -125,10 +155,18 @@ namespace SyleLioClassLib
                 return Fail(AuditResultCode.PushDeclined, "The push request was denied or cancelled");
             }
 
-            bool expired = !long.TryParse(user.SMSEmail, out long binary) || DateTime.FromBinary(binary) <= DateTime.Now;
+            // [SMSEmail] holds the time the request (or its approval) expires
+            long binary;
+            bool expired = !long.TryParse(user.SMSEmail, out binary) || DateTime.FromBinary(binary) <= DateTime.Now;
+
+            // [Push Token] is still set while the request waits for its answer
             if (!user.PushToken.IsNullOrEmpty())
             {
-                return expired ? Fail(AuditResultCode.PushExpiredFailure, "The push request has expired") : Fail(AuditResultCode.PushFailure, "The push request is not answered yet");
+                if (expired)
+                {
+                    return Fail(AuditResultCode.PushExpiredFailure, "The push request has expired");
+                }
+                return Fail(AuditResultCode.PushFailure, "The push request is not answered yet");
             }
 
             if (expired)
@@ -136,6 +174,7 @@ namespace SyleLioClassLib
                 return Fail(AuditResultCode.PushExpiredFailure, "The push approval has expired");
             }
 
+            // the approval is used up
             user.SMSEmail = null;
             user.PushChallenge = null;
             user.PushTokenType = null;
@@ -143,6 +182,7 @@ namespace SyleLioClassLib
             return true;
         }
 
+        /// <summary>Polls the user's push request: true once approved; a pending request is not audited.</summary>
         public bool IsUserPushAuthenticated(Connection conn, TablePartner partner, string userLogin, string requestId)
         {
             Ok();
@@ -152,15 +192,16 @@ namespace SyleLioClassLib
                 return false;
             }
 
-            bool ok = CheckPushRequest(conn, user, requestId);
-            if (!ok && ErrorCode == AuditResultCode.PushFailure)
+            bool approved = CheckPushRequest(conn, user, requestId);
+            if (!approved && ErrorCode == AuditResultCode.PushFailure)
             {
                 return false;
             }
 
-            return Audit(conn, AuditAction.AuthVerifyPushLogin, ok, partner, user, "Push approved");
+            return Audit(conn, AuditAction.AuthVerifyPushLogin, approved, partner, user, "Push approved");
         }
 
+        /// <summary>Cancels the user's push request (the one named, when requestId is given).</summary>
         public bool CancelPushMessage(Connection conn, string loginName, string password, string userLogin, string requestId, bool notify, bool autoCancel)
         {
             TablePartner partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.SendOneTimePasswordPush | ApiPermissionsEnum.Authenticate, AuditAction.SendPushMessage);
@@ -180,6 +221,7 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.SendPushMessage, Fail(AuditResultCode.PushExpiredFailure, "No such push request"), partner, user, "Push cancel");
             }
 
+            // the request is gone
             user.PushToken = null;
             user.SMSEmail = null;
             user.PushChallenge = null;
@@ -192,21 +234,28 @@ namespace SyleLioClassLib
         public bool UpdateMobilePushNotification(Connection conn, int updateType, string oldToken, string newToken, string deviceId, string provisionToken)
         {
             Ok();
+            // the token, proven by its provision token
             TableDevice device = FindDevice(conn, null, deviceId);
             if (device == null || device.PushProvisionToken.IsNullOrEmpty() || device.PushProvisionToken != provisionToken)
             {
                 return Fail(AuditResultCode.DeviceInvalid, "Unknown device or wrong provision token");
             }
 
+            // the old push token is replaced
             int changed = conn.Execute("UPDATE [MobilePushNotification] SET [Token]=@p0, [Push Type]=@p1, [Last Used Date]=NOW() WHERE [Device Id]=@p2 AND [Token]=@p3",
                 newToken, updateType, device.Id, oldToken);
-            return changed > 0 || Fail(AuditResultCode.NoPushTokenForUser, "The old push token is not registered");
+            if (changed == 0)
+            {
+                return Fail(AuditResultCode.NoPushTokenForUser, "The old push token is not registered");
+            }
+            return true;
         }
 
         /// <summary>Removes a phone's push registration (the token's [Unique Identifier] and its provision token).</summary>
         public bool DeleteMobilePushNotification(Connection conn, string deviceId, string provisionToken)
         {
             Ok();
+            // the token, proven by its provision token when it has one
             TableDevice device = FindDevice(conn, null, deviceId);
             if (device == null || (!device.PushProvisionToken.IsNullOrEmpty() && device.PushProvisionToken != provisionToken))
             {
@@ -236,8 +285,14 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.TransactionStatus, false, partner, null, "Transaction status");
             }
 
-            string approved = status == AuthServerTransactionStatusEnum.Approved ? "Y" : "N";
-            string text = $"Transaction {referenceCode} {(approved == "Y" ? "approved" : "denied")}";
+            // the user's answer on the transaction's row, which is added when there is none
+            string approved = "N";
+            string text = $"Transaction {referenceCode} denied";
+            if (status == AuthServerTransactionStatusEnum.Approved)
+            {
+                approved = "Y";
+                text = $"Transaction {referenceCode} approved";
+            }
             int updated = conn.Execute("UPDATE [PartnerUserTransaction] SET [Approved]=@p0, [Review Date]=NOW(), [Approval Code]=@p1 WHERE [Partner Id]=@p2 AND [Partner User Id]=@p3 AND [Transaction Reference Code]=@p4",
                 approved, approvalCode, partner.Id, user.Id, referenceCode);
             if (updated == 0)
@@ -246,18 +301,19 @@ namespace SyleLioClassLib
                     partner.Id, user.Id, approvalCode, approved, referenceCode, text);
             }
 
-            bool ok = true;
+            // the user is told as asked
+            bool sent = true;
             if (pushSms)
             {
-                ok &= SendSms(partner, user.CellPhone, text);
+                sent &= SendSms(partner, user.CellPhone, text);
             }
 
             if (pushEmail)
             {
-                ok &= SendEmail(partner, partner.EmailFromAddress, partner.EmailFromName, user.Email, text, text, false);
+                sent &= SendEmail(partner, partner.EmailFromAddress, partner.EmailFromName, user.Email, text, text, false);
             }
 
-            return Audit(conn, AuditAction.TransactionStatus, ok, partner, user, text);
+            return Audit(conn, AuditAction.TransactionStatus, sent, partner, user, text);
         }
     }
 }
