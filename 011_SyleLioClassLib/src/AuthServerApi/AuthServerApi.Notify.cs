@@ -28,6 +28,7 @@ namespace SyleLioClassLib
             return SendEmail(null, from, fromName, to, subject, body, html);
         }
 
+        /// <summary>Sends an e-mail, through the tenant's SMTP server when web.config names none.</summary>
         protected bool SendEmail(TablePartner partner, string from, string fromName, string to, string subject, string body, bool html)
         {
             if (to.IsNullOrEmpty())
@@ -40,27 +41,43 @@ namespace SyleLioClassLib
                 using (MailMessage message = new MailMessage())
                 using (SmtpClient client = new SmtpClient())
                 {
+                    // the server web.config names, else the tenant's, else appSetting Smtp.Server
                     if (string.IsNullOrEmpty(client.Host))
                     {
-                        string server = !string.IsNullOrEmpty(partner?.SMTPServer) ? partner.SMTPServer : SyleLioConfiguration.GetAppSetting("Smtp.Server");
+                        string server = partner?.SMTPServer;
+                        if (string.IsNullOrEmpty(server))
+                        {
+                            server = SyleLioConfiguration.GetAppSetting("Smtp.Server");
+                        }
                         if (string.IsNullOrEmpty(server))
                         {
                             return Fail(AuditResultCode.EmailSendError, "No SMTP server configured");
                         }
 
+                        // "host:port"
                         string[] parts = server.Split(':', ',');
                         client.Host = parts[0].Trim();
-                        if (parts.Length > 1 && int.TryParse(parts[1], out int port))
+                        int port;
+                        if (parts.Length > 1 && int.TryParse(parts[1], out port))
                         {
                             client.Port = port;
                         }
 
+                        // the tenant's server takes the tenant's account
                         if (!string.IsNullOrEmpty(partner?.SMTPServer) && !string.IsNullOrEmpty(partner.SMTPServerUsername))
                         {
                             client.Credentials = new System.Net.NetworkCredential(partner.SMTPServerUsername, partner.SMTPServerPassword);
                         }
                     }
-                    message.From = from.IsNullOrEmpty() ? new MailAddress("noreply@localhost") : new MailAddress(from, fromName ?? string.Empty);
+                    // the message
+                    if (from.IsNullOrEmpty())
+                    {
+                        message.From = new MailAddress("noreply@localhost");
+                    }
+                    else
+                    {
+                        message.From = new MailAddress(from, fromName ?? string.Empty);
+                    }
                     message.To.Add(to);
                     message.Subject = subject ?? string.Empty;
                     message.Body = body ?? string.Empty;
@@ -84,7 +101,10 @@ namespace SyleLioClassLib
                 return new TwilioRestClient(partner.SMSGatewayUserName, partner.SMSGatewayPassword);
             }
 
-            System.Net.Http.HttpClient http = new System.Net.Http.HttpClient(new RedirectHandler(new Uri(baseUrl)) { InnerHandler = new HttpClientHandler() });
+            // Twilio's requests go to the base URL set
+            RedirectHandler handler = new RedirectHandler(new Uri(baseUrl));
+            handler.InnerHandler = new HttpClientHandler();
+            System.Net.Http.HttpClient http = new System.Net.Http.HttpClient(handler);
             return new TwilioRestClient(partner.SMSGatewayUserName, partner.SMSGatewayPassword, httpClient: new SystemNetHttpClient(http));
         }
 
@@ -92,7 +112,11 @@ namespace SyleLioClassLib
         private sealed class RedirectHandler : DelegatingHandler
         {
             private readonly Uri _base;
-            public RedirectHandler(Uri baseUri) { _base = baseUri; }
+
+            public RedirectHandler(Uri baseUri)
+            {
+                _base = baseUri;
+            }
 
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
@@ -101,6 +125,7 @@ namespace SyleLioClassLib
             }
         }
 
+        /// <summary>Sends an SMS from the tenant's gateway number.</summary>
         protected internal bool SendSms(TablePartner partner, string to, string text)
         {
             if (to.IsNullOrEmpty())
@@ -136,15 +161,24 @@ namespace SyleLioClassLib
 
             try
             {
+                // the user's [IV] names the user to the listener; made when the user has none
                 if (user.IV.IsNullOrEmpty())
                 {
                     user.IV = NewId(8);
                     conn.Execute("UPDATE [PartnerUser] SET [IV]=@p0 WHERE [Id]=@p1", user.IV, user.Id);
                 }
-                string dt = DateTime.UtcNow.ToString("o").ToUrlBase64();
-                string sig = Util.CreateSmsSignature(user.IV, partner, dt.FromUrlBase64());
+
+                // the listener's address with the message, the time and their signature
+                string time = DateTime.UtcNow.ToString("o").ToUrlBase64();
+                string signature = Util.CreateSmsSignature(user.IV, partner, time.FromUrlBase64());
                 string url = (SyleLioConfiguration.AuthorizationServerUrl ?? string.Empty).TrimEnd('/') + "/Listener.aspx?id=" + user.IV.UrlEncode() +
-                          "&msg=" + text.ToUrlBase64() + "&sig=" + sig + "&dt=" + dt + (ivr ? "&i=1" : string.Empty);
+                    "&msg=" + text.ToUrlBase64() + "&sig=" + signature + "&dt=" + time;
+                if (ivr)
+                {
+                    url += "&i=1";
+                }
+
+                // the call
                 Twilio.Rest.Api.V2010.Account.CallResource.Create(
                     to: new Twilio.Types.PhoneNumber(to),
                     from: new Twilio.Types.PhoneNumber(partner.SMSGatewayProviderSpecific2 ?? partner.SMSGatewayProviderSpecific1),
@@ -169,6 +203,7 @@ namespace SyleLioClassLib
 
             try
             {
+                // the request the relay forwards
                 string body = new Newtonsoft.Json.Linq.JObject
                 {
                     ["token"] = deviceToken,
@@ -177,8 +212,9 @@ namespace SyleLioClassLib
                     ["title"] = title,
                     ["message"] = message
                 }.ToString();
-                using (System.Net.Http.HttpClient http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(15) })
+                using (System.Net.Http.HttpClient http = new System.Net.Http.HttpClient())
                 {
+                    http.Timeout = TimeSpan.FromSeconds(15);
                     HttpResponseMessage response = http.PostAsync(endpoint, new StringContent(body, Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
                     if (!response.IsSuccessStatusCode)
                     {
@@ -193,10 +229,20 @@ namespace SyleLioClassLib
             }
         }
 
+        /// <summary>How long a code sent by e-mail (or else by SMS) holds: the tenant's setting, 300 seconds without one.</summary>
         protected int OtpLifetimeSeconds(Connection conn, TablePartner partner, bool email)
         {
             TablePartnerSettings settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
-            return (email ? settings?.EmailOTPLifeTimeSeconds : settings?.SMSOTPLifeTimeSeconds) ?? 300;
+            int? seconds;
+            if (email)
+            {
+                seconds = settings?.EmailOTPLifeTimeSeconds;
+            }
+            else
+            {
+                seconds = settings?.SMSOTPLifeTimeSeconds;
+            }
+            return seconds ?? 300;
         }
 
         /// <summary>
@@ -214,37 +260,70 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.SendOTP, false, partner, null, "Send one-time code");
             }
 
-            TableDevice device = UserDevices(conn, user).FirstOrDefault(d => (printedSerialNumber.IsNullOrEmpty() || d.PrintedSerialNumber == printedSerialNumber) && d.Status.GetValueOrDefault() == 0);
+            // the user's enabled token (the one named) keeps the code
+            TableDevice device = UserDevices(conn, user).FirstOrDefault(candidate => (printedSerialNumber.IsNullOrEmpty() || candidate.PrintedSerialNumber == printedSerialNumber)
+                && candidate.Status.GetValueOrDefault() == 0);
             if (device == null)
             {
                 return Audit(conn, AuditAction.SendOTP, Fail(AuditResultCode.NoDevicesAvailable, "The user has no enabled token"), partner, user, "Send one-time code");
             }
 
+            // a fresh code of the token's length, kept until the code lifetime runs out
             TablePartnerSettings settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
             bool email = deliveryMethod == (short)DeliveryMethodEnum.DeliveryEmail;
-            string code = alphaNumeric ? RandomAlphaNumeric(device.OTPLength > 0 ? device.OTPLength : 6) : RandomDigits(device.OTPLength > 0 ? device.OTPLength : 6);
-            conn.Execute("UPDATE [Device] SET [SendOTP]=@p0, [SendOTP Expiration Date]=@p1 WHERE [Id]=@p2",
-                code, DateTime.Now.AddSeconds(OtpLifetimeSeconds(conn, partner, email)), device.Id);
-            string template = !message.IsNullOrEmpty() ? message : (email ? settings?.SendOTPEmailBody : settings?.SendOTPSMSMessage);
-            string text = template.IsNullOrEmpty() ? GetSystemMessage("ASAPI_OTP_MESSAGE").Replace("%1", code)
-                : template.Contains("%1") ? template.Replace("%1", code) : template + " " + code;
-            bool ok;
-            if (email)
+            int length = device.OTPLength > 0 ? device.OTPLength : 6;
+            string code;
+            if (alphaNumeric)
             {
-                ok = SendEmail(partner, settings?.SendOTPEmailFromAddress ?? partner.EmailFromAddress, settings?.SendOTPEmailFromName ?? partner.EmailFromName,
-                    alternateAddress.IsNullOrEmpty() ? user.Email : alternateAddress,
-                    settings?.SendOTPEmailSubject ?? GetSystemMessage("ASAPI_OTP_EMAIL_SUBJECT"), text, EmailFormat.Find(settings?.SendeMailFormat) == EmailFormat.Html);
-            }
-            else if (deliveryMethod == (short)DeliveryMethodEnum.DeliveryPhoneCall)
-            {
-                ok = SendVoice(conn, partner, user, alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress, string.Join(";", code.Select(c => c.ToString())), false);
+                code = RandomAlphaNumeric(length);
             }
             else
             {
-                ok = SendSms(partner, alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress, text);
+                code = RandomDigits(length);
+            }
+            conn.Execute("UPDATE [Device] SET [SendOTP]=@p0, [SendOTP Expiration Date]=@p1 WHERE [Id]=@p2",
+                code, DateTime.Now.AddSeconds(OtpLifetimeSeconds(conn, partner, email)), device.Id);
+
+            // the text: the message given, else the tenant's, else the system's; %1 is the code
+            string template = message;
+            if (template.IsNullOrEmpty())
+            {
+                template = email ? settings?.SendOTPEmailBody : settings?.SendOTPSMSMessage;
+            }
+            string text;
+            if (template.IsNullOrEmpty())
+            {
+                text = GetSystemMessage("ASAPI_OTP_MESSAGE").Replace("%1", code);
+            }
+            else if (template.Contains("%1"))
+            {
+                text = template.Replace("%1", code);
+            }
+            else
+            {
+                text = template + " " + code;
             }
 
-            return Audit(conn, AuditAction.SendOTP, ok, partner, user, "One-time code sent");
+            // by e-mail, a call that reads the code out, or SMS
+            bool sent;
+            if (email)
+            {
+                string address = alternateAddress.IsNullOrEmpty() ? user.Email : alternateAddress;
+                sent = SendEmail(partner, settings?.SendOTPEmailFromAddress ?? partner.EmailFromAddress, settings?.SendOTPEmailFromName ?? partner.EmailFromName,
+                    address, settings?.SendOTPEmailSubject ?? GetSystemMessage("ASAPI_OTP_EMAIL_SUBJECT"), text, EmailFormat.Find(settings?.SendeMailFormat) == EmailFormat.Html);
+            }
+            else if (deliveryMethod == (short)DeliveryMethodEnum.DeliveryPhoneCall)
+            {
+                string phone = alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress;
+                sent = SendVoice(conn, partner, user, phone, string.Join(";", code.Select(character => character.ToString())), false);
+            }
+            else
+            {
+                string phone = alternateAddress.IsNullOrEmpty() ? user.CellPhone : alternateAddress;
+                sent = SendSms(partner, phone, text);
+            }
+
+            return Audit(conn, AuditAction.SendOTP, sent, partner, user, "One-time code sent");
         }
     }
 }
