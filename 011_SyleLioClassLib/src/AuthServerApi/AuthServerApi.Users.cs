@@ -11,6 +11,7 @@ namespace SyleLioClassLib
     /// <summary>Users: find, validate password, update, delete, passwords, enrolment.</summary>
     public partial class AuthServerApi
     {
+        /// <summary>The tenant's user of this login (or e-mail); audited.</summary>
         public TablePartnerUser FindUser(Connection conn, TablePartner partner, string userLogin)
         {
             Ok();
@@ -23,6 +24,7 @@ namespace SyleLioClassLib
         public TablePartnerUser FindUserEx(Connection conn, TablePartner partner, string userLogin, bool discoverable)
         {
             Ok();
+            // by login, else by the SSO name of one of its activations
             TablePartnerUser user = LoadUser(conn, partner, userLogin);
             if (user == null && discoverable && !userLogin.IsNullOrEmpty())
             {
@@ -43,6 +45,7 @@ namespace SyleLioClassLib
         public DataSet FindUsers(Connection conn, TablePartner partner, string filter, FindUserFilterTypeEnum filterType)
         {
             Ok();
+            // the condition the filter type asks for (LIKE patterns escape the filter's own % and _)
             string where;
             object value = filter ?? string.Empty;
             switch (filterType)
@@ -62,6 +65,7 @@ namespace SyleLioClassLib
                     where = "@p1 IS NOT NULL";
                     break;
             }
+            // the tenant's users that match
             DataTable table = conn.Select("SELECT [Id],[Login Name],[First Name],[Last Name],[Email] FROM [PartnerUser] WHERE [Partner Id]=@p0 AND " + where + " ORDER BY [Login Name]", partner.Id, value);
             DataSet set = new DataSet();
             set.Tables.Add(table);
@@ -79,6 +83,8 @@ namespace SyleLioClassLib
                 Audit(conn, AuditAction.LoginFailed, false, partner, null, "Validate user " + userLogin);
                 return null;
             }
+
+            // the stored password in clear
             string stored;
             try
             {
@@ -90,6 +96,7 @@ namespace SyleLioClassLib
                 Audit(conn, AuditAction.LoginFailed, false, partner, user, "Validate user");
                 return null;
             }
+            // a disabled user, a wrong password, a pending reset or an expired password fail
             if (user.DisabledDate.HasValue)
             {
                 Fail(AuditResultCode.InvalidPartnerUserLogin, "User is disabled");
@@ -107,18 +114,18 @@ namespace SyleLioClassLib
                 Fail(AuditResultCode.PartnerUserPasswordExpired, "The password has expired and must be changed");
             }
 
-            bool ok = ErrorCode == AuditResultCode.Success;
-            if (ok)
+            // the login is recorded: its date, or one more failed attempt
+            bool valid = ErrorCode == AuditResultCode.Success;
+            if (valid)
             {
                 conn.Execute("UPDATE [PartnerUser] SET [Last Login Date]=NOW(), [FailedUsernamePasswordLoginAttempts]=0 WHERE [Id]=@p0", user.Id);
-            }
-            else
-            {
-                conn.Execute("UPDATE [PartnerUser] SET [FailedUsernamePasswordLoginAttempts]=COALESCE([FailedUsernamePasswordLoginAttempts],0)+1 WHERE [Id]=@p0", user.Id);
+                Audit(conn, AuditAction.OTPValidation, true, partner, user, "Validate user " + userLogin);
+                return user;
             }
 
-            Audit(conn, ok ? AuditAction.OTPValidation : AuditAction.LoginFailed, ok, partner, user, "Validate user " + userLogin);
-            return ok ? user : null;
+            conn.Execute("UPDATE [PartnerUser] SET [FailedUsernamePasswordLoginAttempts]=COALESCE([FailedUsernamePasswordLoginAttempts],0)+1 WHERE [Id]=@p0", user.Id);
+            Audit(conn, AuditAction.LoginFailed, false, partner, user, "Validate user " + userLogin);
+            return null;
         }
 
         /// <summary>
@@ -139,15 +146,30 @@ namespace SyleLioClassLib
         public bool UpdateUser(Connection conn, TablePartner partner, TablePartnerUser changes, bool updateDisabledDate, string ssoProvider)
         {
             Ok();
-            TablePartnerUser user = changes.Id > 0 ? new InterfacePartnerUser().GetPartnerUser(conn, changes.Id) : LoadUser(conn, partner, changes.LoginName);
+            // the user by id, else by login
+            TablePartnerUser user;
+            if (changes.Id > 0)
+            {
+                user = new InterfacePartnerUser().GetPartnerUser(conn, changes.Id);
+            }
+            else
+            {
+                user = LoadUser(conn, partner, changes.LoginName);
+            }
             if (user == null || user.PartnerId != partner.Id)
             {
                 return Audit(conn, AuditAction.UpdateUser, Fail(AuditResultCode.PartnerUserNotFound, "User not found"), partner, null, "Update user");
             }
 
+            // the fields given replace the stored ones; the disabled date only when asked
+            DateTime? disabledDate = user.DisabledDate;
+            if (updateDisabledDate)
+            {
+                disabledDate = changes.DisabledDate;
+            }
             conn.Execute("UPDATE [PartnerUser] SET [First Name]=@p0,[Last Name]=@p1,[Email]=@p2,[Cell Phone]=@p3,[Disabled Date]=@p4 WHERE [Id]=@p5",
                 changes.FirstName ?? user.FirstName, changes.LastName ?? user.LastName, changes.Email ?? user.Email, changes.CellPhone ?? user.CellPhone,
-                updateDisabledDate ? changes.DisabledDate : user.DisabledDate, user.Id);
+                disabledDate, user.Id);
             // a new password (or PIN) as typed: stored per the key provider, its expiry moved on
             if (!changes.LoginPassword.IsNullOrEmpty() && changes.LoginPassword != user.LoginPassword)
             {
@@ -167,6 +189,7 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.DeleteUser, false, partner, null, "Delete user " + userLogin);
             }
 
+            // the user's tokens, keys and push registrations go, or its tokens go back to stock
             if (removeRelated)
             {
                 conn.Execute("DELETE FROM [DeviceFIDOApp] WHERE [Partner User Id]=@p0", user.Id);
@@ -178,18 +201,30 @@ namespace SyleLioClassLib
                 conn.Execute("UPDATE [Device] SET [Assigned Partner User Id]=NULL WHERE [Assigned Partner User Id]=@p0", user.Id);
             }
 
+            // its sessions, group memberships and the user
             conn.Execute("DELETE FROM [PartnerUserSSOActivation] WHERE [Partner User Id]=@p0", user.Id);
             conn.Execute("DELETE FROM [PartnerGroupsUser] WHERE [Partner User Id]=@p0", user.Id);
             conn.Execute("DELETE FROM [PartnerUser] WHERE [Id]=@p0", user.Id);
             return Audit(conn, AuditAction.DeleteUser, true, partner, user, "User deleted " + user.LoginName);
         }
 
+        /// <summary>Stores a new password as the tenant's key provider writes it; it expires after the tenant's days (never without them).</summary>
         protected void SetPassword(Connection conn, TablePartner partner, TablePartnerUser user, string password)
         {
+            // the stored form of the password
             string stored = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(password);
+
+            // its expiry
             short? days = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id)?.PasswordExpirationDays;
+            DateTime? expiration = null;
+            if (days.HasValue)
+            {
+                expiration = DateTime.Now.AddDays(days.Value);
+            }
+
+            // a pending recovery is over
             conn.Execute("UPDATE [PartnerUser] SET [Login Password]=@p0, [Password Expiration Date]=@p1, [Password Recovery Token]=NULL, [Password Recovery Token Expiration Date]=NULL WHERE [Id]=@p2",
-                stored, days.HasValue ? (object)DateTime.Now.AddDays(days.Value) : null, user.Id);
+                stored, expiration, user.Id);
         }
 
         /// <summary>Sets a user's password (directory Local/Unspecified only) and mails the user unless told not to.</summary>
@@ -214,11 +249,21 @@ namespace SyleLioClassLib
             }
 
             SetPassword(conn, partner, user, password);
+
+            // the user is told (a mail that fails does not undo the change)
             if (!skipNotification && !user.Email.IsNullOrEmpty())
             {
-                SendEmail(partner, fromEmail ?? partner.EmailFromAddress, fromName, user.Email,
-                    subject.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_CHANGED_SUBJECT") : subject,
-                    body.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_CHANGED_BODY").Replace("%1", user.LoginName) : body, html);
+                string mailSubject = subject;
+                if (mailSubject.IsNullOrEmpty())
+                {
+                    mailSubject = GetSystemMessage("ASAPI_PASSWORD_CHANGED_SUBJECT");
+                }
+                string mailBody = body;
+                if (mailBody.IsNullOrEmpty())
+                {
+                    mailBody = GetSystemMessage("ASAPI_PASSWORD_CHANGED_BODY").Replace("%1", user.LoginName);
+                }
+                SendEmail(partner, fromEmail ?? partner.EmailFromAddress, fromName, user.Email, mailSubject, mailBody, html);
             }
 
             Ok();
@@ -238,21 +283,43 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.PasswordRecovery, false, partner, null, "Password recovery");
             }
 
+            // the recovery token, valid 24 hours
             string token = NewId();
             conn.Execute("UPDATE [PartnerUser] SET [Password Recovery Token]=@p0, [Password Recovery Token Expiration Date]=@p1 WHERE [Id]=@p2",
                 token, DateTime.Now.AddHours(24), user.Id);
-            string link = url + (url.Contains("?") ? "&" : "?") + "rid=" + token + "&mid=" + user.Id;
-            string text = body.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_RECOVERY_BODY").Replace("%1", link)
-                : body.Contains("%1") ? body.Replace("%1", link) : body + " " + link;
+
+            // the link, in the body given (at %1) or the system's
+            string separator = url.Contains("?") ? "&" : "?";
+            string link = url + separator + "rid=" + token + "&mid=" + user.Id;
+            string text;
+            if (body.IsNullOrEmpty())
+            {
+                text = GetSystemMessage("ASAPI_PASSWORD_RECOVERY_BODY").Replace("%1", link);
+            }
+            else if (body.Contains("%1"))
+            {
+                text = body.Replace("%1", link);
+            }
+            else
+            {
+                text = body + " " + link;
+            }
+
+            // mailed from the tenant's forgotten-password sender
             TablePartnerSettings settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
-            bool ok = SendEmail(partner, settings?.SendForgotPasswordEmailFromAddress ?? partner.EmailFromAddress, settings?.SendForgotPasswordEmailFromName, user.Email,
-                subject.IsNullOrEmpty() ? GetSystemMessage("ASAPI_PASSWORD_RECOVERY_SUBJECT") : subject, text, html);
-            if (!ok)
+            string mailSubject = subject;
+            if (mailSubject.IsNullOrEmpty())
+            {
+                mailSubject = GetSystemMessage("ASAPI_PASSWORD_RECOVERY_SUBJECT");
+            }
+            bool sent = SendEmail(partner, settings?.SendForgotPasswordEmailFromAddress ?? partner.EmailFromAddress, settings?.SendForgotPasswordEmailFromName, user.Email,
+                mailSubject, text, html);
+            if (!sent)
             {
                 ErrorCode = AuditResultCode.PartnerUserSendPasswordEmailFailed;
             }
 
-            return Audit(conn, AuditAction.PasswordRecovery, ok, partner, user, "Password recovery mail sent");
+            return Audit(conn, AuditAction.PasswordRecovery, sent, partner, user, "Password recovery mail sent");
         }
 
         /// <summary>Sets the new password of the user a recovery link names (rid token, mid user id) while the token is valid.</summary>
@@ -260,7 +327,9 @@ namespace SyleLioClassLib
             string recoveryId, string userId, string password, bool html)
         {
             Ok();
-            int.TryParse(userId, out int id);
+            // the user the link names, with the token it was sent
+            int id;
+            int.TryParse(userId, out id);
             TablePartnerUser user = new InterfacePartnerUser().GetPartnerUser(conn, id);
             if (user == null || user.PartnerId != partner.Id || user.PasswordRecoveryToken.IsNullOrEmpty() || user.PasswordRecoveryToken != recoveryId)
             {
@@ -272,6 +341,7 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.PasswordRecovery, Fail(AuditResultCode.PartnerUserPasswordRecoveryExpiredToken, "The recovery link has expired"), partner, user, "Password recovery");
             }
 
+            // the new password
             return ChangeUserPassword(conn, partner, user.LoginName, fromEmail, fromName, subject, body, password, html, AuthenticationDirectoryEnum.Local);
         }
 
@@ -286,9 +356,11 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.GetVerifiedMethods, false, partner, null, "Verified methods");
             }
 
-            List<string> list = new System.Collections.Generic.List<string>();
-            TableDevice[] devices = UserDevices(conn, user).Where(d => d.Status.GetValueOrDefault() == 0 && (referenceId.IsNullOrEmpty() || d.PrintedSerialNumber == referenceId)).ToArray();
-            if (devices.Any(d => !d.SecretKey.IsNullOrEmpty()))
+            // the user's enabled tokens (the one named) give codes of their own, by SMS and by e-mail
+            List<string> list = new List<string>();
+            TableDevice[] devices = UserDevices(conn, user).Where(device => device.Status.GetValueOrDefault() == 0
+                && (referenceId.IsNullOrEmpty() || device.PrintedSerialNumber == referenceId)).ToArray();
+            if (devices.Any(device => !device.SecretKey.IsNullOrEmpty()))
             {
                 list.Add("otp");
             }
@@ -303,6 +375,7 @@ namespace SyleLioClassLib
                 list.Add("email");
             }
 
+            // a phone registered for push, a registered security key
             if (Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [MobilePushNotification] WHERE [Partner User Id]=@p0", user.Id)) > 0)
             {
                 list.Add("push");
@@ -335,6 +408,7 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.EnrollUser, Fail(AuditResultCode.InvalidPartnerUserLogin, "Login name missing"), partner, null, "Enrol");
             }
 
+            // the user: added for options 0 and 2 (option 0 only when new)
             TablePartnerUser user = LoadUser(conn, partner, loginName);
             if (option == 0 || option == 2)
             {
@@ -345,17 +419,33 @@ namespace SyleLioClassLib
 
                 if (user == null)
                 {
-                    string stored = loginPassword.IsNullOrEmpty() ? null : new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(loginPassword);
+                    // the password as the tenant's key provider stores it
+                    string stored = null;
+                    if (!loginPassword.IsNullOrEmpty())
+                    {
+                        stored = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id).Protect(loginPassword);
+                    }
+
+                    // the group named, when the tenant has it
                     int? groupId = null;
                     if (!groupName.IsNullOrEmpty())
                     {
-                        groupId = conn.Scalar("SELECT [Id] FROM [PartnerGroups] WHERE [Partner Id]=@p0 AND [Group Name]=@p1", partner.Id, groupName) is object g ? Convert.ToInt32(g) : (int?)null;
+                        object group = conn.Scalar("SELECT [Id] FROM [PartnerGroups] WHERE [Partner Id]=@p0 AND [Group Name]=@p1", partner.Id, groupName);
+                        if (group != null)
+                        {
+                            groupId = Convert.ToInt32(group);
+                        }
                     }
 
+                    // the user's row, and its group membership
+                    DateTime? disabledDate = null;
+                    if (userStatus == UserStatusEnum.Disabled)
+                    {
+                        disabledDate = DateTime.Now;
+                    }
                     int id = conn.Insert("INSERT INTO [PartnerUser] ([Partner Id],[Login Name],[Login Password],[First Name],[Last Name],[Email],[Cell Phone],[Created Date],[Disabled Date],[Group Id],[Bypass MFA],[VIP]) " +
                                          "VALUES (@p0,@p1,@p2,@p3,@p4,@p5,@p6,NOW(),@p7,@p8,0,0)",
-                        partner.Id, loginName, stored, firstName, lastName, email, cellPhone,
-                        userStatus == UserStatusEnum.Disabled ? (object)DateTime.Now : null, groupId);
+                        partner.Id, loginName, stored, firstName, lastName, email, cellPhone, disabledDate, groupId);
                     if (groupId.HasValue)
                     {
                         conn.Execute("INSERT INTO [PartnerGroupsUser] ([Partner Id],[Group Id],[Partner User Id]) VALUES (@p0,@p1,@p2)", partner.Id, groupId.Value, id);
@@ -374,7 +464,12 @@ namespace SyleLioClassLib
                 return Audit(conn, AuditAction.EnrollUser, true, partner, user, "User enrolled " + loginName);
             }
 
-            TableDevice device = partnerDeviceId.IsNullOrEmpty() ? null : FindDevice(conn, partner.Id, partnerDeviceId);
+            // a stock token named by serial number or unique id is given to the user
+            TableDevice device = null;
+            if (!partnerDeviceId.IsNullOrEmpty())
+            {
+                device = FindDevice(conn, partner.Id, partnerDeviceId);
+            }
             if (device == null && !deviceId.IsNullOrEmpty())
             {
                 device = FindDevice(conn, partner.Id, deviceId);
@@ -391,9 +486,28 @@ namespace SyleLioClassLib
                 deviceId = device.UniqueIdentifier;
                 return Audit(conn, AuditAction.EnrollUser, true, partner, user, "Token assigned " + device.PrintedSerialNumber);
             }
-            device = CreateToken(conn, partner, user, deviceType.IsNullOrEmpty() ? (short)DeviceType.Mobile : short.Parse(deviceType),
-                otpType.IsNullOrEmpty() ? (int)OTPType.TOTP : int.Parse(otpType), otpLength.IsNullOrEmpty() ? 6 : int.Parse(otpLength),
-                otpWindow.IsNullOrEmpty() ? (short?)null : short.Parse(otpWindow), secretKeyHex, otpPin, partnerDeviceId, deviceStatus, mobileUsage);
+            // else a new token: the app token with a TOTP of 6 digits unless told otherwise
+            short newDeviceType = DeviceType.Mobile;
+            if (!deviceType.IsNullOrEmpty())
+            {
+                newDeviceType = short.Parse(deviceType);
+            }
+            int newOtpType = OTPType.TOTP;
+            if (!otpType.IsNullOrEmpty())
+            {
+                newOtpType = int.Parse(otpType);
+            }
+            int newOtpLength = 6;
+            if (!otpLength.IsNullOrEmpty())
+            {
+                newOtpLength = int.Parse(otpLength);
+            }
+            short? newOtpWindow = null;
+            if (!otpWindow.IsNullOrEmpty())
+            {
+                newOtpWindow = short.Parse(otpWindow);
+            }
+            device = CreateToken(conn, partner, user, newDeviceType, newOtpType, newOtpLength, newOtpWindow, secretKeyHex, otpPin, partnerDeviceId, deviceStatus, mobileUsage);
             deviceId = device.UniqueIdentifier;
             return Audit(conn, AuditAction.EnrollUser, true, partner, user, "Token enrolled " + device.PrintedSerialNumber);
         }
@@ -402,17 +516,45 @@ namespace SyleLioClassLib
         protected internal TableDevice CreateToken(Connection conn, TablePartner partner, TablePartnerUser user, short deviceType, int otpType, int otpLength, short? window,
             string secretKeyHex, string pin, string printedSerialNumber, DeviceEnabledStatusEnum status, MobileUsage usage)
         {
-            string keyHex = secretKeyHex.IsNullOrEmpty() ? NewId(20).ToUpperInvariant() : secretKeyHex.ToUpperInvariant();
+            // the key, stored as the tenant's key provider writes it
+            string keyHex = secretKeyHex;
+            if (keyHex.IsNullOrEmpty())
+            {
+                keyHex = NewId(20);
+            }
+            keyHex = keyHex.ToUpperInvariant();
             KeyProviderInfo keys = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partner.Id);
             string stored = keys.ProtectKeyHex(keyHex);
             bool ocra = otpType == (int)OTPType.OCRA || otpType == (int)OTPType.OCRAPin;
+
+            // the next serial number; the printed one is the tenant's prefix with it unless given
             string uniqueId = NewId();
             int serial = Convert.ToInt32(conn.Scalar("SELECT COALESCE(MAX([Serial Number]),0)+1 FROM [Device]"));
-            string psn = printedSerialNumber.IsNullOrEmpty() ? (partner.PrintedSerialNumberPrefix ?? "SL") + serial.ToString("D8") : printedSerialNumber;
+            string printedSerial = printedSerialNumber;
+            if (printedSerial.IsNullOrEmpty())
+            {
+                printedSerial = (partner.PrintedSerialNumberPrefix ?? "SL") + serial.ToString("D8");
+            }
+
+            // the window: 10 codes ahead for HOTP, 30-second steps otherwise
+            short windowSize;
+            if (window.HasValue)
+            {
+                windowSize = window.Value;
+            }
+            else if (otpType == (int)OTPType.HOTP)
+            {
+                windowSize = 10;
+            }
+            else
+            {
+                windowSize = 30;
+            }
             int id = conn.Insert("INSERT INTO [Device] ([Partner Id],[Serial Number],[OTP Length],[Serial Number Derivation Method],[Secret Key],[Starting Counter],[Secret Key Derivation Method],[OTP Type],[Printed Serial Number],[Assigned Partner User Id],[Next Counter],[OTP Window Size],[PIN],[Unique Identifier],[Device Type],[Status],[Usage],[MobileUsageFlags],[Failed OTP Requests],[Max Uses]) " +
                                  "VALUES (@p0,@p1,@p2,0,@p3,'0',0,@p4,@p5,@p6,'0',@p7,@p8,@p9,@p10,@p11,@p12,@p13,0,'9999999999')",
-                partner.Id, serial, otpLength, stored, otpType, psn, user.Id, window ?? (short)(otpType == (int)OTPType.HOTP ? 10 : 30), pin, uniqueId, deviceType, (short)status,
+                partner.Id, serial, otpLength, stored, otpType, printedSerial, user.Id, windowSize, pin, uniqueId, deviceType, (short)status,
                 usage?.ToString(), (int)(usage?.Flags ?? MobileUsage.FlagsEnum.OfflineAllowed));
+            // an OCRA token gets its two challenge keys
             if (ocra)
             {
                 conn.Execute("UPDATE [Device] SET [Secret Key Challenge Server]=@p0, [Secret Key Challenge Client]=@p1 WHERE [Id]=@p2",
