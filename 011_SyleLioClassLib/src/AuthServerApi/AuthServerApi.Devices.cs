@@ -58,7 +58,7 @@ namespace SyleLioClassLib
         /// <summary>A session token is valid while not expired; a one-time token is used up by this check.</summary>
         public bool IsSessionTokenValidBySessionTokenId(Connection conn, TablePartner partner, string userLogin, string token, string ipAddress)
         {
-            Ok();
+            ClearError();
             TablePartnerUserSSOActivation session = SessionOf(conn, partner, userLogin, token);
             if (session == null)
             {
@@ -82,7 +82,7 @@ namespace SyleLioClassLib
         /// <summary>Ends a session token: it expires now.</summary>
         public bool ExpireTokenSession(Connection conn, TablePartner partner, string userLogin, string token, string ipAddress)
         {
-            Ok();
+            ClearError();
             TablePartnerUserSSOActivation session = SessionOf(conn, partner, userLogin, token);
             if (session == null)
             {
@@ -96,7 +96,7 @@ namespace SyleLioClassLib
         /// <summary>Deletes a session token's row.</summary>
         public bool DeleteTokenSession(Connection conn, TablePartner partner, string userLogin, string token)
         {
-            Ok();
+            ClearError();
             TablePartnerUserSSOActivation session = SessionOf(conn, partner, userLogin, token);
             if (session == null)
             {
@@ -110,7 +110,7 @@ namespace SyleLioClassLib
         /// <summary>The account a (still valid) mobile session token belongs to.</summary>
         public TablePartnerUserSSOActivation FindAccount(Connection conn, string token)
         {
-            Ok();
+            ClearError();
             TablePartnerUserSSOActivation session = new InterfacePartnerUserSsoActivation().FindAccountByMobileSessionToken(conn, token);
             if (session == null || (session.SessionTokenExpiration.HasValue && session.SessionTokenExpiration.Value < DateTime.Now))
             {
@@ -125,7 +125,7 @@ namespace SyleLioClassLib
         /// <summary>The tenant's token with this [Unique Identifier].</summary>
         public TableDevice FindDeviceByUniqueId(Connection conn, TablePartner partner, string uniqueId)
         {
-            Ok();
+            ClearError();
             TableDevice device = RowMapper.First<TableDevice>(conn.Select("SELECT * FROM [Device] WHERE [Unique Identifier]=@p0 AND [Partner Id]=@p1", uniqueId, partner.Id));
             if (device == null)
             {
@@ -185,7 +185,7 @@ namespace SyleLioClassLib
         /// <summary>Assigns a token to the user (force: even when assigned to another) or unassigns it.</summary>
         public bool DeviceAssignment(Connection conn, TablePartner partner, string userLogin, string printedSerialNumber, bool assign, bool force)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             TableDevice device = FindDevice(conn, partner.Id, printedSerialNumber);
             if (user == null)
@@ -223,7 +223,7 @@ namespace SyleLioClassLib
         /// <summary>Enables or disables one of the user's tokens ([Status] 0/1); enabling also clears its failure count.</summary>
         public bool DeviceStatusUpdate(Connection conn, TablePartner partner, string userLogin, string printedSerialNumber, bool disable)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
@@ -245,7 +245,7 @@ namespace SyleLioClassLib
         /// <summary>Names a security key of the tenant (of the user, when partnerUserId is not 0), on a connection of its own.</summary>
         public bool UpdateFIDODeviceUserDefinedName(int partnerId, int partnerUserId, int deviceFidoAppId, string name)
         {
-            Ok();
+            ClearError();
             Connection conn = new Connection();
             try
             {
@@ -299,7 +299,7 @@ namespace SyleLioClassLib
         public TableDevice ProvisionDevice(Connection conn, string userLogin, string activationCode, string deviceId, string physicalDeviceId, bool isPush,
             string pushToken, string apnsTopic, int pushType, string deviceName, string relyingPartyDomain, out ProvisionMobile provisionMobile)
         {
-            Ok();
+            ClearError();
             provisionMobile = null;
             // the token, given to a user
             TableDevice device = FindDevice(conn, null, deviceId);
@@ -381,7 +381,7 @@ namespace SyleLioClassLib
         public string ProvisionGoogleDeviceQR(Connection conn, TablePartner partner, string userLogin, string deviceId, string physicalDeviceId,
             string accountName, bool useChartImage, string customChartUrl, bool markProvisioned, bool showAccountName)
         {
-            Ok();
+            ClearError();
             // the user's OATH token (the one named), or the token named and its user
             TablePartnerUser user = null;
             TableDevice device;
@@ -507,7 +507,7 @@ namespace SyleLioClassLib
         public bool SendDeviceActivation(Connection conn, TablePartner partner, string userLogin, string printedSerialNumber, string serverEndpoint,
             SendDeviceActivationMethodsEnum method, string templateName)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
@@ -562,7 +562,7 @@ namespace SyleLioClassLib
         /// <summary>The mobile app provisions its SSO account: the activation records the phone; the user it is for.</summary>
         public TablePartnerUser ProvisionSSOAccount(Connection conn, string pin, string deviceId, string physicalDeviceId, ref int secureSsoOption)
         {
-            Ok();
+            ClearError();
             TablePartnerUserSSOActivation activation = SsoActivation(conn, pin, deviceId);
             if (activation == null)
             {
@@ -581,7 +581,7 @@ namespace SyleLioClassLib
         /// <summary>The tenant's SSO apps for the mobile app (PartnerSSOAppsId, PartnerSSOAppsSSOAppName, StatusDisplay, PartnerSSOAppsSSOAppImageURL).</summary>
         public DataSet ProvisionSsoApps(Connection conn, string pin, string deviceId, string physicalDeviceId)
         {
-            Ok();
+            ClearError();
             TablePartnerUserSSOActivation activation = SsoActivation(conn, pin, deviceId);
             if (activation == null)
             {

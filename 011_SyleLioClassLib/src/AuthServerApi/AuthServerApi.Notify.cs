@@ -253,7 +253,7 @@ namespace SyleLioClassLib
         public bool SendOtp(Connection conn, TablePartner partner, string userLogin, string printedSerialNumber, string alternateAddress,
             short deliveryMethod, bool alphaNumeric = false, string message = null, string templateName = null)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {

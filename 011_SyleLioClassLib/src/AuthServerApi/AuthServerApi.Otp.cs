@@ -349,7 +349,7 @@ namespace SyleLioClassLib
         /// </summary>
         public bool ValidateOtpOfflineCodes(Connection conn, TablePartner partner, string userLogin, string otp, string printedSerialNumber, short offlineCodes)
         {
-            Ok();
+            ClearError();
             OfflineCodes = string.Empty;
             OcraServerCode = string.Empty;
 
@@ -375,7 +375,7 @@ namespace SyleLioClassLib
         /// </summary>
         public bool CreateServerChallenge(Connection conn, TablePartner partner, string userLogin, string printedSerialNumber)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
@@ -414,7 +414,7 @@ namespace SyleLioClassLib
         private bool ValidateConsecutiveCodes(Connection conn, TablePartner partner, string userLogin, string otp1, string otp2, string printedSerialNumber,
             AuditAction action, int window)
         {
-            Ok();
+            ClearError();
             // the token named by its serial number, or the user's first one that is not OCRA
             TablePartnerUser user = null;
             TableDevice device = null;
@@ -504,7 +504,7 @@ namespace SyleLioClassLib
         public string CreateTemporaryOtp(Connection conn, int partnerId, int adminPartnerUserId, string printedSerialNumber, DateTime expirationDate,
             int lifetimeSeconds)
         {
-            Ok();
+            ClearError();
             TablePartner partner = new InterfacePartner().GetPartner(conn, partnerId);
             // the tenant's token
             TableDevice device = FindDevice(conn, partnerId, printedSerialNumber);

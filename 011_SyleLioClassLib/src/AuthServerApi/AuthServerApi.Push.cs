@@ -30,7 +30,7 @@ namespace SyleLioClassLib
             string appName, string account, string action, string relyingParty, string voiceMessage, string alternateAddress, out string pushAuthKey,
             string templateName = null)
         {
-            Ok();
+            ClearError();
             pushAuthKey = null;
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
@@ -95,7 +95,7 @@ namespace SyleLioClassLib
         /// <summary>The phone's answer to a push request (token: the phone's registered push token, when it sends one).</summary>
         public bool ValidatePushMessageToken(Connection conn, TablePartner partner, string requestId, string deviceToken, bool authenticated)
         {
-            Ok();
+            ClearError();
             // the user whose request this is
             TablePartnerUser user = null;
             if (!requestId.IsNullOrEmpty())
@@ -185,7 +185,7 @@ namespace SyleLioClassLib
         /// <summary>Polls the user's push request: true once approved; a pending request is not audited.</summary>
         public bool IsUserPushAuthenticated(Connection conn, TablePartner partner, string userLogin, string requestId)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
@@ -233,7 +233,7 @@ namespace SyleLioClassLib
         /// <summary>The phone replaced its push token (updateType: the push service's type).</summary>
         public bool UpdateMobilePushNotification(Connection conn, int updateType, string oldToken, string newToken, string deviceId, string provisionToken)
         {
-            Ok();
+            ClearError();
             // the token, proven by its provision token
             TableDevice device = FindDevice(conn, null, deviceId);
             if (device == null || device.PushProvisionToken.IsNullOrEmpty() || device.PushProvisionToken != provisionToken)
@@ -254,7 +254,7 @@ namespace SyleLioClassLib
         /// <summary>Removes a phone's push registration (the token's [Unique Identifier] and its provision token).</summary>
         public bool DeleteMobilePushNotification(Connection conn, string deviceId, string provisionToken)
         {
-            Ok();
+            ClearError();
             // the token, proven by its provision token when it has one
             TableDevice device = FindDevice(conn, null, deviceId);
             if (device == null || (!device.PushProvisionToken.IsNullOrEmpty() && device.PushProvisionToken != provisionToken))

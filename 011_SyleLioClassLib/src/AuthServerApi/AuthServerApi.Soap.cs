@@ -92,7 +92,7 @@ namespace SyleLioClassLib
             }
 
             DataTable rows = conn.Select("SELECT [Facet App] FROM [FIDOFacetList] WHERE [Partner Id]=@p0 AND [AppId]=@p1 ORDER BY [Id]", partner.Id, appId);
-            Ok();
+            ClearError();
             return rows.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToString(r[0])).ToList();
         }
 

@@ -47,7 +47,7 @@ namespace SyleLioClassLib
         /// <summary>Creates or updates the users, puts them into the group (groupId &gt; 0), disables or deletes them as their status says.</summary>
         public bool SyncDirectory(Connection conn, TablePartner partner, SyncDirectoryUser[] users, short groupId, bool isLast)
         {
-            Ok();
+            ClearError();
             int created = 0, updated = 0, failed = 0;
             foreach (SyncDirectoryUser u in users ?? new SyncDirectoryUser[0])
             {
@@ -88,7 +88,7 @@ namespace SyleLioClassLib
                     conn.Execute("INSERT INTO [PartnerGroupsUser] ([Partner Id],[Group Id],[Partner User Id]) VALUES (@p0,@p1,@p2)", partner.Id, (int)groupId, id);
                 }
             }
-            Ok();
+            ClearError();
             if (failed > 0)
             {
                 Fail(AuditResultCode.SyncUserFailed, failed + " user(s) without a user name");
@@ -106,7 +106,7 @@ namespace SyleLioClassLib
         /// </summary>
         public EventLogSyncResult SyncEventLogEx(Connection conn, TablePartner partner, string format, int maxRecords, DateTime? startUtc, DateTime? endUtc, bool ignoreSyncStatus)
         {
-            Ok();
+            ClearError();
             TablePartnerSettings settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
             int after = ignoreSyncStatus ? 0 : settings?.LastEventLogSyncId ?? 0;
             DataTable rows = conn.Select("SELECT * FROM [PartnerUserAudit] WHERE [Partner Id]=@p0 AND [Id]>@p1 AND (@p2 IS NULL OR [Date]>=@p2) AND (@p3 IS NULL OR [Date]<=@p3) ORDER BY [Id] LIMIT @p4",

@@ -109,7 +109,7 @@ namespace SyleLioClassLib
         /// <summary>Starts registering a key: a new challenge (returned row); existing lists the user's registered keys.</summary>
         public TableDeviceFIDOApp EnrollAppU2FInit(Connection conn, TablePartner partner, string userLogin, string appId, ref List<TableDeviceFIDOApp> existing)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
@@ -142,7 +142,7 @@ namespace SyleLioClassLib
         public bool EnrollAppU2F(Connection conn, TablePartner partner, string userLogin, string appId, string securityLevel, string registrationData,
             string sessionId, string clientData, string version)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
@@ -234,7 +234,7 @@ namespace SyleLioClassLib
         /// <summary>Starts a sign-in with a key: each registered key gets a new challenge and session id.</summary>
         public List<TableDeviceFIDOApp> ValidateAppU2FInit(Connection conn, TablePartner partner, string appId, string userLogin, string userPrincipalName)
         {
-            Ok();
+            ClearError();
             // the user, by login or else by principal name
             string name = userLogin;
             if (name.IsNullOrEmpty())
@@ -271,7 +271,7 @@ namespace SyleLioClassLib
         /// </summary>
         public bool ValidateAppU2F(Connection conn, TablePartner partner, string userLogin, string sessionId, string clientData, string signatureData)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
@@ -378,7 +378,7 @@ namespace SyleLioClassLib
         /// <summary>Deletes the tenant's registrations never finished (pending over a day).</summary>
         public bool DeleteStaleKeys(int partnerId)
         {
-            Ok();
+            ClearError();
             Connection conn = new Connection();
             try
             {

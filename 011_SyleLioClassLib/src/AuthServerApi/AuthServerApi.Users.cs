@@ -14,7 +14,7 @@ namespace SyleLioClassLib
         /// <summary>The tenant's user of this login (or e-mail); audited.</summary>
         public TablePartnerUser FindUser(Connection conn, TablePartner partner, string userLogin)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             Audit(conn, AuditAction.FindUser, user != null, partner, user, "Find user " + userLogin);
             return user;
@@ -23,7 +23,7 @@ namespace SyleLioClassLib
         /// <summary>Like FindUser; discoverable also finds the user by an SSO name of its activations.</summary>
         public TablePartnerUser FindUserEx(Connection conn, TablePartner partner, string userLogin, bool discoverable)
         {
-            Ok();
+            ClearError();
             // by login, else by the SSO name of one of its activations
             TablePartnerUser user = LoadUser(conn, partner, userLogin);
             if (user == null && discoverable && !userLogin.IsNullOrEmpty())
@@ -44,7 +44,7 @@ namespace SyleLioClassLib
         /// <summary>The tenant's users as a DataSet (table 0: Id, Login Name, First Name, Last Name, Email).</summary>
         public DataSet FindUsers(Connection conn, TablePartner partner, string filter, FindUserFilterTypeEnum filterType)
         {
-            Ok();
+            ClearError();
             // the condition the filter type asks for (LIKE patterns escape the filter's own % and _)
             string where;
             object value = filter ?? string.Empty;
@@ -76,7 +76,7 @@ namespace SyleLioClassLib
         /// <summary>Checks the user's password (stored as the tenant's key provider writes it). Disabled users fail.</summary>
         public TablePartnerUser ValidateUser(Connection conn, TablePartner partner, string userLogin, string password)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
@@ -145,7 +145,7 @@ namespace SyleLioClassLib
         /// <summary>Saves the fields a caller changed (names, e-mail, mobile, a new password; disabled date when asked).</summary>
         public bool UpdateUser(Connection conn, TablePartner partner, TablePartnerUser changes, bool updateDisabledDate, string ssoProvider)
         {
-            Ok();
+            ClearError();
             // the user by id, else by login
             TablePartnerUser user;
             if (changes.Id > 0)
@@ -182,7 +182,7 @@ namespace SyleLioClassLib
         /// <summary>Deletes the user; removeRelated also deletes its tokens, keys and sessions (else tokens are unassigned).</summary>
         public bool DeleteUser(Connection conn, TablePartner partner, string userLogin, bool removeRelated)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
@@ -231,7 +231,7 @@ namespace SyleLioClassLib
         public bool ChangeUserPassword(Connection conn, TablePartner partner, string userLogin, string fromEmail, string fromName, string subject, string body,
             string password, bool html, AuthenticationDirectoryEnum directory, bool skipNotification = false)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
@@ -266,7 +266,7 @@ namespace SyleLioClassLib
                 SendEmail(partner, fromEmail ?? partner.EmailFromAddress, fromName, user.Email, mailSubject, mailBody, html);
             }
 
-            Ok();
+            ClearError();
             return Audit(conn, AuditAction.ChangeUserPassword, true, partner, user, "Password changed");
         }
 
@@ -276,7 +276,7 @@ namespace SyleLioClassLib
         /// </summary>
         public bool SendPasswordRecoveryEmail(Connection conn, TablePartner partner, string userLoginOrEmail, string subject, string body, string url, bool html)
         {
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLoginOrEmail);
             if (user == null)
             {
@@ -326,7 +326,7 @@ namespace SyleLioClassLib
         public bool PasswordRecoveryChangePassword(Connection conn, TablePartner partner, string fromEmail, string fromName, string subject, string body,
             string recoveryId, string userId, string password, bool html)
         {
-            Ok();
+            ClearError();
             // the user the link names, with the token it was sent
             int id;
             int.TryParse(userId, out id);
@@ -349,7 +349,7 @@ namespace SyleLioClassLib
         public bool GetVerifiedMethods(Connection conn, string loginName, string password, TablePartner partner, string userLogin, string referenceId, out string[] methods)
         {
             methods = null;
-            Ok();
+            ClearError();
             TablePartnerUser user = RequireUser(conn, partner, userLogin);
             if (user == null)
             {
@@ -402,7 +402,7 @@ namespace SyleLioClassLib
             string partnerData, string partnerDeviceId, ref string deviceId, int option, MobileUsage mobileUsage, string clientDeviceId, string clientDeviceOs,
             bool singleUse, ref string singleUseStatus, NotificationTransportEnum notification)
         {
-            Ok();
+            ClearError();
             if (loginName.IsNullOrEmpty())
             {
                 return Audit(conn, AuditAction.EnrollUser, Fail(AuditResultCode.InvalidPartnerUserLogin, "Login name missing"), partner, null, "Enrol");

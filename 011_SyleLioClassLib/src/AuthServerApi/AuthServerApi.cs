@@ -35,11 +35,13 @@ namespace SyleLioClassLib
         /// <summary>Name of the API key that authorised the last call (the tenant login when it was the tenant's own).</summary>
         private string _apiKeyName;
 
+        /// <summary>The text of a message key (011's SystemMessages).</summary>
         public string GetSystemMessage(string key)
         {
             return SyleLioMessageUtility.GetSystemMessage(key);
         }
 
+        /// <summary>Records why the call failed; false.</summary>
         protected bool Fail(AuditResultCode code, string message)
         {
             ErrorCode = code;
@@ -47,18 +49,21 @@ namespace SyleLioClassLib
             return false;
         }
 
+        /// <summary>Records why the call failed; null.</summary>
         protected T Fail<T>(AuditResultCode code, string message) where T : class
         {
             Fail(code, message);
             return null;
         }
 
-        protected void Ok()
+        /// <summary>A call starts without error.</summary>
+        protected void ClearError()
         {
             ErrorCode = AuditResultCode.Success;
             ErrorMsg = string.Empty;
         }
 
+        /// <summary>An audit row of this call, on a connection of its own.</summary>
         public void WriteAuditRecord(AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message, int partnerId, int partnerUserId)
         {
             WriteAuditRecord(null, action, code, severity, type, message, partnerId, partnerUserId);
@@ -81,6 +86,8 @@ namespace SyleLioClassLib
                 ApiKeyName = _apiKeyName,
                 RequestData = ApiRequestData
             };
+
+            // on the caller's connection when there is one
             if (conn == null)
             {
                 AuditService.WriteAuditRecord(row);
@@ -94,13 +101,25 @@ namespace SyleLioClassLib
         /// <summary>Audits the outcome of a business call: success when ErrorCode is Success.</summary>
         protected bool Audit(Connection conn, AuditAction action, bool ok, TablePartner partner, TablePartnerUser user, string message)
         {
+            // a failure records its code and reason
+            int resultCode = 0;
+            AuditSeverity severity = AuditSeverity.Success;
+            string result = message;
+            if (!ok)
+            {
+                resultCode = ErrorCode.Code;
+                severity = AuditSeverity.Warning;
+                result = (message + " " + ErrorMsg).Trim();
+            }
+
+            // the row, of the user's tenant when no tenant is given
             AuditService.WriteAuditRecord(conn, new TablePartnerUserAudit
             {
                 Action = action.Id,
-                ResultCode = ok ? 0 : ErrorCode.Code,
-                Severity = (short)(ok ? AuditSeverity.Success : AuditSeverity.Warning),
+                ResultCode = resultCode,
+                Severity = (short)severity,
                 Type = (short)AuditType.PartnerUser,
-                Result = ok ? message : (message + " " + ErrorMsg).Trim(),
+                Result = result,
                 PartnerId = partner?.Id ?? user?.PartnerId ?? -1,
                 PartnerUserId = user?.Id ?? -1,
                 IPv4 = IpAddressData?.IPv4,
@@ -123,7 +142,7 @@ namespace SyleLioClassLib
         /// </summary>
         public TablePartner IsApiRequestAuthorized(Connection conn, string loginName, string password, ApiPermissionsEnum permissions, AuditAction auditAction)
         {
-            Ok();
+            ClearError();
             _apiKeyName = loginName;
             if (loginName.IsNullOrEmpty() || password.IsNullOrEmpty())
             {
@@ -132,6 +151,7 @@ namespace SyleLioClassLib
                 return null;
             }
 
+            // the tenant's own login may call everything
             TablePartner partner = RowMapper.First<TablePartner>(conn.Select(
                 "SELECT * FROM [Partner] WHERE [Auth Server Login Name]=@p0 AND [Auth Server Login Password]=@p1", loginName, password));
             if (partner != null)
@@ -140,27 +160,36 @@ namespace SyleLioClassLib
                 return partner;
             }
 
-            DataTable key = conn.Select("SELECT [Id],[Partner Id],[Access Rights] FROM [PartnerApi] WHERE [Access Login]=@p0 AND [Access Key]=@p1", loginName, password);
-            if (key.Rows.Count == 0)
+            // else an API key of the tenant
+            DataTable apiKeys = conn.Select("SELECT [Id],[Partner Id],[Access Rights] FROM [PartnerApi] WHERE [Access Login]=@p0 AND [Access Key]=@p1", loginName, password);
+            if (apiKeys.Rows.Count == 0)
             {
                 Fail(AuditResultCode.PartnerLoginFailed, "Invalid partner login name or password");
                 WriteAuditRecord(conn, auditAction ?? AuditAction.LoginFailed, ErrorCode, AuditSeverity.High, AuditType.System, ErrorMsg, -1, -1);
                 return null;
             }
 
-            DataRow row = key.Rows[0];
+            // the rights it grants ("right;right;..."): one of those asked for, or all for Everything
+            DataRow row = apiKeys.Rows[0];
             int partnerId = Convert.ToInt32(row["Partner Id"]);
             ApiPermissionsEnum granted = ApiPermissionsEnum.None;
             foreach (string item in Convert.ToString(row["Access Rights"]).Split(';', ','))
             {
-                if (int.TryParse(item.Trim(), out int right))
+                int right;
+                if (int.TryParse(item.Trim(), out right))
                 {
                     granted |= (ApiPermissionsEnum)right;
                 }
             }
-            bool allowed = permissions == ApiPermissionsEnum.Everything
-                ? granted == ApiPermissionsEnum.Everything
-                : granted.HasAny(permissions);
+            bool allowed;
+            if (permissions == ApiPermissionsEnum.Everything)
+            {
+                allowed = granted == ApiPermissionsEnum.Everything;
+            }
+            else
+            {
+                allowed = granted.HasAny(permissions);
+            }
             if (!allowed)
             {
                 Fail(AuditResultCode.ApiAccessViolation, "The API key is not permitted to make this request");
@@ -168,6 +197,7 @@ namespace SyleLioClassLib
                 return null;
             }
 
+            // the key's last use, and its tenant
             conn.Execute("UPDATE [PartnerApi] SET [Last Accessed Date]=NOW(), [Last Accessed IP]=@p0 WHERE [Id]=@p1", IpAddressData?.ToString(), row["Id"]);
             partner = new InterfacePartner().GetPartner(conn, partnerId);
             if (partner == null)
@@ -187,6 +217,7 @@ namespace SyleLioClassLib
         public TablePartner IsApiRequestAuthorizedForMobile(Connection conn, int partnerId, ApiPermissionsEnum permissions, AuditAction auditAction,
             string loginName = null, string password = null)
         {
+            // credentials given are checked, and must be the tenant's
             if (!loginName.IsNullOrEmpty())
             {
                 TablePartner byLogin = IsApiRequestAuthorized(conn, loginName, password, permissions, auditAction);
@@ -198,7 +229,8 @@ namespace SyleLioClassLib
                 }
                 return byLogin;
             }
-            Ok();
+            ClearError();
+            // else the tenant must exist
             TablePartner partner = new InterfacePartner().GetPartner(conn, partnerId);
             if (partner == null)
             {
@@ -237,6 +269,7 @@ namespace SyleLioClassLib
                 partner.Id, loginName));
         }
 
+        /// <summary>A user of the tenant by login name; ErrorCode PartnerUserNotFound when there is none.</summary>
         protected TablePartnerUser RequireUser(Connection conn, TablePartner partner, string loginName)
         {
             TablePartnerUser user = LoadUser(conn, partner, loginName);
@@ -248,6 +281,7 @@ namespace SyleLioClassLib
             return user;
         }
 
+        /// <summary>A token by unique id or printed serial number (of the tenant, when one is given).</summary>
         protected TableDevice FindDevice(Connection conn, int? partnerId, string uniqueIdOrSerial)
         {
             if (uniqueIdOrSerial.IsNullOrEmpty())
@@ -260,49 +294,53 @@ namespace SyleLioClassLib
                 uniqueIdOrSerial, partnerId));
         }
 
+        /// <summary>The tokens given to the user.</summary>
         protected TableDevice[] UserDevices(Connection conn, TablePartnerUser user)
         {
             return new InterfaceDevice().FindDeviceByPrintedSerialNumber(conn, user.Id, null) ?? new TableDevice[0];
         }
 
+        /// <summary>A new random id: hex of that many random bytes.</summary>
         protected static string NewId(int bytes = 16)
         {
             byte[] data = new byte[bytes];
-            using (RandomNumberGenerator rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+            using (RandomNumberGenerator generator = RandomNumberGenerator.Create())
             {
-                rng.GetBytes(data);
+                generator.GetBytes(data);
             }
 
             return data.ToHex().ToLowerInvariant();
         }
 
+        /// <summary>Random letters and digits, without those easily mistaken (I, O, 0, 1).</summary>
         protected static string RandomAlphaNumeric(int count)
         {
-            const string chars = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+            const string characters = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
             byte[] data = new byte[count];
-            using (RandomNumberGenerator rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+            using (RandomNumberGenerator generator = RandomNumberGenerator.Create())
             {
-                rng.GetBytes(data);
+                generator.GetBytes(data);
             }
 
-            return new string(data.Select(b => chars[b % chars.Length]).ToArray());
+            return new string(data.Select(value => characters[value % characters.Length]).ToArray());
         }
 
+        /// <summary>Random digits.</summary>
         protected static string RandomDigits(int count)
         {
             byte[] data = new byte[count];
-            using (RandomNumberGenerator rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+            using (RandomNumberGenerator generator = RandomNumberGenerator.Create())
             {
-                rng.GetBytes(data);
+                generator.GetBytes(data);
             }
 
-            char[] chars = new char[count];
-            for (int i = 0; i < count; i++)
+            char[] digits = new char[count];
+            for (int index = 0; index < count; index++)
             {
-                chars[i] = (char)('0' + data[i] % 10);
+                digits[index] = (char)('0' + data[index] % 10);
             }
 
-            return new string(chars);
+            return new string(digits);
         }
     }
 }
