@@ -22,11 +22,13 @@ namespace SyleLioClassLib
             UserAndDevice = 2
         }
 
+        /// <summary>An audit row of no tenant, on a connection of its own.</summary>
         public void WriteAuditRecord(AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message)
         {
             WriteAuditRecord(action, code, severity, type, message, -1, -1);
         }
 
+        /// <summary>An audit row of the tenant, on a connection of its own.</summary>
         public void WriteAuditRecord(AuditAction action, AuditResultCode code, AuditSeverity severity, AuditType type, string message, int partnerId)
         {
             WriteAuditRecord(action, code, severity, type, message, partnerId, -1);
@@ -58,27 +60,35 @@ namespace SyleLioClassLib
                 Audit(conn, AuditAction.TransactionStatus, false, partner, null, "Create transaction");
                 return null;
             }
+
+            // the transaction with its approval code
             string code = RandomDigits(6);
             int id = conn.Insert("INSERT INTO [PartnerUserTransaction] ([Partner Id],[Partner User Id],[Transaction Date],[Approval Code],[Transaction Reference Code],[Message]) VALUES (@p0,@p1,NOW(),@p2,@p3,@p4)",
                 partner.Id, user.Id, code, referenceCode, message);
+            // the message with the code, by SMS and/or e-mail
             string text = (message + " Approval code: " + code).Trim();
-            bool ok = true;
+            bool sent = true;
             if (sendSms)
             {
-                ok &= SendSms(partner, user.CellPhone, text);
+                sent &= SendSms(partner, user.CellPhone, text);
             }
 
             if (sendEmail)
             {
-                ok &= SendEmail(partner.EmailFromAddress, partner.EmailFromName, user.Email, "Transaction " + referenceCode, text, false);
+                sent &= SendEmail(partner.EmailFromAddress, partner.EmailFromName, user.Email, "Transaction " + referenceCode, text, false);
             }
 
-            if (!ok)
+            if (!sent)
             {
-                Fail(sendSms ? AuditResultCode.SMSSendError : AuditResultCode.EmailSendError, "The transaction message could not be sent");
+                AuditResultCode failure = AuditResultCode.EmailSendError;
+                if (sendSms)
+                {
+                    failure = AuditResultCode.SMSSendError;
+                }
+                Fail(failure, "The transaction message could not be sent");
             }
 
-            Audit(conn, AuditAction.TransactionStatus, ok, partner, user, "Transaction created " + referenceCode);
+            Audit(conn, AuditAction.TransactionStatus, sent, partner, user, "Transaction created " + referenceCode);
             return RowMapper.First<TablePartnerUserTransaction>(conn.Select("SELECT * FROM [PartnerUserTransaction] WHERE [Id]=@p0", id));
         }
 
@@ -91,9 +101,10 @@ namespace SyleLioClassLib
                 return null;
             }
 
+            // the tenant's facets of the app id
             DataTable rows = conn.Select("SELECT [Facet App] FROM [FIDOFacetList] WHERE [Partner Id]=@p0 AND [AppId]=@p1 ORDER BY [Id]", partner.Id, appId);
             ClearError();
-            return rows.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToString(r[0])).ToList();
+            return rows.Rows.Cast<DataRow>().Select(row => Convert.ToString(row[0])).ToList();
         }
 
         /// <summary>
@@ -102,6 +113,7 @@ namespace SyleLioClassLib
         public TablePartnerUser ValidateUser(Connection conn, TablePartner partner, string userLogin, string password, bool checkPassword,
             LoginUserTypeEnum userType, bool audit)
         {
+            // the password, then the portal role the portal's login needs
             TablePartnerUser user = ValidateUser(conn, partner, userLogin, password);
             if (user != null && userType == LoginUserTypeEnum.AdminPortalUser && SyleLioUserRoleUtility.GetAdminRole(user) == AdminRoleEnum.None)
             {
@@ -117,7 +129,11 @@ namespace SyleLioClassLib
             LoginUserTypeEnum userType, bool audit)
         {
             TablePartner partner = IsApiRequestAuthorized(conn, loginName, password, ApiPermissionsEnum.Login, AuditAction.LoginFailed);
-            return partner == null ? null : ValidateUser(conn, partner, userLogin, userPassword, checkPassword, userType, audit);
+            if (partner == null)
+            {
+                return null;
+            }
+            return ValidateUser(conn, partner, userLogin, userPassword, checkPassword, userType, audit);
         }
 
         /// <summary>
