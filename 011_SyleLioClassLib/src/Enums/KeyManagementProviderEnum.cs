@@ -36,6 +36,18 @@ namespace SyleLioClassLib.Enums
         FortanixDsm = 10,
         BlackBerryDsm = 11,
         SafeNetDsm = 12,
-        GoogleCloudSecretManager = 13
+        GoogleCloudSecretManager = 13,
+        // the names the portal's tenant pages use (the e-mail page's switch names distinct values)
+        AesGcm256 = LOCAL,
+        LocalSecrets = LOCAL,
+        KmsAesGcm256 = REMOTE,
+        AmazonKms = AwsKms,
+        AmazonSecretsManager = AwsKms,
+        ThalesLunaKsm = Pkcs11,
+        AzureAppConfig = AzrKms,
+        GoogleCloudKms = Gcp,
+        HashicorpKeyVault = HashVault,
+        AmazonAppConfig = AwsKmsWrap,
+        GoogleSecretsManager = GoogleCloudSecretManager
     }
 }
