@@ -161,7 +161,7 @@ namespace BeldeMex
 				partnerUserId = partnerUser.Id;
 
 				// determine the type of login
-				if (partnerUser.SuperAdminPrivilege.Equals("Y"))
+				if ("Y".Equals(partnerUser.SuperAdminPrivilege))
 				{
 					auditType = AuditType.Administrator;
 				}

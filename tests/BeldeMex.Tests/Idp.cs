@@ -16,11 +16,19 @@ public static class Idp
     /// <summary>The 20-byte key of RFC 6238's SHA-1 test vectors ("12345678901234567890").</summary>
     public const string KeyHex = "3132333435363738393031323334353637383930";
 
+    /// <summary>The API login of tenant 1 the tests answer push requests with (through the 008 site's JSON door).</summary>
+    public const string ApiLogin = "ssotests";
+    public const string ApiKey = "ssotests-key";
+
     static Idp()
     {
-        // tenant 1 sends SMS and voice calls through the Twilio stand-in with an account of its own (kept where set)
-        Sql(@"UPDATE `Partner` SET `SMS Gateway User Name`=COALESCE(NULLIF(`SMS Gateway User Name`,''),'ACtests'), `SMS Gateway Password`=COALESCE(NULLIF(`SMS Gateway Password`,''),'tests-secret'),
-              `SMS Gateway Provider Specific2`=COALESCE(NULLIF(`SMS Gateway Provider Specific2`,''),'+15550000000') WHERE `Id`=1;");
+        // tenant 1 sends SMS and voice calls through the Twilio stand-in with an account of its own (kept where set),
+        // offers every delivery method on the sign-in page, and has an API login for the tests
+        Sql($@"UPDATE `Partner` SET `SMS Gateway User Name`=COALESCE(NULLIF(`SMS Gateway User Name`,''),'ACtests'), `SMS Gateway Password`=COALESCE(NULLIF(`SMS Gateway Password`,''),'tests-secret'),
+              `SMS Gateway Provider Specific2`=COALESCE(NULLIF(`SMS Gateway Provider Specific2`,''),'+15550000000'),
+              `Radius Client IP List`='SENDSMS,SENDEMAIL,SENDVOICE,PUSHSMSQUESTION,PUSHAPP,PUSHVOICE' WHERE `Id`=1;
+            INSERT INTO `PartnerApi` (`Partner Id`,`Created Date`,`Created By Partner User Id`,`Description`,`Access Login`,`Access Key`,`Access Rights`)
+              SELECT 1, NOW(6), 1, 'sso tests', '{ApiLogin}', '{ApiKey}', '2147483647' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM `PartnerApi` WHERE `Access Login`='{ApiLogin}');");
     }
 
     /// <summary>(Re)creates user LOGIN of tenant 1 with one enabled TOTP token (serial PSN-LOGIN) and a phone number of its own; its id.</summary>

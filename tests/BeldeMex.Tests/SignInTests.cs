@@ -31,4 +31,63 @@ public class SignInTests
         Assert.Contains("Login failed.", site.Messages());
         Assert.DoesNotContain("tbxOTPPassword", site.Html);
     }
+
+    [Fact]
+    public void OtpSentBySmsAndByEmail_SignsIn()
+    {
+        Idp.AddUser("sso-sent");
+        var site = Idp.ToSecondFactor("sso-sent");
+
+        site.ClickImage("btnSendSMSOTP");
+        Assert.Contains("Sent. Enter the code you received.", site.Messages());
+        var sms = (string)Idp.Twilio("sso-sent").Last()["Body"];
+        site.ClickImage("btnEMailOTP");
+        Assert.Contains("Sent. Enter the code you received.", site.Messages());
+        var mail = (string)Idp.Mails("sso-sent@localhost").Last()["body"];
+
+        // each send makes a new code: the e-mailed one is the one that counts
+        var code = System.Text.RegularExpressions.Regex.Match(mail, "\\d{6}").Value;
+        Assert.Matches("\\d{6}", sms);
+        site.PostBack(("tbxOTPPassword", code), ("btnLogin", "Log in"));
+        Assert.EndsWith("/default.aspx", site.Url);
+    }
+
+    [Fact]
+    public void PushToThePhonesApp_IsPolledUntilApproved()
+    {
+        Idp.AddUser("sso-push");
+        Idp.Sql("INSERT INTO `MobilePushNotification` (`Partner Id`,`Push Type`,`Token`,`Partner User Id`) SELECT 1, 1, 'sso-phone', `Id` FROM `PartnerUser` WHERE `Login Name`='sso-push';");
+        var site = Idp.ToSecondFactor("sso-push");
+
+        var sent = site.PageMethod("SSOLogin.aspx", "SendPushMethod", "{\"deliveryMethod\":2}");
+        Assert.Contains("\"errorCode\": 0", sent);
+        Assert.Contains("\"errorCode\": 9118", site.PageMethod("SSOLogin.aspx", "CheckPushStatusMethod"));
+
+        // the phone answers through the 008 site's JSON door
+        var requestId = Idp.Sql("SELECT `Push Token` FROM `PartnerUser` WHERE `Login Name`='sso-push';");
+        var answer = new StringContent("{\"type\":\"receive_push_response\",\"spAccountLoginName\":\"" + Idp.ApiLogin + "\",\"spAccountLoginKey\":\"" + Idp.ApiKey
+            + "\",\"authnUserReqId\":\"" + requestId + "\",\"response\":\"yes\"}", System.Text.Encoding.UTF8, "application/json");
+        Assert.Contains("\"errorCode\": 0", new HttpClient().PostAsync("http://127.0.0.1:8080/AuthServer/REST/OATH/OATHServer.aspx", answer).Result.Content.ReadAsStringAsync().Result);
+
+        var status = site.PageMethod("SSOLogin.aspx", "CheckPushStatusMethod");
+        Assert.Contains("\"errorCode\": 0", status);
+        Assert.Contains("\"actionUrl\": \"/default.aspx\"", status);
+        site.Get("default.aspx");
+        Assert.EndsWith("/default.aspx", site.Url);
+    }
+
+    [Fact]
+    public void MobileSignIn_LeadsToTheMobilePortal()
+    {
+        var userId = Idp.AddUser("sso-mobile", adminPrivilege: "A");
+        Idp.AddApp(userId, "mobile-app");
+        var site = Idp.ToSecondFactor("sso-mobile", "mobile/SSOLogin.aspx");
+
+        site.PostBack(("tbxOTPPassword", Idp.Totp()), ("btnLogin", "Log in"));
+        Assert.EndsWith("/default.aspx", site.Url);
+        site.Get("mobile/default.aspx");
+
+        Assert.Contains("mobile-app", site.Html);
+        Assert.Contains("<td>OK</td>", site.Html);
+    }
 }

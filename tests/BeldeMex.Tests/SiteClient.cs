@@ -54,11 +54,11 @@ public class SiteClient
         return fields;
     }
 
-    /// <summary>Calls a [WebMethod] of a page as the page's script does (JSON POST to page/Method); the method's result ("d").</summary>
+    /// <summary>Calls a [WebMethod] of a page as the page's script does (JSON POST to page/Method); the method's result ("d"), else the whole answer.</summary>
     public string PageMethod(string page, string method, string json = "{}")
     {
         var answer = _http.PostAsync(page + "/" + method, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
-        return (string)JsonNode.Parse(answer)["d"];
+        return (string)JsonNode.Parse(answer)["d"] ?? answer;
     }
 
     /// <summary>A POST of a body of this content type to a path of the site; the status and the body.</summary>

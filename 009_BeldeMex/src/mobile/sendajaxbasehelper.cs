@@ -121,7 +121,7 @@ namespace BeldeMex.mobile
             {
                 auditPartnerId = partnerUser.PartnerId;
                 auditPartnerUserId = partnerUser.Id;
-                if (partnerUser.SuperAdminPrivilege.Equals("Y"))
+                if ("Y".Equals(partnerUser.SuperAdminPrivilege))
                     auditType = AuditType.Administration;
             }
 
