@@ -90,4 +90,48 @@ public class SignInTests
         Assert.Contains("mobile-app", site.Html);
         Assert.Contains("<td>OK</td>", site.Html);
     }
+
+    [Fact]
+    public void MatrixCard_IsAskedForThreeCells_AndTheirValuesSignIn()
+    {
+        Idp.AddUser("sso-matrix");
+        Idp.Sql("UPDATE `Device` SET `Device Type`=6, `Secret Key`=NULL, `MatrixCardValue`='11-12-13-21-22-23', `MatrixRows`=2, `MatrixColumns`=3, `MatrixRowHeader`='AB' WHERE `Printed Serial Number`='PSN-sso-matrix';");
+        var site = new SiteClient();
+        site.Get("SSOLogin.aspx?d=" + Idp.Domain);
+
+        site.PostBack(("tbxUser_Name", "sso-matrix"), ("tbxPassword", Idp.Password), ("btnLogin", "Log in"));
+        var cells = System.Text.RegularExpressions.Regex.Match(site.Messages()[0], "cells ((?:[AB][1-3] ?){3}) of").Groups[1].Value.Split(' ');
+        Assert.Equal(3, cells.Length);
+
+        // the card holds row number and column number in each cell (A2 = 12)
+        var answer = string.Concat(cells.Select(c => (c[0] == 'A' ? "1" : "2") + c[1]));
+        site.PostBack(("tbxOTPPassword", answer), ("btnLogin", "Log in"));
+        Assert.EndsWith("/default.aspx", site.Url);
+    }
+
+    [Fact]
+    public void ExpiredPassword_GoesToChangePassword()
+    {
+        Idp.AddUser("sso-expired");
+        Idp.Sql("UPDATE `PartnerUser` SET `Password Expiration Date`=DATE_SUB(NOW(6), INTERVAL 1 DAY) WHERE `Login Name`='sso-expired';");
+        var site = Idp.ToSecondFactor("sso-expired");
+
+        site.PostBack(("tbxOTPPassword", Idp.Totp()), ("btnLogin", "Log in"));
+
+        Assert.EndsWith("/ChangePassword.aspx", site.Url);
+    }
+
+    [Fact]
+    public void MobileSessionToken_SignsIn()
+    {
+        Idp.AddUser("sso-token");
+        Idp.ToSecondFactor("sso-token");
+        var token = Idp.Sql("SELECT `SSO Mobile Session Token` FROM `PartnerUserSSOActivation` a JOIN `PartnerUser` u ON u.`Id`=a.`Partner User Id` WHERE u.`Login Name`='sso-token' ORDER BY a.`Id` DESC LIMIT 1;");
+
+        var phone = new SiteClient();
+        phone.Get("SSOLogin.aspx?sessionToken=" + token);
+
+        Assert.EndsWith("/default.aspx", phone.Url);
+        Assert.Contains("Welcome Test sso-token.", phone.Messages());
+    }
 }
