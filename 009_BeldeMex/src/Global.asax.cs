@@ -55,6 +55,9 @@ namespace BeldeMex
             }
 
             EO.Web.Runtime.AddLicense("YOUR_EO_WEB_LICENSE_KEY");
+
+            // The SAML request-ID cache traces through the site's diagnostic trace
+            SamlRequestIdCacheInitializer.Initialize();
         }
 
         protected void RegisterFido2Routes(RouteCollection routes)

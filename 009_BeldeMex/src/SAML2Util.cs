@@ -1,15 +1,14 @@
-using ComponentSpace.SAML2;
 using ComponentSpace.SAML2.Assertions;
 using ComponentSpace.SAML2.Profiles.SSOBrowser;
 using ComponentSpace.SAML2.Protocols;
-using SurePassClassLib.Authentication;
-using SurePassClassLib.Configuration;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Crypto;
-using SurePassClassLib.Database;
-using SurePassClassLib.Enums;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.Utility;
+using SyleLioClassLib;
+using SyleLioClassLib.Authentication;
+using SyleLioClassLib.Configuration;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Enums;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Utility;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -21,7 +20,6 @@ using System.Security.Cryptography;
 using System.DirectoryServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Web;
-using ComponentSpace.SAML2.AssertionValidation;
 
 namespace BeldeMex
 {
@@ -460,18 +458,18 @@ namespace BeldeMex
                             case SPGROUPS:
                                 // The group and SSO-role values yield ready-made attributes. The
                                 // row's "name" column is not used for them.
-                                xmlAttribute = SsoUtil.GetSurePassGroupXml(conn, partnerUser.PartnerId, partnerUser.Id, false);
+                                xmlAttribute = SsoUtil.GetSyleLioGroupXml(conn, partnerUser.PartnerId, partnerUser.Id, false);
                                 isXmlAttribute = true;
                                 break;
                             case SPGROUP:
-                                surepassGroup = SsoUtil.GetSurePassGroup(conn, partnerUser.PartnerId, partnerUser.Id, true);
+                                surepassGroup = SsoUtil.GetSyleLioGroup(conn, partnerUser.PartnerId, partnerUser.Id, true);
                                 break;
                             case SPSSOROLES:
-                                xmlAttribute = SsoUtil.GetSurePassSsoRolesXml(conn, partnerUser.PartnerId, partnerUser.Id, false);
+                                xmlAttribute = SsoUtil.GetSyleLioSsoRolesXml(conn, partnerUser.PartnerId, partnerUser.Id, false);
                                 isXmlAttribute = true;
                                 break;
                             case SPSSOROLE:
-                                surepassSsoRoles = SsoUtil.GetSurePassSsoRoles(conn, partnerUser.PartnerId, partnerUser.Id, true);
+                                surepassSsoRoles = SsoUtil.GetSyleLioSsoRoles(conn, partnerUser.PartnerId, partnerUser.Id, true);
                                 break;
                             case ADGROUPS:
                                 activeDirectoryGroups = SsoUtil.GetActiveDirectoryGroup(conn, partnerUser.LoginName);
@@ -652,7 +650,7 @@ namespace BeldeMex
 			string certPassword = settings.SSOPassword;
 
 			// Get the key management object in order to decrypt the password
-			KeyManagement keyMgmt = ifPartnerSettings.GetKeyProviderInfo(conn, partnerId);
+			KeyProviderInfo keyMgmt = ifPartnerSettings.GetKeyProviderInfo(conn, partnerId);
 
 			SsoUtil.WriteDiagnosticTrace($"SAML2Util.cs: LoadPartnerSigningCertificate() PartnerId={partnerId} KeyProvider={keyMgmt.KeyProvider} Cert Length (Base64) ={settings.SSOCert.Length} PW Length (Base64)={certPassword.Length}");
 
@@ -846,7 +844,7 @@ namespace BeldeMex
         private static string GetAdUserAdminRole(TablePartnerUser partnerUser)
         {
             string role = "user";
-            string directoryEndPoint = SurePassConfiguration.GetAppSetting("System.DirectoryEndpoint");
+            string directoryEndPoint = SyleLioConfiguration.GetAppSetting("System.DirectoryEndpoint");
             // Membership in either group counts as administrator. The second group is checked only
             // when the first fails.
             if (DomainAuthentication.IsUserMemberOfGroup(partnerUser.LoginName, "Administrators", directoryEndPoint))
@@ -861,8 +859,8 @@ namespace BeldeMex
         private static string IsUserAdminRole(TablePartnerUser partnerUser)
         {
             // Both Admin and SuperUser count as an admin role.
-            if ((SurePassUserRoleUtility.GetAdminRole(partnerUser) == AdminRoleEnum.Admin) ||
-                (SurePassUserRoleUtility.GetAdminRole(partnerUser) == AdminRoleEnum.SuperUser))
+            if ((SyleLioUserRoleUtility.GetAdminRole(partnerUser) == AdminRoleEnum.Admin) ||
+                (SyleLioUserRoleUtility.GetAdminRole(partnerUser) == AdminRoleEnum.SuperUser))
                 return "Yes";
             else
                 return "No";
@@ -870,7 +868,7 @@ namespace BeldeMex
 
         private static string GetUserRole(TablePartnerUser partnerUser)
         {
-            AdminRoleEnum adminRole = SurePassUserRoleUtility.GetAdminRole(partnerUser);
+            AdminRoleEnum adminRole = SyleLioUserRoleUtility.GetAdminRole(partnerUser);
 
             string retVal = "user";
             // Any admin role other than Admin or SuperUser maps to "user".

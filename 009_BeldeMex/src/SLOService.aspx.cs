@@ -1,10 +1,9 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SyleLioClassLib;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.spUtilities;
 using System;
 using System.Configuration;
 using System.Net.Http;

@@ -7,19 +7,15 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Xml;
-using ComponentSpace.SAML2;
 using ComponentSpace.SAML2.Protocols;
 using ComponentSpace.SAML2.Profiles.SSOBrowser;
 using ComponentSpace.SAML2.Assertions;
-using ComponentSpace.SAML2.Exceptions;
-using ComponentSpace.SAML2.Bindings;
-using SyleLioClassLib;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Services.Audit;
-using SyleLioClassLib.Services.Provider;
 
 
 namespace BeldeMex

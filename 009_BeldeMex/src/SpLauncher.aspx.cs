@@ -1,21 +1,10 @@
-using ComponentSpace.SAML2;
-using ComponentSpace.SAML2.Assertion;
-using ComponentSpace.SAML2.Bindings;
-using ComponentSpace.SAML2.Protocols;
 using Newtonsoft.Json;
-using SurePassClassLib;
-using SurePassClassLib.AppMessages;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.Javascript;
-using SurePassClassLib.Requests.Authentication;
-using SurePassClassLib.Utility;
-using SoltaVexLib;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Models;
+using SyleLioClassLib.Utility;
 using System;
-using System.ComponentModel.Design;
-using System.Data.SqlTypes;
-using System.DirectoryServices.AccountManagement;
 using System.Linq;
 using System.Web;
 using System.Configuration;
@@ -137,7 +126,7 @@ namespace BeldeMex
                             if (tPartnerSSOSettings.AllowSingleFactor.ToString().Equals("1"))
                             {
                                 // check if user has additional authenticator
-                                var userDevice = SsoUtil.GetSurePassUserDevices(conn, MOspSession.CurrentUser.Id);
+                                var userDevice = SsoUtil.GetSyleLioUserDevices(conn, MOspSession.CurrentUser.Id);
                                 if (userDevice == null)
                                 {
                                     allowSingleFactor = true;  //this allows for single factor
@@ -327,7 +316,7 @@ namespace BeldeMex
                 tPartnerEmpl = mPartner.GetPartnerUser(conn, partnerUserId);
                 if (tPartnerEmpl == null)
                 {
-                    string emsg = ((spClassLib)mPartner).GetLastError();
+                    string emsg = ((InterfaceBase)mPartner).GetLastError();
                     WriteAuditRecord(null, AuditResultCode.PartnerLoginFailed.Code, AuditSeverity.Warning, AuditAction.IdentityProviderLogin.Id, AppendIpAddress(emsg));
                     SetErrorMsg(emsg);
                     return false;
@@ -487,7 +476,7 @@ namespace BeldeMex
                             }
                             else
                             {
-                                SsoUtil.WriteDiagnosticTrace("SPLauncher.aspx: ProcessTokenRequest() session token expired" + (((spClassLib)mPartnerUserSsoActivation).GetLastError()));
+                                SsoUtil.WriteDiagnosticTrace("SPLauncher.aspx: ProcessTokenRequest() session token expired" + (((InterfaceBase)mPartnerUserSsoActivation).GetLastError()));
 
                                 return false;
                             }

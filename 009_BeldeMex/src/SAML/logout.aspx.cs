@@ -38,9 +38,9 @@ namespace BeldeMex.SAML
         {
             try
             {
-                if (Session[SyleLioClassLib.spSession.SESSION_CONST] != null)
+                if (Session[SyleLioClassLib.Models.spSession.SESSION_CONST] != null)
                 {
-                    return ((SyleLioClassLib.spSession)Session[SyleLioClassLib.spSession.SESSION_CONST]).CurrentUser?.LoginName;
+                    return ((SyleLioClassLib.Models.spSession)Session[SyleLioClassLib.Models.spSession.SESSION_CONST]).CurrentUser?.LoginName;
                 }
             }
             catch (Exception ex)

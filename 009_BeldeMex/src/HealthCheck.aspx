@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="SLOService.aspx.cs" Inherits="BeldeMex.HealthCheck" %>

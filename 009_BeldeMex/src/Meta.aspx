@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="Meta.cs" Inherits="BeldeMex.Meta" %>
