@@ -17,7 +17,6 @@ using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Models;
 using System.Text.RegularExpressions;
 using ComponentSpace.SAML2.Assertions;
-using ComponentSpace.SAML2;
 using SyleLioClassLib.Policies;
 using SyleLioClassLib.Utility;
 using System.Runtime.InteropServices;
