@@ -10,14 +10,16 @@ namespace SyleLioClassLib.Database
 {
     public partial class InterfacePartnerUser : InterfaceBase
     {
-        private TablePartnerUser One(Connection conn, string where, params object[] args)
+        /// <summary>The first user the condition selects (parameters @p0, @p1 ...).</summary>
+        private TablePartnerUser SelectPartnerUser(Connection conn, string where, params object[] args)
         {
             return Try(() => RowMapper.First<TablePartnerUser>(conn.Select("SELECT * FROM [PartnerUser] WHERE " + where, args)));
         }
 
+        /// <summary>The user of this id.</summary>
         public TablePartnerUser GetPartnerUser(Connection conn, int partnerUserId)
         {
-            return One(conn, "[Id]=@p0", partnerUserId);
+            return SelectPartnerUser(conn, "[Id]=@p0", partnerUserId);
         }
 
         /// <summary>The user of this id, read on a connection of its own (null when not found or the database fails).</summary>
@@ -54,7 +56,7 @@ namespace SyleLioClassLib.Database
         /// <summary>The tenant's user with this e-mail address (the first one, when several share it).</summary>
         public TablePartnerUser FindPartnerUserByEmail(Connection conn, int partnerId, string email)
         {
-            return One(conn, "[Partner Id]=@p0 AND [Email]=@p1 ORDER BY [Id]", partnerId, email);
+            return SelectPartnerUser(conn, "[Partner Id]=@p0 AND [Email]=@p1 ORDER BY [Id]", partnerId, email);
         }
 
         /// <summary>The tenant's user whose login name, or else e-mail address, is this identifier.</summary>
@@ -121,11 +123,21 @@ namespace SyleLioClassLib.Database
             // the outcome in the audit trail
             if (audit)
             {
-                AuditService.WriteAuditRecord(failure == null ? AuditAction.AdminLogin : AuditAction.LoginFailed, code,
-                    failure == null ? AuditSeverity.Info : AuditSeverity.Warning, AuditType.PartnerUser,
+                AuditAction action = AuditAction.LoginFailed;
+                AuditSeverity severity = AuditSeverity.Warning;
+                if (failure == null)
+                {
+                    action = AuditAction.AdminLogin;
+                    severity = AuditSeverity.Info;
+                }
+                AuditService.WriteAuditRecord(action, code, severity, AuditType.PartnerUser,
                     failure ?? "User name and password validated", partnerId, user?.Id ?? -1, ipAddressData);
             }
-            return failure == null ? user : null;
+            if (failure != null)
+            {
+                return null;
+            }
+            return user;
         }
 
         /// <summary>
@@ -150,9 +162,15 @@ namespace SyleLioClassLib.Database
             // the AuthServer API checks the request or the code
             AuthServerApi api = new AuthServerApi();
             api.IpAddressData = ipAddressData ?? new IpAddressData();
-            bool passed = push
-                ? api.IsUserPushAuthenticated(conn, partner, user.LoginName, otp)
-                : api.ValidateOtp(conn, partner, user.LoginName, otp, null);
+            bool passed;
+            if (push)
+            {
+                passed = api.IsUserPushAuthenticated(conn, partner, user.LoginName, otp);
+            }
+            else
+            {
+                passed = api.ValidateOtp(conn, partner, user.LoginName, otp, null);
+            }
             if (passed)
             {
                 resultCode = AuditResultCode.Success;
@@ -161,7 +179,11 @@ namespace SyleLioClassLib.Database
             }
 
             // a push request not answered yet
-            resultCode = api.ErrorCode == AuditResultCode.PushFailure ? AuditResultCode.PushBadTooEarly : api.ErrorCode;
+            resultCode = api.ErrorCode;
+            if (api.ErrorCode == AuditResultCode.PushFailure)
+            {
+                resultCode = AuditResultCode.PushBadTooEarly;
+            }
             LastError = api.ErrorMsg;
             return false;
         }
@@ -178,40 +200,56 @@ namespace SyleLioClassLib.Database
             });
         }
 
+        /// <summary>The tenant's user of this login name.</summary>
         public TablePartnerUser FindPartnerUserByLoginName(Connection conn, int partnerId, string loginName)
         {
-            return One(conn, "[Partner Id]=@p0 AND [Login Name]=@p1", partnerId, loginName);
+            return SelectPartnerUser(conn, "[Partner Id]=@p0 AND [Login Name]=@p1", partnerId, loginName);
         }
 
         /// <summary>The user a voice/SMS link names by its [IV] value.</summary>
         public TablePartnerUser FindPartnerUserByIv(Connection conn, string iv)
         {
-            return One(conn, "[IV]=@p0", iv);
+            return SelectPartnerUser(conn, "[IV]=@p0", iv);
         }
 
         /// <summary>The user with an internal id ([SMSEmail], set while a push/SMS request is open) whose phone number is number (partnerId -1: any tenant).</summary>
         public TablePartnerUser FindPartnerUserByMobileNumberInternalIdNotNull(Connection conn, int partnerId, string number)
         {
+            // the number's last ten digits (all of a shorter one) are compared
             string digits = new string((number ?? string.Empty).Where(char.IsDigit).ToArray());
+            string lastDigits = digits;
+            if (digits.Length > 10)
+            {
+                lastDigits = digits.Substring(digits.Length - 10);
+            }
+
+            // the first user with an open request whose phone ends with them
             return Try(() => RowMapper.All<TablePartnerUser>(conn.Select(
                     "SELECT * FROM [PartnerUser] WHERE [SMSEmail] IS NOT NULL AND (@p0 = -1 OR [Partner Id]=@p0) ORDER BY [Id]", partnerId))
-                .FirstOrDefault(u => !string.IsNullOrEmpty(u.CellPhone) && digits.Length > 0 &&
-                                     new string(u.CellPhone.Where(char.IsDigit).ToArray()).EndsWith(digits.Length > 10 ? digits.Substring(digits.Length - 10) : digits)));
+                .FirstOrDefault(candidate => !string.IsNullOrEmpty(candidate.CellPhone) && digits.Length > 0
+                    && new string(candidate.CellPhone.Where(char.IsDigit).ToArray()).EndsWith(lastDigits)));
         }
 
+        /// <summary>The user whose open push request has this id (of the tenant; any tenant for -1).</summary>
         public TablePartnerUser FindPartnerUserByPushToken(Connection conn, int partnerId, string pushToken)
         {
-            return partnerId == -1 ? One(conn, "[Push Token]=@p0", pushToken) : One(conn, "[Partner Id]=@p0 AND [Push Token]=@p1", partnerId, pushToken);
+            if (partnerId == -1)
+            {
+                return SelectPartnerUser(conn, "[Push Token]=@p0", pushToken);
+            }
+            return SelectPartnerUser(conn, "[Partner Id]=@p0 AND [Push Token]=@p1", partnerId, pushToken);
         }
 
+        /// <summary>How a password is stored: BCRYPT for a $2a$/$2b$/$2y$ hash, else PLAIN.</summary>
         public PasswordType GetPasswordType(string storedPassword)
         {
-            return new PasswordType
+            PasswordType type = new PasswordType();
+            type.PasswordFormat = PartnerUserPasswordFormatEnum.PLAIN;
+            if (storedPassword != null && (storedPassword.StartsWith("$2a$") || storedPassword.StartsWith("$2b$") || storedPassword.StartsWith("$2y$")))
             {
-                PasswordFormat = storedPassword != null && (storedPassword.StartsWith("$2a$") || storedPassword.StartsWith("$2b$") || storedPassword.StartsWith("$2y$"))
-                ? PartnerUserPasswordFormatEnum.BCRYPT
-                : PartnerUserPasswordFormatEnum.PLAIN
-            };
+                type.PasswordFormat = PartnerUserPasswordFormatEnum.BCRYPT;
+            }
+            return type;
         }
     }
 }

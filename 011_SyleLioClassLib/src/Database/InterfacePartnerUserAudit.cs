@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using SyleLioClassLib.Constants;
 
@@ -16,27 +18,19 @@ namespace SyleLioClassLib.Database
         /// </summary>
         public TablePartnerUserAudit SelectPartnerUserAuditListRemote(int partnerId, string success, string error, string warning, string actionRequired, string info)
         {
-            List<short> severities = new System.Collections.Generic.List<short>();
-            void Add(string flag, params Constants.AuditSeverity[] values)
-            {
-                if (flag == "1")
-                {
-                    foreach (AuditSeverity v in values)
-                    {
-                        severities.Add((short)v);
-                    }
-                }
-            }
-            Add(success, Constants.AuditSeverity.Success);
-            Add(error, Constants.AuditSeverity.Error, Constants.AuditSeverity.High, Constants.AuditSeverity.Severe);
-            Add(warning, Constants.AuditSeverity.Warning, Constants.AuditSeverity.Medium);
-            Add(actionRequired, Constants.AuditSeverity.Attention);
-            Add(info, Constants.AuditSeverity.Info, Constants.AuditSeverity.Debug);
+            // the severities the flags select
+            List<short> severities = new List<short>();
+            AddSelectedSeverities(severities, success, AuditSeverity.Success);
+            AddSelectedSeverities(severities, error, AuditSeverity.Error, AuditSeverity.High, AuditSeverity.Severe);
+            AddSelectedSeverities(severities, warning, AuditSeverity.Warning, AuditSeverity.Medium);
+            AddSelectedSeverities(severities, actionRequired, AuditSeverity.Attention);
+            AddSelectedSeverities(severities, info, AuditSeverity.Info, AuditSeverity.Debug);
             if (severities.Count == 0)
             {
                 return null;
             }
 
+            // the oldest such row not handed out yet
             Connection conn = new Connection();
             try
             {
@@ -58,28 +52,40 @@ namespace SyleLioClassLib.Database
             }
         }
 
+        /// <summary>Adds the severities when their flag is "1".</summary>
+        private static void AddSelectedSeverities(List<short> severities, string flag, params AuditSeverity[] values)
+        {
+            if (flag == "1")
+            {
+                foreach (AuditSeverity value in values)
+                {
+                    severities.Add((short)value);
+                }
+            }
+        }
+
         /// <summary>The API key names the tenant's audit rows hold (every tenant's for -1), sorted.</summary>
-        public System.Collections.Generic.List<string> GetDistinctApiKeyNames(Connection conn, int partnerId)
+        public List<string> GetDistinctApiKeyNames(Connection conn, int partnerId)
         {
             return Try(() =>
             {
-                System.Data.DataTable rows = conn.Select(
+                DataTable rows = conn.Select(
                     "SELECT DISTINCT [ApiKeyName] FROM [PartnerUserAudit] WHERE [ApiKeyName] IS NOT NULL AND [ApiKeyName] <> '' " +
                     "AND (@p0 = -1 OR [Partner Id] = @p0) ORDER BY [ApiKeyName]", partnerId);
-                return rows.Rows.Cast<System.Data.DataRow>().Select(row => Convert.ToString(row[0])).ToList();
+                return rows.Rows.Cast<DataRow>().Select(row => Convert.ToString(row[0])).ToList();
             });
         }
 
         /// <summary>The caller addresses (IPv4, else IPv6) the tenant's audit rows hold (every tenant's for -1), sorted.</summary>
-        public System.Collections.Generic.List<string> GetDistinctIpAddresses(Connection conn, int partnerId)
+        public List<string> GetDistinctIpAddresses(Connection conn, int partnerId)
         {
             return Try(() =>
             {
-                System.Data.DataTable rows = conn.Select(
+                DataTable rows = conn.Select(
                     "SELECT DISTINCT COALESCE(NULLIF([IPv4], ''), [IPv6]) AS [Address] FROM [PartnerUserAudit] " +
                     "WHERE COALESCE(NULLIF([IPv4], ''), [IPv6]) <> '' AND (@p0 = -1 OR [Partner Id] = @p0) ORDER BY [Address]", partnerId);
-                return rows.Rows.Cast<System.Data.DataRow>().Select(row => Convert.ToString(row[0])).ToList();
+                return rows.Rows.Cast<DataRow>().Select(row => Convert.ToString(row[0])).ToList();
             });
         }
-}
+    }
 }
