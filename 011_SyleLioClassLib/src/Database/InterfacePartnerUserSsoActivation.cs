@@ -50,7 +50,7 @@ namespace SyleLioClassLib.Database
         public bool RenewSecureSsoSession(Connection conn, TablePartnerUserSSOActivation activation, int durationMinutes = 20)
         {
             // the new expiry, on the row and the object
-            DateTime expiration = DateTime.UtcNow.AddMinutes(durationMinutes);
+            DateTime expiration = DateTime.Now.AddMinutes(durationMinutes);
             bool renewed = Try(() => conn.Execute("UPDATE [PartnerUserSSOActivation] SET [Session Token Expiration]=@p0 WHERE [Id]=@p1", expiration, activation.Id) > 0);
             if (renewed)
             {
