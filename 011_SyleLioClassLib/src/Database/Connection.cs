@@ -1,10 +1,10 @@
 using System;
-using System.Configuration;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.Data;
 using System.Text.RegularExpressions;
 using MySqlConnector;
-using System.Collections.Specialized;
 
 namespace SyleLioClassLib.Database
 {
@@ -23,6 +23,7 @@ namespace SyleLioClassLib.Database
         private MySqlConnection _connection;
         private string _lastError = string.Empty;
 
+        /// <summary>The MySqlConnector connection.</summary>
         public MySqlConnection DbConnection
         {
             get
@@ -40,13 +41,18 @@ namespace SyleLioClassLib.Database
             }
         }
 
+        /// <summary>The connection string: the override, else the appSettings (null when no server is set).</summary>
         public static string BuildConnectionString()
         {
+            // the override, taking no part in System.Transactions
             if (!string.IsNullOrEmpty(ConnectionStringOverride))
             {
-                return new MySqlConnectionStringBuilder(ConnectionStringOverride) { AutoEnlist = false }.ConnectionString;
+                MySqlConnectionStringBuilder overrideBuilder = new MySqlConnectionStringBuilder(ConnectionStringOverride);
+                overrideBuilder.AutoEnlist = false;
+                return overrideBuilder.ConnectionString;
             }
 
+            // else the appSettings
             NameValueCollection settings = ConfigurationManager.AppSettings;
             string server = settings["Connection.Server"];
             if (string.IsNullOrEmpty(server))
@@ -54,10 +60,12 @@ namespace SyleLioClassLib.Database
                 return null;
             }
 
+            // "host" or "host,port"
             MySqlConnectionStringBuilder builder = new MySqlConnectionStringBuilder();
             string[] parts = server.Split(',', ':');
             builder.Server = parts[0].Trim();
-            if (parts.Length > 1 && uint.TryParse(parts[1].Trim(), out uint port))
+            uint port;
+            if (parts.Length > 1 && uint.TryParse(parts[1].Trim(), out port))
             {
                 builder.Port = port;
             }
@@ -73,6 +81,7 @@ namespace SyleLioClassLib.Database
             return builder.ConnectionString;
         }
 
+        /// <summary>Prepares the connection without opening it.</summary>
         public bool Connect()
         {
             return Connect(false);
@@ -108,8 +117,10 @@ namespace SyleLioClassLib.Database
             }
         }
 
+        /// <summary>Opens the connection (prepared first when it is not) and adds MSSQL to the session's sql_mode.</summary>
         public void OpenConnection()
         {
+            // prepared, and not open yet
             if (_connection == null && !Connect(false))
             {
                 throw new InvalidOperationException(_lastError);
@@ -120,13 +131,15 @@ namespace SyleLioClassLib.Database
                 return;
             }
 
+            // open, with T-SQL's [bracket] names
             _connection.Open();
-            using (MySqlCommand cmd = new MySqlCommand("SET SESSION sql_mode = CONCAT(@@sql_mode, ',MSSQL')", _connection))
+            using (MySqlCommand command = new MySqlCommand("SET SESSION sql_mode = CONCAT(@@sql_mode, ',MSSQL')", _connection))
             {
-                cmd.ExecuteNonQuery();
+                command.ExecuteNonQuery();
             }
         }
 
+        /// <summary>Closes the connection; an error is kept for GetLastError.</summary>
         public void CloseConnection()
         {
             try
@@ -156,16 +169,17 @@ namespace SyleLioClassLib.Database
             _lastError = error;
         }
 
+        /// <summary>A command of the statement in MariaDB's form with its values bound as @p0, @p1 ... (null as NULL).</summary>
         private MySqlCommand Command(string sql, object[] args)
         {
             OpenConnection();
-            MySqlCommand cmd = new MySqlCommand(MariaDbSql(sql), _connection);
-            for (int i = 0; i < args.Length; i++)
+            MySqlCommand command = new MySqlCommand(MariaDbSql(sql), _connection);
+            for (int index = 0; index < args.Length; index++)
             {
-                cmd.Parameters.AddWithValue("@p" + i, args[i] ?? DBNull.Value);
+                command.Parameters.AddWithValue("@p" + index, args[index] ?? DBNull.Value);
             }
 
-            return cmd;
+            return command;
         }
 
         /// <summary>A term of a string chain: a [bracketed name] or a 'literal'.</summary>
@@ -191,25 +205,35 @@ namespace SyleLioClassLib.Database
                 sql = top.Groups[1].Value + sql.Substring(top.Length).TrimEnd().TrimEnd(';') + " LIMIT " + top.Groups[2].Value;
             }
             // strings joined by + become CONCAT(...)
-            return StringChain.Replace(sql, chain =>
+            return StringChain.Replace(sql, ConcatStringChain);
+        }
+
+        /// <summary>A chain of names and literals joined by +: CONCAT of them when a literal is among them, else as it is.</summary>
+        private static string ConcatStringChain(Match chain)
+        {
+            // the terms, and whether one is a literal
+            MatchCollection terms = Regex.Matches(chain.Value, ChainTerm);
+            bool hasLiteral = false;
+            List<string> parts = new List<string>();
+            foreach (Match term in terms)
             {
-                MatchCollection terms = Regex.Matches(chain.Value, ChainTerm);
-                bool hasLiteral = false;
-                List<string> parts = new List<string>();
-                foreach (Match term in terms)
-                {
-                    hasLiteral |= term.Value.StartsWith("'");
-                    parts.Add(term.Value);
-                }
-                return hasLiteral ? "CONCAT(" + string.Join(", ", parts) + ")" : chain.Value;
-            });
+                hasLiteral |= term.Value.StartsWith("'");
+                parts.Add(term.Value);
+            }
+
+            // names alone are added up as SQL Server would
+            if (!hasLiteral)
+            {
+                return chain.Value;
+            }
+            return "CONCAT(" + string.Join(", ", parts) + ")";
         }
 
         /// <summary>Runs a query and returns its rows.</summary>
         public DataTable Select(string sql, params object[] args)
         {
-            using (MySqlCommand cmd = Command(sql, args))
-            using (MySqlDataReader reader = cmd.ExecuteReader())
+            using (MySqlCommand command = Command(sql, args))
+            using (MySqlDataReader reader = command.ExecuteReader())
             {
                 DataTable table = new DataTable();
                 table.Load(reader);
@@ -220,28 +244,33 @@ namespace SyleLioClassLib.Database
         /// <summary>Runs a statement and returns the number of rows it changed.</summary>
         public int Execute(string sql, params object[] args)
         {
-            using (MySqlCommand cmd = Command(sql, args))
+            using (MySqlCommand command = Command(sql, args))
             {
-                return cmd.ExecuteNonQuery();
+                return command.ExecuteNonQuery();
             }
         }
 
         /// <summary>Runs an INSERT and returns the new row's identity.</summary>
         public int Insert(string sql, params object[] args)
         {
-            using (MySqlCommand cmd = Command(sql, args))
+            using (MySqlCommand command = Command(sql, args))
             {
-                cmd.ExecuteNonQuery();
-                return (int)cmd.LastInsertedId;
+                command.ExecuteNonQuery();
+                return (int)command.LastInsertedId;
             }
         }
 
+        /// <summary>Runs a query and returns the first column of its first row (null for NULL or no row).</summary>
         public object Scalar(string sql, params object[] args)
         {
-            using (MySqlCommand cmd = Command(sql, args))
+            using (MySqlCommand command = Command(sql, args))
             {
-                object value = cmd.ExecuteScalar();
-                return value == DBNull.Value ? null : value;
+                object value = command.ExecuteScalar();
+                if (value == DBNull.Value)
+                {
+                    return null;
+                }
+                return value;
             }
         }
     }

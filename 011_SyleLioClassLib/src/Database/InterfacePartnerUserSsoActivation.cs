@@ -7,12 +7,18 @@ namespace SyleLioClassLib.Database
 {
     public partial class InterfacePartnerUserSsoActivation : InterfaceBase
     {
+        /// <summary>The session of a mobile session token, or null.</summary>
         public TablePartnerUserSSOActivation FindAccountByMobileSessionToken(Connection conn, string sessionToken)
         {
-            return string.IsNullOrEmpty(sessionToken) ? null :
-                Try(() => RowMapper.First<TablePartnerUserSSOActivation>(conn.Select("SELECT * FROM [PartnerUserSSOActivation] WHERE [SSO Mobile Session Token]=@p0", sessionToken)));
+            // no token, no session
+            if (string.IsNullOrEmpty(sessionToken))
+            {
+                return null;
+            }
+            return Try(() => RowMapper.First<TablePartnerUserSSOActivation>(conn.Select("SELECT * FROM [PartnerUserSSOActivation] WHERE [SSO Mobile Session Token]=@p0", sessionToken)));
         }
 
+        /// <summary>The user's latest SSO activation (not a session).</summary>
         public TablePartnerUserSSOActivation GetPartnerUseSsoActivationByPartnerUserId(Connection conn, int partnerId, int partnerUserId)
         {
             return Try(() => RowMapper.First<TablePartnerUserSSOActivation>(conn.Select(
@@ -34,15 +40,23 @@ namespace SyleLioClassLib.Database
         public TablePartnerUserSSOActivation CreateSecureSsoSession(Connection conn, int partnerId, int partnerUserId, short durationMinutes,
             SecureSSOSessionTokenTypeEnum tokenType, string ipAddress = null, string ssoName = null)
         {
+            // the session's row: a new token and its expiry
             string token = NewToken();
             DateTime expiration = DateTime.Now.AddMinutes(durationMinutes);
             int id = conn.Insert("INSERT INTO [PartnerUserSSOActivation] ([Partner Id],[Partner User Id],[Provision Date],[Provision Client IP Address],[SSO Name],[SSO Mobile Session Token],[Session Token Type],[Session Token Expiration]) " +
                                  "VALUES (@p0,@p1,NOW(),@p2,@p3,@p4,@p5,@p6)",
                 partnerId, partnerUserId, ipAddress, ssoName, token, (short)tokenType, expiration);
+            // the session as stored
             return new TablePartnerUserSSOActivation
             {
-                Id = id, PartnerId = partnerId, PartnerUserId = partnerUserId, ProvisionClientIPAddress = ipAddress, SSOName = ssoName,
-                SSOMobileSessionToken = token, SessionTokenType = (short)tokenType, SessionTokenExpiration = expiration
+                Id = id,
+                PartnerId = partnerId,
+                PartnerUserId = partnerUserId,
+                ProvisionClientIPAddress = ipAddress,
+                SSOName = ssoName,
+                SSOMobileSessionToken = token,
+                SessionTokenType = (short)tokenType,
+                SessionTokenExpiration = expiration
             };
         }
 
@@ -59,12 +73,13 @@ namespace SyleLioClassLib.Database
             return renewed;
         }
 
+        /// <summary>A new random token: hex of 32 random bytes.</summary>
         internal static string NewToken()
         {
             byte[] bytes = new byte[32];
-            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+            using (RandomNumberGenerator generator = RandomNumberGenerator.Create())
             {
-                rng.GetBytes(bytes);
+                generator.GetBytes(bytes);
             }
 
             return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
