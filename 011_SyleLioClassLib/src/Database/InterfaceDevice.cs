@@ -40,6 +40,7 @@ namespace SyleLioClassLib.Database
                 "SELECT * FROM [Device] WHERE [Assigned Partner User Id]=@p0 AND [Device Type]=@p1 ORDER BY [Id]", partnerUserId, deviceType)));
         }
 
+        /// <summary>The token with this id.</summary>
         public TableDevice GetDevice(Connection conn, int id)
         {
             return Try(() => RowMapper.First<TableDevice>(conn.Select("SELECT * FROM [Device] WHERE [Id]=@p0", id)));
@@ -150,7 +151,8 @@ namespace SyleLioClassLib.Database
             ArrayList importListMap, ImportResults results, bool ignoreFirstRecord, TableDevice pattern, bool commitWithErrors, string comments,
             string tokenAlias)
         {
-            ImportDeviceStats stats = new ImportDeviceStats { OptionCommitWithErrors = commitWithErrors };
+            ImportDeviceStats stats = new ImportDeviceStats();
+            stats.OptionCommitWithErrors = commitWithErrors;
             try
             {
                 LastError = string.Empty;
@@ -457,7 +459,12 @@ namespace SyleLioClassLib.Database
                 copy.MatrixOptions = device.PrintedSerialNumber;
                 copy.AssignedPartnerUserId = partnerUserId == -1 ? (int?)null : partnerUserId;
                 InsertDevice(conn, copy);
-                return new DeviceDuplicate { DeviceId = copy.Id, PrintedSerialNumber = copy.PrintedSerialNumber, AssignedId = partnerUserId };
+                return new DeviceDuplicate
+                {
+                    DeviceId = copy.Id,
+                    PrintedSerialNumber = copy.PrintedSerialNumber,
+                    AssignedId = partnerUserId
+                };
             });
         }
     }
