@@ -18,13 +18,21 @@ namespace SyleLioClassLib.Extensions
                 return value;
             }
 
-            StringBuilder retVal = new StringBuilder(value.Length);
+            // the first start characters as they are, the rest masked
+            StringBuilder masked = new StringBuilder(value.Length);
             for (int index = 0; index < value.Length; index++)
             {
-                retVal.Append(index < start ? value[index] : maskChar);
+                if (index < start)
+                {
+                    masked.Append(value[index]);
+                }
+                else
+                {
+                    masked.Append(maskChar);
+                }
             }
 
-            return retVal.ToString();
+            return masked.ToString();
         }
 
         /// <summary>The text as the inside of a JavaScript string literal (quotes, backslashes and line breaks escaped).</summary>

@@ -35,7 +35,12 @@ namespace SyleLioClassLib.Extensions
         /// <summary>Like ToInt32, but empty or non-numeric text gives 0.</summary>
         public static int ConvertIdToInt32(this string value)
         {
-            return int.TryParse(value?.Trim(), out int id) ? id : 0;
+            int id;
+            if (int.TryParse(value?.Trim(), out id))
+            {
+                return id;
+            }
+            return 0;
         }
 
         /// <summary>The bytes of a hex string; null when it is not hex.</summary>
@@ -46,10 +51,11 @@ namespace SyleLioClassLib.Extensions
                 return null;
             }
 
+            // two hex digits a byte
             byte[] bytes = new byte[hex.Length / 2];
-            for (int i = 0; i < bytes.Length; i++)
+            for (int index = 0; index < bytes.Length; index++)
             {
-                if (!byte.TryParse(hex.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber, null, out bytes[i]))
+                if (!byte.TryParse(hex.Substring(index * 2, 2), System.Globalization.NumberStyles.HexNumber, null, out bytes[index]))
                 {
                     return null;
                 }
@@ -57,9 +63,14 @@ namespace SyleLioClassLib.Extensions
             return bytes;
         }
 
+        /// <summary>Upper-case hex of the bytes (null for null).</summary>
         public static string ToHex(this byte[] bytes)
         {
-            return bytes == null ? null : BitConverter.ToString(bytes).Replace("-", "");
+            if (bytes == null)
+            {
+                return null;
+            }
+            return BitConverter.ToString(bytes).Replace("-", "");
         }
 
         public static string UrlEncode(this string value)
@@ -72,9 +83,14 @@ namespace SyleLioClassLib.Extensions
             return HttpUtility.HtmlEncode(value);
         }
 
+        /// <summary>Base64url of the text's UTF-8 bytes, without padding (null for null).</summary>
         public static string ToUrlBase64(this string value)
         {
-            return value == null ? null : Convert.ToBase64String(Encoding.UTF8.GetBytes(value)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            if (value == null)
+            {
+                return null;
+            }
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(value)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
 
         /// <summary>The text of a base64url value; null when it isn't one.</summary>
@@ -87,9 +103,10 @@ namespace SyleLioClassLib.Extensions
 
             try
             {
-                string b64 = value.Replace('-', '+').Replace('_', '/');
-                b64 = b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=');
-                return Encoding.UTF8.GetString(Convert.FromBase64String(b64));
+                // back to base64, padded to whole blocks
+                string base64 = value.Replace('-', '+').Replace('_', '/');
+                base64 = base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=');
+                return Encoding.UTF8.GetString(Convert.FromBase64String(base64));
             }
             catch (FormatException)
             {
