@@ -8,33 +8,47 @@ namespace SyleLioClassLib.Utility
     /// <summary>Texts looked up by key, from the embedded Resources/SystemMessages.txt ("key=text" lines).</summary>
     public static class SyleLioMessageUtility
     {
-        private static readonly Lazy<Dictionary<string, string>> _messages = new Lazy<Dictionary<string, string>>(() =>
+        private static readonly Lazy<Dictionary<string, string>> _messages = new Lazy<Dictionary<string, string>>(LoadMessages);
+
+        /// <summary>The texts of the embedded file by key (case ignored); # lines are comments.</summary>
+        private static Dictionary<string, string> LoadMessages()
         {
-            Dictionary<string, string> map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, string> messages = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             using (Stream stream = typeof(SyleLioMessageUtility).Assembly.GetManifestResourceStream("SyleLioClassLib.Resources.SystemMessages.txt"))
             using (StreamReader reader = new StreamReader(stream))
             {
+                // one "key=text" a line
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
-                    int eq = line.IndexOf('=');
-                    if (line.StartsWith("#") || eq < 1)
+                    int equals = line.IndexOf('=');
+                    if (line.StartsWith("#") || equals < 1)
                     {
                         continue;
                     }
 
-                    map[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                    messages[line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
                 }
             }
-            return map;
-        });
+            return messages;
+        }
 
         /// <summary>The text of a key; an unknown key is returned as it is.</summary>
         public static string GetSystemMessage(string key)
         {
-            return key != null && _messages.Value.TryGetValue(key, out string text) ? text : key ?? string.Empty;
+            if (key == null)
+            {
+                return string.Empty;
+            }
+            string text;
+            if (_messages.Value.TryGetValue(key, out text))
+            {
+                return text;
+            }
+            return key;
         }
 
+        /// <summary>The text HTML-encoded.</summary>
         public static string GetHtmlEncodedSystemMessage(string key)
         {
             return HttpUtility.HtmlEncode(GetSystemMessage(key));

@@ -3,6 +3,7 @@ using SyleLioClassLib.Database;
 
 namespace SyleLioClassLib
 {
+    /// <summary>The portal's administrator roles of a user.</summary>
     public static class SyleLioUserRoleUtility
     {
         /// <summary>
@@ -41,7 +42,7 @@ namespace SyleLioClassLib
         /// <summary>Every administrator role of the portal (the roles a page open to all administrators admits).</summary>
         public static Enums.AdminRoleEnum[] GetAdminRoleList()
         {
-            return new[]
+            return new Enums.AdminRoleEnum[]
             {
                 Enums.AdminRoleEnum.SuperAdmin,
                 Enums.AdminRoleEnum.PartnerAdmin,
@@ -54,7 +55,7 @@ namespace SyleLioClassLib
         /// <summary>The roles that own the application: super admins, tenant admins and user managers (no helpdesk roles).</summary>
         public static Enums.AdminRoleEnum[] GetAdminRoleApplicationOwnerList()
         {
-            return new[]
+            return new Enums.AdminRoleEnum[]
             {
                 Enums.AdminRoleEnum.SuperAdmin,
                 Enums.AdminRoleEnum.PartnerAdmin,
@@ -62,6 +63,7 @@ namespace SyleLioClassLib
             };
         }
 
+        /// <summary>A super admin.</summary>
         public static bool IsUserSuperAdmin(TablePartnerUser user)
         {
             return GetAdminRole(user) == Enums.AdminRoleEnum.SuperAdmin;

@@ -40,10 +40,15 @@ namespace SyleLioClassLib
             }
         }
 
+        /// <summary>"First Last", or the login name when the user has no name.</summary>
         public static string CreateFullUserName(string firstName, string lastName, string loginName = null)
         {
             string name = ((firstName ?? string.Empty) + " " + (lastName ?? string.Empty)).Trim();
-            return name.Length == 0 ? loginName : name;
+            if (name.Length == 0)
+            {
+                return loginName;
+            }
+            return name;
         }
 
         /// <summary>First and last name joined by the separator (the last name first when lastNameFirst).</summary>
@@ -60,10 +65,6 @@ namespace SyleLioClassLib
         }
 
         /// <summary>
-        /// Signature of the links sent in SMS/voice messages: base64url(HMAC-SHA256 over
-        /// "id|dt", keyed by the tenant's AuthServer password).
-        /// </summary>
-        /// <summary>
         /// Checks a user's password with an LDAP bind to server ("host[:port][/base DN]"): userName is
         /// a DN, or a name bound as uid=NAME under the base DN. ldapPath gets the path bound to (and the
         /// directory's message when the bind fails), errorCode the directory's error code (49: wrong
@@ -74,8 +75,16 @@ namespace SyleLioClassLib
             // the base DN after the host, and the name to bind as
             string host = server ?? string.Empty;
             int slash = host.IndexOf('/');
-            string baseDn = slash < 0 ? string.Empty : host.Substring(slash + 1);
-            string bindName = userName.Contains("=") || baseDn.Length == 0 ? userName : "uid=" + userName + "," + baseDn;
+            string baseDn = string.Empty;
+            if (slash >= 0)
+            {
+                baseDn = host.Substring(slash + 1);
+            }
+            string bindName = userName;
+            if (!userName.Contains("=") && baseDn.Length > 0)
+            {
+                bindName = "uid=" + userName + "," + baseDn;
+            }
             ldapPath = "LDAP://" + host;
             if (string.IsNullOrEmpty(password))
             {
@@ -108,6 +117,10 @@ namespace SyleLioClassLib
             }
         }
 
+        /// <summary>
+        /// Signature of the links sent in SMS/voice messages: base64url(HMAC-SHA256 over
+        /// "id|dt", keyed by the tenant's AuthServer password).
+        /// </summary>
         public static string CreateSmsSignature(string id, TablePartner partner, string dt)
         {
             using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(partner?.AuthServerLoginPassword ?? string.Empty)))
@@ -117,6 +130,7 @@ namespace SyleLioClassLib
             }
         }
 
+        /// <summary>Checks a link's signature (compared in constant time).</summary>
         public static bool VerifySmsSignature(string id, TablePartner partner, string dt, string sig)
         {
             if (partner == null || string.IsNullOrEmpty(sig))
@@ -124,8 +138,18 @@ namespace SyleLioClassLib
                 return false;
             }
 
+            // every character is compared, whatever the first difference
             string expected = CreateSmsSignature(id, partner, dt);
-            return expected.Length == sig.Length && expected.Zip(sig, (a, b) => a ^ b).Aggregate(0, (x, y) => x | y) == 0;
+            if (expected.Length != sig.Length)
+            {
+                return false;
+            }
+            int difference = 0;
+            for (int index = 0; index < expected.Length; index++)
+            {
+                difference |= expected[index] ^ sig[index];
+            }
+            return difference == 0;
         }
 
         /// <summary>
@@ -151,7 +175,11 @@ namespace SyleLioClassLib
 
             // noon and later are after noon; hours 13 to 23 become 1 to 11, and 0 becomes 12
             afterNoon = hour24 >= 12;
-            hour = (short)(hour24 % 12 == 0 ? 12 : hour24 % 12);
+            hour = (short)(hour24 % 12);
+            if (hour == 0)
+            {
+                hour = 12;
+            }
             minute = minuteOfHour;
         }
     }
