@@ -10,17 +10,20 @@ namespace SyleLioClassLib.Configuration
     /// </summary>
     public static partial class SyleLioConfiguration
     {
+        /// <summary>The appSetting of the key (null when unset).</summary>
         public static string GetAppSetting(string key)
         {
             return ConfigurationManager.AppSettings[key];
         }
 
+        /// <summary>The appSetting of the key, or defaultValue when it is empty.</summary>
         public static string GetConfigParameter(string key, string defaultValue)
         {
             string value = GetAppSetting(key);
             return string.IsNullOrEmpty(value) ? defaultValue : value;
         }
 
+        /// <summary>The appSetting as a yes/no ("true", "yes" or "1" is yes), or defaultValue when it is empty.</summary>
         public static bool GetConfigParameterBool(string key, bool defaultValue)
         {
             string value = GetAppSetting(key);
@@ -33,9 +36,15 @@ namespace SyleLioClassLib.Configuration
             return value.Equals("true", StringComparison.OrdinalIgnoreCase) || value.Equals("yes", StringComparison.OrdinalIgnoreCase) || value == "1";
         }
 
+        /// <summary>The appSetting as a number, or defaultValue when it is none.</summary>
         public static int GetConfigParameterInt(string key, int defaultValue)
         {
-            return int.TryParse(GetAppSetting(key), out int value) ? value : defaultValue;
+            int value;
+            if (int.TryParse(GetAppSetting(key), out value))
+            {
+                return value;
+            }
+            return defaultValue;
         }
 
         /// <summary>Public URL of this AuthServer, put into provisioning links and QR codes.</summary>
@@ -174,12 +183,17 @@ namespace SyleLioClassLib.Configuration
             return GetConfigParameterBool("FIDO.SecondFactorEnabled", false) || GetConfigParameterBool("FIDO.PasswordlessEnabled", false);
         }
 
+        /// <summary>The tenant's settings row, read on a connection of its own (null when the database can't be reached).</summary>
         public static TablePartnerSettings GetPartnerSettings(int partnerId)
         {
             Connection conn = new Connection();
             try
             {
-                return conn.Connect(false) ? GetPartnerSettings(conn, partnerId) : null;
+                if (!conn.Connect(false))
+                {
+                    return null;
+                }
+                return GetPartnerSettings(conn, partnerId);
             }
             finally
             {
@@ -187,6 +201,7 @@ namespace SyleLioClassLib.Configuration
             }
         }
 
+        /// <summary>The tenant's settings row.</summary>
         public static TablePartnerSettings GetPartnerSettings(Connection conn, int partnerId)
         {
             return new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partnerId);

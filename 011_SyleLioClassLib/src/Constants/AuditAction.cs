@@ -20,11 +20,13 @@ namespace SyleLioClassLib.Constants
             _all.Add(this);
         }
 
+        /// <summary>The action of this Id (null when there is none).</summary>
         public static AuditAction Find(int id)
         {
-            return _all.FirstOrDefault(a => a.Id == id);
+            return _all.FirstOrDefault(action => action.Id == id);
         }
 
+        /// <summary>The action's name.</summary>
         public override string ToString()
         {
             return Name;

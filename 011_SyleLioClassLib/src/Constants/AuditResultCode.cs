@@ -24,9 +24,10 @@ namespace SyleLioClassLib.Constants
         /// <summary>An unknown code maps to DiagnosticTrace.</summary>
         public static AuditResultCode Find(int code)
         {
-            return _all.FirstOrDefault(c => c.Code == code) ?? DiagnosticTrace;
+            return _all.FirstOrDefault(resultCode => resultCode.Code == code) ?? DiagnosticTrace;
         }
 
+        /// <summary>The code's number.</summary>
         public override string ToString()
         {
             return Code.ToString();

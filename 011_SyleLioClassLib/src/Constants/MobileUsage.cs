@@ -34,11 +34,13 @@ namespace SyleLioClassLib.Constants
             OfflineCodes = offlineCodes;
         }
 
+        /// <summary>The token answers push requests and gives no codes.</summary>
         public bool IsPushOnly()
         {
             return (Flags & FlagsEnum.Push) != 0 && (Flags & (FlagsEnum.Oath | FlagsEnum.OfflineAllowed)) == 0;
         }
 
+        /// <summary>The token gives codes and answers no push requests.</summary>
         public bool IsOathOnly()
         {
             return (Flags & FlagsEnum.Push) == 0;
@@ -56,23 +58,30 @@ namespace SyleLioClassLib.Constants
             return (Flags & FlagsEnum.Push) != 0;
         }
 
+        /// <summary>The stored form: "flags,offlineCodes".</summary>
         public override string ToString()
         {
             return (int)Flags + "," + OfflineCodes;
         }
 
+        /// <summary>The usage a [Usage] value holds; an empty one allows offline codes.</summary>
         public static MobileUsage Parse(string usage)
         {
+            // "flags,offlineCodes", numbers that can't be read taken as 0
             string[] parts = (usage ?? string.Empty).Split(',');
-            int.TryParse(parts[0], out int flags);
+            int flags;
+            int.TryParse(parts[0], out flags);
             int offline = 0;
             if (parts.Length > 1)
             {
                 int.TryParse(parts[1], out offline);
             }
 
-            return new MobileUsage(string.IsNullOrEmpty(usage) ? FlagsEnum.OfflineAllowed : (FlagsEnum)flags, offline);
+            if (string.IsNullOrEmpty(usage))
+            {
+                return new MobileUsage(FlagsEnum.OfflineAllowed, offline);
+            }
+            return new MobileUsage((FlagsEnum)flags, offline);
         }
     }
-
 }
