@@ -17,11 +17,17 @@ namespace SyleLioClassLib.Constants
         public static readonly EmailFormat Text = new EmailFormat(0, "Text");
         public static readonly EmailFormat Html = new EmailFormat(1, "HTML");
 
+        /// <summary>HTML for 1, else text.</summary>
         public static EmailFormat Find(int id)
         {
-            return id == 1 ? Html : Text;
+            if (id == 1)
+            {
+                return Html;
+            }
+            return Text;
         }
 
+        /// <summary>The format a settings column holds (text when it holds none).</summary>
         public static EmailFormat Find(short? id)
         {
             return Find((int)id.GetValueOrDefault());

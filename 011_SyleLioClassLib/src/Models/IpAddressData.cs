@@ -13,6 +13,7 @@ namespace SyleLioClassLib.Models
         {
         }
 
+        /// <summary>The address as text: an IPv6 one (IPv4 mapped into IPv6 as IPv4), else IPv4.</summary>
         public IpAddressData(string address)
         {
             if (string.IsNullOrEmpty(address))
@@ -20,7 +21,8 @@ namespace SyleLioClassLib.Models
                 return;
             }
 
-            if (IPAddress.TryParse(address.Trim(), out IPAddress ip) && ip.AddressFamily == AddressFamily.InterNetworkV6)
+            IPAddress ip;
+            if (IPAddress.TryParse(address.Trim(), out ip) && ip.AddressFamily == AddressFamily.InterNetworkV6)
             {
                 if (ip.IsIPv4MappedToIPv6)
                 {
@@ -37,6 +39,7 @@ namespace SyleLioClassLib.Models
             }
         }
 
+        /// <summary>The IPv4 address, else the IPv6 one.</summary>
         public override string ToString()
         {
             return IPv4 ?? IPv6 ?? string.Empty;

@@ -60,7 +60,11 @@ namespace SyleLioClassLib.Models
             PartnerId = CurrentUser.PartnerId;
 
             // The user's own time zone wins over the tenant's.
-            TimeZone = string.IsNullOrEmpty(CurrentUser.TimeZone) ? null : CurrentUser.TimeZone;
+            TimeZone = null;
+            if (!string.IsNullOrEmpty(CurrentUser.TimeZone))
+            {
+                TimeZone = CurrentUser.TimeZone;
+            }
             if (TimeZone == null)
             {
                 TablePartnerSettings partnerSettings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, CurrentUser.PartnerId);

@@ -4,11 +4,13 @@ using SyleLioClassLib.Database;
 
 namespace SyleLioClassLib.Monitor
 {
+    /// <summary>The server's heartbeat page.</summary>
     public static class HealthMonitor
     {
         /// <summary>Answers "OK" (200) when the database answers, else "FAILED: reason" (503).</summary>
         public static void CheckHeartBeat(HttpContext context)
         {
+            // a query the database must answer
             string error = null;
             Connection conn = new Connection();
             try
@@ -30,11 +32,20 @@ namespace SyleLioClassLib.Monitor
             {
                 conn.CloseConnection();
             }
+            // the answer
             HttpResponse response = context.Response;
             response.Clear();
             response.ContentType = "text/plain";
-            response.StatusCode = error == null ? 200 : 503;
-            response.Write(error == null ? "OK" : "FAILED: " + error);
+            if (error == null)
+            {
+                response.StatusCode = 200;
+                response.Write("OK");
+            }
+            else
+            {
+                response.StatusCode = 503;
+                response.Write("FAILED: " + error);
+            }
         }
     }
 }
