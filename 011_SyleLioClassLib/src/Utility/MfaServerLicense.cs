@@ -80,12 +80,27 @@ namespace SyleLioClassLib.Utility
         /// .Filename, by default site.lic in the program's bin folder.
         /// </summary>
         public MfaServerLicense()
-            : this(System.IO.Path.Combine(
-                string.IsNullOrEmpty(SyleLioConfiguration.MfaServerLicenseFilePath) ? (AppDomain.CurrentDomain.RelativeSearchPath ?? AppDomain.CurrentDomain.BaseDirectory) : SyleLioConfiguration.MfaServerLicenseFilePath,
-                string.IsNullOrEmpty(SyleLioConfiguration.MfaServerLicenseFileName) ? "site.lic" : SyleLioConfiguration.MfaServerLicenseFileName))
+            : this(DefaultLicenseFilePath())
         {
         }
 
+        /// <summary>The folder and file name the appSettings give, else the bin folder and site.lic.</summary>
+        private static string DefaultLicenseFilePath()
+        {
+            string folder = SyleLioConfiguration.MfaServerLicenseFilePath;
+            if (string.IsNullOrEmpty(folder))
+            {
+                folder = AppDomain.CurrentDomain.RelativeSearchPath ?? AppDomain.CurrentDomain.BaseDirectory;
+            }
+            string fileName = SyleLioConfiguration.MfaServerLicenseFileName;
+            if (string.IsNullOrEmpty(fileName))
+            {
+                fileName = "site.lic";
+            }
+            return Path.Combine(folder, fileName);
+        }
+
+        /// <summary>A licence read and verified.</summary>
         public bool IsValid
         {
             get
@@ -94,14 +109,17 @@ namespace SyleLioClassLib.Utility
             }
         }
 
+        /// <summary>Reads the licence: a missing file is not found, a file present can't be verified here; false either way.</summary>
         public bool ReadLicenseFile()
         {
+            // no file
             if (string.IsNullOrEmpty(FilePath) || !File.Exists(FilePath))
             {
                 LicenseStatus = LicenseStatusEnum.NotFound;
                 LastError = "No licence file found (" + FilePath + ").";
                 return false;
             }
+            // a file this build holds no key to verify
             LicenseStatus = LicenseStatusEnum.Invalid;
             LastError = "The licence file could not be verified.";
             return false;

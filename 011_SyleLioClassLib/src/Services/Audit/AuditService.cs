@@ -8,6 +8,7 @@ namespace SyleLioClassLib.Services.Audit
     /// <summary>Writes rows of the audit trail [PartnerUserAudit] on a connection of its own.</summary>
     public static class AuditService
     {
+        /// <summary>An audit row of the values given.</summary>
         public static void WriteAuditRecord(AuditAction action, AuditResultCode resultCode, AuditSeverity severity, AuditType type, string message,
             int? partnerId = -1, int? partnerUserId = -1, IpAddressData ipAddressData = null, string apiKeyName = null, string requestData = null)
         {
@@ -32,6 +33,7 @@ namespace SyleLioClassLib.Services.Audit
             AuditAction action, AuditSeverity severity, AuditType type, string objectName, string msg, IpAddressData ipAddressData,
             int partnerId = -1, int partnerUserId = -1, string additional = null)
         {
+            // "Action Type: name changes [additional]"
             string text = $"{auditObjectAction} {auditObjectType}: {objectName} {msg}";
             if (!string.IsNullOrEmpty(additional))
             {
@@ -64,6 +66,7 @@ namespace SyleLioClassLib.Services.Audit
             }
         }
 
+        /// <summary>Writes the row, dated now, on the connection given; false when it fails (never throws).</summary>
         public static bool WriteAuditRecord(Connection conn, TablePartnerUserAudit audit)
         {
             try

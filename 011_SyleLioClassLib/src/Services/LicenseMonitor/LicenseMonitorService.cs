@@ -39,36 +39,46 @@ namespace SyleLioClassLib.Services.LicenseMonitor
             return (license.ExpirationDate.Date - DateTime.Now.Date).Days;
         }
 
+        /// <summary>Records each tenant whose subscription ran out or runs out within WarningDays; resultMessage counts them.</summary>
         public bool CheckAndNotifyLicenseExpiration(Connection conn, out string resultMessage)
         {
             try
             {
+                // the tenants whose expiry falls before the end of the warning period
                 DataTable rows = conn.Select("SELECT [Partner Id], [Expiration Date] FROM [PartnerSettings] WHERE [Expiration Date] IS NOT NULL AND [Expiration Date] < @p0",
                     DateTime.Now.AddDays(WarningDays));
-                int expired = 0, expiring = 0;
+                int expired = 0;
+                int expiring = 0;
                 foreach (DataRow row in rows.Rows)
                 {
+                    // expired already, or expiring soon
                     int partnerId = Convert.ToInt32(row[0]);
                     DateTime date = Convert.ToDateTime(row[1]);
-                    bool isExpired = date < DateTime.Now;
-                    if (isExpired)
+                    AuditSeverity severity;
+                    string result;
+                    if (date < DateTime.Now)
                     {
                         expired++;
+                        severity = AuditSeverity.High;
+                        result = "Subscription expired on " + date.ToString("yyyy-MM-dd");
                     }
                     else
                     {
                         expiring++;
+                        severity = AuditSeverity.Warning;
+                        result = "Subscription expires on " + date.ToString("yyyy-MM-dd");
                     }
 
+                    // a row in the tenant's audit trail
                     AuditService.WriteAuditRecord(conn, new TablePartnerUserAudit
                     {
                         Action = AuditAction.ServerConfiguration.Id,
                         ResultCode = AuditResultCode.SystemTrace.Code,
-                        Severity = (short)(isExpired ? AuditSeverity.High : AuditSeverity.Warning),
+                        Severity = (short)severity,
                         Type = (short)AuditType.System,
                         PartnerId = partnerId,
                         PartnerUserId = -1,
-                        Result = (isExpired ? "Subscription expired on " : "Subscription expires on ") + date.ToString("yyyy-MM-dd")
+                        Result = result
                     });
                 }
                 resultMessage = $"{expired} expired, {expiring} expiring within {WarningDays} days";
