@@ -53,12 +53,13 @@ namespace SyleLioClassLib.Database
             };
         }
 
+        /// <summary>Encrypts with the server's key.</summary>
         public static byte[] LocalEncrypt(byte[] data)
         {
             using (SymmetricAlgorithm aes = ServerKey())
-            using (ICryptoTransform enc = aes.CreateEncryptor())
+            using (ICryptoTransform encryptor = aes.CreateEncryptor())
             {
-                return enc.TransformFinalBlock(data, 0, data.Length);
+                return encryptor.TransformFinalBlock(data, 0, data.Length);
             }
         }
 
@@ -76,6 +77,7 @@ namespace SyleLioClassLib.Database
                 return keyHex.ToUpperInvariant();
             }
 
+            // under the server's key: the key's bytes encrypted, as hex
             if (KeyProvider == KeyManagementProviderEnum.LOCAL)
             {
                 byte[] bytes = Enumerable.Range(0, keyHex.Length / 2).Select(i => Convert.ToByte(keyHex.Substring(i * 2, 2), 16)).ToArray();
@@ -84,27 +86,30 @@ namespace SyleLioClassLib.Database
             throw new InvalidOperationException("The tenant's remote key provider is not reachable");
         }
 
+        /// <summary>Decrypts with the server's key.</summary>
         public static byte[] LocalDecrypt(byte[] data)
         {
             using (SymmetricAlgorithm aes = ServerKey())
-            using (ICryptoTransform dec = aes.CreateDecryptor())
+            using (ICryptoTransform decryptor = aes.CreateDecryptor())
             {
-                return dec.TransformFinalBlock(data, 0, data.Length);
+                return decryptor.TransformFinalBlock(data, 0, data.Length);
             }
         }
 
+        /// <summary>The text of a secret stored under the server's key (base64).</summary>
         public string LocalDecVariableStringFromBase64(string value)
         {
             return Encoding.UTF8.GetString(LocalDecrypt(Convert.FromBase64String(value)));
         }
 
+        /// <summary>The stored form (base64) of a text under the server's key.</summary>
         public string LocalEncVariableStringToBase64(string value)
         {
             using (SymmetricAlgorithm aes = ServerKey())
-            using (ICryptoTransform enc = aes.CreateEncryptor())
+            using (ICryptoTransform encryptor = aes.CreateEncryptor())
             {
                 byte[] data = Encoding.UTF8.GetBytes(value);
-                return Convert.ToBase64String(enc.TransformFinalBlock(data, 0, data.Length));
+                return Convert.ToBase64String(encryptor.TransformFinalBlock(data, 0, data.Length));
             }
         }
 
@@ -138,7 +143,11 @@ namespace SyleLioClassLib.Database
                 return value;
             }
 
-            return KeyProvider == KeyManagementProviderEnum.LOCAL ? LocalDecVariableStringFromBase64(value) : RemoteDecVariableStringFromBase64(value);
+            if (KeyProvider == KeyManagementProviderEnum.LOCAL)
+            {
+                return LocalDecVariableStringFromBase64(value);
+            }
+            return RemoteDecVariableStringFromBase64(value);
         }
 
         /// <summary>The clear text of a secret stored by the tenant's key provider (009 decrypts the SSO certificate's password so).</summary>

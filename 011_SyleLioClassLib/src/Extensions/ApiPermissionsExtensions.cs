@@ -2,6 +2,7 @@ using SyleLioClassLib.Enums;
 
 namespace SyleLioClassLib.Extensions
 {
+    /// <summary>What an API key's permissions allow.</summary>
     public static class ApiPermissionsExtensions
     {
         /// <summary>Any of these lets a key validate one-time codes.</summary>
@@ -12,6 +13,7 @@ namespace SyleLioClassLib.Extensions
         public const ApiPermissionsEnum ImpliedPermissionsForPush =
             ApiPermissionsEnum.SendOneTimePasswordPush | ApiPermissionsEnum.SendFCMPushMessage | ApiPermissionsEnum.SendPushAppTransactionPermission | ApiPermissionsEnum.Authenticate;
 
+        /// <summary>One of the required flags is granted (None requires nothing).</summary>
         public static bool HasAny(this ApiPermissionsEnum granted, ApiPermissionsEnum required)
         {
             return required == ApiPermissionsEnum.None || (granted & required) != 0;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
@@ -370,11 +371,26 @@ namespace SyleLioClassLib.Services.Notification
             {
                 values[pair.Key] = pair.Value ?? string.Empty;
             }
-            return PlaceholderPattern.Replace(text, match =>
+
+            // each placeholder with a value is replaced; an unknown name stays as written
+            StringBuilder rendered = new StringBuilder();
+            int position = 0;
+            foreach (Match match in PlaceholderPattern.Matches(text))
             {
+                rendered.Append(text, position, match.Index - position);
                 string value;
-                return values.TryGetValue(match.Groups[1].Value, out value) ? value : match.Value;
-            });
+                if (values.TryGetValue(match.Groups[1].Value, out value))
+                {
+                    rendered.Append(value);
+                }
+                else
+                {
+                    rendered.Append(match.Value);
+                }
+                position = match.Index + match.Length;
+            }
+            rendered.Append(text, position, text.Length - position);
+            return rendered.ToString();
         }
 
         /// <summary>Runs a data call, keeping the error of a failure (the result is then the type's default).</summary>
