@@ -75,19 +75,16 @@ public static class Idp
     {
         var message = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
         Array.Reverse(message);
-        var hash = HMACSHA1.HashData(Convert.FromHexString(KeyHex), message);
-        var offset = hash[^1] & 0x0f;
-        var binary = ((hash[offset] & 0x7f) << 24) | (hash[offset + 1] << 16) | (hash[offset + 2] << 8) | hash[offset + 3];
-        return (binary % 1000000).ToString("D6");
+        return Truncate(HMACSHA1.HashData(Convert.FromHexString(KeyHex), message), 6);
     }
 
-    /// <summary>Signs LOGIN in on the desktop sign-in page up to the second factor.</summary>
-    public static SiteClient ToSecondFactor(string login, string page = "SSOLogin.aspx")
+    /// <summary>Signs LOGIN in on the sign-in page up to the second factor, whose prompt starts as expected.</summary>
+    public static SiteClient ToSecondFactor(string login, string page = "SSOLogin.aspx", string expected = "Enter the one-time code of your token.")
     {
         var site = new SiteClient();
         site.Get(page + "?d=" + Domain);
         site.PostBack(("tbxUser_Name", login), ("tbxPassword", Password), ("btnLogin", "Log in"));
-        Assert.Contains("Enter the one-time code of your token.", site.Messages());
+        Assert.StartsWith(expected, site.Messages().FirstOrDefault() ?? string.Empty);
         return site;
     }
 
@@ -98,6 +95,31 @@ public static class Idp
         site.PostBack(("tbxOTPPassword", Totp()), ("btnLogin", "Log in"));
         Assert.EndsWith("/default.aspx", site.Url);
         return site;
+    }
+
+    /// <summary>The 10-digit HOTP code of a key at a counter (the product's OCRA challenge codes).</summary>
+    public static string Hotp10(string keyHex, long counter)
+    {
+        var message = BitConverter.GetBytes(counter);
+        Array.Reverse(message);
+        return Truncate(HMACSHA1.HashData(Convert.FromHexString(keyHex), message), 10);
+    }
+
+    /// <summary>The OCRA-1:HOTP-SHA1-6:QN10 answer to a question, as the product computes it (the question's text, zero-padded to 128 bytes).</summary>
+    public static string OcraQn10(string keyHex, string question)
+    {
+        const string suite = "OCRA-1:HOTP-SHA1-6:QN10";
+        var data = new byte[suite.Length + 1 + 128];
+        System.Text.Encoding.ASCII.GetBytes(suite).CopyTo(data, 0);
+        System.Text.Encoding.ASCII.GetBytes(question).CopyTo(data, suite.Length + 1);
+        return Truncate(HMACSHA1.HashData(Convert.FromHexString(keyHex), data), 6);
+    }
+
+    private static string Truncate(byte[] hash, int digits)
+    {
+        var offset = hash[^1] & 0x0f;
+        long binary = ((hash[offset] & 0x7f) << 24) | (hash[offset + 1] << 16) | (hash[offset + 2] << 8) | hash[offset + 3];
+        return (binary % (long)Math.Pow(10, digits)).ToString("D" + digits);
     }
 
     /// <summary>The mails the SMTP sink of tools/test.sh recorded to this address, newest last.</summary>

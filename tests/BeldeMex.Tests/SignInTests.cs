@@ -134,4 +134,56 @@ public class SignInTests
         Assert.EndsWith("/default.aspx", phone.Url);
         Assert.Contains("Welcome Test sso-token.", phone.Messages());
     }
+
+    [Fact]
+    public void Portal_StartsAnAppInTheLauncher_AndLogsOff()
+    {
+        var userId = Idp.AddUser("sso-start");
+        var appId = Idp.AddApp(userId, "start-app");
+        var site = Idp.SignIn("sso-start");
+
+        site.Raise("scriptEventCommand", "Start:" + appId);
+        Assert.Contains("openWindow('SPLauncher.aspx', '_blank');", site.Html);
+
+        site.PostBack(("btnLogoff", "Log off"));
+        Assert.EndsWith("/SSOLogin.aspx?d=" + Idp.Domain, site.Url);
+        site.Get("default.aspx");
+        Assert.Contains("/SSOLogin.aspx", site.Url);
+    }
+
+    [Fact]
+    public void SingleFactor_OnlyForAnAdministratorWhoBypassesMfa()
+    {
+        Idp.AddUser("sso-bypass-user");
+        Idp.AddUser("sso-bypass-admin", adminPrivilege: "A");
+        Idp.Sql("UPDATE `PartnerUser` SET `Bypass MFA`=1 WHERE `Login Name` IN ('sso-bypass-user','sso-bypass-admin');");
+
+        var user = new SiteClient();
+        user.Get("SSOLogin.aspx?d=" + Idp.Domain);
+        user.PostBack(("tbxUser_Name", "sso-bypass-user"), ("tbxPassword", Idp.Password), ("btnLogin", "Log in"));
+        Assert.Contains("Login failed: you are not authorised to sign in with a single factor.", user.Messages());
+
+        var admin = new SiteClient();
+        admin.Get("SSOLogin.aspx?d=" + Idp.Domain);
+        admin.PostBack(("tbxUser_Name", "sso-bypass-admin"), ("tbxPassword", Idp.Password), ("btnLogin", "Log in"));
+        Assert.EndsWith("/default.aspx", admin.Url);
+    }
+
+    [Fact]
+    public void OcraToken_SeesTheServersCode_AndAnswersWithItsOwn()
+    {
+        const string server = "3132333435363738393031323334353637383931", client = "3132333435363738393031323334353637383932";
+        Idp.AddUser("sso-ocra");
+        Idp.Sql($"UPDATE `Device` SET `OTP Type`=3, `Secret Key Challenge Server`='{server}', `Secret Key Challenge Client`='{client}' WHERE `Printed Serial Number`='PSN-sso-ocra';");
+
+        var site = Idp.ToSecondFactor("sso-ocra", expected: "The server's code is ");
+
+        // the question joins the 10-digit codes of the two challenge keys at the time step: client first for the
+        // server's code, server first for the token's answer
+        long step = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
+        string Ocra(string first, string second, long at) => Idp.OcraQn10(Idp.KeyHex, Idp.Hotp10(first, at) + Idp.Hotp10(second, at));
+        Assert.Contains(site.Messages()[0], new[] { step, step - 1 }.Select(at => "The server's code is " + Ocra(client, server, at) + ". Check it on your token, then enter the token's answer."));
+        site.PostBack(("tbxOTPPassword", Ocra(server, client, step)), ("btnLogin", "Log in"));
+        Assert.EndsWith("/default.aspx", site.Url);
+    }
 }

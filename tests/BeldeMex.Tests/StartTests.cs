@@ -25,4 +25,15 @@ public class StartTests
         Assert.Equal(System.Net.HttpStatusCode.InternalServerError, status);
         Assert.Equal("44\t9146", Idp.Sql($"SELECT `Action`, `ResultCode` FROM `PartnerUserAudit` WHERE `RequestData`='Path=/SSOLogin.aspx?probe={probe}';"));
     }
+
+    [Fact]
+    public void MobileInfoPage_IsServed()
+    {
+        var site = new SiteClient();
+
+        site.Get("mobile/info.aspx");
+
+        Assert.Contains("Single sign-on", site.Html);
+        Assert.Contains("href=\"SSOLogin.aspx\"", site.Html);
+    }
 }
