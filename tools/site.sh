@@ -98,6 +98,8 @@ http {
     root $www;
     location / {
       fastcgi_pass 127.0.0.1:$((port + 1000));
+      # the first request of a page waits while Mono compiles it
+      fastcgi_read_timeout 300s;
       include /etc/nginx/fastcgi_params;
       fastcgi_param PATH_INFO "";
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;

@@ -28,6 +28,18 @@ public class PortalClient
         }
     }
 
+    /// <summary>
+    /// A session of portal user PARTNERUSERID that has opened a page keeping the tenant filter (Session FilterPartnerId),
+    /// as home.aspx does after every login; the list pages read it on their postbacks. (groupdetail.aspx keeps it too,
+    /// and is in the build before home.aspx.)
+    /// </summary>
+    public static PortalClient SignIn(int partnerUserId)
+    {
+        PortalClient portal = new PortalClient(partnerUserId);
+        portal.Get("groupdetail.aspx?Id=-1");
+        return portal;
+    }
+
     /// <summary>An anonymous browser on a site (default: the site of 8080, which has no test module).</summary>
     public PortalClient(string site = Site)
     {
@@ -152,6 +164,35 @@ public class PortalClient
         form.Add(new KeyValuePair<string, string>(buttonName, button.Success ? WebUtility.HtmlDecode(Attribute(button.Value, "value") ?? string.Empty) : string.Empty));
         form.AddRange(checks.Select(check => new KeyValuePair<string, string>(check.Name, check.Value)));
         return Read(_http.PostAsync(Url, new FormUrlEncodedContent(form)).Result);
+    }
+
+    /// <summary>Clicks an image button (by ID): the browser posts the click's position as NAME.x and NAME.y.</summary>
+    public string ClickImage(string imageButtonId, params (string Name, string Value)[] fields)
+    {
+        string name = FieldName(imageButtonId);
+        return PostBack(fields.Concat(new[] { (name + ".x", "1"), (name + ".y", "1") }).ToArray());
+    }
+
+    /// <summary>Posts the page back as multipart/form-data with a file in a file input (by ID), clicking a button.</summary>
+    public string ClickWithFile(string buttonId, string fileInputId, string fileName, byte[] content, params (string Name, string Value)[] fields)
+    {
+        List<KeyValuePair<string, string>> form = FormFields();
+        foreach ((string name, string value) in fields)
+        {
+            string fieldName = FieldName(name);
+            form.RemoveAll(field => field.Key == fieldName);
+            form.Add(new KeyValuePair<string, string>(fieldName, value));
+        }
+        string buttonName = FieldName(buttonId);
+        Match button = Regex.Match(Html, "<input[^>]*name=\"" + Regex.Escape(buttonName) + "\"[^>]*>");
+        form.Add(new KeyValuePair<string, string>(buttonName, button.Success ? WebUtility.HtmlDecode(Attribute(button.Value, "value") ?? string.Empty) : string.Empty));
+        MultipartFormDataContent multipart = new MultipartFormDataContent();
+        foreach (KeyValuePair<string, string> field in form)
+        {
+            multipart.Add(new StringContent(field.Value), field.Key);
+        }
+        multipart.Add(new ByteArrayContent(content), FieldName(fileInputId), fileName);
+        return Read(_http.PostAsync(Url, multipart).Result);
     }
 
     /// <summary>The value a text box, hidden field or drop-down (selected option) holds on the current page.</summary>

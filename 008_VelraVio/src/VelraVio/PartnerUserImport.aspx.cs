@@ -6,6 +6,7 @@ using System.Drawing;
 using System.IO;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using SyleLioClassLib;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Enums;

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using SyleLioClassLib.Database;
+using SyleLioClassLib;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Extensions;
 using System.Drawing;

@@ -19,7 +19,7 @@ namespace VelraVio
     /// <summary>
     /// Request and page helpers shared by the AuthServer doors and the portal pages.
     /// </summary>
-    public static class WebUtil
+    public static partial class WebUtil
     {
         /// <summary>
         /// Reads the partner's login name (PLN) and key (PLP) from the query string of an HTML

@@ -36,7 +36,7 @@ namespace VelraVio
     protected void Page_Load( object sender, EventArgs e )
     {
       // The page is limited to the admin and application owner roles returned by this call.
-      CheckSession( GetType().Name, SyleLioClassLib.Utility.SyleLioUserRoleUtility.GetAdminRoleApplicationOwnerList() );
+      CheckSession( GetType().Name, SyleLioUserRoleUtility.GetAdminRoleApplicationOwnerList() );
       if( IsPostBack == false )
       {
         // Non-super administrators are always pinned to their own partner. Super administrators

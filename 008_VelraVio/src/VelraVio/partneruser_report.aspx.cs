@@ -11,6 +11,7 @@ using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Utility;
 
 namespace VelraVio

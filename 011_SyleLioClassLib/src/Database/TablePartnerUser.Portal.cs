@@ -20,6 +20,12 @@ namespace SyleLioClassLib.Database
             }
         }
 
+        /// <summary>The user is a tenant administrator (SyleLioUserRoleUtility.IsUserAdmin).</summary>
+        public bool IsUserAdmin()
+        {
+            return SyleLioUserRoleUtility.IsUserAdmin(this);
+        }
+
         /// <summary>
         /// Loads the tenant's user of this login name into this object; false when the tenant has
         /// no such user.

@@ -16,6 +16,21 @@ namespace SyleLioClassLib.Enums
         Auditor = 9,
         Administrator = PartnerAdmin,
         Admin = PartnerAdmin,
-        SuperUser = SuperAdmin
+        SuperUser = SuperAdmin,
+        // the names the portal's user pages use ([Admin Privilege] codes: S super admin, Y tenant admin,
+        // 1 user manager, 2 help desk plus, 3 help desk, N none)
+        RootAdmin = SuperAdmin,
+        ServerAdmin = SuperAdmin,
+        SuperAdministratorRole = SuperAdmin,
+        AdministratorRole = PartnerAdmin,
+        HelpDeskAdmin = HelpdeskPlus,
+        SyleLioSysSupport = HelpdeskPlus,
+        HelpDeskUser = HelpdeskAdmin,
+        HelpDesk = HelpdeskAdmin,
+        PartnerSupport = HelpdeskAdmin,
+        NoRole = None,
+        PartnerUser = None,
+        // the user list's role filter: every role
+        UserDefined = 10
     }
 }

@@ -8,6 +8,8 @@ namespace SyleLioClassLib.Enums
         Remote = 2,
         ReadOnly = 3,
         // the SSO site's name of the tenant's own (local) password store
-        SP_LDAP = Local
+        SP_LDAP = Local,
+        // the user import's directory source (an LDAP search of Active Directory)
+        Azure = 4
     }
 }

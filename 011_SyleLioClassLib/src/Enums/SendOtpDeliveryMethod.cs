@@ -7,6 +7,8 @@ namespace SyleLioClassLib.Enums
         EMail = DeliveryMethodEnum.DeliveryEmail,
         Email = EMail,
         Voice = DeliveryMethodEnum.DeliveryPhoneCall,
-        VoiceCall = Voice
+        VoiceCall = Voice,
+        // the help desk user view's name of a test call
+        Call = Voice
     }
 }

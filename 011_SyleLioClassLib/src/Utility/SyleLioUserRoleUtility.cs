@@ -8,7 +8,9 @@ namespace SyleLioClassLib
     {
         /// <summary>
         /// The administrator role of a user: [Super Admin Privilege] "Y" is a super admin, else
-        /// [Admin Privilege] A/S = tenant admin, H = helpdesk admin, P = helpdesk plus, U = user manager.
+        /// [Admin Privilege] as the portal's user pages write it (S = super admin, Y = tenant admin,
+        /// 1 = user manager, 2 = helpdesk plus, 3 = helpdesk), or A = tenant admin, H = helpdesk
+        /// admin, P = helpdesk plus, U = user manager.
         /// </summary>
         public static Enums.AdminRoleEnum GetAdminRole(TablePartnerUser user)
         {
@@ -24,15 +26,19 @@ namespace SyleLioClassLib
 
             switch ((user.AdminPrivilege ?? string.Empty).Trim().ToUpperInvariant())
             {
+                case "S":
+                    return Enums.AdminRoleEnum.SuperAdmin;
                 case "A":
                 case "Y":
-                case "S":
                     return Enums.AdminRoleEnum.PartnerAdmin;
                 case "H":
+                case "3":
                     return Enums.AdminRoleEnum.HelpdeskAdmin;
                 case "P":
+                case "2":
                     return Enums.AdminRoleEnum.HelpdeskPlus;
                 case "U":
+                case "1":
                     return Enums.AdminRoleEnum.UserManager;
                 default:
                     return Enums.AdminRoleEnum.None;
@@ -80,6 +86,26 @@ namespace SyleLioClassLib
         {
             Enums.AdminRoleEnum role = GetAdminRole(user);
             return role == Enums.AdminRoleEnum.HelpdeskAdmin || role == Enums.AdminRoleEnum.HelpdeskPlus;
+        }
+
+        /// <summary>The [Admin Privilege] code of a role (S super admin, Y tenant admin, 1 user manager, 2 help desk plus, 3 help desk, N none).</summary>
+        public static string ConvertAdminRoleToAdminPriv(Enums.AdminRoleEnum role)
+        {
+            switch (role)
+            {
+                case Enums.AdminRoleEnum.SuperAdmin:
+                    return "S";
+                case Enums.AdminRoleEnum.PartnerAdmin:
+                    return "Y";
+                case Enums.AdminRoleEnum.UserManager:
+                    return "1";
+                case Enums.AdminRoleEnum.HelpdeskPlus:
+                    return "2";
+                case Enums.AdminRoleEnum.HelpdeskAdmin:
+                    return "3";
+                default:
+                    return "N";
+            }
         }
     }
 }

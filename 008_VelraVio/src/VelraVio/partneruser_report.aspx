@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="partneruser_report.aspx.cs" Inherits="VelraVio.PartnerUserReport" %>
