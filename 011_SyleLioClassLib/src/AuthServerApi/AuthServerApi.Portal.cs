@@ -14,7 +14,7 @@ namespace SyleLioClassLib
         public bool TestSendSms(Connection conn, TablePartner partner, TablePartnerUser partnerUser, string message, string phoneNumber,
             SendOtpDeliveryMethod deliveryMethod)
         {
-            Ok();
+            ClearError();
 
             // a call reads the message out, else it goes as text
             bool sent = deliveryMethod == SendOtpDeliveryMethod.Voice
