@@ -36,4 +36,14 @@ public class StartTests
         Assert.Contains("Single sign-on", site.Html);
         Assert.Contains("href=\"SSOLogin.aspx\"", site.Html);
     }
+
+    [Fact]
+    public void UnknownDomain_LeadsToTheBlankPage()
+    {
+        var site = new SiteClient();
+
+        site.Get("SSOLogin.aspx?d=no-such-domain");
+
+        Assert.EndsWith("/blank.aspx", site.Url);
+    }
 }
