@@ -99,8 +99,14 @@ function signWithSecurityKey() {
       allowCredentials: keys.map(function (k) { return { type: 'public-key', id: fidoBytes(k.keyHandle) }; }),
       extensions: { appid: keys[0].appId }
     } }).then(function (assertion) {
+      // U2F signature data: the user-presence flags and counter of the authenticator data, then the signature
+      var head = new Uint8Array(assertion.response.authenticatorData).slice(32, 37);
+      var signature = new Uint8Array(assertion.response.signature);
+      var signatureData = new Uint8Array(head.length + signature.length);
+      signatureData.set(head);
+      signatureData.set(signature, head.length);
       return fidoDoor({ type: 'sign', keyHandle: fidoText(assertion.rawId),
-        clientData: fidoText(assertion.response.clientDataJSON), signatureData: fidoText(assertion.response.signature) });
+        clientData: fidoText(assertion.response.clientDataJSON), signatureData: fidoText(signatureData.buffer) });
     });
   }).then(function (reply) {
     if (reply.statusCode === 0 || reply.errorCode === 0) window.location.href = siteRoot() + 'default.aspx';
