@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
@@ -52,11 +52,13 @@ namespace SyleLioClassLib.Database
         {
             return Try(() =>
             {
-                // a key pair of the system's random source
+                // a key pair made by the platform's RSA (far quicker than a managed prime search under Mono)
                 SecureRandom random = new SecureRandom();
-                RsaKeyPairGenerator keyGenerator = new RsaKeyPairGenerator();
-                keyGenerator.Init(new KeyGenerationParameters(random, 2048));
-                AsymmetricCipherKeyPair keyPair = keyGenerator.GenerateKeyPair();
+                AsymmetricCipherKeyPair keyPair;
+                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048))
+                {
+                    keyPair = DotNetUtilities.GetRsaKeyPair(rsa.ExportParameters(true));
+                }
 
                 // the self-signed certificate of the tenant's domain
                 X509Name subject = new X509Name("CN=" + (string.IsNullOrEmpty(domainName) ? "SSO" : domainName));

@@ -161,6 +161,169 @@ namespace SyleLioClassLib.Extensions
             SelectValue(list, selectedValue);
         }
 
+        /// <summary>The audit actions with "All" (-1) first, the given one selected.</summary>
+        public static void PopulateAuditAction(this DropDownList dropDownList, int selectedActionId)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("All", AuditAction.All.Id.ToString()));
+            for (int actionId = 1; actionId < 1000; actionId++)
+            {
+                AuditAction action = AuditAction.Find(actionId);
+                if (action != null)
+                {
+                    dropDownList.Items.Add(new ListItem(action.Name, action.Id.ToString()));
+                }
+            }
+            SelectValue(dropDownList, selectedActionId.ToString());
+        }
+
+        /// <summary>The audit severities (each value once) with "All" (-1) first, the given one selected.</summary>
+        public static void PopulateAuditSeverity(this DropDownList dropDownList, int selectedSeverity)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("All", AuditSeverity.All.Id().ToString()));
+            foreach (short severity in System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Cast<short>(System.Enum.GetValues(typeof(AuditSeverity)))))
+            {
+                if (severity >= 0)
+                {
+                    dropDownList.Items.Add(new ListItem(((AuditSeverity)severity).ToString(), severity.ToString()));
+                }
+            }
+            SelectValue(dropDownList, selectedSeverity.ToString());
+        }
+
+        /// <summary>Enabled (1) and Disabled (0), the given one selected.</summary>
+        public static void PopulateEnabledDisabled(this DropDownList dropDownList, string selectedValue)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("Enabled", "1"));
+            dropDownList.Items.Add(new ListItem("Disabled", "0"));
+            SelectValue(dropDownList, selectedValue);
+        }
+
+        /// <summary>The hours of a 12-hour clock, 1 to 12, the given one selected.</summary>
+        public static void PopulateHours(this DropDownList dropDownList, short selectedHour)
+        {
+            PopulateNumbers(dropDownList, 1, 12, selectedHour);
+        }
+
+        /// <summary>AM (0) and PM (1), PM selected when afterNoon.</summary>
+        public static void PopulateAmPm(this DropDownList dropDownList, bool afterNoon)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("AM", "0"));
+            dropDownList.Items.Add(new ListItem("PM", "1"));
+            SelectValue(dropDownList, afterNoon ? "1" : "0");
+        }
+
+        /// <summary>Minutes (or seconds) 0 to 59, the given one selected.</summary>
+        public static void PopulateMinutesTimeSpan(this DropDownList dropDownList, int selectedMinute)
+        {
+            PopulateNumbers(dropDownList, 0, 59, selectedMinute);
+        }
+
+        /// <summary>Seconds 0 to 59, the given one selected.</summary>
+        public static void PopulateSeconds(this DropDownList dropDownList, int selectedSecond)
+        {
+            PopulateNumbers(dropDownList, 0, 59, selectedSecond);
+        }
+
+        /// <summary>Hours of a time span, 1 to 23 (0 to 23 with includeZero), the given one selected.</summary>
+        public static void PopulateHoursTimeSpan(this DropDownList dropDownList, int selectedHours, bool includeZero = false)
+        {
+            PopulateNumbers(dropDownList, includeZero ? 0 : 1, 23, selectedHours);
+        }
+
+        /// <summary>Days of a time span, 0 to 30, the given one selected.</summary>
+        public static void PopulateDaysTimeSpan(this DropDownList dropDownList, int selectedDays)
+        {
+            PopulateNumbers(dropDownList, 0, 30, selectedDays);
+        }
+
+        /// <summary>How a SAML2 app may be started (SSOAppsStartOptionsEnum but the policy's own value), the given one selected.</summary>
+        public static void PopulateSsoAppStartOptions(this DropDownList dropDownList, string selectedValue)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("Started by the service provider", ((int)SSOAppsStartOptionsEnum.ProviderInitiated).ToString()));
+            dropDownList.Items.Add(new ListItem("Started by the service provider or the IdP", ((int)SSOAppsStartOptionsEnum.AllowIdPInitiation).ToString()));
+            dropDownList.Items.Add(new ListItem("Started by the IdP only", ((int)SSOAppsStartOptionsEnum.IdpOnly).ToString()));
+            SelectValue(dropDownList, selectedValue);
+        }
+
+        /// <summary>The SAML2 bindings a service provider's single logout may use, the given one selected.</summary>
+        public static void PopulateSsoSloBinding(this DropDownList dropDownList, string selectedBinding)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("HTTP-POST", "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST"));
+            dropDownList.Items.Add(new ListItem("HTTP-Redirect", "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect"));
+            SelectValue(dropDownList, selectedBinding);
+        }
+
+        /// <summary>What a SAML2 app's NameID is made from (SSOSubjectSourceEnum), the given one selected.</summary>
+        public static void PopulateSsoSubjectSource(this DropDownList dropDownList, string selectedValue)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("E-mail address", ((int)SSOSubjectSourceEnum.Email).ToString()));
+            dropDownList.Items.Add(new ListItem("Login name", ((int)SSOSubjectSourceEnum.UserName).ToString()));
+            dropDownList.Items.Add(new ListItem("SSO name", ((int)SSOSubjectSourceEnum.SsoName).ToString()));
+            dropDownList.Items.Add(new ListItem("Persistent id", ((int)SSOSubjectSourceEnum.Persistent).ToString()));
+            dropDownList.Items.Add(new ListItem("Transient id", ((int)SSOSubjectSourceEnum.Transient).ToString()));
+            SelectValue(dropDownList, selectedValue);
+        }
+
+        /// <summary>The kind of a SAML2 app's subject ([SSO Subject Type]; 0 the user), the given one selected.</summary>
+        public static void PopulateSsoSubjectType(this DropDownList dropDownList, string selectedValue)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("User", "0"));
+            SelectValue(dropDownList, selectedValue);
+        }
+
+        /// <summary>A policy day's access (DaysAccessTypeEnum), the given one selected.</summary>
+        public static void PopulateSsoAccessTimeOptions(this DropDownList dropDownList, string selectedValue)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("No access", ((int)DaysAccessTypeEnum.NoAccess).ToString()));
+            dropDownList.Items.Add(new ListItem("Any time", ((int)DaysAccessTypeEnum.AnyTimeAccess).ToString()));
+            dropDownList.Items.Add(new ListItem("Between the times", ((int)DaysAccessTypeEnum.TimeRestrictedAccess).ToString()));
+            SelectValue(dropDownList, selectedValue);
+        }
+
+        /// <summary>How a policy lets users in ([Partner User Identity Type], SSOAppsStartOptionsEnum), the given one selected.</summary>
+        public static void PopulateSsoPolicyEnforcement(this DropDownList dropDownList, string selectedValue)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("Sign in at the tenant's SSO site", ((int)SSOAppsStartOptionsEnum.LoginUsingPartnerSsoSite).ToString()));
+            dropDownList.Items.Add(new ListItem("Started by the service provider", ((int)SSOAppsStartOptionsEnum.ProviderInitiated).ToString()));
+            dropDownList.Items.Add(new ListItem("Started by the service provider or the IdP", ((int)SSOAppsStartOptionsEnum.AllowIdPInitiation).ToString()));
+            dropDownList.Items.Add(new ListItem("Started by the IdP only", ((int)SSOAppsStartOptionsEnum.IdpOnly).ToString()));
+            SelectValue(dropDownList, selectedValue);
+        }
+
+        /// <summary>What checks an SSO user's first factor (UserAuthOption), the given one selected.</summary>
+        public static void PopulateSsoUserAuthenticationType(this DropDownList dropDownList, string selectedValue)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("This server", ((int)UserAuthOption.None).ToString()));
+            dropDownList.Items.Add(new ListItem("Token endpoint", ((int)UserAuthOption.VerisignTokenEndpoint).ToString()));
+            dropDownList.Items.Add(new ListItem("RADIUS: one-time code", ((int)UserAuthOption.Radius_Otp).ToString()));
+            dropDownList.Items.Add(new ListItem("RADIUS: native MFA", ((int)UserAuthOption.Radius_NativeMfa).ToString()));
+            dropDownList.Items.Add(new ListItem("RADIUS: one-time code and Active Directory", ((int)UserAuthOption.Radius_Otp_AD).ToString()));
+            dropDownList.Items.Add(new ListItem("RADIUS: native MFA and Active Directory", ((int)UserAuthOption.Radius_Native_AD).ToString()));
+            SelectValue(dropDownList, selectedValue);
+        }
+
+        /// <summary>The numbers from first to last, the given one selected.</summary>
+        private static void PopulateNumbers(DropDownList dropDownList, int first, int last, int selectedNumber)
+        {
+            dropDownList.Items.Clear();
+            for (int number = first; number <= last; number++)
+            {
+                dropDownList.Items.Add(new ListItem(number.ToString(), number.ToString()));
+            }
+            SelectValue(dropDownList, selectedNumber.ToString());
+        }
+
         /// <summary>Selects the item with the value, when the list has one.</summary>
         private static void SelectValue(DropDownList dropDownList, string value)
         {

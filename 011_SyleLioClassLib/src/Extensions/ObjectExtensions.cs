@@ -14,5 +14,15 @@ namespace SyleLioClassLib.Extensions
             }
             return Convert.ToInt32(value);
         }
+
+        /// <summary>The value as a date; null or DBNull is no date.</summary>
+        public static DateTime? ToNullableDateTime(this object value)
+        {
+            if (value == null || value == DBNull.Value)
+            {
+                return null;
+            }
+            return Convert.ToDateTime(value);
+        }
     }
 }

@@ -35,6 +35,12 @@ namespace SyleLioClassLib.Extensions
             return masked.ToString();
         }
 
+        /// <summary>The text encoded for a URL (a file name in a header value or link).</summary>
+        public static string HtmlUrlEncode(this string value)
+        {
+            return HttpUtility.UrlEncode(value);
+        }
+
         /// <summary>The text as the inside of a JavaScript string literal (quotes, backslashes and line breaks escaped).</summary>
         public static string JavaScriptStringEncode(this string value)
         {
