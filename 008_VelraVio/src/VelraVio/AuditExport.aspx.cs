@@ -24,7 +24,7 @@ namespace VelraVio
             // The export needs both the user session and the query saved by the audit page; either
             // one missing means the session expired, and a plain message is written instead of a
             // file.
-            m_ospSession = (SyleLioClassLib.spSession)Session[spSession.SESSION_CONST];
+            m_ospSession = (SyleLioClassLib.Models.spSession)Session[SyleLioClassLib.Models.spSession.SESSION_CONST];
             if (m_ospSession == null)
             {
                 this.Response.Write("Session timeout close window");

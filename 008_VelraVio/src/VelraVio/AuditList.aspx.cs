@@ -12,11 +12,8 @@ using SyleLioClassLib;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Classes;
-using SyleLioClassLib.Abstractions;
 using SyleLioClassLib.Utility;
 using System.ServiceModel;
-using SyleLioIdService;
 
 
 namespace VelraVio

@@ -18,12 +18,11 @@ using SyleLioClassLib;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Crypto;
 using SyleLioClassLib.Database;
-using SyleLioClassLib.Reports;
 using SyleLioClassLib.Utility;
 
 using EO.Web;
+using KeyManagement = SyleLioClassLib.Database.KeyProviderInfo;
 
 namespace VelraVio
 {

@@ -5,18 +5,17 @@ using System.Text;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Web.Services;
 using System.Web.Script.Serialization;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Security.Cryptography;
-using SurePassClassLib;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.Utility;
+using SyleLioClassLib;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Utility;
 using ElsaRix.DirectoryServices.Oidc;
 
 namespace VelraVio
@@ -48,7 +47,7 @@ namespace VelraVio
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            CheckSession(this.GetType().Name, SurePassUserRoleUtility.GetAdminRoleList());
+            CheckSession(this.GetType().Name, SyleLioUserRoleUtility.GetAdminRoleList());
 
             SetCurrentTab(NavigationTabs.m_SSOTab, NavigationTabs.m_SSOTabAppSettings, null);
 
@@ -96,7 +95,7 @@ namespace VelraVio
                 btnCopySecret.Attributes.Add("onclick", "javascript:copyOidcSecret('" + tbxNewSecret.ClientID + "', '" + lblSecretCopied.ClientID + "'); return true");
 
                 // Get partnerId from current admin user if user role is partner...
-                if (!SurePassUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+                if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
                     _partnerId = m_ospSession.PartnerId;
                 else if (Session["FilterPartnerId"] != null)
                     _partnerId = (int)Session["FilterPartnerId"];

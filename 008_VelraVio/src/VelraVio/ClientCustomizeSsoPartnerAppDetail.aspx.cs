@@ -12,7 +12,6 @@ using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Log;
 using SyleLioClassLib.Saml2Util;
 using SyleLioClassLib.Utility;
 

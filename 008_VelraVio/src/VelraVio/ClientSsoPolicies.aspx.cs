@@ -1,8 +1,6 @@
 using SyleLioClassLib;
-using SyleLioClassLib.Config;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Security;
 using SyleLioClassLib.Utility;
 using System;
 using System.Collections;

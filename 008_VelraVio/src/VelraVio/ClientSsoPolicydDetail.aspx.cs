@@ -14,9 +14,6 @@ using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Enums;
-using SyleLioClassLib.Objects;
-using SyleLioClassLib.Web;
-using SyleLioClassLib.Dto;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Constants;
 

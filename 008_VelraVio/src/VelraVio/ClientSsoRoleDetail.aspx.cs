@@ -6,13 +6,10 @@ using System.Web.UI.WebControls;
 using EO.Web;
 
 using SyleLioClassLib;
-using SyleLioClassLib.Collections;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
-using SyleLioClassLib.Generated;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Interface;
 
 using VelraVio.utilities.eo;
 

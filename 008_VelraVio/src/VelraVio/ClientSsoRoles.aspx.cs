@@ -12,7 +12,6 @@ using EO.Web;
 using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Collections;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Enums;

@@ -12,7 +12,7 @@ using System.Drawing;
 using SyleLioClassLib.Enums;
 
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.LogHandlerLib;
+using SyleLioClassLib;
 using SyleLioClassLib.Utility;
 using System.IO;
 using SyleLioClassLib.Database;

@@ -110,7 +110,7 @@ namespace VelraVio
             }
         }
 
-        public static void PopulatePartner(Connection conn, Control dropDownList, int partnerId, bool showNoneOption)
+        public static void PopulatePartner(Connection conn, Control dropDownList, int partnerId, bool showNoneOption = false, bool includeAllItem = false)
         {
             InterfacePartner ifcPartner = new InterfacePartner();
 
@@ -127,6 +127,15 @@ namespace VelraVio
                 inserted["Id"] = "-2";
                 inserted["Partner Name"] = "None";
                 ds.Tables[0].Rows.Add(inserted);
+            }
+
+            // "All" (-1) heads the list of a filter over every tenant
+            if (includeAllItem)
+            {
+                DataRow all = ds.Tables[0].NewRow();
+                all["Id"] = "-1";
+                all["Partner Name"] = "All";
+                ds.Tables[0].Rows.InsertAt(all, 0);
             }
 
             if (dropDownList != null)

@@ -1,12 +1,16 @@
 using System;
 using System.Collections;
+using System.Data;
+using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using QRCoder;
+using SyleLioClassLib;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
@@ -209,6 +213,312 @@ namespace VelraVio
         public static int GetMaxRecordCount()
         {
             return SyleLioConfiguration.GetConfigParameterInt("Server.MaxRecordCount", 5000);
+        }
+
+        /// <summary>
+        /// The tenant's SAML2 apps for the SSO page's grid: each app's row id (the grid key, and
+        /// the app id it is named by), ticked as enabled, its name, the library it came from, its
+        /// kind and the policies that cover it.
+        /// </summary>
+        public static DataSet BuildSsoAppsGridEx(Connection conn, int partnerId)
+        {
+            // one row an app, with its policies' names joined
+            DataTable apps = conn.Select(
+                "SELECT a.[Id], 1 AS [Enabled], a.[SSO App Name] AS [SSOAppName], " +
+                "CASE WHEN a.[Stock App Id] IS NULL OR a.[Stock App Id] = -1 THEN 'Custom' ELSE 'Library' END AS [Library], " +
+                "CASE WHEN a.[SSO App Type] IS NULL OR a.[SSO App Type] = 0 THEN 'SAML2' ELSE 'Web' END AS [AppType], " +
+                "(SELECT GROUP_CONCAT(p.[App Policy Name] ORDER BY p.[App Policy Name] SEPARATOR ', ') FROM [PartnerSSOAppsPoliciesApps] l " +
+                " JOIN [PartnerSSOAppsPolicies] p ON p.[Id] = l.[SSO Apps Policies Id] WHERE l.[Partner Id] = a.[PartnerId] AND l.[SSO App Id] = a.[SSO App Id]) AS [Policies] " +
+                "FROM [PartnerSSOApps] a WHERE a.[PartnerId] = @p0 ORDER BY a.[SSO App Name]", partnerId);
+            return AsDataSet(apps);
+        }
+
+        /// <summary>The super admin's SAML2 app templates: id, name and kind.</summary>
+        public static DataSet BuildAllSsoAppsGridEx(Connection conn)
+        {
+            DataTable templates = conn.Select(
+                "SELECT [Id], [SSO App Name] AS [SSOAppName], " +
+                "CASE WHEN [SSO App Type] IS NULL OR [SSO App Type] = 0 THEN 'SAML2' ELSE 'Web' END AS [AppType] " +
+                "FROM [SSOApps] ORDER BY [SSO App Name]");
+            return AsDataSet(templates);
+        }
+
+        /// <summary>The tenant's access policies: id, name and how the policy lets users in.</summary>
+        public static DataSet BuildClientSsoPolicesGridEx(Connection conn, int partnerId)
+        {
+            // the policies by name
+            DataTable policies = conn.Select(
+                "SELECT [Id], [App Policy Name] AS [PolicyName], [Partner User Identity Type] AS [IdentityType] " +
+                "FROM [PartnerSSOAppsPolicies] WHERE [Partner Id] = @p0 ORDER BY [App Policy Name]", partnerId);
+
+            // the enforcement in words
+            policies.Columns.Add("Enforcement", typeof(string));
+            foreach (DataRow row in policies.Rows)
+            {
+                row["Enforcement"] = row["IdentityType"] == DBNull.Value ? string.Empty : ((SSOAppsStartOptionsEnum)Convert.ToInt32(row["IdentityType"])).ToString();
+            }
+            return AsDataSet(policies);
+        }
+
+        /// <summary>The tenant's apps, each ticked when the policy covers it (key: the app id).</summary>
+        public static DataSet BuildClientSsoPolicyAppsGridEx(Connection conn, int partnerId, int policyId)
+        {
+            DataTable apps = conn.Select(
+                "SELECT a.[SSO App Id] AS [Id], a.[SSO App Name] AS [SSOAppName], " +
+                "CASE WHEN EXISTS (SELECT 1 FROM [PartnerSSOAppsPoliciesApps] l WHERE l.[Partner Id] = a.[PartnerId] " +
+                " AND l.[SSO App Id] = a.[SSO App Id] AND l.[SSO Apps Policies Id] = @p1) THEN 1 ELSE 0 END AS [Checked] " +
+                "FROM [PartnerSSOApps] a WHERE a.[PartnerId] = @p0 ORDER BY a.[SSO App Name]", partnerId, policyId);
+            return AsDataSet(apps);
+        }
+
+        /// <summary>The tenant's roles, each ticked when the policy applies to it.</summary>
+        public static DataSet BuildClientSsoPolicyRolesGridEx(Connection conn, int partnerId, int policyId)
+        {
+            DataTable roles = conn.Select(
+                "SELECT r.[Id], r.[Name], " +
+                "CASE WHEN EXISTS (SELECT 1 FROM [PartnerUserSSO] s WHERE s.[Partner Id] = r.[Partner Id] " +
+                " AND s.[App Policy Id] = @p1 AND s.[Partner Group Id] = r.[Id]) THEN 1 ELSE 0 END AS [Checked] " +
+                "FROM [PartnerSSORoles] r WHERE r.[Partner Id] = @p0 ORDER BY r.[Name]", partnerId, policyId);
+            return AsDataSet(roles);
+        }
+
+        /// <summary>The tenant's roles: id, name and description.</summary>
+        public static DataSet BuildClientSsoRolesGridEx(Connection conn, int partnerId)
+        {
+            DataTable roles = conn.Select(
+                "SELECT [Id], [Name], [Description] FROM [PartnerSSORoles] WHERE [Partner Id] = @p0 ORDER BY [Name]", partnerId);
+            return AsDataSet(roles);
+        }
+
+        /// <summary>The tenant's users, each ticked when the role holds them, with name, login and status.</summary>
+        public static DataSet BuildClientSsoRoleUserGridEx(Connection conn, int partnerId, int roleId)
+        {
+            // the users and whether the role holds them
+            DataTable users = conn.Select(
+                "SELECT u.[Id], u.[First Name], u.[Last Name], u.[Login Name] AS [LoginName], u.[Disabled Date], " +
+                "CASE WHEN EXISTS (SELECT 1 FROM [PartnerSSORolesUsers] m WHERE m.[Partner Id] = u.[Partner Id] " +
+                " AND m.[Role Id] = @p1 AND m.[Partner User Id] = u.[Id]) THEN 1 ELSE 0 END AS [Checked] " +
+                "FROM [PartnerUser] u WHERE u.[Partner Id] = @p0 ORDER BY u.[Login Name]", partnerId, roleId);
+
+            // the full name and the status in words
+            users.Columns.Add("FullName", typeof(string));
+            users.Columns.Add("Status", typeof(string));
+            foreach (DataRow row in users.Rows)
+            {
+                row["FullName"] = Util.CreateFullUserName(Convert.ToString(row["First Name"]), Convert.ToString(row["Last Name"]), Convert.ToString(row["LoginName"]));
+                row["Status"] = row["Disabled Date"] == DBNull.Value ? "Enabled" : "Disabled";
+            }
+            return AsDataSet(users);
+        }
+
+        /// <summary>The most audit rows the audit trail shows (appSetting Server.MaxAuditRecords; 0: no limit).</summary>
+        public static int GetMaxAuditRecordCount()
+        {
+            return SyleLioConfiguration.GetConfigParameterInt("Server.MaxAuditRecords", 500);
+        }
+
+        /// <summary>The statement that archives (takes out of the audit trail) every audit row of the tenant.</summary>
+        public static string CreatePartnerUserAuditArchiveAllQuery(int partnerId)
+        {
+            return "UPDATE [PartnerUserAudit] SET [Archive] = 1 WHERE [Partner Id] = " + partnerId.ToString(CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The audit trail of the export: the audit page's query (kept in the session) run again for the dates.</summary>
+        public static DataSet BuildPartnerUserAuditGridEx(Connection conn, ref string query, int partnerId, int auditType, int auditAction, int severity,
+            DateTime? startDate, DateTime? endDate, bool isAuditGrid, bool showAllPartnersFlag, bool showArchivedLog, int maxRecords, Page page)
+        {
+            return BuildPartnerUserAuditGridEx(conn, ref query, partnerId, auditType, auditAction, severity, startDate, endDate, isAuditGrid, showAllPartnersFlag,
+                showArchivedLog, maxRecords, FilterQueryComparatorsEnum.None, string.Empty, false, page, string.Empty, string.Empty, AuthServerAuditStatus.All.Id, false);
+        }
+
+        /// <summary>
+        /// The audit trail's rows (newest first, at most maxRecords): by tenant (all tenants when
+        /// showAllPartnersFlag and partnerId -1), type, action, severity, outcome (-1: any), date
+        /// range, the user's login name (comparator), API key ("__NULL__": none) and address, with
+        /// display columns (SeverityDisplay, TypeDisplay, ActionDisplay, AdjustedDate in the user's
+        /// time zone, FullName, LoginName, SsoIdentity). A query given in query is run as it is;
+        /// otherwise the built one is handed back in it, the dates staying parameters.
+        /// </summary>
+        public static DataSet BuildPartnerUserAuditGridEx(Connection conn, ref string query, int partnerId, int auditType, int auditAction, int severity,
+            DateTime? startDate, DateTime? endDate, bool isAuditGrid, bool showAllPartnersFlag, bool showArchivedLog, int maxRecords,
+            FilterQueryComparatorsEnum queryComparator, string userName, bool resetGridPageToFirstPage, Page page, string apiKeyFilter,
+            string ipAddressFilter, int authStatusFilter, bool includeSsoIdentity)
+        {
+            if (query.IsNullOrEmpty())
+            {
+                // the rows with their user and, when asked, the user's SSO name
+                StringBuilder sql = new StringBuilder();
+                sql.Append("SELECT a.[Id], a.[Severity], a.[Type], a.[Action], a.[Result], a.[ResultCode], a.[Date], a.[IPv4], a.[IPv6], a.[ApiKeyName], ");
+                sql.Append("a.[RequestData], a.[Partner Id], u.[Login Name] AS [LoginName], u.[First Name], u.[Last Name], ");
+                sql.Append(includeSsoIdentity
+                    ? "(SELECT MAX(s.[SSO Name]) FROM [PartnerUserSSOActivation] s WHERE s.[Partner User Id] = a.[Partner User Id]) AS [SsoIdentity] "
+                    : "NULL AS [SsoIdentity] ");
+                sql.Append("FROM [PartnerUserAudit] a LEFT JOIN [PartnerUser] u ON u.[Id] = a.[Partner User Id] ");
+                sql.Append("WHERE (@p0 IS NULL OR a.[Date] >= @p0) AND (@p1 IS NULL OR a.[Date] <= @p1)");
+
+                // archived rows only when asked for
+                if (!showArchivedLog)
+                {
+                    sql.Append(" AND (a.[Archive] IS NULL OR a.[Archive] = 0)");
+                }
+
+                // one tenant, unless a super admin asked for all
+                if (!showAllPartnersFlag || partnerId != -1)
+                {
+                    sql.Append(" AND a.[Partner Id] = ").Append(partnerId.ToString(CultureInfo.InvariantCulture));
+                }
+
+                // the number filters (-1: any)
+                if (auditType != -1)
+                {
+                    sql.Append(" AND a.[Type] = ").Append(auditType.ToString(CultureInfo.InvariantCulture));
+                }
+                if (auditAction != -1)
+                {
+                    sql.Append(" AND a.[Action] = ").Append(auditAction.ToString(CultureInfo.InvariantCulture));
+                }
+                if (severity != -1)
+                {
+                    sql.Append(" AND a.[Severity] = ").Append(severity.ToString(CultureInfo.InvariantCulture));
+                }
+                if (authStatusFilter == AuthServerAuditStatus.Success.Id)
+                {
+                    sql.Append(" AND a.[ResultCode] = 0");
+                }
+                else if (authStatusFilter == AuthServerAuditStatus.Failure.Id)
+                {
+                    sql.Append(" AND a.[ResultCode] <> 0");
+                }
+
+                // the text filters; the text goes in as a hex literal, so it can't change the statement
+                if (queryComparator != FilterQueryComparatorsEnum.None && !userName.IsNullOrEmpty())
+                {
+                    string text = SqlText(userName.Trim());
+                    if (queryComparator == FilterQueryComparatorsEnum.Contains)
+                    {
+                        sql.Append(" AND u.[Login Name] LIKE CONCAT('%', ").Append(text).Append(", '%')");
+                    }
+                    else if (queryComparator == FilterQueryComparatorsEnum.StartsWith)
+                    {
+                        sql.Append(" AND u.[Login Name] LIKE CONCAT(").Append(text).Append(", '%')");
+                    }
+                    else
+                    {
+                        sql.Append(" AND u.[Login Name] = ").Append(text);
+                    }
+                }
+                if (apiKeyFilter == "__NULL__")
+                {
+                    sql.Append(" AND (a.[ApiKeyName] IS NULL OR a.[ApiKeyName] = '')");
+                }
+                else if (!apiKeyFilter.IsNullOrEmpty())
+                {
+                    sql.Append(" AND a.[ApiKeyName] = ").Append(SqlText(apiKeyFilter));
+                }
+                if (!ipAddressFilter.IsNullOrEmpty())
+                {
+                    sql.Append(" AND (a.[IPv4] = ").Append(SqlText(ipAddressFilter)).Append(" OR a.[IPv6] = ").Append(SqlText(ipAddressFilter)).Append(")");
+                }
+
+                // newest first, at most the limit
+                sql.Append(" ORDER BY a.[Date] DESC, a.[Id] DESC");
+                if (maxRecords > 0)
+                {
+                    sql.Append(" LIMIT ").Append(maxRecords.ToString(CultureInfo.InvariantCulture));
+                }
+                query = sql.ToString();
+            }
+
+            // the grid goes back to its first page when asked
+            if (resetGridPageToFirstPage && page != null)
+            {
+                EO.Web.Grid grid = FindControlById(page, "Grid1") as EO.Web.Grid;
+                if (grid != null)
+                {
+                    grid.CurrentPage = 0;
+                }
+            }
+
+            // the rows, then their display columns
+            DataTable rows = conn.Select(query, startDate, endDate);
+            string timeZone = null;
+            spCommonPage portalPage = page as spCommonPage;
+            if (portalPage != null && portalPage.m_ospSession != null)
+            {
+                timeZone = portalPage.m_ospSession.TimeZone;
+            }
+            rows.Columns.Add("SeverityDisplay", typeof(string));
+            rows.Columns.Add("TypeDisplay", typeof(string));
+            rows.Columns.Add("ActionDisplay", typeof(string));
+            rows.Columns.Add("AdjustedDate", typeof(string));
+            rows.Columns.Add("FullName", typeof(string));
+            foreach (DataRow row in rows.Rows)
+            {
+                AuditAction action = AuditAction.Find(Convert.ToInt32(row["Action"]));
+                DateTime date = Convert.ToDateTime(row["Date"]);
+                row["SeverityDisplay"] = ((AuditSeverity)Convert.ToInt16(row["Severity"])).ToString();
+                row["TypeDisplay"] = ((AuditType)Convert.ToInt16(row["Type"])).ToString();
+                row["ActionDisplay"] = action == null ? Convert.ToString(row["Action"]) : action.Name;
+                row["AdjustedDate"] = (timeZone.IsNullOrEmpty() ? date : date.ConvertServerTimeToLocalTime(timeZone)).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                row["FullName"] = row["LoginName"] == DBNull.Value ? string.Empty : Util.CreateFullUserName(Convert.ToString(row["First Name"]), Convert.ToString(row["Last Name"]), Convert.ToString(row["LoginName"]));
+            }
+            return AsDataSet(rows);
+        }
+
+        /// <summary>The text of a web address (a service provider's metadata, a help page); throws when it can't be fetched.</summary>
+        public static string GetUrlPage(string url)
+        {
+            // a plain GET that gives up after 15 seconds
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            request.Timeout = 15000;
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>Whether a name may be kept: it may not start with - or + (text a spreadsheet would take for a formula).</summary>
+        public static bool IsValidName(string name)
+        {
+            if (name.IsNullOrEmpty())
+            {
+                return false;
+            }
+            return !name.StartsWith("-") && !name.StartsWith("+");
+        }
+
+        /// <summary>A data set of one table.</summary>
+        private static DataSet AsDataSet(DataTable table)
+        {
+            DataSet dataSet = new DataSet();
+            dataSet.Tables.Add(table);
+            return dataSet;
+        }
+
+        /// <summary>Text for a statement as a hex literal of its UTF-8 bytes, read in the database's character set.</summary>
+        private static string SqlText(string text)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            return "CONVERT(X'" + BitConverter.ToString(bytes).Replace("-", string.Empty) + "' USING utf8mb4)";
+        }
+
+        /// <summary>The control of this id anywhere below the parent.</summary>
+        private static Control FindControlById(Control parent, string id)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                if (child.ID == id)
+                {
+                    return child;
+                }
+                Control found = FindControlById(child, id);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
         }
     }
 }

@@ -691,6 +691,20 @@ namespace VelraVio
             return ("  " + sep + " " + name + " " + value);
         }
 
+        /// <summary>
+        /// One item of a record's audit summary (a text, or a flag shown on/off); the items of a
+        /// summary (isRecordSummary) are separated by pipes.
+        /// </summary>
+        public string FormatAuditModificationChangeItem(string name, object value, bool isRecordSummary)
+        {
+            // a flag reads on / off, anything else as its text
+            if (value is bool)
+            {
+                return FormatAuditModificationChangeItem(name, (bool)value, isRecordSummary);
+            }
+            return FormatAuditModificationChangeItem(name, Convert.ToString(value), isRecordSummary);
+        }
+
         public string FormatAuditModificationChangeItem(string name, bool inUse, bool usePipe = true)
         {
             string value = "off";

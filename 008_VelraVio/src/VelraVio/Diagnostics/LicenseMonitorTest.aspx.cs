@@ -1,13 +1,14 @@
 using System.Web.UI;
-using VelraVio.App_Code;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Services;
+using LicenseMonitor = SyleLioClassLib.Services.LicenseMonitor;
 using SyleLioClassLib.Utility;
 using System;
 using System.Data;
-using System.Data.SqlClient;
+using SqlCommand = MySqlConnector.MySqlCommand;
+using SqlDataAdapter = MySqlConnector.MySqlDataAdapter;
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
@@ -74,8 +75,8 @@ namespace VelraVio.Diagnostics
 		{
 			// The session user must be restored before the access check, otherwise every request
 			// would be denied.
-			if (Session[SyleLioClassLib.spSession.SESSION_CONST] != null)
-				m_ospSession = (SyleLioClassLib.spSession)Session[SyleLioClassLib.spSession.SESSION_CONST];
+			if (Session[SyleLioClassLib.Models.spSession.SESSION_CONST] != null)
+				m_ospSession = (SyleLioClassLib.Models.spSession)Session[SyleLioClassLib.Models.spSession.SESSION_CONST];
 			if (!this.IsAccessAllowed())
 			{
 				this.pnlDenied.Visible  = true;
@@ -472,7 +473,7 @@ namespace VelraVio.Diagnostics
                   AND [Result]     LIKE '%License expiring in {daysUntilExpiration} days%'
                   AND {partnerCondition}
                   AND CAST([Date] AS DATE) = CAST(GETDATE() AS DATE)";
-			DataSet dataSet = SyleLioClassLib.AuthServerAPI.Database.tables.TablePartnerUserAudit.GetDataSet(conn, sql);
+			DataSet dataSet = SyleLioClassLib.Database.TablePartnerUserAudit.GetDataSet(conn, sql);
 			return dataSet != null && dataSet.Tables.Count > 0 && dataSet.Tables[0].Rows.Count > 0;
 		}
 		private System.Collections.Generic.List<AdminDisplayRow> GetAdminsDisplay(Connection conn, int? partnerIdFilter, bool superAdminOnly)

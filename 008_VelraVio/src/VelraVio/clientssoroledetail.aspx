@@ -3,7 +3,7 @@
 <asp:Content ID="Content1" ContentPlaceHolderID="ContentPlaceHolder1" runat="server">
 <h2><asp:Label ID="lblPageHeader" runat="server" /></h2>
 <div class="page-actions">
-    <asp:HyperLink ID="hplNew" runat="server" NavigateUrl="ClientSsoRoleDetail.aspx?Id=-1" Text="New" />
+    <asp:HyperLink ID="hplNew" runat="server" NavigateUrl="clientssoroledetail.aspx?Id=-1" Text="New" />
     <asp:LinkButton ID="btlSave" runat="server" OnClick="btnAction_Click" />
     <asp:LinkButton ID="btlClose" runat="server" OnClick="btnAction_Close" />
 </div>

@@ -7,7 +7,7 @@
 <asp:PlaceHolder ID="phErrorMsgBoxLocal" runat="server" />
 <h2><asp:Label ID="lblPageHeader" runat="server" /></h2>
 <div class="page-actions">
-    <asp:HyperLink ID="hplNew" runat="server" NavigateUrl="ClientSsoRoleDetail.aspx?Id=-1" />
+    <asp:HyperLink ID="hplNew" runat="server" NavigateUrl="clientssoroledetail.aspx?Id=-1" />
     <asp:LinkButton ID="hplDeleteSelected" runat="server" OnClick="hplDeleteSelected_Click" />
 </div>
 <eo:Grid ID="Grid1" runat="server" KeyField="Id">

@@ -1,0 +1,238 @@
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using ElsaRix.DirectoryServices.Oidc;
+
+namespace VelraVio.Portal.Tests;
+
+/// <summary>
+/// The tenant's SSO pages: settings and signing certificate, SAML2 service providers, OIDC clients, Entra EAM,
+/// access policies and roles, and the super admin's app templates.
+/// </summary>
+public class SsoTests
+{
+    private const string SpMetadata = @"<?xml version=""1.0""?>
+<md:EntityDescriptor xmlns:md=""urn:oasis:names:tc:SAML:2.0:metadata"" entityID=""https://sp.example.test/saml"">
+  <md:SPSSODescriptor AuthnRequestsSigned=""true"" protocolSupportEnumeration=""urn:oasis:names:tc:SAML:2.0:protocol"">
+    <md:SingleLogoutService Binding=""urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect"" Location=""https://sp.example.test/saml/slo"" />
+    <md:AssertionConsumerService index=""2"" Binding=""urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect"" Location=""https://sp.example.test/saml/acs-redirect"" />
+    <md:AssertionConsumerService index=""1"" isDefault=""true"" Binding=""urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST"" Location=""https://sp.example.test/saml/acs"" />
+    <md:AttributeConsumingService index=""0"">
+      <md:ServiceName xml:lang=""en"">Example Service</md:ServiceName>
+      <md:RequestedAttribute Name=""http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress"" />
+      <md:RequestedAttribute Name=""department"" />
+    </md:AttributeConsumingService>
+  </md:SPSSODescriptor>
+</md:EntityDescriptor>";
+
+    /// <summary>A tenant and a signed-in admin of it.</summary>
+    private static (int PartnerId, int UserId, PortalClient Portal) NewTenantAdmin(string prefix)
+    {
+        string domain = prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(domain);
+        int userId = PortalClient.CreateAdmin(partnerId, "admin-" + domain);
+        return (partnerId, userId, new PortalClient(userId));
+    }
+
+    [Fact]
+    public void The_sso_page_makes_the_tenants_signing_certificate_renews_it_and_streams_it()
+    {
+        (int partnerId, _, PortalClient portal) = NewTenantAdmin("ssocert");
+
+        // The first visit makes the tenant's settings with a self-signed certificate of its domain.
+        portal.Get("clientcustomizesso.aspx");
+        string first = PortalClient.Sql($"SELECT `SSO Cert Public` FROM `PartnerSSOSettings` WHERE `Partner Id`={partnerId};");
+        X509Certificate2 firstCertificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(first));
+        Assert.Equal(firstCertificate.Thumbprint, portal.Value("tbxThumbPrint"));
+        Assert.StartsWith("CN=ssocert-", firstCertificate.Subject);
+
+        // Renewal (confirmed in the dialog) stores and shows a new certificate whose key opens with the stored password.
+        portal.Click("btnRenewCert");
+        portal.Click("btnConfirm");
+        string[] renewed = PortalClient.Sql($"SELECT `SSO Cert Public`, `SSO Cert`, `SSO PW` FROM `PartnerSSOSettings` WHERE `Partner Id`={partnerId};").Split('\t');
+        Assert.NotEqual(first, renewed[0]);
+        X509Certificate2 renewedCertificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(renewed[0]));
+        Assert.Equal(renewedCertificate.Thumbprint, portal.Value("tbxThumbPrint"));
+        Assert.True(X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(renewed[1]), renewed[2]).HasPrivateKey);
+        Assert.Contains("success: " + "The SSO settings were saved.", portal.Toasts());
+
+        // The download page streams the certificate's DER bytes, named after the domain.
+        portal.Get("clientcustomizessodownloadcert.aspx");
+        Assert.Equal(Convert.FromBase64String(renewed[0]), portal.Body);
+    }
+
+    [Fact]
+    public void Sso_settings_keep_a_radius_server_and_secret_and_refuse_a_radius_engine_without_its_secret()
+    {
+        (int partnerId, _, PortalClient portal) = NewTenantAdmin("ssoset");
+        portal.Get("clientcustomizesso.aspx");
+
+        // RADIUS with OTP (engine 2) needs the server and the shared secret.
+        portal.Raise("ddlUserAuthType", "", ("ddlUserAuthType", "2"));
+        portal.Click("btnAction", ("ddlAllowSSO", "1"), ("tbxUserAuthEndPoint", "127.0.0.1:1812"), ("tbx2FAAuthEndPoint", ""));
+        Assert.Contains("Enter the RADIUS shared secret.", portal.Messages());
+        Assert.Equal("NULL\tNULL", PortalClient.Sql($"SELECT `C1F Endpoint`, `C2F Endpoint` FROM `PartnerSSOSettings` WHERE `Partner Id`={partnerId};"));
+
+        portal.Click("btnAction", ("ddlAllowSSO", "1"), ("tbxUserAuthEndPoint", "127.0.0.1:1812"), ("tbx2FAAuthEndPoint", "radius-secret"));
+        Assert.Equal("1\t2\t127.0.0.1:1812\tradius-secret", PortalClient.Sql($"SELECT `Allow SSO`, `C1F Auth Engine`, `C1F Endpoint`, `C2F Endpoint` FROM `PartnerSSOSettings` WHERE `Partner Id`={partnerId};"));
+    }
+
+    [Fact]
+    public void A_saml2_service_provider_is_added_from_its_uploaded_metadata()
+    {
+        (int partnerId, _, PortalClient portal) = NewTenantAdmin("samlsp");
+
+        // A new app: the upload fills the SP fields and the attributes from the metadata.
+        portal.Get("clientcustomizessopartnerappdetail.aspx");
+        portal.Click("btnUploadMetaData");
+        portal.ClickWithFile("btnConfirmUpload", "FileUpload1", "sp-metadata.xml", Encoding.UTF8.GetBytes(SpMetadata));
+        Assert.Equal("https://sp.example.test/saml/acs", portal.Value("tbxlSSO_Assertion_Consumer_Service_URL"));
+        Assert.Equal("Example Service", portal.Value("tbxSSO_App_Name"));
+        portal.Click("btnAction");
+
+        // The app is stored with what the metadata said, named within the tenant by its own id.
+        string[] app = PortalClient.Sql($"SELECT `Id`, `SSO App Id`, `SSO App Name`, `SSO Assertion Consumer Service URL`, `SSO SP Issuer`, `SSO Audience URI`, `SSO SP Logout URL`, `SSOSPLogoutBinding`, `SSORequireSignedLogoutRequests`, `SSO IdP Issuer`, `Stock App Id` FROM `PartnerSSOApps` WHERE `PartnerId`={partnerId};").Split('\t');
+        Assert.Equal(app[0], app[1]);
+        Assert.Equal("Example Service", app[2]);
+        Assert.Equal("https://sp.example.test/saml/acs", app[3]);
+        Assert.Equal("https://sp.example.test/saml", app[4]);
+        Assert.Equal("https://sp.example.test/saml", app[5]);
+        Assert.Equal("https://sp.example.test/saml/slo", app[6]);
+        Assert.Equal("urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect", app[7]);
+        Assert.Equal("1", app[8]);
+        Assert.EndsWith("/meta/" + PortalClient.Sql($"SELECT `Domain Name` FROM `Partner` WHERE `Id`={partnerId};"), app[9]);
+        Assert.Equal("-1", app[10]);
+        string attributes = PortalClient.Sql($"SELECT `SSO Attribute List Value Pairs` FROM `PartnerSSOApps` WHERE `PartnerId`={partnerId};");
+        Assert.Contains("<name>http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress</name><value>_emailaddress</value>", attributes);
+        Assert.Contains("<name>department</name><value></value>", attributes);
+
+        // The tenant's SSO page lists it.
+        portal.Get("clientcustomizesso.aspx");
+        Assert.Contains(app[0], portal.GridKeys("GridApps"));
+    }
+
+    [Fact]
+    public void An_oidc_client_is_saved_and_its_stored_hash_verifies_the_secret_shown_once()
+    {
+        (int partnerId, _, PortalClient portal) = NewTenantAdmin("oidc");
+
+        // A new confidential client with the default lifetimes and scopes.
+        portal.Get("clientcustomizessooidcappdetail.aspx");
+        portal.Click("btnAction", ("tbxClientId", "portal-app"), ("tbxClientName", "Portal App"), ("tbxRedirectUris", "https://app.example.test/callback"));
+        Assert.Equal("Portal App\thttps://app.example.test/callback\topenid\tauthorization_code\t1\t3600\tNULL", PortalClient.Sql(
+            $"SELECT `ClientName`, `RedirectUris`, `AllowedScopes`, `AllowedGrantTypes`, `RequirePkce`, `AccessTokenLifetimeSecs`, `ClientSecretHash` FROM `OidcClient` WHERE `PartnerId`={partnerId} AND `ClientId`='portal-app';"));
+
+        // A generated secret is shown once; only its salt and hash are stored, and they verify it.
+        portal.Click("btnGenerateSecret");
+        string secret = portal.Value("tbxNewSecret");
+        Assert.Equal(43, secret.Length);
+        string[] stored = PortalClient.Sql($"SELECT `ClientSecretSalt`, `ClientSecretHash` FROM `OidcClient` WHERE `PartnerId`={partnerId} AND `ClientId`='portal-app';").Split('\t');
+        Assert.DoesNotContain(secret, string.Join(" ", stored));
+        Assert.True(OidcClientSecret.Verify(secret, stored[0], stored[1]));
+        Assert.False(OidcClientSecret.Verify(secret + "x", stored[0], stored[1]));
+    }
+
+    [Fact]
+    public void An_oidc_client_is_refused_with_a_plain_http_redirect_or_a_lifetime_that_is_no_positive_number()
+    {
+        (int partnerId, _, PortalClient portal) = NewTenantAdmin("oidcbad");
+        portal.Get("clientcustomizessooidcappdetail.aspx");
+
+        portal.Click("btnAction", ("tbxClientId", "bad-app"), ("tbxRedirectUris", "http://app.example.test/callback"));
+        Assert.Contains("http://app.example.test/callback is no https address (http only for localhost).", portal.Messages());
+
+        portal.Click("btnAction", ("tbxClientId", "bad-app"), ("tbxRedirectUris", "https://app.example.test/callback"), ("tbxAccessLifetime", "0"));
+        Assert.Contains("Lifetimes must be positive whole numbers of seconds.", portal.Messages());
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `OidcClient` WHERE `PartnerId`={partnerId};"));
+    }
+
+    [Fact]
+    public void The_entra_eam_settings_are_saved_for_the_tenant()
+    {
+        (int partnerId, _, PortalClient portal) = NewTenantAdmin("eam");
+
+        portal.Get("clientcustomizessoeamconfig.aspx");
+        portal.Click("btnAction", ("tbxClientId", "eam-client"),
+            ("tbxConfigUrl", "https://login.microsoftonline.com/{tenant-id}/v2.0/.well-known/openid-configuration"),
+            ("tbxRedirectUris", "https://login.microsoftonline.com/common/federation/externalauthprovider"), ("ddlAcr", "possession"));
+
+        // Saved, with a warning that the tenant id is still the placeholder.
+        Assert.Equal("1\team-client\thttps://login.microsoftonline.com/{tenant-id}/v2.0/.well-known/openid-configuration\tpossession", PortalClient.Sql(
+            $"SELECT `Enabled`, `ClientId`, `EntraOpenIdConfigurationUrl`, `Acr` FROM `EamConfig` WHERE `PartnerId`={partnerId};"));
+        Assert.Contains(portal.Toasts(), toast => toast.StartsWith("warning: The OpenID configuration URL still holds {tenant-id}"));
+    }
+
+    [Fact]
+    public void An_access_policy_is_saved_with_its_day_windows_apps_and_roles()
+    {
+        (int partnerId, _, PortalClient portal) = NewTenantAdmin("policy");
+        string[] apps = PortalClient.Sql($@"INSERT INTO `PartnerSSOApps` (`PartnerId`,`SSO App Id`,`SSO App Name`,`Stock App Id`) VALUES ({partnerId},0,'Mail',-1);
+            UPDATE `PartnerSSOApps` SET `SSO App Id`=`Id` WHERE `Id`=LAST_INSERT_ID();
+            INSERT INTO `PartnerSSOApps` (`PartnerId`,`SSO App Id`,`SSO App Name`,`Stock App Id`) VALUES ({partnerId},0,'Wiki',-1);
+            UPDATE `PartnerSSOApps` SET `SSO App Id`=`Id` WHERE `Id`=LAST_INSERT_ID();
+            SELECT `Id` FROM `PartnerSSOApps` WHERE `PartnerId`={partnerId} ORDER BY `SSO App Name`;").Split('\n');
+        string role = PortalClient.Sql($"INSERT INTO `PartnerSSORoles` (`Partner Id`,`Name`) VALUES ({partnerId},'Staff'); SELECT LAST_INSERT_ID();");
+
+        // Monday from 8:30 AM to 5:15 PM, Tuesday no access; the Mail app and the Staff role.
+        portal.Get("clientssopolicydetail.aspx?Id=-1");
+        portal.Raise("ddlMonday_Access_Type", "", ("ddlMonday_Access_Type", "2"));
+        (string, string)[] ticks = portal.CheckGridRows("GridApps", apps[0]).Concat(portal.CheckGridRows("Grid1", role)).ToArray();
+        portal.Click("btnAction", ticks.Concat(new[] { ("tbxPolicy_NameData", "Office hours"), ("ddlTuesday_Access_Type", "0"),
+            ("ddlMonday_Start_Time_HH", "8"), ("ddlMonday_Start_Time_MM", "30"), ("ddlMonday_Start_Time_AMPM", "0"),
+            ("ddlMonday_End_Time_HH", "5"), ("ddlMonday_End_Time_MM", "15"), ("ddlMonday_End_Time_AMPM", "1") }).ToArray());
+
+        string policy = PortalClient.Sql($"SELECT `Id` FROM `PartnerSSOAppsPolicies` WHERE `Partner Id`={partnerId} AND `App Policy Name`='Office hours';");
+        Assert.Equal("2\t8:30\t17:15\t0", PortalClient.Sql($"SELECT `Monday Access Type`, `Monday Start Time`, `Monday End Time`, `Tuesday Access Type` FROM `PartnerSSOAppsPolicies` WHERE `Id`={policy};"));
+        Assert.Equal(apps[0], PortalClient.Sql($"SELECT `SSO App Id` FROM `PartnerSSOAppsPoliciesApps` WHERE `SSO Apps Policies Id`={policy};"));
+        Assert.Equal(role, PortalClient.Sql($"SELECT `Partner Group Id` FROM `PartnerUserSSO` WHERE `App Policy Id`={policy};"));
+
+        // The policy list and the tenant's SSO page show it.
+        portal.Get("clientssopolicies.aspx");
+        Assert.Contains(portal.GridRows("Grid1"), row => row.Contains("Office hours"));
+        portal.Get("clientcustomizesso.aspx");
+        Assert.Contains(portal.GridRows("GridApps"), row => row.Contains("Mail") && row.Contains("Office hours"));
+    }
+
+    [Fact]
+    public void A_role_is_saved_with_its_users_and_deleted_from_the_role_list()
+    {
+        (int partnerId, int userId, PortalClient portal) = NewTenantAdmin("role");
+        int member = PortalClient.CreateAdmin(partnerId, "member-" + partnerId, "N");
+
+        portal.Get("clientssoroledetail.aspx?Id=-1");
+        portal.Click("btnAction", portal.CheckGridRows("Grid1", member.ToString()).Append(("tbxRole_NameData", "Editors")).Append(("tbxDescription", "Edit the wiki")).ToArray());
+        string role = PortalClient.Sql($"SELECT `Id` FROM `PartnerSSORoles` WHERE `Partner Id`={partnerId} AND `Name`='Editors' AND `Description`='Edit the wiki';");
+        Assert.Equal(member.ToString(), PortalClient.Sql($"SELECT `Partner User Id` FROM `PartnerSSORolesUsers` WHERE `Role Id`={role};"));
+
+        // Deleting it from the list (confirmed) takes its users too.
+        portal.Get("clientssoroles.aspx");
+        portal.RaiseGridEvent("Delete", role);
+        portal.Click("btnConfirm");
+        Assert.Equal("0\t0", PortalClient.Sql($"SELECT (SELECT COUNT(*) FROM `PartnerSSORoles` WHERE `Id`={role}), (SELECT COUNT(*) FROM `PartnerSSORolesUsers` WHERE `Role Id`={role});"));
+    }
+
+    [Fact]
+    public void A_super_admin_adds_a_saml2_app_template_lists_it_and_edits_it_in_the_template_editor()
+    {
+        string domain = "tmpl-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(domain);
+        PortalClient portal = new PortalClient(PortalClient.CreateAdmin(partnerId, "super-" + domain, "A", "Y"));
+        string name = "Template " + domain;
+
+        portal.Get("ssoapps.aspx");
+        portal.Raise("hplNewCustomApp");
+        portal.Click("btnAction", ("tbxSSO_App_Name", name), ("tbxSSOIdPIssuer", "https://idp.example.test/meta"),
+            ("tbxlSSO_Assertion_Consumer_Service_URL", "https://sp.example.test/acs"), ("tbxSSO_Audience_URI", "https://sp.example.test"));
+        string id = PortalClient.Sql($"SELECT `Id` FROM `SSOApps` WHERE `SSO App Name`='{name}';");
+        Assert.Equal("https://sp.example.test/acs\t-1\t0", PortalClient.Sql($"SELECT `SSO Default Assertion Consumer Service URL`, `Stock App Id`, `SSO App Type` FROM `SSOApps` WHERE `Id`={id};"));
+
+        portal.Get("ssoapps.aspx");
+        Assert.Contains(id, portal.GridKeys("GridApps"));
+
+        // The older editor picks it from its list and saves a change.
+        portal.Get("customizessoapptemplate.aspx");
+        portal.Raise("ddlSSOApp", "", ("ddlSSOApp", id));
+        Assert.Equal(name, portal.Value("tbxSSO_App_Name"));
+        portal.Click("btnAction", ("tbxSSO_SP_Login_URL", "https://sp.example.test/login"));
+        Assert.Equal("https://sp.example.test/login", PortalClient.Sql($"SELECT `SSO Default SP Login URL` FROM `SSOApps` WHERE `Id`={id};"));
+    }
+}
