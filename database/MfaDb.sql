@@ -149,6 +149,7 @@ CREATE TABLE `PartnerSSOSettings` (
   `SSO PW` LONGTEXT NULL,
   `SSO Cert` LONGTEXT NULL,
   `SSO Cert Public` LONGTEXT NULL,
+  `SSO Secondary Cert Public` LONGTEXT NULL,
   `C2F Auth Engine` INT NULL,
   `C1F Auth Engine` INT NULL,
   `C2F Endpoint` LONGTEXT NULL,

@@ -107,5 +107,50 @@ namespace SyleLioClassLib.Authentication
         {
             return string.Equals((value ?? string.Empty).Trim(), AmrPlaceholder, StringComparison.OrdinalIgnoreCase);
         }
+
+        /// <summary>
+        /// The acr of an OIDC sign-in: the client's acr for a multi-factor or a single-factor sign-in (amr with or
+        /// without "mfa"; the SAML context class when the client sets none). Unless the client overrides the
+        /// request, the first of the request's acr_values that the sign-in meets is taken instead: the acr it
+        /// earned, or the single-factor acr, which a multi-factor sign-in meets too.
+        /// </summary>
+        public static string ResolveOidcAcr(IReadOnlyList<string> amr, string acrValues, bool overrideRequestAcr, string acrMultiFactor, string acrSingleFactor)
+        {
+            // the acr the sign-in earned by the client's settings
+            bool multiFactor = amr != null && amr.Contains("mfa");
+            string earnedAcr = multiFactor ? acrMultiFactor : acrSingleFactor;
+            if (string.IsNullOrWhiteSpace(earnedAcr))
+            {
+                earnedAcr = ResolveAcr(amr);
+            }
+            if (overrideRequestAcr || string.IsNullOrWhiteSpace(acrValues))
+            {
+                return earnedAcr;
+            }
+
+            // the first requested value the sign-in meets
+            foreach (string requested in acrValues.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (requested == earnedAcr || (multiFactor && requested == acrSingleFactor))
+                {
+                    return requested;
+                }
+            }
+            return earnedAcr;
+        }
+
+        /// <summary>
+        /// The acr Entra expects of an external authentication method for the method used: "knowledge" for
+        /// something known (pwd, pin, kba), "possessionorinherence" for anything held or biometric.
+        /// </summary>
+        public static string ResolveEamAcr(string amr)
+        {
+            string method = (amr ?? string.Empty).Trim().ToLowerInvariant();
+            if (method == "pwd" || method == "pin" || method == "kba")
+            {
+                return "knowledge";
+            }
+            return "possessionorinherence";
+        }
     }
 }

@@ -32,6 +32,12 @@ namespace SyleLioClassLib.Database
         /// <summary>The signing certificate alone: base64 of its DER bytes.</summary>
         public string SSOCertPublic { get; set; }
 
+        /// <summary>
+        /// [SSO Secondary Cert Public]: a second certificate (base64 of its DER bytes) whose key the OIDC JWKS
+        /// publishes beside the signing one, during a key rollover.
+        /// </summary>
+        public string SSOSecondaryCertPublic { get; set; }
+
         /// <summary>[SSO PW]: the PKCS#12 password as the tenant's key provider stores it (KeyProviderInfo.Protect).</summary>
         public string SSOPW { get; set; }
 
