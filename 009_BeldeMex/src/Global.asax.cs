@@ -54,10 +54,23 @@ namespace BeldeMex
                 throw new Exception("Global.asax - RegisterEamRoutes FAILURE. " + aexc.Message);
             }
 
+            try
+            {
+                SsoUtil.WriteDiagnosticTrace("Global.asax - Application_Start() - RegisterOidcRoutes()");
+                RegisterOidcRoutes(RouteTable.Routes);
+            }
+            catch (Exception aexc)
+            {
+                throw new Exception("Global.asax - RegisterOidcRoutes FAILURE. " + aexc.Message);
+            }
+
             EO.Web.Runtime.AddLicense("YOUR_EO_WEB_LICENSE_KEY");
 
             // The SAML request-ID cache traces through the site's diagnostic trace
             SamlRequestIdCacheInitializer.Initialize();
+
+            // So does the OIDC session cache
+            OidcSessionCacheInitializer.Initialize();
         }
 
         protected void RegisterFido2Routes(RouteCollection routes)
@@ -130,6 +143,50 @@ namespace BeldeMex
                });
             
             SsoUtil.WriteDiagnosticTrace("Global.asax - RegisterEamRoutes() - EAM routes registered successfully");
+        }
+
+        /// <summary>
+        /// The OpenID Connect provider's endpoints under the issuer /oidc/{domain}, as OidcEndpointHelper
+        /// advertises them (the end-session endpoint has no page).
+        /// </summary>
+        protected void RegisterOidcRoutes(RouteCollection routes)
+        {
+            routes.MapPageRoute("oidc-discovery",
+               "oidc/{domain}/.well-known/openid-configuration",
+               "~/Oidc/OidcDiscovery.aspx",
+                false,
+               new RouteValueDictionary() { { "domain", "" }
+               });
+
+            routes.MapPageRoute("oidc-authorize",
+               "oidc/{domain}/authorize",
+               "~/Oidc/OidcAuthorize.aspx",
+                false,
+               new RouteValueDictionary() { { "domain", "" }
+               });
+
+            routes.MapPageRoute("oidc-token",
+               "oidc/{domain}/token",
+               "~/Oidc/OidcToken.aspx",
+                false,
+               new RouteValueDictionary() { { "domain", "" }
+               });
+
+            routes.MapPageRoute("oidc-userinfo",
+               "oidc/{domain}/userinfo",
+               "~/Oidc/OidcUserInfo.aspx",
+                false,
+               new RouteValueDictionary() { { "domain", "" }
+               });
+
+            routes.MapPageRoute("oidc-jwks",
+               "oidc/{domain}/jwks",
+               "~/Oidc/OidcJwks.aspx",
+                false,
+               new RouteValueDictionary() { { "domain", "" }
+               });
+
+            SsoUtil.WriteDiagnosticTrace("Global.asax - RegisterOidcRoutes() - OIDC routes registered successfully");
         }
 
 

@@ -661,6 +661,19 @@ namespace BeldeMex
 			return new X509Certificate2(Convert.FromBase64String(settings.SSOCert), certPassword);
 		}
 
+		// Load the partner's second (rollover) certificate: its public part only, or null when none is set
+		internal static X509Certificate2 TryLoadPartnerSecondarySigningCertificate(Connection conn, int partnerId)
+		{
+			if (conn == null)
+				throw new ArgumentNullException("conn");
+
+			TablePartnerSSOSettings settings = new InterfacePartnerSsoSettings().GetPartnerSsoSettingsByPartnerId(conn, partnerId);
+			if (settings == null || settings.SSOSecondaryCertPublic.IsNullOrEmpty())
+				return null;
+
+			return new X509Certificate2(Convert.FromBase64String(settings.SSOSecondaryCertPublic));
+		}
+
 		// Load the partner's signing certificate
 		private static bool GetCertificate(Connection conn, int partnerId, ref X509Certificate2 cert, SsoUtil.SsoInitiator initiator, spCommonPage sp)
         {

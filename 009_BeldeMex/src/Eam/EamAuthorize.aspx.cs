@@ -1,7 +1,6 @@
 using System;
-using System.Threading.Tasks;
-using System.Web.UI;
 using SyleLioClassLib;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Services.Audit;
@@ -21,19 +20,19 @@ namespace BeldeMex.Eam
     public class EamAuthorize : spCommonPage
     {
         /// <summary>
-        /// Work runs as a page async task so the awaited token validation does not block the
-        /// request thread.
+        /// Mono's System.Web has no task-based PageAsyncTask, so the work runs on the request
+        /// thread, which waits for the token validation.
         /// </summary>
         protected void Page_Load(object sender, EventArgs e)
         {
-            RegisterAsyncTask(new PageAsyncTask(HandleAuthorizeAsync));
+            HandleAuthorizeAsync();
         }
 
         /// <summary>
         /// Validates the inbound EAM request, client_secret, and request parameters,
         /// stashes the resolved context in the session, then hands off to SSOLogin.
         /// </summary>
-        private async Task HandleAuthorizeAsync()
+        private void HandleAuthorizeAsync()
         {
             SsoUtil.WriteDiagnosticTrace("EamAuthorize.aspx: HandleAuthorizeAsync Entry");
 
@@ -104,8 +103,8 @@ namespace BeldeMex.Eam
                 SsoUtil.WriteSensitiveDiagnosticTrace("EamAuthorize.aspx: inbound request object=" + incomingRequest);
                 try
                 {
-                    validated = await EamRequestObjectValidator.ValidateAsync(incomingRequest,
-                        EamConfig.ClientId(domain), EamConfig.EntraOpenIdConfigurationUrl(domain));
+                    validated = EamRequestObjectValidator.ValidateAsync(incomingRequest,
+                        EamConfig.ClientId(domain), EamConfig.EntraOpenIdConfigurationUrl(domain)).GetAwaiter().GetResult();
                 }
                 catch (EamValidationException vex)
                 {
@@ -139,8 +138,8 @@ namespace BeldeMex.Eam
                 }
                 try
                 {
-                    var hintClaims = await EamRequestObjectValidator.ValidateIdTokenHintAsync(
-                        incomingIdTokenHint, EamConfig.EntraOpenIdConfigurationUrl(domain));
+                    var hintClaims = EamRequestObjectValidator.ValidateIdTokenHintAsync(
+                        incomingIdTokenHint, EamConfig.EntraOpenIdConfigurationUrl(domain)).GetAwaiter().GetResult();
                     // In this mode the request is built from plain form fields. Only the client_id
                     // and the hint are checked up to here, so the parameter checks below carry the
                     // rest.
@@ -249,7 +248,7 @@ namespace BeldeMex.Eam
                 + ". login_hint=" + validated.LoginHint + " sub=" + validated.Subject
                 + ". Redirecting to SSOLogin.aspx. HandleAuthorizeAsync Exit");
 
-            // false skips the thread abort, so the async task can finish cleanly; nothing follows
+            // false skips the thread abort, so the page can finish cleanly; nothing follows
             // it in this method.
             Response.Redirect("~/SSOLogin.aspx", false);
         }

@@ -6,6 +6,7 @@ using System.Text;
 using System.Web;
 using ElsaRix.DirectoryServices.EntraId.Eam;
 using SyleLioClassLib;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Authentication;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Constants;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using SyleLioClassLib;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
 

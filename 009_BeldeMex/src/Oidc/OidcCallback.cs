@@ -5,12 +5,13 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using SyleLioClassLib;
+using SyleLioClassLib.Models;
 using SyleLioClassLib.Authentication;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
 using ElsaRix.DirectoryServices.Oidc;
 using ElsaRix.Encoder;
-using static SyleLioClassLib.Constants;
+using SyleLioClassLib.Constants;
 
 namespace BeldeMex.Oidc
 {

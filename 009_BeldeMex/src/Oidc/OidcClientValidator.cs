@@ -1,3 +1,4 @@
+using ElsaRix.DirectoryServices.Oidc;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
 using System;

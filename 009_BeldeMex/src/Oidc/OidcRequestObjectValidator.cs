@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SyleLioClassLib.Database;
+using ElsaRix.DirectoryServices.Oidc;
 using SyleLioClassLib.Extensions;
 using System;
 using System.Collections.Concurrent;

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="EamAuthorize.aspx.cs" Inherits="BeldeMex.Eam.EamAuthorize" %>

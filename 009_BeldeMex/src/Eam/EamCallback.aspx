@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="EamCallback.aspx.cs" Inherits="BeldeMex.Eam.EamCallback" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="EamDiscovery.aspx.cs" Inherits="BeldeMex.Eam.EamDiscovery" %>

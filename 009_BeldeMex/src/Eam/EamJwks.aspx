@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="EamJwks.aspx.cs" Inherits="BeldeMex.Eam.EamJwks" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="OidcAuthorize.cs" Inherits="BeldeMex.Oidc.OidcAuthorize" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="OidcCallback.cs" Inherits="BeldeMex.Oidc.OidcCallback" %>

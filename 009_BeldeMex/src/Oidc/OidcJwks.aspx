@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="OidcJwks.cs" Inherits="BeldeMex.Oidc.OidcJwks" %>

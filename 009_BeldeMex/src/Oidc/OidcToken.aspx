@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="OidcToken.aspx.cs" Inherits="BeldeMex.Oidc.OidcToken" %>
