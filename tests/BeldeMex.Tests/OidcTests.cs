@@ -65,12 +65,16 @@ public class OidcTests
     }
 
     [Fact]
-    public void AuthorizationCode_WrongVerifierRefused_FormAuthExchanges_ReuseRefusedAndRevokesItsAccessToken()
+    public void AuthorizationCode_WrongVerifierRefused_FormAuthExchanges_ClaimsRequestAnswered_ReuseRefusedAndRevokesItsAccessToken()
     {
+        // scope openid alone, but the claims parameter asks userinfo for the phone number
         string login = NewLogin();
         Idp.AddUser(login);
         var client = new RelyingParty();
-        var (_, code) = SignInForCode(client, login);
+        var site = new SiteClient();
+        client.Authorize(site, scope: "openid", claims: "{\"userinfo\":{\"phone_number\":null}}");
+        RelyingParty.SignIn(site, login);
+        string code = client.Callback(site)["code"];
 
         // a wrong PKCE verifier is refused and leaves the code unused
         var wrong = client.Token(false, ("grant_type", "authorization_code"), ("code", code), ("redirect_uri", RelyingParty.RedirectUri), ("code_verifier", "x" + client.Verifier));
@@ -81,7 +85,11 @@ public class OidcTests
         var (status, body) = client.Exchange(code, basic: false);
         Assert.Equal(HttpStatusCode.OK, status);
         string accessToken = (string)body["access_token"];
-        Assert.Equal(HttpStatusCode.OK, client.UserInfo(accessToken).Status);
+        var (infoStatus, info) = client.UserInfo(accessToken);
+        Assert.Equal(HttpStatusCode.OK, infoStatus);
+        var claims = JsonNode.Parse(info);
+        Assert.Equal(Idp.Sql($"SELECT `Cell Phone` FROM `PartnerUser` WHERE `Login Name`='{login}';"), (string)claims["phone_number"]);
+        Assert.Null(claims["email"]);
 
         // the code a second time: refused, and the access token issued for it no longer opens userinfo
         var (againStatus, again) = client.Exchange(code, basic: false);

@@ -47,8 +47,8 @@ public class RelyingParty
               1,{(requireConsent ? 1 : 0)},1,'{AcrMultiFactor}','urn:tests:acr:1f',{(ipWhitelist == null ? "NULL" : "'" + ipWhitelist + "'")},NOW(6));");
     }
 
-    /// <summary>Opens the authorize endpoint in the browser session with a fresh PKCE pair, state and nonce.</summary>
-    public void Authorize(SiteClient site, string scope = "openid profile email offline_access", string prompt = null)
+    /// <summary>Opens the authorize endpoint in the browser session with a fresh PKCE pair, state and nonce (and a claims request).</summary>
+    public void Authorize(SiteClient site, string scope = "openid profile email offline_access", string prompt = null, string claims = null)
     {
         Verifier = Base64Url(RandomNumberGenerator.GetBytes(32));
         State = Guid.NewGuid().ToString("N");
@@ -56,7 +56,8 @@ public class RelyingParty
         string challenge = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(Verifier)));
         string query = "response_type=code&client_id=" + ClientId + "&redirect_uri=" + HttpUtility.UrlEncode(RedirectUri)
             + "&scope=" + HttpUtility.UrlEncode(scope) + "&state=" + State + "&nonce=" + Nonce
-            + "&code_challenge=" + challenge + "&code_challenge_method=S256" + (prompt == null ? "" : "&prompt=" + prompt);
+            + "&code_challenge=" + challenge + "&code_challenge_method=S256" + (prompt == null ? "" : "&prompt=" + prompt)
+            + (claims == null ? "" : "&claims=" + HttpUtility.UrlEncode(claims));
         site.Get("oidc/system/authorize?" + query);
     }
 
