@@ -111,6 +111,39 @@ public class SsoTests
     }
 
     [Fact]
+    public void A_saml2_service_providers_metadata_is_imported_from_its_address()
+    {
+        (int partnerId, _, PortalClient portal) = NewTenantAdmin("samlurl");
+
+        // The service provider publishes its metadata on this machine.
+        System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using System.Net.HttpListener listener = new System.Net.HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        Task serve = Task.Run(() =>
+        {
+            System.Net.HttpListenerContext context = listener.GetContext();
+            byte[] body = Encoding.UTF8.GetBytes(SpMetadata);
+            context.Response.ContentType = "application/samlmetadata+xml";
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
+        });
+
+        // Verify reads it from the address, import fills the form, and the app is saved with it.
+        portal.Get("clientcustomizessopartnerappdetail.aspx");
+        portal.Click("btnImportMetaData");
+        portal.Click("btnVerifyMetaData", ("tbxSPMetaDataUrl", $"http://127.0.0.1:{port}/metadata"));
+        Assert.True(serve.Wait(TimeSpan.FromSeconds(30)));
+        portal.Click("btnConfirm");
+        Assert.Equal("https://sp.example.test/saml/acs", portal.Value("tbxlSSO_Assertion_Consumer_Service_URL"));
+        portal.Click("btnAction");
+        Assert.Equal("Example Service\thttps://sp.example.test/saml/acs", PortalClient.Sql($"SELECT `SSO App Name`, `SSO Assertion Consumer Service URL` FROM `PartnerSSOApps` WHERE `PartnerId`={partnerId};"));
+    }
+
+    [Fact]
     public void An_oidc_client_is_saved_and_its_stored_hash_verifies_the_secret_shown_once()
     {
         (int partnerId, _, PortalClient portal) = NewTenantAdmin("oidc");

@@ -496,11 +496,11 @@ namespace VelraVio
             return dataSet;
         }
 
-        /// <summary>Text for a statement as a hex literal of its UTF-8 bytes, read in the database's character set.</summary>
+        /// <summary>Text for a statement as a hex literal of its UTF-8 bytes, read in the tables' character set and collation.</summary>
         private static string SqlText(string text)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text);
-            return "CONVERT(X'" + BitConverter.ToString(bytes).Replace("-", string.Empty) + "' USING utf8mb4)";
+            return "(CONVERT(X'" + BitConverter.ToString(bytes).Replace("-", string.Empty) + "' USING utf8mb4) COLLATE utf8mb4_unicode_ci)";
         }
 
         /// <summary>The control of this id anywhere below the parent.</summary>

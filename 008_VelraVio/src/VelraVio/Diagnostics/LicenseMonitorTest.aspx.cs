@@ -1,4 +1,5 @@
 using System.Web.UI;
+using SyleLioClassLib;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
