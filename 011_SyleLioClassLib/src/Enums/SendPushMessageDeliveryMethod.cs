@@ -9,14 +9,17 @@ namespace SyleLioClassLib.Enums
     {
         Sms = 0,
         SMSPush = Sms,
+        PushSms = Sms,
         // every phone can answer the SMS question
         All = Sms,
         Push = 2,
         TapAuth = Push,
         TapAuthPush = Push,
         MobileApp = Push,
+        PushApp = Push,
         Voice = 4,
         VoicePush = Voice,
-        LandLine = Voice
+        LandLine = Voice,
+        PushVoice = Voice
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Web.UI.WebControls;
 using SyleLioClassLib.Constants;
@@ -311,6 +312,180 @@ namespace SyleLioClassLib.Extensions
             dropDownList.Items.Add(new ListItem("RADIUS: one-time code and Active Directory", ((int)UserAuthOption.Radius_Otp_AD).ToString()));
             dropDownList.Items.Add(new ListItem("RADIUS: native MFA and Active Directory", ((int)UserAuthOption.Radius_Native_AD).ToString()));
             SelectValue(dropDownList, selectedValue);
+        }
+
+        /// <summary>The API key permission templates (ApiPermissionTemplatesEnum names), the given one selected.</summary>
+        public static void PopulateApiPermissions(this DropDownList dropDownList, string selectedTemplate)
+        {
+            dropDownList.Items.Clear();
+            foreach (string template in Enum.GetNames(typeof(ApiPermissionTemplatesEnum)))
+            {
+                dropDownList.Items.Add(new ListItem(template, template));
+            }
+            SelectValue(dropDownList, selectedTemplate);
+        }
+
+        /// <summary>The licence types of a hosted install's tenants (LicenseType), the given one (default: yearly subscription) selected.</summary>
+        public static void PopulateLicenseType(this DropDownList dropDownList, int? selectedLicenseTypeId = null)
+        {
+            dropDownList.Items.Clear();
+            foreach (LicenseType licenseType in LicenseType.All)
+            {
+                dropDownList.Items.Add(new ListItem(licenseType.Name, licenseType.Id.ToString()));
+            }
+            SelectValue(dropDownList, (selectedLicenseTypeId ?? LicenseType.SubscriptionYearly.Id).ToString());
+        }
+
+        /// <summary>
+        /// How a tenant keeps its secrets (KeyManagementProviderEnum numbers): none, the server's
+        /// key, and with isKmsAllowed the key management services; forceSelection selected.
+        /// required leaves "none" out unless it is the selection.
+        /// </summary>
+        public static void PopulateEncryptionType(this DropDownList dropDownList, string forceSelection, bool required, bool isKmsAllowed)
+        {
+            dropDownList.Items.Clear();
+            List<KeyValuePair<string, KeyManagementProviderEnum>> providers = new List<KeyValuePair<string, KeyManagementProviderEnum>>();
+            if (!required || forceSelection == KeyManagementProviderEnum.None.ToString("D"))
+            {
+                providers.Add(new KeyValuePair<string, KeyManagementProviderEnum>("None", KeyManagementProviderEnum.None));
+            }
+            providers.Add(new KeyValuePair<string, KeyManagementProviderEnum>("Server key (AES-GCM 256)", KeyManagementProviderEnum.AesGcm256));
+            if (isKmsAllowed)
+            {
+                providers.Add(new KeyValuePair<string, KeyManagementProviderEnum>("Key service (AES-GCM 256)", KeyManagementProviderEnum.KmsAesGcm256));
+                providers.Add(new KeyValuePair<string, KeyManagementProviderEnum>("Amazon KMS", KeyManagementProviderEnum.AmazonKms));
+                providers.Add(new KeyValuePair<string, KeyManagementProviderEnum>("Thales Luna HSM", KeyManagementProviderEnum.ThalesLunaKsm));
+                providers.Add(new KeyValuePair<string, KeyManagementProviderEnum>("Azure Key Vault", KeyManagementProviderEnum.AzureKeyVault));
+                providers.Add(new KeyValuePair<string, KeyManagementProviderEnum>("Google Cloud KMS", KeyManagementProviderEnum.GoogleCloudKms));
+                providers.Add(new KeyValuePair<string, KeyManagementProviderEnum>("HashiCorp Vault", KeyManagementProviderEnum.HashicorpKeyVault));
+            }
+            foreach (KeyValuePair<string, KeyManagementProviderEnum> provider in providers)
+            {
+                dropDownList.Items.Add(new ListItem(provider.Key, provider.Value.ToString("D")));
+            }
+            SelectValue(dropDownList, forceSelection);
+        }
+
+        /// <summary>After how many days passwords expire (0: never), the given number selected.</summary>
+        public static void PopulateExpirationDays(this DropDownList dropDownList, string selectedDays)
+        {
+            dropDownList.Items.Clear();
+            foreach (int days in new[] { 0, 30, 45, 60, 90, 120, 180, 365 })
+            {
+                dropDownList.Items.Add(new ListItem(days == 0 ? "Never" : days + " days", days.ToString()));
+            }
+            SelectValue(dropDownList, selectedDays);
+        }
+
+        /// <summary>
+        /// Where a tenant's passwords are checked ([PartnerSettings].[DirectoryAuthType]): 0 the
+        /// server, 1 a directory service, 2 an LDAP server; hostedRestricted (a hosted install
+        /// that forbids it) offers the server only.
+        /// </summary>
+        public static void PopulateUserAuthenticationType(this DropDownList dropDownList, string selectedType, bool hostedRestricted)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("SyleLio ID server", "0"));
+            if (!hostedRestricted)
+            {
+                dropDownList.Items.Add(new ListItem("Directory service", "1"));
+                dropDownList.Items.Add(new ListItem("LDAP / Active Directory", "2"));
+            }
+            SelectValue(dropDownList, selectedType);
+        }
+
+        /// <summary>The time zones of this server, the given one (id or standard name) selected.</summary>
+        public static void PopulateTimeZone(this DropDownList dropDownList, string selectedTimeZone)
+        {
+            dropDownList.Items.Clear();
+            foreach (TimeZoneInfo timeZone in TimeZoneInfo.GetSystemTimeZones())
+            {
+                dropDownList.Items.Add(new ListItem(timeZone.DisplayName, timeZone.Id));
+            }
+
+            // A zone the server does not know (a Windows name on Linux) is kept as it is stored.
+            if (!string.IsNullOrEmpty(selectedTimeZone) && dropDownList.Items.FindByValue(selectedTimeZone) == null)
+            {
+                dropDownList.Items.Insert(0, new ListItem(selectedTimeZone, selectedTimeZone));
+            }
+            SelectValue(dropDownList, selectedTimeZone);
+        }
+
+        /// <summary>The minutes 0 to 59, the given one selected.</summary>
+        public static void PopulateMinutes(this DropDownList dropDownList, int selectedMinute)
+        {
+            PopulateNumbers(dropDownList, 0, 59, selectedMinute);
+        }
+
+        /// <summary>The SMS / voice gateways (SmsMessageProvider numbers), the given one selected.</summary>
+        public static void PopulateSmsServerProvider(DropDownList dropDownList, string selectedProvider)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("None", ((short)SmsMessageProvider.None).ToString()));
+            dropDownList.Items.Add(new ListItem("CellTrust", ((short)SmsMessageProvider.Cellit).ToString()));
+            dropDownList.Items.Add(new ListItem("Twilio", ((short)SmsMessageProvider.Twilio).ToString()));
+            SelectValue(dropDownList, selectedProvider);
+        }
+
+        /// <summary>The kinds of token a new user may get (DeviceType), the given one selected.</summary>
+        public static void PopulateDeviceType(this DropDownList dropDownList, int default_value)
+        {
+            dropDownList.Items.Clear();
+            foreach (DeviceType deviceType in DeviceType.All)
+            {
+                dropDownList.Items.Add(new ListItem(deviceType.Name, deviceType.Id.ToString()));
+            }
+            SelectValue(dropDownList, default_value.ToString());
+        }
+
+        /// <summary>The integration configuration files (ConfigurationFileType).</summary>
+        public static void PopulateConfigurationFileType(this DropDownList dropDownList)
+        {
+            dropDownList.Items.Clear();
+            foreach (ConfigurationFileType fileType in ConfigurationFileType.All)
+            {
+                dropDownList.Items.Add(new ListItem(fileType.Name, fileType.Id.ToString()));
+            }
+        }
+
+        /// <summary>The ADFS adapter's authentication modes, the given one (default: second factor only) selected.</summary>
+        public static void PopulateAuthenticationMode(this DropDownList dropDownList, int? selectedModeId)
+        {
+            dropDownList.Items.Clear();
+            dropDownList.Items.Add(new ListItem("Second factor only", AuthenticationMode.SecondFactorOnly.Id().ToString()));
+            dropDownList.Items.Add(new ListItem("Password and second factor", AuthenticationMode.FirstAndSecondFactor.Id().ToString()));
+            SelectValue(dropDownList, (selectedModeId ?? AuthenticationMode.SecondFactorOnly.Id()).ToString());
+        }
+
+        /// <summary>What the ADFS adapter starts by itself (AutoStartMethod), the given one selected.</summary>
+        public static void PopulateAutoStartMethod(this DropDownList dropDownList, int? selectedMethodId)
+        {
+            dropDownList.Items.Clear();
+            foreach (AutoStartMethod method in AutoStartMethod.All)
+            {
+                dropDownList.Items.Add(new ListItem(method.Name, method.Id.ToString()));
+            }
+            SelectValue(dropDownList, (selectedMethodId ?? AutoStartMethod.SyleLioIDMobileApp.Id).ToString());
+        }
+
+        /// <summary>How the PAM module has the passcode sent (OneTimePasscodeType), the given one (default: the first) selected.</summary>
+        public static void PopulateOneTimePasscodeType(this DropDownList dropDownList, int? selectedTypeId = null)
+        {
+            dropDownList.Items.Clear();
+            foreach (OneTimePasscodeType passcodeType in OneTimePasscodeType.All)
+            {
+                dropDownList.Items.Add(new ListItem(passcodeType.Name, passcodeType.Id.ToString()));
+            }
+            if (selectedTypeId.HasValue)
+            {
+                SelectValue(dropDownList, selectedTypeId.Value.ToString());
+            }
+        }
+
+        /// <summary>The hours 0 to 23 of a lifetime, the given one selected.</summary>
+        public static void PopulateHours(this DropDownList dropDownList, int selectedHours)
+        {
+            PopulateNumbers(dropDownList, 0, 23, selectedHours);
         }
 
         /// <summary>The numbers from first to last, the given one selected.</summary>
