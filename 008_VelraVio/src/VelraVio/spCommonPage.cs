@@ -303,22 +303,36 @@ namespace VelraVio
             // The message goes inside a single-quoted JavaScript literal without escaping. A quote
             // or line break in it ends the literal. One key per severity means only the first
             // toast of each kind per request is shown.
-            ScriptManager.RegisterClientScriptBlock(page, type, "ToastError", "toastError('" + message + "');", true);
+            RegisterToastScript(page, type, "ToastError", "toastError('" + message + "');");
         }
 
         public void AddToastWarningMessage(Page page, Type type, string message)
         {
-            ScriptManager.RegisterClientScriptBlock(page, type, "ToastWarning", "toastWarning('" + message + "');", true);
+            RegisterToastScript(page, type, "ToastWarning", "toastWarning('" + message + "');");
         }
 
         public void AddToastInfoMessage(Page page, Type type, string message)
         {
-            ScriptManager.RegisterClientScriptBlock(page, type, "ToastInfo", "toastInfo('" + message + "');", true);
+            RegisterToastScript(page, type, "ToastInfo", "toastInfo('" + message + "');");
         }
 
         public void AddToastSuccessMessage(Page page, Type type, string message)
         {
-            ScriptManager.RegisterClientScriptBlock(page, type, "ToastSuccess", "toastSuccess('" + message + "');", true);
+            RegisterToastScript(page, type, "ToastSuccess", "toastSuccess('" + message + "');");
+        }
+
+        /// <summary>
+        /// Registers a toast's script. Mono's ScriptManager registers nothing on a page without a
+        /// ScriptManager, so such a page registers it with its ClientScript.
+        /// </summary>
+        private static void RegisterToastScript(Page page, Type type, string key, string script)
+        {
+            if (ScriptManager.GetCurrent(page) == null)
+            {
+                page.ClientScript.RegisterClientScriptBlock(type, key, script, true);
+                return;
+            }
+            ScriptManager.RegisterClientScriptBlock(page, type, key, script, true);
         }
 
         /// <summary>
@@ -713,6 +727,17 @@ namespace VelraVio
                 value = "on";
 
             return (FormatAuditModificationChangeItem(name, value, usePipe));
+        }
+
+        /// <summary>
+        /// A change item of a value of any type (a check box as on / off); one that is not
+        /// trackable is written as "changed", so the audit keeps no copy of it.
+        /// </summary>
+        public string FormatAuditModificationChangeItem(string name, object value, bool isTrackable, bool usePipe = true)
+        {
+            // The value's text, a check box's state as the other items write it.
+            string text = value is bool ? ((bool)value ? "on" : "off") : Convert.ToString(value);
+            return FormatAuditModificationChangeItem(name, isTrackable ? text : "changed", usePipe);
         }
 
         public void WriteModifiedObjectAuditRecord(Connection conn,
