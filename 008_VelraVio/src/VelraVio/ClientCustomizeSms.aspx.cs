@@ -7,6 +7,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
+using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Services.Notification;
 using SyleLioClassLib.Services.Notification.Models;

@@ -11,6 +11,7 @@ using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Utility;
 using Util = SyleLioClassLib.Util;
+using Constants = SyleLioClassLib.Constants;
 
 namespace VelraVio
 {

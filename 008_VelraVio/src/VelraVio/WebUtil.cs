@@ -1,19 +1,23 @@
-using System;
+using System.Collections.Generic;
 using System.Collections;
 using System.Data;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
-using System.Web;
-using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
+using System.Web.UI;
+using System.Web;
+using System;
 using QRCoder;
 using SyleLioClassLib;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
+using SyleLioClassLib.Domain.Tenant.Entities;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Utility;
@@ -519,6 +523,174 @@ namespace VelraVio
                 }
             }
             return null;
+        }
+
+        /// <summary>The first-declared name of each single permission flag, with its category on the key pages.</summary>
+        private static readonly Dictionary<ApiPermissionsEnum, string> ApiPermissionCategories = new Dictionary<ApiPermissionsEnum, string>
+        {
+            { ApiPermissionsEnum.Authenticate, "Authentication" },
+            { ApiPermissionsEnum.AuthorizeResponse, "Authentication" },
+            { ApiPermissionsEnum.OTP_PIN, "Authentication" },
+            { ApiPermissionsEnum.SESSION_TOKEN, "Authentication" },
+            { ApiPermissionsEnum.TransactionProcessing, "Authentication" },
+            { ApiPermissionsEnum.GetUserStatus, "Users" },
+            { ApiPermissionsEnum.CreateUser, "Users" },
+            { ApiPermissionsEnum.UpdateUser, "Users" },
+            { ApiPermissionsEnum.ChangeUserPasswordApi, "Users" },
+            { ApiPermissionsEnum.UserDataApi, "Users" },
+            { ApiPermissionsEnum.DirectorySync, "Users" },
+            { ApiPermissionsEnum.ActivateDevice, "Tokens" },
+            { ApiPermissionsEnum.SendReSyncDevice, "Tokens" },
+            { ApiPermissionsEnum.AssignDevice, "Tokens" },
+            { ApiPermissionsEnum.DeleteDevice, "Tokens" },
+            { ApiPermissionsEnum.FindDevice, "Tokens" },
+            { ApiPermissionsEnum.DeviceStatusOTPUpdate, "Tokens" },
+            { ApiPermissionsEnum.ModifyUserTokens, "Tokens" },
+            { ApiPermissionsEnum.PartnerQRDeviceProvision, "Tokens" },
+            { ApiPermissionsEnum.SendOneTimePassword, "Messages" },
+            { ApiPermissionsEnum.SendOneTimePasswordSms, "Messages" },
+            { ApiPermissionsEnum.EmailOnly, "Messages" },
+            { ApiPermissionsEnum.CallOnly, "Messages" },
+            { ApiPermissionsEnum.SendOneTimePasswordPush, "Messages" },
+            { ApiPermissionsEnum.FidoDataApi, "FIDO" },
+            { ApiPermissionsEnum.ValidateAppU2F, "FIDO" },
+            { ApiPermissionsEnum.EnrollAppFido2, "FIDO" },
+            { ApiPermissionsEnum.AdminSettings, "Administration" },
+            { ApiPermissionsEnum.SecurityProviderApi, "Administration" },
+            { ApiPermissionsEnum.EventLogSynchronization, "Administration" },
+            { ApiPermissionsEnum.RestApiUsage, "Administration" }
+        };
+
+        /// <summary>
+        /// The tenants whose name holds filterCompanyName (all when it is empty), by name: Id,
+        /// Partner Name, Domain Name, License Type (the licence type's name) and Last Updated.
+        /// </summary>
+        public static DataSet BuildClientGridEx(Connection conn, string filterCompanyName, spCommonPage page)
+        {
+            DataTable partners = conn.Select(
+                "SELECT [Id],[Partner Name],[Domain Name],[Licensed Options],[Last Updated] FROM [Partner] WHERE [Partner Name] LIKE @p0 ORDER BY [Partner Name]",
+                "%" + (filterCompanyName ?? string.Empty) + "%");
+
+            // The licence type is shown by its name; the times in the admin's time zone.
+            DataTable clients = new DataTable("Clients");
+            clients.Columns.Add("Id", typeof(int));
+            clients.Columns.Add("Partner Name", typeof(string));
+            clients.Columns.Add("Domain Name", typeof(string));
+            clients.Columns.Add("License Type", typeof(string));
+            clients.Columns.Add("Last Updated", typeof(DateTime));
+            foreach (DataRow partner in partners.Rows)
+            {
+                LicenseType licenseType = LicenseType.Find(partner["Licensed Options"].ToInt32());
+                clients.Rows.Add(partner["Id"], partner["Partner Name"], partner["Domain Name"], licenseType != null ? licenseType.Name : string.Empty,
+                    Convert.ToDateTime(partner["Last Updated"]).ConvertServerTimeToLocalTime(page.m_ospSession.TimeZone));
+            }
+            DataSet dataSet = new DataSet();
+            dataSet.Tables.Add(clients);
+            return dataSet;
+        }
+
+        /// <summary>The API keys of a tenant: Id, Description, Access Login and Last Accessed Date (in the admin's time zone).</summary>
+        public static DataSet BuildApiKeyGrid(Connection conn, int partnerId, spCommonPage page)
+        {
+            DataTable keys = new DataTable("ApiKeys");
+            keys.Columns.Add("Id", typeof(int));
+            keys.Columns.Add("Description", typeof(string));
+            keys.Columns.Add("Access Login", typeof(string));
+            keys.Columns.Add("Last Accessed Date", typeof(DateTime));
+            foreach (TablePartnerApi partnerApi in new InterfacePartnerApi().GetPartnerApiList(conn, partnerId) ?? new List<TablePartnerApi>())
+            {
+                object lastAccessed = partnerApi.LastAccessedDate.HasValue
+                    ? (object)partnerApi.LastAccessedDate.Value.ConvertServerTimeToLocalTime(page.m_ospSession.TimeZone)
+                    : DBNull.Value;
+                keys.Rows.Add(partnerApi.Id, partnerApi.Description, partnerApi.AccessLogin, lastAccessed);
+            }
+            DataSet dataSet = new DataSet();
+            dataSet.Tables.Add(keys);
+            return dataSet;
+        }
+
+        /// <summary>
+        /// The permissions of the API key apiId of the tenant, one row a permission (Permission,
+        /// Allowed, Methods, Category); a key that does not exist (a new one) starts from the
+        /// default template.
+        /// </summary>
+        public static DataTable BuildApiKeyPermissionsGrid(Connection conn, int partnerId, int apiId)
+        {
+            TablePartnerApi partnerApi = new InterfacePartnerApi().GetPartnerApi(conn, partnerId, apiId);
+            ApiPermissionsEnum granted = partnerApi != null
+                ? ApiPermissionsExtensions.FromAccessRights(partnerApi.AccessRights)
+                : ApiPermissionTemplatesEnum.DefaultPermissions.Permissions();
+            return BuildApiPermissionsTable(granted);
+        }
+
+        /// <summary>The permissions a template (an ApiPermissionTemplatesEnum name) ticks, one row a permission.</summary>
+        public static DataTable BuildApiKeyPermissionsGrid(string apiPermissionTemplate)
+        {
+            ApiPermissionTemplatesEnum template = (ApiPermissionTemplatesEnum)Enum.Parse(typeof(ApiPermissionTemplatesEnum), apiPermissionTemplate);
+            return BuildApiPermissionsTable(template.Permissions());
+        }
+
+        /// <summary>The tenant's API keys as the integration file pages offer them.</summary>
+        public static IEnumerable<ApiAccessControlKey> GetApiAccessControlKeys(int partnerId)
+        {
+            Connection conn = new Connection();
+            try
+            {
+                List<ApiAccessControlKey> keys = new List<ApiAccessControlKey>();
+                if (!conn.Connect(false))
+                {
+                    return keys;
+                }
+                conn.OpenConnection();
+                foreach (TablePartnerApi partnerApi in new InterfacePartnerApi().GetPartnerApiList(conn, partnerId) ?? new List<TablePartnerApi>())
+                {
+                    keys.Add(new ApiAccessControlKey
+                    {
+                        Id = partnerApi.Id,
+                        Description = partnerApi.Description,
+                        Login = partnerApi.AccessLogin,
+                        Key = partnerApi.AccessKey,
+                        LastUsed = partnerApi.LastAccessedDate,
+                        Permissions = ApiPermissionsExtensions.FromAccessRights(partnerApi.AccessRights)
+                    });
+                }
+                return keys;
+            }
+            finally
+            {
+                conn.CloseConnection();
+            }
+        }
+
+        /// <summary>The address of the site that answers this request (scheme, host and port), no trailing slash.</summary>
+        public static string GetAuthServerRootDomain(HttpRequest request)
+        {
+            return request.Url.GetLeftPart(UriPartial.Authority);
+        }
+
+        /// <summary>Whether new tenants may keep their secrets with a remote key management service (appSetting System.KmsEncryptionAllowed).</summary>
+        public static bool IsKmsEncryptionAllowed()
+        {
+            return SyleLioConfiguration.GetConfigParameterBool("System.KmsEncryptionAllowed", false);
+        }
+
+        /// <summary>One row a single permission flag: its first name, whether granted holds it, its other names and its category.</summary>
+        private static DataTable BuildApiPermissionsTable(ApiPermissionsEnum granted)
+        {
+            DataTable permissions = new DataTable("ApiPermissions");
+            permissions.Columns.Add("Permission", typeof(string));
+            permissions.Columns.Add("Allowed", typeof(bool));
+            permissions.Columns.Add("Methods", typeof(string));
+            permissions.Columns.Add("Category", typeof(string));
+
+            // The enum's names in declaration order: the first of a flag names it, the others are its methods.
+            FieldInfo[] fields = typeof(ApiPermissionsEnum).GetFields(BindingFlags.Public | BindingFlags.Static);
+            foreach (KeyValuePair<ApiPermissionsEnum, string> category in ApiPermissionCategories)
+            {
+                List<string> names = fields.Where(field => (ApiPermissionsEnum)field.GetValue(null) == category.Key).Select(field => field.Name).ToList();
+                permissions.Rows.Add(names[0], (granted & category.Key) == category.Key, string.Join(", ", names.Skip(1)), category.Value);
+            }
+            return permissions;
         }
     }
 }

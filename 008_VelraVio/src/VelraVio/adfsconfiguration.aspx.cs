@@ -1,10 +1,8 @@
-using VelraVio;
 using SyleLioClassLib;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Domain.Tenant.Entities;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Services.Environment;
 using SyleLioClassLib.Utility;
 using System;
 using System.Collections.Generic;

@@ -15,7 +15,7 @@
                 <td><asp:Label ID="lblAuth_Server_Login_Name" runat="server" /></td>
                 <td>
                     <asp:TextBox ID="tbxAuth_Server_Login_Name" runat="server" ReadOnly="true" Columns="50" />
-                    <button type="button" id="btnCopyLoginName" runat="server"></button>
+                    <span id="btnCopyLoginName" runat="server" class="copy-button" role="button"></span>
                     <asp:Label ID="lblLoginCopied" runat="server" Text="Copied" style="display:none" />
                 </td>
             </tr>
@@ -24,7 +24,7 @@
                 <td>
                     <asp:TextBox ID="tbxAuth_Server_Login_Password" runat="server" ReadOnly="true" Columns="50" />
                     <asp:LinkButton ID="btnNewPassword" runat="server" OnClick="btnNewPassword_Click" />
-                    <button type="button" id="btnCopyLoginPass" runat="server"></button>
+                    <span id="btnCopyLoginPass" runat="server" class="copy-button" role="button"></span>
                     <asp:Label ID="lblPasswordCopied" runat="server" Text="Copied" style="display:none" />
                 </td>
             </tr>

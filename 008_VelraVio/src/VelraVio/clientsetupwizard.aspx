@@ -39,12 +39,12 @@
             <tr><td><asp:Label ID="lblKeyName" runat="server" /></td><td><asp:TextBox ID="tbxKeyName" runat="server" /></td></tr>
             <tr><td><asp:Label ID="lblKeyIdentifier" runat="server" /></td>
                 <td><asp:TextBox ID="tbxKeyIdentifier" runat="server" ReadOnly="true" Columns="50" />
-                    <button type="button" id="btnCopyKeyIdentifier" runat="server"></button>
+                    <span id="btnCopyKeyIdentifier" runat="server" class="copy-button" role="button"></span>
                     <asp:Label ID="lblLoginCopied" runat="server" Text="Copied" style="display:none" /></td></tr>
             <tr><td><asp:Label ID="lblKeyToken" runat="server" /></td>
                 <td><asp:TextBox ID="tbxKeyToken" runat="server" ReadOnly="true" Columns="50" />
                     <asp:LinkButton ID="btnKeyToken" runat="server" Text="New" OnClick="btnNewKeyToken_Click" />
-                    <button type="button" id="btnCopyKeyToken" runat="server"></button>
+                    <span id="btnCopyKeyToken" runat="server" class="copy-button" role="button"></span>
                     <asp:Label ID="lblPasswordCopied" runat="server" Text="Copied" style="display:none" /></td></tr>
             <tr id="trPermissionOptions" runat="server"><td><asp:Label ID="lblAccessPermissions" runat="server" /></td>
                 <td><asp:DropDownList ID="ddlAccessPermissions" runat="server" AutoPostBack="true" OnSelectedIndexChanged="ddlAccessPermissions_SelectedIndexChanged" /></td></tr>

@@ -13,7 +13,7 @@ namespace VelraVio
     protected void Page_Load(object sender, EventArgs e)
     {
       CheckSession(GetType().Name);
-      bool isSuperAdmin = SyleLioClassLib.Utility.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
+      bool isSuperAdmin = SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
       // Super administrators see this page under the client tab and everyone else under the home
       // tab. The page title is passed as the sub-tab.
       SetCurrentTab(isSuperAdmin == false ? NavigationTabs.m_HomeTab : NavigationTabs.m_ClientTab, this.Page.Title);

@@ -1,4 +1,4 @@
-using SyleLioClassLib.AuthServerAPI.Database.Interfaces;
+using SyleLioClassLib;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Domain.Tenant.Entities;
 using SyleLioClassLib.Extensions;

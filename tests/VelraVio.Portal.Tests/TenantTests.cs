@@ -1,0 +1,205 @@
+using System.Net;
+using System.Text.RegularExpressions;
+
+namespace VelraVio.Portal.Tests;
+
+/// <summary>
+/// The tenant pages of the portal: the tenant list, a tenant's API keys, its settings, its notification templates, the
+/// welcome mail files and the integration files, each through the 8083 copy, checking what the page did.
+/// </summary>
+public class TenantTests
+{
+    /// <summary>A new tenant and its admin (tenant admin "A"); the admin's portal session.</summary>
+    private static (int PartnerId, int UserId, string Domain, PortalClient Portal) TenantAdmin(string prefix)
+    {
+        string domain = prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(domain);
+        int userId = PortalClient.CreateAdmin(partnerId, "admin-" + domain);
+        return (partnerId, userId, domain, new PortalClient(userId));
+    }
+
+    /// <summary>A super admin of the system tenant; its portal session.</summary>
+    private static PortalClient SuperAdmin(bool hostedInstall = false)
+    {
+        int userId = PortalClient.CreateAdmin(1, "super-" + Guid.NewGuid().ToString("N").Substring(0, 8), "A", "Y");
+        return new PortalClient(userId, hostedInstall);
+    }
+
+    /// <summary>An API key of the tenant with these access rights (ApiPermissionsEnum numbers); its login and key.</summary>
+    private static (string Login, string Key) AddKey(int partnerId, string rights)
+    {
+        string login = "key-" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        PortalClient.Sql($"INSERT INTO `PartnerApi` (`Partner Id`,`Created Date`,`Created By Partner User Id`,`Description`,`Access Login`,`Access Key`,`Access Rights`) VALUES ({partnerId},NOW(6),0,'{login}','{login}','secret-{login}','{rights}');");
+        return (login, "secret-" + login);
+    }
+
+    [Fact]
+    public void Clients_finds_a_tenant_by_name_and_deletes_it()
+    {
+        string domain = "tl-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(domain);
+        PortalClient portal = SuperAdmin();
+        portal.Get("clients.aspx");
+
+        // The name filter leaves the one tenant.
+        portal.Raise("tbxUserFilter", "", ("tbxUserFilter", domain));
+        Assert.Equal(new[] { partnerId.ToString() }, portal.GridKeys("Grid1"));
+
+        // Its delete icon opens the confirmation; confirming deletes the tenant.
+        portal.RaiseGridEvent("Delete", partnerId.ToString());
+        Assert.Contains(domain, portal.TextOf("lblMessage"));
+        portal.Click("btnConfirm");
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `Partner` WHERE `Id`={partnerId};"));
+    }
+    [Fact]
+    public void ClientDetailKeys_adds_an_api_key_that_signs_an_008_door_call_and_a_003_api_call()
+    {
+        var (partnerId, _, domain, portal) = TenantAdmin("key");
+
+        // A new key: the page makes its login and token and ticks the default template's permissions.
+        portal.Get("clientdetailkeys.aspx?Id=-1");
+        string login = portal.Value("tbxAuth_Server_Login_Name");
+        string key = portal.Value("tbxAuth_Server_Login_Password");
+        Assert.Equal(40, login.Length);
+        portal.Click("btnAction", ("tbxKeyName", "door key"));
+        Assert.Contains("success: The application key was added.", portal.Toasts());
+        string[] row = PortalClient.Sql($"SELECT `Access Login`,`Access Key`,`Access Rights` FROM `PartnerApi` WHERE `Partner Id`={partnerId} AND `Description`='door key';").Split('\t');
+        Assert.Equal(new[] { login, key }, row.Take(2));
+        // ApiPermissionsEnum.Authenticate (1) and SendOneTimePasswordSms (8192) are in the default template.
+        Assert.Contains("1", row[2].Split(';'));
+        Assert.Contains("8192", row[2].Split(';'));
+
+        // The key signs the HTML door FindUser for the tenant's admin (0000: found) ...
+        using HttpClient http = new HttpClient();
+        string door = http.GetStringAsync($"{PortalClient.TestSite}AuthServer/FindUser.aspx?PLN={Uri.EscapeDataString(login)}&PLP={Uri.EscapeDataString(key)}&PUL=admin-{domain}").Result;
+        Assert.Equal("0000", Regex.Match(door, "<textarea[^>]*>\\s*(\\d+)").Groups[1].Value);
+        // ... and the 003 API's sign-in of that admin, which refuses a request without a key.
+        HttpRequestMessage signIn = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:5080/api/auth/user/authenticate")
+        {
+            Content = new StringContent("{\"username\":\"admin-" + domain + "\",\"password\":\"Secret1!\"}", System.Text.Encoding.UTF8, "application/json")
+        };
+        signIn.Headers.Add("X-Api-Key", login + ":" + key);
+        Assert.Equal(HttpStatusCode.OK, http.Send(signIn).StatusCode);
+        HttpRequestMessage unsigned = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:5080/api/auth/user/authenticate")
+        {
+            Content = new StringContent("{\"username\":\"admin-" + domain + "\",\"password\":\"Secret1!\"}", System.Text.Encoding.UTF8, "application/json")
+        };
+        Assert.Equal(HttpStatusCode.Unauthorized, http.Send(unsigned).StatusCode);
+    }
+    [Fact]
+    public void ClientSettings_saves_the_tenants_policies_and_shows_the_licence_limits_as_unlicensed()
+    {
+        var (partnerId, _, _, portal) = TenantAdmin("set");
+        portal.Get("clientsettings.aspx");
+
+        // Without a valid licence the limits read as unlimited and cannot be typed.
+        Assert.Matches("<input[^>]*value=\"unlimited\"[^>]*name=\"[^\"]*tbxMax_UsersData\"[^>]*disabled=", portal.Html);
+
+        portal.Click("btnAction", ("tbxMax_User_Failed_LoginsData", "5"), ("ddlPasswordExpirationDays", "60"), ("tbxIvrTimeout", "45"), ("tbxIvrCancelKey", "#"),
+            ("chkAllowVpnPinReset", "on"), ("ddlAllowVpnPinResetPinLength", "6"), ("tbxMaxAuditRecordCount", "250"));
+        Assert.Contains("success: The settings were saved.", portal.Toasts());
+        Assert.Equal("5\t60\t45\t#\t1\t6\t250", PortalClient.Sql(
+            $"SELECT `Max User Failed Logins`,`Password Expiration Days`,`IvrTimeOut`,`IvrCancelKey`,`AllowVpnPinReset`,`AllowVpnPinResetPinLength`,`MaxAuditRecordCount` FROM `PartnerSettings` WHERE `Partner Id`={partnerId};"));
+
+        // A count that is no number is refused and nothing is saved.
+        portal.Click("btnAction", ("tbxIvrTimeout", "soon"));
+        Assert.Contains("The voice call timeout must be a number of seconds.", portal.Messages());
+        Assert.Equal("45", PortalClient.Sql($"SELECT `IvrTimeOut` FROM `PartnerSettings` WHERE `Partner Id`={partnerId};"));
+    }
+
+    [Fact]
+    public void ClientEditNotificationTemplate_saves_a_tenant_template_and_mails_its_test_to_the_admin()
+    {
+        var (partnerId, _, domain, portal) = TenantAdmin("tpl");
+
+        // A new e-mail template starts from the system text of its code (the first code: the passcode e-mail).
+        portal.Get("clienteditnotificationtemplate.aspx?id=-1&type=1");
+        Assert.Contains("{{otp}}", portal.Value("tbxBody"));
+        portal.Click("btnSave", ("tbxTemplateName", "our code mail"), ("tbxSubject", "Code for {{user.firstName}}"),
+            ("tbxBody", "Hello {{user.firstName}} of {{tenant.name}}, your code is {{otp}}."));
+        Assert.Equal("our code mail\t1\t1", PortalClient.Sql(
+            $"SELECT `TemplateName`,`IsDefault`,`Version` FROM `NotificationTemplate` WHERE `PartnerId`={partnerId};"));
+
+        // The test goes to the signed-in admin through the SMTP sink, its placeholders filled with sample values.
+        int before = PortalClient.Mails().Length;
+        portal.Click("btnSendTest");
+        Assert.Contains("success: Test Email sent successfully to admin-" + domain + "@localhost.", portal.Toasts());
+        string mail = PortalClient.Mails().Skip(before).Single(line => line.Contains("admin-" + domain + "@localhost"));
+        Assert.Contains("TEST - Code for Test", mail);
+        Assert.Contains("Hello Test of " + domain + ", your code is 123456.", mail);
+    }
+
+    [Fact]
+    public void ClientSetupWizardEditEmailTemplate_keeps_the_welcome_mail_of_a_licence_type_in_the_site_files()
+    {
+        PortalClient portal = SuperAdmin(hostedInstall: true);
+        string subject = "Welcome " + Guid.NewGuid().ToString("N");
+        portal.Get("clientsetupwizardeditemailtemplate.aspx");
+
+        // Saved for the monthly subscription, read back when that type is chosen again.
+        portal.Raise("ddlLicenseType", "", ("ddlLicenseType", "1"));
+        portal.Click("btnSave", ("tbxSubject", subject), ("tbxBody", "Dear customer"));
+        Assert.Contains("success: The welcome e-mail was saved.", portal.Toasts());
+        portal.Raise("ddlLicenseType", "", ("ddlLicenseType", "2"));
+        Assert.NotEqual(subject, portal.Value("tbxSubject"));
+        portal.Raise("ddlLicenseType", "", ("ddlLicenseType", "1"));
+        Assert.Equal(subject, portal.Value("tbxSubject"));
+        Assert.Equal("Dear customer", portal.Value("tbxBody"));
+    }
+
+    [Fact]
+    public void FileConfiguration_leads_to_the_ADFS_file_built_from_the_chosen_key_and_options()
+    {
+        var (partnerId, _, _, portal) = TenantAdmin("adfs");
+        // A key that may only validate passcodes, and one that may also send them by SMS.
+        AddKey(partnerId, "1");
+        var (login, key) = AddKey(partnerId, "1;8192");
+        portal.Get("fileconfiguration.aspx");
+        portal.Click("btnChoose", ("ddlFileType", "1"));
+        Assert.EndsWith("/adfsconfiguration.aspx", portal.Url);
+
+        // Allowing SMS leaves only the key that may send it.
+        portal.Raise("LinkButton1");
+        portal.Raise("chkboxAllowSMS", "", ("chkboxAllowSMS", "on"));
+        Assert.Equal(login, portal.Value("tbxLoginName"));
+        portal.Click("btnGenerate", ("tbxSessionDays", "30"), ("tbxDoNotShowDays", "7"), ("ddlAutoStartMethod", "2"));
+        string file = portal.Value("tbxADFSConfiguration");
+        Assert.Contains("LoginName=" + login, file);
+        Assert.Contains("LoginKey=" + key, file);
+        Assert.Contains("AllowSms=true", file);
+        Assert.Contains("AutoStartMethod=otp_sms", file);
+        Assert.Contains("SessionDays=30", file);
+
+        // Do-not-show days must stay below the session days.
+        portal.Click("btnGenerate", ("tbxSessionDays", "7"), ("tbxDoNotShowDays", "7"));
+        Assert.Contains("Do Not Show Days must be less than Session Days.", portal.Messages());
+    }
+
+    [Fact]
+    public void PamConfiguration_builds_and_downloads_the_PAM_file_of_the_chosen_key_and_options()
+    {
+        var (partnerId, _, _, portal) = TenantAdmin("pam");
+        var (login, key) = AddKey(partnerId, "1;65536");
+
+        // The page opens in create mode with this server and the tenant's key; push asks for a push-capable key.
+        portal.Get("pamconfiguration.aspx");
+        Assert.Equal("127.0.0.1", portal.Value("tbxHost"));
+        portal.Raise("chkboxAllowPushAuthentication", "", ("chkboxAllowPushAuthentication", "on"));
+        Assert.Equal(login, portal.Value("tbxLoginName"));
+        portal.Click("btnGenerate", ("tbxPushAppName", "ssh"), ("tbxPushReason", "Server login"), ("tbxProxyServer", "proxy.local"),
+            ("chkboxIncludeComments", "on"), ("ddlAuthenticationMode", "auth_mode_1fa_2fa"));
+        string file = portal.Value("tbxPAMConfiguration");
+        Assert.Contains("account=" + login, file);
+        Assert.Contains("password=" + key, file);
+        Assert.Contains("allow_push=true", file);
+        Assert.Contains("push_app_name=ssh", file);
+        Assert.Contains("proxy_port=8080", file);
+        Assert.Contains("auth_mode=auth_mode_1fa_2fa", file);
+        Assert.Contains("# API key account (key identifier)", file);
+
+        // The download is the file as an attachment.
+        portal.Click("btnDownload");
+        Assert.StartsWith("text/plain", portal.ContentType);
+        Assert.Equal(file.Replace("\r\n", "\n").Trim(), System.Text.Encoding.UTF8.GetString(portal.Body).Replace("\r\n", "\n").Trim());
+    }
+}
