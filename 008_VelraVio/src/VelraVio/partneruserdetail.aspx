@@ -131,8 +131,8 @@
                     <eo:GridColumn DataField="Id" />
                     <eo:GridColumn DataField="Printed Serial Number" />
                     <eo:GridColumn DataField="Token Alias" />
-                    <eo:GridColumn DataField="StatusName" />
-                    <eo:GridColumn DataField="DeviceTypeName" />
+                    <eo:GridColumn DataField="StatusDisplay" />
+                    <eo:GridColumn DataField="DeviceTypeDisplay" />
                     <eo:GridColumn DataField="Last OTP Validation" />
                     <eo:GridColumn DataField="Push Provision Date" />
                     <eo:GridColumn DataField="OTP Length" />
