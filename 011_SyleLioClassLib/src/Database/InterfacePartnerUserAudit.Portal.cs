@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using SyleLioClassLib.Constants;
+using SyleLioClassLib.Extensions;
 
 namespace SyleLioClassLib.Database
 {
@@ -11,8 +12,8 @@ namespace SyleLioClassLib.Database
         public const int AuthenticationHistoryRows = 25;
 
         /// <summary>
-        /// The user's latest audit rows, newest first, with the date in the user's time zone
-        /// (timeZone: a time zone id; the rows are stored in UTC). Columns: Severity, Date,
+        /// The user's latest audit rows, newest first, with the date (stored in server time) in
+        /// the user's time zone (timeZone: a time zone id). Columns: Severity, Date,
         /// MethodName (the audited action), Action (who it concerned), Result, ResultCode,
         /// PrintedSerialNumber, IpAddress, ApiKeyName. Runs on a connection of its own.
         /// </summary>
@@ -29,20 +30,6 @@ namespace SyleLioClassLib.Database
             history.Columns.Add("PrintedSerialNumber", typeof(string));
             history.Columns.Add("IpAddress", typeof(string));
             history.Columns.Add("ApiKeyName", typeof(string));
-
-            // the user's time zone (UTC when unknown)
-            TimeZoneInfo zone = TimeZoneInfo.Utc;
-            try
-            {
-                if (!string.IsNullOrEmpty(timeZone))
-                {
-                    zone = TimeZoneInfo.FindSystemTimeZoneById(timeZone);
-                }
-            }
-            catch (Exception)
-            {
-                zone = TimeZoneInfo.Utc;
-            }
 
             Connection conn = new Connection();
             try
@@ -61,7 +48,7 @@ namespace SyleLioClassLib.Database
                 {
                     // names for the stored numbers, the date moved into the user's zone
                     AuditAction action = AuditAction.Find(Convert.ToInt32(row["Action"]));
-                    DateTime date = DateTime.SpecifyKind(Convert.ToDateTime(row["Date"]), DateTimeKind.Utc);
+                    DateTime date = Convert.ToDateTime(row["Date"]).ConvertServerTimeToLocalTime(timeZone);
                     string ipAddress = Convert.ToString(row["IPv4"]);
                     if (string.IsNullOrEmpty(ipAddress))
                     {
@@ -69,7 +56,7 @@ namespace SyleLioClassLib.Database
                     }
                     history.Rows.Add(
                         ((AuditSeverity)Convert.ToInt16(row["Severity"])).ToString(),
-                        TimeZoneInfo.ConvertTimeFromUtc(date, zone),
+                        date,
                         action == null ? Convert.ToString(row["Action"]) : action.Name,
                         ((AuditType)Convert.ToInt16(row["Type"])).ToString(),
                         Convert.ToString(row["Result"]),
