@@ -186,7 +186,7 @@ namespace VelraVio
 				var firstNameIndex = -1;
 				for (var i = 0; i < _importListMap.Count; i++)
 				{
-					if ((SyleLioClassLib.Constants.ImportColumnMap)_importListMap[i] == SyleLioClassLib.Constants.ImportColumnMap.FirstName)
+					if ((UserImportColumnsEnum)_importListMap[i] == UserImportColumnsEnum.FirstName)
 					{
 						firstNameIndex = i;
 						break;
@@ -254,7 +254,7 @@ namespace VelraVio
 				var firstNameIndex = -1;
 				for (var i = 0; i < _importListMap.Count; i++)
 				{
-					if ((SyleLioClassLib.Constants.ImportColumnMap)_importListMap[i] == SyleLioClassLib.Constants.ImportColumnMap.FirstName)
+					if ((UserImportColumnsEnum)_importListMap[i] == UserImportColumnsEnum.FirstName)
 					{
 						firstNameIndex = i;
 						break;
