@@ -117,4 +117,9 @@ for _ in $(seq 120); do
   [ "$code" != 000 ] && [ "$code" != 502 ] && break
   sleep 1
 done
+# 008: the first request of a portal page compiles all the pages of the site's root at once (a minute or more
+# under load); done here, so no test's request waits on it.
+if [ "$site" = 008 ]; then
+  curl -s -o /dev/null -m 600 "http://127.0.0.1:$port/WebForm3.aspx" || true
+fi
 echo "site $site on http://127.0.0.1:$port/ (pids in $run, logs fastcgi.log nginx-error.log)"
