@@ -15,6 +15,9 @@ public class EamTests
     public void RequestObject_SecondFactorOnSsoLogin_IdTokenPostedBackToEntra_ReplayAndUnlistedRedirectRefused()
     {
         using var entra = new Entra();
+        Entra.Save(true);
+        // the tenant's SSO certificate signs the id token
+        ServiceProvider.EnsureIdpCertificate();
         string login = "eam-" + Guid.NewGuid().ToString("N")[..10];
         Idp.AddUser(login);
 
@@ -53,5 +56,16 @@ public class EamTests
         var unlisted = http.GetAsync("eam/system/authorize?request=" + entra.SignRequest(login, nonce, "https://evil.test/cb")).Result;
         Assert.Equal(HttpStatusCode.BadRequest, unlisted.StatusCode);
         Assert.Contains("not allow-listed", unlisted.Content.ReadAsStringAsync().Result);
+    }
+
+    [Fact]
+    public void TheTenantsSavedRow_TakesEffect_DisabledRefusesAuthorize()
+    {
+        // saved on, the tenant's EAM answers; saved off, its authorize is refused as an unknown endpoint
+        var http = new HttpClient { BaseAddress = new Uri(SiteClient.Site) };
+        Entra.Save(true);
+        Assert.Equal(HttpStatusCode.OK, http.GetAsync("eam/system/.well-known/openid-configuration").Result.StatusCode);
+        Entra.Save(false);
+        Assert.Equal(HttpStatusCode.NotFound, http.GetAsync("eam/system/authorize").Result.StatusCode);
     }
 }

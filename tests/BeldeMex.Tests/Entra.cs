@@ -6,14 +6,14 @@ using System.Text.Json;
 namespace BeldeMex.Tests;
 
 /// <summary>
-/// Plays Microsoft Entra ID for the external authentication method: a listener on 127.0.0.1:8093 (the 009
-/// web.config's Eam.system.EntraOpenIdConfigurationUrl) serving Entra's openid-configuration and the JWKS of a key
-/// of the test, and the request objects Entra sends, signed with that key.
+/// Plays Microsoft Entra ID for the external authentication method: a listener on 127.0.0.1:8093 (the
+/// EntraOpenIdConfigurationUrl of tenant 1's EamConfig row, see Save) serving Entra's openid-configuration and the JWKS
+/// of a key of the test, and the request objects Entra sends, signed with that key.
 /// </summary>
 public sealed class Entra : IDisposable
 {
     public const string Url = "http://127.0.0.1:8093/";
-    /// <summary>The client id and the allow-listed redirect URI of the 009 web.config (Eam.system.*).</summary>
+    /// <summary>The client id and the allow-listed redirect URI of tenant 1's EamConfig row.</summary>
     public const string ClientId = "eam-tests-client";
     public const string RedirectUri = "https://login.microsoftonline.com/common/federation/externalauthprovider";
 
@@ -26,6 +26,13 @@ public sealed class Entra : IDisposable
         _listener.Prefixes.Add(Url);
         _listener.Start();
         _ = Task.Run(Serve);
+    }
+
+    /// <summary>Saves tenant 1's EAM settings (as the portal's EAM page does) naming this listener, EAM on or off.</summary>
+    public static void Save(bool enabled)
+    {
+        Idp.Sql($@"REPLACE INTO `EamConfig` (`PartnerId`,`Enabled`,`ClientId`,`EntraOpenIdConfigurationUrl`,`RedirectUris`,`CreatedAt`)
+              VALUES (1,{(enabled ? 1 : 0)},'{ClientId}','{Url}.well-known/openid-configuration','{RedirectUri}',NOW(6));");
     }
 
     /// <summary>A request object as Entra signs it: id_token by form_post, the user's login hint, nonce, state and jti.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SyleLioClassLib.Configuration;
+using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
 
 namespace BeldeMex.Eam
@@ -9,13 +10,14 @@ namespace BeldeMex.Eam
     /// <summary>
     /// Resolves EAM configuration for a specific SyleLio tenant domain.
     ///
-    /// A tenant-scoped setting wins; the unscoped setting is the fallback.
+    /// The tenant's [EamConfig] row, saved on the portal's EAM page, wins; then the tenant-scoped
+    /// setting; the unscoped setting is the fallback.
     ///
     /// EAM is disabled by default and must be explicitly enabled per tenant.
     /// </summary>
     public static class EamConfig
     {
-        // A tenant-scoped row is "Eam.<domain>.<slot>".
+        // A tenant-scoped setting is "Eam.<domain>.<slot>".
         private const string KeyPrefix = "Eam";
 
         private const string EnabledSuffix = "Enabled";
@@ -166,6 +168,11 @@ namespace BeldeMex.Eam
         {
             if (!domain.IsNullOrEmpty())
             {
+                string saved = GetSavedSetting(domain, suffix);
+                if (!saved.IsNullOrEmpty())
+                {
+                    return saved;
+                }
                 string scoped = SettingResolver("Eam." + domain + "." + suffix);
                 if (!scoped.IsNullOrEmpty())
                 {
@@ -174,6 +181,24 @@ namespace BeldeMex.Eam
             }
 
             return SettingResolver("Eam." + suffix);
+        }
+
+        /// <summary>
+        /// The slot's value in the [EamConfig] row of the domain's partner (the column named like the
+        /// slot; ClientSecret has none), or null.
+        /// </summary>
+        private static string GetSavedSetting(string domain, string suffix)
+        {
+            using (Connection cn = new Connection())
+            {
+                // the domain's partner, then its row
+                cn.OpenConnection();
+                TablePartner partner = new InterfacePartner().GetDomain(cn, domain);
+                TableEamConfig row = partner == null ? null : new InterfaceEamConfig().GetEamConfigByPartnerId(cn, partner.Id);
+                // the row's column named like the slot
+                object value = row == null ? null : typeof(TableEamConfig).GetProperty(suffix)?.GetValue(row);
+                return value?.ToString();
+            }
         }
 
         /// <summary>
