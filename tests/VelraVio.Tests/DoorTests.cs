@@ -199,9 +199,10 @@ public class DoorTests
     public void AppTokenEnrolledWithoutATypeIsTheAppToken003Provisions()
     {
         var tokenId = Site.Enroll("door-app", "PWT=1&PWL=6");
+        // the door's usage (offline allowed) asks for no credentials: the token id alone provisions it
         using var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:5080/api/mobile/token/provision")
         {
-            Content = new StringContent($"{{\"tuid\":\"{tokenId}\",\"username\":\"door-app\",\"password\":\"{Site.Password}\"}}", System.Text.Encoding.UTF8, "application/json")
+            Content = new StringContent($"{{\"tuid\":\"{tokenId}\"}}", System.Text.Encoding.UTF8, "application/json")
         };
         var answer = Site.Send(request);
         // 003 dates the provisioning of its mobile app's tokens only

@@ -27,7 +27,7 @@ public enum MobileUsageFlags
 {
     Oath = 1,
     Push = 2,
-    RequireCredentials = 4,
+    RequireCredentials = 64, // the portal's REQUIRE_CREDENTIALS; 4 is 011's OfflineAllowed, the 008 doors' default
     PushFido = 256,
     FidoGlobal = 512
 }
