@@ -11,6 +11,7 @@ using SyleLioClassLib.Database;
 using SyleLioClassLib;
 using System.Globalization;
 using System.Text;
+using SyleLioClassLib.Constants;
 
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;

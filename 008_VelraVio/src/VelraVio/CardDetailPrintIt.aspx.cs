@@ -174,7 +174,7 @@ namespace VelraVio
                                 }
                             }
 
-                            if (device.DeviceType != (int)DeviceTypes.SmartCard)
+                            if (device.DeviceType != (int)DeviceTypes.MatrixCard)
                             {
                                 this.PrintMessage.Text = GetSystemMessage("frmTitleCardDetailPrintIt_aspxMsgInvalidRequest");
                                 this.PrintMessage.ForeColor = System.Drawing.Color.Red;

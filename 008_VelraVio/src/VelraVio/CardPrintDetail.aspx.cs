@@ -8,6 +8,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using System.Text;
 
+using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Enums;
@@ -176,9 +177,9 @@ namespace VelraVio
                                 }
                             }
 
-                            // Only smart cards have a printable grid, so any other device type is
+                            // Only matrix cards have a printable grid, so any other device type is
                             // refused and audited like a partner mismatch.
-                            if (device.DeviceType != (int)DeviceTypes.SmartCard)
+                            if (device.DeviceType != (int)DeviceTypes.MatrixCard)
                             {
                                 WriteRoleViolationAudit(this.GetType().Name, "invalid request");
                                 Response.Redirect("home.aspx", false);

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Web.UI.WebControls;
+using SyleLioClassLib;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;

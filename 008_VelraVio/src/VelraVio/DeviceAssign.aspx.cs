@@ -37,13 +37,13 @@ namespace VelraVio
 		/// <param name="e">Event arguments</param>
 		protected void Page_Load(Object sender, EventArgs e)
 		{
-			CheckSession(GetType().Name, SyleLioClassLib.Utility.SyleLioUserRoleUtility.GetAdminRoleApplicationOwnerList());
+			CheckSession(GetType().Name, SyleLioClassLib.SyleLioUserRoleUtility.GetAdminRoleApplicationOwnerList());
 			SetCurrentTab(NavigationTabs.m_DeviceTab);
 
 			if (!IsPostBack)
 			{
 				//get for super admin after they have selected a sub partner
-				if (!SyleLioClassLib.Utility.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+				if (!SyleLioClassLib.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
 				{
 					_partnerId = m_ospSession.PartnerId;
 				}
@@ -77,8 +77,8 @@ namespace VelraVio
 				}
 				Session["FilterDeviceAssignReturnPage"] = null;
 
-				if (!SyleLioClassLib.Utility.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser) &&
-					 !SyleLioClassLib.Utility.SyleLioUserRoleUtility.IsUserAdmin(m_ospSession.CurrentUser) &&
+				if (!SyleLioClassLib.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser) &&
+					 !SyleLioClassLib.SyleLioUserRoleUtility.IsUserAdmin(m_ospSession.CurrentUser) &&
 					 _returnUrl.IsNullOrEmpty())
 				{
 					_returnUrl = "partneruserdetailreadonly.aspx";
@@ -681,7 +681,7 @@ namespace VelraVio
 			int partnerId = contextKey.ConvertIdToInt32();
 
 			spSession spSession = (spSession)System.Web.HttpContext.Current.Session[spSession.SESSION_CONST];
-			Boolean onlyShowMyUsers = (spSession == null || !SyleLioClassLib.Utility.SyleLioUserRoleUtility.IsUserSuperAdmin(spSession.CurrentUser));
+			Boolean onlyShowMyUsers = (spSession == null || !SyleLioClassLib.SyleLioUserRoleUtility.IsUserSuperAdmin(spSession.CurrentUser));
 
 			try
 			{

@@ -45,7 +45,7 @@ namespace VelraVio
     {
       // Runs before anything else so later steps can rely on an authorised session and
       // m_ospSession.
-      CheckSession(GetType().Name, SyleLioClassLib.Utility.SyleLioUserRoleUtility.GetAdminRoleApplicationOwnerList());
+      CheckSession(GetType().Name, SyleLioClassLib.SyleLioUserRoleUtility.GetAdminRoleApplicationOwnerList());
 
       Title = $"{GetSystemMessage("frmTitlePrefix")} :: {GetSystemMessage("frmTitleDevices_aspx")}";
       SetCurrentTab(NavigationTabs.m_DeviceTab);
@@ -114,7 +114,7 @@ namespace VelraVio
         // Non-super-admins are pinned to their own partner whatever session holds; FilterPartnerId
         // is not seeded here, so on their later postbacks the unboxing below depends on it having
         // been set elsewhere.
-        if (!SyleLioClassLib.Utility.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+        if (!SyleLioClassLib.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
         {
           _partnerId = m_ospSession.PartnerId;
         }
@@ -142,7 +142,7 @@ namespace VelraVio
         }
 
         // The partner filter row is only shown to super admins; others never see or change it.
-        if (SyleLioClassLib.Utility.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+        if (SyleLioClassLib.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
         {
           lblClient.Text = GetSystemMessage("GEN_LabelPartner");
           LoadPartners();
@@ -424,7 +424,7 @@ namespace VelraVio
 
           connection.OpenConnection();
 
-          var isSuperAdmin = SyleLioClassLib.Utility.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
+          var isSuperAdmin = SyleLioClassLib.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
           var ds = WebUtil.BuildDeviceGridEx(
             connection, null, _batchId, 
             isSuperAdmin ? _partnerId : m_ospSession.PartnerId, -1, _deviceStatus, _statusType, _deviceType,
@@ -574,7 +574,7 @@ namespace VelraVio
         {
           connection.OpenConnection();
 
-          var isSuperAdmin = SyleLioClassLib.Utility.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
+          var isSuperAdmin = SyleLioClassLib.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
           // The current batch is passed so it stays selected after a partner change refills the
           // list.
           SyleLioControlUtility.PopulateBatch(connection, ddlBatch, 

@@ -14,6 +14,12 @@ namespace VelraVio
 {
     static public class SyleLioControlUtility
     {
+        /// <summary>The tenant's batches after "All" (-1), the given one selected (the token list's filter).</summary>
+        public static void PopulateBatch(Connection conn, Control dropDownList, int partnerId, int selectedBatchId)
+        {
+            PopulateBatch(conn, dropDownList, partnerId, selectedBatchId, true, false);
+        }
+
         public static void PopulateBatch(Connection conn, Control dropDownList, int partnerId, int deviceId, bool showAllOption,  bool showNone)
         {
             InterfaceBatch ifcBatch = new InterfaceBatch();

@@ -692,5 +692,189 @@ namespace VelraVio
             }
             return permissions;
         }
+
+        /// <summary>
+        /// The tokens of the token lists (devices, a batch, a user): each filter of -1 (status -2)
+        /// takes all; userStatus 0 the tokens given to no user, 1 those given to one; the serial
+        /// number and user filters compare by their comparators (None: no filter); at most
+        /// maxRecords rows (0: all). Adds the texts the lists show (StatusDisplay,
+        /// DeviceTypeDisplay, OTPTypeDisplay, FullName "login, first last", AdjustedLastValidationDate
+        /// in the signed-in user's time zone).
+        /// </summary>
+        public static DataSet BuildDeviceGridEx(Connection conn, int? jobId, int batchId, int partnerId, int partnerUserId, int deviceStatus,
+            int userStatus, int deviceType, string serialNumber, FilterQueryComparatorsEnum serialNumberComparator, string assignedUser, int maxRecords,
+            FilterQueryComparatorsEnum assignedUserComparator, spCommonPage page)
+        {
+            // the query with a condition for each filter that is set
+            StringBuilder sql = new StringBuilder("SELECT d.[Id], d.[Partner Id], d.[Batch Id], d.[Printed Serial Number], d.[Token Alias], d.[Status], " +
+                "d.[Device Type], d.[OTP Type], d.[OTP Length], d.[Assigned Partner User Id], d.[Last OTP Validation], d.[Push Provision Date], " +
+                "d.[Provision Date], d.[Secret Key Expiration], u.[Login Name], u.[First Name], u.[Last Name] " +
+                "FROM [Device] d LEFT JOIN [PartnerUser] u ON u.[Id] = d.[Assigned Partner User Id] WHERE 1=1");
+            List<object> values = new List<object>();
+            AddDeviceFilter(sql, values, jobId.HasValue, "d.[Job Id] = @p{0}", jobId);
+            AddDeviceFilter(sql, values, batchId != -1, "d.[Batch Id] = @p{0}", batchId);
+            AddDeviceFilter(sql, values, partnerId != -1, "d.[Partner Id] = @p{0}", partnerId);
+            AddDeviceFilter(sql, values, partnerUserId != -1, "d.[Assigned Partner User Id] = @p{0}", partnerUserId);
+            AddDeviceFilter(sql, values, deviceStatus != -2, "COALESCE(d.[Status], 0) = @p{0}", deviceStatus);
+            AddDeviceFilter(sql, values, deviceType != -1, "d.[Device Type] = @p{0}", deviceType);
+            if (userStatus == 0)
+            {
+                sql.Append(" AND d.[Assigned Partner User Id] IS NULL");
+            }
+            else if (userStatus == 1)
+            {
+                sql.Append(" AND d.[Assigned Partner User Id] IS NOT NULL");
+            }
+            AddDeviceFilter(sql, values, serialNumberComparator != FilterQueryComparatorsEnum.None && !serialNumber.IsNullOrEmpty(),
+                "d.[Printed Serial Number] " + ComparatorSql(serialNumberComparator), ComparatorValue(serialNumberComparator, serialNumber));
+            if (assignedUserComparator != FilterQueryComparatorsEnum.None && !assignedUser.IsNullOrEmpty())
+            {
+                // the user filter looks at the login name and the first and last names
+                string comparison = ComparatorSql(assignedUserComparator);
+                sql.Append(string.Format(" AND (u.[Login Name] {0} OR u.[First Name] {0} OR u.[Last Name] {0})", comparison.Replace("{0}", values.Count.ToString())));
+                values.Add(ComparatorValue(assignedUserComparator, assignedUser));
+            }
+            sql.Append(" ORDER BY d.[Printed Serial Number]");
+            if (maxRecords > 0)
+            {
+                sql.Append(" LIMIT " + maxRecords);
+            }
+            DataTable table = conn.Select(sql.ToString(), values.ToArray());
+            // the texts the lists show
+            table.Columns.Add("StatusDisplay", typeof(string));
+            table.Columns.Add("DeviceTypeDisplay", typeof(string));
+            table.Columns.Add("OTPTypeDisplay", typeof(string));
+            table.Columns.Add("FullName", typeof(string));
+            table.Columns.Add("AdjustedLastValidationDate", typeof(string));
+            string timeZone = page == null || page.m_ospSession == null ? null : page.m_ospSession.TimeZone;
+            foreach (DataRow row in table.Rows)
+            {
+                row["StatusDisplay"] = DeviceTypeExtensions.GetDeviceStatusDisplayText(row["Status"] == DBNull.Value ? (short?)null : Convert.ToInt16(row["Status"]));
+                row["DeviceTypeDisplay"] = DeviceTypeExtensions.GetDeviceTypeDisplayText(Convert.ToInt16(row["Device Type"]));
+                row["OTPTypeDisplay"] = OTPTypeExtensions.GetOtpTypeDisplayText(Convert.ToInt32(row["OTP Type"]));
+                row["FullName"] = row["Login Name"] == DBNull.Value ? string.Empty
+                    : (row["Login Name"] + ", " + row["First Name"] + " " + row["Last Name"]).Trim();
+                row["AdjustedLastValidationDate"] = row["Last OTP Validation"] == DBNull.Value ? string.Empty
+                    : ((DateTime)row["Last OTP Validation"]).ConvertServerTimeToLocalTime(timeZone).ToString(System.Globalization.CultureInfo.CurrentCulture);
+            }
+            table.AcceptChanges();
+            DataSet dataSet = new DataSet();
+            dataSet.Tables.Add(table);
+            return dataSet;
+        }
+
+        /// <summary>Adds a condition and its value (as the next parameter) when the filter is set.</summary>
+        private static void AddDeviceFilter(StringBuilder sql, List<object> values, bool isSet, string condition, object value)
+        {
+            if (isSet)
+            {
+                sql.Append(" AND ").Append(string.Format(condition, values.Count));
+                values.Add(value);
+            }
+        }
+
+        /// <summary>The SQL comparison of a list filter's comparator ({0}: the parameter's number).</summary>
+        private static string ComparatorSql(FilterQueryComparatorsEnum comparator)
+        {
+            return comparator == FilterQueryComparatorsEnum.Equal ? "= @p{0}" : "LIKE @p{0}";
+        }
+
+        /// <summary>The value a list filter compares with (LIKE patterns for contains and starts with).</summary>
+        private static string ComparatorValue(FilterQueryComparatorsEnum comparator, string text)
+        {
+            // the typed text is taken literally inside a LIKE pattern
+            string literal = (text ?? string.Empty).Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
+            if (comparator == FilterQueryComparatorsEnum.Contains)
+            {
+                return "%" + literal + "%";
+            }
+            if (comparator == FilterQueryComparatorsEnum.StartsWith)
+            {
+                return literal + "%";
+            }
+            return text;
+        }
+
+        /// <summary>
+        /// The token batches of a tenant (-1: of all tenants), newest first, with their token count
+        /// (DeviceCount) and who changed them last (LastUpdatedBy).
+        /// </summary>
+        public static DataSet BuildBatchGridEx(Connection conn, int partnerId, spCommonPage page)
+        {
+            // the batches and how many tokens each holds
+            DataTable table = conn.Select("SELECT b.[Id], b.[Partner Id], b.[Description], b.[Created On], b.[Last Updated], " +
+                "b.[Last Updated By First Name], b.[Last Updated Last Name], (SELECT COUNT(*) FROM [Device] d WHERE d.[Batch Id] = b.[Id]) AS [DeviceCount] " +
+                "FROM [Batch] b WHERE (@p0 = -1 OR b.[Partner Id] = @p0) ORDER BY b.[Created On] DESC", partnerId);
+            // who changed it last, as one name
+            table.Columns.Add("LastUpdatedBy", typeof(string));
+            foreach (DataRow row in table.Rows)
+            {
+                row["LastUpdatedBy"] = (row["Last Updated By First Name"] + " " + row["Last Updated Last Name"]).Trim();
+            }
+            table.AcceptChanges();
+            DataSet dataSet = new DataSet();
+            dataSet.Tables.Add(table);
+            return dataSet;
+        }
+
+        /// <summary>
+        /// The origins (column Facet App) a tenant trusts for a U2F app id, then a few empty rows
+        /// for new ones.
+        /// </summary>
+        public static DataSet BuildFacetGridEx(Connection conn, int partnerId, string appId)
+        {
+            // the app id's further origins (its own row is the app id itself)
+            DataTable table = conn.Select("SELECT [Id], [Facet App] FROM [FIDOFacetList] WHERE [Partner Id] = @p0 AND [AppId] = @p1 AND [Facet App] <> [AppId] ORDER BY [Id]",
+                partnerId, appId ?? string.Empty);
+            // room for new origins
+            for (int emptyRow = 0; emptyRow < 3; emptyRow++)
+            {
+                table.Rows.Add(DBNull.Value, string.Empty);
+            }
+            DataSet dataSet = new DataSet();
+            dataSet.Tables.Add(table);
+            return dataSet;
+        }
+
+        /// <summary>
+        /// True while the tenant may give out another token: its [Max Devices] (none or 0: no limit)
+        /// is above the tokens it has given to users. maximumDevices and devicesInUse tell the two.
+        /// </summary>
+        public static bool IsWithinMaximumDeviceLimit(Connection conn, int partnerId, out int maximumDevices, out int devicesInUse)
+        {
+            // the tenant's limit and the tokens in use
+            TablePartnerSettings settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partnerId);
+            maximumDevices = settings == null ? 0 : settings.MaxDevices.GetValueOrDefault();
+            devicesInUse = Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [Device] WHERE [Partner Id] = @p0 AND [Assigned Partner User Id] IS NOT NULL", partnerId));
+            return maximumDevices <= 0 || devicesInUse < maximumDevices;
+        }
+
+        /// <summary>The name of a job's status ([Job].[Status]).</summary>
+        public static string GetJobStatusString(int status)
+        {
+            // new, in progress, done
+            switch (status)
+            {
+                case 0:
+                    return SyleLioMessageUtility.GetSystemMessage("GEN_LabelJobStatusNew");
+                case 1:
+                    return SyleLioMessageUtility.GetSystemMessage("GEN_LabelJobStatusInProgress");
+                case 2:
+                    return SyleLioMessageUtility.GetSystemMessage("GEN_LabelJobStatusDone");
+                default:
+                    return status.ToString();
+            }
+        }
+
+        /// <summary>The name of a job's type ([Job].[Type]).</summary>
+        public static string GetJobTypeString(int type)
+        {
+            // a matrix-card print job is the one type
+            if (type == InterfaceJob.JobTypePrintMatrixCards)
+            {
+                return SyleLioMessageUtility.GetSystemMessage("GEN_LabelJobTypePrintMatrixCards");
+            }
+            return type.ToString();
+        }
     }
 }

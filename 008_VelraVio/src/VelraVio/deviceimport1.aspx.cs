@@ -1,3 +1,4 @@
+using SyleLioClassLib;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Utility;

@@ -12,7 +12,7 @@ using System.Text;
 using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using KeyManagement = SyleLioClassLib.Database.KeyProviderInfo;
-using Util = SyleLioClassLib.Utility.Util;
+using Util = SyleLioClassLib.Util;
 using SyleLioClassLib.Utility;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Enums;

@@ -346,7 +346,8 @@ namespace VelraVio
             Connection conn = new Connection();
             InterfaceJob jobIface = new InterfaceJob();
 
-            TableJob job = new TableJob();
+            // A new job belongs to the page's partner.
+            TableJob job = new TableJob { PartnerId = _partnerId };
 
             try
             {
@@ -382,8 +383,8 @@ namespace VelraVio
                     }
                     else
                     {
-                        // In add mode the job is a fresh TableJob, and SetControls returns at once
-                        // because _id is -1.
+                        // In add mode the job is a fresh TableJob of the page's partner, and
+                        // SetControls returns at once because _id is -1.
                         if (_partnerId != -1 && job.PartnerId != _partnerId)
                         {
                             Response.Redirect("jobs.aspx", false);

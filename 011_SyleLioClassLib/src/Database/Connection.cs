@@ -237,6 +237,15 @@ namespace SyleLioClassLib.Database
             {
                 DataTable table = new DataTable();
                 table.Load(reader);
+                // the rows come without the schema's rules (as a SQL Server data adapter fills
+                // them): callers add their own rows and columns, such as an "All" item of a list
+                table.Constraints.Clear();
+                foreach (DataColumn column in table.Columns)
+                {
+                    column.AllowDBNull = true;
+                    column.ReadOnly = false;
+                    column.MaxLength = -1;
+                }
                 return table;
             }
         }

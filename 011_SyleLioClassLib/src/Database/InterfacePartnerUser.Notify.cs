@@ -56,6 +56,13 @@ namespace SyleLioClassLib.Database
         public bool SendActivationSms(Connection conn, TablePartnerUser partnerUser, TablePartner partner, TablePartnerSettings partnerSettings, TableDevice device,
             out string errMsg)
         {
+            return SendActivationSms(conn, partnerUser, partner, partnerSettings, device, out errMsg, null);
+        }
+
+        /// <summary>Sends the user the token's activation link by SMS, in the tenant's template named templateName when given; errMsg tells why it failed.</summary>
+        public bool SendActivationSms(Connection conn, TablePartnerUser partnerUser, TablePartner partner, TablePartnerSettings partnerSettings, TableDevice device,
+            out string errMsg, string templateName)
+        {
             errMsg = string.Empty;
 
             // the SMS of the tenant's activation template, to the user's cell phone
@@ -66,6 +73,7 @@ namespace SyleLioClassLib.Database
             request.NotificationType = NotificationTransportEnum.Sms;
             request.Recipients = new List<string> { partnerUser.CellPhone };
             request.Placeholders = TokenPlaceholders(conn, device);
+            request.TemplateName = templateName;
             NotificationResult result = new NotificationService().SendNotification(conn, request);
             if (!result.Success)
             {

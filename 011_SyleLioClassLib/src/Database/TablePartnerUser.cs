@@ -14,6 +14,8 @@ namespace SyleLioClassLib.Database
         public string LastName { get; set; }
         public string Email { get; set; }
         public string CellPhone { get; set; }
+        /// <summary>Set once the user confirmed the cell phone number (an SMS goes only to a confirmed one).</summary>
+        public string CellPhoneVerified { get; set; }
         public string AdminPrivilege { get; set; }
         public string SuperAdminPrivilege { get; set; }
         public DateTime? LastLoginDate { get; set; }

@@ -162,6 +162,150 @@ namespace SyleLioClassLib.Extensions
             SelectValue(list, selectedValue);
         }
 
+        /// <summary>Fills the list with items (text, value) and selects the one whose value is selected (else the first).</summary>
+        private static void FillItems(DropDownList dropDownList, string selected, params string[] textsAndValues)
+        {
+            // one item a pair of text and value
+            dropDownList.Items.Clear();
+            for (int index = 0; index + 1 < textsAndValues.Length; index += 2)
+            {
+                dropDownList.Items.Add(new ListItem(textsAndValues[index], textsAndValues[index + 1]));
+            }
+            // the value asked for, when the list has it
+            SelectValue(dropDownList, selected ?? string.Empty);
+        }
+
+
+
+        /// <summary>Whether a token is given to a user: all (-1), not assigned (0), assigned (1).</summary>
+        public static void PopulateDeviceUserStatus(this DropDownList dropDownList, string selected)
+        {
+            FillItems(dropDownList, selected,
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelAll"), "-1",
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelUnassigned"), "0",
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelAssigned"), "1");
+        }
+
+        /// <summary>A token's status (DeviceEnabledStatusEnum); with includeAll also all (-2).</summary>
+        public static void PopulateDeviceEnabledStatus(this DropDownList dropDownList, string selected, bool includeAll = true)
+        {
+            // the statuses, then "all" in front when asked
+            FillItems(dropDownList, selected,
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelEnabled"), ((int)DeviceEnabledStatusEnum.Enabled).ToString(),
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelDisabled"), ((int)DeviceEnabledStatusEnum.Disabled).ToString(),
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelInventory"), ((int)DeviceEnabledStatusEnum.Inventory).ToString());
+            if (includeAll)
+            {
+                dropDownList.Items.Insert(0, new ListItem(SyleLioMessageUtility.GetSystemMessage("GEN_LabelAll"), "-2"));
+                SelectValue(dropDownList, selected);
+            }
+        }
+
+        /// <summary>The kinds of token, after "all" (-1): the token list's filter.</summary>
+        public static void PopulateDeviceType(this DropDownList dropDownList, string selected)
+        {
+            PopulateDeviceType(dropDownList, selected, DeviceTypeOptionsEnum.ShowAll);
+            dropDownList.Items.Insert(0, new ListItem(SyleLioMessageUtility.GetSystemMessage("GEN_LabelAll"), "-1"));
+            SelectValue(dropDownList, selected);
+        }
+
+        /// <summary>The kinds of token a token may be made as (Restricted: the ones users are given on import).</summary>
+        public static void PopulateDeviceType(this DropDownList dropDownList, string selected, DeviceTypeOptionsEnum options)
+        {
+            // the kinds, each with its name
+            DeviceTypesEnum[] types = options == DeviceTypeOptionsEnum.Restricted
+                ? new[] { DeviceTypesEnum.SurePassIdMobileApp, DeviceTypesEnum.OathHard, DeviceTypesEnum.Yubikey, DeviceTypesEnum.Fido, DeviceTypesEnum.Messaging }
+                : new[] { DeviceTypesEnum.OathHard, DeviceTypesEnum.SurePassIdDesktopTOTP, DeviceTypesEnum.SurePassIdMobileApp, DeviceTypesEnum.GoogleAuthenticator,
+                          DeviceTypesEnum.MatrixCard, DeviceTypesEnum.Yubikey, DeviceTypesEnum.Fido, DeviceTypesEnum.Messaging, DeviceTypesEnum.Voice };
+            List<string> items = new List<string>();
+            foreach (DeviceTypesEnum type in types)
+            {
+                items.Add(DeviceTypeExtensions.GetDeviceTypeDisplayText((short)type));
+                items.Add(((int)type).ToString());
+            }
+            FillItems(dropDownList, selected, items.ToArray());
+        }
+
+        /// <summary>
+        /// The one-time code algorithms a token may be made with (TOTP128Counter: time based
+        /// only); with showNoneOption also "none" (-1).
+        /// </summary>
+        public static void PopulateOtpType(this DropDownList dropDownList, string selected, OTPTypeOptionsEnum options = OTPTypeOptionsEnum.All,
+            bool showNoneOption = false)
+        {
+            // event and time, or time only
+            List<string> items = new List<string>();
+            if (options != OTPTypeOptionsEnum.TOTP128Counter)
+            {
+                items.Add(SyleLioMessageUtility.GetSystemMessage("GEN_LabelOtpTypeEvent"));
+                items.Add(((int)OTPTypesEnum.OATH_C).ToString());
+            }
+            items.Add(SyleLioMessageUtility.GetSystemMessage("GEN_LabelOtpTypeTime"));
+            items.Add(((int)OTPTypesEnum.OATH_T).ToString());
+            if (showNoneOption)
+            {
+                items.Insert(0, SyleLioMessageUtility.GetSystemMessage("GEN_LabelNone"));
+                items.Insert(1, ((int)OTPTypesEnum.None).ToString());
+            }
+            FillItems(dropDownList, selected, items.ToArray());
+        }
+
+        /// <summary>The code lengths a token may have (Item8 / OTP_LENGTH_OPTIONS_6: that length only).</summary>
+        public static void PopulateOtpLength(this DropDownList dropDownList, string selected, OTPLengthOptionsEnum options = OTPLengthOptionsEnum.All)
+        {
+            if (options == OTPLengthOptionsEnum.Item8)
+            {
+                FillItems(dropDownList, selected, "8", "8");
+            }
+            else if (options == OTPLengthOptionsEnum.OTP_LENGTH_OPTIONS_6)
+            {
+                FillItems(dropDownList, selected, "6", "6");
+            }
+            else
+            {
+                FillItems(dropDownList, selected, "6", "6", "8", "8");
+            }
+        }
+
+        /// <summary>The HMAC hashes of an OATH token (HmacShaTypesEnum).</summary>
+        public static void PopulateOtpHmacSha(this DropDownList dropDownList)
+        {
+            FillItems(dropDownList, ((int)HmacShaTypesEnum.Item1).ToString(),
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelHmacSha1"), ((int)HmacShaTypesEnum.Item1).ToString(),
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelHmacSha256"), ((int)HmacShaTypesEnum.Item256).ToString());
+        }
+
+        /// <summary>The makers of tokens an import may name.</summary>
+        public static void PopulateManufacturer(this DropDownList dropDownList, string selected)
+        {
+            FillItems(dropDownList, selected, "SyleLio", "SyleLio", "Yubico", "Yubico", "Feitian", "Feitian", "Other", "Other");
+        }
+
+        /// <summary>The kinds of token import file (DeviceImportFileFormatEnum).</summary>
+        public static void PopulateImportDeviceFormat(this DropDownList dropDownList, string selected)
+        {
+            FillItems(dropDownList, selected,
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelImportFormatCsv"), ((int)DeviceImportFileFormatEnum.Csv).ToString(),
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelImportFormatXml"), ((int)DeviceImportFileFormatEnum.Xml).ToString(),
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelImportFormatMatrix"), ((int)DeviceImportFileFormatEnum.Matrix).ToString());
+        }
+
+        /// <summary>How the keys of a token import file are protected: in clear.</summary>
+        public static void PopulateImportDeviceEncryption(this DropDownList dropDownList, string selected)
+        {
+            FillItems(dropDownList, selected, SyleLioMessageUtility.GetSystemMessage("GEN_LabelImportEncryptionNone"), "0");
+        }
+
+        /// <summary>What a column of a CSV token file holds (DeviceImportColumnsEnum; -1 not imported).</summary>
+        public static void PopulateDeviceImportColumn(this DropDownList dropDownList)
+        {
+            FillItems(dropDownList, "-1",
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelDeviceImportNotUsed"), "-1",
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelDeviceImportSerialNumber"), ((int)DeviceImportColumnsEnum.SerialNumber).ToString(),
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelDeviceImportSecretKey"), ((int)DeviceImportColumnsEnum.SecretKey).ToString(),
+                SyleLioMessageUtility.GetSystemMessage("GEN_LabelDeviceImportSecretKeyBase32"), ((int)DeviceImportColumnsEnum.SecretKeyBase32).ToString());
+        }
+
         /// <summary>The audit actions with "All" (-1) first, the given one selected.</summary>
         public static void PopulateAuditAction(this DropDownList dropDownList, int selectedActionId)
         {

@@ -46,5 +46,11 @@ namespace SyleLioClassLib.Extensions
                     return otpType.ToString();
             }
         }
+    
+        /// <summary>True for the FIDO kinds of token (003's FIDOU2F, FIDOUAF, FIDO_20 and the FIDO2 types); false for none.</summary>
+        public static bool IsTokenFIDO(this int? otpType)
+        {
+            return otpType.HasValue && (otpType.Value == 8 || otpType.Value == 9 || otpType.Value == 13 || (otpType.Value >= 23 && otpType.Value <= 25));
+        }
     }
 }

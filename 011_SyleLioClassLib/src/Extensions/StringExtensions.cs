@@ -64,5 +64,24 @@ namespace SyleLioClassLib.Extensions
             }
             return !Regex.IsMatch(value, @"\b(drop|delete|insert|update|exec|execute|truncate|alter|create|union|shutdown|grant|revoke)\b|xp_", RegexOptions.IgnoreCase);
         }
+    
+        /// <summary>The text without the characters that have no place in an address or name: control characters, quotes, angle brackets and white space at the ends.</summary>
+        public static string StripInvalidChars(this string value)
+        {
+            if (value == null)
+            {
+                return null;
+            }
+            // keep every character but these
+            System.Text.StringBuilder kept = new System.Text.StringBuilder(value.Length);
+            foreach (char character in value)
+            {
+                if (!char.IsControl(character) && character != '"' && character != '\'' && character != '<' && character != '>')
+                {
+                    kept.Append(character);
+                }
+            }
+            return kept.ToString().Trim();
+        }
     }
 }

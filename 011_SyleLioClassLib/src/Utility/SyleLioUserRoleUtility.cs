@@ -107,5 +107,11 @@ namespace SyleLioClassLib
                     return "N";
             }
         }
+
+        /// <summary>A helpdesk manager: the helpdesk plus role.</summary>
+        public static bool IsUserHelpDeskManager(TablePartnerUser user)
+        {
+            return GetAdminRole(user) == Enums.AdminRoleEnum.HelpdeskPlus;
+        }
     }
 }

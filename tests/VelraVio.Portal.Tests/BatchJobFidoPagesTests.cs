@@ -1,0 +1,81 @@
+namespace VelraVio.Portal.Tests;
+
+/// <summary>
+/// The batch pages (batches.aspx, batchdetail.aspx), the print jobs (jobs.aspx, jobprintdetail.aspx) and a tenant's
+/// FIDO pages (clientcustomizeu2f.aspx: app ids and trusted origins; clientcustomizeuaf.aspx: the UAF policy).
+/// </summary>
+public class BatchJobFidoPagesTests
+{
+    private static (int PartnerId, PortalClient Portal, string Name) SignedInTenant(string what)
+    {
+        string name = what + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(name);
+        PortalClient portal = new PortalClient(PortalClient.CreateAdmin(partnerId, "admin-" + name));
+        portal.Get(TokenPagesTests.StartPage);
+        return (partnerId, portal, name);
+    }
+
+    [Fact]
+    public void A_batch_is_added_listed_and_deleted()
+    {
+        var (partnerId, portal, name) = SignedInTenant("batch");
+
+        portal.Get("batchdetail.aspx?Id=-1");
+        portal.Click("btnAction", ("tbxDescriptionData", "spare " + name), ("tbxCommentsData", "shelf 3"));
+        string batchId = PortalClient.Sql($"SELECT `Id` FROM `Batch` WHERE `Partner Id`={partnerId} AND `Description`='spare {name}' AND `Comments`='shelf 3';");
+        Assert.NotEqual("", batchId);
+
+        portal.Get("batches.aspx");
+        Assert.Equal(new[] { batchId }, portal.GridKeys("Grid1"));
+        portal.RaiseGridEvent("Delete", batchId);
+        portal.Click("btnConfirm");
+
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `Batch` WHERE `Id`={batchId};"));
+    }
+
+    [Fact]
+    public void A_card_print_job_is_added_and_updated()
+    {
+        var (partnerId, portal, name) = SignedInTenant("job");
+
+        portal.Get("jobs.aspx");
+        portal.Get("jobprintdetail.aspx");
+        portal.Click("btnAction", ("tbxDescriptionData", "cards " + name));
+        string jobId = PortalClient.Sql($"SELECT `Id` FROM `Job` WHERE `Partner Id`={partnerId} AND `Type`=0 AND `Status`=0 AND `Description`='cards {name}';");
+        Assert.NotEqual("", jobId);
+        Assert.Equal("Print matrix cards", portal.Value("tbxJobType"));
+
+        portal.Click("btnAction", ("tbxDescriptionData", "cards for branch " + name));
+        Assert.Equal("cards for branch " + name, PortalClient.Sql($"SELECT `Description` FROM `Job` WHERE `Id`={jobId};"));
+    }
+
+    [Fact]
+    public void U2f_app_id_is_added_and_its_trusted_origins_saved()
+    {
+        var (partnerId, portal, _) = SignedInTenant("u2f");
+
+        portal.Get("clientcustomizeu2f.aspx");
+        portal.Click("btnNew", ("tbxNewAppId", "https://app.example"));
+        Assert.Equal("https://app.example", portal.Value("ddlAppId"));
+
+        // the grid's empty rows take the origins
+        string cell = System.Text.RegularExpressions.Regex.Match(portal.Html, "name=\"([^\"]*\\$Grid1)\\$rows\"").Groups[1].Value + "$cell";
+        portal.Click("btnAction", (cell + "0_1", "https://one.example"), (cell + "1_1", "https://two.example"));
+
+        Assert.Equal("https://app.example\nhttps://one.example\nhttps://two.example",
+            PortalClient.Sql($"SELECT `Facet App` FROM `FIDOFacetList` WHERE `Partner Id`={partnerId} AND `AppId`='https://app.example' AND `Fido Type`=8 ORDER BY `Id`;"));
+    }
+
+    [Fact]
+    public void Uaf_policy_is_kept_for_registration_and_authentication()
+    {
+        var (partnerId, portal, _) = SignedInTenant("uaf");
+        string policy = "{\"accepted\":[[{\"aaid\":[\"4e4e#4005\"]}]]}";
+
+        portal.Get("clientcustomizeuaf.aspx");
+        portal.Click("btnAction", ("tbxPolicyJson", policy));
+
+        Assert.Equal("Authentication\t" + policy + "\nRegistration\t" + policy,
+            PortalClient.Sql($"SELECT `policy_type`, `json` FROM `FIDOPolicyJson` WHERE `partner_id`={partnerId} ORDER BY `policy_type`;"));
+    }
+}

@@ -1,0 +1,115 @@
+namespace VelraVio.Portal.Tests;
+
+/// <summary>
+/// The token import wizard (deviceimport -> deviceimport2 -> deviceimport3 / deviceimport3Matrix -> deviceimport4) with
+/// CSV, XML (PSKC) and matrix-card files, the batch the import makes, and the matrix card's print pages.
+/// </summary>
+public class TokenImportTests
+{
+    /// <summary>RFC 4226's key, in hex and base64.</summary>
+    private const string KeyHex = "3132333435363738393031323334353637383930";
+    private const string KeyBase64 = "MTIzNDU2Nzg5MDEyMzQ1Njc4OTA=";
+
+    private static (int PartnerId, PortalClient Portal, string Name) SignedInTenant(string what)
+    {
+        string name = what + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(name);
+        PortalClient portal = new PortalClient(PortalClient.CreateAdmin(partnerId, "admin-" + name));
+        portal.Get(TokenPagesTests.StartPage);
+        return (partnerId, portal, name);
+    }
+
+    [Fact]
+    public void Csv_file_is_mapped_and_its_tokens_land_in_a_new_batch_with_their_keys()
+    {
+        var (partnerId, portal, name) = SignedInTenant("csv");
+
+        portal.Get("deviceimport.aspx");
+        portal.Upload("btnAction", "FileUpload1", "tokens.csv", $"serial,key\n{name}-1,{KeyHex}\n{name}-2,{KeyHex.ToLowerInvariant()}\n", ("ddlImportFormat", "0"));
+        Assert.EndsWith("/deviceimport2.aspx", portal.Url);
+
+        // column 1 the serial number (0), column 2 the key in hex (1); the first line names the columns
+        portal.Click("btnAction", ("ddl0", "0"), ("ddl1", "1"), ("chkFileHasHeaderRecord", "on"));
+        Assert.EndsWith("/deviceimport3.aspx", portal.Url);
+        portal.Click("btnAction", ("tbxAddtionalComments", "from " + name));
+        Assert.EndsWith("/deviceimport4.aspx", portal.Url);
+        Assert.Equal("2", portal.TextOf("lblDeviceRecordsAddedData"));
+
+        // both tokens, time based (OTP type 1), with the key as the tenant keeps it (in clear), in one batch of the tenant
+        Assert.Equal($"{name}-1\t1\t{KeyHex}\n{name}-2\t1\t{KeyHex}",
+            PortalClient.Sql($"SELECT `Printed Serial Number`, `OTP Type`, `Secret Key` FROM `Device` WHERE `Partner Id`={partnerId} ORDER BY `Printed Serial Number`;"));
+        string batchId = PortalClient.Sql($"SELECT `Id` FROM `Batch` WHERE `Partner Id`={partnerId} AND `Comments`='from {name}';");
+        Assert.Equal("2", PortalClient.Sql($"SELECT COUNT(*) FROM `Device` WHERE `Batch Id`={batchId};"));
+
+        // the batch's page lists them
+        portal.Get("batches.aspx");
+        portal.RaiseGridEvent("Edit", batchId);
+        Assert.EndsWith("/batchdetail.aspx", portal.Url);
+        Assert.Equal("2", portal.Value("tbxBatch_TotalData"));
+        Assert.Equal(2, portal.GridKeys("Grid1").Length);
+    }
+
+    [Fact]
+    public void Csv_file_with_a_bad_line_adds_nothing_and_logs_the_line()
+    {
+        var (partnerId, portal, name) = SignedInTenant("csvbad");
+
+        portal.Get("deviceimport.aspx");
+        portal.Upload("btnAction", "FileUpload1", "tokens.csv", $"{name}-1,{KeyHex}\n{name}-2,nohex\n", ("ddlImportFormat", "0"));
+        portal.Click("btnAction", ("ddl0", "0"), ("ddl1", "1"));
+        portal.Click("btnAction");
+
+        Assert.Equal("0", portal.TextOf("lblDeviceRecordsAddedData"));
+        Assert.Contains(name + "-2 The secret key is no hex", portal.PageText());
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `Device` WHERE `Partner Id`={partnerId};"));
+    }
+
+    [Fact]
+    public void Pskc_xml_file_imports_its_key_packages()
+    {
+        var (partnerId, portal, name) = SignedInTenant("pskc");
+        string pskc = $@"<?xml version=""1.0"" encoding=""UTF-8""?>
+<KeyContainer Version=""1.0"" xmlns=""urn:ietf:params:xml:ns:keyprov:pskc"">
+  <KeyPackage>
+    <DeviceInfo><Manufacturer>Manufacturer</Manufacturer><SerialNo>{name}</SerialNo></DeviceInfo>
+    <Key Id=""12345678"" Algorithm=""urn:ietf:params:xml:ns:keyprov:pskc:hotp"">
+      <AlgorithmParameters><ResponseFormat Length=""6"" Encoding=""DECIMAL""/></AlgorithmParameters>
+      <Data><Secret><PlainValue>{KeyBase64}</PlainValue></Secret><Counter><PlainValue>0</PlainValue></Counter></Data>
+    </Key>
+  </KeyPackage>
+</KeyContainer>";
+
+        portal.Get("deviceimport.aspx");
+        portal.Upload("btnAction", "FileUpload1", "tokens.xml", pskc, ("ddlImportFormat", "1"));
+        Assert.EndsWith("/deviceimport3.aspx", portal.Url);
+        portal.Click("btnAction");
+
+        Assert.Equal("1", portal.TextOf("lblDeviceRecordsAddedData"));
+        Assert.Equal(KeyHex, PortalClient.Sql($"SELECT `Secret Key` FROM `Device` WHERE `Partner Id`={partnerId} AND `Printed Serial Number`='{name}';"));
+    }
+
+    [Fact]
+    public void Matrix_card_file_imports_cards_that_the_print_pages_show()
+    {
+        var (partnerId, portal, name) = SignedInTenant("matrix");
+
+        portal.Get("deviceimport.aspx");
+        portal.Upload("btnAction", "FileUpload1", "cards.csv", $"{name},11-12-13-21-22-23,2,3,AB\n", ("ddlImportFormat", "2"));
+        portal.Click("btnAction");
+        Assert.EndsWith("/deviceimport3Matrix.aspx", portal.Url);
+        portal.Click("btnAction");
+        Assert.Equal("1", portal.TextOf("lblDeviceRecordsAddedData"));
+        string card = PortalClient.Sql($"SELECT `Id` FROM `Device` WHERE `Partner Id`={partnerId} AND `Printed Serial Number`='{name}' AND `Device Type`=6 AND `MatrixRows`=2 AND `MatrixColumns`=3;");
+
+        // the print page opens the card's window; the card shows its rows with their headers
+        TokenPagesTests.ChooseToken(portal, int.Parse(card));
+        portal.Get("CardPrintDetail.aspx");
+        Assert.Equal(name, portal.Value("tbxSerialNumber"));
+        portal.Click("btnAction");
+        Assert.Contains("openCenteredWindow('carddetailprintit.aspx'", portal.Html);
+        portal.Get("carddetailprintit.aspx");
+        string text = portal.PageText();
+        Assert.Contains("A 11 12 13", text);
+        Assert.Contains("B 21 22 23", text);
+    }
+}

@@ -1,0 +1,163 @@
+
+namespace VelraVio.Portal.Tests;
+
+/// <summary>
+/// The portal's token pages on the test copy (8083): the token list and its export, a token's code check, resync,
+/// temporary code, assignment (with the user autocomplete and the activation mail), move and copy.
+/// </summary>
+public class TokenPagesTests
+{
+    /// <summary>RFC 4226 appendix D's key ("12345678901234567890"); its codes at counters 0, 1, 50.</summary>
+    private const string KeyHex = "3132333435363738393031323334353637383930";
+    private const string CodeAt0 = "755224";
+    private const string CodeAt1 = "287082";
+
+    /// <summary>
+    /// A page that keeps the signed-in admin's tenant in the session as home.aspx, the start page after the login, does
+    /// (the token pages read it on postback).
+    /// </summary>
+    public const string StartPage = "batchdetail.aspx?Id=-1";
+
+    /// <summary>A tenant with an administrator signed in on the portal.</summary>
+    private static (int PartnerId, int AdminId, PortalClient Portal, string Name) SignedInTenant(string what, string superAdmin = "N")
+    {
+        string name = what + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(name);
+        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + name, "A", superAdmin);
+        PortalClient portal = new PortalClient(adminId);
+        // the start page after the login (it keeps the tenant the lists show)
+        portal.Get(StartPage);
+        return (partnerId, adminId, portal, name);
+    }
+
+    /// <summary>A HOTP token of the tenant (key in clear: the tenant has no key management), given to USERID if any; its id.</summary>
+    public static int Token(int partnerId, string serial, int? userId = null, string keyHex = KeyHex)
+    {
+        return int.Parse(PortalClient.Sql($@"INSERT INTO `Device` (`Partner Id`,`Serial Number`,`OTP Length`,`Secret Key`,`Starting Counter`,`OTP Type`,`Printed Serial Number`,`Assigned Partner User Id`,`Next Counter`,`OTP Window Size`,`Device Type`,`Status`)
+            VALUES ({partnerId},0,6,'{keyHex}','0',0,'{serial}',{(userId.HasValue ? userId.ToString() : "NULL")},'0',10,0,0);
+            SELECT LAST_INSERT_ID();"));
+    }
+
+    /// <summary>A user of the tenant (no admin role: privileges "N", as the product writes them); its id.</summary>
+    public static int User(int partnerId, string login, string firstName = "Ann", string lastName = "Lee")
+    {
+        return int.Parse(PortalClient.Sql($@"INSERT INTO `PartnerUser` (`Partner Id`,`Login Name`,`Login Password`,`First Name`,`Last Name`,`Email`,`Admin Privilege`,`Super Admin Privilege`,`Created Date`)
+            VALUES ({partnerId},'{login}','Secret1!','{firstName}','{lastName}','{login}@localhost','N','N',NOW(6));
+            SELECT LAST_INSERT_ID();"));
+    }
+
+    [Fact]
+    public void Token_list_filters_by_serial_number_and_deletes_a_token_after_confirmation()
+    {
+        var (partnerId, _, portal, name) = SignedInTenant("devices");
+        int keep = Token(partnerId, name + "-keep");
+        int drop = Token(partnerId, name + "-drop");
+
+        portal.Get("devices.aspx");
+        Assert.Equal(new[] { drop.ToString(), keep.ToString() }, portal.GridKeys("Grid1"));
+
+        // comparator "is" (1) with the serial number, then find
+        portal.Raise("ddlSerialNumberFilterComparator", "", ("ddlSerialNumberFilterComparator", "1"));
+        string find = portal.FieldName("btnFindSerial");
+        portal.PostBack(("tbxSerialNumber", name + "-keep"), (find + ".x", "1"), (find + ".y", "1"));
+        Assert.Equal(new[] { keep.ToString() }, portal.GridKeys("Grid1"));
+
+        // the row's delete asks first; the confirmation deletes it
+        portal.Raise("ddlSerialNumberFilterComparator", "", ("ddlSerialNumberFilterComparator", "0"));
+        portal.RaiseGridEvent("Delete", drop.ToString());
+        Assert.Contains(name + "-drop", portal.TextOf("lblMessage"));
+        portal.Click("btnConfirm");
+
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `Device` WHERE `Id`={drop};"));
+        Assert.Equal(new[] { keep.ToString() }, portal.GridKeys("Grid1"));
+    }
+
+    [Fact]
+    public void Token_report_exports_the_listed_tokens_as_csv()
+    {
+        var (partnerId, _, portal, name) = SignedInTenant("report");
+        int userId = User(partnerId, "user-" + name);
+        Token(partnerId, name + "-1", userId);
+
+        portal.Get("devices.aspx");
+        portal.Get("DeviceReport.aspx");
+
+        Assert.StartsWith("text/csv", portal.ContentType);
+        string[] lines = portal.Html.Trim().Split('\n');
+        Assert.Contains("\"Token Serial Number\"", lines[0]);
+        Assert.Contains(lines, line => line.Contains("\"" + name + "-1\"") && line.Contains("\"user-" + name + "\""));
+    }
+
+    [Fact]
+    public void Check_otp_tests_a_code_against_a_token_given_to_no_user()
+    {
+        var (partnerId, _, portal, name) = SignedInTenant("checkotp");
+        int token = Token(partnerId, name);
+
+        portal.Get("devices.aspx");
+        portal.RaiseGridEvent("CheckOtp", token.ToString());
+        Assert.EndsWith("/devicecheckotp.aspx", portal.Url);
+        Assert.Equal(name, portal.Value("lblPrinted_Serial_NumberData"));
+
+        // a wrong code counts against the token; the right one is used (the counter moves past it)
+        portal.Click("btnAction", ("tbxOTP", "000000"));
+        Assert.Equal("0\t1", PortalClient.Sql($"SELECT `Next Counter`, `Failed OTP Requests` FROM `Device` WHERE `Id`={token};"));
+        portal.Click("btnAction", ("tbxOTP", CodeAt0));
+        Assert.Equal("1\t0", PortalClient.Sql($"SELECT `Next Counter`, `Failed OTP Requests` FROM `Device` WHERE `Id`={token};"));
+    }
+
+    [Fact]
+    public void Resync_with_one_code_in_the_given_window_moves_the_counter_after_it()
+    {
+        var (partnerId, _, portal, name) = SignedInTenant("resync");
+        int token = Token(partnerId, name);
+
+        portal.Get("devices.aspx");
+        portal.RaiseGridEvent("Sync", token.ToString());
+        Assert.EndsWith("/deviceresyncotp.aspx", portal.Url);
+        Assert.Equal("0", portal.Value("tbxNext_CounterData"));
+
+        // RFC 4226's code at counter 1 ("287082"), searched 40 codes ahead
+        portal.Click("btnAction", ("tbxOTP", CodeAt1), ("tbxWindowSize", "40"));
+
+        Assert.Equal("2", PortalClient.Sql($"SELECT `Next Counter` FROM `Device` WHERE `Id`={token};"));
+        Assert.Equal("2", portal.Value("tbxNext_CounterData"));
+    }
+
+    /// <summary>Puts a token into the session as the one the token pages work on (devices.aspx's row actions do so).</summary>
+    public static void ChooseToken(PortalClient portal, int tokenId)
+    {
+        portal.Get("devices.aspx");
+        portal.RaiseGridEvent("CheckOtp", tokenId.ToString());
+    }
+
+    [Fact]
+    public void Move_takes_a_token_to_another_tenant_in_stock()
+    {
+        var (sourceId, _, portal, name) = SignedInTenant("move", "Y");
+        int destinationId = PortalClient.CreateTenant("dest-" + name);
+        int token = Token(sourceId, name);
+
+        ChooseToken(portal, token);
+        portal.Get("devicemove.aspx");
+        Assert.Equal(name, portal.TextOf("lblPrinted_Serial_NumberData"));
+        portal.Click("btnAction", ("ddlDestinationTenant", destinationId.ToString()));
+
+        Assert.Equal(destinationId + "\t-1\tNULL", PortalClient.Sql($"SELECT `Partner Id`, `Status`, `Assigned Partner User Id` FROM `Device` WHERE `Id`={token};"));
+    }
+
+    [Fact]
+    public void Duplicate_makes_a_copy_of_the_token_for_another_user()
+    {
+        var (partnerId, _, portal, name) = SignedInTenant("copy");
+        int userId = User(partnerId, "user-" + name, "Bo", "Ray");
+        int token = Token(partnerId, name);
+
+        ChooseToken(portal, token);
+        portal.Get("duplicate_device.aspx");
+        Assert.Contains(">Bo Ray(user-" + name + ")<", portal.Html);
+        portal.Click("btnAction", ("ddlAssigned_Partner_User_IdData", userId.ToString()));
+
+        Assert.Equal(userId + "\t" + name + "\t" + KeyHex, PortalClient.Sql($"SELECT `Assigned Partner User Id`, `MatrixOptions`, `Secret Key` FROM `Device` WHERE `Printed Serial Number`='{name}-1';"));
+    }
+}
