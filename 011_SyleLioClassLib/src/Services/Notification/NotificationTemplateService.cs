@@ -96,6 +96,40 @@ namespace SyleLioClassLib.Services.Notification
             });
         }
 
+        /// <summary>
+        /// The tenant's templates (and the system ones when the filter asks) that match the filter,
+        /// by code, the default first, then by name.
+        /// </summary>
+        public List<NotificationTemplate> QueryTemplates(Connection conn, TemplateQueryFilter filter)
+        {
+            return Run(() =>
+            {
+                // The tenant's rows, and the system's when asked for.
+                List<object> parameters = new List<object> { filter.PartnerId };
+                string sql = "SELECT * FROM [NotificationTemplate] WHERE ([PartnerId]=@p0" + (filter.IncludeSystemDefaults ? " OR [PartnerId] IS NULL)" : ")");
+
+                // Each condition the filter sets narrows the list; a code may be stored under any of its names.
+                if (filter.TemplateCode.HasValue)
+                {
+                    string[] names = CodeNames(filter.TemplateCode.Value);
+                    sql += " AND [TemplateCode] IN (" + string.Join(",", names.Select((name, index) => "@p" + (parameters.Count + index))) + ")";
+                    parameters.AddRange(names);
+                }
+                if (filter.NotificationType.HasValue)
+                {
+                    sql += " AND [NotificationType]=@p" + parameters.Count;
+                    parameters.Add((int)filter.NotificationType.Value);
+                }
+                if (filter.IsActive.HasValue)
+                {
+                    sql += " AND [IsActive]=@p" + parameters.Count;
+                    parameters.Add(filter.IsActive.Value);
+                }
+                sql += " ORDER BY [TemplateCode], [IsDefault] DESC, [TemplateName], [Id]";
+                return ReadTemplates(conn.Select(sql, parameters.ToArray()));
+            });
+        }
+
         /// <summary>Stores a new template (version 1); the stored row, or null (GetLastError tells why).</summary>
         public NotificationTemplate AddTemplate(Connection conn, NotificationTemplate template)
         {
