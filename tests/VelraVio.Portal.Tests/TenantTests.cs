@@ -202,4 +202,50 @@ public class TenantTests
         Assert.StartsWith("text/plain", portal.ContentType);
         Assert.Equal(file.Replace("\r\n", "\n").Trim(), System.Text.Encoding.UTF8.GetString(portal.Body).Replace("\r\n", "\n").Trim());
     }
+    [Fact]
+    public void ClientCustomize_saves_the_tenants_own_mail_server_and_lists_and_deletes_its_e_mail_templates()
+    {
+        var (partnerId, _, _, portal) = TenantAdmin("mail");
+        PortalClient.Sql($@"INSERT INTO `NotificationTemplate` (`PartnerId`,`TemplateCode`,`TemplateName`,`NotificationType`,`Body`,`IsActive`,`IsDefault`)
+            VALUES ({partnerId},'AccountLocked','our lock mail',1,'locked',1,1);");
+        int templateId = int.Parse(PortalClient.Sql($"SELECT `Id` FROM `NotificationTemplate` WHERE `PartnerId`={partnerId};"));
+        portal.Get("clientcustomize.aspx");
+
+        // The grid lists the tenant's template and the system ones of the other codes.
+        string[][] rows = portal.GridRows("GridEmailTemplates");
+        Assert.Contains(rows, row => row[3] == "our lock mail" && row[5] == "Yes");
+        Assert.Contains(rows, row => row[3] == "Password Reset Email" && row[5] == "System");
+
+        // Its own SMTP server is stored as host:port.
+        portal.Raise("chkSetCustomSMTP", "", ("chkSetCustomSMTP", "on"));
+        portal.Click("btnAction", ("tbxSMTPServerHost", "smtp.tenant.example"), ("tbxSMTPPort", "2525"), ("tbxSMTPUsername", "mailer"));
+        Assert.Contains("success: The e-mail settings were saved.", portal.Toasts());
+        Assert.Equal("smtp.tenant.example:2525\tmailer", PortalClient.Sql($"SELECT `SMTP Server`,`SMTP Server Username` FROM `Partner` WHERE `Id`={partnerId};"));
+
+        // The tenant's template is deleted after the confirmation.
+        portal.RaiseGridEvent("Delete", templateId.ToString());
+        portal.Click("btnConfirm");
+        Assert.Contains("success: The templates were deleted.", portal.Toasts());
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `NotificationTemplate` WHERE `PartnerId`={partnerId};"));
+    }
+
+    [Fact]
+    public void ClientCustomizeSms_saves_the_tenants_Twilio_account_and_lists_the_SMS_and_voice_templates()
+    {
+        var (partnerId, _, _, portal) = TenantAdmin("sms");
+        portal.Get("clientcustomizesms.aspx");
+        Assert.Contains(portal.GridRows("GridSmsTemplates"), row => row[3] == "Send OTP via SMS" && row[6] == "System");
+        Assert.Contains(portal.GridRows("GridVoiceTemplates"), row => row[3] == "IVR Authentication Success");
+
+        // Twilio: the account SID and token, and the sending number in E.164 form.
+        portal.Raise("ddlSMSProvider", "", ("ddlSMSProvider", "2"));
+        portal.Click("btnAction", ("tbxSMSServerLoginName", "ACtenant"), ("tbxSMSServerLoginPassword", "token-1"), ("tbxCellPhone", "(201) 555-0123"));
+        Assert.Contains("success: The SMS settings were saved.", portal.Toasts());
+        Assert.Equal("2\tACtenant\ttoken-1\t+12015550123", PortalClient.Sql(
+            $"SELECT `SMS Gateway Provider`,`SMS Gateway User Name`,`SMS Gateway Password`,`SMS Gateway Provider Specific2` FROM `Partner` WHERE `Id`={partnerId};"));
+
+        // A number that is none is refused and the account stays as it was.
+        portal.Click("btnAction", ("tbxCellPhone", "12"));
+        Assert.Contains("The sending phone number is not valid.", portal.Messages());
+    }
 }
