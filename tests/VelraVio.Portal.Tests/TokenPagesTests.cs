@@ -124,6 +124,27 @@ public class TokenPagesTests
         Assert.Equal("2", portal.Value("tbxNext_CounterData"));
     }
 
+    [Fact]
+    public void Temporary_code_is_accepted_once_by_the_otp_door()
+    {
+        var (partnerId, _, portal, name) = SignedInTenant("tempotp");
+        PortalClient.Sql($"UPDATE `Partner` SET `Auth Server Login Name`='{name}', `Auth Server Login Password`='door-secret' WHERE `Id`={partnerId};");
+        int userId = User(partnerId, "user-" + name);
+        int token = Token(partnerId, name, userId);
+
+        // the user pages send here with the token chosen
+        ChooseToken(portal, token);
+        portal.Get("devicetempotp.aspx");
+        portal.Click("btnAction", ("ddlTempOTPTimeHours", "0"), ("ddlTempOTPTimeMins", "5"), ("ddlTempOTPTimeSecs", "0"));
+        string code = portal.Value("hdnTempOtp");
+        Assert.Matches("^[0-9]{6}$", code);
+
+        PortalClient door = new PortalClient(PortalClient.TestSite);
+        string query = $"AuthServer/ValidateOtp.aspx?PLN={name}&PLP=door-secret&PUL=user-{name}&O={code}";
+        Assert.Matches("<textarea[^>]*>\\s*0000\\s", door.Get(query));
+        Assert.DoesNotMatch("<textarea[^>]*>\\s*0000\\s", door.Get(query));
+    }
+
     /// <summary>Puts a token into the session as the one the token pages work on (devices.aspx's row actions do so).</summary>
     public static void ChooseToken(PortalClient portal, int tokenId)
     {
