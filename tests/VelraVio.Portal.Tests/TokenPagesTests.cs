@@ -153,6 +153,27 @@ public class TokenPagesTests
     }
 
     [Fact]
+    public void Assign_finds_the_user_by_autocomplete_gives_the_token_and_mails_the_activation()
+    {
+        var (partnerId, _, portal, name) = SignedInTenant("assign");
+        int userId = User(partnerId, "user-" + name, "Ann", "Lee");
+        Token(partnerId, name);
+
+        // the text box's completions come from the page's SearchUsers, through the extender
+        portal.Get("deviceassign.aspx");
+        string extender = System.Text.RegularExpressions.Regex.Match(portal.Html, "__AutoCompleteExtender=' \\+ encodeURIComponent\\(\"([^\"]*)\"\\)").Groups[1].Value;
+        portal.PostBack(("__AutoCompleteExtender", extender), ("prefixText", "user-" + name.Substring(0, 8)), ("count", "10"), ("contextKey", partnerId.ToString()));
+        string completion = System.Text.Json.JsonSerializer.Deserialize<string[]>(portal.Html).Single(entry => entry.Length > 0);
+        Assert.Contains("user-" + name, completion);
+
+        portal.Get("deviceassign.aspx");
+        portal.Click("btnAction", ("tbxPrinted_Serial_NumberData", name), ("tbxAssignedUser", completion));
+
+        Assert.Equal(userId.ToString(), PortalClient.Sql($"SELECT `Assigned Partner User Id` FROM `Device` WHERE `Printed Serial Number`='{name}';"));
+        Assert.Contains(PortalClient.Mails(), mail => mail.Contains("user-" + name + "@localhost"));
+    }
+
+    [Fact]
     public void Move_takes_a_token_to_another_tenant_in_stock()
     {
         var (sourceId, _, portal, name) = SignedInTenant("move", "Y");

@@ -1,6 +1,6 @@
 using SyleLioClassLib.Enums;
 
-namespace SyleLioClassLib.Services.Notification
+namespace SyleLioClassLib.Services.Notification.Models
 {
     /// <summary>Which templates NotificationTemplateService.QueryTemplates lists.</summary>
     public class TemplateQueryFilter
