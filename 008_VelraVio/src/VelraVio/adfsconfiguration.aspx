@@ -1,4 +1,4 @@
-<%@ Page Language="C#" MasterPageFile="~/Site2.Master" AutoEventWireup="true" CodeBehind="adfsconfiguration.aspx.cs" Inherits="VelraVio.adfsconfiguration" %>
+<%@ Page Title="ADFS MFA adapter configuration file" Language="C#" MasterPageFile="~/Site2.Master" AutoEventWireup="true" CodeBehind="adfsconfiguration.aspx.cs" Inherits="VelraVio.adfsconfiguration" %>
 <asp:Content ID="Content1" ContentPlaceHolderID="ContentPlaceHolder1" runat="server">
     <h2><asp:Label ID="lblPageHeader" runat="server" /></h2>
     <p><asp:HyperLink ID="HyperLink1" runat="server" NavigateUrl="fileconfiguration.aspx" Text="Back" /></p>

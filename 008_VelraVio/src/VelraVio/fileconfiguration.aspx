@@ -1,4 +1,4 @@
-<%@ Page Language="C#" MasterPageFile="~/Site2.Master" AutoEventWireup="true" CodeBehind="fileconfiguration.aspx.cs" Inherits="VelraVio.fileconfiguration" %>
+<%@ Page Title="Integration configuration files" Language="C#" MasterPageFile="~/Site2.Master" AutoEventWireup="true" CodeBehind="fileconfiguration.aspx.cs" Inherits="VelraVio.fileconfiguration" %>
 <asp:Content ID="Content1" ContentPlaceHolderID="ContentPlaceHolder1" runat="server">
     <h2><asp:Label ID="lblPageHeader" runat="server" /></h2>
     <p><asp:HyperLink ID="hplBack" runat="server" NavigateUrl="clientdetail.aspx" Text="Back" /></p>

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" MasterPageFile="~/Site2.Master" AutoEventWireup="true" CodeBehind="pamconfiguration.aspx.cs" Inherits="VelraVio.pamconfiguration" %>
+<%@ Page Title="Linux PAM module configuration file" Language="C#" MasterPageFile="~/Site2.Master" AutoEventWireup="true" CodeBehind="pamconfiguration.aspx.cs" Inherits="VelraVio.pamconfiguration" %>
 <asp:Content ID="Content1" ContentPlaceHolderID="ContentPlaceHolder1" runat="server">
     <h2><asp:Label ID="lblPAMConfigurationFileHeader" runat="server" /></h2>
     <p><asp:HyperLink ID="HyperLink1" runat="server" NavigateUrl="fileconfiguration.aspx" Text="Back" /></p>
