@@ -685,7 +685,7 @@ namespace VelraVio
             {
                 // The connection is opened without a transaction, since this method only reads the
                 // template.
-                if (conn.Connect(transactionMode: false) == true)
+                if (conn.Connect(false) == true)
                 {
                     conn.OpenConnection();
                     

@@ -354,5 +354,14 @@ namespace SyleLioClassLib.Configuration
         {
             return settings != null && settings.LogSuccessfulApiCheck;
         }
+
+        /// <summary>The sender name of the portal's mails when a template names none (appSetting System.DefaultFromEmailName).</summary>
+        public static string DefaultFromEmailName
+        {
+            get
+            {
+                return GetConfigParameter("System.DefaultFromEmailName", "SyleLio ID");
+            }
+        }
     }
 }
