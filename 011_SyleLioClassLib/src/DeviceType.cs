@@ -14,6 +14,8 @@ namespace SyleLioClassLib
         public const short Mobile = 9;
         public const short SMS = 7;
         public const short U2F = 12;
+        public const short FIDO = U2F;
+        public const short FIDO2 = U2F;
         public const short eProvisioning = 5;
 
         private static readonly List<DeviceType> AllTypes = new List<DeviceType>();

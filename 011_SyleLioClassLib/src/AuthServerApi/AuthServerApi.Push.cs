@@ -230,6 +230,19 @@ namespace SyleLioClassLib
             return Audit(conn, AuditAction.SendPushMessage, true, partner, user, autoCancel ? "Push request timed out" : "Push request cancelled");
         }
 
+        /// <summary>Cancels the user's pending push request, whichever it is (the portal login's cancel button).</summary>
+        public bool CancelPushMessageInternal(Connection conn, TablePartner partner, TablePartnerUser user)
+        {
+            ClearError();
+            // the request is gone
+            user.PushToken = null;
+            user.SMSEmail = null;
+            user.PushChallenge = null;
+            user.PushTokenType = null;
+            user.UpdatePushRequestInfo(conn);
+            return Audit(conn, AuditAction.SendPushMessage, true, partner, user, "Push request cancelled");
+        }
+
         /// <summary>The phone replaced its push token (updateType: the push service's type).</summary>
         public bool UpdateMobilePushNotification(Connection conn, int updateType, string oldToken, string newToken, string deviceId, string provisionToken)
         {

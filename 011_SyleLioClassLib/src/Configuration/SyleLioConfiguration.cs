@@ -363,5 +363,188 @@ namespace SyleLioClassLib.Configuration
                 return GetConfigParameter("System.DefaultFromEmailName", "SyleLio ID");
             }
         }
+
+        // The portal's sign-in, help and support settings (appSettings).
+
+        /// <summary>Login.IgnoreLogin2FA: TRUE lets admins sign in with a password only (wins over AllowPortalSingleFactorLogin).</summary>
+        public static string IgnoreLogin2FA
+        {
+            get
+            {
+                return GetAppSetting("Login.IgnoreLogin2FA");
+            }
+        }
+
+        /// <summary>Login.AllowPortalSingleFactorLogin: TRUE lets admins sign in with a password only.</summary>
+        public static string AllowPortalSingleFactorLogin
+        {
+            get
+            {
+                return GetAppSetting("Login.AllowPortalSingleFactorLogin");
+            }
+        }
+
+        /// <summary>Login.Type: EMAIL makes the login page take e-mail addresses instead of login names.</summary>
+        public static string LoginType
+        {
+            get
+            {
+                return GetAppSetting("Login.Type");
+            }
+        }
+
+        /// <summary>Login.2FAMethods: the second-factor delivery methods the login page offers when the tenant names none (comma-separated).</summary>
+        public static string Login2FAMethods
+        {
+            get
+            {
+                return GetAppSetting("Login.2FAMethods");
+            }
+        }
+
+        /// <summary>Login.WaitOnPush: the login page waits for the answer to a push (default true).</summary>
+        public static bool WaitOnPush
+        {
+            get
+            {
+                return GetConfigParameterBool("Login.WaitOnPush", true);
+            }
+        }
+
+        /// <summary>Push.AccountName: the account name a push of the portal login shows on the phone.</summary>
+        public static string PushAccountName
+        {
+            get
+            {
+                return GetAppSetting("Push.AccountName");
+            }
+        }
+
+        /// <summary>Push.RelyingPartyAppAuthorizationUrl: the address a push of the portal login names as its origin.</summary>
+        public static string PushRelyingPartyAppAuthorizationUrl
+        {
+            get
+            {
+                return GetAppSetting("Push.RelyingPartyAppAuthorizationUrl");
+            }
+        }
+
+        /// <summary>The server's FIDO passwordless default (FIDO.PasswordlessEnabled).</summary>
+        public static bool FidoPasswordlessEnabled()
+        {
+            return FidoPasswordlessEnabled(null);
+        }
+
+        /// <summary>The server's FIDO second factor default (FIDO.SecondFactorEnabled).</summary>
+        public static bool FidoSecondFactorEnabled()
+        {
+            return FidoSecondFactorEnabled(null);
+        }
+
+        /// <summary>FIDO.AllowAdminsToActivateFido2Tokens: administrators may activate FIDO2 tokens on the activation page.</summary>
+        public static bool AllowAdminsToActivateFido2Tokens()
+        {
+            return GetConfigParameterBool("FIDO.AllowAdminsToActivateFido2Tokens", false);
+        }
+
+        /// <summary>Recaptcha.ShowCaptcha: the activation page asks for Google reCAPTCHA (default off).</summary>
+        public static bool ShowCapcha
+        {
+            get
+            {
+                return GetConfigParameterBool("Recaptcha.ShowCaptcha", false);
+            }
+        }
+
+        public static string RecaptchaPublicKey
+        {
+            get
+            {
+                return GetAppSetting("Recaptcha.PublicKey");
+            }
+        }
+
+        public static string RecaptchaPrivateKey
+        {
+            get
+            {
+                return GetAppSecrets("Recaptcha.PrivateKey");
+            }
+        }
+
+        public static string HelpCompanyName
+        {
+            get
+            {
+                return GetConfigParameter("Help.CompanyName", "SyleLio");
+            }
+        }
+
+        public static string HelpProductName
+        {
+            get
+            {
+                return GetConfigParameter("Help.ProductName", "SyleLio ID");
+            }
+        }
+
+        public static string HelpWebsiteName
+        {
+            get
+            {
+                return GetConfigParameter("Help.WebsiteName", string.Empty);
+            }
+        }
+
+        public static string HelpWebsiteUrl
+        {
+            get
+            {
+                return GetConfigParameter("Help.WebsiteUrl", string.Empty);
+            }
+        }
+
+        /// <summary>Support.FromEmailAddress: the sender of support requests (default System.DefaultFromEmailAddress).</summary>
+        public static string SupportFromEmailAddress
+        {
+            get
+            {
+                return GetConfigParameter("Support.FromEmailAddress", DefaultFromEmailAddress);
+            }
+        }
+
+        public static string SupportFromEmailName
+        {
+            get
+            {
+                return GetConfigParameter("Support.FromEmailName", "SyleLio ID Portal");
+            }
+        }
+
+        public static string SupportToEmailName
+        {
+            get
+            {
+                return GetConfigParameter("Support.ToEmailName", "Support");
+            }
+        }
+
+        /// <summary>License.DisplayAcknowledgmentAgreement: TRUE makes admins acknowledge the terms of use every 90 days.</summary>
+        public static string DisplayLicenseAcknowledgmentAgreement
+        {
+            get
+            {
+                return GetAppSetting("License.DisplayAcknowledgmentAgreement");
+            }
+        }
+
+        /// <summary>The server's encryption key (System.Key) is still the one this build ships, which every install shares.</summary>
+        public static bool IsAppEncryptionOvaDefault
+        {
+            get
+            {
+                return GetAppSetting("System.Key") == "F44rqvg3JZKaA8xZnpjv6nvVaYcSSjL6uN1fF1Rw/x4=";
+            }
+        }
     }
 }

@@ -84,5 +84,10 @@ namespace SyleLioClassLib.Constants
         public static readonly AuditAction IdentityProviderLogoff = new AuditAction(45, "IdentityProviderLogoff");
         public static readonly AuditAction EnrollCompany = new AuditAction(46, "EnrollCompany");
         public static readonly AuditAction ApiAccessCheck = new AuditAction(47, "ApiAccessCheck");
+        // the portal's sign-in pages
+        public static readonly AuditAction LicenseAcknowledgment = new AuditAction(48, "LicenseAcknowledgment");
+        public static readonly AuditAction AdminFidoPasswordlessLogin = new AuditAction(49, "AdminFidoPasswordlessLogin");
+        /// <summary>The name the portal's own password page gives a password change.</summary>
+        public static readonly AuditAction ChangePassword = ChangeUserPassword;
     }
 }

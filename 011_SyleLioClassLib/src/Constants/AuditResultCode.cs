@@ -90,5 +90,14 @@ namespace SyleLioClassLib.Constants
         public static readonly AuditResultCode PartnerUserLoginFailedInvalidDomain = new AuditResultCode(9144, "PartnerUserLoginFailedInvalidDomain");
         public static readonly AuditResultCode PartnerUserForgetPasswordFailed = new AuditResultCode(9145, "PartnerUserForgetPasswordFailed");
         public static readonly AuditResultCode SSOInternalError = new AuditResultCode(9146, "SSOInternalError");
+        // the portal's sign-in, start and password recovery pages
+        public static readonly AuditResultCode PartnerUserLoginAttemptedOTPByPass = new AuditResultCode(9160, "PartnerUserLoginAttemptedOTPByPass");
+        public static readonly AuditResultCode PartnerUserLoginFailedInvalidOTP = new AuditResultCode(9161, "PartnerUserLoginFailedInvalidOTP");
+        public static readonly AuditResultCode PartnerUserLoginFailedInvalidToken = new AuditResultCode(9162, "PartnerUserLoginFailedInvalidToken");
+        public static readonly AuditResultCode PartnerUserPasswordRecoveryInvalidOrMissingMid = new AuditResultCode(9163, "PartnerUserPasswordRecoveryInvalidOrMissingMid");
+        public static readonly AuditResultCode PartnerUserPasswordRecoveryInvalidOrMissingRid = new AuditResultCode(9164, "PartnerUserPasswordRecoveryInvalidOrMissingRid");
+        public static readonly AuditResultCode SystemTwoFactorNotSet = new AuditResultCode(9910, "SystemTwoFactorNotSet");
+        public static readonly AuditResultCode SystemKeyProviderEnpointNotSet = new AuditResultCode(9911, "SystemKeyProviderEnpointNotSet");
+        public static readonly AuditResultCode SystemConfigWarnings = new AuditResultCode(9912, "SystemConfigWarnings");
     }
 }

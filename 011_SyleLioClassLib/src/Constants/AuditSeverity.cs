@@ -40,6 +40,12 @@ namespace SyleLioClassLib.Constants
         Verbose = Debug,
         WARNING = Warning,
         Notice = Attention,
-        CRITICAL = Severe
+        CRITICAL = Severe,
+        // the portal's names: an item an admin must act on, errors that stop a job
+        ActionRequired = High,
+        CriticalError = Severe,
+        Fatal = Severe,
+        AS_ERROR = Error,
+        AS_WARNING = Warning
     }
 }

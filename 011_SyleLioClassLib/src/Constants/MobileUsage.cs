@@ -14,6 +14,14 @@ namespace SyleLioClassLib.Constants
             Fido = 8,
             MFA_Device = Oath | Push,
             RequestDevice = 16,
+            Passwordless = 32,
+            RequireCredentials = 64,
+            // the names of the portal's mobile usage control
+            ALLOW_OATH = Oath,
+            ALLOW_PUSH = Push,
+            ALLOW_PUSH_WITH_FIDO = Fido,
+            ALLOW_PASSWORDLESS = Passwordless,
+            REQUIRE_CREDENTIALS = RequireCredentials,
             // the name the user import gives tokens that are no mobile app
             Unknonw = None
         }
@@ -56,6 +64,24 @@ namespace SyleLioClassLib.Constants
         public bool HasPushYesNo()
         {
             return (Flags & FlagsEnum.Push) != 0;
+        }
+
+        /// <summary>The token's push may be answered with its FIDO key.</summary>
+        public bool HasPushWithFido()
+        {
+            return (Flags & FlagsEnum.Fido) != 0;
+        }
+
+        /// <summary>The token may sign its user in without a password (by push).</summary>
+        public bool HasPasswordless()
+        {
+            return (Flags & FlagsEnum.Passwordless) != 0;
+        }
+
+        /// <summary>The app asks for the user's credentials before it answers.</summary>
+        public bool RequireCredentials()
+        {
+            return (Flags & FlagsEnum.RequireCredentials) != 0;
         }
 
         /// <summary>The stored form: "flags,offlineCodes".</summary>

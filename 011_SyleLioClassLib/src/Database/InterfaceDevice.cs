@@ -34,6 +34,13 @@ namespace SyleLioClassLib.Database
         }
 
         /// <summary>The user's first token of this [Device Type] (null when the user has none).</summary>
+        /// <summary>The token with this unique identifier (its activation id), of the tenant (partnerId -1: any tenant).</summary>
+        public TableDevice FindDeviceByUniqueIdentifier(Connection conn, int partnerId, string uniqueIdentifier)
+        {
+            return Try(() => RowMapper.First<TableDevice>(conn.Select(
+                "SELECT * FROM [Device] WHERE [Unique Identifier]=@p0 AND (@p1=-1 OR [Partner Id]=@p1) ORDER BY [Id]", uniqueIdentifier, partnerId)));
+        }
+
         public TableDevice FindDeviceByDeviceType(Connection conn, int partnerUserId, int deviceType)
         {
             return Try(() => RowMapper.First<TableDevice>(conn.Select(

@@ -88,6 +88,15 @@ namespace SyleLioClassLib.Database
             });
         }
 
+        /// <summary>The tenant of a single-tenant install (its first tenant); null when there is none.</summary>
+        public TablePartner GetDefaultDomain(Connection conn)
+        {
+            return Try(() =>
+            {
+                return RowMapper.First<TablePartner>(conn.Select("SELECT * FROM [Partner] ORDER BY [Id] LIMIT 1"));
+            });
+        }
+
         /// <summary>Deletes the tenants with every row of theirs (each table's [Partner Id] rows; rows of their users follow them).</summary>
         public bool DeletePartner(Connection conn, int[] ids)
         {

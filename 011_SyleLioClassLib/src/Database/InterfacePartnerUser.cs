@@ -188,6 +188,21 @@ namespace SyleLioClassLib.Database
             return false;
         }
 
+        /// <summary>The number of users that are not disabled, of every tenant (what a licence counts).</summary>
+        public int CountPartnerUsersEnabled(Connection conn)
+        {
+            return Try(() =>
+            {
+                return Convert.ToInt32(conn.Scalar("SELECT COUNT(*) FROM [PartnerUser] WHERE [Disabled Date] IS NULL"));
+            });
+        }
+
+        /// <summary>The user of the tenant (partnerId -1: any tenant) whose password recovery token is this (null when none matches).</summary>
+        public TablePartnerUser FindPartnerUserByRecoveryPassword(Connection conn, int partnerId, string recoveryToken)
+        {
+            return SelectPartnerUser(conn, "(@p0=-1 OR [Partner Id]=@p0) AND [Password Recovery Token]=@p1", partnerId, recoveryToken);
+        }
+
         /// <summary>The rows a statement on the users selects, as a data set of one table.</summary>
         public DataSet GetPartnerUserList(Connection conn, string sql)
         {

@@ -119,6 +119,12 @@ namespace SyleLioClassLib.Database
             throw new InvalidOperationException("The tenant's remote key provider is not reachable");
         }
 
+        /// <summary>No remote key service is reachable from this server: the call fails.</summary>
+        public string RemoteEncVariableStringDataToBase64(string value)
+        {
+            throw new InvalidOperationException("The tenant's remote key provider is not reachable");
+        }
+
         /// <summary>The stored form of a secret typed in clear.</summary>
         public string Protect(string value)
         {

@@ -61,5 +61,11 @@ namespace SyleLioClassLib.Database
                 return MobileUsage.Parse(Usage);
             }
         }
+    
+        /// <summary>The token is disabled ([Status] 1).</summary>
+        public bool IsDisabled()
+        {
+            return Status == (short)Enums.DeviceEnabledStatusEnum.Disabled;
+        }
     }
 }

@@ -32,5 +32,13 @@ namespace SyleLioClassLib.Database
         public string SSOMobileSessionToken { get; set; }
         public short? SessionTokenType { get; set; }
         public DateTime? SessionTokenExpiration { get; set; }
+
+        /// <summary>Ends the session of this token (the row keeps the user's activation; the token goes).</summary>
+        public void DeleteBySessionToken(Connection conn, string sessionToken)
+        {
+            conn.Execute("UPDATE [PartnerUserSSOActivation] SET [SSO Mobile Session Token]=NULL, [Session Token Expiration]=NULL WHERE [Id]=@p0 AND [SSO Mobile Session Token]=@p1",
+                Id, sessionToken);
+            SSOMobileSessionToken = null;
+        }
     }
 }

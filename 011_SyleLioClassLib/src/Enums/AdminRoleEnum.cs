@@ -31,6 +31,11 @@ namespace SyleLioClassLib.Enums
         NoRole = None,
         PartnerUser = None,
         // the user list's role filter: every role
-        UserDefined = 10
+        UserDefined = 10,
+        // the portal's names: a user with no administrator role, a limited and a read-only tenant administrator
+        REGULAR = None,
+        EndUser = None,
+        PartnerAdminLimited = UserManager,
+        PartnerAdminReadonly = Auditor
     }
 }

@@ -25,6 +25,10 @@ namespace SyleLioClassLib.Enums
         MobileLocal = SurePassIdMobileApp,
         SmartPhone = SurePassIdMobileApp,
         TotpApp = SurePassIdMobileApp,
-        FidoU2fHid = Fido
+        FidoU2fHid = Fido,
+        // the activation page's names: the product's app, an authenticator app, a FIDO2 key
+        AuthenticatorMobileToken = SurePassIdMobileApp,
+        AuthenticatorSoftToken = GoogleAuthenticator,
+        Fido2SecurityKey = Fido
     }
 }

@@ -10,6 +10,8 @@ namespace SyleLioClassLib.Enums
         AdminPortalUser = 1,
         // the SSO site's names: its web portal's users, and administrators of the portal
         WebPortal = EndUser,
-        PortalAdmin = AdminPortalUser
+        PortalAdmin = AdminPortalUser,
+        /// <summary>The portal's login by e-mail address instead of login name (appSetting Login.Type EMAIL).</summary>
+        EMAIL = 2
     }
 }

@@ -11,6 +11,9 @@ namespace SyleLioClassLib.Enums
         ACTIVE_DIRECTORY = 5,
         // the SSO site's names: the session its push / FIDO page methods and the mobile app sign in with
         Push = Mobile,
-        MobileAppSession = Mobile
+        MobileAppSession = Mobile,
+        // the portal's names: the FIDO door's session, the activation page's enrolment session
+        FIDO = FidoServer,
+        ActivateMobileToken = Mobile
     }
 }

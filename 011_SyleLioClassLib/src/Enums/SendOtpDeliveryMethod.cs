@@ -9,6 +9,10 @@ namespace SyleLioClassLib.Enums
         Voice = DeliveryMethodEnum.DeliveryPhoneCall,
         VoiceCall = Voice,
         // the help desk user view's name of a test call
-        Call = Voice
+        Call = Voice,
+        // the portal login's names
+        TEXT_MESSAGE = Sms,
+        EMAIL = EMail,
+        VOICE = Voice
     }
 }

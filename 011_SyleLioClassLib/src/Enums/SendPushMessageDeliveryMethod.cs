@@ -20,6 +20,10 @@ namespace SyleLioClassLib.Enums
         Voice = 4,
         VoicePush = Voice,
         LandLine = Voice,
-        PushVoice = Voice
+        PushVoice = Voice,
+        // the portal login's names: the app's push, the SMS question, the voice call
+        AUTOMATIC = Push,
+        SMS_PUSH = Sms,
+        VOICE = Voice
     }
 }

@@ -24,7 +24,7 @@ namespace SyleLioClassLib.Models
         /// <summary>The tenant the admin works on; -1 for a super admin (every tenant).</summary>
         public int PartnerId { get; set; }
 
-        /// <summary>The admin's time zone id (the user's own, else the tenant's; null when neither has one).</summary>
+        /// <summary>The admin's time zone id (the user's own, else the tenant's, else the server's).</summary>
         public string TimeZone { get; set; }
 
         /// <summary>Short date pattern of the admin's culture at sign-in.</summary>
@@ -72,6 +72,12 @@ namespace SyleLioClassLib.Models
                 {
                     TimeZone = partnerSettings.TimeZone;
                 }
+            }
+
+            // Else the server's own zone.
+            if (TimeZone == null)
+            {
+                TimeZone = TimeZoneInfo.Local.Id;
             }
         }
     }

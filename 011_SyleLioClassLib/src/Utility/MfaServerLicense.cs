@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using SyleLioClassLib.Configuration;
 
 namespace SyleLioClassLib.Utility
@@ -123,6 +124,71 @@ namespace SyleLioClassLib.Utility
             LicenseStatus = LicenseStatusEnum.Invalid;
             LastError = "The licence file could not be verified.";
             return false;
+        }
+
+        /// <summary>The licence's user data (licensed host names, or JSON in a version 2 licence); none while no licence was verified.</summary>
+        public string UserData { get; private set; }
+
+        public bool HasUserData
+        {
+            get
+            {
+                return !string.IsNullOrEmpty(UserData);
+            }
+        }
+
+        /// <summary>The host names the licence is bound to; none while no licence was verified.</summary>
+        public string[] HostNames { get; private set; } = new string[0];
+
+        /// <summary>The licence is bound to no host; false while no licence was verified.</summary>
+        public bool BypassHostNameValidation
+        {
+            get
+            {
+                return LicenseData != null && LicenseData.Licensing != null && LicenseData.Licensing.BypassHostNameValidation;
+            }
+        }
+
+        /// <summary>Whether the licence names this host; never while no licence was verified.</summary>
+        public bool IsLicensedHost(string hostName)
+        {
+            return IsValid && HostNames.Any(name => string.Equals(name, hostName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Reads a licence from its text (one pasted into the portal). This build holds no key to
+        /// verify it with, so the text is refused: false, with LastError.
+        /// </summary>
+        public bool ParseLicenseFile(string licenseText)
+        {
+            if (string.IsNullOrWhiteSpace(licenseText))
+            {
+                LicenseStatus = LicenseStatusEnum.NotFound;
+                LastError = "The licence is empty.";
+                return false;
+            }
+            LicenseStatus = LicenseStatusEnum.Invalid;
+            LastError = "The licence could not be verified.";
+            return false;
+        }
+
+        /// <summary>
+        /// Saves a licence text as this installation's licence file (the folder is made when it is
+        /// missing); false, with LastError, when it can't be written. Reading it later verifies it.
+        /// </summary>
+        public bool WriteLicenseFile(string licenseText)
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                File.WriteAllText(FilePath, licenseText ?? string.Empty);
+                return true;
+            }
+            catch (Exception exception)
+            {
+                LastError = exception.Message;
+                return false;
+            }
         }
 
         /// <summary>

@@ -29,6 +29,81 @@ namespace SyleLioClassLib
             return SyleLioConfiguration.GetConfigParameterBool("Server.AllowVpnResetPin", false);
         }
 
+        /// <summary>The users a tenant's licence allows ([PartnerSettings].[Max Users]); null when it sets no cap (or for every tenant, -1).</summary>
+        public static int? GetCurrentUserLicenseCount(int partnerId)
+        {
+            TablePartnerSettings settings = partnerId < 0 ? null : SyleLioConfiguration.GetPartnerSettings(partnerId);
+            return settings == null || settings.MaxUsers == null || settings.MaxUsers <= 0 ? (int?)null : settings.MaxUsers;
+        }
+
+        /// <summary>Splits "DOMAIN\user" or "user@domain" into its domain and user name; a plain name has no domain (empty).</summary>
+        public static void SplitDomain(string domainUser, out string domain, out string userName)
+        {
+            string text = domainUser ?? string.Empty;
+            int backslash = text.IndexOf('\\');
+            int at = text.LastIndexOf('@');
+            if (backslash >= 0)
+            {
+                domain = text.Substring(0, backslash);
+                userName = text.Substring(backslash + 1);
+            }
+            else if (at >= 0)
+            {
+                domain = text.Substring(at + 1);
+                userName = text.Substring(0, at);
+            }
+            else
+            {
+                domain = string.Empty;
+                userName = text;
+            }
+        }
+
+        /// <summary>
+        /// Whether a client address is in a list of addresses and ranges (separated by commas,
+        /// semicolons or blanks; a range as CIDR, 10.0.0.0/8). error tells why an entry could not be read.
+        /// </summary>
+        public static bool ValidateClientIpEx(string ipList, string clientIp, out string error)
+        {
+            error = string.Empty;
+            System.Net.IPAddress client;
+            if (!System.Net.IPAddress.TryParse(clientIp ?? string.Empty, out client))
+            {
+                error = "Invalid client address: " + clientIp;
+                return false;
+            }
+            foreach (string entry in (ipList ?? string.Empty).Split(new[] { ',', ';', ' ', '\r', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                // an address, or an address and the length of its prefix
+                string[] parts = entry.Split('/');
+                System.Net.IPAddress network;
+                int prefix;
+                if (!System.Net.IPAddress.TryParse(parts[0], out network))
+                {
+                    error = "Invalid address in list: " + entry;
+                    continue;
+                }
+                byte[] networkBytes = network.GetAddressBytes();
+                byte[] clientBytes = client.GetAddressBytes();
+                if (networkBytes.Length != clientBytes.Length)
+                {
+                    continue;
+                }
+                prefix = parts.Length > 1 && int.TryParse(parts[1], out prefix) ? prefix : networkBytes.Length * 8;
+                bool same = true;
+                for (int bit = 0; bit < prefix && same; bit++)
+                {
+                    int mask = 0x80 >> (bit % 8);
+                    same = (networkBytes[bit / 8] & mask) == (clientBytes[bit / 8] & mask);
+                }
+                if (same)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
         /// <summary>Runs a statement (T-SQL turned into MariaDB's form) with a time limit in seconds; the rows it changed.</summary>
         public static int ExecSql(Connection conn, string sql, int timeoutSeconds)
         {
