@@ -1,7 +1,9 @@
 // Test-only module of the 008 site's test copy (port 8083, tools/site.sh 008 8083 test): for a
 // request with the header X-Test-Partner-User: ID it puts into the ASP.NET session the spSession
 // that a passed portal login leaves for that user (second factor passed), built by the same 011
-// code the login page calls. X-Test-Hosted-Install: 1 marks the session a hosted install. It
+// code the login page calls. X-Test-Hosted-Install: 1 marks the session a hosted install.
+// X-Test-Forgot-Password: DOMAIN puts the hand-over the login's "forgot password" link leaves for
+// forgotpassword.aspx (the tenant of that domain). It
 // passes no licence check: the pages behind the login start from that session, as DESIGN's
 // "Portal tests behind the licence" says. The site on 8080 never loads it.
 using System;
@@ -19,6 +21,7 @@ namespace VelraVio.Portal.TestModule
     {
         public const string UserHeader = "X-Test-Partner-User";
         public const string HostedHeader = "X-Test-Hosted-Install";
+        public const string ForgotPasswordHeader = "X-Test-Forgot-Password";
 
         public void Init(HttpApplication application)
         {
@@ -33,6 +36,10 @@ namespace VelraVio.Portal.TestModule
         {
             HttpContext context = ((HttpApplication)sender).Context;
             HttpSessionState session = context.Session;
+            if (session != null && !string.IsNullOrEmpty(context.Request.Headers[ForgotPasswordHeader]))
+            {
+                PutForgotPasswordHandOver(session, context.Request.Headers[ForgotPasswordHeader]);
+            }
             int partnerUserId;
             if (session == null || !int.TryParse(context.Request.Headers[UserHeader], out partnerUserId))
             {
@@ -76,6 +83,34 @@ namespace VelraVio.Portal.TestModule
                 session["PartnerId"] = partner.Id;
                 session["DomainName"] = partner.DomainName;
                 session[spSession.SESSION_CONST] = ospSession;
+            }
+            finally
+            {
+                conn.CloseConnection();
+            }
+        }
+
+        /// <summary>What the login's "forgot password" link leaves once its domain passed: the tenant of the domain.</summary>
+        private static void PutForgotPasswordHandOver(HttpSessionState session, string domainName)
+        {
+            Connection conn = new Connection();
+            try
+            {
+                if (!conn.Connect())
+                {
+                    return;
+                }
+                conn.OpenConnection();
+                TablePartner partner = new InterfacePartner().GetDomain(conn, domainName);
+                if (partner == null)
+                {
+                    return;
+                }
+                session["PartnerId"] = partner.Id;
+                session["DomainName"] = partner.DomainName;
+                session["forgotpassword.aspx_DomainName"] = partner.DomainName;
+                session["forgotpassword.aspx_UserName"] = string.Empty;
+                session["forgotpassword.aspx_PartnerId"] = partner.Id;
             }
             finally
             {

@@ -1,12 +1,8 @@
-using AjaxControlToolkit;
 using SyleLioClassLib;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.SMS;
-using SyleLioClassLib.Tables;
-using SyleLioClassLib.Tables.View;
 using SyleLioClassLib.Utility;
 using System;
 using System.Data.Common;

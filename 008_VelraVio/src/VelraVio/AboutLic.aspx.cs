@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Utility;
+using SyleLioClassLib;
 
 namespace VelraVio
 {

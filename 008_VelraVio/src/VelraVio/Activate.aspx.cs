@@ -8,8 +8,6 @@ using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Utility;
-using SoltaVexLib;
-using ElsaRixLib.Utility;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -110,8 +108,8 @@ namespace VelraVio
 
                                 switch (device.DeviceType)
                                 {
-                                    case (short)DeviceTypeEnum.AuthenticatorMobileToken:
-                                    case (short)DeviceTypeEnum.AuthenticatorSoftToken:
+                                    case (short)DeviceTypesEnum.AuthenticatorMobileToken:
+                                    case (short)DeviceTypesEnum.AuthenticatorSoftToken:
                                         // see if custom QR code is being used
                                         string url = (WebUtil.UseCustomChartBarCode()) ? SyleLioConfiguration.CustomChartUrl : string.Empty;
                                         bool useGoogleBarCode = WebUtil.UseGoogleBarCode();
@@ -148,7 +146,7 @@ namespace VelraVio
                                         trShowMobileLinks.Visible = true;
                                         break;
 
-                                    case (short)DeviceTypeEnum.Fido2SecurityKey:
+                                    case (short)DeviceTypesEnum.Fido2SecurityKey:
                                         SetTokenTypeLinks(device);
                                         break;
 
@@ -367,7 +365,7 @@ namespace VelraVio
         {
             trShowDeviceType.Visible = true;
 
-            if (device.DeviceType == (short)DeviceTypeEnum.Fido2SecurityKey)
+            if (device.DeviceType == (short)DeviceTypesEnum.Fido2SecurityKey)
             {
                 tbxDeviceType.Text = (device.OTPType == (short)Fido2DeviceTypeEnum.Passkey) ? GetSystemMessage("frmTitleActivate_aspxTokenActivateTypeFidoPasskey") : GetSystemMessage("frmTitleActivate_aspxTokenActivateTypeFidoSecurityKey");
                 ShowFidoApps = true;
@@ -515,7 +513,7 @@ namespace VelraVio
                     mfaDbConn.OpenConnection();
 
                     InterfacePartnerUserSsoActivation interfaceSsoActivation = new InterfacePartnerUserSsoActivation();
-                    TablePartnerUserSsoActivation partnerUserSsoActivation = interfaceSsoActivation.CreateSecureSsoSession(
+                    TablePartnerUserSSOActivation partnerUserSsoActivation = interfaceSsoActivation.CreateSecureSsoSession(
                                                                                                                         mfaDbConn,
                                                                                                                         session.PartnerId.Value,
                                                                                                                         session.PartnerUserId.Value,

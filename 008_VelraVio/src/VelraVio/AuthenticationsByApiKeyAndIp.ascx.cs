@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Infrastructure.Configuration;
 using SyleLioClassLib.Models.DashboardItem;
 using SyleLioClassLib.Services.Dashboard;
 using System;

@@ -2,7 +2,6 @@ using EO.Web;
 using Newtonsoft.Json;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Infrastructure.Configuration;
 using SyleLioClassLib.Models.DashboardItem;
 using SyleLioClassLib.Services.Dashboard;
 using System;

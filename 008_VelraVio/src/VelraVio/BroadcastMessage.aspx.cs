@@ -5,8 +5,8 @@ using SyleLioClassLib.Database;
 using SyleLioClassLib.Services.Email;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Services.Utility;
 using SyleLioClassLib.Utility;
+using SyleLioClassLib;
 
 namespace VelraVio
 {
@@ -108,6 +108,13 @@ namespace VelraVio
                 int.TryParse(ddlEmailFormat.SelectedItem.Value, out formatId);
 
                 var emailCache = new EmailService();
+
+                // One message to each address of the distribution list.
+                foreach (var address in distList.Split(',').Select(a => a.Trim()).Where(a => a.Length > 0))
+                {
+                    emailCache.Send(null, null, tbxSubject.Text, tbxDescription.Text, new System.Collections.Generic.List<string> { address }, null, null,
+                        System.Net.Mail.MailPriority.Normal, formatId == EmailFormat.Html.Id);
+                }
 
                 if (errorCount == 0)
                 {

@@ -3,15 +3,10 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Web;
-using SurePassClassLib.Enums;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.UI;
-using SurePassClassLib.Utility;
-using static SurePassClassLib.Utility.WebUtility;
-using AuditObjectType = SurePassClassLib.Constants.AuditObjectType;
 using System.Drawing.Imaging;
 using System.Web.UI;
 using QRCoder;
+using SyleLioClassLib.Extensions;
 
 namespace VelraVio {
     public partial class ChartQr : spCommonPage {

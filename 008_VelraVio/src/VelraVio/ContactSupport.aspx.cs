@@ -11,7 +11,6 @@ using System.Net.Mail;
 using VelraVio;
 
 using SyleLioClassLib;
-using SyleLioClassLib.Model;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Utility;

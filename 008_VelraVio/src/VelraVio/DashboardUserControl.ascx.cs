@@ -1,6 +1,5 @@
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.Infrastructure.Configuration;
 using SyleLioClassLib.Models.DashboardItem;
 using SyleLioClassLib.Services.Dashboard;
 using SyleLioClassLib.Utility;

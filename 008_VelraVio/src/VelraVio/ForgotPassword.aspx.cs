@@ -9,10 +9,7 @@ using SyleLioClassLib;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
-using SyleLioClassLib.FidoMetadataService;
 using SyleLioClassLib.Utility;
-using Microsoft.ApplicationInsights;
-using Microsoft.ApplicationInsights.Extensibility;
 
 namespace VelraVio
 {

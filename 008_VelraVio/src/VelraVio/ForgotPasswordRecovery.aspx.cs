@@ -6,11 +6,12 @@ using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Crypto;
-using Microsoft.ApplicationInsights.DataContracts;
 using System.Threading;
 using System.Web;
 using System.Globalization;
 using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Models;
+using KeyManagement = SyleLioClassLib.Database.KeyProviderInfo;
 
 namespace VelraVio
 {

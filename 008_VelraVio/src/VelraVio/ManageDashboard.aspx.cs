@@ -5,6 +5,7 @@ using SyleLioClassLib.Utility;
 using System;
 using System.Collections.Generic;
 using System.Web.UI.WebControls;
+using SyleLioClassLib;
 
 namespace VelraVio
 {

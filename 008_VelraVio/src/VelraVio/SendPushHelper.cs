@@ -1,10 +1,11 @@
 using System;
 using System.Web;
-using SurePassClassLib;
-using SurePassClassLib.Configuration;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Extensions;
+using SyleLioClassLib;
+using SyleLioClassLib.Configuration;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Models;
 
 namespace VelraVio
 {
@@ -33,7 +34,7 @@ namespace VelraVio
 
                         InterfacePartnerUser interfacePartnerUser = new InterfacePartnerUser();
 
-                        if (interfacePartnerUser.ValidatePartnerUserOtp(dbConn, ospSession.CurrentUser,(string)context.Session["SmsPushAuthUserReqId"], false, true, ipAddressData, out resultCode, out responseCode) == true)
+                        if (interfacePartnerUser.ValidatePartnerUserOtp(dbConn, ospSession.CurrentUser,(string)context.Session["SmsPushAuthUserReqId"], false, true, ipAddressData, ref resultCode, ref responseCode) == true)
                         {
                             WriteAuditRecord(AuditAction.AdminLogin, AuditResultCode.Success,AuditSeverity.Success, GetSystemMessage("frmTitleEnterOTP_aspxMsgLoginOK"), ospSession.CurrentUser);
 
@@ -253,14 +254,14 @@ namespace VelraVio
 
                     var accountName = "SP Admin Portal";
                     var originatingUrl = string.Empty;
-                    var tmpAccountName = SurePassConfiguration.PushAccountName;
+                    var tmpAccountName = SyleLioConfiguration.PushAccountName;
 
                     if ( !tmpAccountName.IsNullOrEmpty() )
                     {
                         accountName = tmpAccountName;
                     }
 
-                    var tmpRelyingPartyAuthUrl = SurePassConfiguration.PushRelyingPartyAppAuthorizationUrl;
+                    var tmpRelyingPartyAuthUrl = SyleLioConfiguration.PushRelyingPartyAppAuthorizationUrl;
 
                     if ( !tmpRelyingPartyAuthUrl.IsNullOrEmpty() )
                     {

@@ -12,6 +12,7 @@ using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Models.DashboardItem;
 using SyleLioClassLib.Utility;
 using DashboardItem = SyleLioClassLib.Constants.DashboardItem;
+using SyleLioClassLib;
 
 namespace VelraVio
 {
@@ -33,7 +34,7 @@ namespace VelraVio
         {
             get
             {
-                var session = Session[SyleLioClassLib.spSession.SESSION_CONST] as SyleLioClassLib.spSession;
+                var session = Session[SyleLioClassLib.Models.spSession.SESSION_CONST] as SyleLioClassLib.Models.spSession;
                 if (session?.CurrentUser == null) return false;
 
                 var roleId = SyleLioUserRoleUtility.GetAdminRole(session.CurrentUser);

@@ -5,6 +5,7 @@ using System.Web.SessionState;
 using SyleLioClassLib;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Models;
 
 namespace VelraVio
 {

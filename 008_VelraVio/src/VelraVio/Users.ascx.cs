@@ -6,7 +6,7 @@ using System.Linq;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using static SyleLioClassLib.Constants;
+using SyleLioClassLib.Constants;
 using SyleLioClassLib.Models.DashboardItem;
 
 namespace VelraVio

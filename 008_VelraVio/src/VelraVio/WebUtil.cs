@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Mail;
 using System.Reflection;
 using System.Text;
 using System.Web;
@@ -16,11 +17,14 @@ using QRCoder;
 using SyleLioClassLib;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Constants;
+using SyleLioClassLib.Crypto;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Domain.Tenant.Entities;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Services.Email;
 using SyleLioClassLib.Utility;
+using Color = System.Drawing.Color;
 
 namespace VelraVio
 {
@@ -875,6 +879,156 @@ namespace VelraVio
                 return SyleLioMessageUtility.GetSystemMessage("GEN_LabelJobTypePrintMatrixCards");
             }
             return type.ToString();
+        }
+
+        /// <summary>A message line (its colour: red error, green success, yellow warning, else information) in a page's message place.</summary>
+        public static void SetErrorMsg(PlaceHolder placeHolder, string message, Color color)
+        {
+            // the line's number follows the lines already shown
+            int index = 0;
+            while (placeHolder.FindControl("lblErrorMsgBoxLabel" + index) != null)
+            {
+                index++;
+            }
+            string kind = color == Color.Red ? "error" : color == Color.Green ? "success" : color == Color.Yellow ? "warning" : "info";
+            HtmlGenericControl line = new HtmlGenericControl("DIV") { EnableTheming = false };
+            line.Attributes["class"] = "UImessagebar UImessagebar-" + kind;
+            line.Controls.Add(new Label { ID = "lblErrorMsgBoxLabel" + index, Text = message, EnableTheming = false });
+            placeHolder.Controls.Add(line);
+        }
+
+        /// <summary>The dashboard widgets draw charts (appSetting Dashboard.ChartsEnabled, default true); else they show figures.</summary>
+        public static bool ChartsEnabled()
+        {
+            return SyleLioConfiguration.GetConfigParameterBool("Dashboard.ChartsEnabled", true);
+        }
+
+        /// <summary>QR codes link to Google's chart service (appSetting QRCode.UseGoogleChart, default false: drawn by the site).</summary>
+        public static bool UseGoogleBarCode()
+        {
+            return SyleLioConfiguration.GetConfigParameterBool("QRCode.UseGoogleChart", false);
+        }
+
+        /// <summary>QR codes come from the chart service of appSetting QRCode.CustomChartUrl when it is set.</summary>
+        public static bool UseCustomChartBarCode()
+        {
+            return !SyleLioConfiguration.CustomChartUrl.IsNullOrEmpty();
+        }
+
+        /// <summary>
+        /// Mails the user a password recovery link (forgotpasswordrecovery.aspx?RId=token&amp;MId=signature
+        /// of the token and its expiry, valid 24 hours), from the tenant's forgotten-password sender and
+        /// text (%1: the link) or the system's. False, with the reason in the place, when it can't be sent.
+        /// </summary>
+        public static bool SendRecoveryEmail(Connection conn, PlaceHolder placeHolder, int partnerId, TablePartnerUser user, HttpRequest request, spCommonPage page)
+        {
+            try
+            {
+                // a new token and its expiry on the user
+                user.PasswordRecoveryToken = Guid.NewGuid().ToString("N");
+                user.PasswordRecoveryTokenExpirationDate = DateTime.Now.AddHours(24);
+                conn.Execute("UPDATE [PartnerUser] SET [Password Recovery Token]=@p0, [Password Recovery Token Expiration Date]=@p1 WHERE [Id]=@p2",
+                    user.PasswordRecoveryToken, user.PasswordRecoveryTokenExpirationDate, user.Id);
+
+                // the link the recovery page checks
+                string signature = EncryptionTools.CreateSignature(string.Format("{0}{1}", user.PasswordRecoveryToken, user.PasswordRecoveryTokenExpirationDate));
+                string link = SiteUrl(request) + "forgotpasswordrecovery.aspx?RId=" + user.PasswordRecoveryToken + "&MId=" + HttpUtility.UrlEncode(signature);
+
+                // the tenant's text, else the system's
+                TablePartnerSettings settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partnerId);
+                string subject = settings == null || settings.SendForgotPasswordEmailSubject.IsNullOrEmpty() ? SyleLioMessageUtility.GetSystemMessage("frmTitleForgotPassword_aspxEmailSubject") : settings.SendForgotPasswordEmailSubject;
+                string body = settings == null || settings.SendForgotPasswordEmailBody.IsNullOrEmpty() ? SyleLioMessageUtility.GetSystemMessage("frmTitleForgotPassword_aspxEmailBody") : settings.SendForgotPasswordEmailBody;
+                body = body.Contains("%1") ? body.Replace("%1", link) : body + Environment.NewLine + link;
+
+                new EmailService().Send(settings == null ? null : settings.SendForgotPasswordEmailFromAddress, settings == null ? null : settings.SendForgotPasswordEmailFromName,
+                    subject, body, new List<string> { user.Email }, Util.CreateFullUserName(user.FirstName, user.LastName, user.LoginName), null, MailPriority.High);
+                return true;
+            }
+            catch (Exception exception)
+            {
+                SetErrorMsg(placeHolder, page.GetSystemMessage("frmTitleForgotPassword_aspxMsgEmailFailed") + " " + HttpUtility.HtmlEncode(exception.Message), Color.Red);
+                page.WriteAuditRecord(AuditAction.ForgotPassword, AuditResultCode.PartnerUserSendPasswordEmailFailed, AuditSeverity.Error, exception.Message, user);
+                return false;
+            }
+        }
+
+        /// <summary>Mails the user that its password was changed (or that a change failed), and audits the mail under the action.</summary>
+        public static void SendPasswordChangedEmail(Connection conn, TablePartnerUser user, bool changed, HttpRequest request, AuditAction auditAction, spCommonPage page)
+        {
+            if (user == null || user.Email.IsNullOrEmpty())
+            {
+                return;
+            }
+            try
+            {
+                // the notice, with the address the change came from
+                string subject = SyleLioMessageUtility.GetSystemMessage(changed ? "PasswordChangedEmailSubject" : "PasswordChangeFailedEmailSubject");
+                string body = SyleLioMessageUtility.GetSystemMessage(changed ? "PasswordChangedEmailBody" : "PasswordChangeFailedEmailBody")
+                    .Replace("%1", user.LoginName).Replace("%2", page.GetIpAddressData().ToString()).Replace("%3", DateTime.Now.ToString());
+                TablePartnerSettings settings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, user.PartnerId);
+                new EmailService().Send(settings == null ? null : settings.SendForgotPasswordEmailFromAddress, settings == null ? null : settings.SendForgotPasswordEmailFromName,
+                    subject, body, new List<string> { user.Email }, Util.CreateFullUserName(user.FirstName, user.LastName, user.LoginName), null, MailPriority.Normal);
+                page.WriteAuditRecord(auditAction, AuditResultCode.Success, AuditSeverity.Info, "Password change notice mailed to " + user.Email, user);
+            }
+            catch (Exception exception)
+            {
+                page.WriteAuditRecord(auditAction, AuditResultCode.EmailSendError, AuditSeverity.Warning, "Password change notice not mailed: " + exception.Message, user);
+            }
+        }
+
+        /// <summary>The e-mail addresses of every administrator of every tenant (comma-separated; the valid ones), how many there are, and how many administrators have none that is valid.</summary>
+        public static string BuildPartnerUserAdminList(Connection conn, out int userCount, out int invalidCount)
+        {
+            List<string> addresses = new List<string>();
+            invalidCount = 0;
+            foreach (TablePartnerUser admin in GetAdministrators(conn))
+            {
+                // an administrator without a valid address can't be reached
+                if (IsValidEmailAddress(admin.Email))
+                {
+                    addresses.Add(admin.Email.Trim());
+                }
+                else
+                {
+                    invalidCount++;
+                }
+            }
+            userCount = addresses.Count;
+            return string.Join(",", addresses.Distinct(StringComparer.OrdinalIgnoreCase));
+        }
+
+        /// <summary>How many administrators of all tenants have no valid e-mail address.</summary>
+        public static int InvalidEmailAddressCountForAdmins(Connection conn)
+        {
+            return GetAdministrators(conn).Count(admin => !IsValidEmailAddress(admin.Email));
+        }
+
+        /// <summary>The enabled users of every tenant that hold an administrator role.</summary>
+        private static List<TablePartnerUser> GetAdministrators(Connection conn)
+        {
+            DataTable rows = conn.Select("SELECT [Id], [Partner Id], [Login Name], [Email], [Admin Privilege], [Super Admin Privilege] FROM [PartnerUser] WHERE [Disabled Date] IS NULL ORDER BY [Partner Id], [Id]");
+            return rows.Rows.Cast<DataRow>()
+                .Select(row => new TablePartnerUser { Email = row["Email"] as string, AdminPrivilege = row["Admin Privilege"] as string, SuperAdminPrivilege = row["Super Admin Privilege"] as string })
+                .Where(user => SyleLioUserRoleUtility.GetAdminRole(user) != AdminRoleEnum.None)
+                .ToList();
+        }
+
+        private static bool IsValidEmailAddress(string address)
+        {
+            try
+            {
+                return !address.IsNullOrEmpty() && new MailAddress(address.Trim()).Address == address.Trim();
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>The site's address as the request reached it, ending with /.</summary>
+        private static string SiteUrl(HttpRequest request)
+        {
+            return request.Url.GetLeftPart(UriPartial.Authority) + request.ApplicationPath.TrimEnd('/') + "/";
         }
     }
 }

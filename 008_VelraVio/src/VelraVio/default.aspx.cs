@@ -13,18 +13,14 @@ using System.Globalization;
 using SyleLioClassLib;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Sps;
-using SyleLioClassLib.Sps.Responses;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
-using SyleLioClassLib.Attributes;
 using SyleLioClassLib.Configuration;
 using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Models;
 using SyleLioClassLib.Utility;
 using System.Web;
 using System.Security.Cryptography;
-using SyleLioClassLib.Attestation.Manager.Responses;
-using ElnoLia.TwilioServer.Exceptions;
 
 namespace VelraVio
 {
@@ -617,7 +613,7 @@ namespace VelraVio
                                     string ldapErrorMessage = string.Empty;
                                     int ldapErrorCode = 0;
                                     if (Util.AuthenticateLdapUser(ldapServerEndpoint, UserIdentity, 
-                                            tbxPassword.Text.Trim(), out ldapErrorMessage, out ldapErrorCode) == false)
+                                            tbxPassword.Text.Trim(), ref ldapErrorMessage, ref ldapErrorCode) == false)
                                     {
                                         var message = GetSystemMessage("frmTitleDefault_aspxMsgADLoginFailed");
 
@@ -1643,9 +1639,9 @@ namespace VelraVio
 
             var ip = GetIpAddressData();
             InterfacePartnerUser dbObject = new InterfacePartnerUser();
-            AuditResultCode res;
-            int deviceId;
-            var bAuthorized = dbObject.ValidatePartnerUserOtp(conn, m_ospSession.CurrentUser, tbxOTP.Text, _smsPushQuestionInProgress, false, ip, out res, out deviceId);
+            AuditResultCode res = null;
+            int deviceId = 0;
+            var bAuthorized = dbObject.ValidatePartnerUserOtp(conn, m_ospSession.CurrentUser, tbxOTP.Text, _smsPushQuestionInProgress, false, ip, ref res, ref deviceId);
 
             // The push id is cleared from the box so it is never sent back to the browser.
             if (smsPushReqUserId != null && !smsPushReqUserId.ToString().IsNullOrEmpty())
@@ -1717,13 +1713,13 @@ namespace VelraVio
 
             errorMsg = string.Empty;
 
-            AuditResultCode res;
-            int deviceId;
+            AuditResultCode res = null;
+            int deviceId = 0;
             var ip = GetIpAddressData();
             // waits for push response from mobile device
             while (true)
             {
-                if (dbObject.ValidatePartnerUserOtp(conn, m_ospSession.CurrentUser, pushToken, false, true, ip, out res, out deviceId))
+                if (dbObject.ValidatePartnerUserOtp(conn, m_ospSession.CurrentUser, pushToken, false, true, ip, ref res, ref deviceId))
                 {
                     return true;
                 }

@@ -15,7 +15,7 @@ namespace VelraVio
         {
             // Only the roles in the admin role list pass this check, and it runs before any label
             // text is set.
-            CheckSession(GetType().Name, SyleLioClassLib.Utility.SyleLioUserRoleUtility.GetAdminRoleList());
+            CheckSession(GetType().Name, SyleLioClassLib.SyleLioUserRoleUtility.GetAdminRoleList());
             SetCurrentTab(NavigationTabs.m_HomeTab, NavigationTabs.m_HomeTabDownloads);
             SetPageTitle();
 

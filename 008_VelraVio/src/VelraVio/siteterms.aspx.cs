@@ -1,14 +1,14 @@
 using System;
 using System.Web.UI;
-using SurePassClassLib;
-using SurePassClassLib.AuthServerAPI.Database.Interfaces.PartnerUser;
-using SurePassClassLib.Constants;
-using SurePassClassLib.Database;
-using SurePassClassLib.Enums;
-using SurePassClassLib.Extensions;
-using SurePassClassLib.Services.Notification;
-using SurePassClassLib.Services.Notification.Models;
-using SurePassClassLib.Services.TermsOfUse;
+using SyleLioClassLib;
+using SyleLioClassLib.AuthServerAPI.Database.Interfaces.PartnerUser;
+using SyleLioClassLib.Constants;
+using SyleLioClassLib.Database;
+using SyleLioClassLib.Enums;
+using SyleLioClassLib.Extensions;
+using SyleLioClassLib.Services.Notification;
+using SyleLioClassLib.Services.Notification.Models;
+using SyleLioClassLib.Services.TermsOfUse;
 
 namespace VelraVio
 {

@@ -1,5 +1,3 @@
-using LogicNP.CryptoLicensing;
-using SyleLioClassLib.Audit;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
@@ -12,6 +10,7 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using SyleLioClassLib.Models;
+using SyleLioClassLib;
 
 namespace VelraVio
 {

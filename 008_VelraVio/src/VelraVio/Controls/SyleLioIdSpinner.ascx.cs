@@ -1,7 +1,5 @@
 using SyleLioClassLib.Utility;
 using SyleLioClassLib;
-using SoltaVexLib.Models.Messages.RequestPasswordlessAuthV3;
-using SoltaVexLib.Models.Messages.RequestU2fSignInitV3;
 using System;
 using System.Web;
 using System.Web.UI;

@@ -4,8 +4,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using VelraVio;
 using SyleLioClassLib;
-using SyleLioClassLib.Util;
-using Microsoft.ApplicationInsights;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Services.Audit;
 

@@ -137,3 +137,41 @@ function finishTour() {
     request.send();
     portalTourCompleted = true;
 }
+
+// The dashboard's charts: every hidden field whose id ends with "Chart" holds the JSON of a chart
+// (or a list of them): its type, the element to draw in, and rows (a header row, then a label and
+// the values a row). Bars are drawn as blocks as wide as their share of the largest value; a pie as
+// each slice's share in per cent.
+function DrawCharts() {
+    var fields = document.querySelectorAll('input[type=hidden][id$="Chart"]');
+    for (var i = 0; i < fields.length; i++) {
+        if (!fields[i].value) {
+            continue;
+        }
+        var models = JSON.parse(fields[i].value);
+        models = models instanceof Array ? models : [models];
+        for (var m = 0; m < models.length; m++) {
+            drawChart(models[m]);
+        }
+    }
+}
+function drawChart(model) {
+    var container = document.getElementById(model.ContainerName);
+    if (!container || !model.Data || model.Data.length < 2) {
+        return;
+    }
+    var header = model.Data[0];
+    var rows = model.Data.slice(1);
+    var largest = 0, total = 0;
+    rows.forEach(function (row) { row.slice(1).forEach(function (value) { largest = Math.max(largest, value); total += value; }); });
+    var html = '<table class="chart chart-' + model.ChartType + '"><tr>' + header.map(function (name) { return '<th>' + name + '</th>'; }).join('') + '</tr>';
+    rows.forEach(function (row) {
+        html += '<tr><td>' + row[0] + '</td>';
+        row.slice(1).forEach(function (value) {
+            var share = model.ChartType == 'Pie' ? Math.round(100 * value / (total || 1)) + '%' : '';
+            html += '<td><span class="bar" style="display:inline-block;background:#2874a6;height:10px;width:' + Math.round(200 * value / (largest || 1)) + 'px"></span> ' + value + ' ' + share + '</td>';
+        });
+        html += '</tr>';
+    });
+    container.innerHTML = html + '</table>';
+}

@@ -1,0 +1,14 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="AuthenticationsByDateRangeMonthly.ascx.cs" Inherits="VelraVio.AuthenticationsByDateRangeMonthly" %>
+<%@ Register Assembly="EO.Web" Namespace="EO.Web" TagPrefix="eo" %>
+<div id="divAuthenticationsByDateRangeMonthlyUserControl" runat="server" class="dashboard-widget">
+    <input type="hidden" id="hfAuthenticationsByDateRangeMonthlyChart" runat="server" />
+    <span id="lblChartHeader" runat="server"></span>
+    <asp:DropDownList ID="ddlAuthenticationsByDateRangeMonthlyChartType" runat="server" OnSelectedIndexChanged="ddlAuthenticationsByDateRangeMonthlyChartType_SelectedIndexChanged" AutoPostBack="true" />
+    <asp:Label ID="lblStartDate" runat="server" />
+    <eo:DatePicker AutoPostBack="true" ID="dtPickerStart" runat="server" />
+    <asp:Label ID="lblEndDate" runat="server" />
+    <eo:DatePicker AutoPostBack="true" ID="dtPickerEnd" runat="server" />
+    <asp:PlaceHolder ID="phErrorMsgBoxLocal" runat="server" />
+    <div id="divNoDataFound" runat="server" visible="false"><span id="lblNoDataFound" runat="server"></span></div>
+    <div id="divAuthenticationsByDateRangeMonthlyChart" runat="server" class="dashboard-chart"></div>
+</div>

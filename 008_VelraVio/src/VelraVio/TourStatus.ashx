@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="TourStatus.ashx.cs" Class="VelraVio.TourStatus" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="ChartQr.aspx.cs" Inherits="VelraVio.ChartQr" %>
