@@ -50,6 +50,13 @@ public class PortalClient
         };
     }
 
+    /// <summary>Sends a header with every request from now on (e.g. the test module's X-Test-Forgot-Password: DOMAIN).</summary>
+    public PortalClient WithHeader(string name, string value)
+    {
+        _http.DefaultRequestHeaders.Add(name, value);
+        return this;
+    }
+
     /// <summary>The address of the last answer (after redirects).</summary>
     public string Url { get; private set; }
 
@@ -333,14 +340,14 @@ public class PortalClient
     }
 
     /// <summary>
-    /// A new tenant (Partner with its PartnerSettings, as ClientDetail adds one) with domain DOMAIN; its id.
+    /// A new tenant (Partner with its PartnerSettings, as ClientDetail adds one: users in its own store) with domain DOMAIN; its id.
     /// Names made unique by the caller (e.g. with Guid) keep tests apart.
     /// </summary>
     public static int CreateTenant(string domain)
     {
         return int.Parse(Sql($@"INSERT INTO `Partner` (`Partner Name`,`Domain Name`,`Last Updated`) VALUES ('{domain}','{domain}',NOW(6));
             SET @partner = LAST_INSERT_ID();
-            INSERT INTO `PartnerSettings` (`Partner Id`) VALUES (@partner);
+            INSERT INTO `PartnerSettings` (`Partner Id`,`DirectoryAuthType`) VALUES (@partner,0);
             SELECT @partner;"));
     }
 

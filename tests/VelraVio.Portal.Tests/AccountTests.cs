@@ -1,0 +1,93 @@
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+
+namespace VelraVio.Portal.Tests;
+
+/// <summary>The admin's own account: password change, password recovery by mail, terms acknowledgment, the tour's completion.</summary>
+public class AccountTests
+{
+    [Fact]
+    public void An_admin_changes_its_password_and_is_mailed_a_notice()
+    {
+        string domain = "chpw-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int adminId = PortalClient.CreateAdmin(PortalClient.CreateTenant(domain), "admin-" + domain);
+        PortalClient portal = new PortalClient(adminId);
+        portal.Get("changepassword.aspx");
+
+        // A wrong current password is refused.
+        portal.Click("btnSend", ("tbxCurrentPassword", "wrong"), ("tbxNewPassword", "NewSecret9"), ("tbxConfirmPassword", "NewSecret9"));
+        Assert.Contains("The current password is not correct.", portal.Messages());
+
+        portal.Click("btnSend", ("tbxCurrentPassword", "Secret1!"), ("tbxNewPassword", "NewSecret9"), ("tbxConfirmPassword", "NewSecret9"));
+
+        Assert.Contains("The password was changed.", portal.Messages());
+        Assert.Equal("NewSecret9", PortalClient.Sql($"SELECT `Login Password` FROM `PartnerUser` WHERE `Id`={adminId};"));
+        Assert.Contains(MailsTo("admin-" + domain + "@localhost"), mail => (string)mail["subject"] == "Your password was changed");
+    }
+
+    [Fact]
+    public void A_recovery_mail_leads_to_a_new_password()
+    {
+        string domain = "forgot-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        string address = "admin-" + domain + "@localhost";
+        int adminId = PortalClient.CreateAdmin(PortalClient.CreateTenant(domain), "admin-" + domain);
+        // The browser arrives from the login's "forgot password" link of this domain.
+        PortalClient browser = new PortalClient(PortalClient.TestSite).WithHeader("X-Test-Forgot-Password", domain);
+        browser.Get("forgotpassword.aspx");
+
+        browser.Click("btnSend", ("tbxEmail", address));
+
+        // The mail holds the recovery link; it opens the new-password form.
+        JsonNode mail = Assert.Single(MailsTo(address), candidate => (string)candidate["subject"] == "Password recovery");
+        string link = Regex.Match((string)mail["body"], "http\\S*forgotpasswordrecovery\\.aspx\\?\\S*").Value;
+        PortalClient recovery = new PortalClient(PortalClient.TestSite);
+        recovery.Get(link.Substring(link.IndexOf("forgotpasswordrecovery", StringComparison.Ordinal)));
+        Assert.Contains("Enter your new password.", recovery.Messages());
+
+        recovery.Click("btnSend", ("tbxNewPassword", "Recovered7"), ("tbxConfirmPassword", "Recovered7"));
+
+        Assert.Contains("The password was changed.", recovery.Messages());
+        Assert.Equal("Recovered7", PortalClient.Sql($"SELECT `Login Password` FROM `PartnerUser` WHERE `Id`={adminId};"));
+
+        // A link whose signature was altered is refused.
+        recovery.Get(link.Substring(link.IndexOf("forgotpasswordrecovery", StringComparison.Ordinal)).Replace("MId=", "MId=x"));
+        Assert.DoesNotContain("Enter your new password.", recovery.Messages());
+    }
+
+    [Fact]
+    public void Acknowledging_the_terms_records_it_for_90_days()
+    {
+        string domain = "terms-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int adminId = PortalClient.CreateAdmin(PortalClient.CreateTenant(domain), "admin-" + domain);
+        PortalClient portal = new PortalClient(adminId);
+        portal.Get("siteterms.aspx?PartnerUserId=" + adminId);
+        Assert.Contains("Terms of use", portal.Html);
+
+        // Agreeing enables the confirm button, which records the acknowledgment.
+        portal.Raise("chkboxAgreeToTerms", "", ("chkboxAgreeToTerms", "on"));
+        portal.Click("btnConfirmLicenseAcknowledgment");
+
+        Assert.Equal("90", PortalClient.Sql($"SELECT DATEDIFF(`ExpiresDate`, `AcknowledgeDate`) FROM `PartnerUserLicenseAcknowledgment` WHERE `PartnerUserId`={adminId};"));
+        Assert.EndsWith("/home.aspx", portal.Url);
+    }
+
+    [Fact]
+    public void The_tour_status_records_a_finished_tour_for_a_signed_in_admin_only()
+    {
+        string domain = "tour-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int adminId = PortalClient.CreateAdmin(PortalClient.CreateTenant(domain), "admin-" + domain);
+        using HttpClient anonymous = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite) };
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, anonymous.PostAsync("TourStatus.ashx", null).Result.StatusCode);
+
+        using HttpClient admin = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite) };
+        admin.DefaultRequestHeaders.Add("X-Test-Partner-User", adminId.ToString());
+        Assert.Equal("{\"ok\":true}", admin.PostAsync("TourStatus.ashx", null).Result.Content.ReadAsStringAsync().Result);
+        Assert.Equal("1", PortalClient.Sql($"SELECT `OnboardingTourCompleted` FROM `PartnerUser` WHERE `Id`={adminId};"));
+    }
+
+    /// <summary>The mails the SMTP sink recorded for an address.</summary>
+    public static JsonNode[] MailsTo(string address)
+    {
+        return PortalClient.Mails().Select(line => JsonNode.Parse(line)).Where(mail => mail["to"].AsArray().Any(to => (string)to == address)).ToArray();
+    }
+}
