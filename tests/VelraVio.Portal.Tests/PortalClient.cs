@@ -46,7 +46,8 @@ public class PortalClient
         _http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = true })
         {
             BaseAddress = new Uri(site),
-            Timeout = TimeSpan.FromSeconds(120)
+            // as long as nginx waits for a page compiled on its first request (tools/site.sh)
+            Timeout = TimeSpan.FromSeconds(300)
         };
     }
 
