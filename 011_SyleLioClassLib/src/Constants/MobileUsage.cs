@@ -22,6 +22,9 @@ namespace SyleLioClassLib.Constants
             ALLOW_PUSH_WITH_FIDO = Fido,
             ALLOW_PASSWORDLESS = Passwordless,
             REQUIRE_CREDENTIALS = RequireCredentials,
+            // the setup wizard's names: the app's own codes, and approval on the phone (Face ID)
+            MobileAuth = Oath,
+            FaceId = Push,
             // the name the user import gives tokens that are no mobile app
             Unknonw = None
         }
