@@ -61,6 +61,10 @@ case "$site" in
       copy_bin tests/VelraVio.Portal.TestModule/VelraVio.Portal.TestModule.csproj
       sed -i 's|</httpModules>|  <add name="TestSessionModule" type="VelraVio.Portal.TestModule.TestSessionModule, VelraVio.Portal.TestModule" />\n    </httpModules>|' "$www/web.config"
       grep -q TestSessionModule "$www/web.config" || { echo "web.config has no httpModules section" >&2; exit 1; }
+      # Its licence file lives outside the site (a licence saved by aboutlic.aspx restarts no site); none ships.
+      rm -rf "$run/licence"; mkdir -p "$run/licence"
+      sed -i -e 's|key="IGNORE.MfaServerLicence.FilePath" value=""|key="IGNORE.MfaServerLicence.FilePath" value="'"$run/licence"'"|' \
+        -e 's|key="IGNORE.MfaServerLicence.Filename" value=""|key="IGNORE.MfaServerLicence.Filename" value="site.lic"|' "$www/web.config"
     fi
     ;;
   009)
@@ -107,7 +111,10 @@ http {
   }
 }
 EOF
-MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$www" /socket=tcp:127.0.0.1:$((port + 1000)) \
+# Mono compiles pages into $TMPDIR/USER-temp-aspnet-0/HASH, the hash taken from the address it serves, the same
+# for every worktree's copy on that port, and a site starting there clears it: each copy keeps its own under $run.
+mkdir -p "$run/tmp/aspnet"
+MONO_IOMAP=all TMPDIR="$run/tmp/aspnet" nohup fastcgi-mono-server4 /applications=/:"$www" /socket=tcp:127.0.0.1:$((port + 1000)) \
   >"$run/fastcgi.log" 2>&1 &
 echo $! > "$run/fastcgi.pid"
 nginx -c "$run/nginx.conf" -g 'daemon on;'
