@@ -1,6 +1,9 @@
 namespace VelraVio.Portal.Tests;
 
-/// <summary>The licence pages: about.aspx shows where the licence is looked for, aboutlic.aspx verifies a pasted one (none passes here).</summary>
+/// <summary>
+/// The licence pages: about.aspx shows where the licence is looked for, aboutlic.aspx verifies and saves a pasted one.
+/// None passes here; the test copy keeps its licence file in .run/site008test/licence (tools/site.sh).
+/// </summary>
 public class AboutTests
 {
     [Fact]
@@ -12,25 +15,35 @@ public class AboutTests
 
         portal.Get("about.aspx");
 
-        // No licence ships: the page says so and names the folder and file it looked for.
-        Assert.Contains("No licence file was found.", portal.Messages());
+        // No licence passes: the page says so and names the folder and file it looked in.
+        Assert.Contains("No valid licence file was found.", portal.Messages());
+        Assert.EndsWith("site008test/licence", portal.TextOf("tbxLicensePath"));
         Assert.Equal("site.lic", portal.TextOf("tbxLicenseFileName"));
         Assert.StartsWith("Build:", portal.TextOf("lblVersion"));
     }
 
     [Fact]
-    public void A_pasted_licence_is_never_verified()
+    public void A_pasted_licence_is_refused_and_a_saved_one_is_read_and_refused()
     {
         string domain = "aboutlic-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        string licence = "{\"license\":\"made up for " + domain + "\",\"signature\":\"AAAA\"}";
         int superAdminId = PortalClient.CreateAdmin(PortalClient.CreateTenant(domain), "root-" + domain, "S", "Y");
         PortalClient portal = new PortalClient(superAdminId);
         portal.Get("aboutlic.aspx");
 
-        // Nothing pasted, then a made-up licence: both refused, and Save stays disabled.
+        // Nothing pasted, then a made-up licence: both refused, and Save is disabled.
         portal.Click("btnAction", ("tbxLicenseData", ""));
         Assert.Contains("Paste a licence first.", portal.Messages());
-        portal.Click("btnAction", ("tbxLicenseData", "{\"license\":\"made up\",\"signature\":\"AAAA\"}"));
+        portal.Click("btnAction", ("tbxLicenseData", licence));
         Assert.Contains("The licence is not valid: The licence could not be verified.", portal.Messages());
         Assert.Matches("<input[^>]*name=\"[^\"]*btnSave\"[^>]*disabled=\"disabled\"", portal.Html);
+
+        // Saved as it is from a fresh page (Save is enabled there), the file holds the text; reading it refuses it.
+        portal.Get("aboutlic.aspx");
+        portal.Click("btnSave", ("tbxLicenseData", licence));
+        Assert.Equal(licence, File.ReadAllText(PortalClient.RepoPath(".run", "site008test", "licence", "site.lic")));
+        portal.Get("about.aspx");
+        Assert.Contains("No valid licence file was found.", portal.Messages());
+        Assert.Equal(string.Empty, portal.TextOf("tbxStatus"));
     }
 }

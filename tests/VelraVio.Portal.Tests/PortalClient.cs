@@ -364,6 +364,17 @@ public class PortalClient
             SELECT LAST_INSERT_ID();"));
     }
 
+    /// <summary>A path under the repository's root (the folder of Security.sln), e.g. RepoPath(".run", "site008test").</summary>
+    public static string RepoPath(params string[] parts)
+    {
+        DirectoryInfo directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(directory.FullName, "Security.sln")))
+        {
+            directory = directory.Parent;
+        }
+        return Path.Combine(new[] { directory.FullName }.Concat(parts).ToArray());
+    }
+
     /// <summary>The mails the SMTP sink of tools/test.sh recorded (.run/smtp-sink.jsonl of the repo), one JSON line each, newest last.</summary>
     public static string[] Mails()
     {
