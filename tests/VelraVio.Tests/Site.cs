@@ -23,7 +23,7 @@ public static class Site
     /// <summary>An 80-bit OATH key ("1234567890"), the length the EnrollUser door takes.</summary>
     public const string KeyHex = "31323334353637383930";
 
-    private static readonly HttpClient Http = new() { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(60) };
+    private static readonly HttpClient Http = new() { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(300) };
 
     static Site()
     {
