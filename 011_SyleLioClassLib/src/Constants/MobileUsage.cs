@@ -16,10 +16,12 @@ namespace SyleLioClassLib.Constants
             RequestDevice = 16,
             Passwordless = 32,
             RequireCredentials = 64,
+            // the push may be answered with the app's FIDO key (the bit 003 reads as PushFido)
+            PushFido = 256,
             // the names of the portal's mobile usage control
             ALLOW_OATH = Oath,
             ALLOW_PUSH = Push,
-            ALLOW_PUSH_WITH_FIDO = Fido,
+            ALLOW_PUSH_WITH_FIDO = PushFido,
             ALLOW_PASSWORDLESS = Passwordless,
             REQUIRE_CREDENTIALS = RequireCredentials,
             // the setup wizard's names: the app's own codes, and approval on the phone (Face ID)
@@ -72,7 +74,7 @@ namespace SyleLioClassLib.Constants
         /// <summary>The token's push may be answered with its FIDO key.</summary>
         public bool HasPushWithFido()
         {
-            return (Flags & FlagsEnum.Fido) != 0;
+            return (Flags & FlagsEnum.PushFido) != 0;
         }
 
         /// <summary>The token may sign its user in without a password (by push).</summary>
