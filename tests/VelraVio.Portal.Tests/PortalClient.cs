@@ -79,13 +79,11 @@ public class PortalClient
     /// <summary>Posts the current page back with its form fields, the given ones set (by control ID or full name).</summary>
     public string PostBack(params (string Name, string Value)[] fields)
     {
+        // The given fields replace the page's of the same names; a name given twice posts both values (ticked grid rows).
         List<KeyValuePair<string, string>> form = FormFields();
-        foreach ((string name, string value) in fields)
-        {
-            string fieldName = FieldName(name);
-            form.RemoveAll(field => field.Key == fieldName);
-            form.Add(new KeyValuePair<string, string>(fieldName, value));
-        }
+        List<KeyValuePair<string, string>> given = fields.Select(field => new KeyValuePair<string, string>(FieldName(field.Name), field.Value)).ToList();
+        form.RemoveAll(field => given.Any(setField => setField.Key == field.Key));
+        form.AddRange(given);
         return Read(_http.PostAsync(Url, new FormUrlEncodedContent(form)).Result);
     }
 

@@ -209,7 +209,7 @@ namespace SyleLioClassLib.Extensions
             SelectValue(dropDownList, selected);
         }
 
-        /// <summary>The kinds of token a token may be made as (Restricted: the ones users are given on import).</summary>
+        /// <summary>The kinds of token a token may be made as (Restricted: the ones users are given on import, after "no token" (-1)).</summary>
         public static void PopulateDeviceType(this DropDownList dropDownList, string selected, DeviceTypeOptionsEnum options)
         {
             // the kinds, each with its name
@@ -222,6 +222,11 @@ namespace SyleLioClassLib.Extensions
             {
                 items.Add(DeviceTypeExtensions.GetDeviceTypeDisplayText((short)type));
                 items.Add(((int)type).ToString());
+            }
+            if (options == DeviceTypeOptionsEnum.Restricted)
+            {
+                items.Insert(0, SyleLioMessageUtility.GetSystemMessage("GEN_LabelNoToken"));
+                items.Insert(1, "-1");
             }
             FillItems(dropDownList, selected, items.ToArray());
         }
@@ -246,6 +251,34 @@ namespace SyleLioClassLib.Extensions
             {
                 items.Insert(0, SyleLioMessageUtility.GetSystemMessage("GEN_LabelNone"));
                 items.Insert(1, ((int)OTPTypesEnum.None).ToString());
+            }
+            FillItems(dropDownList, selected, items.ToArray());
+        }
+
+        /// <summary>
+        /// The one-time code algorithms as above; for a FIDO key (options Fido) the FIDO protocols
+        /// instead (U2F, UAF), offered when the tenant's settings have FIDO on, after "none" (-1).
+        /// </summary>
+        public static void PopulateOtpType(this DropDownList dropDownList, string selected, OTPTypeOptionsEnum options, bool showNoneOption,
+            Database.TablePartnerSettings partnerSettings)
+        {
+            // the algorithms of an OATH token
+            if (options != OTPTypeOptionsEnum.Fido)
+            {
+                PopulateOtpType(dropDownList, selected, options, showNoneOption);
+                return;
+            }
+
+            // the FIDO protocols the tenant allows
+            List<string> items = new List<string>();
+            items.Add(SyleLioMessageUtility.GetSystemMessage("GEN_LabelNone"));
+            items.Add(((int)OTPTypesEnum.None).ToString());
+            if (Configuration.SyleLioConfiguration.FidoIsEnabled(partnerSettings))
+            {
+                items.Add(FidoType.U2F.ToString());
+                items.Add(((int)FidoType.U2F).ToString());
+                items.Add(FidoType.UAF.ToString());
+                items.Add(((int)FidoType.UAF).ToString());
             }
             FillItems(dropDownList, selected, items.ToArray());
         }
