@@ -238,15 +238,18 @@ namespace SyleLioClassLib.Extensions
         public static void PopulateOtpType(this DropDownList dropDownList, string selected, OTPTypeOptionsEnum options = OTPTypeOptionsEnum.All,
             bool showNoneOption = false)
         {
+            // the user import's lists (no hash choice beside them) offer the SHA-1 types themselves
+            bool sha1Types = options == OTPTypeOptionsEnum.RestrictedForTotpHotp || options == OTPTypeOptionsEnum.Yubikey;
+
             // event and time, or time only
             List<string> items = new List<string>();
             if (options != OTPTypeOptionsEnum.TOTP128Counter)
             {
                 items.Add(SyleLioMessageUtility.GetSystemMessage("GEN_LabelOtpTypeEvent"));
-                items.Add(((int)OTPTypesEnum.OATH_C).ToString());
+                items.Add(((int)(sha1Types ? OTPTypesEnum.OATH_C_SHA1 : OTPTypesEnum.OATH_C)).ToString());
             }
             items.Add(SyleLioMessageUtility.GetSystemMessage("GEN_LabelOtpTypeTime"));
-            items.Add(((int)OTPTypesEnum.OATH_T).ToString());
+            items.Add(((int)(sha1Types ? OTPTypesEnum.OATH_T_SHA1 : OTPTypesEnum.OATH_T)).ToString());
             if (showNoneOption)
             {
                 items.Insert(0, SyleLioMessageUtility.GetSystemMessage("GEN_LabelNone"));

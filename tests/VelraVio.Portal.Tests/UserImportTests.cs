@@ -1,0 +1,46 @@
+namespace VelraVio.Portal.Tests;
+
+/// <summary>The user import: partneruserimport.aspx (the source) -> partneruserimport2.aspx (rows and columns) -> partneruserimport3.aspx (group, token, notifications) -> partneruserimport4.aspx (results and log).</summary>
+public class UserImportTests
+{
+    [Fact]
+    public void A_CSV_file_imports_its_good_rows_with_tokens_into_a_new_group_and_logs_the_bad_row()
+    {
+        string domain = "uimp-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(domain);
+        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + domain, "Y");
+        PortalClient portal = PortalClient.SignIn(adminId);
+
+        // Step 1: a CSV file (the third row's e-mail address is not valid).
+        portal.Get("partneruserimport.aspx");
+        portal.Upload("btnAction", "FileUpload1", "staff.csv",
+            $"user,given,family,mail\nann-{domain},Ann,Lee,ann-{domain}@example.com\nbob-{domain},Bob,Ray,bob-{domain}@example.com\nbad-{domain},Bad,Row,not-an-address\n",
+            ("ddlUserImportType", "0"));
+        Assert.EndsWith("partneruserimport2.aspx", portal.Url);
+        Assert.Equal(new[] { "0", "1", "2" }, portal.GridKeys("Grid1"));
+
+        // Step 2: every row, its columns mapped to login name, first and last name, e-mail.
+        (string Name, string Value)[] ticked = portal.CheckGridRows("Grid1", "0", "1", "2");
+        portal.Click("btnAction", ticked.Concat(new[] { ("ddl0", "0"), ("ddl1", "1"), ("ddl2", "2"), ("ddl3", "3") }).ToArray());
+        Assert.EndsWith("partneruserimport3.aspx", portal.Url);
+
+        // Step 3: an authenticator app token (codes) each, a new group, account mails, saved despite the bad row.
+        portal.Raise("chkCreateGroup", "", ("chkCreateGroup", "on"));
+        portal.Click("btnAction", ("cbOath", "on"), ("chkCreateGroup", "on"), ("tbxNewGroup", "Imported"), ("chkSendUserAccountInfo", "on"),
+            ("chkCommitWithErrors", "on"));
+
+        // Step 4: the counts and the log line of the bad row.
+        Assert.EndsWith("partneruserimport4.aspx", portal.Url);
+        Assert.Equal("3", portal.TextOf("lblTotalRecordsData"));
+        Assert.Equal("2", portal.TextOf("lblUserRecordsAddedData"));
+        Assert.Equal("1", portal.TextOf("lblUserRecordsWithErrorsData"));
+        Assert.Contains("The e-mail address is not valid: not-an-address", portal.PageText());
+
+        // The two users are in the group with an app token each (time codes, SHA-1: the page's default), and got their account mail.
+        Assert.Equal($"ann-{domain}\t1\t1\nbob-{domain}\t1\t1", PortalClient.Sql(
+            $@"SELECT u.`Login Name`, (SELECT COUNT(*) FROM `PartnerGroupsUser` gu JOIN `PartnerGroups` g ON g.`Id`=gu.`Group Id` WHERE gu.`Partner User Id`=u.`Id` AND g.`Group Name`='Imported'),
+                 (SELECT COUNT(*) FROM `Device` d WHERE d.`Assigned Partner User Id`=u.`Id` AND d.`Device Type`=9 AND d.`OTP Type`=1)
+               FROM `PartnerUser` u WHERE u.`Partner Id`={partnerId} AND u.`Admin Privilege`='N' ORDER BY u.`Login Name`;"));
+        Assert.Single(AccountTests.MailsTo($"ann-{domain}@example.com"));
+    }
+}
