@@ -1,6 +1,6 @@
 namespace VelraVio.Portal.Tests;
 
-/// <summary>The user import: partneruserimport.aspx (the source) -> partneruserimport2.aspx (rows and columns) -> partneruserimport3.aspx (group, token, notifications) -> partneruserimport4.aspx (results and log).</summary>
+/// <summary>The user import: partneruserimport.aspx (a CSV file, or a directory search by LDAP: tools/ldap.sh) -> partneruserimport2.aspx (rows and columns) -> partneruserimport3.aspx (group, token, notifications) -> partneruserimport4.aspx (results and log).</summary>
 public class UserImportTests
 {
     [Fact]
@@ -42,5 +42,42 @@ public class UserImportTests
                  (SELECT COUNT(*) FROM `Device` d WHERE d.`Assigned Partner User Id`=u.`Id` AND d.`Device Type`=9 AND d.`OTP Type`=1)
                FROM `PartnerUser` u WHERE u.`Partner Id`={partnerId} AND u.`Admin Privilege`='N' ORDER BY u.`Login Name`;"));
         Assert.Single(AccountTests.MailsTo($"ann-{domain}@example.com"));
+    }
+
+    [Fact]
+    public void A_directory_groups_members_are_imported_by_ldap()
+    {
+        string domain = "uad-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(domain);
+        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + domain, "Y");
+        PortalClient portal = PortalClient.SignIn(adminId);
+
+        // Step 1: the directory of tools/ldap.sh; its groups fill the filter helper, Sales is picked.
+        portal.Get("partneruserimport.aspx");
+        portal.Raise("ddlUserImportType", "", ("ddlUserImportType", "4"));
+        (string, string)[] directory =
+        {
+            ("tbxADEndPoint", "127.0.0.1:3389/dc=sylelio,dc=test"), ("tbxADDC", "DC=sylelio,DC=test"), ("tbxADOU", "OU=people"),
+            ("tbxADUsername", "cn=admin,dc=sylelio,dc=test"), ("tbxADPassword", "admin")
+        };
+        portal.Click("btnShowGroups", directory);
+        string salesFilter = "(&(objectCategory=person)(objectClass=user)(memberOf=cn=Sales,ou=groups,dc=sylelio,dc=test))";
+        Assert.Contains(System.Net.WebUtility.HtmlEncode(salesFilter), portal.Html);
+        portal.Raise("ddlFilterHelper", "", ("ddlFilterHelper", salesFilter));
+        portal.Click("btnAction");
+        Assert.EndsWith("/partneruserimport2.aspx", portal.Url);
+
+        // Step 2: the group's two members, their fields fixed by the directory.
+        Assert.Contains("Active Directory Import - Group: cn=Sales,ou=groups,dc=sylelio,dc=test", portal.PageText());
+        Assert.Equal(2, portal.GridKeys("Grid1").Length);
+        portal.ClickWithGridRows("btnAction", "Grid1", portal.GridKeys("Grid1"));
+
+        // Step 3 and 4: imported without tokens into a group named after the directory group.
+        portal.Raise("ddlDevice_TypeData", "", ("ddlDevice_TypeData", "-1"));
+        portal.Click("btnAction");
+        Assert.Equal("2", portal.TextOf("lblUserRecordsAddedData"));
+        Assert.Equal("Ann\tArcher\tann@sylelio.test\t+12015550141",
+            PortalClient.Sql($"SELECT `First Name`,`Last Name`,`Email`,`Cell Phone` FROM `PartnerUser` WHERE `Partner Id`={partnerId} AND `Login Name`='ann';"));
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `PartnerUser` WHERE `Partner Id`={partnerId} AND `Login Name`='carl';"));
     }
 }
