@@ -43,7 +43,7 @@ public class UserDetailTests
     }
 
     [Fact]
-    public void A_users_page_lists_its_tokens_and_sign_ins_sends_a_test_SMS_and_resets_failed_sign_ins()
+    public void A_VIP_users_page_lists_its_tokens_and_sign_ins_sends_a_test_SMS_and_resets_failed_sign_ins()
     {
         string domain = "uedit-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         int partnerId = PortalClient.CreateTenant(domain);
@@ -51,12 +51,17 @@ public class UserDetailTests
         int userId = TokenPagesTests.User(partnerId, "dan-" + domain);
         int tokenId = TokenPagesTests.Token(partnerId, "PSN-" + domain, userId);
         PortalClient.Sql($@"UPDATE `Partner` SET `SMS Gateway User Name`='AC{domain}',`SMS Gateway Password`='secret',`SMS Gateway Provider Specific2`='+15550000000' WHERE `Id`={partnerId};
-            UPDATE `PartnerUser` SET `FailedUsernamePasswordLoginAttempts`=3 WHERE `Id`={userId};
+            UPDATE `PartnerUser` SET `FailedUsernamePasswordLoginAttempts`=3,`VIP`=1 WHERE `Id`={userId};
             INSERT INTO `PartnerUserAudit` (`Action`,`ResultCode`,`Severity`,`Date`,`Type`,`Partner Id`,`Partner User Id`,`IPv4`) VALUES (4,0,1,NOW(6),0,{partnerId},{userId},'10.9.8.7');");
         PortalClient portal = PortalClient.SignIn(adminId);
 
-        // The user's token and latest sign-in are listed.
-        portal.Get("partneruserdetail.aspx?Id=" + userId);
+        // The list's VIP filter leaves the user alone; its Edit opens the user's page, with its token and latest sign-in.
+        TokenPagesTests.User(partnerId, "ed-" + domain);
+        portal.Get("partnerusers.aspx");
+        portal.Raise("chkboxVIPFilter", "", ("chkboxVIPFilter", "on"));
+        Assert.Equal(new[] { userId.ToString() }, portal.GridKeys("Grid1"));
+        portal.RaiseGridEvent("Edit", userId.ToString());
+        Assert.Equal("dan-" + domain, portal.Value("tbxLogin_NameData"));
         Assert.Equal(new[] { tokenId.ToString() }, portal.GridKeys("Grid1"));
         Assert.Contains(portal.GridRows("grdAuthenticationHistory"), cells => cells.Contains("10.9.8.7"));
 

@@ -14,7 +14,11 @@ public class UserReadOnlyTests
         int userId = TokenPagesTests.User(partnerId, "eve-" + domain);
         int tokenId = TokenPagesTests.Token(partnerId, "PSN-" + domain, userId);
         PortalClient portal = PortalClient.SignIn(deskId);
-        portal.Get("partneruserdetailreadonly.aspx?Id=" + userId);
+
+        // The user list's View opens the help desk's page of the user.
+        portal.Get("partnerusers.aspx");
+        portal.RaiseGridEvent("View", userId.ToString());
+        Assert.EndsWith("partneruserdetailreadonly.aspx", portal.Url);
         Assert.Equal("eve-" + domain, portal.Value("tbxLogin_NameData"));
 
         // "Send sign-in e-mail" asks first; the mail then reaches the user.
