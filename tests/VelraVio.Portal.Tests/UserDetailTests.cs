@@ -43,7 +43,7 @@ public class UserDetailTests
     }
 
     [Fact]
-    public void A_VIP_users_page_lists_its_tokens_and_sign_ins_sends_a_test_SMS_and_resets_failed_sign_ins()
+    public void A_VIP_users_page_lists_its_tokens_and_sign_ins_sends_a_test_SMS_resets_failed_sign_ins_and_deletes_its_token()
     {
         string domain = "uedit-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         int partnerId = PortalClient.CreateTenant(domain);
@@ -75,5 +75,12 @@ public class UserDetailTests
         // The failed sign-ins count goes back to 0.
         portal.Raise("btlResetFailedLoginAttempts");
         Assert.Equal("0", PortalClient.Sql($"SELECT `FailedUsernamePasswordLoginAttempts` FROM `PartnerUser` WHERE `Id`={userId};"));
+
+        // The token row's delete asks first, then removes the token.
+        portal.RaiseGridEvent("Delete", tokenId.ToString());
+        Assert.Contains("PSN-" + domain, portal.TextOf("lblMessage"));
+        portal.Click("btnConfirm");
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `Device` WHERE `Id`={tokenId};"));
+        Assert.Empty(portal.GridKeys("Grid1"));
     }
 }
