@@ -36,10 +36,10 @@ public class UserImportTests
         Assert.Equal("1", portal.TextOf("lblUserRecordsWithErrorsData"));
         Assert.Contains("The e-mail address is not valid: not-an-address", portal.PageText());
 
-        // The two users are in the group with an app token each (time codes, SHA-1: the page's default), and got their account mail.
+        // The two users are in the group with an app token each (time codes with SHA-1, the page's default; codes only, the mobile usage ticked), and got their account mail.
         Assert.Equal($"ann-{domain}\t1\t1\nbob-{domain}\t1\t1", PortalClient.Sql(
             $@"SELECT u.`Login Name`, (SELECT COUNT(*) FROM `PartnerGroupsUser` gu JOIN `PartnerGroups` g ON g.`Id`=gu.`Group Id` WHERE gu.`Partner User Id`=u.`Id` AND g.`Group Name`='Imported'),
-                 (SELECT COUNT(*) FROM `Device` d WHERE d.`Assigned Partner User Id`=u.`Id` AND d.`Device Type`=9 AND d.`OTP Type`=1)
+                 (SELECT COUNT(*) FROM `Device` d WHERE d.`Assigned Partner User Id`=u.`Id` AND d.`Device Type`=9 AND d.`OTP Type`=1 AND d.`MobileUsageFlags`=1)
                FROM `PartnerUser` u WHERE u.`Partner Id`={partnerId} AND u.`Admin Privilege`='N' ORDER BY u.`Login Name`;"));
         Assert.Single(AccountTests.MailsTo($"ann-{domain}@example.com"));
     }
