@@ -43,7 +43,7 @@ public class UserDetailTests
     }
 
     [Fact]
-    public void A_VIP_users_page_lists_its_tokens_and_sign_ins_sends_a_test_SMS_resets_failed_sign_ins_and_deletes_its_token()
+    public void A_VIP_users_page_lists_its_tokens_and_sign_ins_sends_a_test_SMS_and_the_sign_in_mail_resets_failed_sign_ins_and_deletes_its_token()
     {
         string domain = "uedit-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         int partnerId = PortalClient.CreateTenant(domain);
@@ -75,6 +75,12 @@ public class UserDetailTests
         // The failed sign-ins count goes back to 0.
         portal.Raise("btlResetFailedLoginAttempts");
         Assert.Equal("0", PortalClient.Sql($"SELECT `FailedUsernamePasswordLoginAttempts` FROM `PartnerUser` WHERE `Id`={userId};"));
+
+        // "Send sign-in e-mail" asks first; the administrator's notice then reaches the user.
+        portal.Raise("btlSendLoginEmail");
+        portal.Click("btnConfirmSendEmail");
+        Assert.Contains("success: The e-mail was sent to dan-" + domain + "@localhost.", portal.Toasts());
+        Assert.Single(AccountTests.MailsTo("dan-" + domain + "@localhost"));
 
         // The token row's delete asks first, then removes the token.
         portal.RaiseGridEvent("Delete", tokenId.ToString());
