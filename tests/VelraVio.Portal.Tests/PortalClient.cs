@@ -29,14 +29,13 @@ public class PortalClient
     }
 
     /// <summary>
-    /// A session of portal user PARTNERUSERID that has opened a page keeping the tenant filter (Session FilterPartnerId),
-    /// as home.aspx does after every login; the list pages read it on their postbacks. (groupdetail.aspx keeps it too,
-    /// and is in the build before home.aspx.)
+    /// A session of portal user PARTNERUSERID that has opened the start page, home.aspx, as a login does: it keeps the
+    /// tenant filter (Session FilterPartnerId) that the list pages read on their postbacks.
     /// </summary>
     public static PortalClient SignIn(int partnerUserId)
     {
         PortalClient portal = new PortalClient(partnerUserId);
-        portal.Get("groupdetail.aspx?Id=-1");
+        portal.Get("home.aspx");
         return portal;
     }
 

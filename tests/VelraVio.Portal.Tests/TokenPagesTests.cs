@@ -13,10 +13,10 @@ public class TokenPagesTests
     private const string CodeAt1 = "287082";
 
     /// <summary>
-    /// A page that keeps the signed-in admin's tenant in the session as home.aspx, the start page after the login, does
-    /// (the token pages read it on postback).
+    /// The start page after the login, home.aspx: it keeps the signed-in admin's tenant in the session (the token pages
+    /// read it on postback).
     /// </summary>
-    public const string StartPage = "batchdetail.aspx?Id=-1";
+    public const string StartPage = "home.aspx";
 
     /// <summary>A tenant with an administrator signed in on the portal.</summary>
     private static (int PartnerId, int AdminId, PortalClient Portal, string Name) SignedInTenant(string what, string superAdmin = "N")
