@@ -80,6 +80,13 @@ namespace VelraVio.Portal.TestModule
                 ospSession.HostedInstall = hostedInstall;
                 ospSession.OtpValidated = true;
                 ospSession.IpAddress = SyleLioIpAddressUtility.GetIPAddress(context).ToString();
+                // The login sends a user whose password has expired (the tenant's expiry days set) to change it first.
+                TablePartnerSettings partnerSettings = new InterfacePartnerSettings().FindPartnerSettingsByPartnerId(conn, partner.Id);
+                if (partnerSettings != null && partnerSettings.PasswordExpirationDays != null)
+                {
+                    DateTime? expiration = ospSession.CurrentUser.PasswordExpirationDate;
+                    ospSession.PasswordChangeRequired = !expiration.HasValue || DateTime.Now >= expiration.Value;
+                }
                 session["PartnerId"] = partner.Id;
                 session["DomainName"] = partner.DomainName;
                 session[spSession.SESSION_CONST] = ospSession;

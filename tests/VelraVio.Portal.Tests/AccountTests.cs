@@ -26,6 +26,30 @@ public class AccountTests
     }
 
     [Fact]
+    public void An_admin_whose_password_expired_must_change_it_before_any_other_page()
+    {
+        string domain = "expired-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(domain);
+        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + domain);
+        // The tenant's passwords last 90 days; the admin's has never been set (as the seed's admin at first login).
+        PortalClient.Sql($@"UPDATE `PartnerSettings` SET `Password Expiration Days`=90 WHERE `Partner Id`={partnerId};
+            UPDATE `PartnerUser` SET `Password Expiration Date`=NULL WHERE `Id`={adminId};");
+        PortalClient portal = new PortalClient(adminId);
+
+        // The start page sends the admin to change the password.
+        portal.Get("home.aspx");
+        Assert.EndsWith("/changepassword.aspx", portal.Url);
+        Assert.Contains("Your password has expired. Choose a new one.", portal.Messages());
+
+        portal.Click("btnSend", ("tbxCurrentPassword", "Secret1!"), ("tbxNewPassword", "Renewed42"), ("tbxConfirmPassword", "Renewed42"));
+
+        // The new password lasts 90 days, and the start page opens.
+        Assert.Equal("90", PortalClient.Sql($"SELECT DATEDIFF(`Password Expiration Date`, NOW()) FROM `PartnerUser` WHERE `Id`={adminId};"));
+        portal.Get("home.aspx");
+        Assert.EndsWith("/home.aspx", portal.Url);
+    }
+
+    [Fact]
     public void A_recovery_mail_leads_to_a_new_password()
     {
         string domain = "forgot-" + Guid.NewGuid().ToString("N").Substring(0, 8);

@@ -742,11 +742,13 @@ namespace VelraVio
                         {
                             if (!ospSession.CurrentUser.PasswordExpirationDate.HasValue)
                             {
+                                ospSession.PasswordChangeRequired = true;
                                 Response.Redirect("changepassword.aspx", false);
                                 return;
                             }
                             else if (DateTime.Compare(DateTime.Now, ospSession.CurrentUser.PasswordExpirationDate.Value) >= 0)
                             {
+                                ospSession.PasswordChangeRequired = true;
                                 Response.Redirect("changepassword.aspx", false);
                                 return;
                             }
