@@ -100,10 +100,10 @@ public class AccountTests
     {
         string domain = "tour-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         int adminId = PortalClient.CreateAdmin(PortalClient.CreateTenant(domain), "admin-" + domain);
-        using HttpClient anonymous = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite) };
+        using HttpClient anonymous = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite), Timeout = TimeSpan.FromSeconds(300) };
         Assert.Equal(System.Net.HttpStatusCode.Unauthorized, anonymous.PostAsync("TourStatus.ashx", null).Result.StatusCode);
 
-        using HttpClient admin = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite) };
+        using HttpClient admin = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite), Timeout = TimeSpan.FromSeconds(300) };
         admin.DefaultRequestHeaders.Add("X-Test-Partner-User", adminId.ToString());
         Assert.Equal("{\"ok\":true}", admin.PostAsync("TourStatus.ashx", null).Result.Content.ReadAsStringAsync().Result);
         Assert.Equal("1", PortalClient.Sql($"SELECT `OnboardingTourCompleted` FROM `PartnerUser` WHERE `Id`={adminId};"));

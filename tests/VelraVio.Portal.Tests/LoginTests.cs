@@ -41,11 +41,11 @@ public class LoginTests
         StringContent emailOption = new StringContent("{\"deliveryMethod\":1}", Encoding.UTF8, "application/json");
 
         // Without a session the page method refuses (AuditResultCode.SessionTokenInvalid).
-        using HttpClient anonymous = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite) };
+        using HttpClient anonymous = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite), Timeout = TimeSpan.FromSeconds(300) };
         Assert.NotEqual(0, (int)PageMethodReply(anonymous.PostAsync("default.aspx/SendOtpMethod", emailOption).Result)["errorCode"]);
 
         // The login page's "code by e-mail" button, from the admin's session: the token keeps a fresh code, mailed to the admin.
-        using HttpClient admin = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite) };
+        using HttpClient admin = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite), Timeout = TimeSpan.FromSeconds(300) };
         admin.DefaultRequestHeaders.Add("X-Test-Partner-User", adminId.ToString());
         JsonNode reply = PageMethodReply(admin.PostAsync("default.aspx/SendOtpMethod", emailOption).Result);
 

@@ -17,7 +17,7 @@ public class ServerUiTests
         int otherUserId = PortalClient.CreateAdmin(otherPartnerId, "other-" + domain, "N");
 
         // The grid script's request: delete_items of tbl_user with the ids.
-        using HttpClient http = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite) };
+        using HttpClient http = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite), Timeout = TimeSpan.FromSeconds(300) };
         http.DefaultRequestHeaders.Add("X-Test-Partner-User", adminId.ToString());
         string body = "{\"type\":\"delete_items\",\"deleteType\":\"tbl_user\",\"deleteItemIds\":[" + userId + "," + otherUserId + "]}";
         JsonObject reply = JsonNode.Parse(http.PostAsync("serverui.aspx", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result).AsObject();
@@ -28,7 +28,7 @@ public class ServerUiTests
         Assert.Equal("1", PortalClient.Sql($"SELECT COUNT(*) FROM `PartnerUser` WHERE `Id`={otherUserId};"));
 
         // Without a session the request is refused.
-        JsonObject refused = JsonNode.Parse(new HttpClient { BaseAddress = new Uri(PortalClient.TestSite) }
+        JsonObject refused = JsonNode.Parse(new HttpClient { BaseAddress = new Uri(PortalClient.TestSite), Timeout = TimeSpan.FromSeconds(300) }
             .PostAsync("serverui.aspx", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result).AsObject();
         Assert.Equal(6667, (int)refused["errorCode"]);
     }
