@@ -127,6 +127,12 @@ public class TenantTests
         string mail = PortalClient.Mails().Skip(before).Single(line => line.Contains("admin-" + domain + "@localhost"));
         Assert.Contains("TEST - Code for Test", mail);
         Assert.Contains("Hello Test of " + domain + ", your code is 123456.", mail);
+
+        // Reset to default gives the tenant's template the system text again.
+        portal.Click("btnResetDefault");
+        Assert.Contains("success: Template has been reset to system default.", portal.Toasts());
+        Assert.Equal(PortalClient.Sql("SELECT `Body` FROM `NotificationTemplate` WHERE `PartnerId` IS NULL AND `TemplateCode`='OtpDelivery';"),
+            PortalClient.Sql($"SELECT `Body` FROM `NotificationTemplate` WHERE `PartnerId`={partnerId};"));
     }
 
     [Fact]
@@ -247,5 +253,65 @@ public class TenantTests
         // A number that is none is refused and the account stays as it was.
         portal.Click("btnAction", ("tbxCellPhone", "12"));
         Assert.Contains("The sending phone number is not valid.", portal.Messages());
+    }
+
+    [Fact]
+    public void ClientDetail_adds_a_tenant_with_its_settings_and_sso_rows_and_shows_the_licence_as_not_valid()
+    {
+        PortalClient portal = SuperAdmin();
+        string domain = "cd-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        portal.Get("clientdetail.aspx?Id=-1");
+
+        // A tenant whose portal login offers the e-mail passcode only, and whose API calls come from one address.
+        portal.Raise("chkPerformIPValidate", "", ("chkPerformIPValidate", "on"));
+        portal.Click("btnAction", ("tbxDomain_Name", domain), ("tbxPartner_Name", "Tenant " + domain), ("tbxPrintedSerialNumberPrefixData", domain.ToUpperInvariant()),
+            ("ddlEncryptionType", "1"), ("chkboxSendOtpEmail", "on"), ("tbxServerIPAddress", "10.1.2.3"));
+        Assert.Contains("success: The tenant was added.", portal.Toasts());
+        string[] partner = PortalClient.Sql($"SELECT `Id`,`Partner Name`,`Radius Client IP List`,`Server IP List` FROM `Partner` WHERE `Domain Name`='{domain}';").Split('\t');
+        Assert.Equal(new[] { "Tenant " + domain, "SENDEMAIL", "10.1.2.3" }, partner.Skip(1));
+        Assert.Equal("1\t1", PortalClient.Sql($"SELECT `EncyptionType`,(SELECT COUNT(*) FROM `PartnerSSOSettings` WHERE `Partner Id`={partner[0]}) FROM `PartnerSettings` WHERE `Partner Id`={partner[0]};"));
+
+        // The page is now the tenant's, with the licence text telling that no licence is found.
+        Assert.Contains("No licence file found", portal.Value("tbxLicenseKey"));
+
+        // Its API key grid lists a key of the tenant, which is deleted after the confirmation.
+        AddKey(int.Parse(partner[0]), "1");
+        string keyId = PortalClient.Sql($"SELECT `Id` FROM `PartnerApi` WHERE `Partner Id`={partner[0]};");
+        portal.Get("clientdetail.aspx");
+        Assert.Equal(new[] { keyId }, portal.GridKeys("Grid1"));
+        portal.RaiseGridEvent("Delete", keyId);
+        portal.Click("btnConfirm");
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `PartnerApi` WHERE `Partner Id`={partner[0]};"));
+
+        // Another tenant can't take the same serial number prefix.
+        portal.Get("clientdetail.aspx?Id=-1");
+        portal.Click("btnAction", ("tbxDomain_Name", domain + "x"), ("tbxPartner_Name", "other"), ("tbxPrintedSerialNumberPrefixData", domain.ToUpperInvariant()));
+        Assert.Contains("Another tenant uses this serial number prefix.", portal.Messages());
+    }
+
+    [Fact]
+    public void ClientSetupWizard_sets_up_a_tenant_with_its_admin_and_api_key_and_mails_the_welcome()
+    {
+        PortalClient portal = SuperAdmin();
+        string domain = "wiz-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        portal.Get("clientsetupwizard.aspx");
+
+        // The API key part opens with its generated login and token.
+        portal.Raise("chkAddApiKey", "", ("chkAddApiKey", "on"));
+        string keyLogin = portal.Value("tbxKeyIdentifier");
+        portal.Click("btnAction", ("tbxDomain_Name", domain), ("tbxPartner_Name", "Wizard " + domain), ("ddlEncryptionType", "1"),
+            ("tbxLogin_NameData", "boss-" + domain), ("tbxFirst_NameData", "Bea"), ("tbxLast_NameData", "Boss"), ("tbxEmailData", "boss-" + domain + "@mail.test"),
+            ("tbxKeyName", "wizard key"));
+        Assert.Contains("success: The tenant Wizard " + domain + " was set up", portal.Toasts());
+        string partnerId = PortalClient.Sql($"SELECT `Id` FROM `Partner` WHERE `Domain Name`='{domain}';");
+        Assert.Equal("A\t1", PortalClient.Sql($"SELECT `Admin Privilege`,(SELECT COUNT(*) FROM `Device` WHERE `Assigned Partner User Id`=u.`Id`) FROM `PartnerUser` u WHERE `Partner Id`={partnerId} AND `Login Name`='boss-{domain}';"));
+        Assert.Equal("wizard key", PortalClient.Sql($"SELECT `Description` FROM `PartnerApi` WHERE `Partner Id`={partnerId} AND `Access Login`='{keyLogin}';"));
+
+        // The welcome mail goes to the new admin with the tenant's name and the admin's login.
+        int before = PortalClient.Mails().Length;
+        portal.Click("btnSendEmailNotification");
+        string mail = PortalClient.Mails().Skip(before).Single(line => line.Contains("boss-" + domain + "@mail.test"));
+        Assert.Contains("Welcome to SyleLio ID, Wizard " + domain, mail);
+        Assert.Contains("Administrator: boss-" + domain, mail);
     }
 }

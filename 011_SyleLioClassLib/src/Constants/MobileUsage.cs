@@ -47,6 +47,12 @@ namespace SyleLioClassLib.Constants
             OfflineCodes = offlineCodes;
         }
 
+        /// <summary>The usage of these flags and no offline codes (the setup wizard passes DEFAULT_NONE as a usage).</summary>
+        public static implicit operator MobileUsage(FlagsEnum flags)
+        {
+            return new MobileUsage(flags);
+        }
+
         /// <summary>The token answers push requests and gives no codes.</summary>
         public bool IsPushOnly()
         {
