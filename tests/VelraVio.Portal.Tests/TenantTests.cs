@@ -274,6 +274,11 @@ public class TenantTests
         // The page is now the tenant's, with the licence text telling that no licence is found.
         Assert.Contains("No licence file found", portal.Value("tbxLicenseKey"));
 
+        // Saved again with another name and the SMS passcode offered too, the tenant row is updated.
+        portal.Click("btnAction", ("tbxPartner_Name", "Renamed " + domain), ("chkboxSendOtpSms", "on"));
+        Assert.Contains("success: The tenant was saved.", portal.Toasts());
+        Assert.Equal("Renamed " + domain + "\tSENDSMS,SENDEMAIL", PortalClient.Sql($"SELECT `Partner Name`,`Radius Client IP List` FROM `Partner` WHERE `Id`={partner[0]};"));
+
         // Its API key grid lists a key of the tenant, which is deleted after the confirmation.
         AddKey(int.Parse(partner[0]), "1");
         string keyId = PortalClient.Sql($"SELECT `Id` FROM `PartnerApi` WHERE `Partner Id`={partner[0]};");
@@ -304,7 +309,8 @@ public class TenantTests
             ("tbxKeyName", "wizard key"));
         Assert.Contains("success: The tenant Wizard " + domain + " was set up", portal.Toasts());
         string partnerId = PortalClient.Sql($"SELECT `Id` FROM `Partner` WHERE `Domain Name`='{domain}';");
-        Assert.Equal("A\t1", PortalClient.Sql($"SELECT `Admin Privilege`,(SELECT COUNT(*) FROM `Device` WHERE `Assigned Partner User Id`=u.`Id`) FROM `PartnerUser` u WHERE `Partner Id`={partnerId} AND `Login Name`='boss-{domain}';"));
+        // The admin's token is the mobile app the page offers first, with its codes and push approval (usage flags 3).
+        Assert.Equal("A\t3,0", PortalClient.Sql($"SELECT `Admin Privilege`,(SELECT `Usage` FROM `Device` WHERE `Assigned Partner User Id`=u.`Id`) FROM `PartnerUser` u WHERE `Partner Id`={partnerId} AND `Login Name`='boss-{domain}';"));
         Assert.Equal("wizard key", PortalClient.Sql($"SELECT `Description` FROM `PartnerApi` WHERE `Partner Id`={partnerId} AND `Access Login`='{keyLogin}';"));
 
         // The welcome mail goes to the new admin with the tenant's name and the admin's login.
