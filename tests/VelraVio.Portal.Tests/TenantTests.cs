@@ -271,8 +271,11 @@ public class TenantTests
         Assert.Equal(new[] { "Tenant " + domain, "SENDEMAIL", "10.1.2.3" }, partner.Skip(1));
         Assert.Equal("1\t1", PortalClient.Sql($"SELECT `EncyptionType`,(SELECT COUNT(*) FROM `PartnerSSOSettings` WHERE `Partner Id`={partner[0]}) FROM `PartnerSettings` WHERE `Partner Id`={partner[0]};"));
 
-        // The page is now the tenant's, with the licence text telling that no licence is found.
-        Assert.Contains("No licence file found", portal.Value("tbxLicenseKey"));
+        // The page is now the tenant's, with the licence text: the test copy's licence file as saved (AboutTests saves a
+        // made-up one), or the reason none is read.
+        string licenceFile = PortalClient.RepoPath(".run", "site008test", "licence", "site.lic");
+        string licenceText = portal.Value("tbxLicenseKey");
+        Assert.True(licenceText.Contains("No licence file found") || (File.Exists(licenceFile) && licenceText.Contains(File.ReadAllText(licenceFile))), licenceText);
 
         // Saved again with another name and the SMS passcode offered too, the tenant row is updated.
         portal.Click("btnAction", ("tbxPartner_Name", "Renamed " + domain), ("chkboxSendOtpSms", "on"));
