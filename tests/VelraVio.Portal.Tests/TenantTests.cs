@@ -69,8 +69,9 @@ public class TenantTests
         Assert.Contains("1", row[2].Split(';'));
         Assert.Contains("8192", row[2].Split(';'));
 
-        // The key signs the HTML door FindUser for the tenant's admin (0000: found) ...
-        using HttpClient http = new HttpClient();
+        // The key signs the HTML door FindUser for the tenant's admin (0000: found); the client waits 300 s as nginx does
+        // for a first compile under a full run ...
+        using HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(300) };
         string door = http.GetStringAsync($"{PortalClient.TestSite}AuthServer/FindUser.aspx?PLN={Uri.EscapeDataString(login)}&PLP={Uri.EscapeDataString(key)}&PUL=admin-{domain}").Result;
         Assert.Equal("0000", Regex.Match(door, "<textarea[^>]*>\\s*(\\d+)").Groups[1].Value);
         // ... and the 003 API's sign-in of that admin, which refuses a request without a key.
