@@ -7,6 +7,7 @@ using SyleLioClassLib.Models;
 using SyleLioClassLib.Services.Audit;
 using SyleLioClassLib.Utility;
 using System;
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Globalization;
 using System.Threading;
@@ -99,7 +100,11 @@ namespace BeldeMex
 
                 if (Request.QueryString["SAMLRequest"] != null)
                 {
-                    Session["ReturnURL"] = string.Format("~/SAML/SSOService.aspx?{0}", Request.QueryString);
+                    // the query URL-encoded, as .NET's QueryString.ToString() gives it: Mono's gives the values decoded,
+                    // and its Redirect then folds a "//" of the base64 request into "/"
+                    NameValueCollection query = HttpUtility.ParseQueryString(string.Empty);
+                    query.Add(Request.QueryString);
+                    Session["ReturnURL"] = string.Format("~/SAML/SSOService.aspx?{0}", query);
                     SsoUtil.WriteDiagnosticTrace(string.Format("spCommonPage.cs: checkSession() querystring=[\"SAMLRequest\"] found. Session[\"ReturnURL\"]={0}", Session["ReturnURL"]));
                 }
                 else

@@ -37,7 +37,12 @@ public class SamlTests
     {
         var userId = Idp.AddUser("saml-redirect");
         var sp = new ServiceProvider(userId, null, false, ("mail", "_email"), ("amr", "_amr"), ("dept", "Sales"));
+        // a request whose encoded form holds "//" and "+": the sign-in must hand it back unchanged
         var request = sp.AuthnRequest(SiteClient.Site + "login/system");
+        while (!ServiceProvider.RedirectQuery(request, "state-1").Contains("%2F%2F") || !ServiceProvider.RedirectQuery(request, "state-1").Contains("%2B"))
+        {
+            request = sp.AuthnRequest(SiteClient.Site + "login/system");
+        }
         var certificate = MetadataCertificate();
 
         // no session: the request waits while the user signs in, then is answered
