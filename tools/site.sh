@@ -14,7 +14,7 @@ cd "$root"
 
 stop_site() {
   local run="$root/.run/site$1" p
-  for p in fastcgi nginx; do
+  for p in warmup fastcgi nginx; do
     if [ -f "$run/$p.pid" ]; then kill "$(cat "$run/$p.pid")" 2>/dev/null || true; rm -f "$run/$p.pid"; fi
   done
 }
@@ -124,9 +124,13 @@ for _ in $(seq 120); do
   [ "$code" != 000 ] && [ "$code" != 502 ] && break
   sleep 1
 done
-# 008: the first request of a portal page compiles all the pages of the site's root at once (a minute or more
-# under load); done here, so no test's request waits on it.
-if [ "$site" = 008 ]; then
-  curl -s -o /dev/null -m 600 "http://127.0.0.1:$port/WebForm3.aspx" || true
+# The test copy: each portal page compiles on its first request (web.config batch="false"), one at a time, 1-2 s each.
+# A warm-up in the background asks once for every page of the site's root (anonymous: it compiles, then sends to the
+# login), so the tests find most pages compiled.
+if [ "$variant" = test ]; then
+  (cd "$www" && for page in *.aspx; do
+    curl -s -o /dev/null -m 300 "http://127.0.0.1:$port/$page" || true
+  done) >/dev/null 2>&1 &
+  echo $! > "$run/warmup.pid"
 fi
 echo "site $site on http://127.0.0.1:$port/ (pids in $run, logs fastcgi.log nginx-error.log)"

@@ -16,7 +16,7 @@ dotnet build Security.sln -nologo -v:q
 tools/site.sh 008 8080 && pids+=("$(cat .run/site008/fastcgi.pid)" "$(cat .run/site008/nginx.pid)")
 # the 008 site's test copy (tests/VelraVio.Portal.Tests: the portal pages behind the login) on 127.0.0.1:8083, with the
 # test-only session module of tests/VelraVio.Portal.TestModule
-tools/site.sh 008 8083 test && pids+=("$(cat .run/site008test/fastcgi.pid)" "$(cat .run/site008test/nginx.pid)")
+tools/site.sh 008 8083 test && pids+=("$(cat .run/site008test/warmup.pid)" "$(cat .run/site008test/fastcgi.pid)" "$(cat .run/site008test/nginx.pid)")
 # a private slapd on 127.0.0.1:3389 (tests/VelraVio.Portal.Tests: the user import from Active Directory by LDAP)
 tools/ldap.sh && pids+=("$(cat .run/ldap/slapd.pid)")
 # 009 SSO site (tests/BeldeMex.Tests) on 127.0.0.1:8081
