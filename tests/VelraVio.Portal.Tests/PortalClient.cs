@@ -387,7 +387,8 @@ public class PortalClient
     private string GridHtml(string gridId)
     {
         Match table = Regex.Match(Html, "<table[^>]*\\sid=\"([^\"]*_)?" + Regex.Escape(gridId) + "\"[^>]*>(.*?)</table>", RegexOptions.Singleline);
-        Assert.True(table.Success, "no grid " + gridId + " on " + Url);
+        // A page that failed shows why (Mono's error page: its status and exception message).
+        Assert.True(table.Success, "no grid " + gridId + " on " + Url + " (" + (int)Status + " " + Text(Regex.Match(Html, "<h2 class=\"exceptionMessage\">(.*?)</h2>", RegexOptions.Singleline).Groups[1].Value) + ")");
         return table.Value;
     }
 
