@@ -6,19 +6,10 @@ namespace VelraVio.Portal.Tests;
 /// </summary>
 public class BatchJobFidoPagesTests
 {
-    private static (int PartnerId, PortalClient Portal, string Name) SignedInTenant(string what)
-    {
-        string name = what + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        int partnerId = PortalClient.CreateTenant(name);
-        PortalClient portal = new PortalClient(PortalClient.CreateAdmin(partnerId, "admin-" + name));
-        portal.Get(TokenPagesTests.StartPage);
-        return (partnerId, portal, name);
-    }
-
     [Fact]
     public void A_batch_is_added_listed_and_deleted()
     {
-        var (partnerId, portal, name) = SignedInTenant("batch");
+        var (partnerId, _, portal, name) = TokenPagesTests.SignedInTenant("batch");
 
         portal.Get("batchdetail.aspx?Id=-1");
         portal.Click("btnAction", ("tbxDescriptionData", "spare " + name), ("tbxCommentsData", "shelf 3"));
@@ -36,7 +27,7 @@ public class BatchJobFidoPagesTests
     [Fact]
     public void A_card_print_job_is_added_and_updated()
     {
-        var (partnerId, portal, name) = SignedInTenant("job");
+        var (partnerId, _, portal, name) = TokenPagesTests.SignedInTenant("job");
 
         portal.Get("jobs.aspx");
         portal.Get("jobprintdetail.aspx");
@@ -52,7 +43,7 @@ public class BatchJobFidoPagesTests
     [Fact]
     public void U2f_app_id_is_added_and_its_trusted_origins_saved()
     {
-        var (partnerId, portal, _) = SignedInTenant("u2f");
+        var (partnerId, _, portal, _) = TokenPagesTests.SignedInTenant("u2f");
 
         portal.Get("clientcustomizeu2f.aspx");
         portal.Click("btnNew", ("tbxNewAppId", "https://app.example"));
@@ -69,7 +60,7 @@ public class BatchJobFidoPagesTests
     [Fact]
     public void Uaf_policy_is_kept_for_registration_and_authentication()
     {
-        var (partnerId, portal, _) = SignedInTenant("uaf");
+        var (partnerId, _, portal, _) = TokenPagesTests.SignedInTenant("uaf");
         string policy = "{\"accepted\":[[{\"aaid\":[\"4e4e#4005\"]}]]}";
 
         portal.Get("clientcustomizeuaf.aspx");

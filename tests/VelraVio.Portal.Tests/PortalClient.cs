@@ -159,28 +159,6 @@ public class PortalClient
         return fields.ToArray();
     }
 
-    /// <summary>Clicks a submit button (by ID) of a page with a file field, sending a file in it (multipart form), other fields set first.</summary>
-    public string Upload(string buttonId, string fileFieldId, string fileName, string content, params (string Name, string Value)[] fields)
-    {
-        string fileField = Regex.Match(Html, "<input[^>]*type=\"file\"[^>]*name=\"((?:[^\"]*\\$)?" + Regex.Escape(fileFieldId) + ")\"").Groups[1].Value;
-        string buttonName = FieldName(buttonId);
-        Match button = Regex.Match(Html, "<input[^>]*name=\"" + Regex.Escape(buttonName) + "\"[^>]*>");
-        List<KeyValuePair<string, string>> form = FormFields();
-        foreach ((string name, string value) in fields.Append((buttonName, button.Success ? WebUtility.HtmlDecode(Attribute(button.Value, "value") ?? string.Empty) : string.Empty)))
-        {
-            string fieldName = FieldName(name);
-            form.RemoveAll(field => field.Key == fieldName);
-            form.Add(new KeyValuePair<string, string>(fieldName, value));
-        }
-        MultipartFormDataContent multipart = new MultipartFormDataContent();
-        foreach (KeyValuePair<string, string> field in form)
-        {
-            multipart.Add(new StringContent(field.Value), field.Key);
-        }
-        multipart.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(content)), fileField, fileName);
-        return Read(_http.PostAsync(Url, multipart).Result);
-    }
-
     /// <summary>Posts the page back with the given rows of a grid ticked, clicking a button.</summary>
     public string ClickWithGridRows(string buttonId, string gridId, params string[] keys)
     {
@@ -375,12 +353,7 @@ public class PortalClient
     /// <summary>The mails the SMTP sink of tools/test.sh recorded (.run/smtp-sink.jsonl of the repo), one JSON line each, newest last.</summary>
     public static string[] Mails()
     {
-        DirectoryInfo directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(directory.FullName, "Security.sln")))
-        {
-            directory = directory.Parent;
-        }
-        string file = Path.Combine(directory.FullName, ".run", "smtp-sink.jsonl");
+        string file = RepoPath(".run", "smtp-sink.jsonl");
         return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
     }
 

@@ -10,22 +10,13 @@ public class TokenImportTests
     private const string KeyHex = "3132333435363738393031323334353637383930";
     private const string KeyBase64 = "MTIzNDU2Nzg5MDEyMzQ1Njc4OTA=";
 
-    private static (int PartnerId, PortalClient Portal, string Name) SignedInTenant(string what)
-    {
-        string name = what + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        int partnerId = PortalClient.CreateTenant(name);
-        PortalClient portal = new PortalClient(PortalClient.CreateAdmin(partnerId, "admin-" + name));
-        portal.Get(TokenPagesTests.StartPage);
-        return (partnerId, portal, name);
-    }
-
     [Fact]
     public void Csv_file_is_mapped_and_its_tokens_land_in_a_new_batch_with_their_keys()
     {
-        var (partnerId, portal, name) = SignedInTenant("csv");
+        var (partnerId, _, portal, name) = TokenPagesTests.SignedInTenant("csv");
 
         portal.Get("deviceimport.aspx");
-        portal.Upload("btnAction", "FileUpload1", "tokens.csv", $"serial,key\n{name}-1,{KeyHex}\n{name}-2,{KeyHex.ToLowerInvariant()}\n", ("ddlImportFormat", "0"));
+        portal.ClickWithFile("btnAction", "FileUpload1", "tokens.csv", System.Text.Encoding.UTF8.GetBytes($"serial,key\n{name}-1,{KeyHex}\n{name}-2,{KeyHex.ToLowerInvariant()}\n"), ("ddlImportFormat", "0"));
         Assert.EndsWith("/deviceimport2.aspx", portal.Url);
 
         // column 1 the serial number (0), column 2 the key in hex (1); the first line names the columns
@@ -52,10 +43,10 @@ public class TokenImportTests
     [Fact]
     public void Csv_file_with_a_bad_line_adds_nothing_and_logs_the_line()
     {
-        var (partnerId, portal, name) = SignedInTenant("csvbad");
+        var (partnerId, _, portal, name) = TokenPagesTests.SignedInTenant("csvbad");
 
         portal.Get("deviceimport.aspx");
-        portal.Upload("btnAction", "FileUpload1", "tokens.csv", $"{name}-1,{KeyHex}\n{name}-2,nohex\n", ("ddlImportFormat", "0"));
+        portal.ClickWithFile("btnAction", "FileUpload1", "tokens.csv", System.Text.Encoding.UTF8.GetBytes($"{name}-1,{KeyHex}\n{name}-2,nohex\n"), ("ddlImportFormat", "0"));
         portal.Click("btnAction", ("ddl0", "0"), ("ddl1", "1"));
         portal.Click("btnAction");
 
@@ -67,7 +58,7 @@ public class TokenImportTests
     [Fact]
     public void Pskc_xml_file_imports_its_key_packages()
     {
-        var (partnerId, portal, name) = SignedInTenant("pskc");
+        var (partnerId, _, portal, name) = TokenPagesTests.SignedInTenant("pskc");
         string pskc = $@"<?xml version=""1.0"" encoding=""UTF-8""?>
 <KeyContainer Version=""1.0"" xmlns=""urn:ietf:params:xml:ns:keyprov:pskc"">
   <KeyPackage>
@@ -80,7 +71,7 @@ public class TokenImportTests
 </KeyContainer>";
 
         portal.Get("deviceimport.aspx");
-        portal.Upload("btnAction", "FileUpload1", "tokens.xml", pskc, ("ddlImportFormat", "1"));
+        portal.ClickWithFile("btnAction", "FileUpload1", "tokens.xml", System.Text.Encoding.UTF8.GetBytes(pskc), ("ddlImportFormat", "1"));
         Assert.EndsWith("/deviceimport3.aspx", portal.Url);
         portal.Click("btnAction");
 
@@ -91,10 +82,10 @@ public class TokenImportTests
     [Fact]
     public void Matrix_card_file_imports_cards_that_the_print_pages_show()
     {
-        var (partnerId, portal, name) = SignedInTenant("matrix");
+        var (partnerId, _, portal, name) = TokenPagesTests.SignedInTenant("matrix");
 
         portal.Get("deviceimport.aspx");
-        portal.Upload("btnAction", "FileUpload1", "cards.csv", $"{name},11-12-13-21-22-23,2,3,AB\n", ("ddlImportFormat", "2"));
+        portal.ClickWithFile("btnAction", "FileUpload1", "cards.csv", System.Text.Encoding.UTF8.GetBytes($"{name},11-12-13-21-22-23,2,3,AB\n"), ("ddlImportFormat", "2"));
         portal.Click("btnAction");
         Assert.EndsWith("/deviceimport3Matrix.aspx", portal.Url);
         portal.Click("btnAction");

@@ -12,22 +12,13 @@ public class TokenPagesTests
     private const string CodeAt0 = "755224";
     private const string CodeAt1 = "287082";
 
-    /// <summary>
-    /// The start page after the login, home.aspx: it keeps the signed-in admin's tenant in the session (the token pages
-    /// read it on postback).
-    /// </summary>
-    public const string StartPage = "home.aspx";
-
-    /// <summary>A tenant with an administrator signed in on the portal.</summary>
-    private static (int PartnerId, int AdminId, PortalClient Portal, string Name) SignedInTenant(string what, string superAdmin = "N")
+    /// <summary>A tenant with an administrator signed in on the portal (on the start page, which keeps the tenant the lists show).</summary>
+    public static (int PartnerId, int AdminId, PortalClient Portal, string Name) SignedInTenant(string what, string superAdmin = "N")
     {
         string name = what + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         int partnerId = PortalClient.CreateTenant(name);
         int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + name, "A", superAdmin);
-        PortalClient portal = new PortalClient(adminId);
-        // the start page after the login (it keeps the tenant the lists show)
-        portal.Get(StartPage);
-        return (partnerId, adminId, portal, name);
+        return (partnerId, adminId, PortalClient.SignIn(adminId), name);
     }
 
     /// <summary>A HOTP token of the tenant (key in clear: the tenant has no key management), given to USERID if any; its id.</summary>

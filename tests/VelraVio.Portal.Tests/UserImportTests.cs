@@ -13,8 +13,8 @@ public class UserImportTests
 
         // Step 1: a CSV file (the third row's e-mail address is not valid).
         portal.Get("partneruserimport.aspx");
-        portal.Upload("btnAction", "FileUpload1", "staff.csv",
-            $"user,given,family,mail\nann-{domain},Ann,Lee,ann-{domain}@example.com\nbob-{domain},Bob,Ray,bob-{domain}@example.com\nbad-{domain},Bad,Row,not-an-address\n",
+        portal.ClickWithFile("btnAction", "FileUpload1", "staff.csv",
+            System.Text.Encoding.UTF8.GetBytes($"user,given,family,mail\nann-{domain},Ann,Lee,ann-{domain}@example.com\nbob-{domain},Bob,Ray,bob-{domain}@example.com\nbad-{domain},Bad,Row,not-an-address\n"),
             ("ddlUserImportType", "0"));
         Assert.EndsWith("partneruserimport2.aspx", portal.Url);
         Assert.Equal(new[] { "0", "1", "2" }, portal.GridKeys("Grid1"));
