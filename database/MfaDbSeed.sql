@@ -118,8 +118,8 @@ INSERT INTO `NotificationTemplate` (`PartnerId`, `TemplateCode`, `TemplateName`,
     (NULL, 'AdminUserResetPasswordNotice', 'Sign-in Request Email', 1, 'Sign in to {{tenant.name}}',
      'Hello {{user.firstName}},\n\nan administrator asks you to sign in as {{user.loginName}} at {{loginUrl}} and set your password.\n\n{{tenant.name}}',
      'SyleLio ID', 'mfa@localhost', 0, 0, 1, 1, 1, 1, NOW(6)),
-    (NULL, 'TempPwd', 'Temporary Password Email', 1, 'Your temporary password',
-     'Hello {{user.firstName}},\n\nyour temporary password for {{user.loginName}} is {{password}}. Sign in at {{loginUrl}} and change it.\n\n{{tenant.name}}',
+    (NULL, 'TempPwd', 'Password Email', 1, 'Your {{tenant.name}} password',
+     'Hello {{user.firstName}},\n\nyou asked for your password: {{password}}\n\n{{tenant.name}}',
      'SyleLio ID', 'mfa@localhost', 0, 0, 1, 1, 1, 1, NOW(6)),
     (NULL, 'OtpDeliveryViaSms', 'Send OTP via SMS', 0, NULL, 'Your {{tenant.name}} passcode is {{otp}}', NULL, NULL, 0, 0, 1, 1, 1, 1, NOW(6)),
     (NULL, 'YesNoPush', 'Push Yes/No Question SMS', 0, NULL, '{{appName}}: approve the sign-in of {{user.loginName}}? Reply Y or N', NULL, NULL, 0, 0, 1, 1, 1, 1, NOW(6)),
@@ -127,10 +127,3 @@ INSERT INTO `NotificationTemplate` (`PartnerId`, `TemplateCode`, `TemplateName`,
     (NULL, 'OtpDeliveryViaIvr', 'IVR OTP Delivery', 2, NULL, 'Hello {{user.firstName}}. Your passcode is {{otp}}. Goodbye!', NULL, NULL, 0, 0, 1, 1, 1, 1, NOW(6)),
     (NULL, 'IvrAuthenticationSuccess', 'IVR Authentication Success', 2, NULL, 'Thank you {{user.firstName}}. Your request has been approved. Goodbye!', NULL, NULL, 0, 0, 1, 1, 1, 1, NOW(6)),
     (NULL, 'IvrAuthenticationFailure', 'IVR Authentication Failure', 2, NULL, 'Your request has been denied. If you did not start it, call {{supportPhone}}. Goodbye!', NULL, NULL, 0, 0, 1, 1, 1, 1, NOW(6));
-
--- the password mail of the SSO site's forgotten-password page (009 SAML/ForgotPassword.aspx: template TempPwd)
-INSERT INTO `NotificationTemplate` (`PartnerId`, `TemplateCode`, `TemplateName`, `NotificationType`, `Subject`, `Body`,
-    `FromName`, `FromAddress`, `ContentFormat`, `Priority`, `IsActive`, `IsDefault`, `IsSystemTemplate`, `Version`, `CreatedDate`) VALUES
-    (NULL, 'TempPwd', 'Password Email', 1, 'Your {{tenant.name}} password',
-     'Hello {{user.firstName}},\n\nyou asked for your password: {{password}}\n\n{{tenant.name}}',
-     'SyleLio ID', 'mfa@localhost', 0, 0, 1, 1, 1, 1, NOW(6));

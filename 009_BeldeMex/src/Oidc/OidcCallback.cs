@@ -229,7 +229,7 @@ namespace BeldeMex.Oidc
         /// Loads the normalized OIDC client for this authorize context so callback can enforce
         /// client acr override rules. Returns null when the client cannot be resolved.
         /// </summary>
-        private static TableOidcClient LoadOidcClient(OidcAuthContext context)
+        internal static TableOidcClient LoadOidcClient(OidcAuthContext context)
         {
             var db = new Connection();
             try

@@ -38,7 +38,7 @@ namespace BeldeMex.Oidc
             // The client's name (its id when it has none) and the scopes it asks for.
             if (!IsPostBack)
             {
-                TableOidcClient client = LoadClient(context);
+                TableOidcClient client = OidcCallback.LoadOidcClient(context);
                 string clientName = client == null || client.ClientName.IsNullOrEmpty() ? context.ClientId : client.ClientName;
                 lblTitle.Text = GetSystemMessage("frmTitleOidcConsent_aspxTitle");
                 lblInstructions.Text = HttpUtility.HtmlEncode(string.Format(GetSystemMessage("frmTitleOidcConsent_aspxInstructions"), clientName));
@@ -153,26 +153,6 @@ namespace BeldeMex.Oidc
         {
             spSession session = Session[spSession.SESSION_CONST] as spSession;
             return session != null && session.OtpValidated ? session.CurrentUser : null;
-        }
-
-        /// <summary>The client of the request, or null when it can't be read.</summary>
-        private static TableOidcClient LoadClient(OidcAuthContext context)
-        {
-            Connection conn = new Connection();
-            try
-            {
-                if (!conn.Connect(false))
-                {
-                    return null;
-                }
-                conn.OpenConnection();
-                return new InterfaceOidcClient().GetOidcClientByClientId(conn, context.PartnerId, context.ClientId);
-            }
-            finally
-            {
-                conn.CloseConnection();
-                conn.Dispose();
-            }
         }
 
         private void WriteError(int statusCode, string message)
