@@ -33,7 +33,6 @@ namespace SyleLioClassLib.Database
                 partnerUserId, printedSerialNumber)).ToArray());
         }
 
-        /// <summary>The user's first token of this [Device Type] (null when the user has none).</summary>
         /// <summary>The token with this unique identifier (its activation id), of the tenant (partnerId -1: any tenant).</summary>
         public TableDevice FindDeviceByUniqueIdentifier(Connection conn, int partnerId, string uniqueIdentifier)
         {
@@ -41,6 +40,7 @@ namespace SyleLioClassLib.Database
                 "SELECT * FROM [Device] WHERE [Unique Identifier]=@p0 AND (@p1=-1 OR [Partner Id]=@p1) ORDER BY [Id]", uniqueIdentifier, partnerId)));
         }
 
+        /// <summary>The user's first token of this [Device Type] (null when the user has none).</summary>
         public TableDevice FindDeviceByDeviceType(Connection conn, int partnerUserId, int deviceType)
         {
             return Try(() => RowMapper.First<TableDevice>(conn.Select(

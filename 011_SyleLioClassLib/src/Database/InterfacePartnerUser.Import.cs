@@ -5,6 +5,7 @@ using System.Data;
 using ElsaRix.Types;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Enums;
+using SyleLioClassLib.Extensions;
 using SyleLioClassLib.Models;
 
 namespace SyleLioClassLib.Database
@@ -138,19 +139,19 @@ namespace SyleLioClassLib.Database
 
             // the e-mail address and cell phone number must be valid when given
             string email = ImportField(fields, UserImportColumnsEnum.Email);
-            if (!string.IsNullOrEmpty(email) && (email.IndexOf('@') < 1 || email.IndexOf(' ') >= 0))
+            if (!string.IsNullOrEmpty(email) && !email.IsEmailValid())
             {
                 return "The e-mail address is not valid: " + email;
             }
             string cellPhone = ImportField(fields, UserImportColumnsEnum.CellPhone);
             if (!string.IsNullOrEmpty(cellPhone))
             {
-                var parsed = PhoneNumber.TryCreate(cellPhone, "US");
-                if (parsed.error != null)
+                (PhoneNumber phoneNumber, string error, string pretty) = PhoneNumber.TryCreate(cellPhone, "US");
+                if (error != null)
                 {
                     return "The cell phone number is not valid: " + cellPhone;
                 }
-                cellPhone = parsed.phoneNumber.E164;
+                cellPhone = phoneNumber.E164;
             }
 
             // a password, or else a PIN, stored as the tenant keeps secrets

@@ -9,11 +9,5 @@ namespace SyleLioClassLib.Database
         {
             return keys.LocalEncVariableStringToBase64(value);
         }
-    
-        /// <summary>The stored form of a secret under a remote key provider: no remote key service is reachable from this server, so it fails.</summary>
-        public static string RemoteEncVariableStringDataToBase64(this KeyProviderInfo keys, string value)
-        {
-            throw new System.InvalidOperationException("The tenant's remote key provider is not reachable");
-        }
     }
 }

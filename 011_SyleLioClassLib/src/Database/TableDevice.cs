@@ -61,7 +61,7 @@ namespace SyleLioClassLib.Database
                 return MobileUsage.Parse(Usage);
             }
         }
-    
+
         /// <summary>The token is disabled ([Status] 1).</summary>
         public bool IsDisabled()
         {

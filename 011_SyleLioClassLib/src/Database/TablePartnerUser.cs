@@ -54,6 +54,7 @@ namespace SyleLioClassLib.Database
             return SyleLioUserRoleUtility.GetAdminRole(this);
         }
 
+        /// <summary>The user is a super admin (SyleLioUserRoleUtility.IsUserSuperAdmin).</summary>
         public bool IsUserSuperAdmin()
         {
             return SyleLioUserRoleUtility.IsUserSuperAdmin(this);

@@ -60,11 +60,12 @@ namespace SyleLioClassLib
         }
 
         /// <summary>
-        /// Whether a client address is in a list of addresses and ranges (separated by commas,
-        /// semicolons or blanks; a range as CIDR, 10.0.0.0/8). error tells why an entry could not be read.
+        /// Whether a client address is in a list of addresses and ranges (as ValidateClientIp reads
+        /// them); error tells why the client address could not be read.
         /// </summary>
         public static bool ValidateClientIpEx(string ipList, string clientIp, out string error)
         {
+            // the client address must be one
             error = string.Empty;
             System.Net.IPAddress client;
             if (!System.Net.IPAddress.TryParse(clientIp ?? string.Empty, out client))
@@ -72,36 +73,7 @@ namespace SyleLioClassLib
                 error = "Invalid client address: " + clientIp;
                 return false;
             }
-            foreach (string entry in (ipList ?? string.Empty).Split(new[] { ',', ';', ' ', '\r', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                // an address, or an address and the length of its prefix
-                string[] parts = entry.Split('/');
-                System.Net.IPAddress network;
-                int prefix;
-                if (!System.Net.IPAddress.TryParse(parts[0], out network))
-                {
-                    error = "Invalid address in list: " + entry;
-                    continue;
-                }
-                byte[] networkBytes = network.GetAddressBytes();
-                byte[] clientBytes = client.GetAddressBytes();
-                if (networkBytes.Length != clientBytes.Length)
-                {
-                    continue;
-                }
-                prefix = parts.Length > 1 && int.TryParse(parts[1], out prefix) ? prefix : networkBytes.Length * 8;
-                bool same = true;
-                for (int bit = 0; bit < prefix && same; bit++)
-                {
-                    int mask = 0x80 >> (bit % 8);
-                    same = (networkBytes[bit / 8] & mask) == (clientBytes[bit / 8] & mask);
-                }
-                if (same)
-                {
-                    return true;
-                }
-            }
-            return false;
+            return ValidateClientIp(ipList, clientIp);
         }
 
         /// <summary>Runs a statement (T-SQL turned into MariaDB's form) with a time limit in seconds; the rows it changed.</summary>
