@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using DalsaRo.Crypto;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Extensions;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace SyleLioClassLib
 {
@@ -108,7 +108,7 @@ namespace SyleLioClassLib
             string password = string.Empty;
             if (!server && device.OTPType == (int)OTPType.OCRAPin && device.PIN != null)
             {
-                using (SHA1 sha1 = System.Security.Cryptography.SHA1.Create())
+                using (SHA1 sha1 = SHA1.Create())
                 {
                     password = Org.BouncyCastle.Utilities.Encoders.Hex.ToHexString(sha1.ComputeHash(Encoding.ASCII.GetBytes(device.PIN)));
                 }

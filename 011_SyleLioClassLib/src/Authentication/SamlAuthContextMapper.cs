@@ -12,6 +12,9 @@ namespace SyleLioClassLib.Authentication
     /// </summary>
     public static class SamlAuthContextMapper
     {
+        /// <summary>The attribute value that stands for the sign-in's amr list in a SAML app's attribute pairs.</summary>
+        private const string AmrPlaceholder = "_amr";
+
         /// <summary>The amr of a code typed from this kind of token.</summary>
         public static string ResolveChannelAmr(DeviceTypesEnum deviceType)
         {
@@ -52,9 +55,6 @@ namespace SyleLioClassLib.Authentication
             }
             return "otp";
         }
-
-        /// <summary>The attribute value that stands for the sign-in's amr list in a SAML app's attribute pairs.</summary>
-        private const string AmrPlaceholder = "_amr";
 
         /// <summary>
         /// The amr list of a sign-in (RFC 8176): each recorded method once, trimmed and lower-cased, in the order

@@ -35,11 +35,5 @@ namespace SyleLioClassLib.Constants
         {
             return All.FirstOrDefault(item => item.Id == id);
         }
-
-        /// <summary>Every item, in id order.</summary>
-        public static DashboardItem[] GetAll()
-        {
-            return All.ToArray();
-        }
     }
 }

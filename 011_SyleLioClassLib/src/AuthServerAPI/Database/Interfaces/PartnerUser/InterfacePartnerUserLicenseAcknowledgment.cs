@@ -6,13 +6,11 @@ namespace SyleLioClassLib.AuthServerAPI.Database.Interfaces.PartnerUser
 {
     /// <summary>
     /// A user's acknowledgment of the terms of use ([PartnerUserLicenseAcknowledgment], dates in UTC).
-    /// Load fills Id (0 when the user has none) and the dates; each call opens its own connection.
+    /// Load fills Id (0 when the user has none) and ExpiresDate; each call opens its own connection.
     /// </summary>
     public class InterfacePartnerUserLicenseAcknowledgment
     {
         public int Id { get; private set; }
-
-        public DateTime AcknowledgeDate { get; private set; }
 
         public DateTime ExpiresDate { get; private set; }
 
@@ -23,11 +21,10 @@ namespace SyleLioClassLib.AuthServerAPI.Database.Interfaces.PartnerUser
             Id = 0;
             Run(conn =>
             {
-                DataTable rows = conn.Select("SELECT [Id], [AcknowledgeDate], [ExpiresDate] FROM [PartnerUserLicenseAcknowledgment] WHERE [PartnerUserId]=@p0 ORDER BY [Id] DESC", partnerUserId);
+                DataTable rows = conn.Select("SELECT [Id], [ExpiresDate] FROM [PartnerUserLicenseAcknowledgment] WHERE [PartnerUserId]=@p0 ORDER BY [Id] DESC", partnerUserId);
                 if (rows.Rows.Count > 0)
                 {
                     Id = Convert.ToInt32(rows.Rows[0]["Id"]);
-                    AcknowledgeDate = Convert.ToDateTime(rows.Rows[0]["AcknowledgeDate"]);
                     ExpiresDate = Convert.ToDateTime(rows.Rows[0]["ExpiresDate"]);
                 }
             });
@@ -40,7 +37,6 @@ namespace SyleLioClassLib.AuthServerAPI.Database.Interfaces.PartnerUser
             {
                 Id = conn.Insert("INSERT INTO [PartnerUserLicenseAcknowledgment] ([PartnerUserId], [AcknowledgeDate], [ExpiresDate]) VALUES (@p0, @p1, @p2)",
                     partnerUserId, acknowledgeDate, expiresDate);
-                AcknowledgeDate = acknowledgeDate;
                 ExpiresDate = expiresDate;
             });
         }
@@ -52,7 +48,6 @@ namespace SyleLioClassLib.AuthServerAPI.Database.Interfaces.PartnerUser
             {
                 conn.Execute("UPDATE [PartnerUserLicenseAcknowledgment] SET [AcknowledgeDate]=@p0, [ExpiresDate]=@p1 WHERE [PartnerUserId]=@p2",
                     acknowledgeDate, expiresDate, partnerUserId);
-                AcknowledgeDate = acknowledgeDate;
                 ExpiresDate = expiresDate;
             });
         }
