@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Web.UI.WebControls;
 using SyleLioClassLib.Constants;
 using SyleLioClassLib.Enums;
@@ -174,8 +175,6 @@ namespace SyleLioClassLib.Extensions
             // the value asked for, when the list has it
             SelectValue(dropDownList, selected ?? string.Empty);
         }
-
-
 
         /// <summary>Whether a token is given to a user: all (-1), not assigned (0), assigned (1).</summary>
         public static void PopulateDeviceUserStatus(this DropDownList dropDownList, string selected)
@@ -363,7 +362,7 @@ namespace SyleLioClassLib.Extensions
         {
             dropDownList.Items.Clear();
             dropDownList.Items.Add(new ListItem("All", AuditSeverity.All.Id().ToString()));
-            foreach (short severity in System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Cast<short>(System.Enum.GetValues(typeof(AuditSeverity)))))
+            foreach (short severity in Enum.GetValues(typeof(AuditSeverity)).Cast<short>().Distinct())
             {
                 if (severity >= 0)
                 {

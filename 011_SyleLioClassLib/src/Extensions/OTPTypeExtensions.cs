@@ -46,7 +46,7 @@ namespace SyleLioClassLib.Extensions
                     return otpType.ToString();
             }
         }
-    
+
         /// <summary>True for the FIDO kinds of token (003's FIDOU2F, FIDOUAF, FIDO_20 and the FIDO2 types); false for none.</summary>
         public static bool IsTokenFIDO(this int? otpType)
         {

@@ -35,10 +35,10 @@ namespace SyleLioClassLib.Extensions
             return masked.ToString();
         }
 
-        /// <summary>The text encoded for a URL (a file name in a header value or link).</summary>
+        /// <summary>The text encoded for a URL (a file name in a header value or link), as UrlEncode does.</summary>
         public static string HtmlUrlEncode(this string value)
         {
-            return HttpUtility.UrlEncode(value);
+            return UrlEncode(value);
         }
 
         /// <summary>The text as the inside of a JavaScript string literal (quotes, backslashes and line breaks escaped).</summary>
@@ -64,7 +64,7 @@ namespace SyleLioClassLib.Extensions
             }
             return !Regex.IsMatch(value, @"\b(drop|delete|insert|update|exec|execute|truncate|alter|create|union|shutdown|grant|revoke)\b|xp_", RegexOptions.IgnoreCase);
         }
-    
+
         /// <summary>The text without the characters that have no place in an address or name: control characters, quotes, angle brackets and white space at the ends.</summary>
         public static string StripInvalidChars(this string value)
         {
@@ -73,7 +73,7 @@ namespace SyleLioClassLib.Extensions
                 return null;
             }
             // keep every character but these
-            System.Text.StringBuilder kept = new System.Text.StringBuilder(value.Length);
+            StringBuilder kept = new StringBuilder(value.Length);
             foreach (char character in value)
             {
                 if (!char.IsControl(character) && character != '"' && character != '\'' && character != '<' && character != '>')

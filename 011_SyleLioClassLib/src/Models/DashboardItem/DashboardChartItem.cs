@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using SyleLioClassLib.Extensions;
 
 namespace SyleLioClassLib.Models.DashboardItem
 {
@@ -37,14 +38,8 @@ namespace SyleLioClassLib.Models.DashboardItem
         protected void AddRow(string label, params object[] values)
         {
             List<object> row = new List<object> { label };
-            row.AddRange(values.Select(value => (object)Count(value)));
+            row.AddRange(values.Select(value => (object)value.ToInt32()));
             FormattedData.Add(row);
-        }
-
-        /// <summary>A count of a data row (null or DBNull is 0).</summary>
-        protected static int Count(object value)
-        {
-            return value == null || value == DBNull.Value ? 0 : Convert.ToInt32(value);
         }
 
         /// <summary>The first row of the first table (null when there is none).</summary>

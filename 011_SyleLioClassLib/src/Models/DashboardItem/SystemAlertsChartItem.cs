@@ -2,16 +2,16 @@ using System;
 using System.Data;
 using System.Globalization;
 using SyleLioClassLib.Constants;
+using SyleLioClassLib.Extensions;
 
 namespace SyleLioClassLib.Models.DashboardItem
 {
     /// <summary>Audit items that need action, severe and warning items this week, last week and this month.</summary>
     public class SystemAlertsChartItem : DashboardChartItem
     {
-        /// <summary>timeZone: the admin's; the periods are the server's weeks and month as the admin's clock shows them.</summary>
+        /// <summary>timeZone: the admin's, as the page hands it in; the data set's periods already are the admin's weeks and month.</summary>
         public SystemAlertsChartItem(DataSet dataSet, string timeZone)
         {
-            TimeZone = timeZone;
             DataRow row = FirstRow(dataSet);
             AddHeader("Period", "Action required", "Severe", "Warning");
             if (row == null)
@@ -23,12 +23,10 @@ namespace SyleLioClassLib.Models.DashboardItem
             AddRow("This month", row["ActionRequiredThisMonthCount"], row["SevereThisMonthCount"], row["WarningThisMonthCount"]);
         }
 
-        public string TimeZone { get; }
-
         /// <summary>The audit trail's address with its severity and date filters; empty when there is nothing to see (count 0).</summary>
         public static string AuditUrl(object count, AuditSeverity severity, DateTime start, DateTime end)
         {
-            if (Count(count) == 0)
+            if (count.ToInt32() == 0)
             {
                 return string.Empty;
             }

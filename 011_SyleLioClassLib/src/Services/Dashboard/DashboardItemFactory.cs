@@ -58,10 +58,10 @@ namespace SyleLioClassLib.Services.Dashboard
             foreach (KeyValuePair<string, AuditSeverity> severity in new Dictionary<string, AuditSeverity>
                 { { "ActionRequired", AuditSeverity.ActionRequired }, { "Severe", AuditSeverity.Severe }, { "Warning", AuditSeverity.Warning } })
             {
-                string same = "[Severity] = " + (short)severity.Value;
-                columns.Add("SUM(CASE WHEN " + same + " AND [Date] >= @p1 THEN 1 ELSE 0 END) AS " + severity.Key + "ThisWeekCount");
-                columns.Add("SUM(CASE WHEN " + same + " AND [Date] >= @p2 AND [Date] < @p1 THEN 1 ELSE 0 END) AS " + severity.Key + "LastWeekCount");
-                columns.Add("SUM(CASE WHEN " + same + " AND [Date] >= @p3 THEN 1 ELSE 0 END) AS " + severity.Key + "ThisMonthCount");
+                string severityCondition = "[Severity] = " + (short)severity.Value;
+                columns.Add("SUM(CASE WHEN " + severityCondition + " AND [Date] >= @p1 THEN 1 ELSE 0 END) AS " + severity.Key + "ThisWeekCount");
+                columns.Add("SUM(CASE WHEN " + severityCondition + " AND [Date] >= @p2 AND [Date] < @p1 THEN 1 ELSE 0 END) AS " + severity.Key + "LastWeekCount");
+                columns.Add("SUM(CASE WHEN " + severityCondition + " AND [Date] >= @p3 THEN 1 ELSE 0 END) AS " + severity.Key + "ThisMonthCount");
             }
             return Query(conn,
                 "SELECT " + string.Join(", ", columns) + " FROM [PartnerUserAudit] WHERE (@p0 = -1 OR [Partner Id] = @p0) AND [Date] >= LEAST(@p2, @p3)",
