@@ -27,20 +27,10 @@ namespace VelraVio
                          "[Disabled Date] AS [AdjustedDisabledDate], [Last Login Date], [Created Date], [VIP] FROM [PartnerUser] WHERE [Partner Id]=@p0";
 
             // the login-name filter the comparator asks for
-            string pattern = filterName ?? string.Empty;
-            if (comparator == FilterQueryComparatorsEnum.Equal)
+            string pattern = ComparatorValue(comparator, filterName ?? string.Empty);
+            if (comparator != FilterQueryComparatorsEnum.None)
             {
-                sql += " AND [Login Name]=@p1";
-            }
-            else if (comparator == FilterQueryComparatorsEnum.Contains)
-            {
-                sql += " AND [Login Name] LIKE @p1";
-                pattern = "%" + pattern + "%";
-            }
-            else if (comparator == FilterQueryComparatorsEnum.StartsWith)
-            {
-                sql += " AND [Login Name] LIKE @p1";
-                pattern = pattern + "%";
+                sql += " AND [Login Name] " + string.Format(ComparatorSql(comparator), 1);
             }
 
             // the role filter and what the viewer may see
@@ -76,20 +66,16 @@ namespace VelraVio
                 row["Status"] = row["AdjustedDisabledDate"] == DBNull.Value ? "Enabled" : "Disabled";
             }
 
-            DataSet dataSet = new DataSet();
-            dataSet.Tables.Add(users);
-            return dataSet;
+            return AsDataSet(users);
         }
 
         /// <summary>A tenant's groups (table 0): Id, Group Name, Description, UserCount.</summary>
         public static DataSet BuildPartnerGroupsGridEx(Connection conn, int partnerId)
         {
             // each group with its number of members
-            DataSet dataSet = new DataSet();
-            dataSet.Tables.Add(conn.Select(
+            return AsDataSet(conn.Select(
                 "SELECT g.[Id], g.[Group Name], g.[Description], (SELECT COUNT(*) FROM [PartnerGroupsUser] m WHERE m.[Group Id]=g.[Id]) AS [UserCount] " +
                 "FROM [PartnerGroups] g WHERE g.[Partner Id]=@p0 ORDER BY g.[Group Name]", partnerId));
-            return dataSet;
         }
 
         /// <summary>
@@ -106,20 +92,10 @@ namespace VelraVio
                          "CASE WHEN u.[Disabled Date] IS NULL THEN 'Enabled' ELSE 'Disabled' END AS [Status] FROM [PartnerUser] u WHERE u.[Partner Id]=@p0";
 
             // the login-name filter the comparator asks for
-            string pattern = userFilter ?? string.Empty;
-            if (comparator == FilterQueryComparatorsEnum.Equal)
+            string pattern = ComparatorValue(comparator, userFilter ?? string.Empty);
+            if (comparator != FilterQueryComparatorsEnum.None)
             {
-                sql += " AND u.[Login Name]=@p2";
-            }
-            else if (comparator == FilterQueryComparatorsEnum.Contains)
-            {
-                sql += " AND u.[Login Name] LIKE @p2";
-                pattern = "%" + pattern + "%";
-            }
-            else if (comparator == FilterQueryComparatorsEnum.StartsWith)
-            {
-                sql += " AND u.[Login Name] LIKE @p2";
-                pattern = pattern + "%";
+                sql += " AND u.[Login Name] " + string.Format(ComparatorSql(comparator), 2);
             }
             if (onlyMembers)
             {
@@ -131,20 +107,16 @@ namespace VelraVio
                 sql += " LIMIT " + maxRecords;
             }
 
-            DataSet dataSet = new DataSet();
-            dataSet.Tables.Add(conn.Select(sql, partnerId, groupId, pattern));
-            return dataSet;
+            return AsDataSet(conn.Select(sql, partnerId, groupId, pattern));
         }
 
         /// <summary>A tenant's groups for a user's group grid (table 0): Id, Member (1 when the user is in it), Group Name, Description.</summary>
         public static DataSet BuildPartnerUserGroupsGridEx(Connection conn, int partnerId, int partnerUserId)
         {
             // every group of the tenant, each marked when the user is in it
-            DataSet dataSet = new DataSet();
-            dataSet.Tables.Add(conn.Select(
+            return AsDataSet(conn.Select(
                 "SELECT g.[Id], CASE WHEN EXISTS (SELECT 1 FROM [PartnerGroupsUser] m WHERE m.[Group Id]=g.[Id] AND m.[Partner User Id]=@p1) THEN 1 ELSE 0 END AS [Member], " +
                 "g.[Group Name], g.[Description] FROM [PartnerGroups] g WHERE g.[Partner Id]=@p0 ORDER BY g.[Group Name]", partnerId, partnerUserId));
-            return dataSet;
         }
 
         /// <summary>

@@ -588,9 +588,7 @@ namespace VelraVio
                 clients.Rows.Add(partner["Id"], partner["Partner Name"], partner["Domain Name"], licenseType != null ? licenseType.Name : string.Empty,
                     Convert.ToDateTime(partner["Last Updated"]).ConvertServerTimeToLocalTime(page.m_ospSession.TimeZone));
             }
-            DataSet dataSet = new DataSet();
-            dataSet.Tables.Add(clients);
-            return dataSet;
+            return AsDataSet(clients);
         }
 
         /// <summary>The API keys of a tenant: Id, Description, Access Login and Last Accessed Date (in the admin's time zone).</summary>
@@ -608,9 +606,7 @@ namespace VelraVio
                     : DBNull.Value;
                 keys.Rows.Add(partnerApi.Id, partnerApi.Description, partnerApi.AccessLogin, lastAccessed);
             }
-            DataSet dataSet = new DataSet();
-            dataSet.Tables.Add(keys);
-            return dataSet;
+            return AsDataSet(keys);
         }
 
         /// <summary>
@@ -759,12 +755,10 @@ namespace VelraVio
                 row["FullName"] = row["Login Name"] == DBNull.Value ? string.Empty
                     : (row["Login Name"] + ", " + row["First Name"] + " " + row["Last Name"]).Trim();
                 row["AdjustedLastValidationDate"] = row["Last OTP Validation"] == DBNull.Value ? string.Empty
-                    : ((DateTime)row["Last OTP Validation"]).ConvertServerTimeToLocalTime(timeZone).ToString(System.Globalization.CultureInfo.CurrentCulture);
+                    : ((DateTime)row["Last OTP Validation"]).ConvertServerTimeToLocalTime(timeZone).ToString(CultureInfo.CurrentCulture);
             }
             table.AcceptChanges();
-            DataSet dataSet = new DataSet();
-            dataSet.Tables.Add(table);
-            return dataSet;
+            return AsDataSet(table);
         }
 
         /// <summary>Adds a condition and its value (as the next parameter) when the filter is set.</summary>
@@ -816,9 +810,7 @@ namespace VelraVio
                 row["LastUpdatedBy"] = (row["Last Updated By First Name"] + " " + row["Last Updated Last Name"]).Trim();
             }
             table.AcceptChanges();
-            DataSet dataSet = new DataSet();
-            dataSet.Tables.Add(table);
-            return dataSet;
+            return AsDataSet(table);
         }
 
         /// <summary>
@@ -835,9 +827,7 @@ namespace VelraVio
             {
                 table.Rows.Add(DBNull.Value, string.Empty);
             }
-            DataSet dataSet = new DataSet();
-            dataSet.Tables.Add(table);
-            return dataSet;
+            return AsDataSet(table);
         }
 
         /// <summary>
@@ -881,20 +871,11 @@ namespace VelraVio
             return type.ToString();
         }
 
-        /// <summary>A message line (its colour: red error, green success, yellow warning, else information) in a page's message place.</summary>
+        /// <summary>A message line in a page's message place, as the page's own DisplayFormErrorMsg writes it (the text as given).</summary>
         public static void SetErrorMsg(PlaceHolder placeHolder, string message, Color color)
         {
-            // the line's number follows the lines already shown
-            int index = 0;
-            while (placeHolder.FindControl("lblErrorMsgBoxLabel" + index) != null)
-            {
-                index++;
-            }
-            string kind = color == Color.Red ? "error" : color == Color.Green ? "success" : color == Color.Yellow ? "warning" : "info";
-            HtmlGenericControl line = new HtmlGenericControl("DIV") { EnableTheming = false };
-            line.Attributes["class"] = "UImessagebar UImessagebar-" + kind;
-            line.Controls.Add(new Label { ID = "lblErrorMsgBoxLabel" + index, Text = message, EnableTheming = false });
-            placeHolder.Controls.Add(line);
+            // the page's message lines, numbered after those already in the place
+            ((spCommonPage)placeHolder.Page).DisplayFormErrorMsg(new ArrayList { message }, color, placeHolder);
         }
 
         /// <summary>The dashboard widgets draw charts (appSetting Dashboard.ChartsEnabled, default true); else they show figures.</summary>
@@ -1028,7 +1009,7 @@ namespace VelraVio
         /// <summary>The site's address as the request reached it, ending with /.</summary>
         private static string SiteUrl(HttpRequest request)
         {
-            return request.Url.GetLeftPart(UriPartial.Authority) + request.ApplicationPath.TrimEnd('/') + "/";
+            return GetAuthServerRootDomain(request) + request.ApplicationPath.TrimEnd('/') + "/";
         }
     }
 }

@@ -711,12 +711,8 @@ namespace VelraVio
         /// </summary>
         public string FormatAuditModificationChangeItem(string name, object value, bool isRecordSummary)
         {
-            // a flag reads on / off, anything else as its text
-            if (value is bool)
-            {
-                return FormatAuditModificationChangeItem(name, (bool)value, isRecordSummary);
-            }
-            return FormatAuditModificationChangeItem(name, Convert.ToString(value), isRecordSummary);
+            // a trackable item of any type, with a pipe when it is a summary item
+            return FormatAuditModificationChangeItem(name, value, true, isRecordSummary);
         }
 
         public string FormatAuditModificationChangeItem(string name, bool inUse, bool usePipe = true)
