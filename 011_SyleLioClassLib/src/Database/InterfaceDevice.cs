@@ -105,6 +105,23 @@ namespace SyleLioClassLib.Database
             });
         }
 
+        /// <summary>Saves the token's code settings: its length, window (a time token's time step) and drift.</summary>
+        public bool UpdateDeviceSettings(Connection conn, TableDevice device)
+        {
+            return Try(() => conn.Execute("UPDATE [Device] SET [OTP Length]=@p0, [OTP Window Size]=@p1, [Time Drift]=@p2 WHERE [Id]=@p3",
+                device.OTPLength, device.OTPWindowSize, device.TimeDrift, device.Id) > 0);
+        }
+
+        /// <summary>Stores one token made by CreateDefaultDevice (the portal's token page adds it so); sets its Id.</summary>
+        public bool AddDevice(Connection conn, TableDevice device)
+        {
+            return Try(() =>
+            {
+                InsertDevice(conn, device);
+                return true;
+            });
+        }
+
         /// <summary>
         /// A token made of the settings given, not yet stored: the pattern the tokens of an import
         /// take. A secret key given (hex) is stored as the tenant's key management keeps keys;
