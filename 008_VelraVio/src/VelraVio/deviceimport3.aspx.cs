@@ -464,7 +464,7 @@ namespace VelraVio
         /// Only OATH_C and OATH_T with a known hash choice are mapped. Any other pair returns the
         /// OTP type unchanged.
         /// </summary>
-        private static int GetOtpTypeFromHmacSha(int otpType, int hmacSha)
+        internal static int GetOtpTypeFromHmacSha(int otpType, int hmacSha)
         {
             switch (otpType)
             {

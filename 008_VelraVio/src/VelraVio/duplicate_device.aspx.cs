@@ -177,7 +177,7 @@ namespace VelraVio
     /// <param name="partnerId"></param>
     /// <param name="partnerUserId"></param>
     /// <param name="partnerUserFilter"></param>
-    private static void PopulatePartnerUser(Connection conn, Control listControl, int partnerId, int partnerUserId,
+    internal static void PopulatePartnerUser(Connection conn, Control listControl, int partnerId, int partnerUserId,
                                             string partnerUserFilter)
     {
       InterfacePartnerUser iface = new InterfacePartnerUser();
