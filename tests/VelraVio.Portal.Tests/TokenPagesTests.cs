@@ -2,8 +2,9 @@
 namespace VelraVio.Portal.Tests;
 
 /// <summary>
-/// The portal's token pages on the test copy (8083): the token list and its export, a token's code check, resync,
-/// temporary code, assignment (with the user autocomplete and the activation mail), move and copy.
+/// The portal's token pages on the test copy (8083): the token list and its export, a token's page (a new token, a
+/// token's settings), a token's code check, resync, temporary code, assignment (with the user autocomplete and the
+/// activation mail), move and copy.
 /// </summary>
 public class TokenPagesTests
 {
@@ -192,5 +193,80 @@ public class TokenPagesTests
         portal.Click("btnAction", ("ddlAssigned_Partner_User_IdData", userId.ToString()));
 
         Assert.Equal(userId + "\t" + name + "\t" + KeyHex, PortalClient.Sql($"SELECT `Assigned Partner User Id`, `MatrixOptions`, `Secret Key` FROM `Device` WHERE `Printed Serial Number`='{name}-1';"));
+    }
+    /// <summary>Opens the token page for a new token through the token list's New link.</summary>
+    private static void OpenNewTokenPage(PortalClient portal)
+    {
+        portal.Get("devices.aspx");
+        portal.Get(System.Text.RegularExpressions.Regex.Match(portal.Html, "id=\"[^\"]*hplNew\" href=\"([^\"]*)\"").Groups[1].Value);
+        Assert.EndsWith("/devicedetail.aspx?Id=-1", portal.Url);
+    }
+
+    /// <summary>The errorCode of the 008 JSON door's validate_oath_otp for a code of the user, with the tenant's own login (set here).</summary>
+    private static int OathDoor(int partnerId, string name, string userLogin, string code)
+    {
+        PortalClient.Sql($"UPDATE `Partner` SET `Auth Server Login Name`='{name}', `Auth Server Login Password`='door-secret' WHERE `Id`={partnerId};");
+        string request = $"{{\"type\":\"validate_oath_otp\",\"spAccountLoginName\":\"{name}\",\"spAccountLoginKey\":\"door-secret\",\"username\":\"{userLogin}\",\"otp\":\"{code}\"}}";
+        using HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(300) };
+        string answer = http.PostAsync(PortalClient.TestSite + "AuthServer/REST/OATH/OATHServer.aspx", new StringContent(request, System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+        return System.Text.Json.JsonDocument.Parse(answer).RootElement.GetProperty("errorCode").GetInt32();
+    }
+
+    [Fact]
+    public void A_token_added_from_the_lists_New_link_with_its_own_key_gives_codes_the_json_door_accepts()
+    {
+        var (partnerId, _, portal, name) = SignedInTenant("newtoken");
+        int userId = User(partnerId, "user-" + name);
+
+        // an event token (100: OATH_C, SHA-1 by default) of RFC 4226's key, for the user
+        OpenNewTokenPage(portal);
+        portal.Click("btnAction", ("tbxPrinted_Serial_NumberData", name), ("ddlOTP_TypeData", "100"), ("tbxSecretKeyData", KeyHex),
+            ("ddlAssigned_Partner_User_IdData", userId.ToString()));
+        Assert.Contains("success: The token was added.", portal.Toasts());
+
+        Assert.Equal(0, OathDoor(partnerId, name, "user-" + name, CodeAt0));
+    }
+
+    [Fact]
+    public void A_token_disabled_on_the_page_its_Edit_opens_is_refused_by_the_json_door()
+    {
+        var (partnerId, _, portal, name) = SignedInTenant("edittoken");
+        int userId = User(partnerId, "user-" + name);
+        int token = Token(partnerId, name, userId);
+
+        portal.Get("devices.aspx");
+        portal.RaiseGridEvent("Edit", token.ToString());
+        Assert.EndsWith("/devicedetail.aspx", portal.Url);
+        Assert.Equal(userId.ToString(), portal.Value("ddlAssigned_Partner_User_IdData"));
+        portal.Click("btnAction", ("ddlDeviceStatusData", "1"));
+        Assert.Contains("success: The token was saved.", portal.Toasts());
+
+        // 9110: the user's tokens are disabled
+        Assert.Equal(9110, OathDoor(partnerId, name, "user-" + name, CodeAt0));
+    }
+
+    [Fact]
+    public void A_token_added_from_a_users_page_belongs_to_that_user()
+    {
+        var (partnerId, _, portal, name) = SignedInTenant("usertoken");
+        int userId = User(partnerId, "user-" + name);
+
+        portal.Get("partneruserdetail.aspx?Id=" + userId);
+        portal.Raise("hplNew");
+        portal.Click("btnAction", ("tbxPrinted_Serial_NumberData", name), ("tbxSecretKeyData", KeyHex));
+
+        Assert.Equal(partnerId + "\t" + userId, PortalClient.Sql($"SELECT `Partner Id`, `Assigned Partner User Id` FROM `Device` WHERE `Printed Serial Number`='{name}';"));
+    }
+
+    [Fact]
+    public void An_empty_serial_number_is_refused()
+    {
+        var (partnerId, _, portal, _) = SignedInTenant("noserial");
+
+        OpenNewTokenPage(portal);
+        portal.Click("btnAction", ("tbxPrinted_Serial_NumberData", " "), ("tbxSecretKeyData", KeyHex));
+
+        Assert.Contains("Enter a serial number.", portal.Messages());
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `Device` WHERE `Partner Id`={partnerId};"));
     }
 }
