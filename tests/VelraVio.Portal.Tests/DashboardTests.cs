@@ -24,6 +24,10 @@ public class DashboardTests
 
         portal.Get("home.aspx");
 
+        // Each widget carries its own title.
+        Assert.Equal("System alerts", portal.TextOf("SystemAlertsDashboardControl_lblChartHeader"));
+        Assert.Equal("Tokens", portal.TextOf("TokensDashboardControl_lblChartHeader"));
+
         // Sign-ins this week, system alerts, tokens and users as figures.
         Assert.Equal("3", portal.TextOf("lblSuccessfulThisWeek"));
         Assert.Equal("2", portal.TextOf("lblFailedThisWeek"));
