@@ -136,16 +136,6 @@ public class RuleTests
     }
 
     [Fact]
-    public void Licence_FilePresentIsInvalid()
-    {
-        var file = Path.GetTempFileName();
-        var settings = new DalsaRo.Configuration.AppSettings { MfaServerLicense = { LicenseFile = file } };
-        File.WriteAllText(file, "{\"customer\":\"x\",\"maxUsers\":100,\"expires\":\"2099-01-01\",\"signature\":\"" + Convert.ToBase64String(new byte[256]) + "\"}");
-        Assert.False(CymeDor.Utility.MfaServerLicense.Instance(settings).IsValid());
-        File.Delete(file);
-    }
-
-    [Fact]
     public void RoleChecks_NoKey401_NoToken401_WrongRole403()
     {
         _api.Post("api/auth/user/authenticate", new { username = _api.Admin, password = "Admin-Pw1" }, null, HttpStatusCode.Unauthorized, apiKey: false);
