@@ -13,7 +13,7 @@ namespace QuariVo
         {
             try
             {
-                // When _useHttpHeader is set, user_name and transaction_auth are null here, so the
+                // When _useHttpHeader is set, spAccountLoginName and spAccountLoginKey are null here, so the
                 // server is expected to get credentials another way instead of in the body.
                 var @params = new
                 {

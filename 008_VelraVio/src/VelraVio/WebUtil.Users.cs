@@ -22,7 +22,7 @@ namespace VelraVio
         public static DataSet BuildPartnerUserGridEx(Connection conn, int partnerId, string filterName, string filterUserRole, AdminRoleEnum currentAdminRole,
             int maxRecords, FilterQueryComparatorsEnum comparator, spCommonPage page, bool vipOnly = false)
         {
-            // the tenant's users, newest last
+            // the tenant's users, by login name
             string sql = "SELECT [Id], TRIM(CONCAT(COALESCE([First Name],''), ' ', COALESCE([Last Name],''))) AS [FullName], [Login Name], [Admin Privilege], " +
                          "[Disabled Date] AS [AdjustedDisabledDate], [Last Login Date], [Created Date], [VIP] FROM [PartnerUser] WHERE [Partner Id]=@p0";
 
