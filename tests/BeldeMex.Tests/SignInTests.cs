@@ -79,7 +79,7 @@ public class SignInTests
     [Fact]
     public void MobileSignIn_LeadsToTheMobilePortal()
     {
-        var userId = Idp.AddUser("sso-mobile", adminPrivilege: "A");
+        var userId = Idp.AddUser("sso-mobile", adminPrivilege: "Y");
         Idp.AddApp(userId, "mobile-app");
         var site = Idp.ToSecondFactor("sso-mobile", "mobile/SSOLogin.aspx");
 
@@ -155,7 +155,7 @@ public class SignInTests
     public void SingleFactor_OnlyForAnAdministratorWhoBypassesMfa()
     {
         Idp.AddUser("sso-bypass-user");
-        Idp.AddUser("sso-bypass-admin", adminPrivilege: "A");
+        Idp.AddUser("sso-bypass-admin", adminPrivilege: "Y");
         Idp.Sql("UPDATE `PartnerUser` SET `Bypass MFA`=1 WHERE `Login Name` IN ('sso-bypass-user','sso-bypass-admin');");
 
         var user = new SiteClient();

@@ -47,7 +47,7 @@ public class AuditTests
     {
         string domain = "licmon-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         int partnerId = PortalClient.CreateTenant(domain);
-        PortalClient portal = new PortalClient(PortalClient.CreateAdmin(partnerId, "super-" + domain, "A", "Y"));
+        PortalClient portal = new PortalClient(PortalClient.CreateAdmin(partnerId, "super-" + domain, "S", "Y"));
 
         // No licence ships: the page says so.
         portal.Get("Diagnostics/LicenseMonitorTest.aspx");

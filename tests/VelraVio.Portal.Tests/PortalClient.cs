@@ -328,11 +328,11 @@ public class PortalClient
     }
 
     /// <summary>
-    /// A new portal user of a tenant with an admin role ([Admin Privilege] / [Super Admin Privilege] as 011's
-    /// SyleLioUserRoleUtility reads them: "A" tenant admin, "H" helpdesk, "P" helpdesk plus, "U" user manager;
-    /// super admin "Y"), password Secret1! (the tenant stores it as typed), e-mail LOGIN@localhost; its id.
+    /// A new portal user of a tenant with an admin role ([Admin Privilege] / [Super Admin Privilege] as the product
+    /// writes them: "Y" tenant admin, "1" user manager, "2" helpdesk plus, "3" helpdesk, "N" none; super admin "S"/"Y"),
+    /// password Secret1! (the tenant stores it as typed), e-mail LOGIN@localhost; its id.
     /// </summary>
-    public static int CreateAdmin(int partnerId, string login, string adminPrivilege = "A", string superAdminPrivilege = "N")
+    public static int CreateAdmin(int partnerId, string login, string adminPrivilege = "Y", string superAdminPrivilege = "N")
     {
         return int.Parse(Sql($@"INSERT INTO `PartnerUser` (`Partner Id`,`Login Name`,`Login Password`,`First Name`,`Last Name`,`Email`,`Admin Privilege`,`Super Admin Privilege`,`Created Date`,`Password Expiration Date`)
             VALUES ({partnerId},'{login}','Secret1!','Test','Admin','{login}@localhost','{adminPrivilege}','{superAdminPrivilege}',NOW(6),NOW(6) + INTERVAL 30 DAY);

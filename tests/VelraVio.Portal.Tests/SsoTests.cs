@@ -248,7 +248,7 @@ public class SsoTests
     {
         string domain = "tmpl-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         int partnerId = PortalClient.CreateTenant(domain);
-        PortalClient portal = new PortalClient(PortalClient.CreateAdmin(partnerId, "super-" + domain, "A", "Y"));
+        PortalClient portal = new PortalClient(PortalClient.CreateAdmin(partnerId, "super-" + domain, "S", "Y"));
         string name = "Template " + domain;
 
         portal.Get("ssoapps.aspx");

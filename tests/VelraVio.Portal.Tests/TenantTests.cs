@@ -9,7 +9,7 @@ namespace VelraVio.Portal.Tests;
 /// </summary>
 public class TenantTests
 {
-    /// <summary>A new tenant and its admin (tenant admin "A"); the admin's portal session.</summary>
+    /// <summary>A new tenant and its admin (tenant admin "Y"); the admin's portal session.</summary>
     private static (int PartnerId, int UserId, string Domain, PortalClient Portal) TenantAdmin(string prefix)
     {
         string domain = prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -21,7 +21,7 @@ public class TenantTests
     /// <summary>A super admin of the system tenant; its portal session.</summary>
     private static PortalClient SuperAdmin(bool hostedInstall = false)
     {
-        int userId = PortalClient.CreateAdmin(1, "super-" + Guid.NewGuid().ToString("N").Substring(0, 8), "A", "Y");
+        int userId = PortalClient.CreateAdmin(1, "super-" + Guid.NewGuid().ToString("N").Substring(0, 8), "S", "Y");
         return new PortalClient(userId, hostedInstall);
     }
 
@@ -314,7 +314,7 @@ public class TenantTests
         Assert.Contains("success: The tenant Wizard " + domain + " was set up", portal.Toasts());
         string partnerId = PortalClient.Sql($"SELECT `Id` FROM `Partner` WHERE `Domain Name`='{domain}';");
         // The admin's token is the mobile app the page offers first, with its codes and push approval (usage flags 3).
-        Assert.Equal("A\t3,0", PortalClient.Sql($"SELECT `Admin Privilege`,(SELECT `Usage` FROM `Device` WHERE `Assigned Partner User Id`=u.`Id`) FROM `PartnerUser` u WHERE `Partner Id`={partnerId} AND `Login Name`='boss-{domain}';"));
+        Assert.Equal("Y\t3,0", PortalClient.Sql($"SELECT `Admin Privilege`,(SELECT `Usage` FROM `Device` WHERE `Assigned Partner User Id`=u.`Id`) FROM `PartnerUser` u WHERE `Partner Id`={partnerId} AND `Login Name`='boss-{domain}';"));
         Assert.Equal("wizard key", PortalClient.Sql($"SELECT `Description` FROM `PartnerApi` WHERE `Partner Id`={partnerId} AND `Access Login`='{keyLogin}';"));
 
         // The welcome mail goes to the new admin with the tenant's name and the admin's login.
@@ -323,5 +323,10 @@ public class TenantTests
         string mail = PortalClient.Mails().Skip(before).Single(line => line.Contains("boss-" + domain + "@mail.test"));
         Assert.Contains("Welcome to SyleLio ID, Wizard " + domain, mail);
         Assert.Contains("Administrator: boss-" + domain, mail);
+
+        // The admin is the tenant's administrator, as its own user list shows it.
+        PortalClient boss = PortalClient.SignIn(int.Parse(PortalClient.Sql($"SELECT `Id` FROM `PartnerUser` WHERE `Partner Id`={partnerId} AND `Login Name`='boss-{domain}';")));
+        boss.Get("partnerusers.aspx");
+        Assert.Contains(boss.GridRows("Grid1"), row => row.Contains("boss-" + domain) && row.Contains("Administrator"));
     }
 }

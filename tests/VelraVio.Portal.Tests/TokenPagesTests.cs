@@ -17,7 +17,7 @@ public class TokenPagesTests
     {
         string name = what + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         int partnerId = PortalClient.CreateTenant(name);
-        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + name, "A", superAdmin);
+        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + name, "Y", superAdmin);
         return (partnerId, adminId, PortalClient.SignIn(adminId), name);
     }
 

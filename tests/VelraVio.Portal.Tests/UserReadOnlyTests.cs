@@ -10,7 +10,7 @@ public class UserReadOnlyTests
     {
         string domain = "hdmail-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         int partnerId = PortalClient.CreateTenant(domain);
-        int deskId = PortalClient.CreateAdmin(partnerId, "desk-" + domain, "H");
+        int deskId = PortalClient.CreateAdmin(partnerId, "desk-" + domain, "3");
         int userId = TokenPagesTests.User(partnerId, "eve-" + domain);
         int tokenId = TokenPagesTests.Token(partnerId, "PSN-" + domain, userId);
         PortalClient portal = PortalClient.SignIn(deskId);
@@ -40,7 +40,7 @@ public class UserReadOnlyTests
     {
         string domain = "hdpin-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         int partnerId = PortalClient.CreateTenant(domain);
-        int deskId = PortalClient.CreateAdmin(partnerId, "desk-" + domain, "H");
+        int deskId = PortalClient.CreateAdmin(partnerId, "desk-" + domain, "3");
         int userId = TokenPagesTests.User(partnerId, "fay-" + domain);
         PortalClient.Sql($@"UPDATE `Partner` SET `SMS Gateway User Name`='AC{domain}',`SMS Gateway Password`='secret',`SMS Gateway Provider Specific2`='+15550000000' WHERE `Id`={partnerId};
             UPDATE `PartnerUser` SET `Login Password`='111111',`Cell Phone`='+12025550191' WHERE `Id`={userId};");
@@ -72,7 +72,7 @@ public class UserReadOnlyTests
     {
         string domain = "hddeny-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         int partnerId = PortalClient.CreateTenant(domain);
-        int deskId = PortalClient.CreateAdmin(partnerId, "desk-" + domain, "H");
+        int deskId = PortalClient.CreateAdmin(partnerId, "desk-" + domain, "3");
         int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + domain, "Y");
         PortalClient portal = PortalClient.SignIn(deskId);
 

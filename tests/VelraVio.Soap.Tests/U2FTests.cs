@@ -99,7 +99,7 @@ namespace VelraVio.Soap.Tests
             var user = Creds().With(("authServerPartnerUserLoginName", login));
             // only a portal administrator passes ValidateU2FUser
             Assert.Equal(9130, Call("ValidateU2FUser", user.With(("authServerPartnerUserPassword", "Pw-" + login))).Code());
-            Scalar("UPDATE PartnerUser SET `Admin Privilege` = 'A' WHERE `Login Name` = @l", ("@l", login));
+            Scalar("UPDATE PartnerUser SET `Admin Privilege` = 'Y' WHERE `Login Name` = @l", ("@l", login));
             Call("ValidateU2FUser", user.With(("authServerPartnerUserPassword", "Pw-" + login))).Ok();
 
             Call("SendOTP", user.With(("deliveryMethod", 0))).Ok();

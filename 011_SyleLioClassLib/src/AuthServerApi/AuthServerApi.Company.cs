@@ -68,7 +68,7 @@ namespace SyleLioClassLib
             TablePartnerUser user = LoadUser(conn, partner, loginName);
             if (administrator)
             {
-                conn.Execute("UPDATE [PartnerUser] SET [Admin Privilege]='A' WHERE [Id]=@p0", user.Id);
+                conn.Execute("UPDATE [PartnerUser] SET [Admin Privilege]='Y' WHERE [Id]=@p0", user.Id);
             }
 
             // What the caller is told of the new tenant.

@@ -9,8 +9,7 @@ namespace SyleLioClassLib
         /// <summary>
         /// The administrator role of a user: [Super Admin Privilege] "Y" is a super admin, else
         /// [Admin Privilege] as the portal's user pages write it (S = super admin, Y = tenant admin,
-        /// 1 = user manager, 2 = helpdesk plus, 3 = helpdesk), or A = tenant admin, H = helpdesk
-        /// admin, P = helpdesk plus, U = user manager.
+        /// 1 = user manager, 2 = helpdesk plus, 3 = helpdesk).
         /// </summary>
         public static Enums.AdminRoleEnum GetAdminRole(TablePartnerUser user)
         {
@@ -28,16 +27,12 @@ namespace SyleLioClassLib
             {
                 case "S":
                     return Enums.AdminRoleEnum.SuperAdmin;
-                case "A":
                 case "Y":
                     return Enums.AdminRoleEnum.PartnerAdmin;
-                case "H":
                 case "3":
                     return Enums.AdminRoleEnum.HelpdeskAdmin;
-                case "P":
                 case "2":
                     return Enums.AdminRoleEnum.HelpdeskPlus;
-                case "U":
                 case "1":
                     return Enums.AdminRoleEnum.UserManager;
                 default:
