@@ -14,7 +14,9 @@ public class AccountTests
 
         Assert.EndsWith("/default.aspx", site.Url);
         Assert.Contains("Password has been changed.", site.Messages());
-        Assert.Equal("Your password was changed", (string)Idp.Mails("sso-change@localhost").Last()["subject"]);
+        var mail = Idp.Mails("sso-change@localhost").Last();
+        Assert.Equal("Your password was changed", (string)mail["subject"]);
+        Assert.DoesNotMatch("\\{\\{| \\.", (string)mail["body"]);   // no placeholder left unfilled or empty
         var again = new SiteClient();
         again.Get("SSOLogin.aspx?d=" + Idp.Domain);
         again.PostBack(("tbxUser_Name", "sso-change"), ("tbxPassword", "Changed2Pw"), ("btnLogin", "Log in"));

@@ -317,12 +317,13 @@ public class TenantTests
         Assert.Equal("Y\t3,0", PortalClient.Sql($"SELECT `Admin Privilege`,(SELECT `Usage` FROM `Device` WHERE `Assigned Partner User Id`=u.`Id`) FROM `PartnerUser` u WHERE `Partner Id`={partnerId} AND `Login Name`='boss-{domain}';"));
         Assert.Equal("wizard key", PortalClient.Sql($"SELECT `Description` FROM `PartnerApi` WHERE `Partner Id`={partnerId} AND `Access Login`='{keyLogin}';"));
 
-        // The welcome mail goes to the new admin with the tenant's name and the admin's login.
+        // The welcome mail goes to the new admin with the tenant's name and the admin's login, no line of it left empty.
         int before = PortalClient.Mails().Length;
         portal.Click("btnSendEmailNotification");
         string mail = PortalClient.Mails().Skip(before).Single(line => line.Contains("boss-" + domain + "@mail.test"));
         Assert.Contains("Welcome to SyleLio ID, Wizard " + domain, mail);
         Assert.Contains("Administrator: boss-" + domain, mail);
+        Assert.DoesNotContain(": \\r\\n", mail);
 
         // The admin is the tenant's administrator, as its own user list shows it.
         PortalClient boss = PortalClient.SignIn(int.Parse(PortalClient.Sql($"SELECT `Id` FROM `PartnerUser` WHERE `Partner Id`={partnerId} AND `Login Name`='boss-{domain}';")));

@@ -21,11 +21,11 @@ public class UserReadOnlyTests
         Assert.EndsWith("partneruserdetailreadonly.aspx", portal.Url);
         Assert.Equal("eve-" + domain, portal.Value("tbxLogin_NameData"));
 
-        // "Send sign-in e-mail" asks first; the mail then reaches the user.
+        // "Send sign-in e-mail" asks first; the mail then reaches the user, no placeholder of it left unfilled or empty.
         portal.Raise("btlSendLoginEmail");
         portal.Click("btnConfirmSendEmail");
         Assert.Contains("success: The e-mail was sent to eve-" + domain + "@localhost.", portal.Toasts());
-        Assert.Single(AccountTests.MailsTo("eve-" + domain + "@localhost"));
+        Assert.DoesNotMatch("\\{\\{|: \r\n", (string)Assert.Single(AccountTests.MailsTo("eve-" + domain + "@localhost"))["body"]);
 
         // The token row's e-mail action sends the token's activation mail.
         portal.RaiseGridEvent("Email", tokenId.ToString());
