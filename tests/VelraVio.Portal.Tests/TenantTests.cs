@@ -121,6 +121,11 @@ public class TenantTests
         Assert.Equal("our code mail\t1\t1", PortalClient.Sql(
             $"SELECT `TemplateName`,`IsDefault`,`Version` FROM `NotificationTemplate` WHERE `PartnerId`={partnerId};"));
 
+        // Saved again as the page shows it, the body stays as typed (the multi-line box renders no tab before its text).
+        portal.Click("btnSave");
+        Assert.Equal("Hello {{user.firstName}} of {{tenant.name}}, your code is {{otp}}.",
+            PortalClient.Sql($"SELECT `Body` FROM `NotificationTemplate` WHERE `PartnerId`={partnerId};"));
+
         // The test goes to the signed-in admin through the SMTP sink, its placeholders filled with sample values.
         int before = PortalClient.Mails().Length;
         portal.Click("btnSendTest");
