@@ -4,9 +4,8 @@ using SolvoVex.Context;
 namespace CymeDor.Utility;
 
 /// <summary>
-/// The server licence, of the file the "MfaServerLicense" settings name. This build holds no key to
-/// verify a licence with: a missing file reads as not found, and a file that is present can't be
-/// verified, so the licence is never valid and with it user creation is refused.
+/// The server licence. This build holds no key to verify a licence with, so the licence is never
+/// valid and with it user creation is refused.
 /// </summary>
 public class MfaServerLicense
 {
@@ -20,7 +19,7 @@ public class MfaServerLicense
 
     public bool IsValid()
     {
-        // Not found, or present but not verifiable here: never valid.
+        // Not verifiable here: never valid.
         return false;
     }
 
