@@ -56,8 +56,9 @@ public class TenantTests
     {
         var (partnerId, _, domain, portal) = TenantAdmin("key");
 
-        // A new key: the page makes its login and token and ticks the default template's permissions.
-        portal.Get("clientdetailkeys.aspx?Id=-1");
+        // A new key, through the tenant page's link: the key page makes its login and token and ticks the default template's permissions.
+        portal.Get("clientdetail.aspx");
+        portal.RaiseGridEvent("New", "-1");
         string login = portal.Value("tbxAuth_Server_Login_Name");
         string key = portal.Value("tbxAuth_Server_Login_Password");
         Assert.Equal(40, login.Length);
@@ -68,6 +69,10 @@ public class TenantTests
         // ApiPermissionsEnum.Authenticate (1) and SendOneTimePasswordSms (8192) are in the default template.
         Assert.Contains("1", row[2].Split(';'));
         Assert.Contains("8192", row[2].Split(';'));
+        // The key's Edit on the tenant page opens it again, its login shown.
+        portal.Click("btnClose");
+        portal.RaiseGridEvent("Edit", Assert.Single(portal.GridKeys("Grid1")));
+        Assert.Equal(login, portal.Value("tbxAuth_Server_Login_Name"));
 
         // The key signs the HTML door FindUser for the tenant's admin (0000: found); the client waits 300 s as nginx does
         // for a first compile under a full run ...

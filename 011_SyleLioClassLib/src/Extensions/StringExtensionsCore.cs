@@ -19,17 +19,17 @@ namespace SyleLioClassLib.Extensions
 
         public static short ToInt16(this string value)
         {
-            return short.Parse(value.Trim());
+            return Convert.ToInt16(value?.Trim());
         }
 
         public static int ToInt32(this string value)
         {
-            return int.Parse(value.Trim());
+            return Convert.ToInt32(value?.Trim());
         }
 
         public static long ToInt64(this string value)
         {
-            return long.Parse(value.Trim());
+            return Convert.ToInt64(value?.Trim());
         }
 
         /// <summary>Like ToInt32, but empty or non-numeric text gives 0.</summary>
