@@ -247,8 +247,9 @@ public class PortalClient
             {
                 continue;
             }
-            string value = Attribute(input.Value, "value");
-            fields.Add(new KeyValuePair<string, string>(WebUtility.HtmlDecode(name), WebUtility.HtmlDecode(value ?? ((type == "checkbox" || type == "radio") ? "on" : string.Empty))));
+            string value = WebUtility.HtmlDecode(Attribute(input.Value, "value") ?? ((type == "checkbox" || type == "radio") ? "on" : string.Empty));
+            // A browser's single-line text box strips line breaks from its value.
+            fields.Add(new KeyValuePair<string, string>(WebUtility.HtmlDecode(name), type == "text" ? Regex.Replace(value, "[\r\n]", string.Empty) : value));
         }
         foreach (Match area in Regex.Matches(Html, "<textarea([^>]*)>(.*?)</textarea>", RegexOptions.Singleline))
         {

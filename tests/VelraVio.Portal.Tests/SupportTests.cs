@@ -39,10 +39,11 @@ public class SupportTests
         // The distribution list holds every administrator's address.
         Assert.Contains("admin-" + domain + "@localhost", portal.Value("tbxDistributionList"));
 
-        // The list cut down to two addresses: each gets the message on its own.
+        // The list cut down to the lines of two addresses, posted as a browser posts a text area's lines: each gets the message on its own.
         string first = "admin-" + domain + "@localhost";
         string second = "root-" + domain + "@localhost";
-        portal.Click("btnAction", ("tbxDistributionList", first + "\r\n" + second), ("tbxSubject", "Maintenance " + domain), ("tbxDescription", "Tonight at ten."));
+        string[] kept = portal.Value("tbxDistributionList").Split('\n').Where(line => line == first || line == second).ToArray();
+        portal.Click("btnAction", ("tbxDistributionList", string.Join("\r\n", kept)), ("tbxSubject", "Maintenance " + domain), ("tbxDescription", "Tonight at ten."));
 
         Assert.Contains(portal.Messages(), message => message.StartsWith("The message was sent to 2 administrators"));
         foreach (string address in new[] { first, second })

@@ -5,7 +5,7 @@
         <tr><td><asp:Label ID="lblEmailFormat" runat="server" /></td><td><asp:DropDownList ID="ddlEmailFormat" runat="server" /></td></tr>
         <tr><td><asp:Label ID="lblSubject" runat="server" /></td><td><asp:TextBox ID="tbxSubject" runat="server" /></td></tr>
         <tr><td><asp:Label ID="lblDescription" runat="server" /></td><td><asp:TextBox ID="tbxDescription" runat="server" TextMode="MultiLine" /></td></tr>
-        <tr><td><asp:Label ID="lblDistributionList" runat="server" /></td><td><asp:TextBox ID="tbxDistributionList" runat="server" /></td></tr>
+        <tr><td><asp:Label ID="lblDistributionList" runat="server" /></td><td><asp:TextBox ID="tbxDistributionList" runat="server" TextMode="MultiLine" /></td></tr>
     </table>
     <p><asp:Button ID="btnCopy" runat="server" /> <asp:Button ID="btnAction" runat="server" OnClick="btnAction_Click" /> <asp:Button ID="btnClose" runat="server" OnClick="btnAction_Close" /></p>
 </asp:Content>
