@@ -87,8 +87,9 @@ public class AccountTests
         portal.Get("siteterms.aspx?PartnerUserId=" + adminId);
         Assert.Contains("Terms of use", portal.Html);
 
-        // Agreeing enables the confirm button, which records the acknowledgment.
+        // Agreeing enables the confirm button (captioned Confirm), which records the acknowledgment.
         portal.Raise("chkboxAgreeToTerms", "", ("chkboxAgreeToTerms", "on"));
+        Assert.Matches("<input[^>]*name=\"btnConfirmLicenseAcknowledgment\"[^>]*value=\"Confirm\"", portal.Html);
         portal.Click("btnConfirmLicenseAcknowledgment");
 
         Assert.Equal("90", PortalClient.Sql($"SELECT DATEDIFF(`ExpiresDate`, `AcknowledgeDate`) FROM `PartnerUserLicenseAcknowledgment` WHERE `PartnerUserId`={adminId};"));

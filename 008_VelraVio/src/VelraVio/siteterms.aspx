@@ -16,7 +16,7 @@
             document.getElementById('terms').innerHTML = document.getElementById('hfTerms').value;
         </script>
         <p><asp:CheckBox ID="chkboxAgreeToTerms" runat="server" AutoPostBack="true" OnCheckedChanged="chkboxAgreeToTerms_CheckedChanged" /> <asp:Label ID="lblAgreetoTermsOfUse" runat="server" AssociatedControlID="chkboxAgreeToTerms" /></p>
-        <p><asp:Button ID="btnConfirmLicenseAcknowledgment" runat="server" OnClick="btnConfirmLicenseAcknowledgment_Click" /> <asp:Button ID="btnDownload" runat="server" OnClick="btnDownload_Click" /></p>
+        <p><asp:Button ID="btnConfirmLicenseAcknowledgment" runat="server" Text="Confirm" OnClick="btnConfirmLicenseAcknowledgment_Click" /> <asp:Button ID="btnDownload" runat="server" OnClick="btnDownload_Click" /></p>
     </form>
 </body>
 </html>
