@@ -252,7 +252,6 @@ namespace EO.Web
             ViewState["Values"] = values.ToArray();
             ViewState["Rows"] = rows.ToArray();
             ViewState["Checked"] = checkedRows.ToArray();
-            ViewState["Headers"] = _columns.ConvertAll(column => column.HeaderText).ToArray();
             _checkedRows = checkedRows.ToArray();
         }
 
@@ -261,6 +260,9 @@ namespace EO.Web
             base.OnPreRender(e);
             // The ticks of this request are kept for a postback that comes from elsewhere.
             ViewState["Checked"] = CheckedRows;
+            // The headers too, as a grid keeps its columns: a header set on an earlier request stays.
+            string[] keptHeaders = (string[])ViewState["Headers"] ?? new string[0];
+            ViewState["Headers"] = _columns.ConvertAll(column => column.HeaderText ?? (_columns.IndexOf(column) < keptHeaders.Length ? keptHeaders[_columns.IndexOf(column)] : null)).ToArray();
         }
 
         protected override void RenderContents(HtmlTextWriter writer)
@@ -280,7 +282,7 @@ namespace EO.Web
                     writer.AddStyleAttribute(HtmlTextWriterStyle.Width, column.Width + "px");
                 }
                 writer.RenderBeginTag(HtmlTextWriterTag.Th);
-                // A header set after binding wins over the one kept from binding.
+                // A header set in this request wins over the one kept from an earlier request.
                 writer.Write(column != null ? column.HeaderText ?? headers[columnIndex] ?? string.Empty : headers[columnIndex] ?? string.Empty);
                 writer.RenderEndTag();
             }

@@ -15,9 +15,10 @@ public class LicenceAcknowledgmentTests
                          $"({eveId},'2026-01-02 10:00:00','2027-01-02 10:00:00'),({fredId},'2026-02-03 11:00:00','2027-02-03 11:00:00');");
         PortalClient portal = PortalClient.SignIn(superAdminId);
 
-        // The tenant's two acknowledgments, newest first.
+        // The tenant's two acknowledgments, newest first, under the grid's headers.
         portal.Get("partneruserlicenseacknowledgment.aspx");
         portal.Raise("ddlClient", "", ("ddlClient", partnerId.ToString()));
+        Assert.Contains("Company User Login Name Acknowledgment Date Expires Date", portal.PageText());
         string[][] rows = portal.GridRows("Grid1");
         Assert.Equal(new[] { "fred-" + domain, "eve-" + domain }, rows.Select(row => row[2]).ToArray());
         Assert.All(rows, row => Assert.Equal(domain, row[0]));
