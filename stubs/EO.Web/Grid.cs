@@ -2,7 +2,7 @@
 // table of the bound items, one column per visible GridColumn. What DataBind made of the items
 // (each row's key, raw cell values, cell HTML and check box state) is kept in view state, so a
 // postback that does not bind again shows the same rows and hands them to the page as Items and
-// CheckedItems. A CheckBoxColumn renders one check box a row (name UniqueID$check, value the row
+// CheckedItems; so are the columns' headers and formats, which stand until the page sets them again. A CheckBoxColumn renders one check box a row (name UniqueID$check, value the row
 // index); a postback carries the ticked ones, as a browser posts them. A TextBoxColumn renders a
 // text box a row (name UniqueID$cellROW_COLUMN); a postback's texts are the cells' values.
 using System;
@@ -260,9 +260,22 @@ namespace EO.Web
             base.OnPreRender(e);
             // The ticks of this request are kept for a postback that comes from elsewhere.
             ViewState["Checked"] = CheckedRows;
-            // The headers too, as a grid keeps its columns: a header set on an earlier request stays.
-            string[] keptHeaders = (string[])ViewState["Headers"] ?? new string[0];
-            ViewState["Headers"] = _columns.ConvertAll(column => column.HeaderText ?? (_columns.IndexOf(column) < keptHeaders.Length ? keptHeaders[_columns.IndexOf(column)] : null)).ToArray();
+            // The columns' headers and formats too, as a grid keeps its columns.
+            ViewState["Headers"] = _columns.ConvertAll(column => column.HeaderText).ToArray();
+            ViewState["Formats"] = _columns.ConvertAll(column => column.DataFormat).ToArray();
+        }
+
+        protected override void LoadViewState(object savedState)
+        {
+            base.LoadViewState(savedState);
+            // The headers and formats a page set on an earlier request stand until it sets them again.
+            string[] headers = (string[])ViewState["Headers"];
+            string[] formats = (string[])ViewState["Formats"];
+            for (int columnIndex = 0; headers != null && columnIndex < _columns.Count && columnIndex < headers.Length; columnIndex++)
+            {
+                _columns[columnIndex].HeaderText = headers[columnIndex];
+                _columns[columnIndex].DataFormat = formats[columnIndex];
+            }
         }
 
         protected override void RenderContents(HtmlTextWriter writer)

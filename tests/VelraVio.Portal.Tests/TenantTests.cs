@@ -45,7 +45,8 @@ public class TenantTests
         portal.Raise("tbxUserFilter", "", ("tbxUserFilter", domain));
         Assert.Equal(new[] { partnerId.ToString() }, portal.GridKeys("Grid1"));
 
-        // Its delete icon opens the confirmation; confirming deletes the tenant.
+        // Its delete icon, still there after the filter's postback, opens the confirmation; confirming deletes the tenant.
+        Assert.Contains($"raisesGridEvent('Delete', {partnerId})", portal.Html);
         portal.RaiseGridEvent("Delete", partnerId.ToString());
         Assert.Contains(domain, portal.TextOf("lblMessage"));
         portal.Click("btnConfirm");
