@@ -86,6 +86,7 @@ public class AccountTests
         PortalClient portal = new PortalClient(adminId);
         portal.Get("siteterms.aspx?PartnerUserId=" + adminId);
         Assert.Contains("Terms of use", portal.Html);
+        Assert.Contains("I agree to the terms of use.", portal.PageText());
 
         // Agreeing enables the confirm button (captioned Confirm), which records the acknowledgment.
         portal.Raise("chkboxAgreeToTerms", "", ("chkboxAgreeToTerms", "on"));

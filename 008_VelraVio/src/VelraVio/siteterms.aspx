@@ -15,8 +15,8 @@
             // The terms (HTML) the page holds in hfTerms.
             document.getElementById('terms').innerHTML = document.getElementById('hfTerms').value;
         </script>
-        <p><asp:CheckBox ID="chkboxAgreeToTerms" runat="server" AutoPostBack="true" OnCheckedChanged="chkboxAgreeToTerms_CheckedChanged" /> <asp:Label ID="lblAgreetoTermsOfUse" runat="server" AssociatedControlID="chkboxAgreeToTerms" /></p>
-        <p><asp:Button ID="btnConfirmLicenseAcknowledgment" runat="server" Text="Confirm" OnClick="btnConfirmLicenseAcknowledgment_Click" /> <asp:Button ID="btnDownload" runat="server" OnClick="btnDownload_Click" /></p>
+        <p><asp:CheckBox ID="chkboxAgreeToTerms" runat="server" AutoPostBack="true" OnCheckedChanged="chkboxAgreeToTerms_CheckedChanged" /> <asp:Label ID="lblAgreetoTermsOfUse" runat="server" AssociatedControlID="chkboxAgreeToTerms" Text="I agree to the terms of use." /></p>
+        <p><asp:Button ID="btnConfirmLicenseAcknowledgment" runat="server" Text="Confirm" OnClick="btnConfirmLicenseAcknowledgment_Click" /> <asp:Button ID="btnDownload" runat="server" Text="Download" OnClick="btnDownload_Click" /></p>
     </form>
 </body>
 </html>
