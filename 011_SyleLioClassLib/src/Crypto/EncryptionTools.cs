@@ -1,4 +1,3 @@
-using System;
 using System.Security.Cryptography;
 using System.Text;
 using SyleLioClassLib.Configuration;
@@ -13,8 +12,7 @@ namespace SyleLioClassLib.Crypto
         {
             using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(SyleLioConfiguration.GetAppSetting("System.Key") ?? string.Empty)))
             {
-                byte[] hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(text ?? string.Empty));
-                return Convert.ToBase64String(hash).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+                return AuthServerApi.B64Url(hmac.ComputeHash(Encoding.UTF8.GetBytes(text ?? string.Empty)));
             }
         }
     }
