@@ -21,7 +21,7 @@ namespace SyleLioClassLib.AuthServerAPI.Database.Interfaces.PartnerUser
             return Run(conn =>
             {
                 DataTable rows = conn.Select("SELECT [Id], [PartnerUserId], [DashboardItemId], [DashboardChartTypeId] FROM [PartnerUserDashboard] WHERE [PartnerUserId]=@p0 ORDER BY [DashboardItemId]", partnerUserId);
-                return rows.Rows.Cast<DataRow>().Select(ToTable).ToList();
+                return RowMapper.All<TablePartnerUserDashboard>(rows);
             });
         }
 
@@ -79,17 +79,6 @@ namespace SyleLioClassLib.AuthServerAPI.Database.Interfaces.PartnerUser
                 }
                 return true;
             });
-        }
-
-        private static TablePartnerUserDashboard ToTable(DataRow row)
-        {
-            return new TablePartnerUserDashboard
-            {
-                Id = Convert.ToInt32(row["Id"]),
-                PartnerUserId = Convert.ToInt32(row["PartnerUserId"]),
-                DashboardItemId = Convert.ToInt32(row["DashboardItemId"]),
-                DashboardChartTypeId = row["DashboardChartTypeId"] == DBNull.Value ? (int?)null : Convert.ToInt32(row["DashboardChartTypeId"])
-            };
         }
 
         /// <summary>Runs the work on a connection of its own.</summary>
