@@ -280,23 +280,20 @@ namespace EO.Web
 
         protected override void RenderContents(HtmlTextWriter writer)
         {
-            string[] headers = (string[])ViewState["Headers"] ?? _columns.ConvertAll(column => column.HeaderText).ToArray();
             // The header row; header texts are HTML (pages put a "tick all" box there).
             writer.RenderBeginTag(HtmlTextWriterTag.Tr);
-            for (int columnIndex = 0; columnIndex < headers.Length; columnIndex++)
+            foreach (GridColumn column in _columns)
             {
-                GridColumn column = columnIndex < _columns.Count ? _columns[columnIndex] : null;
-                if (column != null && !column.Visible)
+                if (!column.Visible)
                 {
                     continue;
                 }
-                if (column != null && column.Width > 0)
+                if (column.Width > 0)
                 {
                     writer.AddStyleAttribute(HtmlTextWriterStyle.Width, column.Width + "px");
                 }
                 writer.RenderBeginTag(HtmlTextWriterTag.Th);
-                // A header set in this request wins over the one kept from an earlier request.
-                writer.Write(column != null ? column.HeaderText ?? headers[columnIndex] ?? string.Empty : headers[columnIndex] ?? string.Empty);
+                writer.Write(column.HeaderText ?? string.Empty);
                 writer.RenderEndTag();
             }
             writer.RenderEndTag();
