@@ -2,9 +2,10 @@
 // table of the bound items, one column per visible GridColumn. What DataBind made of the items
 // (each row's key, raw cell values, cell HTML and check box state) is kept in view state, so a
 // postback that does not bind again shows the same rows and hands them to the page as Items and
-// CheckedItems; so are the columns' headers and formats, which stand until the page sets them again. A CheckBoxColumn renders one check box a row (name UniqueID$check, value the row
-// index); a postback carries the ticked ones, as a browser posts them. A TextBoxColumn renders a
-// text box a row (name UniqueID$cellROW_COLUMN); a postback's texts are the cells' values.
+// CheckedItems; so are the columns' headers and formats, which stand until the page sets them
+// again. A CheckBoxColumn renders one check box a row (name UniqueID$check, value the row index);
+// a postback carries the ticked ones, as a browser posts them. A TextBoxColumn renders a text box
+// a row (name UniqueID$cellROW_COLUMN); a postback's texts are the cells' values.
 using System;
 using System.Collections;
 using System.Collections.Generic;
