@@ -994,10 +994,15 @@ namespace VelraVio
                 .ToList();
         }
 
+        /// <summary>
+        /// An address MailAddress reads as itself (spaces around it aside). Not StringExtensions.IsEmailValid:
+        /// that one refuses a domain without a dot, such as user@localhost.
+        /// </summary>
         private static bool IsValidEmailAddress(string address)
         {
             try
             {
+                // the address as MailAddress parses it must be the address written
                 return !address.IsNullOrEmpty() && new MailAddress(address.Trim()).Address == address.Trim();
             }
             catch (FormatException)
