@@ -987,7 +987,7 @@ namespace VelraVio
         /// <summary>The enabled users of every tenant that hold an administrator role.</summary>
         private static List<TablePartnerUser> GetAdministrators(Connection conn)
         {
-            DataTable rows = conn.Select("SELECT [Id], [Partner Id], [Login Name], [Email], [Admin Privilege], [Super Admin Privilege] FROM [PartnerUser] WHERE [Disabled Date] IS NULL ORDER BY [Partner Id], [Id]");
+            DataTable rows = conn.Select("SELECT [Email], [Admin Privilege], [Super Admin Privilege] FROM [PartnerUser] WHERE [Disabled Date] IS NULL ORDER BY [Partner Id], [Id]");
             return rows.Rows.Cast<DataRow>()
                 .Select(row => new TablePartnerUser { Email = row["Email"] as string, AdminPrivilege = row["Admin Privilege"] as string, SuperAdminPrivilege = row["Super Admin Privilege"] as string })
                 .Where(user => SyleLioUserRoleUtility.GetAdminRole(user) != AdminRoleEnum.None)
