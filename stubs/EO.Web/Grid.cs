@@ -2,9 +2,10 @@
 // table of the bound items, one column per visible GridColumn. What DataBind made of the items
 // (each row's key, raw cell values, cell HTML and check box state) is kept in view state, so a
 // postback that does not bind again shows the same rows and hands them to the page as Items and
-// CheckedItems; so are the columns' headers and formats, which stand until the page sets them again. A CheckBoxColumn renders one check box a row (name UniqueID$check, value the row
-// index); a postback carries the ticked ones, as a browser posts them. A TextBoxColumn renders a
-// text box a row (name UniqueID$cellROW_COLUMN); a postback's texts are the cells' values.
+// CheckedItems; so are the columns' headers and formats, which stand until the page sets them
+// again. A CheckBoxColumn renders one check box a row (name UniqueID$check, value the row index);
+// a postback carries the ticked ones, as a browser posts them. A TextBoxColumn renders a text box
+// a row (name UniqueID$cellROW_COLUMN); a postback's texts are the cells' values.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -280,23 +281,20 @@ namespace EO.Web
 
         protected override void RenderContents(HtmlTextWriter writer)
         {
-            string[] headers = (string[])ViewState["Headers"] ?? _columns.ConvertAll(column => column.HeaderText).ToArray();
             // The header row; header texts are HTML (pages put a "tick all" box there).
             writer.RenderBeginTag(HtmlTextWriterTag.Tr);
-            for (int columnIndex = 0; columnIndex < headers.Length; columnIndex++)
+            foreach (GridColumn column in _columns)
             {
-                GridColumn column = columnIndex < _columns.Count ? _columns[columnIndex] : null;
-                if (column != null && !column.Visible)
+                if (!column.Visible)
                 {
                     continue;
                 }
-                if (column != null && column.Width > 0)
+                if (column.Width > 0)
                 {
                     writer.AddStyleAttribute(HtmlTextWriterStyle.Width, column.Width + "px");
                 }
                 writer.RenderBeginTag(HtmlTextWriterTag.Th);
-                // A header set in this request wins over the one kept from an earlier request.
-                writer.Write(column != null ? column.HeaderText ?? headers[columnIndex] ?? string.Empty : headers[columnIndex] ?? string.Empty);
+                writer.Write(column.HeaderText ?? string.Empty);
                 writer.RenderEndTag();
             }
             writer.RenderEndTag();

@@ -987,17 +987,22 @@ namespace VelraVio
         /// <summary>The enabled users of every tenant that hold an administrator role.</summary>
         private static List<TablePartnerUser> GetAdministrators(Connection conn)
         {
-            DataTable rows = conn.Select("SELECT [Id], [Partner Id], [Login Name], [Email], [Admin Privilege], [Super Admin Privilege] FROM [PartnerUser] WHERE [Disabled Date] IS NULL ORDER BY [Partner Id], [Id]");
+            DataTable rows = conn.Select("SELECT [Email], [Admin Privilege], [Super Admin Privilege] FROM [PartnerUser] WHERE [Disabled Date] IS NULL ORDER BY [Partner Id], [Id]");
             return rows.Rows.Cast<DataRow>()
                 .Select(row => new TablePartnerUser { Email = row["Email"] as string, AdminPrivilege = row["Admin Privilege"] as string, SuperAdminPrivilege = row["Super Admin Privilege"] as string })
                 .Where(user => SyleLioUserRoleUtility.GetAdminRole(user) != AdminRoleEnum.None)
                 .ToList();
         }
 
+        /// <summary>
+        /// An address MailAddress reads as itself (spaces around it aside). Not StringExtensions.IsEmailValid:
+        /// that one refuses a domain without a dot, such as user@localhost.
+        /// </summary>
         private static bool IsValidEmailAddress(string address)
         {
             try
             {
+                // the address as MailAddress parses it must be the address written
                 return !address.IsNullOrEmpty() && new MailAddress(address.Trim()).Address == address.Trim();
             }
             catch (FormatException)
