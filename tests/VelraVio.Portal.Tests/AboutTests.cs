@@ -9,9 +9,7 @@ public class AboutTests
     [Fact]
     public void About_names_the_missing_licence_file_for_a_super_admin()
     {
-        string domain = "about-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        int superAdminId = PortalClient.CreateAdmin(PortalClient.CreateTenant(domain), "root-" + domain, "S", "Y");
-        PortalClient portal = new PortalClient(superAdminId);
+        PortalClient portal = TenantTests.SuperAdmin();
 
         portal.Get("about.aspx");
 
@@ -27,8 +25,7 @@ public class AboutTests
     {
         string domain = "aboutlic-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         string licence = "{\"license\":\"made up for " + domain + "\",\"signature\":\"AAAA\"}";
-        int superAdminId = PortalClient.CreateAdmin(PortalClient.CreateTenant(domain), "root-" + domain, "S", "Y");
-        PortalClient portal = new PortalClient(superAdminId);
+        PortalClient portal = TenantTests.SuperAdmin();
         portal.Get("aboutlic.aspx");
 
         // Nothing pasted, then a made-up licence: both refused, and Save is disabled.

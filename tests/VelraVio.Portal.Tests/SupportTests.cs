@@ -56,11 +56,8 @@ public class SupportTests
     [Fact]
     public void Only_a_hosted_super_admin_may_broadcast()
     {
-        string domain = "bcast2-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        int superAdminId = PortalClient.CreateAdmin(PortalClient.CreateTenant(domain), "root-" + domain, "S", "Y");
-
         // A super admin of an installation that is not hosted is sent to the start page.
-        PortalClient portal = new PortalClient(superAdminId);
+        PortalClient portal = TenantTests.SuperAdmin();
         portal.Get("broadcastmessage.aspx");
 
         Assert.EndsWith("/home.aspx", portal.Url);

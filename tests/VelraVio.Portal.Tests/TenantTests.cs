@@ -19,7 +19,7 @@ public class TenantTests
     }
 
     /// <summary>A super admin of the system tenant; its portal session.</summary>
-    private static PortalClient SuperAdmin(bool hostedInstall = false)
+    public static PortalClient SuperAdmin(bool hostedInstall = false)
     {
         int userId = PortalClient.CreateAdmin(1, "super-" + Guid.NewGuid().ToString("N").Substring(0, 8), "S", "Y");
         return new PortalClient(userId, hostedInstall);

@@ -13,8 +13,7 @@ public class TrueUpReportTests
             INSERT INTO `PartnerUser` (`Partner Id`,`Login Name`,`Created Date`,`Disabled Date`) VALUES
               ({partnerId},'old-{domain}',NOW(6) - INTERVAL 2 YEAR,NULL),({partnerId},'new1-{domain}',NOW(6),NULL),
               ({partnerId},'new2-{domain}',NOW(6),NULL),({partnerId},'off-{domain}',NOW(6),NOW(6));");
-        int superAdminId = PortalClient.CreateAdmin(PortalClient.CreateTenant("host-" + domain), "root-" + domain, "S", "Y");
-        PortalClient portal = new PortalClient(superAdminId, true);
+        PortalClient portal = TenantTests.SuperAdmin(true);
         portal.Get("trueupreport.aspx");
 
         // Choose the tenant (its licence fills the form), then download with every user and column.

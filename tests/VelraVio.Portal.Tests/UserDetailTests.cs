@@ -8,10 +8,7 @@ public class UserDetailTests
     [Fact]
     public void An_admin_adds_a_user_with_its_settings_and_enrolment_mail_then_edits_it()
     {
-        string domain = "uadd-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        int partnerId = PortalClient.CreateTenant(domain);
-        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + domain, "Y");
-        PortalClient portal = PortalClient.SignIn(adminId);
+        var (partnerId, _, portal, domain) = TokenPagesTests.SignedInTenant("uadd");
         portal.Get("partneruserdetail.aspx?Id=-1");
 
         // A login name in use is refused, and nothing is added.
@@ -45,15 +42,12 @@ public class UserDetailTests
     [Fact]
     public void A_VIP_users_page_lists_its_tokens_and_sign_ins_sends_a_test_SMS_and_the_sign_in_mail_resets_failed_sign_ins_and_deletes_its_token()
     {
-        string domain = "uedit-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        int partnerId = PortalClient.CreateTenant(domain);
-        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + domain, "Y");
+        var (partnerId, _, portal, domain) = TokenPagesTests.SignedInTenant("uedit");
         int userId = TokenPagesTests.User(partnerId, "dan-" + domain);
         int tokenId = TokenPagesTests.Token(partnerId, "PSN-" + domain, userId);
         PortalClient.Sql($@"UPDATE `Partner` SET `SMS Gateway User Name`='AC{domain}',`SMS Gateway Password`='secret',`SMS Gateway Provider Specific2`='+15550000000' WHERE `Id`={partnerId};
             UPDATE `PartnerUser` SET `FailedUsernamePasswordLoginAttempts`=3,`VIP`=1 WHERE `Id`={userId};
             INSERT INTO `PartnerUserAudit` (`Action`,`ResultCode`,`Severity`,`Date`,`Type`,`Partner Id`,`Partner User Id`,`IPv4`) VALUES (4,0,1,NOW(6),0,{partnerId},{userId},'10.9.8.7');");
-        PortalClient portal = PortalClient.SignIn(adminId);
 
         // The list's VIP filter leaves the user alone; its Edit opens the user's page, with its token and latest sign-in.
         TokenPagesTests.User(partnerId, "ed-" + domain);

@@ -6,10 +6,7 @@ public class UserImportTests
     [Fact]
     public void A_CSV_file_imports_its_good_rows_with_tokens_into_a_new_group_and_logs_the_bad_row()
     {
-        string domain = "uimp-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        int partnerId = PortalClient.CreateTenant(domain);
-        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + domain, "Y");
-        PortalClient portal = PortalClient.SignIn(adminId);
+        var (partnerId, _, portal, domain) = TokenPagesTests.SignedInTenant("uimp");
 
         // Step 1: a CSV file (the third row's e-mail address is not valid).
         portal.Get("partneruserimport.aspx");
@@ -47,10 +44,7 @@ public class UserImportTests
     [Fact]
     public void A_directory_groups_members_are_imported_by_ldap()
     {
-        string domain = "uad-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        int partnerId = PortalClient.CreateTenant(domain);
-        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + domain, "Y");
-        PortalClient portal = PortalClient.SignIn(adminId);
+        var (partnerId, _, portal, _) = TokenPagesTests.SignedInTenant("uad");
 
         // Step 1: the directory of tools/ldap.sh; its groups fill the filter helper, Sales is picked.
         portal.Get("partneruserimport.aspx");
