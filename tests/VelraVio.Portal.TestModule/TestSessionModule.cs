@@ -3,9 +3,9 @@
 // that a passed portal login leaves for that user (second factor passed), built by the same 011
 // code the login page calls. X-Test-Hosted-Install: 1 marks the session a hosted install.
 // X-Test-Forgot-Password: DOMAIN puts the hand-over the login's "forgot password" link leaves for
-// forgotpassword.aspx (the tenant of that domain). It
-// passes no licence check: the pages behind the login start from that session, as DESIGN's
-// "Portal tests behind the licence" says. The site on 8080 never loads it.
+// forgotpassword.aspx (the tenant of that domain). The module passes no licence check: the pages
+// behind the login start from that session, as DESIGN's "Portal tests behind the licence" says.
+// The site on 8080 never loads it.
 using System;
 using System.Web;
 using System.Web.SessionState;
