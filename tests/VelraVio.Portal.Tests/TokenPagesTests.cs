@@ -120,6 +120,7 @@ public class TokenPagesTests
     public void Temporary_code_is_accepted_once_by_the_otp_door()
     {
         var (partnerId, _, portal, name) = SignedInTenant("tempotp");
+        PortalClient.Sql($"UPDATE `Partner` SET `Auth Server Login Name`='{name}', `Auth Server Login Password`='door-secret' WHERE `Id`={partnerId};");
         int userId = User(partnerId, "user-" + name);
         int token = Token(partnerId, name, userId);
 
@@ -130,16 +131,10 @@ public class TokenPagesTests
         string code = portal.Value("hdnTempOtp");
         Assert.Matches("^[0-9]{6}$", code);
 
-        Assert.Equal("0000", OtpDoor(partnerId, name, code));
-        Assert.NotEqual("0000", OtpDoor(partnerId, name, code));
-    }
-
-    /// <summary>The result code the HTML door ValidateOtp answers for a code of user-NAME, with the tenant's own door login (set here).</summary>
-    private static string OtpDoor(int partnerId, string name, string code)
-    {
-        PortalClient.Sql($"UPDATE `Partner` SET `Auth Server Login Name`='{name}', `Auth Server Login Password`='door-secret' WHERE `Id`={partnerId};");
-        string answer = new PortalClient(PortalClient.TestSite).Get($"AuthServer/ValidateOtp.aspx?PLN={name}&PLP=door-secret&PUL=user-{name}&O={code}");
-        return System.Text.RegularExpressions.Regex.Match(answer, "<textarea[^>]*>\\s*(\\d+)").Groups[1].Value;
+        PortalClient door = new PortalClient(PortalClient.TestSite);
+        string query = $"AuthServer/ValidateOtp.aspx?PLN={name}&PLP=door-secret&PUL=user-{name}&O={code}";
+        Assert.Matches("<textarea[^>]*>\\s*0000\\s", door.Get(query));
+        Assert.DoesNotMatch("<textarea[^>]*>\\s*0000\\s", door.Get(query));
     }
 
     /// <summary>Puts a token into the session as the one the token pages work on (devices.aspx's row actions do so).</summary>
@@ -200,25 +195,41 @@ public class TokenPagesTests
         Assert.Equal(userId + "\t" + name + "\t" + KeyHex, PortalClient.Sql($"SELECT `Assigned Partner User Id`, `MatrixOptions`, `Secret Key` FROM `Device` WHERE `Printed Serial Number`='{name}-1';"));
     }
 
+    /// <summary>Opens the token page for a new token through the token list's New link.</summary>
+    private static void OpenNewTokenPage(PortalClient portal)
+    {
+        portal.Get("devices.aspx");
+        portal.Get(System.Text.RegularExpressions.Regex.Match(portal.Html, "id=\"[^\"]*hplNew\" href=\"([^\"]*)\"").Groups[1].Value);
+        Assert.EndsWith("/devicedetail.aspx?Id=-1", portal.Url);
+    }
+
+    /// <summary>The errorCode of the 008 JSON door's validate_oath_otp for a code of the user, with the tenant's own login (set here).</summary>
+    private static int OathDoor(int partnerId, string name, string userLogin, string code)
+    {
+        PortalClient.Sql($"UPDATE `Partner` SET `Auth Server Login Name`='{name}', `Auth Server Login Password`='door-secret' WHERE `Id`={partnerId};");
+        string request = $"{{\"type\":\"validate_oath_otp\",\"spAccountLoginName\":\"{name}\",\"spAccountLoginKey\":\"door-secret\",\"username\":\"{userLogin}\",\"otp\":\"{code}\"}}";
+        using HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(300) };
+        string answer = http.PostAsync(PortalClient.TestSite + "AuthServer/REST/OATH/OATHServer.aspx", new StringContent(request, System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+        return System.Text.Json.JsonDocument.Parse(answer).RootElement.GetProperty("errorCode").GetInt32();
+    }
+
     [Fact]
-    public void A_token_added_from_the_lists_New_link_with_its_own_key_gives_codes_the_otp_door_accepts()
+    public void A_token_added_from_the_lists_New_link_with_its_own_key_gives_codes_the_json_door_accepts()
     {
         var (partnerId, _, portal, name) = SignedInTenant("newtoken");
         int userId = User(partnerId, "user-" + name);
 
-        // an event token (100: OATH_C, SHA-1 by default) of RFC 4226's key, for the user, through the list's New link
-        portal.Get("devices.aspx");
-        portal.Get(System.Text.RegularExpressions.Regex.Match(portal.Html, "id=\"[^\"]*hplNew\" href=\"([^\"]*)\"").Groups[1].Value);
-        Assert.EndsWith("/devicedetail.aspx?Id=-1", portal.Url);
+        // an event token (100: OATH_C, SHA-1 by default) of RFC 4226's key, for the user
+        OpenNewTokenPage(portal);
         portal.Click("btnAction", ("tbxPrinted_Serial_NumberData", name), ("ddlOTP_TypeData", "100"), ("tbxSecretKeyData", KeyHex),
             ("ddlAssigned_Partner_User_IdData", userId.ToString()));
         Assert.Contains("success: The token was added.", portal.Toasts());
 
-        Assert.Equal("0000", OtpDoor(partnerId, name, CodeAt0));
+        Assert.Equal(0, OathDoor(partnerId, name, "user-" + name, CodeAt0));
     }
 
     [Fact]
-    public void A_token_disabled_on_the_page_its_Edit_opens_is_refused_by_the_otp_door()
+    public void A_token_disabled_on_the_page_its_Edit_opens_is_refused_by_the_json_door()
     {
         var (partnerId, _, portal, name) = SignedInTenant("edittoken");
         int userId = User(partnerId, "user-" + name);
@@ -232,7 +243,7 @@ public class TokenPagesTests
         Assert.Contains("success: The token was saved.", portal.Toasts());
 
         // 9110: the user's tokens are disabled
-        Assert.Equal("9110", OtpDoor(partnerId, name, CodeAt0));
+        Assert.Equal(9110, OathDoor(partnerId, name, "user-" + name, CodeAt0));
     }
 
     [Fact]
@@ -253,7 +264,7 @@ public class TokenPagesTests
     {
         var (partnerId, _, portal, _) = SignedInTenant("noserial");
 
-        portal.Get("devicedetail.aspx?Id=-1");
+        OpenNewTokenPage(portal);
         portal.Click("btnAction", ("tbxPrinted_Serial_NumberData", " "), ("tbxSecretKeyData", KeyHex));
 
         Assert.Contains("Enter a serial number.", portal.Messages());
