@@ -41,6 +41,22 @@ public class BatchJobFidoPagesTests
     }
 
     [Fact]
+    public void A_super_admins_print_job_belongs_to_the_tenant_shown_first()
+    {
+        PortalClient portal = TenantTests.SuperAdmin();
+        string description = "cards " + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        // The list's New link; the tenant list is kept as it opens.
+        portal.Get("jobs.aspx");
+        portal.Get("jobprintdetail.aspx");
+        string partnerId = portal.Value("ddlClientData");
+        Assert.NotEqual("", partnerId);
+        portal.Click("btnAction", ("tbxDescriptionData", description), ("tbxUnits", "10"));
+
+        Assert.Equal(partnerId, PortalClient.Sql($"SELECT `Partner Id` FROM `Job` WHERE `Description`='{description}';"));
+    }
+
+    [Fact]
     public void U2f_app_id_is_added_and_its_trusted_origins_saved()
     {
         var (partnerId, _, portal, _) = TokenPagesTests.SignedInTenant("u2f");

@@ -303,8 +303,10 @@ namespace VelraVio
 
                     ddlClientData.SelectedIndex = 0;
                     // The first partner in the list becomes the default, so a partner is set even
-                    // if the user never changes the selection.
+                    // if the user never changes the selection. It is kept in ViewState, so the
+                    // postback of Add restores it.
                     _partnerId = ddlClientData.SelectedValue.ToInt32();
+                    ViewState["PartnerId"] = _partnerId;
                 }
                 else
                 {
