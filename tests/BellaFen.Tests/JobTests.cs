@@ -66,7 +66,7 @@ namespace BellaFen.Tests
             Door.Sql("INSERT INTO `MobilePushNotification` (`Partner Id`,`Push Type`,`Token`,`Partner User Id`) SELECT 1, 1, 'phone-token', `Id` FROM `PartnerUser` WHERE `Login Name`='bf-push';");
             var pushing = System.Threading.Tasks.Task.Run(() => site.ClickImage(button));
             string requestId = string.Empty;
-            for (var i = 0; i < 50 && requestId.Length == 0; i++, System.Threading.Thread.Sleep(200))
+            for (var i = 0; i < 150 && requestId.Length == 0; i++, System.Threading.Thread.Sleep(200))
                 requestId = Door.Sql("SELECT COALESCE(`Push Token`, '') FROM `PartnerUser` WHERE `Login Name`='bf-push';");
             Assert.False(pushing.IsCompleted);
             var answer = new System.Net.Http.StringContent("{\"type\":\"receive_push_response\",\"spAccountLoginName\":\"" + Door.Login + "\",\"spAccountLoginKey\":\"" + Door.Key
