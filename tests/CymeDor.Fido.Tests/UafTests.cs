@@ -95,7 +95,7 @@ public class UafTests
             INSERT INTO `MobilePushNotification` (`Partner Id`, `Push Type`, `Partner User`, `Token`, `Partner User Id`) VALUES (@p, 1, @u, @t, @i)",
             ("@p", _fx.TenantId), ("@j", Policy), ("@u", _fx.UserName), ("@t", "fcm-uaf-" + _fx.Suffix), ("@i", _fx.UserId));
         JObject pushed = await FidoFixture.Post(_fx.KeyClient(), "api/fido/push/uaf", new { authnAccount = _fx.UserName, appName = "Portal", authnReason = "sign-in" });
-        Assert.True(0 == (int?)pushed["errorCode"], pushed.ToString());
+        Assert.True(1200 == (int?)pushed["errorCode"], pushed.ToString());
         JArray sent = JArray.Parse(await new HttpClient().GetStringAsync("http://127.0.0.1:8091/sent"));
         JToken message = Assert.Single(sent, m => (string)m.SelectToken("body.message.token") == "fcm-uaf-" + _fx.Suffix)["body"]["message"];
         Assert.Equal("HIGH", (string)message["android"]["priority"]);

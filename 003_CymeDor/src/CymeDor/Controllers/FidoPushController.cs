@@ -45,8 +45,15 @@ public class FidoPushController : SyleLioBaseController
 
         U2fRequest? u2fRequest = await ProcessPreSign(pushRequest, ApiKeyTenant);
 
-        // ProcessPreSign can return null, and this dereference would then throw before any
-        // response is built.
+        // ProcessPreSign can return null when the pre-sign reply is an error or does not parse.
+        if (u2fRequest == null)
+        {
+            _log.ErrorWithContext("U2F pre-sign returned no request");
+            response.ResponseCode = 9999;
+            response.ResponseMessage = "U2F pre-sign failed";
+            return Ok(response);
+        }
+
         if (u2fRequest.ErrorCode != 0)
         {
             _log.ErrorWithContext(u2fRequest.ErrorMessage + " (" + u2fRequest.ErrorCode + ")");
@@ -145,9 +152,9 @@ public class FidoPushController : SyleLioBaseController
             // On success the service's Data is the UAF message (an array of requests); the push
             // carries its one authentication request.
             pushRequest.FidoRequest = ((IFidoRequest[])serviceResponse.Data)[0];
-            // The 1200 code and message set above are overwritten by the fresh response this
-            // returns.
-            response = await SendPushRequestAsync("CATEGORY_UAF", pushRequest, ApiKeyTenant);
+            // The 1200 code and message set above are kept; the default response this returns
+            // is not used.
+            await SendPushRequestAsync("CATEGORY_UAF", pushRequest, ApiKeyTenant);
         }
 
         return Ok(response);
