@@ -276,6 +276,14 @@ namespace CymeDor.Controllers
                 _log.ErrorWithContext(e.Message + " " + e.StackTrace);
                 return BadRequest();
             }
+            if (result.HasError)
+            {
+                _log.ErrorWithContext(result.Message);
+                var fidoResponse = new FidoV2ServerResponse();
+                fidoResponse.Status = "failed";
+                fidoResponse.ErrorMessage = result.Message;
+                return Ok(fidoResponse);
+            }
 
             return Ok(result.Data);
         }
