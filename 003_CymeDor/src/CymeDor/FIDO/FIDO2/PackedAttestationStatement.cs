@@ -103,7 +103,7 @@ namespace CymeDor.FIDO.FIDO2
 
             if (EcdaaKeyId != null) packed.Add("ecdaaKeyId", EcdaaKeyId);
             packed.Add("sig", Signature);
-            packed.Add("alg", Algorithm);
+            packed.Add("alg", Constants.FIDO2.Algorithm.EncodeToInt(Algorithm));
 
             return packed.EncodeToBytes(options);
         }
@@ -112,11 +112,13 @@ namespace CymeDor.FIDO.FIDO2
         {
             if (!(obj is PackedAttestationStatement item)) return false;
 
-            if (!AttestationCertificate.SequenceEqual(item.AttestationCertificate)) return false;
+            if (AttestationCertificate == null || item.AttestationCertificate == null
+                    ? AttestationCertificate != item.AttestationCertificate
+                    : !AttestationCertificate.SequenceEqual(item.AttestationCertificate)) return false;
 
             if (!Signature.SequenceEqual(item.Signature)) return false;
 
-            if (CaCertChain.Count == item.CaCertChain.Count)
+            if (CaCertChain?.Count == item.CaCertChain?.Count)
             {
                 if (CaCertChain != null)
                 {
