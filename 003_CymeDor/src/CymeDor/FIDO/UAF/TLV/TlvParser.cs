@@ -18,6 +18,7 @@ namespace CymeDor.FIDO.UAF.TLV
 
         public List<TlvAbstract> ParseRegistration(byte[] bytes)
         {
+        parseNext:
             if (bytes.Length == 0)
             {
                 return tlvCollection;
@@ -85,7 +86,8 @@ namespace CymeDor.FIDO.UAF.TLV
             }
 
             tlvCollection.Add(tlvAbstract);
-            ParseRegistration(current);
+            bytes = current;
+            goto parseNext;
             return tlvCollection;
         }
 
