@@ -34,7 +34,7 @@ namespace CymeDor.FIDO.UAF
         [JsonConverter(typeof(DataJsonConverter<Base64UrlData>))]
         public Base64UrlData Content { get => this.content; set => this.content = value; }
 
-        [JsonProperty("displayPNGCharacteristicsDescriptor", DefaultValueHandling = DefaultValueHandling.Ignore)]
+        [JsonProperty("tcDisplayPNGCharacteristics", DefaultValueHandling = DefaultValueHandling.Ignore)]
         public DisplayPNGCharacteristicsDescriptor TcDisplayPNGCharacteristics { get => this.tcDisplayPNGCharacteristics; set => this.tcDisplayPNGCharacteristics = value; }
     }
 }
