@@ -71,6 +71,14 @@ public class AdminTokenService : IAdminTokenService
         }
         else
         {
+            // Without a user name the token would go to the caller, who belongs to another tenant.
+            if (tokenTenantId != authenticatedUser.Tenant!.Id)
+            {
+                return ApiResponse.BadRequest(
+                    "A user name is required when creating a token for another tenant.",
+                    ResponseStatusCode.GeneralError);
+            }
+
             partnerUser = authenticatedUser;
         }
 
@@ -106,12 +114,12 @@ public class AdminTokenService : IAdminTokenService
                 OtpType = request.Fido != null ? (int)request.Fido.Type! : (int)request.Oath!.Type!,
                 Usage = null,
                 MobileUsageFlags = (int)request.MobileUsageFlags!,
-                OtpWindowSize = request.Oath!.TimeStep,
-                TimeDrift = request.Oath.TimeDrift,
+                OtpWindowSize = request.Oath != null ? request.Oath.TimeStep : default,
+                TimeDrift = request.Oath != null ? request.Oath.TimeDrift : default,
                 NextCounter = "0",
-                OtpLength = request.Oath.Digits,
+                OtpLength = request.Oath != null ? request.Oath.Digits : default,
                 StartingCounter = "0",
-                Pin = request.Oath.Pin,
+                Pin = request.Oath != null ? request.Oath.Pin : default,
                 MaxUses = "9999999999",
                 SecretKeyDerivationMethod = 0,
                 SerialNumberDerivationMethod = 0
