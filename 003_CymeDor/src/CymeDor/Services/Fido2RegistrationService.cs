@@ -180,11 +180,11 @@ public class Fido2RegistrationService : IFido2RegistrationService
 		// Stale records are removed before the new pending record is added.
 		DeviceFidoapp.DeleteStaleRecords(solvoVexContext);
 
-		// With no explicit parent, request.FidoType.Value is read and throws when FidoType is
-		// null.
+		// With no explicit parent, the parent device is found by token type; a request without
+		// FidoType is treated as second factor, as the Version below is.
 		if (parentDeviceId == -1)
 		{
-			parentDeviceId = Device.GetTokenFidoTypeForUser(solvoVexContext, request.FidoType.Value, fidoUser, appSettings).Id;
+			parentDeviceId = Device.GetTokenFidoTypeForUser(solvoVexContext, request.FidoType ?? TokenFidoType.Fido2SecondFactor, fidoUser, appSettings).Id;
 		}
 
 		DeviceFidoapp fidoDev = new DeviceFidoapp()
