@@ -498,8 +498,7 @@ namespace CymeDor.Services
                 return new FidoServiceResponse(true, "Unable to verify credential.");
             }
 
-            // Was the User supposed to be verified?
-            if (fidoserverData.UserVerification == UserVerificationRequirement.REQUIRED)
+            // User presence is always checked; user verification only when required.
             {
                 //User presence is required, is the user present?
                 if (!assertionResponse.AuthenticatorData.IsUserPresent())
@@ -519,7 +518,7 @@ namespace CymeDor.Services
                     return new FidoServiceResponse(true, "Unable to verify credential.");
                 }
 
-                if (!assertionResponse.AuthenticatorData.IsUserVerified())
+                if (fidoserverData.UserVerification == UserVerificationRequirement.REQUIRED && !assertionResponse.AuthenticatorData.IsUserVerified())
                 {
                     _log.ErrorWithContext("User verification is required, but no verification provided.");
                     Log.Audit(_mfaDbCtx, new PartnerUserAudit(device.PartnerId ?? -1, device.AssignedPartnerUserId ?? -1, DateTime.Now)
