@@ -65,16 +65,20 @@ namespace CymeDor.Services
             // Fetch related origins from the well-known endpoint
             var relatedOrigins = await FetchRelatedOriginsAsync(origin);
             
-            // Update cache with the fetch result
-            lock (_lockObject)
+            // Update cache with the fetch result; a failed fetch (null) is not cached, so the
+            // next call tries again
+            if (relatedOrigins != null)
             {
-                var expiryTime = DateTime.UtcNow.AddSeconds(cacheTtlSeconds);
-                _cache[cacheKey] = new CacheEntry
+                lock (_lockObject)
                 {
-                    RelatedOrigins = relatedOrigins,
-                    ExpiryTime = expiryTime
-                };
-                LogExtensions.DebugWithContext(_log, $"ROR cached for origin: {origin}, expires at: {expiryTime}");
+                    var expiryTime = DateTime.UtcNow.AddSeconds(cacheTtlSeconds);
+                    _cache[cacheKey] = new CacheEntry
+                    {
+                        RelatedOrigins = relatedOrigins,
+                        ExpiryTime = expiryTime
+                    };
+                    LogExtensions.DebugWithContext(_log, $"ROR cached for origin: {origin}, expires at: {expiryTime}");
+                }
             }
             
             return relatedOrigins;
