@@ -51,7 +51,7 @@ namespace CymeDor.Services
                                 AuthenticatorData = FIDO.FIDO2.AuthenticatorData.Decode(jsonObject["authenticatorData"].ToString()),
                                 ClientDataJSON = CollectedClientData.Decode(jsonObject["clientDataJSON"].ToString()),
                                 Signature = new Base64UrlData (jsonObject["signature"].ToString()),
-                                UserHandle = new Base64UrlData(jsonObject["userHandle"].ToString())
+                                UserHandle = (jsonObject["userHandle"] is null || jsonObject["userHandle"].Type == JTokenType.Null) ? null : new Base64UrlData(jsonObject["userHandle"].ToString())
                             };
                         }
                     }
