@@ -383,6 +383,8 @@ namespace CymeDor.Services
             // High severity and returns false instead of throwing.
             if (ValidateSignature(tlvs, (ushort)metadata.AuthenticationAlgorithm, metadata.PublicKeyAlgorithmAndEncoding, finalChallengeParams, cert))
             {
+                authenticator.LastCounter = (int)signCounter;
+                _dbContext.SaveChanges();
                 return true;
             }
 
