@@ -222,12 +222,11 @@ namespace CymeDor.Services
 
 			if (deregisterAaid != null)
 			{
-				// The request names the first device's AAID, not deregisterAaid, while only rows
-				// whose AAID equals deregisterAaid are flagged. First() throws
-				// InvalidOperationException when the user has no device with an AAID.
+				// The request names deregisterAaid, and only rows whose AAID equals
+				// deregisterAaid are flagged.
 				deregAuth = new DeregisterAuthenticator[]
 				{
-					new DeregisterAuthenticator(devices.First().Aaid, new KeyId())
+					new DeregisterAuthenticator(deregisterAaid, new KeyId())
 				};
 
 				foreach (var record in devices.Where(x => (x.Aaid == deregisterAaid)))
@@ -326,9 +325,9 @@ namespace CymeDor.Services
 				for (int i = 0; i < records.Count; i++)
 				{
 					var aaid = records.ElementAt(i).Aaid;
-					// Looks up the row again by AAID and user. If that lookup finds nothing, this
-					// slot of the array stays null.
-					var record = _dbContext.DeviceFidoapp.FirstOrDefault(x => x.Aaid == aaid && x.PartnerUserId == user.Id);
+					// Takes the row from the list loaded above, so each registration gets its
+					// own slot of the array.
+					var record = records.ElementAt(i);
 					if (record != null)
 					{
 						_dbContext.DeviceFidoapp.Remove(record);
@@ -352,7 +351,7 @@ namespace CymeDor.Services
 				for (int i = 0; i < records.Count; i++)
 				{
 					var aaid = records.ElementAt(i).Aaid;
-					var record = _dbContext.DeviceFidoapp.FirstOrDefault(x => x.Aaid == aaid && x.PartnerUserId == user.Id);
+					var record = records.ElementAt(i);
 					if (record != null)
 					{
 						_dbContext.DeviceFidoapp.Remove(record);
