@@ -22,10 +22,10 @@ public enum _Stratum : int
 
 public enum _Mode : int
 {
-    SymmetricActive=0,
-    SymmetricPassive=1,
-    Client=2,
-    Server=3,
-    Broadcast=4,
-    Unknown=5
+    SymmetricActive=1,
+    SymmetricPassive=2,
+    Client=3,
+    Server=4,
+    Broadcast=5,
+    Unknown=6
 }
