@@ -312,11 +312,20 @@ public static class OathAuthenticationApi
         if (eventIteration <= 0 || timeIteration <= 0)
             return false;
 
+        // The window is counted from the counters given; each try adds its offsets to them.
+        var eventStart = eventCounter;
+        var timeStart = timeCounter;
+        var eventWindow = eventIteration;
+        var timeWindow = timeIteration;
+
         while (timeIteration > 0 && !result)
         {
+            eventIteration = eventWindow;
             while (eventIteration > 0 && !result)
             {
-                var generatedOtp = GenerateOtp(crypto, key, eventCounter, timeCounter, question1, question2,
+                var ec = AddToHexCounter(eventStart, eventWindow - eventIteration);
+                var tc = AddToHexCounter(timeStart, timeWindow - timeIteration);
+                var generatedOtp = GenerateOtp(crypto, key, ec, tc, question1, question2,
                     password,
                     sessionInformation, timeStamp, pin, codeDigits); //calculate otp using the given factors.
 
@@ -324,7 +333,11 @@ public static class OathAuthenticationApi
                 // leading zeros included.
                 if (generatedOtp != null)
                     if (generatedOtp.Equals(otp1))
+                    {
+                        eventCounter = ec;
+                        timeCounter = tc;
                         result = true;
+                    }
 
                 --eventIteration;
             }
@@ -332,7 +345,30 @@ public static class OathAuthenticationApi
             --timeIteration;
         }
 
+        // otp2 is searched from the event value after the one that matched otp1.
+        if (result && !string.IsNullOrEmpty(otp2))
+        {
+            eventCounter = AddToHexCounter(eventCounter, 1);
+            result = Authenticate(crypto, key, eventMovingFactor, timeMovingFactor, question1, question2, password,
+                sessionInformation, timeStamp, pin, codeDigits, otp2, string.Empty, ref eventCounter,
+                ref timeCounter, eventWindow, timeWindow);
+        }
+
         return result;
+    }
+
+    /// <summary>
+    ///     Adds step to a hex counter and keeps at least its length, so "0009" plus 1 is "000A".
+    /// </summary>
+    private static string AddToHexCounter(string counter, long step)
+    {
+        if (string.IsNullOrEmpty(counter) || step == 0)
+        {
+            return counter;
+        }
+
+        var value = Convert.ToInt64(counter, 16) + step;
+        return value.ToString("X").PadLeft(counter.Length, '0');
     }
 
     /// <summary>
@@ -1038,15 +1074,17 @@ public static class OathAuthenticationApi
         var timeStampLength = 0;
 
 
-        // Later matches overwrite earlier ones, so the order of these three checks decides the
-        // hash. For "OCRA-1:HOTP-SHA256-8:QN08-PSHA1", "sha1" is found in the password tag and
-        // then "sha256" replaces it. If no name is found, crypto stays empty, no HMAC is made and
+        // Only the text before the second colon is searched, so a password tag such as "PSHA256"
+        // does not decide the hash. If no name is found, crypto stays empty, no HMAC is made and
         // the method returns null.
-        if (ocraSuite.ToLower().IndexOf("sha1", StringComparison.Ordinal) > 1) crypto = "HmacSHA1";
+        var cryptoPart = ocraSuite.ToLower().Substring(0,
+            ocraSuite.IndexOf(":", ocraSuite.IndexOf(":", StringComparison.Ordinal) + 1, StringComparison.Ordinal));
 
-        if (ocraSuite.ToLower().IndexOf("sha256", StringComparison.Ordinal) > 1) crypto = "HmacSHA256";
+        if (cryptoPart.IndexOf("sha1", StringComparison.Ordinal) > 1) crypto = "HmacSHA1";
 
-        if (ocraSuite.ToLower().IndexOf("sha512", StringComparison.Ordinal) > 1) crypto = "HmacSHA512";
+        if (cryptoPart.IndexOf("sha256", StringComparison.Ordinal) > 1) crypto = "HmacSHA256";
+
+        if (cryptoPart.IndexOf("sha512", StringComparison.Ordinal) > 1) crypto = "HmacSHA512";
 
         // ocraStr is the field between the first and second colon. For "OCRA-1:HOTP-SHA1-6:QN08",
         // o is 7, s is 18, ocraStr is "HOTP-SHA1-6" and codeDigits is 6. A suite with fewer than
@@ -1146,7 +1184,7 @@ public static class OathAuthenticationApi
         if (sessionInformation.Length > 0)
         {
             tmp = Encoding.Default.GetBytes(sessionInformation);
-            for (var ct = 0; ct < 128 && ct < tmp.Length; ct++)
+            for (var ct = 0; ct < 64 && ct < tmp.Length; ct++)
                 byteArray[ct + ocraSuiteLength + 1 + counterLength + questionLength + passwordLength] = tmp[ct];
         }
 
