@@ -119,13 +119,13 @@ public static class RandomNumbers
             return string.Empty;
         }
 
-        ulong max = ulong.MaxValue;
+        ulong max = sizeHex / 2 >= 8 ? ulong.MaxValue : (1UL << (sizeHex / 2 * 8)) - 1;
         // Hex longer than 16 characters overflows a ulong and throws here, outside any try block.
         ulong num = Convert.ToUInt64(dataHex, 16);
         ulong minValue;
-        // Guards num + diff from wrapping past ulong.MaxValue; in that case the floor is taken
-        // from the distance to the top instead.
-        if (num > max - diff)
+        // Guards num + diff from reaching the largest value sizeHex / 2 random bytes can hold; in
+        // that case the floor is taken from the distance to the top instead.
+        if (diff >= max - num)
         {
             minValue = max - num + 1;
         }
