@@ -152,8 +152,8 @@ namespace SolvoVex.Entity
         /// <summary>
         /// Takes the highest existing name that has the prefix and adds 1 to its suffix. With
         /// "SecurityKey 01" and "SecurityKey 02", the result is "SecurityKey 03". Names are ordered
-        /// as text, so "SecurityKey 100" sorts before "SecurityKey 99". Convert.ToInt32 throws when
-        /// the suffix is not a number.
+        /// as text, so "SecurityKey 100" sorts before "SecurityKey 99". Names whose suffix is not a
+        /// number are skipped.
         /// </summary>
         public static string GetDefaultSecurityKeyName(SolvoVexContext db, int tenantId, int userId, string appId, string baseSecurityKeyName = DefaultSecurityKeyNamePrefix)
         {
@@ -162,7 +162,8 @@ namespace SolvoVex.Entity
             var counter = 1;
             if (securityKeyList.Any())
             {
-                var securityKeyName = securityKeyList.Select(device => device.UserDefinedName).Last();
+                var securityKeyName = securityKeyList.Select(device => device.UserDefinedName).AsEnumerable()
+                    .LastOrDefault(name => int.TryParse(name.Substring(baseSecurityKeyName.Length), out _)) ?? baseSecurityKeyName + "0";
                 var counterStr = securityKeyName.Substring(baseSecurityKeyName.Length);
 
                 counter = Convert.ToInt32(counterStr) + 1;
