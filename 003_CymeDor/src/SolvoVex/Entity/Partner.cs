@@ -206,10 +206,16 @@ namespace SolvoVex.Entity
             }
 
             // retrieving network-bits of incoming ip-address, by performing bitwise AND between the netaddress and its netmask
-            var netToMatch = BitConverter.ToInt32(IPAddress.Parse(parts[0]).GetAddressBytes(), 0);
+            var netAddress = IPAddress.Parse(parts[0]);
+            var parsedIpAddress = IPAddress.Parse(ipAddress);
+            if (netAddress.AddressFamily != parsedIpAddress.AddressFamily)
+            {
+                return false;
+            }
+            var netToMatch = BitConverter.ToInt32(netAddress.GetAddressBytes(), 0);
             // Both addresses are read as raw bytes in network order. Only the first four bytes are
             // compared.
-            var ipAddressToMatch = BitConverter.ToInt32(IPAddress.Parse(ipAddress).GetAddressBytes(), 0);
+            var ipAddressToMatch = BitConverter.ToInt32(parsedIpAddress.GetAddressBytes(), 0);
             var subnetMask = IPAddress.HostToNetworkOrder(-1 << (32 - int.Parse(parts[1])));
 
             return (ipAddressToMatch & subnetMask) == (netToMatch & subnetMask);
