@@ -397,6 +397,10 @@ namespace SolvoVex.Entity
                 if (session.PartnerId == tenant.Id)
                 {
                     var sessionUser = GetById(db, session.PartnerUserId);
+                    if (sessionUser == null)
+                    {
+                        throw new AuthenticationException(usernameOrToken, "Not found.");
+                    }
                     sessionUser.Session = session;
                     return sessionUser;
                 }
@@ -428,7 +432,7 @@ namespace SolvoVex.Entity
 
             if (session != null)
             {
-                user = GetById(db, session.PartnerUserId);
+                user = session.PartnerId == tenant.Id ? GetById(db, session.PartnerUserId) : null;
                 if (user != null)
                 {
                     user.Session = session;
