@@ -335,7 +335,7 @@ namespace ConfigurationManagementLib
             {
                 // Keys for the older releases name folders that hold web.config directly. All
                 // other releases keep it under an MfaServer subfolder.
-                if (kvp.Key.Equals("2020") || kvp.Key.Equals("2021") || kvp.Key.Equals("2020"))
+                if (kvp.Key.Equals("2020") || kvp.Key.Equals("2021") || kvp.Key.Equals("2022"))
                 {
                     // CheckMfaServerPathExists returns null when no web.config is found, so the
                     // loop goes on to the next release.
