@@ -116,6 +116,11 @@ namespace ConfigurationManagementLib
             XmlElement newElement = targetDoc.CreateElement("add");
             newElement.SetAttribute("name", name);
             newElement.SetAttribute("connectionString", connectionString);
+            // A new entry keeps the source's providerName, when it has one.
+            if (sourceElement.HasAttribute("providerName"))
+            {
+              newElement.SetAttribute("providerName", sourceElement.GetAttribute("providerName"));
+            }
             targetConnectionStrings.AppendChild(newElement);
           }
         }
