@@ -21,9 +21,8 @@ namespace QuariVo
             {
                 WriteTraceFile("", "[AuthServerRestApi] Basic Auth Header has some blank credentials");
             }
-            // Credentials are joined as "name:key" and Base64-encoded from ASCII, so any non-ASCII
-            // character in either value becomes '?' before encoding.
-            string encodedAuthorization = Convert.ToBase64String(Encoding.ASCII.GetBytes(this.LoginName + ":" + this.LoginKey));
+            // Credentials are joined as "name:key" and Base64-encoded from UTF-8.
+            string encodedAuthorization = Convert.ToBase64String(Encoding.UTF8.GetBytes(this.LoginName + ":" + this.LoginKey));
             request.Headers.Add("Authorization", "Basic " + encodedAuthorization);
         }
 
@@ -82,7 +81,11 @@ namespace QuariVo
             // JsonConvert.ToString returns the value already quoted and escaped; trimming the
             // outer quotes lets the escaped text be wrapped again below. A null value yields null,
             // which trims to "null" and is then emitted as the string "null".
-            string stemp = JsonConvert.ToString(val).Trim('"');
+            string stemp = JsonConvert.ToString(val);
+            if (stemp.Length >= 2 && stemp[0] == '"' && stemp[stemp.Length - 1] == '"')
+            {
+                stemp = stemp.Substring(1, stemp.Length - 2);
+            }
             string sRet = " \"" + prop + "\": \"" + stemp + "\"";
             if (lastProp == false)
             {
