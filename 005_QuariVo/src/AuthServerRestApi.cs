@@ -68,7 +68,8 @@ namespace QuariVo
         public bool ValidateUser(string username, string password, out string sessionToken, out Constants.AdminRoleEnum userRole)
         {
             sessionToken = string.Empty;
-            userRole = Constants.AdminRoleEnum.Administrator;
+            // A response without a readable role reports no role, never the Administrator one.
+            userRole = Constants.AdminRoleEnum.None;
             try
             {
                 var requestObject = new ValidateUserRequestObject("validate_user", username, password, _useHttpHeader ? null : LoginName, _useHttpHeader ? null : LoginKey);
@@ -94,7 +95,7 @@ namespace QuariVo
                             }
                             catch (Exception)
                             {
-                                // ignored
+                                // an unreadable role leaves the role None
                             }
                         }
                     }
