@@ -12,9 +12,9 @@ public class Device
     [JsonProperty("deviceType")] public short DeviceType { get; set; }
     [JsonProperty("deviceTypeName")] public string DeviceTypeName { get; set; } = string.Empty;
     /// <summary>
-    /// False is the CLR default, so under JsonSettings this key is written only when true.
+    /// False is the CLR default, so this key sets DefaultValueHandling.Include to be written and read either way.
     /// </summary>
-    [JsonProperty("isEnabled")] public bool IsEnabled { get; set; } = true;
+    [JsonProperty("isEnabled", DefaultValueHandling = DefaultValueHandling.Include)] public bool IsEnabled { get; set; } = true;
     [JsonProperty("assignedUsername")] public string AssignedUsername { get; set; } = string.Empty;
     /// <summary>
     /// These start at 3 and 1. Being non-zero, they are written under JsonSettings even when left
