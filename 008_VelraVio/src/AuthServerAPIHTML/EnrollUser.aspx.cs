@@ -156,13 +156,23 @@ namespace AuthServerAPIHTML {
                 if (sSKYH.ToByte() == null) {
                     sb.Append("8100"); sb.Append('\n');
                     sb.Append("SKYH parameter is invalid"); sb.Append('\n');
+                    return;
                 }
             }
             else if (!sSKYB64.IsNullOrEmpty()) {
-                byte[] sKey = Convert.FromBase64String(sSKYB64);
+                byte[] sKey;
+                try {
+                    sKey = Convert.FromBase64String(sSKYB64);
+                }
+                catch (FormatException) {
+                    sb.Append("8100"); sb.Append('\n');
+                    sb.Append("SKYB64 parameter is invalid"); sb.Append('\n');
+                    return;
+                }
                 if (sKey.Length == 0) {
                     sb.Append("8100"); sb.Append('\n');
                     sb.Append("SKYB64 parameter is invalid"); sb.Append('\n');
+                    return;
                 }
 
                 sSKYH = sKey.ToHex();
@@ -171,6 +181,7 @@ namespace AuthServerAPIHTML {
             if ((sSKYH != null) && (sSKYH.Length != 20)) {
                 sb.Append("8100"); sb.Append('\n');
                 sb.Append("SecretKey is invalid wrong length"); sb.Append('\n');
+                return;
             }
 
             EnrollUserAccount(strHash, strJson, sUFN, sULN, sULO, sULP, sUEM, sUCP, sDT, sPWT, sPWL, sPWW, sPWI, sSKYH, sTD, sPSN, sDID, sGN, iOAD, sENM, sb);
