@@ -32,7 +32,9 @@ namespace AuthServerAPIHTML
 
             // Whatever ProcessRequest writes, including error lines, always lands inside the
             // textarea.
-            this.ProcessRequest(sb);
+            StringBuilder body = new StringBuilder();
+            this.ProcessRequest(body);
+            sb.Append(HttpUtility.HtmlEncode(body.ToString()));
 
             sb.Append("</textarea>");
             sb.Append("\n");
