@@ -82,7 +82,7 @@ namespace AuthServerAPIHTML
                     sb.Append('\n');
                     sb.Append("OK");
                     sb.Append('\n');
-                    sb.Append(tPartnerUser.CellPhone);
+                    sb.Append(Server.HtmlEncode(tPartnerUser.CellPhone));
                     sb.Append('\n');
                     sb.Append(secureSsoOption.ToString());
                     sb.Append('\n');
@@ -93,7 +93,7 @@ namespace AuthServerAPIHTML
                 {
                     sb.Append(api.ErrorCode.Code);
                     sb.Append('\n');
-                    sb.Append(api.ErrorMsg.Replace('\n', ' '));
+                    sb.Append(Server.HtmlEncode(api.ErrorMsg.Replace('\n', ' ')));
                     sb.Append('\n');
                 }
             }
@@ -101,7 +101,7 @@ namespace AuthServerAPIHTML
             {
                 sb.Append("9900");
                 sb.Append('\n');
-                sb.Append(e.Message.Replace('\n', ' '));
+                sb.Append(Server.HtmlEncode(e.Message.Replace('\n', ' ')));
                 sb.Append('\n');
             }
             finally
