@@ -58,11 +58,11 @@ namespace AuthServerAPIHTML
                     {
                         sb.Append(dr["PartnerSSOAppsId"]);
                         sb.Append('\n');
-                        sb.Append(dr["PartnerSSOAppsSSOAppName"]);
+                        sb.Append(Server.HtmlEncode(Convert.ToString(dr["PartnerSSOAppsSSOAppName"])));
                         sb.Append('\n');
-                        sb.Append(dr["StatusDisplay"]);
+                        sb.Append(Server.HtmlEncode(Convert.ToString(dr["StatusDisplay"])));
                         sb.Append('\n');
-                        sb.Append(dr["PartnerSSOAppsSSOAppImageURL"]);
+                        sb.Append(Server.HtmlEncode(Convert.ToString(dr["PartnerSSOAppsSSOAppImageURL"])));
                         sb.Append('\n');
                     }
                 }
