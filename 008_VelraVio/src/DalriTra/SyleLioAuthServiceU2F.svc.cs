@@ -21,12 +21,11 @@ namespace DalriTra
     {
         /// <summary>
         /// Holds the code that GetConnection sets when it fails; it stays 0 unless GetConnection
-        /// caught an exception.
+        /// failed.
         /// </summary>
         private int _errorCode;
         /// <summary>
-        /// Only GetConnection writes this; if Connect returns false without throwing, the caller
-        /// still sends back code 0 with this empty message.
+        /// Only GetConnection writes this; it holds the reason the connection could not be made.
         /// </summary>
         private string _errorMsg = string.Empty;
 
@@ -732,13 +731,15 @@ namespace DalriTra
         {
             try
             {
-                // Connect(false) returning false without an exception leaves the error fields
-                // untouched, so the caller reports code 0.
+                // Connect(false) returning false without an exception sets the error fields
+                // to the generic error code.
                 if (conn.Connect(false))
                 {
                     conn.OpenConnection();
                     return true;
                 }
+                _errorCode = 9900;
+                _errorMsg = "Could not connect to the database.";
             }
             catch (Exception ex)
             {
