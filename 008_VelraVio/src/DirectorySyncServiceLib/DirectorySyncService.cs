@@ -13,14 +13,14 @@ using SyleLioClassLib.Database;
 namespace DirectorySyncServiceLib
 {
     /// <summary>
-    /// Per-session instances still share the static API object and connection below across
-    /// sessions.
+    /// Each per-session instance has its own API object and connection below, and calls within a
+    /// session run one at a time.
     /// </summary>
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Single)]
     public class DirectorySyncService : IDirectorySyncService
     {
-        private static readonly AuthServerApi _authServerApi = new AuthServerApi();
-        private static readonly Connection _connection = new Connection();
+        private readonly AuthServerApi _authServerApi = new AuthServerApi();
+        private readonly Connection _connection = new Connection();
         /// <summary>
         /// This field is never assigned, so the exception audit record always passes -1.
         /// </summary>
@@ -87,8 +87,8 @@ namespace DirectorySyncServiceLib
                     ret.ErrorMsg = _authServerApi.GetSystemMessage("ASAPI_PARTNER_USER_SYNC_FAILURE").Replace("%1", errorMsg);
 
                     #region Authentication Failed, Log It
-                    // The audit code is looked up from ret.ErrorCode, which is 9900 when opening
-                    // the connection threw.
+                    // The audit code is looked up from ret.ErrorCode, which is 9900 when the
+                    // connection could not be opened.
                     _authServerApi.WriteAuditRecord(Constants.AuditAction.UserSynchronization, Constants.AuditResultCode.Find(ret.ErrorCode), Constants.AuditSeverity.Error, Constants.AuditType.Transaction, ret.ErrorMsg);
                     #endregion
                 }
@@ -127,6 +127,7 @@ namespace DirectorySyncServiceLib
                     conn.OpenConnection();
                     return true;
                 }
+                errorCode = 9900;
             }
             catch (Exception ex)
             {
