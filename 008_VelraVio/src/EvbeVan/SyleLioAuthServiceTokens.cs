@@ -161,7 +161,7 @@ namespace EvbeVan
             return response;
         }
         /// <summary>
-        /// Authorizes under the CreateSessionToken permission and then calls the same validity
+        /// Authorizes under the ExpireSessionToken permission and then calls the same validity
         /// check as IsSessionTokenValid, so no token is expired by the code here.
         /// </summary>
         public AuthServerSessionTokensResponse ExpireSessionToken(string authServerPartnerLoginName,
@@ -183,8 +183,8 @@ namespace EvbeVan
                     TablePartner tablePartner = _authServerService.IsApiRequestAuthorized(conn,
                                                 authServerPartnerLoginName,
                                                 authServerPartnerLoginPassword,
-                                                ApiPermissionsEnum.CreateSessionToken,
-                                                Constants.AuditAction.CreateSessionToken);
+                                                ApiPermissionsEnum.ExpireSessionToken,
+                                                Constants.AuditAction.ExpireSessionToken);
 
                     if (tablePartner == null)
                     {
@@ -235,6 +235,8 @@ namespace EvbeVan
                     conn.OpenConnection();
                     return true;
                 }
+                this._errorCode = 9900;
+                this._errorMsg = "Connection settings could not be loaded.";
             }
             catch (Exception ex)
             {
