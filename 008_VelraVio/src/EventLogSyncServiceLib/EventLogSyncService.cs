@@ -24,11 +24,11 @@ namespace EventLogSyncServiceLib
     public class EventLogSyncService : IEventLogSyncService
     {
         /// <summary>
-        /// The API object and the connection are static, so every call and every instance shares
-        /// them even though the service is per call with multiple concurrency.
+        /// The API object and the connection belong to the instance, so each per-call instance
+        /// has its own.
         /// </summary>
-        private static readonly AuthServerApi _authServerApi = new AuthServerApi();
-        private static readonly Connection _connection = new Connection();
+        private readonly AuthServerApi _authServerApi = new AuthServerApi();
+        private readonly Connection _connection = new Connection();
         /// <summary>
         /// Stays -1 until SynchronizeStart authorizes a partner; PullEventLog treats -1 as a failed
         /// sync.
