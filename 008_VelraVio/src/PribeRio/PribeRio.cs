@@ -1052,6 +1052,9 @@ namespace PribeRio
                     conn.OpenConnection();
                     return true;
                 }
+
+                _errorCode = 9900;
+                _errorMsg = "Unable to connect to the database.";
             }
             catch (Exception ex)
             {
