@@ -127,8 +127,8 @@ namespace VelraVio
                                 ds.Tables[0].Columns[i].ColumnName.Equals("ResultCode"))
                             {
                                 // Values are HTML-decoded because the grid data holds HTML-encoded
-                                // text; embedded double quotes are not escaped here.
-                                sb.Append("\"" + dr[i].ToString().HtmlDecode() + "\",");
+                                // text; embedded double quotes are doubled here.
+                                sb.Append("\"" + dr[i].ToString().HtmlDecode().Replace("\"", "\"\"") + "\",");
                             }
                         }
                         // Each data row keeps its trailing comma, unlike the header line.
