@@ -274,7 +274,11 @@ namespace VelraVio
                 String startQS = Request.QueryString["Start"];
                 if (startQS.IsNullOrEmpty() == false)
                 {
-                    _startDate = DateTime.Parse(startQS);
+                    try
+                    {
+                        _startDate = DateTime.Parse(startQS);
+                    }
+                    catch { }
                 }
                 else
                 {
