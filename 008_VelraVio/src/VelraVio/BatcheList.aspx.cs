@@ -106,9 +106,16 @@ namespace VelraVio
       }
       else
       {
-        // On postback the partner comes only from the session. This cast throws if
-        // "FilterPartnerId" was never stored, because the first load only reads that key.
-        _partnerId = (int)Session["FilterPartnerId"];
+        // On postback the partner comes from the session. If "FilterPartnerId" was never stored,
+        // a non super admin falls back to their own partner.
+        if (Session["FilterPartnerId"] != null)
+        {
+          _partnerId = (int)Session["FilterPartnerId"];
+        }
+        else if (IsSuperAdmin == false)
+        {
+          _partnerId = m_ospSession.PartnerId;
+        }
       }
     }
 
