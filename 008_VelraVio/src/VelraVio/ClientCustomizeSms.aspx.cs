@@ -1255,6 +1255,11 @@ namespace VelraVio
                     {
                         return SyleLioUserRoleUtility.IsUserSuperAdmin( m_ospSession.CurrentUser );
                     }
+                    // Cannot edit: templates belonging to another partner
+                    if( template.PartnerId.Value != _partnerId )
+                    {
+                        return false;
+                    }
                     return true;
                 }
             }
