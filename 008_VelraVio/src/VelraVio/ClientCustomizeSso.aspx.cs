@@ -284,6 +284,7 @@ namespace VelraVio
             // admin's chosen client.
             _partnerId = ddlClient.SelectedValue.ToInt32();
             Session["FilterPartnerId"] = _partnerId;
+            this.ViewState["PartnerId"] = _partnerId;
 
             SetDataFields();
             BuildSsoAppGrid();
