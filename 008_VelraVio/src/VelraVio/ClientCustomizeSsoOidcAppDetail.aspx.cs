@@ -794,6 +794,7 @@ namespace VelraVio
 
                 client.ClientSecretHash = null;
                 client.ClientSecretSalt = null;
+                client.RequirePkce = true;
 
                 if (!oidcClientDb.UpdateOidcClient(connection, client))
                 {
