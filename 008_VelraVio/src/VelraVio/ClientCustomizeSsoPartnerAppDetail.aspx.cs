@@ -208,6 +208,7 @@ namespace VelraVio
                             ViewState["Id"] = _id;
                             SetPageTitle();
                             SetDataFields();
+                            return;
                         }
                     }
                     else
