@@ -64,10 +64,9 @@ namespace VelraVio
             else
             {
                 tbxNewAppId.ForeColor = System.Drawing.Color.Black;
-                // On postback the tenant comes only from the session; this cast throws if
-                // "FilterPartnerId" was never set, for example a non-super-admin whose first load
-                // used their own tenant and left the session value empty.
-                _partnerId = (int)Session["FilterPartnerId"];
+                // On postback a non-super-admin stays pinned to their own tenant; a super admin's
+                // tenant comes from the session.
+                _partnerId = !IsSuperAdmin ? m_ospSession.PartnerId : (int)Session["FilterPartnerId"];
             }
         }
 
@@ -335,9 +334,8 @@ namespace VelraVio
         }
 
         /// <summary>
-        /// Collects the non-empty origin cells from column 1. At the first duplicate, the loop
-        /// stops rather than skipping it, so later rows are dropped. For example, rows a, b, a, c
-        /// give [a, b].
+        /// Collects the non-empty origin cells from column 1. Duplicates are skipped, so later
+        /// rows are kept. For example, rows a, b, a, c give [a, b, c].
         /// </summary>
         private List<string> GetControls()
         {
@@ -352,7 +350,7 @@ namespace VelraVio
                     string app = ((string)items[i].Cells[1].Value).StripInvalidChars();
                     if (IsAppAlreadyUser(app, apps))
                     {
-                        break;
+                        continue;
                     }
                     apps.Add(app);
                 }
