@@ -48,9 +48,13 @@ namespace VelraVio {
                 btnPaste.Text = GetSystemMessage("GEN_ButtonPaste");
                 SetDataFields(_partnerId);
             } else {
-                // On postback the partner comes only from the session; if the session key is
-                // missing this cast throws.
-                _partnerId = (int) Session["FilterPartnerId"];
+                // On postback a non-super-admin is pinned to their own partner; a super admin takes
+                // the partner from the session when it is set.
+                if (!IsSuperAdmin) {
+                    _partnerId = m_ospSession.PartnerId;
+                } else if (Session["FilterPartnerId"] != null) {
+                    _partnerId = (int) Session["FilterPartnerId"];
+                }
             }
         }
 
