@@ -774,9 +774,6 @@ namespace VelraVio
 
                 ddlEncryptionType.PopulateEncryptionType(currentCnryption, isMsSqlKms, isKmsEncryptionAllowed);
 
-                // The stored password is kept in ViewState across postbacks.
-                this.ViewState["CurrentPassword"] = partner.AuthServerLoginPassword;
-
                 tbxDomain_Name.Text = partner.DomainName;
 
                 //Partner name
