@@ -299,9 +299,12 @@ namespace VelraVio {
             }
 
             partnerApi.AccessRights = GetAccessRights();
-            // On update the box holds the masked key unless a new password was generated, and that
-            // text is what gets saved.
-            partnerApi.AccessKey = tbxAuth_Server_Login_Password.Text.Trim();
+            // On update the box holds the masked key unless a new password was generated; the
+            // masked text is never saved over the stored key.
+            var accessKey = tbxAuth_Server_Login_Password.Text.Trim();
+            if (_apiId == -1 || accessKey != partnerApi.AccessKey.Mask(partnerApi.AccessKey.Length / 3, '*')) {
+                partnerApi.AccessKey = accessKey;
+            }
             partnerApi.Description = tbxKeyName.Text;
 
 
