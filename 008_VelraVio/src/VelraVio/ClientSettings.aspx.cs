@@ -614,7 +614,9 @@ namespace VelraVio
             partnerSettings.IvrCancelKey = tbxIvrCancelKey.Text;
             sb.Append(FormatAuditModificationChangeItem(lblIvrCancelKey.Text, tbxIvrCancelKey.Text, true));
 
-            if (!tbxMaxAuditRecordCount.Text.IsStringAnInt())
+            if (!tbxMaxAuditRecordCount.Text.IsStringAnInt()
+                || tbxMaxAuditRecordCount.Text.ToInt32() > short.MaxValue
+                || tbxMaxAuditRecordCount.Text.ToInt32() < short.MinValue)
             {
                 lblMaxAuditRecordCount.ForeColor = Color.Red;
                 DisplayFormErrorMsg(GetSystemMessage("frmTitleClientSettings_aspxMsgInvalidMaxAuditRecordCount"), Color.Red, null);
