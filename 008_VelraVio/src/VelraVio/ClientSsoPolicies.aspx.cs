@@ -219,30 +219,29 @@ namespace VelraVio
 			//grid
 			int checkedItems = Grid1.CheckedItems.Length;
 
-			//add first 10 selected items to the collections and to the message array
+			//add all selected items to the collections and the first 10 to the message array
 			foreach (GridItem gridItem in Grid1.CheckedItems)
 			{
-				// Counts from zero, so items 0–9 are listed by name and their keys are queued for
-				// deletion. When the eleventh item is reached, the loop adds an overflow line and
-				// stops. For example, with 15 checked items the loop stops at firstTen = 10 and
-				// reports 15 - 10 = 5 more. That eleventh item's name is already in the audit list
-				// when the loop breaks.
+				// Counts from zero, so items 0–9 are listed by name. Every checked key is queued for
+				// deletion. When the eleventh item is reached, the loop adds an overflow line once.
+				// For example, with 15 checked items the overflow is added at firstTen = 10 and
+				// reports 15 - 10 = 5 more.
 				firstTen++;
 
 				//add to audit
 				deleteDeviceAudits.Add(gridItem.Cells[2].Value);
 
-				//add to session and confirmation message
+				//add to session
+				deleteDeviceIds.Add(gridItem.Key.ToInt32());
+
+				//add to confirmation message
 				//per UX requirements only list the first 10 items
 				if (firstTen < 10)
 				{
 					//add to message
 					sbder.Append(System.Web.HttpUtility.HtmlEncode(Convert.ToString(gridItem.Cells[2].Value))).Append("<br/>");
-
-					//add to session
-					deleteDeviceIds.Add(gridItem.Key.ToInt32());
 				}
-				else
+				else if (firstTen == 10)
 				{
 					//stop processing and summarize the rest
 					sbder.Append(GetSystemMessage("ConfirmationOverflowMessage"))
@@ -250,8 +249,8 @@ namespace VelraVio
 						.Replace("%1", (checkedItems - firstTen).ToString())
 						;
 
-					//stop processing foreach loop
-					break;
+					//continue with the next item
+					continue;
 				}
 			}
 
