@@ -170,17 +170,21 @@ namespace VelraVio
 
             foreach (GridItem item in Grid1.CheckedItems)
             {
+                // A row's own delete icon names the one role to delete; the checked rows are left out.
+                if (roleId.HasValue)
+                {
+                    break;
+                }
                 _itemIdx++;
                 _deviceNamesDeleted.Add(item.Cells[2].Value);
+                _devicesDeleted.Add(item.Key.ToInt32());
                 if (_itemIdx < _maxItems)
                 {
-                    _confirmUserDeleteBody.Append(item.Cells[2].Value).Append("<br/>");
-                    _devicesDeleted.Add(item.Key.ToInt32());
+                    _confirmUserDeleteBody.Append(HttpUtility.HtmlEncode(Convert.ToString(item.Cells[2].Value))).Append("<br/>");
                 }
-                else
+                else if (_itemIdx == _maxItems)
                 {
                     _confirmUserDeleteBody.Append(GetSystemMessage("ConfirmationOverflowMessage")).Append("<br/>").Replace("%1", (_count - _itemIdx).ToString());
-                    break;
                 }
             }
             if (_devicesDeleted.Count == 0 && roleId.HasValue)
@@ -189,7 +193,7 @@ namespace VelraVio
                 {
                     if (roleId == ((GridItem)gridItem).Key.ToInt32())
                     {
-                        _confirmUserDeleteBody.Append(((GridItem)gridItem).Cells[2].Value).Append("<br/>");
+                        _confirmUserDeleteBody.Append(HttpUtility.HtmlEncode(Convert.ToString(((GridItem)gridItem).Cells[2].Value))).Append("<br/>");
                         _deviceNamesDeleted.Add(((GridItem)gridItem).Cells[2].Value);
                         break;
                     }
