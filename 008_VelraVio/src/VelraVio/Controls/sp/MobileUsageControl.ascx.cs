@@ -138,9 +138,8 @@ namespace VelraVio.Controls.sp
 
             cbOath.Checked = mobileUsage.HasOath();
 
-            // When the usage has no push, the push checkboxes are left as they were rather than
-            // cleared. A control reused for several records can keep push ticks from an earlier
-            // call.
+            // When the usage has no push, the push checkboxes are cleared and the sub-options
+            // disabled, so a control reused for several records keeps no earlier push ticks.
             if (mobileUsage.HasPushYesNo())
             {
                 cbPush.Checked = true;
@@ -150,6 +149,14 @@ namespace VelraVio.Controls.sp
                 cbPushFido.Checked = mobileUsage.HasPushWithFido();
                 cbPasswordless.Enabled = true;
                 cbPasswordless.Checked = mobileUsage.HasPasswordless();
+            }
+            else
+            {
+                cbPush.Checked = false;
+                cbPushFido.Enabled = false;
+                cbPushFido.Checked = false;
+                cbPasswordless.Enabled = false;
+                cbPasswordless.Checked = false;
             }
             
             cbRequireCredentials.Checked = mobileUsage.RequireCredentials();
