@@ -75,6 +75,15 @@ namespace VelraVio
             // Set Current tab
             SetCurrentTab(NavigationTabs.m_SSOTab, null, null);
 
+            // The super administrator check runs on every request, postbacks included. A failed
+            // check is audited and then redirected.
+            if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+            {
+                WriteRoleViolationAudit(GetType().Name, "invalid request");
+                Response.Redirect("home.aspx");
+                return;
+            }
+
             if (!IsPostBack)
             {
                 this.lblSSOApp.Text = this.GetSystemMessage("frmTitleCustomizeSsoAppTemplate_aspxLabelSSOApp");
@@ -98,14 +107,6 @@ namespace VelraVio
                 this.lblAssertionTimeMinutes.Text = this.GetSystemMessage("frmTitleClientSettingsCustomizePartnerSSOApp_aspxLabelTimeMinutes");
                 this.lblAssertionTimeSeconds.Text = this.GetSystemMessage("frmTitleClientSettingsCustomizePartnerSSOApp_aspxLabelTimeSeconds");
 
-                // The super administrator check runs only on first load. A failed check is audited
-                // and then redirected.
-                if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
-                {
-                    WriteRoleViolationAudit(GetType().Name, "invalid request");
-                    Response.Redirect("home.aspx");
-                    return;
-                }
                 GridApps.Columns[0].HeaderText = this.GetSystemMessage("GEN_LabelGridAction");
                 GridApps.Columns[1].HeaderText = this.GetSystemMessage("GEN_LabelGridAttributeName");
                 GridApps.Columns[2].HeaderText = this.GetSystemMessage("GEN_LabelGridAttributevalue");
@@ -123,7 +124,7 @@ namespace VelraVio
                 // The _id field starts at -1 on every request, so on a postback it must be
                 // restored from ViewState before any handler runs. Otherwise IsUpdate would always
                 // be false and the Add branch would run for an existing template.
-                _id = (int)ViewState["Id"];
+                _id = ViewState["Id"] != null ? (int)ViewState["Id"] : -1;
             }
             
             SetPageTitle();
@@ -265,9 +266,11 @@ namespace VelraVio
 
         public void BuildSsoAppGrid(string attrlist)
         {
-            // A null or empty list leaves the grid as it is. No attribute rows are bound.
+            // A null or empty list clears the grid. No attribute rows are bound.
             if (attrlist.IsNullOrEmpty())
             {
+                GridApps.DataSource = new DataTable();
+                GridApps.DataBind();
                 return;
             }
             try
@@ -557,41 +560,20 @@ namespace VelraVio
 
             tbxSSO_App_Name.Text = ssoApps.SSOAppName;
 
-            // Empty stored values leave the textbox unchanged rather than clearing it.
-            if (!ssoApps.SSODefaultSPLoginURL.IsNullOrEmpty())
-            {
-                tbxSSO_SP_Login_URL.Text = ssoApps.SSODefaultSPLoginURL;
-            }
+            // Empty stored values clear the textbox.
+            tbxSSO_SP_Login_URL.Text = ssoApps.SSODefaultSPLoginURL;
 
-            if (!ssoApps.SSODefaultAssertionConsumerServiceURL.IsNullOrEmpty())
-            {
-                tbxlSSO_Assertion_Consumer_Service_URL.Text = ssoApps.SSODefaultAssertionConsumerServiceURL;
-            }
+            tbxlSSO_Assertion_Consumer_Service_URL.Text = ssoApps.SSODefaultAssertionConsumerServiceURL;
 
-            if (!ssoApps.SSODefaultAudienceURI.IsNullOrEmpty())
-            {
-                tbxSSO_Audience_URI.Text = ssoApps.SSODefaultAudienceURI;
-            }
+            tbxSSO_Audience_URI.Text = ssoApps.SSODefaultAudienceURI;
 
-            if (!ssoApps.SSODefaultSPLogoutURL.IsNullOrEmpty())
-            {
-                tbxSSO_SP_Logout_URL.Text = ssoApps.SSODefaultSPLogoutURL;
-            }
+            tbxSSO_SP_Logout_URL.Text = ssoApps.SSODefaultSPLogoutURL;
 
-            if (!ssoApps.SSOIdPIssuer.IsNullOrEmpty())
-            {
-                tbxSSOIdPIssuer.Text = ssoApps.SSOIdPIssuer;
-            }
+            tbxSSOIdPIssuer.Text = ssoApps.SSOIdPIssuer;
 
-            if (!ssoApps.SSODefaultSPIssuer.IsNullOrEmpty())
-            {
-                tbxSSO_SP_Issuer.Text = ssoApps.SSODefaultSPIssuer;
-            }
+            tbxSSO_SP_Issuer.Text = ssoApps.SSODefaultSPIssuer;
 
-            if (!ssoApps.SSODefaultAttributeListValuePairs.IsNullOrEmpty())
-            {
-                BuildSsoAppGrid(ssoApps.SSODefaultAttributeListValuePairs);
-            }
+            BuildSsoAppGrid(ssoApps.SSODefaultAttributeListValuePairs);
         }
 
         private void SetDataFields()
