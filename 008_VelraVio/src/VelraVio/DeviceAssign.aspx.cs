@@ -97,10 +97,10 @@ namespace VelraVio
 				chkEmailTokenActivation.Checked = true;
 
 				lblEmailTemplate.Text = GetSystemMessage("GEN_LabelEmailTemplate");
-				UpdateEmailTemplateVisibility();
 
 				ViewState["FilterUserName"] = _filterName;
 				SetDataFields(_id);
+				UpdateEmailTemplateVisibility();
 			}
 			else
 			{
@@ -272,15 +272,15 @@ namespace VelraVio
 
 						//get the session
 						DataSet searchDataSet = (DataSet)System.Web.HttpContext.Current.Session[_searchListDataSetSessionName];
-						if (tbxAssignedUser.Text.IsNullOrEmpty() ||
-							 searchDataSet == null)
+						if (tbxAssignedUser.Text.IsNullOrEmpty())
 						{
 							dev.AssignedPartnerUserId = null;
 						}
 						else
 						{
 							int? sessionPartnerId = System.Web.HttpContext.Current.Session[_searchListPartnerIdSessionName] as int?;
-							if (sessionPartnerId == null ||
+							if (searchDataSet == null ||
+								 sessionPartnerId == null ||
 								 ((int)sessionPartnerId != _partnerId))
 							{
 								DisplayFormErrorMsg(GetSystemMessage("frmTitleDeviceDetail_aspxMsgInvalidAssignedUser"), System.Drawing.Color.Red, phErrorMsgBoxLocal);
@@ -331,7 +331,9 @@ namespace VelraVio
 									string em;
 									if (!SendPartnerUserSms(false, dev, out em))
 									{
-										DisplayFormErrorMsg(GetSystemMessage("frmTitleDeviceAssign_aspxMsgDeviceAssignedSuccessfullyNoEmail").Replace("%1", em), System.Drawing.Color.Yellow, phErrorMsgBoxLocal);
+										msg = GetSystemMessage("frmTitleDeviceAssign_aspxMsgDeviceAssignedSuccessfullyNoEmail").Replace("%1", em);
+										DisplayFormErrorMsg(msg, System.Drawing.Color.Yellow, phErrorMsgBoxLocal);
+										WriteModifiedObjectAuditRecord(conn, _partnerId, AuditResultCode.Success, AuditSeverity.Informational, AuditObjectType.Token, AuditObjectAction.Update, origMsg, msg);
 										return;
 									}
 
@@ -629,12 +631,14 @@ namespace VelraVio
 								else
 								{
 									message = GetSystemMessage("frmTitleDeviceDetail_aspxMsgSendEmailKeyCodeFailed") + desc;
+									return false;
 								}
 							}
 						}
 						else
 						{
 							message = GetSystemMessage("frmTitleDeviceDetail_aspxMsgSendEmailKeyCodeFailedNoPartnerSettings");
+							return false;
 						}
 					}
 					else
@@ -650,6 +654,7 @@ namespace VelraVio
 			catch (Exception ex)
 			{
 				message = ex.Message;
+				return false;
 			}
 			finally
 			{
