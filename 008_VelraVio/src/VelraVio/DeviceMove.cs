@@ -43,6 +43,8 @@ namespace VelraVio
         private int _destinationPartnerId = -1;
         private string _returnUrl = "devicedetail.aspx";
         private static readonly string _searchListDataSetSessionName = "searchMoveListDataSet";
+        private static readonly string _searchListPartnerSessionName = "searchMoveListPartnerId";
+        private static readonly string _searchAllowedSessionName = "searchMoveListAllowed";
 
         protected void Page_Load(object sender, EventArgs e)
         {
@@ -53,6 +55,7 @@ namespace VelraVio
                 Response.Redirect("home.aspx", true);
                 return;
             }
+            Session[_searchAllowedSessionName] = true;
 
             SetCurrentTab(NavigationTabs.m_DeviceTab);
             if (!IsPostBack)
@@ -330,7 +333,8 @@ namespace VelraVio
             }
 
             DataSet searchListDataSet = (DataSet)HttpContext.Current.Session[_searchListDataSetSessionName];
-            if (searchListDataSet == null)
+            if (searchListDataSet == null
+                || !_destinationPartnerId.Equals(HttpContext.Current.Session[_searchListPartnerSessionName]))
             {
                 DisplayFormErrorMsg(GetSystemMessage("frmTitleDeviceDetail_aspxMsgInvalidAssignedUser"),
                     System.Drawing.Color.Red, phErrorMsgBoxLocal, false);
@@ -361,6 +365,10 @@ namespace VelraVio
         {
             Connection conn = new Connection();
             List<string> userNameList = new List<string>();
+            if (!true.Equals(HttpContext.Current.Session[_searchAllowedSessionName]))
+            {
+                return userNameList;
+            }
             if (!prefixText.IsValidSqlString())
             {
                 return userNameList;
@@ -373,6 +381,7 @@ namespace VelraVio
                     userNameList = SyleLioControlUtility.PopulatePartnerUserAutoComplete(conn, contextKey.ConvertIdToInt32(),
                         prefixText, count, string.Empty, out DataSet searchUsersDataList, false);
                     HttpContext.Current.Session[_searchListDataSetSessionName] = searchUsersDataList;
+                    HttpContext.Current.Session[_searchListPartnerSessionName] = contextKey.ConvertIdToInt32();
                 }
             }
             catch (Exception)
