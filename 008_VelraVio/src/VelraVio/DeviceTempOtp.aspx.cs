@@ -128,6 +128,13 @@ namespace VelraVio
                         TableDevice dv = IfDevice.FindDeviceById(conn, _id);
                         if (dv != null)
                         {
+                            // do not allow someone from another partner to act on the device
+                            if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser) && dv.PartnerId.Value != m_ospSession.CurrentUser.PartnerId)
+                            {
+                                WriteRoleViolationAudit(this.GetType().Name, "invalid request");
+                                Response.Redirect("home.aspx", false);
+                                return;
+                            }
                             InterfacePartner IfPartner = new InterfacePartner();
                             TablePartner partner = IfPartner.GetPartner(conn, m_ospSession.CurrentUser.PartnerId);
                             if (partner != null)
