@@ -109,7 +109,7 @@ namespace VelraVio
                             return;
                         }
                         // Non-admin users get the same "user not found" text as an unknown
-                        // address, shown in green instead of red.
+                        // address, shown in the same red colour.
                         if (SyleLioUserRoleUtility.IsUserAdmin(oUser) || SyleLioUserRoleUtility.IsUserHelpDeskSupport(oUser) || SyleLioUserRoleUtility.IsUserSuperAdmin(oUser))
                         {
                             // On failure, SendRecoveryEmail reports through the placeholder, and
@@ -125,7 +125,7 @@ namespace VelraVio
                         else
                         {
                             string msg = GetSystemMessage("frmTitleForgotPassword_aspxLabelUserNotFound");
-                            DisplayFormErrorMsg(msg, System.Drawing.Color.Green, PlaceHolder1, false, true);
+                            DisplayFormErrorMsg(msg, System.Drawing.Color.Red, PlaceHolder1, false, true);
                             WriteAuditRecord(AuditAction.ForgotPassword, AuditResultCode.PartnerUserSendPasswordEmailFailed, AuditSeverity.Warning, msg, oUser);
                             return;
                         }
