@@ -182,7 +182,7 @@ namespace VelraVio
 
                         this.SetControlsForFinish();
                     }
-                    else if (EncryptionTools.CreateSignature(string.Format("{0}{1}", partnerUser.PasswordRecoveryToken, partnerUser.PasswordRecoveryTokenExpirationDate)).Equals(mId))
+                    else if (EncryptionTools.CreateSignature(string.Format(CultureInfo.InvariantCulture, "{0}{1}", partnerUser.PasswordRecoveryToken, partnerUser.PasswordRecoveryTokenExpirationDate)).Equals(mId))
                     {
                         // Expiry is checked only after the signature matches. Expiry uses .Value,
                         // so a matched user is expected to have an expiry date. A link whose

@@ -912,7 +912,7 @@ namespace VelraVio
                     user.PasswordRecoveryToken, user.PasswordRecoveryTokenExpirationDate, user.Id);
 
                 // the link the recovery page checks
-                string signature = EncryptionTools.CreateSignature(string.Format("{0}{1}", user.PasswordRecoveryToken, user.PasswordRecoveryTokenExpirationDate));
+                string signature = EncryptionTools.CreateSignature(string.Format(CultureInfo.InvariantCulture, "{0}{1}", user.PasswordRecoveryToken, user.PasswordRecoveryTokenExpirationDate));
                 string link = SiteUrl(request) + "forgotpasswordrecovery.aspx?RId=" + user.PasswordRecoveryToken + "&MId=" + HttpUtility.UrlEncode(signature);
 
                 // the tenant's text, else the system's
