@@ -302,10 +302,11 @@ namespace VelraVio
 
                 // Ask the Client to redirect from http to https 
                 string httpsUrl = "https://" + Request.Url.Host + Request.Url.PathAndQuery;
-                // Sets the status and Location but does not end the request, so the pipeline goes
-                // on to run the handler.
+                // Sets the status and Location, then completes the request so the pipeline skips
+                // the handler.
                 Response.Status = "301 Moved Permanently";
                 Response.AddHeader("Location", httpsUrl);
+                Context.ApplicationInstance.CompleteRequest();
                 break;
 
             default:
