@@ -100,9 +100,16 @@ namespace VelraVio
             }
             else
             {
-                // On postback the partner comes only from session, not from the dropdown or view
-                // state. The cast assumes a value was stored there earlier.
-                _partnerId = (int)Session[SessionVariableName.FilterPartnerId];
+                // On postback a super admin's partner comes only from session, not from the dropdown
+                // or view state. A non-super admin is pinned to their own partner.
+                if (IsSuperAdmin == false)
+                {
+                    _partnerId = m_ospSession.PartnerId;
+                }
+                else if (Session[SessionVariableName.FilterPartnerId] != null)
+                {
+                    _partnerId = (int)Session[SessionVariableName.FilterPartnerId];
+                }
             }
         }
 
