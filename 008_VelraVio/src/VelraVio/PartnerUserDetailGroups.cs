@@ -201,7 +201,7 @@ namespace VelraVio
                 count++;
                 if (count < 10)
                 {
-                    deleteMessage.Append(d.Cells[2].Value).Append("<br/>");
+                    deleteMessage.Append(Server.HtmlEncode(Convert.ToString(d.Cells[2].Value))).Append("<br/>");
                     Ids.Add(((object)d.Key).ToInt32());
                 }
                 else
@@ -217,7 +217,7 @@ namespace VelraVio
                 {
                     if (groupId == ((object)i.Key).ToInt32())
                     {
-                        deleteMessage.Append(i.Cells[2].Value).Append("<br/>");
+                        deleteMessage.Append(Server.HtmlEncode(Convert.ToString(i.Cells[2].Value))).Append("<br/>");
                         break;
                     }
                 }
@@ -249,7 +249,7 @@ namespace VelraVio
                     {
                         if ((!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser)) && pUser.PartnerId != _partnerId)
                         {
-                            Response.Redirect("partnerusers.aspx", false);
+                            Response.Redirect("partnerusers.aspx", true);
                             return;
                         }
                         string fullusername = Util.CreateFullUserName(pUser.FirstName, pUser.LastName, " ", false);
