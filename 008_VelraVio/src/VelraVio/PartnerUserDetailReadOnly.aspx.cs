@@ -418,7 +418,7 @@ namespace VelraVio
                     case KeyManagementProviderEnum.AzureKeyManagement:
                     case KeyManagementProviderEnum.AwsKeyManagement:
                     case KeyManagementProviderEnum.AwsPublicPrivateKeyManagement:
-                        model.LoginPassword = keyManager.LocalEncVariableStringDataToBase64(model.LoginPassword);
+                        model.LoginPassword = keyManager.RemoteEncVariableStringDataToBase64(model.LoginPassword);
                         break;
                     case KeyManagementProviderEnum.None:
                         break;
@@ -767,7 +767,7 @@ namespace VelraVio
                 // hard tokens. The token-type checks also write an audit record and refuse a
                 // device that belongs to another partner, unless the current user is a super
                 // admin.
-                if (itemId == 0 || !IsTokenSoftToken(itemId))
+                if (itemId == 0 || SyleLioUserRoleUtility.GetAdminRole(m_ospSession.CurrentUser) == AdminRoleEnum.PartnerSupport || !IsTokenSoftToken(itemId))
                 {
                     return;
                 }
@@ -961,7 +961,7 @@ namespace VelraVio
             items = new ArrayList();
             colors = new ArrayList();
 
-            if (!IsPasswordOk())
+            if (tbxLogin_PasswordData.Enabled && !IsPasswordOk())
             {
                 ResetBadPasswordField();
 
