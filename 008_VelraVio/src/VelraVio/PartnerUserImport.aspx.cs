@@ -142,8 +142,8 @@ namespace VelraVio
 
             // The credentials are kept in session because the text boxes are hidden just below.
             // GetAdUsers reads them back from session whenever those boxes are not visible.
-            Session["ADUsernme"] = tbxADUsername.Text;
-            Session["ADPassword"] = tbxADPassword.Text;
+            Session["ADUsernme"] = tbxADUsername.Visible ? tbxADUsername.Text : Session["ADUsernme"];
+            Session["ADPassword"] = tbxADPassword.Visible ? tbxADPassword.Text : Session["ADPassword"];
             lblADUsername.Visible = false;
             lblADPassword.Visible = false;
             tbxADUsername.Visible = false;
@@ -193,8 +193,8 @@ namespace VelraVio
                 
                 DirectoryEntry entry = new DirectoryEntry(path) {
                     AuthenticationType = AuthenticationTypes.Secure,
-                    Username = tbxADUsername.Text,
-                    Password = tbxADPassword.Text
+                    Username = tbxADUsername.Visible ? tbxADUsername.Text : (string)Session["ADUsernme"],
+                    Password = tbxADPassword.Visible ? tbxADPassword.Text : (string)Session["ADPassword"]
                 };
 
                 DirectorySearcher directorySearcher = new DirectorySearcher(entry, filter, new[] { "distinguishedName" }, SearchScope.Subtree);
@@ -242,7 +242,7 @@ namespace VelraVio
             string passwordValue = tbxADPassword.Visible ? tbxADPassword.Text : (string)Session["ADPassword"];
             
             try {
-                DirectoryEntry entry = new DirectoryEntry("LDAP://" + domain) {
+                DirectoryEntry entry = new DirectoryEntry(domain.ToUpper().StartsWith("LDAP://") || domain.ToUpper().StartsWith("LDAPS://") ? domain : "LDAP://" + domain) {
                     AuthenticationType = AuthenticationTypes.Secure,
                     Username = usernameValue,
                     Password = passwordValue
