@@ -134,7 +134,7 @@ namespace VelraVio
             {
                 if (deviceId == item.Key.ToInt32())
                 {
-                    builder.Append(item.Cells[1].Value).Append("<br/>");
+                    builder.Append(HttpUtility.HtmlEncode(Convert.ToString(item.Cells[1].Value))).Append("<br/>");
                     deletedName.Add(item.Cells[1].Value);
                     deletedNameList.Add(item.Cells[1].Value);
                     break;
