@@ -257,7 +257,7 @@ namespace VelraVio
 
                 if (deleteType == DeleteDialogItemEnum.tb_company)
                 {
-                    if (!SyleLioUserRoleUtility.IsUserSuperAdmin(sp.m_ospSession.CurrentUser) && (int)ids[0] != sp.m_ospSession.PartnerId)
+                    if (!SyleLioUserRoleUtility.IsUserSuperAdmin(sp.m_ospSession.CurrentUser) && ids.Cast<int>().Any(id => id != sp.m_ospSession.PartnerId))
                     {
                         return new ServerResponse("delete_items", 0 , String.Empty, 6666);
                     }
@@ -396,8 +396,14 @@ namespace VelraVio
             }
             var inClause = string.Join(", ", ids.Cast<int>().ToList());
 
-            var opsqlEmailDel = "DELETE FROM [PartnerUserEmail] WHERE [PartnerUserId] IN (" + inClause + ")";
-            var opsqlOTPDel = "DELETE FROM [PartnerUserOTP] WHERE [Partner User Id] IN (" + inClause + ")";
+            var opsqlEmailDel = "DELETE FROM [PartnerUserEmail] WHERE [PartnerUserId] IN (" + inClause + ") " +
+                                (_mPartnerId != -1
+                                    ? string.Format("AND [PartnerUserId] IN (SELECT [Id] FROM [PartnerUser] WHERE [Partner Id] = {0})", _mPartnerId)
+                                    : string.Empty);
+            var opsqlOTPDel = "DELETE FROM [PartnerUserOTP] WHERE [Partner User Id] IN (" + inClause + ") " +
+                              (_mPartnerId != -1
+                                  ? string.Format("AND [Partner User Id] IN (SELECT [Id] FROM [PartnerUser] WHERE [Partner Id] = {0})", _mPartnerId)
+                                  : string.Empty);
             var opsqlSsoActivate = "DELETE FROM [PartnerUserSSOActivation] WHERE [Partner User Id] IN (" + inClause + ") " +
                                    (_mPartnerId != -1
                                        ? string.Format("AND [Partner Id] = {0}", _mPartnerId)
@@ -516,10 +522,13 @@ namespace VelraVio
             {
                 if (ids.Count > 0)
                 {
-                    if (!interfaceSsoApp.DeletePartnerSsoApp(conn, ids.OfType<int>().ToArray()[0]))
+                    foreach (var id in ids.OfType<int>())
                     {
-                        _message = interfaceSsoApp.GetLastError();
-                        _returnCode = 9998;
+                        if (!interfaceSsoApp.DeletePartnerSsoApp(conn, id))
+                        {
+                            _message = interfaceSsoApp.GetLastError();
+                            _returnCode = 9998;
+                        }
                     }
                 }
                 else
