@@ -570,7 +570,10 @@ namespace VelraVio
 
                 partner.SMTPServer = tbxSMTPServerHost.Text + ":" + tbxSMTPPort.Text;
                 partner.SMTPServerUsername = tbxSMTPUsername.Text;
-                partner.SMTPServerPassword = null;
+                if (tbxSMTPPassword.Enabled)
+                {
+                    partner.SMTPServerPassword = null;
+                }
 
                 if (!tbxSMTPPassword.Text.IsNullOrEmpty())
                 {
@@ -743,7 +746,7 @@ namespace VelraVio
                     {
                         return SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser);
                     }
-                    return true;
+                    return template.PartnerId.Value == _partnerId;
                 }
             }
             catch (Exception)
