@@ -136,12 +136,12 @@ namespace VelraVio
                     else if (i == MaxItemsDeleteMessage)
                     {
                         // On the sixteenth checked row (i == 15) the overflow text is appended and
-                        // the loop stops. The remaining count includes that row, so with 20
-                        // checked the text reads 5. Because of the break, ids and deleteList also
-                        // hold only the first 16 rows. Replace acts on the whole message so far,
+                        // the loop goes on collecting ids. The remaining count includes that row,
+                        // so with 20 checked the text reads 5. ids and deleteList hold every
+                        // checked row. Replace acts on the whole message so far,
                         // so any "%1" still in it is filled with the count.
                         message.Append(GetSystemMessage("ConfirmationOverflowMessage")).Append("<br/>").Replace("%1", (checkedItemsLength - i).ToString());
-                        break;
+                        continue;
                     }
                 }
 
@@ -251,8 +251,8 @@ namespace VelraVio
         protected void btnConfirm_Click(object sender, EventArgs e)
         {
             var errorMessage = String.Empty;
-            // Session["PartnerId"] is only set by the per-row Delete command. Its cast fails if a
-            // bulk delete is confirmed before any row Delete in this session.
+            // Session["PartnerId"] is set by the per-row Delete command, and to 0 by the bulk
+            // delete.
             bool success = WebUtil.DeleteItems(
                 DeleteDialogItemEnum.PartnerClient,
                 (int)Session["PartnerId"],
@@ -291,6 +291,7 @@ namespace VelraVio
 
         protected void hplDeleteSelected_Click(object sender, EventArgs e)
         {
+            Session["PartnerId"] = 0;
             DeleteItems();
         }
 
