@@ -142,6 +142,13 @@ namespace VelraVio
               DisplayFormErrorMsg(GetSystemMessage("frmTitleDeviceReSyncOTP_aspxMsgDeviceNotAssignedToClient"), System.Drawing.Color.Red, phErrorMsgBoxLocal);
               return;
             }
+            if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser) &&
+                deviceRecord.PartnerId.Value != m_ospSession.CurrentUser.PartnerId)
+            {
+              WriteRoleViolationAudit(this.GetType().Name, "invalid request");
+              Response.Redirect("home.aspx", false);
+              return;
+            }
             if (!CheckControls())
               return; // exit if there are any errors
 
