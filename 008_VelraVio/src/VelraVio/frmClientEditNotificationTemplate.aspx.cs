@@ -31,6 +31,7 @@ namespace VelraVio
         /// </summary>
         private int _id = -1;
         private int _partnerId;
+        private bool _accessDenied;
         private string _templateCode;
         private NotificationTransportEnum _notificationType;
         private string _returnUrl = "clientcustomize.aspx";
@@ -99,6 +100,7 @@ namespace VelraVio
                 // Re-validate access on every postback (defense in depth)
                 if (!ValidateAccessOnPostback())
                 {
+                    _accessDenied = true;
                     return;
                 }
 
@@ -945,6 +947,11 @@ namespace VelraVio
             ArrayList colors;
             string auditDetail;
 
+            if (_accessDenied)
+            {
+                return;
+            }
+
             if (!ValdiateInputFields(out items, out colors, out auditDetail))
             {
                 DisplayFormErrorMsg(items, colors);
@@ -999,7 +1006,7 @@ namespace VelraVio
                 var template = new NotificationTemplate
                 {
                     Id = templateId,
-                    PartnerId = _partnerId,
+                    PartnerId = _partnerId == -1 ? (int?)null : _partnerId,
                     TemplateCode = templateCode,
                     TemplateName = tbxTemplateName.Text.Trim(),
                     NotificationType = _notificationType,
@@ -1095,6 +1102,11 @@ namespace VelraVio
 
         protected void btnResetDefault_Click(object sender, EventArgs e)
         {
+            if (_accessDenied)
+            {
+                return;
+            }
+
             RestoreStateFromViewState();
 
             using (var db = new Connection())
