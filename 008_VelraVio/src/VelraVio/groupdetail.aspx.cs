@@ -275,10 +275,10 @@ namespace VelraVio
 
     protected void hplNew_Click( object sender, EventArgs e )
     {
-      // The device filters are cleared and the group id is remembered before reloading this page.
+      // The device filters and the group id are cleared before reloading this page.
       Session[ "FilterDeviceId" ] = -1;
       Session[ "FilterDevicePartnerUserId" ] = -1;
-      Session[ "FilterGroupId" ] = _id;
+      Session[ "FilterGroupId" ] = -1;
 
       // The page is redirected with no query-string Id, so Page_Load takes the group from
       // "FilterGroupId".
@@ -373,8 +373,7 @@ namespace VelraVio
       }
 
       // A name already in use is allowed only on an update when it still equals the group's stored
-      // name. Only on that path are the directory group and end point copied from the form, so a
-      // new group or a changed name never saves them.
+      // name. The directory group and end point are copied from the form on every path.
       if( IsGroupNameInUse() == true )
       {
         // A new group can never take a name that is already in use.
@@ -400,9 +399,6 @@ namespace VelraVio
           DisplayFormErrorMsg( GetSystemMessage( "frmTitleGroupDetailUpdate_aspxMsgGroupAlreadyUsed" ).Replace( "%1", tbxGroupName.Text ), System.Drawing.Color.Red, phErrorMsgBoxLocal );
           return false;
         }
-
-        partnerGroups.ADGroupName = tbxActiveDirectoryGroup.Text;
-        partnerGroups.ADGroupFilter = tbxActiveDirectoryEndPoint.Text;
       }
 
       // PartnerId is only set on insert. On update the stored row keeps its own partner.
@@ -413,6 +409,8 @@ namespace VelraVio
 
       partnerGroups.Description = tbxDescriptionData.Text;
       partnerGroups.GroupName = tbxGroupName.Text;
+      partnerGroups.ADGroupName = tbxActiveDirectoryGroup.Text;
+      partnerGroups.ADGroupFilter = tbxActiveDirectoryEndPoint.Text;
       return true;
     }
 
@@ -660,6 +658,7 @@ namespace VelraVio
               {
                 conn.SqlTransactionRequest( TransactionTypeEnum.Rollback, 1 );
                 DisplayFormErrorMsg( interfacePartnerGroupsUsers.GetLastError(), System.Drawing.Color.Red, phErrorMsgBoxLocal );
+                break;
               }
             }
           }
@@ -670,13 +669,16 @@ namespace VelraVio
             {
               conn.SqlTransactionRequest( TransactionTypeEnum.Rollback, 1 );
               DisplayFormErrorMsg( interfacePartnerGroupsUsers.GetLastError(), System.Drawing.Color.Red, phErrorMsgBoxLocal );
+              break;
             }
           }
         }
-        // Commit is requested even after a failed insert or delete has already requested a
-        // rollback, and the loop keeps going. bReturn only reflects the last insert or delete, so
-        // an earlier failure can be followed by a true result.
-        conn.SqlTransactionRequest( TransactionTypeEnum.Commit, 1 );
+        // A failed insert or delete rolls back and stops the loop, so commit is requested only
+        // when every change succeeded.
+        if( bReturn == true )
+        {
+          conn.SqlTransactionRequest( TransactionTypeEnum.Commit, 1 );
+        }
       }
       return bReturn;
     }
