@@ -11,7 +11,6 @@ using SyleLioClassLib.Utility;
 using SyleLioClassLib.Extensions;
 using System.Web.Configuration;
 using System.Web.Security;
-using System.Threading.Tasks;
 using SyleLioClassLib.AuthServerAPI.Database.Interfaces.PartnerUser;
 using SyleLioClassLib.AuthServerAPI.Database.Tables;
 
@@ -276,7 +275,7 @@ namespace VelraVio
 
       // Each item switches on only its own panel and writes its own session keys; items with no
       // matching branch are ignored.
-      Parallel.ForEach(dashboardItems, partnerUserDashboardItem =>
+      foreach (var partnerUserDashboardItem in dashboardItems)
       {
         var dashboardItem = DashboardItem.Find(partnerUserDashboardItem.DashboardItemId);
 
@@ -336,7 +335,7 @@ namespace VelraVio
           UsersDashboardControl.ScriptManager = ScriptManager1;
           divUsers.Visible = true;
         }
-      });
+      }
     }
 
     /// <summary>
