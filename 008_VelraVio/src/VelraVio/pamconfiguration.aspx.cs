@@ -368,6 +368,8 @@ namespace VelraVio
             IEnumerable<ApiAccessControlKey> acks =
                 WebUtil.GetApiAccessControlKeys(this._partnerId);
             this.ddlApiAccessControlKey.Items.Clear();
+            this.tbxLoginName.Text = string.Empty;
+            this.tbxLoginKey.Text = string.Empty;
 
             // With no keys the notice is shown, the key table is hidden and the dropdown stays
             // empty.
