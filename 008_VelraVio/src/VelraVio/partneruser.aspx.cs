@@ -149,7 +149,7 @@ public partial class PartnerUserList : spCommonPage
         }
         else
         {
-            _id = (int)Session["FilterPartnerId"];
+            _id = Session["FilterPartnerId"] != null ? (int)Session["FilterPartnerId"] : m_ospSession.PartnerId;
             _filterName = (String)Session["PartnerFilterUserName"];
         }
     }
