@@ -501,7 +501,7 @@ namespace VelraVio
                     case KeyManagementProviderEnum.SafeNetDsm:
                     case KeyManagementProviderEnum.AwsCloudHsm:
                     case KeyManagementProviderEnum.RemoteApi:
-                        partnerUser.LoginPassword = keyManager.LocalEncVariableStringDataToBase64(partnerUser.LoginPassword);
+                        partnerUser.LoginPassword = keyManager.RemoteEncVariableStringDataToBase64(partnerUser.LoginPassword);
                         break;
                     case KeyManagementProviderEnum.None:
                         break;
@@ -565,7 +565,7 @@ namespace VelraVio
 
                 // The key provider is read before validation because GetControls encrypts the new
                 // password with it.
-                var keyManager = new InterfacePartnerSettings().GetKeyProviderInfo(conn, _partnerId);
+                var keyManager = IsUpdate ? (KeyManagement)null : new InterfacePartnerSettings().GetKeyProviderInfo(conn, _partnerId);
 
                 if (IsUpdate)
                 {
@@ -580,6 +580,8 @@ namespace VelraVio
                     }
                     else
                     {
+                        keyManager = new InterfacePartnerSettings().GetKeyProviderInfo(conn, partnerUser.PartnerId);
+
                         //
                         // Lookup partner user sso activation
                         //
@@ -1236,7 +1238,7 @@ namespace VelraVio
                         if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser) && partnerUser.PartnerId != _partnerId)
                         {
                             WriteRoleViolationAudit(GetType().Name, "invalid request");
-                            Response.Redirect("home.aspx", false);
+                            Response.Redirect("home.aspx", true);
                             return;
                         }
 
