@@ -558,7 +558,7 @@ namespace VelraVio
 			{
 				// If a list has no valid selection, the value keeps the default declared above
 				// instead of stopping the import.
-				groupId = ddlGroups.SelectedValue.ToInt16();
+				groupId = StringExtensions.ToInt32(ddlGroups.SelectedValue);
 				groupName = ddlGroups.SelectedItem.Text;
 			}
 			catch { }
