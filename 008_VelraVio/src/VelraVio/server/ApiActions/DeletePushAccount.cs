@@ -111,7 +111,7 @@ namespace VelraVio.server.ApiActions
 
                         // The caller gets a plain server_response on success. On failure it gets a
                         // formatted error that carries authServerApi.ErrorMsg.
-                        result = response ? new server_response(server_response.DELETE_PUSH_USER_DEVICE) : FormatError(server_response.DELETE_PUSH_USER_DEVICE, authServerApi.ErrorMsg, SyleLioClassLib.Constants.AuditResultCode.Success, trace);
+                        result = response ? new server_response(server_response.DELETE_PUSH_USER_DEVICE) : FormatError(server_response.DELETE_PUSH_USER_DEVICE, authServerApi.ErrorMsg, SyleLioClassLib.Constants.AuditResultCode.Find(authServerApi.ErrorCode.Code), trace);
 
                     }
                     else
