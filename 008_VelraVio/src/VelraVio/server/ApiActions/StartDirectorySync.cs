@@ -124,13 +124,12 @@ namespace VelraVio.server.ApiActions
 
             try
             {
-                // If the list or any user field fails to convert, the catch below swallows it.
-                // Sync then continues with users either null or holding only the entries filled
-                // before the failure.
+                // If the list or any user field fails to convert, the catch below ends the
+                // request with an error response.
                 if (json["adusers"] != null)
                 {
                     // If "adusers" is not a JSON array, the dynamic conversion throws and falls
-                    // into the swallowing catch.
+                    // into the catch below.
                     JArray adusers = json["adusers"];
                     if (adusers == null || adusers.Count < 1)
                     {
@@ -181,7 +180,18 @@ namespace VelraVio.server.ApiActions
             }
             catch (System.Exception)
             {
-                // No user for users
+                // The user list could not be read, so no sync is started.
+                returnValue = FormatError(
+                    server_response.DIRECTORY_SYNC_START,
+                    "adusers is invalid in request.",
+                    AuditResultCode.PartnerUserNotFound, trace);
+
+                WriteTraceRequestError(
+                    username,
+                    $"{server_response.DIRECTORY_SYNC_START}: {server_response.DIRECTORY_SYNC_START}: Bad Request - Invalid adusers",
+                    ipData, partner);
+
+                return returnValue;
             }
 
             try
