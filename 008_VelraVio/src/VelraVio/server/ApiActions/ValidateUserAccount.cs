@@ -55,7 +55,13 @@ namespace VelraVio.server.ApiActions {
 
                 try {
                     string jsonString      = json.ToString();
-                    WriteTraceRequestJson( username, jsonString, ipAddress, partner );
+                    string traceJsonString = jsonString;
+                    if ( !password.IsNullOrEmpty() ) {
+                        JObject traceJson = JObject.Parse( jsonString );
+                        traceJson[ "pw" ] = "****";
+                        traceJsonString = traceJson.ToString();
+                    }
+                    WriteTraceRequestJson( username, traceJsonString, ipAddress, partner );
 
                     Connection db = new Connection();
 
