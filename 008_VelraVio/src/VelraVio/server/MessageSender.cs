@@ -26,9 +26,13 @@ namespace VelraVio.server
 
         public async Task<string> PostMessage(HttpRequest request, string jsonIn)
         {
-            CopyHeaders(_httpClient, _httpClient.DefaultRequestHeaders, request.Headers);
+            var message = new HttpRequestMessage(HttpMethod.Post, _url)
+            {
+                Content = new StringContent(jsonIn, Encoding.UTF8, "application/json")
+            };
+            CopyHeaders(message, message.Headers, request.Headers);
 
-            var responseMessage = await _httpClient.PostAsync(_url, new StringContent(jsonIn, Encoding.UTF8, "application/json"));
+            var responseMessage = await _httpClient.SendAsync(message);
 
             responseMessage.EnsureSuccessStatusCode();
 
