@@ -524,7 +524,7 @@ namespace VelraVio
                 orgname.Attributes.Add("onclick", "window.location.href='" + GetMySettingsUrl() + "'; return false;");
                 orgname.Attributes.Add("title", "My Settings");
 
-                orgname.InnerHtml = "<img src=\"images/icons-mini/Person.png\" class=\"master-headeritem-image\" alt=\"User\" />" + "<span>&nbsp;" + GetLoggedInAs() + "</span>";
+                orgname.InnerHtml = "<img src=\"images/icons-mini/Person.png\" class=\"master-headeritem-image\" alt=\"User\" />" + "<span>&nbsp;" + HttpUtility.HtmlEncode(GetLoggedInAs()) + "</span>";
             }
 
             var usboxname = master.FindControl("MasterSettings") as HtmlButton;
