@@ -336,6 +336,7 @@ namespace VelraVio
                     }
                 }
                 sb.Append(FormatAuditModificationChangeItem(lblSSO_App_Name.Text, tbxSSO_App_Name.Text));
+                newSettings = sb.ToString();
                 
                 // All checks run before this point, so the user sees every problem at once rather
                 // than one per save.
