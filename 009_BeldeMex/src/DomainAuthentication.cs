@@ -158,17 +158,20 @@ namespace BeldeMex
 
 		public static bool IsUserMemberOfGroup(string username, string groupName, string domain)
 		{
-			// The context is never disposed here, and a null user or missing group returns false
+			// The context and principals are disposed on return, and a null user or missing group returns false
 			// instead of throwing.
-			PrincipalContext context = new PrincipalContext(ContextType.Domain, domain);
-
-			UserPrincipal user = UserPrincipal.FindByIdentity(context, username);
-			if (user == null)
+			using (PrincipalContext context = new PrincipalContext(ContextType.Domain, domain))
+			using (UserPrincipal user = UserPrincipal.FindByIdentity(context, username))
 			{
-				return false; 
+				if (user == null)
+				{
+					return false; 
+				}
+				using (GroupPrincipal group = GroupPrincipal.FindByIdentity(context, groupName))
+				{
+					return group != null && user.IsMemberOf(group); 
+				}
 			}
-			GroupPrincipal group = GroupPrincipal.FindByIdentity(context, groupName); 
-			return group != null && user.IsMemberOf(group); 
 		}
 	}
 }
