@@ -114,7 +114,7 @@ namespace BeldeMex.Eam
 
             // The amr reflects the authentication methods recorded in the session for this user.
             List<string> capturedMethodRefs = SsoUtil.GetAuthMethods(Session);
-            string capturedMethodRef = capturedMethodRefs?.FirstOrDefault() ?? "hwk";
+            string capturedMethodRef = capturedMethodRefs?.FirstOrDefault() ?? "otp";
 
             // An acr configured via EamConfig.Acr(domain) wins; otherwise the acr derived from the
             // captured method is used.
