@@ -14,8 +14,9 @@ namespace BeldeMex.Fido
 
         /// <summary>
         /// Static fields are shared by every request in the process, so concurrent calls overwrite
-        /// each other's partner and app id.
+        /// each other's app id; the partner is kept per thread.
         /// </summary>
+        [ThreadStatic]
         private static TablePartner _partner;
         private static string _serverAppId;
 
