@@ -42,12 +42,13 @@ namespace BeldeMex.Fido
 
         public async Task<string> PostMessage(HttpRequest request, string jsonIn)
         {
-            // Headers are added to DefaultRequestHeaders, so they carry over to every later post
-            // through this instance, and a repeated post adds the same header again.
-            CopyHeaders(httpClient, httpClient.DefaultRequestHeaders, request.Headers);
-
+            // Headers are added to this request's message only, so they do not carry over to
+            // later posts through this instance.
             var httpContent = new StringContent(jsonIn, Encoding.UTF8, "application/json");
-            var response = await httpClient.PostAsync(_url, httpContent);
+            using var requestMessage = new HttpRequestMessage(HttpMethod.Post, _url) { Content = httpContent };
+            CopyHeaders(requestMessage, requestMessage.Headers, request.Headers);
+
+            var response = await httpClient.SendAsync(requestMessage);
             // A non-success status throws HttpRequestException here instead of returning the error
             // body.
             response.EnsureSuccessStatusCode();
