@@ -162,6 +162,7 @@ namespace BeldeMex.Fido
                     var httpStatus = httpWResponse.StatusCode;
                     var httpStatusDesc = httpWResponse.StatusDescription;
                     WriteTrace("ProcessRequest() - WebException=" + webEx.Message + " StatusCode=" + httpStatus + " StatusDescription" + httpStatusDesc, this);
+                    httpWResponse.Close();
                 }
                 else
                 {
