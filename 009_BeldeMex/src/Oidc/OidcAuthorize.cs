@@ -136,9 +136,9 @@ namespace BeldeMex.Oidc
                         SyleLioClassLib.Constants.AuditSeverity.High,
                         $"OIDC authorize request object rejected for domain '{domain}': {requestObjectResult.ErrorCode} - {requestObjectResult.ErrorDescription}",
                         $"Domain={domain}|ClientId={request.ClientId}");
-                    // Redirecting here uses the raw redirect_uri, not one yet checked by the
-                    // client validator.
-                    RedirectError(request.RedirectUri, requestObjectResult.ErrorCode, requestObjectResult.ErrorDescription, request.State);
+                    // The raw redirect_uri is not yet checked by the client validator, so the
+                    // error is written directly instead of redirected.
+                    WriteError(400, requestObjectResult.ErrorDescription);
                     return;
                 }
 
@@ -155,7 +155,7 @@ namespace BeldeMex.Oidc
                     SyleLioClassLib.Constants.AuditSeverity.High,
                     $"OIDC authorize request rejected for domain '{domain}': a signed request object is required for this client.",
                     $"Domain={domain}|ClientId={request.ClientId}");
-                RedirectError(request.RedirectUri, "invalid_request", "A signed request object is required for this client.", request.State);
+                WriteError(400, "A signed request object is required for this client.");
                 return;
             }
 
