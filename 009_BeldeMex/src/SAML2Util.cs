@@ -165,7 +165,7 @@ namespace BeldeMex
             string registeredAcsUrl = partnerSsoApps.SSOAssertionConsumerServiceURL?.Trim();
 
             // The ACS URL is chosen in this order: the request URL if it matches the registered
-            // one, then the registered URL, then the request URL when nothing is registered.
+            // one, then the registered URL. When nothing is registered, no URL is chosen.
             if (authnRequest != null && !authnRequest.AssertionConsumerServiceURL.IsNullOrEmpty())
             {
                 string requestedAcsUrl = authnRequest.AssertionConsumerServiceURL.Trim();
@@ -195,10 +195,10 @@ namespace BeldeMex
                 }
                 else
                 {
-                    // No registered ACS URL configured - log warning and fall back to request
-                    SsoUtil.WriteDiagnosticTrace("SAML2Util.cs: WARNING - No registered ACS URL configured, using URL from request");
-                    // With no registered URL, the URL from the request is used as given.
-                    samlResponse.Destination = requestedAcsUrl;
+                    // No registered ACS URL configured - log warning and do not use the request URL
+                    SsoUtil.WriteDiagnosticTrace("SAML2Util.cs: WARNING - No registered ACS URL configured, URL from request not used");
+                    // With no registered URL, Destination stays empty.
+                    samlResponse.Destination = string.Empty;
                 }
             }
             else if (!registeredAcsUrl.IsNullOrEmpty())
@@ -209,7 +209,7 @@ namespace BeldeMex
             }
 
             acs = samlResponse.Destination;
-            // Reached when there is no request URL and no registered URL. Throwing here means no
+            // Reached when there is no registered URL. Throwing here means no
             // session is stored and no response is sent.
             if (acs.IsNullOrEmpty())
             {
@@ -800,7 +800,7 @@ namespace BeldeMex
             // match "_phone"
             if (value.Equals(PHONE, StringComparison.OrdinalIgnoreCase))
             {
-                retVal = partnerUser.CellPhone.Trim();
+                retVal = partnerUser.CellPhone?.Trim();
             }
             else
             // match of "_role" to administrator,supervisor,support,user
@@ -808,7 +808,7 @@ namespace BeldeMex
             {
                 // The directory type read at the start decides whether roles come from AD group
                 // membership or from the SurePass admin role.
-                retVal = directoryType == SsoUtil.DirectoryType.ActiveDirectory ? IsAdUserAdminRole(partnerUser) : GetUserRole(partnerUser);
+                retVal = directoryType == SsoUtil.DirectoryType.ActiveDirectory ? GetAdUserAdminRole(partnerUser) : GetUserRole(partnerUser);
             }
             else
             // match of "_adminrole" to Yes or No - does not distinguish between company and agent admin roles
