@@ -55,12 +55,14 @@ namespace BeldeMex
                 SsoUtil.WriteDiagnosticTrace("SSOService.aspx: Post ReceiveAuthnRequest");
 
                 // Validate AuthnRequest ID to prevent replay attacks (SAML-101)
-                if (!ValidateRequestIdNotReplayed(conn, authnRequest))
+                bool returningFromLocalLogin = Session["requireLocalLoginInProgress"] != null &&
+                                               string.Equals(Session["LocalLoginRequestId"] as string, authnRequest.ID, StringComparison.Ordinal);
+                if (!returningFromLocalLogin && !ValidateRequestIdNotReplayed(conn, authnRequest))
                 {
                     return;
                 }
 
-                bool forceAuthn = authnRequest.ForceAuthn;
+                bool forceAuthn = authnRequest.ForceAuthn && !returningFromLocalLogin;
                 bool allowCreate = false;
                 if (authnRequest.NameIDPolicy != null)
                 {
@@ -84,6 +86,7 @@ namespace BeldeMex
                         //Then login locally...
                         Session["AuthRequest"] = Request.QueryString;
                         Session["requireLocalLoginInProgress"] = true;
+                        Session["LocalLoginRequestId"] = authnRequest.ID;
                         Session["ReturnURL"] = "~/SAML/SSOService.aspx";
                         Response.Redirect("SSOLogin.aspx", true);
                     }
@@ -92,6 +95,7 @@ namespace BeldeMex
 
                 //And destroy after its use...we're done SSO'ing...
                 Session["requireLocalLoginInProgress"] = null;
+                Session["LocalLoginRequestId"] = null;
 
                 SsoUtil.WriteDiagnosticTrace("SSOService.aspx: preOpenDatabase");
                 conn.OpenConnection();
