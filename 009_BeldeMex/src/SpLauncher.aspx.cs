@@ -509,7 +509,7 @@ namespace BeldeMex
                 string strResponseMessage;
                 strResponseMessage = eX.ToString();
                 WriteAuditRecord(null, AuditResultCode.PartnerLoginFailed.Code, AuditSeverity.Warning, AuditAction.IdentityProviderLogin.Id, AppendIpAddress(strResponseMessage));
-                SetErrorMsg(strResponseMessage);
+                SetErrorMsg(GetSystemMessage("ASAPI_PARTNER_USER_LOGIN_FALURE"));
                 return false;
             }
 
@@ -522,8 +522,8 @@ namespace BeldeMex
         private void SetErrorMsg(string msg)
         //===================================================================
         {
-            // Writes raw text to the response; the exception text from ProcessTokenRequest goes
-            // through here too.
+            // Writes raw text to the response; the login failure message from ProcessTokenRequest
+            // goes through here too.
             Response.Write(msg);
         }
 
