@@ -89,7 +89,10 @@ namespace BeldeMex
                     TablePartnerUser partnerUser = iplib.FindPartnerUserByEmail(conn, partnerId, tbxEmail_Name.Text);
                     if (partnerUser == null)
                     {
-                        SetErrorMsg(GetSystemMessage("frmTitleIdentityProvider_aspxMsgEmailNotFound"));
+                        SetOkMsg(GetSystemMessage("frmTitleIdentityProvider_aspxMsgEmailSent"));
+                        btnLogin.Text = GetSystemMessage("frmTitleIdentityProvider_aspxButtonLogin");
+                        _sentEmail = true;
+                        ViewState["SentMail"] = _sentEmail;
                         return;
                     }
                     var device = new InterfaceDevice();
@@ -97,7 +100,10 @@ namespace BeldeMex
                     bool hasDevice = ((devices != null) && (devices.Length != 0));
                     if (partnerUser.BypassMFA == 1 || partnerUser.DisabledDate.HasValue == true || hasDevice == false)
                     {
-                        SetErrorMsg("I cannot perform this action for you.");                 
+                        SetOkMsg(GetSystemMessage("frmTitleIdentityProvider_aspxMsgEmailSent"));
+                        btnLogin.Text = GetSystemMessage("frmTitleIdentityProvider_aspxButtonLogin");
+                        _sentEmail = true;
+                        ViewState["SentMail"] = _sentEmail;
                         return;
                     }
 
