@@ -47,8 +47,8 @@ namespace BeldeMex
             }
             if (Session["Password Expired"] != null)
             {
-                SsoUtil.WriteDiagnosticTrace("SSOLogin.aspx - Session[\"Password Expired\"]!=null, Redirecting to default.aspx");
-                Response.Redirect("default.aspx", true);
+                SsoUtil.WriteDiagnosticTrace("SSOLogin.aspx - Session[\"Password Expired\"]!=null, Redirecting to ChangePassword.aspx");
+                Response.Redirect("ChangePassword.aspx", true);
                 return;
             }
 
