@@ -85,6 +85,7 @@ namespace BeldeMex.mobile
                 catch (Exception ex)
                 {
                     SetErrorMsg(ex.Message);
+                    return;
                 }
                 finally { conn.CloseConnection(); }
                 // Start the SSO Application
