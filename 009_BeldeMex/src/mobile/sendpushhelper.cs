@@ -185,7 +185,12 @@ namespace BeldeMex.mobile
                             {
                                 sresult = FormatAjaxPushStatusResponse(otpResponse.Code, "Push authentication failed. Contact your administrator.");
                             }
-                            return sresult;
+                            // Only a push not answered yet keeps its session keys for the next
+                            // poll; any other failure falls through to clear them below.
+                            if (otpResponse == AuditResultCode.PushBadTooEarly)
+                            {
+                                return sresult;
+                            }
                         }
                     }
                     else
