@@ -582,7 +582,7 @@ namespace BeldeMex
                         // earlier.
                         return ( SyleLioConfiguration.GetConfigParameterBool("Saml2.RemoveSsoRolePrefix", true) ? roleName.Remove(0, 8) : roleName);
                     }
-                    else if (sb.ToString().Length == 0)
+                    else if (string.IsNullOrEmpty(ssoRoleOverride))
                     {
                         ssoRoleOverride = roleName;
                     }
