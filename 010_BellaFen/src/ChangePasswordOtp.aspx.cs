@@ -311,9 +311,9 @@ namespace BellaFen
             {
                 var errorMsgList = new ArrayList() { lIntialMessage };
                 DisplayErrorMsg(phErrorMsgBox, errorMsgList, Color.Green, false);
-                // This clears the key "IntialMessage", not the key read above, so the
-                // page-specific message is still present on the next first load.
-                Session["IntialMessage"] = null;
+                // This clears the key read above, so the page-specific message is shown
+                // only once.
+                Session["ChangePasswordo.aspx_IntialMessage"] = null;
 
                 var lIntialUser = Session["ChangePasswordo.aspx_IntialUser"] != null ? Session["ChangePasswordo.aspx_IntialUser"].ToString() : string.Empty;
                 if (!lIntialUser.IsNullOrEmpty())
