@@ -452,6 +452,10 @@ namespace BellaFen
 			}
 		  }
 		}
+		catch(ThreadAbortException)
+		{
+		  throw;
+		}
 		catch(Exception ex)
 		{
 		  string message = ex.Message;
@@ -477,7 +481,7 @@ namespace BellaFen
 			ospSession.OtpValidated = true;
 			break;
 		  case 0:               // Option #0: Let User Decide - If user has Enabled MFA Options, then prompt for MFA
-			if (!DoesUserHaveEnabled2faDevices) return false;
+			if (!DoesUserHaveEnabled2faDevices) ospSession.OtpValidated = true;
 			break;
 		  case 2:               // Option #2: MANDATE MFA - Prompt user to risgister MFA options if not Registered                    
 			bool isOnboarding = false;
@@ -857,9 +861,18 @@ namespace BellaFen
 			  else
 			  {
 				DisplayErrorMsg(phErrorMsgBox, GetSystemMessage("frmTitleDefault_aspxMsgSendOTPSend", false), System.Drawing.Color.Green, false);
+				message = AppendIpAddress( GetSystemMessage("frmTitleDefault_aspxMsgLoginOK", false) );
+				WriteAuditRecord(m_ospSession.CurrentUser, 0, (short) 0, message );
+				m_ospSession.OtpValidated = true;
+				Session[_2FaMode]         = null;
+				StartMainPage();
 			  }
 			}
 		  }
+		}
+		catch(ThreadAbortException)
+		{
+		  throw;
 		}
 		catch(Exception ex)
 		{
@@ -910,11 +923,11 @@ namespace BellaFen
 		  if (!quickStartParameters.IsNullOrEmpty())
 		  {
 			quickStartPage += "?" + quickStartParameters;
-			Session["QuickStartPage"] = null;
-			Session["QuickStartParameters"] = null;
-			Response.Redirect(quickStartPage, true);
-			return;
 		  }
+		  Session["QuickStartPage"] = null;
+		  Session["QuickStartParameters"] = null;
+		  Response.Redirect(quickStartPage, true);
+		  return;
 		}
 		// Otherwise, go to the standard main page
 	    else 
