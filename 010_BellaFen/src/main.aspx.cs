@@ -121,7 +121,13 @@ namespace BellaFen
 
             // Reloads the user and their devices from the server, so changes made elsewhere appear
             // in the menu.
-            m_ospSession.CurrentUser = apiUser.FindUser(m_ospSession.CurrentUser.LoginName, true);
+            var refreshedUser = apiUser.FindUser(m_ospSession.CurrentUser.LoginName, true);
+            if (refreshedUser == null)
+            {
+                DisplayErrorMsg(phErrorMsgBox, FormatApiErrorMessage(apiUser.ErrorCode, apiUser.ErrorMsg), Color.Red, false);
+                return;
+            }
+            m_ospSession.CurrentUser = refreshedUser;
             BuildLeftPanel();
             SetControls(false, true, true);
         }
@@ -995,6 +1001,7 @@ namespace BellaFen
                 {
                     // loop through keys
                     var max = keys.Length < 3 ? keys.Length : 3;
+                    tbxSecretKeyName.Text = String.Empty;
 
                     for (var a = 0; a < max; a++)
                     {
