@@ -26,16 +26,17 @@ namespace BellaFen.server {
         }
 
         public async Task<string> PostMessage(HttpRequest request, string jsonIn) {
-            // The headers go onto the shared default headers, so calling this more than once adds
-            // the same values again.
-            CopyHeaders(_httpClient, _httpClient.DefaultRequestHeaders, request.Headers);
-
-            var response = await _httpClient.PostAsync(
-                _url,
-                new StringContent(
+            // The headers go onto a message built for this call only, so each call carries
+            // just its own caller's values.
+            var message = new HttpRequestMessage(HttpMethod.Post, _url) {
+                Content = new StringContent(
                     jsonIn,
                     Encoding.UTF8,
-                    "application/json"));
+                    "application/json")
+            };
+            CopyHeaders(message, message.Headers, request.Headers);
+
+            var response = await _httpClient.SendAsync(message);
             // Non-success statuses throw HttpRequestException rather than returning the body.
             response.EnsureSuccessStatusCode();
             return await response.Content.ReadAsStringAsync();
