@@ -100,6 +100,7 @@ namespace BellaFen.server {
                     httpResponseDesc = httpWReq.StatusDescription;
                     WriteTrace(
                         $"ProcessRequest() - WebException={wex.Message} StatusCode={httpWReq.StatusCode} StatusDescription={httpWReq.StatusDescription}");
+                    httpWReq.Close();
                 } else {
                     WriteTrace($"ProcessRequest() - WebException={wex.Message}");
                 }
