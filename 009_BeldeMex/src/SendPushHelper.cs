@@ -198,7 +198,12 @@ using SyleLioClassLib.Authentication;
 								sRet = FormatAjaxPushStatusResponse(auditResultCode.Code, "Push authentication failed. Contact your administrator.");
 							}
 
-							return sRet;
+							// Only a push not answered yet keeps its session flags for the next poll; any
+							// other failure falls through to clear them below.
+							if (auditResultCode == AuditResultCode.PushBadTooEarly)
+							{
+								return sRet;
+							}
 						}
 
 					}
