@@ -188,6 +188,7 @@ namespace BeldeMex
                 catch (Exception ex)
                 {
                     SetErrorMsg(ex.Message);
+                    return;
                 }
                 finally
                 {
