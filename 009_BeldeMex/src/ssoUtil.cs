@@ -633,7 +633,7 @@ namespace BeldeMex
                     // 4 is the length of "sso_"; "SSO_Sales" becomes "Sales".
                     return ( SyleLioConfiguration.GetConfigParameterBool("Saml2.RemoveSsoGroupPrefix", true) ? groupName.Remove(0, 4) : groupName);
                 }
-                else if (sb.ToString().Length == 0)
+                else if (string.IsNullOrEmpty(ssoGroupOverride))
                 {
                     ssoGroupOverride = groupName;
                 }
