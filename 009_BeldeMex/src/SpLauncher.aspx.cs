@@ -349,7 +349,7 @@ namespace BeldeMex
 
                 string eMsg = eX.ToString();
                 WriteAuditRecord(null, AuditResultCode.PartnerLoginFailed.Code, AuditSeverity.Warning, AuditAction.IdentityProviderLogin.Id, AppendIpAddress(eMsg));
-                SetErrorMsg(eMsg);
+                SetErrorMsg(GetSystemMessage("ASAPI_PARTNER_USER_LOGIN_FALURE"));
                 return false;
             }
 
