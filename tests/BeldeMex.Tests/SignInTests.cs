@@ -77,6 +77,30 @@ public class SignInTests
     }
 
     [Fact]
+    public void DeniedPush_IsReportedOnce_ThenNoPushIsInProgress()
+    {
+        foreach (var page in new[] { "SSOLogin.aspx", "mobile/SSOLogin.aspx" })
+        {
+            // the mobile page signs in administrators only
+            var login = page.StartsWith("mobile") ? "sso-push-denied-m" : "sso-push-denied";
+            Idp.AddUser(login, adminPrivilege: "Y");
+            Idp.Sql($"INSERT INTO `MobilePushNotification` (`Partner Id`,`Push Type`,`Token`,`Partner User Id`) SELECT 1, 1, 'sso-phone-denied', `Id` FROM `PartnerUser` WHERE `Login Name`='{login}';");
+            var site = Idp.ToSecondFactor(login, page);
+            Assert.Contains("\"errorCode\": 0", site.PageMethod(page, "SendPushMethod", "{\"deliveryMethod\":2}"));
+
+            // the phone denies the request through the 008 site's JSON door
+            var requestId = Idp.Sql($"SELECT `Push Token` FROM `PartnerUser` WHERE `Login Name`='{login}';");
+            var answer = new StringContent("{\"type\":\"receive_push_response\",\"spAccountLoginName\":\"" + Idp.ApiLogin + "\",\"spAccountLoginKey\":\"" + Idp.ApiKey
+                + "\",\"authnUserReqId\":\"" + requestId + "\",\"response\":\"no\"}", System.Text.Encoding.UTF8, "application/json");
+            new HttpClient().PostAsync("http://127.0.0.1:8080/AuthServer/REST/OATH/OATHServer.aspx", answer).Wait();
+
+            // the failure is told once; the failed request is then dropped, not checked again
+            Assert.Contains("Push authentication failed.", site.PageMethod(page, "CheckPushStatusMethod"));
+            Assert.Contains("No push in progress", site.PageMethod(page, "CheckPushStatusMethod"));
+        }
+    }
+
+    [Fact]
     public void MobileSignIn_LeadsToTheMobilePortal()
     {
         var userId = Idp.AddUser("sso-mobile", adminPrivilege: "Y");
@@ -117,6 +141,19 @@ public class SignInTests
         var site = Idp.ToSecondFactor("sso-expired");
 
         site.PostBack(("tbxOTPPassword", Idp.Totp()), ("btnLogin", "Log in"));
+
+        Assert.EndsWith("/ChangePassword.aspx", site.Url);
+    }
+
+    [Fact]
+    public void ExpiredPassword_ThePortalSendsBackToChangePassword()
+    {
+        Idp.AddUser("sso-expired-portal");
+        Idp.Sql("UPDATE `PartnerUser` SET `Password Expiration Date`=DATE_SUB(NOW(6), INTERVAL 1 DAY) WHERE `Login Name`='sso-expired-portal';");
+        var site = Idp.ToSecondFactor("sso-expired-portal");
+        site.PostBack(("tbxOTPPassword", Idp.Totp()), ("btnLogin", "Log in"));
+
+        site.Get("default.aspx");
 
         Assert.EndsWith("/ChangePassword.aspx", site.Url);
     }
