@@ -120,6 +120,49 @@ public class SamlTests
     }
 
     [Fact]
+    public void Request_ForAnAppWithNoRegisteredAcs_IsNotAnswered()
+    {
+        var userId = Idp.AddUser("saml-no-acs");
+        var sp = new ServiceProvider(userId, null, false);
+        Idp.Sql($"UPDATE `PartnerSSOApps` SET `SSO Assertion Consumer Service URL`=NULL WHERE `Id`={sp.AppId};");
+        var site = Idp.SignIn("saml-no-acs");
+
+        var (_, answer) = site.Post("SAML/SSOService.aspx", "SAMLRequest=" + WebUtility.UrlEncode(ServiceProvider.PostField(sp.AuthnRequest(SiteClient.Site + "SAML/SSOService.aspx"))), "application/x-www-form-urlencoded");
+
+        // the request's own ACS is not used in place of a registered one
+        Assert.DoesNotContain("SAMLResponse", answer);
+    }
+
+    [Fact]
+    public void Attributes_SingleRoleAndGroupAreTheUsersFirst_AndAMissingPhoneLeavesTheOthers()
+    {
+        var userId = Idp.AddUser("saml-attributes");
+        // no phone; a second role and two groups, none marked primary_ / sso_
+        Idp.Sql($@"UPDATE `PartnerUser` SET `Cell Phone`=NULL WHERE `Id`={userId};
+              DELETE FROM `PartnerSSORoles` WHERE `Partner Id`=1 AND `Name`='zz-saml-attributes';
+              INSERT INTO `PartnerSSORoles` (`Partner Id`,`Name`) VALUES (1,'zz-saml-attributes');
+              INSERT INTO `PartnerSSORolesUsers` (`Partner Id`,`Role Id`,`Partner User Id`) VALUES (1,LAST_INSERT_ID(),{userId});
+              DELETE FROM `PartnerGroups` WHERE `Partner Id`=1 AND `Group Name` IN ('saml-attributes-a','saml-attributes-b');
+              INSERT INTO `PartnerGroups` (`Partner Id`,`Group Name`) VALUES (1,'saml-attributes-a');
+              INSERT INTO `PartnerGroupsUser` (`Partner Id`,`Group Id`,`Partner User Id`) VALUES (1,LAST_INSERT_ID(),{userId});
+              INSERT INTO `PartnerGroups` (`Partner Id`,`Group Name`) VALUES (1,'saml-attributes-b');
+              INSERT INTO `PartnerGroupsUser` (`Partner Id`,`Group Id`,`Partner User Id`) VALUES (1,LAST_INSERT_ID(),{userId});");
+        var sp = new ServiceProvider(userId, null, false, ("mail", "_email"), ("phone", "_phone"), ("role", "_ssorole"), ("group", "_group"));
+        var site = Idp.SignIn("saml-attributes");
+
+        site.Get("SPLauncher.aspx?sid=" + sp.AppId);
+        var assertion = Child(ServiceProvider.ReadPostForm(site.Html).Message.DocumentElement, ServiceProvider.Assertion, "Assertion");
+
+        var attributes = assertion.GetElementsByTagName("Attribute", ServiceProvider.Assertion).Cast<XmlElement>()
+            .ToDictionary(a => a.GetAttribute("Name"), a => a.GetElementsByTagName("AttributeValue", ServiceProvider.Assertion).Cast<XmlElement>().Select(v => v.InnerText).ToArray());
+        Assert.Equal(new[] { "saml-attributes@localhost" }, attributes["mail"]);
+        Assert.Equal(new[] { string.Empty }, attributes["phone"]);
+        // the first of the user's roles and groups by name: the app's role-saml-..., then zz-saml-attributes
+        Assert.Equal(new[] { "role-" + sp.Issuer.Substring("https://sp.test/".Length) }, attributes["role"]);
+        Assert.Equal(new[] { "saml-attributes-a" }, attributes["group"]);
+    }
+
+    [Fact]
     public void ForceAuthn_SendsASignedInUserBackToSignIn()
     {
         var userId = Idp.AddUser("saml-force");
