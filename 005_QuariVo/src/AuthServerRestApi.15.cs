@@ -190,10 +190,9 @@ namespace QuariVo
                 WriteTraceFile("", "[AuthServerRestApi] Basic Auth Header has some blank credentials");
             }
             
-            // Basic scheme: base64 of "name:key". Encoding.ASCII replaces any non-ASCII character
-            // with '?'.
+            // Basic scheme: base64 of "name:key", encoded from UTF-8.
             string svcCredentials = Convert.ToBase64String(
-                Encoding.ASCII.GetBytes(LoginName + ":" + LoginKey));
+                Encoding.UTF8.GetBytes(LoginName + ":" + LoginKey));
             
             client.DefaultRequestHeaders.Authorization = 
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", svcCredentials);
@@ -374,7 +373,7 @@ namespace QuariVo
             }
 
             string svcCredentials = Convert.ToBase64String(
-                Encoding.ASCII.GetBytes(LoginName + ":" + LoginKey));
+                Encoding.UTF8.GetBytes(LoginName + ":" + LoginKey));
             
             // The Authorization header is set directly, since WebClient otherwise sends
             // credentials only after a challenge.
