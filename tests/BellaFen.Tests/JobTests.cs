@@ -73,7 +73,8 @@ namespace BellaFen.Tests
                 + "\",\"authnUserReqId\":\"" + requestId + "\",\"response\":\"yes\"}", System.Text.Encoding.UTF8, "application/json");
             Assert.Contains("\"errorCode\": 0", new System.Net.Http.HttpClient().PostAsync(Door.Endpoint, answer).Result.Content.ReadAsStringAsync().Result);
             Assert.True(pushing.Wait(30000));
-            Assert.Contains("Sent. Enter the OTP you received.", site.Messages());
+            // The approved push completes the login.
+            Assert.EndsWith("main.aspx", site.Url);
         }
 
         [Fact]
@@ -119,7 +120,7 @@ namespace BellaFen.Tests
         }
 
         [Fact]
-        public void SignIn_WithSessionToken_AndPolicyRefusesUserWithoutTokens()
+        public void SignIn_WithSessionToken_AndUserWithoutTokensNeedsNoSecondFactor()
         {
             Door.AddUser("bf-token");
             Assert.True(Door.Api().ValidateUser("bf-token", Door.Password, out var sessionToken, out _));
@@ -131,7 +132,20 @@ namespace BellaFen.Tests
             site = new SiteClient();
             site.Get("default.aspx");
             site.PostBack(("tbxUser_Name", "bf-token"), ("tbxPassword", Door.Password), ("btnLogin", "Log in"));
-            Assert.Contains("Login is not permitted: the account has no enabled second factor.", site.Messages());
+            // Policy 0 (Server.2FARequired unset) lets the user decide: without an enabled token the password is enough.
+            Assert.EndsWith("main.aspx", site.Url);
+        }
+
+        [Fact]
+        public void SignIn_ReturnsToThePageThatSentTheUserToSignIn()
+        {
+            Door.AddUser("bf-return");
+            var site = new SiteClient();
+            site.Get("changepasswordo.aspx");
+            Assert.EndsWith("default.aspx", site.Url);
+            site.PostBack(("tbxUser_Name", "bf-return"), ("tbxPassword", Door.Password), ("btnLogin", "Log in"));
+            site.PostBack(("tbxOTP", Door.Hotp(0)), ("btnLogin", "Validate OTP"));
+            Assert.EndsWith("changepasswordo.aspx", site.Url);
         }
 
         [Fact]
@@ -159,6 +173,18 @@ namespace BellaFen.Tests
 
             site.PostBack(("btnLogout", "Log off"));
             Assert.Contains("default.aspx?u=bf-main", site.Url);
+        }
+
+        [Fact]
+        public void Main_Refresh_AfterTheAccountIsRemoved_ShowsTheErrorAndKeepsThePage()
+        {
+            var site = SignIn("bf-refresh");
+            Door.Sql("DELETE FROM `Device` WHERE `Printed Serial Number`='PSN-bf-refresh'; DELETE FROM `PartnerUser` WHERE `Login Name`='bf-refresh';");
+            site.PostBack(("btnRefreshTokenList", "Refresh"));
+            Assert.NotEmpty(site.Messages());
+            Assert.Contains("PSN-bf-refresh", site.Html);
+            site.PostBack(("btnRefreshTokenList", "Refresh"));
+            Assert.Contains("PSN-bf-refresh", site.Html);
         }
 
         [Fact]
