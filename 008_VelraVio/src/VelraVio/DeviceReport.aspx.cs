@@ -194,9 +194,8 @@ namespace VelraVio
                                 (ds.Tables[0].Columns[j].ColumnName.Equals("Printed Serial Number")))
                             {
                                 // Grid values come back HTML-encoded for display and are decoded
-                                // before going into the CSV. Embedded double quotes are written as
-                                // they are.
-                                strBuff.Append("\"" + dr1[j].ToString().HtmlDecode() + "\",");
+                                // before going into the CSV. Embedded double quotes are doubled.
+                                strBuff.Append("\"" + dr1[j].ToString().HtmlDecode().Replace("\"", "\"\"") + "\",");
                             }
                             else if (ds.Tables[0].Columns[j].ColumnName.Equals("FullName"))
                             {
@@ -208,11 +207,11 @@ namespace VelraVio
                                 var names = (dr1[j].ToString().Split(','));
                                 if (names.Length >= 1)
                                 {
-                                    strBuff.Append("\"" + HttpUtility.HtmlDecode(names[0] + "\","));
+                                    strBuff.Append("\"" + HttpUtility.HtmlDecode(names[0]).Replace("\"", "\"\"") + "\",");
                                 }
                                 else
                                 {
-                                    strBuff.Append("\"" + HttpUtility.HtmlDecode((string)dr1[j] + "\","));
+                                    strBuff.Append("\"" + HttpUtility.HtmlDecode((string)dr1[j]).Replace("\"", "\"\"") + "\",");
                                 }
                             }
                             else if (ds.Tables[0].Columns[j].ColumnName.Equals("Provision Date"))

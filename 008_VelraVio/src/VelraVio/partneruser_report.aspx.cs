@@ -128,8 +128,8 @@ namespace VelraVio
                   ds.Tables[0].Columns[i].ColumnName.Equals("FullName", StringComparison.OrdinalIgnoreCase))
               {
                 // The names come HTML-encoded and are decoded for the spreadsheet. Embedded quotes
-                // are not escaped.
-                sb.Append("\"" + dr[i].ToString().HtmlDecode() + "\",");
+                // are doubled.
+                sb.Append("\"" + dr[i].ToString().HtmlDecode().Replace("\"", "\"\"") + "\",");
               }
               else if (ds.Tables[0].Columns[i].ColumnName.Equals("Admin Privilege", StringComparison.OrdinalIgnoreCase))
               {
