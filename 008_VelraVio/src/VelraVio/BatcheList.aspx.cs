@@ -106,15 +106,15 @@ namespace VelraVio
       }
       else
       {
-        // On postback the partner comes from the session. If "FilterPartnerId" was never stored,
-        // a non super admin falls back to their own partner.
-        if (Session["FilterPartnerId"] != null)
-        {
-          _partnerId = (int)Session["FilterPartnerId"];
-        }
-        else if (IsSuperAdmin == false)
+        // On postback a non super admin stays pinned to their own partner, as on the first load;
+        // a super admin's partner comes from the session when it is set.
+        if (IsSuperAdmin == false)
         {
           _partnerId = m_ospSession.PartnerId;
+        }
+        else if (Session["FilterPartnerId"] != null)
+        {
+          _partnerId = (int)Session["FilterPartnerId"];
         }
       }
     }

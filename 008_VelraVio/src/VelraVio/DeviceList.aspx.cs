@@ -111,9 +111,8 @@ namespace VelraVio
           _assignedUserComparator = (string)Session["AssignedUserCmp"];
         }
 
-        // Non-super-admins are pinned to their own partner whatever session holds; FilterPartnerId
-        // is not seeded here, so on their later postbacks the unboxing below depends on it having
-        // been set elsewhere.
+        // Non-super-admins are pinned to their own partner whatever session holds, here and on
+        // their later postbacks.
         if (!SyleLioClassLib.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
         {
           _partnerId = m_ospSession.PartnerId;
@@ -204,7 +203,16 @@ namespace VelraVio
         // Postback restores from session, not from dropdowns, because selection handlers run after
         // Page_Load and update session themselves; each cast throws if the key was never set.
         _statusType = (int)Session["StatusType"];
-        _partnerId = (int)Session["FilterPartnerId"];
+        // A non super admin stays pinned to their own partner, as on the first load; a super
+        // admin's partner comes from the session when it is set.
+        if (!SyleLioClassLib.SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+        {
+          _partnerId = m_ospSession.PartnerId;
+        }
+        else if (Session["FilterPartnerId"] != null)
+        {
+          _partnerId = (int)Session["FilterPartnerId"];
+        }
         _deviceType = (int)Session["DeviceType"];
         _batchId = (int)Session["FilterBatchId"];
         _deviceStatus = (int)Session["DeviceStatus"];
