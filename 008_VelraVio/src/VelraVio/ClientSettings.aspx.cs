@@ -625,7 +625,9 @@ namespace VelraVio
             partnerSettings.MaxAuditRecordCount = (short)tbxMaxAuditRecordCount.Text.ToInt32();
             sb.Append(FormatAuditModificationChangeItem(lblMaxAuditRecordCount.Text, tbxMaxAuditRecordCount.Text, true));
 
-            if (!tbxMaxAuthenticationHistoryRecordCount.Text.IsStringAnInt())
+            if (!tbxMaxAuthenticationHistoryRecordCount.Text.IsStringAnInt()
+                || tbxMaxAuthenticationHistoryRecordCount.Text.ToInt32() > short.MaxValue
+                || tbxMaxAuthenticationHistoryRecordCount.Text.ToInt32() < short.MinValue)
             {
                 lblMaxAuthenticationHistoryRecordCount.ForeColor = Color.Red;
                 DisplayFormErrorMsg(GetSystemMessage("frmTitleClientSettings_aspxMsgInvalidMaxAuthenticationHistoryRecordCount"), Color.Red, null);
