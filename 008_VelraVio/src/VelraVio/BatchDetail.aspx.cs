@@ -341,8 +341,7 @@ namespace VelraVio
             var count = Grid1.CheckedItems.Length;
 
             // Example: 20 checked items list 15 serials; at index 15 the overflow line gets %1 =
-            // 20 - 15 = 5 and the loop stops. Because of the break, only the first 16 ids go into
-            // the delete list.
+            // 20 - 15 = 5. All 20 ids go into the delete list.
             foreach (GridItem checkedItem in Grid1.CheckedItems)
             {
                 index++;
@@ -356,7 +355,6 @@ namespace VelraVio
                 {
                     sb.Append(GetSystemMessage("ConfirmationOverflowMessage")).Append("<br/>")
                         .Replace("%1", (count - index).ToString());
-                    break;
                 }
             }
 

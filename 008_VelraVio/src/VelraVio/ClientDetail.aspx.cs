@@ -397,27 +397,26 @@ namespace VelraVio
             StringBuilder sb = new StringBuilder(GetSystemMessage("DeleteConfirmationMessage").Replace("%1", "application keys")).Append("<br/><br/>");
 
             // Starts at -1 so the first row counts as 0. Only the first ten checked rows are
-            // listed and queued. For example, with 13 checked the tenth pass breaks with loopCount
-            // 10, the overflow line shows 13 - 10 = 3, and only ten ids are stored.
+            // listed, but every checked row is queued. For example, with 13 checked the overflow
+            // line is added once at loopCount 10 and shows 13 - 10 = 3, and all 13 ids are stored.
             int loopCount   = -1;
             int totalItems  = Grid1.CheckedItems.Length;
 
             foreach (EO.Web.GridItem item in Grid1.CheckedItems)
             {
                 loopCount++;
+                deleteItems.Add(item.Key.ToInt32());
+                auditInfo.Add(item.Cells[2].Value);
                 if (loopCount < 10)
                 {
                     // Descriptions are HTML-encoded because the message is shown as markup in
                     // lblMessage.
                     sb.Append(HttpUtility.HtmlEncode(Convert.ToString(item.Cells[2].Value))).Append("<br/>");
-                    deleteItems.Add(item.Key.ToInt32());
-                    auditInfo.Add(item.Cells[2].Value);
                 }
-                else
+                else if (loopCount == 10)
                 {
                     // Replace acts on the whole builder, not only the appended overflow text.
                     sb.Append(GetSystemMessage("ConfirmationOverflowMessage")).Append("<br/>").Replace("%1", (totalItems - loopCount).ToString());
-                    break;
                 }
             }
             // A single-row delete from the action icon. The description is looked up in the grid
