@@ -349,7 +349,7 @@ namespace VelraVio
                 auditParameters.Add(checkedItem.Cells[2].Value);
                 if (index < MaxItemsDeleteMessage)
                 {
-                    sb.Append(checkedItem.Cells[2].Value).Append("<br/>");
+                    sb.Append(HttpUtility.HtmlEncode(Convert.ToString(checkedItem.Cells[2].Value))).Append("<br/>");
                 }
                 else if (index == MaxItemsDeleteMessage)
                 {
@@ -366,7 +366,7 @@ namespace VelraVio
                 {
                     if (deviceId == ((object)item.Key).ToInt32())
                     {
-                        sb.Append(item.Cells[2].Value).Append("<br/>");
+                        sb.Append(HttpUtility.HtmlEncode(Convert.ToString(item.Cells[2].Value))).Append("<br/>");
                         auditParameters.Add(item.Cells[2].Value);
                         break;
                     }

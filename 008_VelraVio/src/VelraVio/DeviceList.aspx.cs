@@ -529,7 +529,7 @@ namespace VelraVio
           auditNames.Add(item.Cells[2].Value);
           if (index < MaxItemsDeleteMessage)
           {
-            sb.Append(item.Cells[2].Value).Append("<br/>");
+            sb.Append(HttpUtility.HtmlEncode(Convert.ToString(item.Cells[2].Value))).Append("<br/>");
           }
           else if (index == MaxItemsDeleteMessage)
           {
@@ -552,7 +552,7 @@ namespace VelraVio
           {
             if (deviceId == item.Key.ToInt32())
             {
-              sb.Append(item.Cells[2].Value).Append("<br/>");
+              sb.Append(HttpUtility.HtmlEncode(Convert.ToString(item.Cells[2].Value))).Append("<br/>");
               auditNames.Add(item.Cells[2].Value);
               break;
             }
