@@ -344,6 +344,11 @@ namespace VelraVio
             // 20 - 15 = 5. All 20 ids go into the delete list.
             foreach (GridItem checkedItem in Grid1.CheckedItems)
             {
+                // A row's own delete icon names the one token to delete; the checked rows are left out.
+                if (deviceId.HasValue)
+                {
+                    break;
+                }
                 index++;
                 deviceIdList.Add(((object)checkedItem.Key).ToInt32());
                 auditParameters.Add(checkedItem.Cells[2].Value);
@@ -358,8 +363,8 @@ namespace VelraVio
                 }
             }
 
-            // The single-device path is used only when nothing is checked; with checked rows the
-            // clicked device id is ignored.
+            // The single-device path deletes only the clicked device, whether or not rows are
+            // checked.
             if (deviceIdList.Count == 0 && deviceId.HasValue)
             {
                 foreach (GridItem item in Grid1.Items)

@@ -263,6 +263,11 @@ namespace VelraVio
       //format the appropriate message depending on whether singular or multiple items are to be deleted
       foreach (GridItem item in Grid1.CheckedItems)
       {
+        // A row's own delete icon names the one batch to delete; the checked rows are left out.
+        if (batchId.HasValue)
+        {
+          break;
+        }
         counter++;
         alBatches.Add(item.Key.ToInt32());
         alDeleteDialogTitles.Add(item.Cells[2].Value);
@@ -279,8 +284,7 @@ namespace VelraVio
         }
       }
 
-      // The single-row action is used only when nothing is checked. If rows are checked, the row
-      // id is ignored and the checked set is deleted.
+      // The single-row action deletes only its own row, whether or not other rows are checked.
       if (alBatches.Count == 0 && batchId.HasValue)
       {
         foreach (var item in Grid1.Items)

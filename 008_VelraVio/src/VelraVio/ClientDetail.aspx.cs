@@ -380,8 +380,8 @@ namespace VelraVio
 
         /// <summary>
         /// Builds the delete confirmation and stores the pending ids in the session. Nothing is
-        /// deleted until btnConfirm_Click runs. Checked rows take priority; apiKeyId is used only
-        /// when no row is checked.
+        /// deleted until btnConfirm_Click runs. A row's apiKeyId is used on its own; without it the
+        /// checked rows are.
         /// </summary>
         private void DeleteItems(int? apiKeyId = null)
         {
@@ -404,6 +404,11 @@ namespace VelraVio
 
             foreach (EO.Web.GridItem item in Grid1.CheckedItems)
             {
+                // A row's own delete icon names the one key to delete; the checked rows are left out.
+                if (apiKeyId.HasValue)
+                {
+                    break;
+                }
                 loopCount++;
                 deleteItems.Add(item.Key.ToInt32());
                 auditInfo.Add(item.Cells[2].Value);

@@ -192,9 +192,8 @@ namespace VelraVio
 		}
 
 		/// <summary>
-		/// Checked rows take precedence. The single policyId from a row action is used only when
-		/// nothing is checked. The results go into session so the confirmation dialog's postback
-		/// can act on them.
+		/// The single policyId from a row action is used on its own; without it the checked rows
+		/// are. The results go into session so the confirmation dialog's postback can act on them.
 		/// </summary>
 		private void DeleteItems(int? policyId = null)
 		{
@@ -222,6 +221,12 @@ namespace VelraVio
 			//add all selected items to the collections and the first 10 to the message array
 			foreach (GridItem gridItem in Grid1.CheckedItems)
 			{
+				// A row's own delete icon names the one policy to delete; the checked rows are left out.
+				if (policyId.HasValue)
+				{
+					break;
+				}
+
 				// Counts from zero, so items 0–9 are listed by name. Every checked key is queued for
 				// deletion. When the eleventh item is reached, the loop adds an overflow line once.
 				// For example, with 15 checked items the overflow is added at firstTen = 10 and

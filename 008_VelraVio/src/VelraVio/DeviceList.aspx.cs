@@ -504,8 +504,8 @@ namespace VelraVio
     }
 
     /// <summary>
-    /// With no id, deletes checked rows; with an id, used only if nothing is checked, so checked
-    /// rows win over a row action.
+    /// With no id, deletes checked rows; with an id, deletes only that row, so a row action wins
+    /// over checked rows.
     /// </summary>
     private void DeleteItems(int? deviceId = null)
     {
@@ -524,6 +524,11 @@ namespace VelraVio
         // Example: 20 checked, index 15, shows 15 names then 5 more.
         foreach (var item in Grid1.CheckedItems)
         {
+          // A row's own delete icon names the one token to delete; the checked rows are left out.
+          if (deviceId.HasValue)
+          {
+            break;
+          }
           ++index;
           deletedIds.Add(item.Key.ToInt32());
           auditNames.Add(item.Cells[2].Value);
