@@ -688,6 +688,12 @@ namespace VelraVio
 			spSession spSession = (spSession)System.Web.HttpContext.Current.Session[spSession.SESSION_CONST];
 			Boolean onlyShowMyUsers = (spSession == null || !SyleLioClassLib.SyleLioUserRoleUtility.IsUserSuperAdmin(spSession.CurrentUser));
 
+			//no names without a portal session, and only their own partner's for a non super admin
+			if (spSession == null || (onlyShowMyUsers && partnerId != spSession.PartnerId))
+			{
+				return users;
+			}
+
 			try
 			{
 				//open database connection
