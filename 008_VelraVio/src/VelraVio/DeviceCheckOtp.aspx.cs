@@ -108,6 +108,15 @@ namespace VelraVio
                         return;
                     }
 
+                    // Only super administrators may check devices of other organisations, as on
+                    // the first load.
+                    if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser) && dm.PartnerId.Value != m_ospSession.CurrentUser.PartnerId)
+                    {
+                        WriteRoleViolationAudit(GetType().Name, "invalid request");
+                        Response.Redirect("home.aspx", false);
+                        return;
+                    }
+
                     InterfacePartner iPartner = new InterfacePartner();
                     var partner = iPartner.GetPartner(conn, dm.PartnerId.Value);
                     if (partner == null)
