@@ -93,6 +93,22 @@ public class TenantTests
         };
         Assert.Equal(HttpStatusCode.Unauthorized, http.Send(unsigned).StatusCode);
     }
+
+    [Fact]
+    public void ClientDetailKeys_updates_an_api_key_and_keeps_its_access_key()
+    {
+        var (partnerId, _, _, portal) = TenantAdmin("keyupd");
+        var (login, key) = AddKey(partnerId, "1");
+        string keyId = PortalClient.Sql($"SELECT `Id` FROM `PartnerApi` WHERE `Access Login`='{login}';");
+
+        // The key's Edit on the tenant page shows its access key masked; saving the key keeps the stored one.
+        portal.Get("clientdetail.aspx");
+        portal.RaiseGridEvent("Edit", keyId);
+        Assert.NotEqual(key, portal.Value("tbxAuth_Server_Login_Password"));
+        portal.Click("btnAction");
+        Assert.Contains("success: The application key was saved.", portal.Toasts());
+        Assert.Equal(key, PortalClient.Sql($"SELECT `Access Key` FROM `PartnerApi` WHERE `Id`={keyId};"));
+    }
     [Fact]
     public void ClientSettings_saves_the_tenants_policies_and_shows_the_licence_limits_as_unlicensed()
     {
