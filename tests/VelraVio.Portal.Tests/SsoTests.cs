@@ -61,6 +61,27 @@ public class SsoTests
     }
 
     [Fact]
+    public void A_super_admin_renews_the_certificate_of_the_tenant_chosen_in_the_list()
+    {
+        // A super admin of a tenant of their own, on the start page (which keeps that tenant), and a second tenant.
+        string domain = "ssopick-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int ownId = PortalClient.CreateTenant(domain);
+        int otherId = PortalClient.CreateTenant("other-" + domain);
+        PortalClient portal = PortalClient.SignIn(PortalClient.CreateAdmin(ownId, "super-" + domain, "S", "Y"));
+
+        // The SSO page opens on the own tenant; the other one is chosen in the list, and its certificate renewed.
+        portal.Get("clientcustomizesso.aspx");
+        portal.Raise("ddlClient", "", ("ddlClient", otherId.ToString()));
+        string own = PortalClient.Sql($"SELECT `SSO Cert Public` FROM `PartnerSSOSettings` WHERE `Partner Id`={ownId};");
+        string other = PortalClient.Sql($"SELECT `SSO Cert Public` FROM `PartnerSSOSettings` WHERE `Partner Id`={otherId};");
+        portal.Click("btnRenewCert");
+        portal.Click("btnConfirm");
+
+        Assert.NotEqual(other, PortalClient.Sql($"SELECT `SSO Cert Public` FROM `PartnerSSOSettings` WHERE `Partner Id`={otherId};"));
+        Assert.Equal(own, PortalClient.Sql($"SELECT `SSO Cert Public` FROM `PartnerSSOSettings` WHERE `Partner Id`={ownId};"));
+    }
+
+    [Fact]
     public void Sso_settings_keep_a_radius_server_and_secret_and_refuse_a_radius_engine_without_its_secret()
     {
         (int partnerId, _, PortalClient portal) = NewTenantAdmin("ssoset");
@@ -241,6 +262,47 @@ public class SsoTests
         portal.RaiseGridEvent("Delete", role);
         portal.Click("btnConfirm");
         Assert.Equal("0\t0", PortalClient.Sql($"SELECT (SELECT COUNT(*) FROM `PartnerSSORoles` WHERE `Id`={role}), (SELECT COUNT(*) FROM `PartnerSSORolesUsers` WHERE `Role Id`={role});"));
+    }
+
+    [Fact]
+    public void The_role_list_deletes_every_checked_role_and_a_rows_icon_deletes_only_its_own()
+    {
+        (int partnerId, _, PortalClient portal) = NewTenantAdmin("roles");
+        string[] roles = PortalClient.Sql(string.Concat(Enumerable.Range(1, 13).Select(number => $"INSERT INTO `PartnerSSORoles` (`Partner Id`,`Name`) VALUES ({partnerId},'Role {number:00}');"))
+            + $"SELECT `Id` FROM `PartnerSSORoles` WHERE `Partner Id`={partnerId} ORDER BY `Id`;").Split('\n');
+        portal.Get("clientssoroles.aspx");
+
+        // Eleven checked: the confirmation names ten and counts the eleventh, and all eleven go.
+        portal.Raise("hplDeleteSelected", "", portal.CheckGridRows("Grid1", roles.Take(11).ToArray()));
+        portal.Click("btnConfirm");
+        Assert.Equal(roles.Skip(11), PortalClient.Sql($"SELECT `Id` FROM `PartnerSSORoles` WHERE `Partner Id`={partnerId} ORDER BY `Id`;").Split('\n'));
+
+        // A row's delete icon, with another row checked, deletes that row only.
+        portal.RaiseGridEvent("Delete", roles[12], null, portal.CheckGridRows("Grid1", roles[11]));
+        portal.Click("btnConfirm");
+        Assert.Equal(roles[11], PortalClient.Sql($"SELECT `Id` FROM `PartnerSSORoles` WHERE `Partner Id`={partnerId};"));
+    }
+
+    [Fact]
+    public void The_template_editor_saves_a_template_chosen_after_another_with_its_own_empty_fields()
+    {
+        string domain = "tmplpick-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        PortalClient portal = new PortalClient(PortalClient.CreateAdmin(PortalClient.CreateTenant(domain), "super-" + domain, "S", "Y"));
+        // Two templates: one with an SP login address and an attribute, one with neither.
+        string[] templates = PortalClient.Sql($@"INSERT INTO `SSOApps` (`SSO App Name`,`SSO IdP Issuer`,`SSO Default SP Login URL`,`SSO Default Audience URI`,`SSO Default Assertion Consumer Service URL`,`SSO Default Attribute List Value Pairs`,`Stock App Id`,`SSO App Type`,`SSO Default Subject Type`,`SSO Default Subject Source`,`SSO Default Allowable Initiation`,`SSO Default Assertion Time Span HH MM SS`)
+            VALUES ('Full {domain}','https://idp.example.test/one','https://one.example.test/login','https://one.example.test','https://one.example.test/acs','<?xml version=""1.0"" encoding=""UTF-8""?><Attributes><Attribute><name>mail</name><value>_email</value></Attribute></Attributes>',-1,0,0,0,0,'0:20:0'),
+                   ('Bare {domain}','https://idp.example.test/two',NULL,'https://two.example.test','https://two.example.test/acs',NULL,-1,0,0,0,0,'0:20:0');
+            SELECT `Id` FROM `SSOApps` WHERE `SSO App Name` LIKE '% {domain}' ORDER BY `Id`;").Split('\n');
+
+        // The full one is shown, then the bare one chosen and saved: it keeps its empty address and gets no attribute.
+        portal.Get("customizessoapptemplate.aspx");
+        portal.Raise("ddlSSOApp", "", ("ddlSSOApp", templates[0]));
+        Assert.Equal("https://one.example.test/login", portal.Value("tbxSSO_SP_Login_URL"));
+        portal.Raise("ddlSSOApp", "", ("ddlSSOApp", templates[1]));
+        Assert.Equal("", portal.Value("tbxSSO_SP_Login_URL"));
+        portal.Click("btnAction");
+        Assert.Contains("The data was saved.", portal.Messages());
+        Assert.Equal("[]\t0", PortalClient.Sql($"SELECT CONCAT('[',IFNULL(`SSO Default SP Login URL`,''),']'), IFNULL(`SSO Default Attribute List Value Pairs`,'') LIKE '%<name>mail</name>%' FROM `SSOApps` WHERE `Id`={templates[1]};"));
     }
 
     [Fact]
