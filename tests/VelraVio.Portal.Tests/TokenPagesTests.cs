@@ -166,6 +166,22 @@ public class TokenPagesTests
     }
 
     [Fact]
+    public void Assign_refuses_a_typed_user_name_that_no_search_offered()
+    {
+        var (partnerId, _, portal, name) = SignedInTenant("assigntyped");
+        User(partnerId, "user-" + name);
+        Token(partnerId, name);
+
+        // The name typed in full, without the autocomplete's search: the page asks for a user from the list and gives the token to nobody.
+        portal.Get("deviceassign.aspx");
+        portal.Click("btnAction", ("tbxPrinted_Serial_NumberData", name), ("tbxAssignedUser", "user-" + name));
+
+        Assert.Contains("Choose a user from the list.", portal.Messages());
+        Assert.DoesNotContain(portal.Toasts(), toast => toast.StartsWith("success:"));
+        Assert.Equal("NULL", PortalClient.Sql($"SELECT `Assigned Partner User Id` FROM `Device` WHERE `Printed Serial Number`='{name}';"));
+    }
+
+    [Fact]
     public void Move_takes_a_token_to_another_tenant_in_stock()
     {
         var (sourceId, _, portal, name) = SignedInTenant("move", "Y");
