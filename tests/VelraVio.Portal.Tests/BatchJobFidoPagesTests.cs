@@ -85,4 +85,45 @@ public class BatchJobFidoPagesTests
         Assert.Equal("Authentication\t" + policy + "\nRegistration\t" + policy,
             PortalClient.Sql($"SELECT `policy_type`, `json` FROM `FIDOPolicyJson` WHERE `partner_id`={partnerId} ORDER BY `policy_type`;"));
     }
+
+    [Fact]
+    public void The_batch_token_and_fido_pages_take_the_postbacks_of_an_admin_who_has_not_opened_the_start_page()
+    {
+        // A tenant admin whose sessions go straight to each page: no tenant filter was kept in the session.
+        string name = "nofilter-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(name);
+        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + name);
+        string batchId = PortalClient.Sql($"INSERT INTO `Batch` (`Partner Id`,`Description`) VALUES ({partnerId},'spare {name}'); SELECT LAST_INSERT_ID();");
+        int token = TokenPagesTests.Token(partnerId, name);
+
+        // A batch's and a token's delete icons, confirmed, delete them.
+        PortalClient batches = new PortalClient(adminId);
+        batches.Get("batches.aspx");
+        batches.RaiseGridEvent("Delete", batchId);
+        batches.Click("btnConfirm");
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `Batch` WHERE `Id`={batchId};"));
+        PortalClient devices = new PortalClient(adminId);
+        devices.Get("devices.aspx");
+        devices.RaiseGridEvent("Delete", token.ToString());
+        devices.Click("btnConfirm");
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `Device` WHERE `Id`={token};"));
+
+        // A U2F app id is added, and its origins saved twice: an origin given again is skipped and the ones after it kept.
+        PortalClient u2f = new PortalClient(adminId);
+        u2f.Get("clientcustomizeu2f.aspx");
+        u2f.Click("btnNew", ("tbxNewAppId", "https://app.example"));
+        string cell = System.Text.RegularExpressions.Regex.Match(u2f.Html, "name=\"([^\"]*\\$Grid1)\\$rows\"").Groups[1].Value + "$cell";
+        u2f.Click("btnAction", (cell + "0_1", "https://one.example"), (cell + "1_1", "https://two.example"));
+        u2f.Click("btnAction", (cell + "2_1", "https://one.example"), (cell + "3_1", "https://three.example"));
+        Assert.Equal("https://app.example\nhttps://one.example\nhttps://two.example\nhttps://three.example",
+            PortalClient.Sql($"SELECT `Facet App` FROM `FIDOFacetList` WHERE `Partner Id`={partnerId} AND `AppId`='https://app.example' AND `Fido Type`=8 ORDER BY `Id`;"));
+
+        // The UAF policy is saved.
+        string policy = "{\"accepted\":[[{\"aaid\":[\"4e4e#4005\"]}]]}";
+        PortalClient uaf = new PortalClient(adminId);
+        uaf.Get("clientcustomizeuaf.aspx");
+        uaf.Click("btnAction", ("tbxPolicyJson", policy));
+        Assert.Equal("Authentication\t" + policy + "\nRegistration\t" + policy,
+            PortalClient.Sql($"SELECT `policy_type`, `json` FROM `FIDOPolicyJson` WHERE `partner_id`={partnerId} ORDER BY `policy_type`;"));
+    }
 }
