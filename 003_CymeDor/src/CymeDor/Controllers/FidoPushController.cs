@@ -63,9 +63,9 @@ public class FidoPushController : SyleLioBaseController
         else
         {
             pushRequest.FidoRequest = u2fRequest;
-            // This replaces the whole response, so the "U2F Authentication" message set above is
-            // lost when the push is sent.
-            response = await SendPushRequestAsync("CATEGORY_U2F", pushRequest, ApiKeyTenant);
+            // The "U2F Authentication" message set above is kept; the default response this
+            // returns is not used.
+            await SendPushRequestAsync("CATEGORY_U2F", pushRequest, ApiKeyTenant);
         }
 
         return Ok(response);
