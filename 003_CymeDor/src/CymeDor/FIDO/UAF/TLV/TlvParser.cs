@@ -93,6 +93,7 @@ namespace CymeDor.FIDO.UAF.TLV
 
         public List<TlvAbstract> ParseTransaction(byte[] bytes)
         {
+        parseNext:
             if (bytes.Length == 0)
             {
                 return tlvCollection;
@@ -151,7 +152,8 @@ namespace CymeDor.FIDO.UAF.TLV
             }
 
             tlvCollection.Add(tlvAbstract);
-            ParseTransaction(current);
+            bytes = current;
+            goto parseNext;
             return tlvCollection;
         }
 
