@@ -188,4 +188,36 @@ public class JobTests
         _api.Admin_("api/admin/token/delete", new { psn, username = user });
         _api.Admin_("api/admin/token/find", new { psn, username = user }, HttpStatusCode.BadRequest);
     }
+
+    [Fact]
+    public void AdminTokenCreate_FidoTokenNeedsNoOathSection()
+    {
+        var psn = "FT-" + _api.Id;
+        _api.Admin_("api/admin/token/create", new { psn, type = 8, status = 0, version = "1", fido = new { type = 25 } }, HttpStatusCode.Created);
+        Assert.Equal(25, Convert.ToInt32(Api.Scalar("SELECT `OTP Type` FROM `Device` WHERE `Printed Serial Number` = @psn", ("psn", psn))));
+    }
+
+    [Fact]
+    public void AdminTokenCreate_KeepsTheTokenAndItsUserInOneTenant()
+    {
+        var other = new Api();
+        var psn = "XT-" + _api.Id;
+        var oath = new { type = 1, digits = 6, timeStep = 30 };
+
+        // a super admin naming another tenant names a user of it too: the token is not the caller's
+        var superAdmin = "sa-" + _api.Id;
+        _api.AddUser(superAdmin, "Super-Pw1", "S");
+        var superToken = (string)_api.Login(superAdmin, "Super-Pw1")["data"]["token"];
+        _api.Post("api/admin/token/create", new { partnerDomain = "cymedor-" + other.Id, psn, type = 8, status = 0, version = "1", oath },
+            superToken, HttpStatusCode.BadRequest);
+
+        // a sign-in session of another tenant's user names no user of this tenant
+        var session = "session-" + other.Id;
+        Api.Exec(@"INSERT INTO `PartnerUserSSOActivation` (`Partner Id`, `Partner User Id`, `SSO Mobile Session Token`, `Session Token Type`,
+              `Session Token Expiration`) VALUES (@t, @u, @s, 1, NOW() + INTERVAL 30 MINUTE)",
+            ("t", other.TenantId), ("u", other.AddUser("st-" + other.Id, "pw")), ("s", session));
+        _api.Admin_("api/admin/token/create", new { psn, username = session, type = 8, status = 0, version = "1", oath }, HttpStatusCode.NotFound);
+
+        Assert.Equal(0L, Api.Scalar("SELECT COUNT(*) FROM `Device` WHERE `Printed Serial Number` = @psn", ("psn", psn)));
+    }
 }
