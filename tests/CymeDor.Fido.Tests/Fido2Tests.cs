@@ -81,6 +81,26 @@ public class Fido2Tests
     }
 
     [Fact]
+    public async Task AssertionNeedsTheUserPresentButNoUserHandle()
+    {
+        SoftAuthenticator key = await Register(await _fx.SignedInClient(), rsa: false, format: "packed");
+        HttpClient client = _fx.KeyClient();
+
+        // an answer signed without the user present (flags 0x00) is refused
+        JObject options = await FidoFixture.Post(client, "api/fido/v2/assertion/options", new { username = _fx.UserName, fidoType = 25 });
+        JObject absent = await FidoFixture.Post(client, "api/fido/v2/assertion/result/legacy",
+            key.Assert((string)options["challenge"], FidoFixture.Origin, 1, flags: 0x00));
+        Assert.Equal("failed", (string)absent["status"]);
+
+        // a second-factor key may leave out the optional user handle
+        options = await FidoFixture.Post(client, "api/fido/v2/assertion/options", new { username = _fx.UserName, fidoType = 25 });
+        JObject answer = JObject.FromObject(key.Assert((string)options["challenge"], FidoFixture.Origin, 2));
+        ((JObject)answer["response"]).Remove("userHandle");
+        JObject signedIn = await FidoFixture.Post(client, "api/fido/v2/assertion/result/legacy", answer);
+        Assert.True("ok" == (string)signedIn["status"], signedIn.ToString());
+    }
+
+    [Fact]
     public async Task RegistrationRejectsWrongOrigin()
     {
         HttpClient client = await _fx.SignedInClient();

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -86,6 +87,48 @@ public class UafTests
         Assert.Equal(1491, (int)get["statusCode"]);
         Assert.NotNull(await FidoFixture.Scalar(@"SELECT s.`Id` FROM `PartnerUserSSOActivation` s JOIN `PartnerUser` u ON u.`Id` = s.`Partner User Id`
             WHERE u.`Login Name` = @u AND s.`Session Token Type` = 2", ("@u", user)));
+    }
+
+    [Fact]
+    public async Task ConformanceAssertionOptionsForAnUnknownUserAnswerFailed()
+    {
+        if (await FidoFixture.Scalar("SELECT `Id` FROM `Partner` WHERE `Domain Name` = 'SP_QA'") == null)
+        {
+            await FidoFixture.Scalar("INSERT INTO `Partner` (`Partner Name`, `Domain Name`, `Printed Serial Number Prefix`) VALUES ('SP_QA', 'SP_QA', 'QA')");
+        }
+        JObject options = await FidoFixture.Post(_fx.KeyClient(), "api/test/assertion/options", new { username = "nobody" + _fx.Suffix, fidoType = 25 });
+        Assert.True(200 == (int)options["httpStatus"], options.ToString());
+        Assert.Equal("failed", (string)options["status"]);
+    }
+
+    [Fact]
+    public async Task DeregistrationRemovesEveryRegistrationOfTheUser()
+    {
+        // a user of its own with a sign-in session and, per round, two registrations of one AAID
+        int user = (int)await FidoFixture.Scalar(@"INSERT INTO `PartnerUser` (`Partner Id`, `Login Name`, `Login Password`, `First Name`,
+                `Last Name`, `Admin Privilege`, `Super Admin Privilege`, `Created Date`) VALUES (@p, @u, 'Secret1!', 'Uaf', 'User', 'N', 'N', NOW(6));
+            SELECT LAST_INSERT_ID();", ("@p", _fx.TenantId), ("@u", "dereg" + _fx.Suffix));
+        string session = "dereg-session-" + _fx.Suffix;
+        await FidoFixture.Scalar(@"INSERT INTO `PartnerUserSSOActivation` (`Partner Id`, `Partner User Id`, `SSO Mobile Session Token`,
+                `Session Token Type`, `Session Token Expiration`) VALUES (@p, @i, @s, 1, DATE_ADD(NOW(6), INTERVAL 30 MINUTE))",
+            ("@p", _fx.TenantId), ("@i", user), ("@s", session));
+        HttpClient client = _fx.KeyClient();
+
+        // the default deregistration, then deregisterAll
+        foreach (object context in new object[] { new { sessionToken = session }, new { sessionToken = session, deregisterAll = true } })
+        {
+            string[] keys = { SoftAuthenticator.B64(Guid.NewGuid().ToByteArray()), SoftAuthenticator.B64(Guid.NewGuid().ToByteArray()) };
+            foreach (string keyId in keys)
+            {
+                await FidoFixture.Scalar(@"INSERT INTO `DeviceFIDOApp` (`Partner Id`, `Partner User Id`, `KeyHandleB64`, `AAID`, `State`)
+                    VALUES (@p, @i, @k, 'ABCD#1234', -1)", ("@p", _fx.TenantId), ("@i", user), ("@k", keyId));
+            }
+            JObject dereg = await FidoFixture.Post(client, "api/uaf/get", new { op = "Dereg", context = JsonConvert.SerializeObject(context) });
+            Assert.True(1200 == (int)dereg["statusCode"], dereg.ToString());
+            JArray authenticators = (JArray)JArray.Parse((string)dereg["uafRequest"])[0]["authenticators"];
+            Assert.Equal(keys.OrderBy(k => k), authenticators.Select(a => (string)a["keyID"]).OrderBy(k => k));
+            Assert.Equal(0L, await FidoFixture.Scalar("SELECT COUNT(*) FROM `DeviceFIDOApp` WHERE `Partner User Id` = @i", ("@i", user)));
+        }
     }
 
     [Fact]
