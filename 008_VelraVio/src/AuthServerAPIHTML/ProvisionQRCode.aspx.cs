@@ -58,7 +58,7 @@ namespace AuthServerAPIHTML
                 {
                     sb.Append(api.ErrorCode.Code);
                     sb.Append('\n');
-                    sb.Append(api.ErrorMsg.Replace('\n', ' '));
+                    sb.Append(Server.HtmlEncode(api.ErrorMsg.Replace('\n', ' ')));
                     sb.Append('\n');
                     return;
                 }
@@ -78,7 +78,7 @@ namespace AuthServerAPIHTML
                 {
                     sb.Append(api.ErrorCode.Code);
                     sb.Append('\n');
-                    sb.Append(api.ErrorMsg.Replace('\n', ' '));
+                    sb.Append(Server.HtmlEncode(api.ErrorMsg.Replace('\n', ' ')));
                     sb.Append('\n');
                 }
             }
@@ -86,7 +86,7 @@ namespace AuthServerAPIHTML
             {
                 sb.Append("9900");
                 sb.Append('\n');
-                sb.Append(e.Message.Replace('\n', ' '));
+                sb.Append(Server.HtmlEncode(e.Message.Replace('\n', ' ')));
                 sb.Append('\n');
             }
             finally

@@ -30,7 +30,9 @@ namespace AuthServerAPIHTML
             sb.Append("<textarea rows=80 cols=20>");
             sb.Append("\n");
 
-            this.ProcessRequest(sb);
+            StringBuilder body = new StringBuilder();
+            this.ProcessRequest(body);
+            sb.Append(HttpUtility.HtmlEncode(body.ToString()));
 
             sb.Append("</textarea>");
             sb.Append("\n");
