@@ -78,8 +78,7 @@ namespace EventLogSyncServiceLib
                 // Fill IP address data of the client connection attempt - this must be after GetConnection()
                 _authServerApi.IpAddressData = new SyleLioClassLib.Models.IpAddressData(GetClientIpAddress());
 
-                // Can still be -1 when SynchronizeStart returned success without authorizing, for
-                // example after a failed GetConnection that left errorCode at 0.
+                // Still -1 when SynchronizeStart authorized no partner.
                 if (_partnerId == -1)
                 {
                     ret.ErrorMsg = _authServerApi.GetSystemMessage("ASAPI_PARTNER_EVENTLOG_SYNC_FAILED").Replace("%1", "_mPartnerId == -1");
@@ -235,9 +234,8 @@ namespace EventLogSyncServiceLib
                 // Fill IP address data of the client connection attempt
                 _authServerApi.IpAddressData = new SyleLioClassLib.Models.IpAddressData(GetClientIpAddress());
 
-                // GetConnection returns false with errorCode 9900 when opening throws; if Connect
-                // returns false without throwing, errorCode stays 0, which matches success for the
-                // caller.
+                // GetConnection returns false with errorCode 9900 when the connection could not be
+                // opened.
                 if (GetConnection(_connection, ref errorMsg, ref errorCode))
                 {
                     // Authorized?
@@ -314,6 +312,7 @@ namespace EventLogSyncServiceLib
                     conn.OpenConnection();
                     return true;
                 }
+                errorCode = 9900;
             }
             catch (Exception ex)
             {
