@@ -28,6 +28,17 @@ public class DoorTests
     }
 
     [Fact]
+    public void EnrollUserRefusesAKeyOfAnotherLengthOrNotInBase64AndEnrolsNobody()
+    {
+        Site.Sql("DELETE FROM `PartnerUser` WHERE `Login Name`='door-badkey';");
+        var user = $"UFN=Test&ULN=User&ULO=door-badkey&ULP={Uri.EscapeDataString(Site.Password)}&UEM=door-badkey@localhost&DT=1&PWT=0&PWL=6&PWW=10&psn=PSN-door-badkey";
+        // a 160-bit key, where the door takes 80 bits
+        Assert.Equal(new[] { "8100", "SecretKey is invalid wrong length" }, Site.Html("EnrollUser", $"{user}&SKYH={Site.KeyHex}{Site.KeyHex}"));
+        Assert.Equal(new[] { "8100", "SKYB64 parameter is invalid" }, Site.Html("EnrollUser", $"{user}&SKYB64=abc"));
+        Assert.Equal("0", Site.Sql("SELECT COUNT(*) FROM `PartnerUser` WHERE `Login Name`='door-badkey';"));
+    }
+
+    [Fact]
     public void TokenIsActivatedAndResynchronisedWithTwoConsecutiveCodes()
     {
         Site.Enroll("door-sync");
@@ -272,6 +283,24 @@ public class DoorTests
         var sync = Site.Json(Site.Oath, "directory_sync_start", new { last = true, group = 0, adusers = new[] { new { Username = "door-sync-ad", GivenName = "Dir", SirName = "User", Email = "door-sync-ad@localhost", Status = "enabled" } } });
         Assert.True(Site.Code(sync) == 0, sync.ToJsonString());
         Assert.Equal("1", Site.Sql("SELECT COUNT(*) FROM `PartnerUser` WHERE `Login Name`='door-sync-ad';"));
+    }
+
+    [Fact]
+    public void DirectorySyncOfAListWithAnEntryThatIsNoUserAddsNobody()
+    {
+        Site.Sql("DELETE FROM `PartnerUser` WHERE `Login Name`='door-sync-part';");
+        var sync = Site.Json(Site.Oath, "directory_sync_start", new { last = true, group = 0, adusers = new object[] { new { Username = "door-sync-part", GivenName = "Dir", SirName = "User", Email = "door-sync-part@localhost", Status = "enabled" }, "door-sync-other" } });
+        Assert.NotEqual(0, Site.Code(sync));
+        Assert.Equal("0", Site.Sql("SELECT COUNT(*) FROM `PartnerUser` WHERE `Login Name`='door-sync-part';"));
+    }
+
+    [Fact]
+    public void PhoneDeletingItsPushRegistrationWithAnotherProvisionTokenIsRefused()
+    {
+        var tokenId = Site.Enroll("door-push-del");
+        Assert.Equal(0, Site.Code(Site.Json(Site.Push, "provision_device", new { deviceId = tokenId, pw = Site.Password, token = "push-1", pushType = "1", deviceName = "phone" }, null, null)));
+        Assert.NotEqual(0, Site.Code(Site.Json(Site.Push, "delete_push_user_device", new { deviceId = tokenId, provisionToken = "another" }, null, null)));
+        Assert.Equal("1", Site.Sql($"SELECT COUNT(*) FROM `MobilePushNotification` WHERE `Device Id`=(SELECT `Id` FROM `Device` WHERE `Unique Identifier`='{tokenId}');"));
     }
 
     [Fact]
