@@ -304,6 +304,8 @@ namespace VelraVio
         {
             var apiAccessControlKeys = WebUtil.GetApiAccessControlKeys(_partnerId);
             ddlApiAccessControlKey.Items.Clear();
+            tbxLoginName.Text = string.Empty;
+            tbxLoginKey.Text = string.Empty;
             if (!apiAccessControlKeys.Any())
             {
                 divNoApiAccessControlKeysFound.Visible = true;
