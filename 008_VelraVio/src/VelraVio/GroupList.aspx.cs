@@ -249,31 +249,28 @@ namespace VelraVio
                                                 Replace("%1", "groups"))
                                                 .Append("<br/><br/>");
 
-            // The counter starts at -1 so the first checked row is index 0. The first ten rows are
-            // listed and queued. At the eleventh the loop stops and reports the rest: with 25
-            // checked, 10 names are shown and the overflow line reports 25 - 10 = 15. Only those
-            // ten ids reach the session list.
+            // The counter starts at -1 so the first checked row is index 0. Every checked row is
+            // queued; the first ten are listed and the eleventh reports the rest: with 25
+            // checked, 10 names are shown and the overflow line reports 25 - 10 = 15.
             int iOverflowCount = -1;
             int iTotalCnt = Grid1.CheckedItems.Length;
 
             foreach (GridItem item in Grid1.CheckedItems)
             {
                 iOverflowCount++;
+                alMembershipIds.Add(item.Key.ToInt32());
+                alMembershipAudit.Add(item.Cells[2].Value);
 
                 if (iOverflowCount < 10)
                 {
                     sb.Append(HttpUtility.HtmlEncode(Convert.ToString(item.Cells[2].Value))).Append("<br/>");
-                    alMembershipIds.Add(item.Key.ToInt32());
-                    alMembershipAudit.Add(item.Cells[2].Value);
                 }
-                else
+                else if (iOverflowCount == 10)
                 {
                     // Replace runs over the whole builder, not just the appended overflow text, so
                     // every "%1" still in the message gets the remaining count.
                     sb.Append(GetSystemMessage("ConfirmationOverflowMessage")).Append("<br/>")
                         .Replace("%1", (iTotalCnt - iOverflowCount).ToString());
-
-                    break;
                 }
             }
 

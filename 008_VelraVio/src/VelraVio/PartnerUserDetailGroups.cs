@@ -199,16 +199,15 @@ namespace VelraVio
             foreach (EO.Web.GridItem d in GridApps.CheckedItems)
             {
                 count++;
+                Ids.Add(((object)d.Key).ToInt32());
                 if (count < 10)
                 {
                     deleteMessage.Append(Server.HtmlEncode(Convert.ToString(d.Cells[2].Value))).Append("<br/>");
-                    Ids.Add(((object)d.Key).ToInt32());
                 }
-                else
+                else if (count == 10)
                 {
                     deleteMessage.Append(GetSystemMessage("ConfirmationOverflowMessage")).
                         Append("<br/>").Replace("%1", (totalCount - count).ToString());
-                    break;
                 }
             }
             if (Ids.Count == 0 && groupId.HasValue)

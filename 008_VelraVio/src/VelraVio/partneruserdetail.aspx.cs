@@ -932,23 +932,22 @@ namespace VelraVio
             var index = -1;
             var checkedCount = Grid1.CheckedItems.Length;
 
-            // Only the first 10 checked rows are listed and queued for deletion. At the 11th row
-            // an overflow line gives the remaining count, for example 12 checked gives 12 - 10 =
-            // 2. The Replace runs over the whole message built so far.
+            // Every checked row is queued for deletion; only the first 10 are listed. At the 11th
+            // row an overflow line gives the remaining count, for example 12 checked gives 12 - 10
+            // = 2. The Replace runs over the whole message built so far.
             foreach (EO.Web.GridItem item in Grid1.CheckedItems)
             {
                 index++;
+                deviceIds.Add(IntExtensions.ToInt32(item.Key));
+                auditItems.Add(item.Cells[2].Value);
                 if (index < 10)
                 {
                     message.Append(item.Cells[2].Value).Append("<br/>");
-                    deviceIds.Add(IntExtensions.ToInt32(item.Key));
-                    auditItems.Add(item.Cells[2].Value);
                 }
-                else
+                else if (index == 10)
                 {
                     message.Append(GetSystemMessage("ConfirmationOverflowMessage")).Append("<br/>")
                         .Replace("%1", (checkedCount - index).ToString());
-                    break;
                 }
             }
 
