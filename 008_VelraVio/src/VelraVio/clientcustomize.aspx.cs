@@ -420,7 +420,7 @@ namespace VelraVio
                         auditNames.Add(displayName);
                         if (displayedItems <= 10)
                         {
-                            messageBuilder.Append(displayName).Append("<br/>");
+                            messageBuilder.Append(HttpUtility.HtmlEncode(displayName)).Append("<br/>");
                         }
                         else if (displayedItems == 11)
                         {
@@ -443,7 +443,7 @@ namespace VelraVio
                         var name = gridItem.Cells[3].Value?.ToString() ?? "";
                         var code = gridItem.Cells[2].Value?.ToString() ?? "";
                         var displayName = name + " (" + code + ")";
-                        messageBuilder.Append(displayName).Append("<br/>");
+                        messageBuilder.Append(HttpUtility.HtmlEncode(displayName)).Append("<br/>");
                         auditNames.Add(displayName);
                         itemsForDelete.Add(singleTemplateId);
                         break;

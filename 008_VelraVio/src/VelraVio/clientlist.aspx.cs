@@ -132,7 +132,7 @@ namespace VelraVio
                     ids.Add(item.Key.ToInt32());
                     deleteList.Add(item.Cells[2].Value);
                     if (i < MaxItemsDeleteMessage)
-                        message.Append(item.Cells[2].Value).Append("<br/>");
+                        message.Append(Server.HtmlEncode(Convert.ToString(item.Cells[2].Value))).Append("<br/>");
                     else if (i == MaxItemsDeleteMessage)
                     {
                         // On the sixteenth checked row (i == 15) the overflow text is appended and
@@ -154,7 +154,7 @@ namespace VelraVio
                     {
                         if (partnerId == item.Key.ToInt32())
                         {
-                            message.Append(item.Cells[2].Value).Append("<br/>");
+                            message.Append(Server.HtmlEncode(Convert.ToString(item.Cells[2].Value))).Append("<br/>");
                             deleteList.Add(item.Cells[2].Value);
                             break;
                         }

@@ -942,7 +942,7 @@ namespace VelraVio
                 auditItems.Add(item.Cells[2].Value);
                 if (index < 10)
                 {
-                    message.Append(item.Cells[2].Value).Append("<br/>");
+                    message.Append(Server.HtmlEncode(Convert.ToString(item.Cells[2].Value))).Append("<br/>");
                 }
                 else if (index == 10)
                 {
@@ -959,7 +959,7 @@ namespace VelraVio
                 {
                     if (deviceId == IntExtensions.ToInt32(item.Key))
                     {
-                        message.Append(item.Cells[2].Value).Append("<br/>");
+                        message.Append(Server.HtmlEncode(Convert.ToString(item.Cells[2].Value))).Append("<br/>");
                         auditItems.Add(item.Cells[2].Value);
                         break;
                     }
