@@ -80,4 +80,20 @@ public class UserReadOnlyTests
         Assert.EndsWith("home.aspx", portal.Url);
         Assert.DoesNotContain("admin-" + domain, portal.Html);
     }
+
+    [Fact]
+    public void The_help_desk_saves_a_user_without_touching_its_password()
+    {
+        string domain = "hdsave-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(domain);
+        int deskId = PortalClient.CreateAdmin(partnerId, "desk-" + domain, "3");
+        int userId = TokenPagesTests.User(partnerId, "gus-" + domain);
+        PortalClient portal = PortalClient.SignIn(deskId);
+        portal.Get("partneruserdetailreadonly.aspx?Id=" + userId);
+
+        // The password box opens locked and empty; saving leaves the stored password as it was.
+        portal.Raise("btlSave");
+        Assert.Contains("success: The user was updated.", portal.Toasts());
+        Assert.Equal("Secret1!", PortalClient.Sql($"SELECT `Login Password` FROM `PartnerUser` WHERE `Id`={userId};"));
+    }
 }
