@@ -59,4 +59,21 @@ public class GroupPagesTests
         portal.ClickWithGridRows("btnAction", "GridApps", opsId);
         Assert.Equal(opsId, PortalClient.Sql($"SELECT GROUP_CONCAT(`Group Id`) FROM `PartnerGroupsUser` WHERE `Partner User Id`={userId};"));
     }
+
+    [Fact]
+    public void A_new_groups_directory_group_and_end_point_are_saved_with_it()
+    {
+        string domain = "adgrp-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(domain);
+        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + domain, "Y");
+        PortalClient portal = PortalClient.SignIn(adminId);
+
+        portal.Get("groupdetail.aspx?Id=-1");
+        portal.Click("btnAction", ("tbxGroupName", "Field"), ("tbxActiveDirectoryGroup", "cn=Field,ou=groups,dc=sylelio,dc=test"),
+            ("tbxActiveDirectoryEndPoint", "127.0.0.1:3389/dc=sylelio,dc=test"));
+
+        Assert.Contains("success: The group was added.", portal.Toasts());
+        Assert.Equal("cn=Field,ou=groups,dc=sylelio,dc=test\t127.0.0.1:3389/dc=sylelio,dc=test",
+            PortalClient.Sql($"SELECT `AD Group Name`,`AD Group Filter` FROM `PartnerGroups` WHERE `Partner Id`={partnerId} AND `Group Name`='Field';"));
+    }
 }
