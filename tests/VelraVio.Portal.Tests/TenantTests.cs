@@ -52,6 +52,24 @@ public class TenantTests
         portal.Click("btnConfirm");
         Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `Partner` WHERE `Id`={partnerId};"));
     }
+
+    [Fact]
+    public void Clients_deletes_every_ticked_tenant_also_beyond_those_the_confirmation_names()
+    {
+        string prefix = "tlb-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "-";
+        string[] partnerIds = Enumerable.Range(10, 17).Select(number => PortalClient.CreateTenant(prefix + number).ToString()).ToArray();
+        PortalClient portal = SuperAdmin();
+        portal.Get("clients.aspx");
+        portal.Raise("tbxUserFilter", "", ("tbxUserFilter", prefix));
+        Assert.Equal(17, portal.GridKeys("Grid1").Length);
+
+        // All 17 ticked: the confirmation names the first 15 and counts the rest; confirming deletes all of them.
+        portal.Raise("hplDeleteSelected", "", portal.CheckGridRows("Grid1", partnerIds));
+        Assert.Contains("... and 2 more", portal.TextOf("lblMessage"));
+        portal.Click("btnConfirm");
+        Assert.Contains("success: The tenants were deleted.", portal.Toasts());
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `Partner` WHERE `Domain Name` LIKE '{prefix}%';"));
+    }
     [Fact]
     public void ClientDetailKeys_adds_an_api_key_that_signs_an_008_door_call_and_a_003_api_call()
     {
@@ -236,6 +254,23 @@ public class TenantTests
         Assert.StartsWith("text/plain", portal.ContentType);
         Assert.Equal(file.Replace("\r\n", "\n").Trim(), System.Text.Encoding.UTF8.GetString(portal.Body).Replace("\r\n", "\n").Trim());
     }
+
+    [Fact]
+    public void PamConfiguration_asks_for_an_account_when_the_chosen_options_leave_no_key()
+    {
+        var (partnerId, _, _, portal) = TenantAdmin("pamnokey");
+        // The tenant's only key may validate passcodes, not send a push.
+        var (login, _) = AddKey(partnerId, "1");
+        portal.Get("pamconfiguration.aspx");
+        Assert.Equal(login, portal.Value("tbxLoginName"));
+
+        // Allowing push leaves no key, and Generate says so instead of failing on the key shown before.
+        portal.Raise("chkboxAllowPushAuthentication", "", ("chkboxAllowPushAuthentication", "on"));
+        portal.Click("btnGenerate", ("tbxPushAppName", "ssh"), ("tbxPushReason", "Server login"));
+        Assert.Equal(System.Net.HttpStatusCode.OK, portal.Status);
+        Assert.Contains(portal.Messages(), message => message.Contains("Account is required."));
+        Assert.Equal("", portal.Value("tbxPAMConfiguration") ?? "");
+    }
     [Fact]
     public void ClientCustomize_saves_the_tenants_own_mail_server_and_lists_and_deletes_its_e_mail_templates()
     {
@@ -261,6 +296,21 @@ public class TenantTests
         portal.Click("btnConfirm");
         Assert.Contains("success: The templates were deleted.", portal.Toasts());
         Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `NotificationTemplate` WHERE `PartnerId`={partnerId};"));
+    }
+
+    [Fact]
+    public void ClientCustomize_keeps_the_stored_mail_server_password_when_only_the_host_changes()
+    {
+        var (partnerId, _, _, portal) = TenantAdmin("smtppw");
+        // The tenant's mail server with its password (the tenant has no key management: stored as typed).
+        PortalClient.Sql($"UPDATE `Partner` SET `SMTP Server`='smtp.tenant.example:25',`SMTP Server Username`='mailer',`SMTP Server Password`='mail-secret' WHERE `Id`={partnerId};");
+        portal.Get("clientcustomize.aspx");
+
+        // The password box opens locked and empty; a new host is saved beside the stored password.
+        portal.Click("btnAction", ("tbxSMTPServerHost", "smtp2.tenant.example"));
+        Assert.Contains("success: The e-mail settings were saved.", portal.Toasts());
+        Assert.Equal("smtp2.tenant.example:25\tmailer\tmail-secret",
+            PortalClient.Sql($"SELECT `SMTP Server`,`SMTP Server Username`,`SMTP Server Password` FROM `Partner` WHERE `Id`={partnerId};"));
     }
 
     [Fact]
