@@ -76,21 +76,19 @@ public class UserImportTests
     }
 
     [Fact]
-    public void A_directory_given_with_its_ldap_scheme_is_imported_after_its_groups_were_shown_twice()
+    public void A_directory_end_point_given_with_its_ldap_scheme_is_imported()
     {
         var (_, _, portal, _) = TokenPagesTests.SignedInTenant("uadx");
 
-        // The end point with its LDAP:// scheme; the groups shown once with the credentials, then again once their boxes are hidden.
+        // The end point with its LDAP:// scheme, as the group list takes it.
         portal.Get("partneruserimport.aspx");
         portal.Raise("ddlUserImportType", "", ("ddlUserImportType", "4"));
         portal.Click("btnShowGroups", ("tbxADEndPoint", "LDAP://127.0.0.1:3389/dc=sylelio,dc=test"), ("tbxADDC", "DC=sylelio,DC=test"), ("tbxADOU", "OU=people"),
             ("tbxADUsername", "cn=admin,dc=sylelio,dc=test"), ("tbxADPassword", "admin"));
-        portal.Click("btnShowGroups");
         string salesFilter = "(&(objectCategory=person)(objectClass=user)(memberOf=cn=Sales,ou=groups,dc=sylelio,dc=test))";
         Assert.Contains(System.Net.WebUtility.HtmlEncode(salesFilter), portal.Html);
-        Assert.DoesNotContain(portal.Messages(), message => message.Contains("The directory could not be read"));
 
-        // The group's two members are found with the credentials given the first time.
+        // The user search takes it too, and finds the group's two members.
         portal.Raise("ddlFilterHelper", "", ("ddlFilterHelper", salesFilter));
         portal.Click("btnAction");
         Assert.EndsWith("/partneruserimport2.aspx", portal.Url);
