@@ -257,6 +257,11 @@ namespace VelraVio
 
             foreach (GridItem item in Grid1.CheckedItems)
             {
+                // A row's own delete icon names the one group to delete; the checked rows are left out.
+                if (groupId != null)
+                {
+                    break;
+                }
                 iOverflowCount++;
                 alMembershipIds.Add(item.Key.ToInt32());
                 alMembershipAudit.Add(item.Cells[2].Value);
@@ -274,8 +279,8 @@ namespace VelraVio
                 }
             }
 
-            // The single-row path runs only when no rows are checked. If any row is checked, the
-            // row's delete icon deletes the checked rows instead of its own row.
+            // The single-row path deletes only the row whose delete icon was clicked, whether or not
+            // other rows are checked.
             if (alMembershipIds.Count == 0 && groupId != null)
             {
                 foreach (GridItem item in Grid1.Items)

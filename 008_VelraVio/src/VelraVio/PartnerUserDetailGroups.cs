@@ -198,6 +198,11 @@ namespace VelraVio
             int totalCount = GridApps.CheckedItems.Length;
             foreach (EO.Web.GridItem d in GridApps.CheckedItems)
             {
+                // A row's own delete icon names the one group to delete; the checked rows are left out.
+                if (groupId.HasValue)
+                {
+                    break;
+                }
                 count++;
                 Ids.Add(((object)d.Key).ToInt32());
                 if (count < 10)

@@ -97,7 +97,7 @@ namespace VelraVio
 
         /// <summary>
         /// Opens the delete confirmation dialog for the checked grid rows, or for the single row
-        /// given by partnerId when nothing is checked. The ids and names go into session so that
+        /// given by partnerId alone. The ids and names go into session so that
         /// btnConfirm_Click can act on them after the next postback.
         /// </summary>
         private void DeleteItems(int? partnerId = null)
@@ -127,6 +127,11 @@ namespace VelraVio
 
                 foreach (var item in Grid1.CheckedItems)
                 {
+                    // A row's own delete icon names the one account to delete; the checked rows are left out.
+                    if (partnerId.HasValue)
+                    {
+                        break;
+                    }
                     i++; 
                     // Ids and names collected here are the rows actually deleted on confirm.
                     ids.Add(item.Key.ToInt32());
@@ -145,8 +150,8 @@ namespace VelraVio
                     }
                 }
 
-                // A per-row Delete command ignores checked rows unless none are checked. The name
-                // is found by scanning the current page of the grid. If the key is not on that
+                // A per-row Delete command deletes only its own row, whether or not rows are checked.
+                // The name is found by scanning the current page of the grid. If the key is not on that
                 // page, the id is still added with no name shown.
                 if (ids.Count == 0 && partnerId.HasValue)
                 {

@@ -418,6 +418,12 @@ public partial class PartnerUserList : spCommonPage
 
         foreach (EO.Web.GridItem item in Grid1.CheckedItems)
         {
+            // A row's own delete icon names the one user to delete; the checked rows are left out.
+            if (partnerUserId.HasValue)
+            {
+                break;
+            }
+
             //
             // help desk admin and user not allow to delete any VIP users
             //
@@ -463,7 +469,7 @@ public partial class PartnerUserList : spCommonPage
         }
 
         //
-        // if there is nothing checked, but a user was selected. 
+        // a user was selected: only that user, whether or not rows are checked. 
         //
 
         if (userId.Count == 0 && partnerUserId != null)

@@ -937,6 +937,11 @@ namespace VelraVio
             // = 2. The Replace runs over the whole message built so far.
             foreach (EO.Web.GridItem item in Grid1.CheckedItems)
             {
+                // A row's own delete icon names the one token to delete; the checked rows are left out.
+                if (deviceId.HasValue)
+                {
+                    break;
+                }
                 index++;
                 deviceIds.Add(IntExtensions.ToInt32(item.Key));
                 auditItems.Add(item.Cells[2].Value);
