@@ -86,6 +86,13 @@ namespace VelraVio
         {
             CheckSession(GetType().Name, SyleLioUserRoleUtility.GetAdminRoleList());
             SetCurrentTab(NavigationTabs.m_SSOTab, null, null);
+            // The super administrator check runs on every request, postbacks included.
+            if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
+            {
+                WriteRoleViolationAudit(GetType().Name, "invalid request");
+                Response.Redirect("home.aspx");
+                return;
+            }
             if (!IsPostBack)
             {
                 lblpdivIdpSettings.Text = GetSystemMessage("frmTitleClientSettingsCustomizePartnerSSOApp_aspxdivIdpSettings");
@@ -110,12 +117,6 @@ namespace VelraVio
                 lblAssertionTimeSeconds.Text = GetSystemMessage("frmTitleClientSettingsCustomizePartnerSSOApp_aspxLabelTimeSeconds");
                 lblAssertionTimeDays.Text = GetSystemMessage("frmTitleClientSettingsCustomizePartnerSSOApp_aspxLabelTimeDays");
 
-                if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
-                {
-                    WriteRoleViolationAudit(GetType().Name, "invalid request");
-                    Response.Redirect("home.aspx");
-                    return;
-                }
                 // The id is copied from the session into ViewState on first load, so later
                 // postbacks read it from ViewState.
                 if (Session["SSOAppId"] != null)
