@@ -80,7 +80,7 @@ namespace VelraVio
         }
 
         //Initialize the control for the admin user
-        string text = GetSystemMessage("frmTitleHome_aspxLabelWelcome").Replace("%1", Util.CreateFullUserName(m_ospSession.CurrentUser.FirstName, m_ospSession.CurrentUser.LastName));
+        string text = GetSystemMessage("frmTitleHome_aspxLabelWelcome").Replace("%1", Server.HtmlEncode(Util.CreateFullUserName(m_ospSession.CurrentUser.FirstName, m_ospSession.CurrentUser.LastName)));
         Color color = Color.White;
         if (configMessages.Count > 0)
         {
