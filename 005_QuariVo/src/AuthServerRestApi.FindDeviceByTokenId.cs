@@ -16,12 +16,12 @@ namespace QuariVo
             {
                 // When _useHttpHeader is set, login name and key are sent as null in the body
                 // instead of their values.
-                r<string, string, string, string, string> obj = new r<string, string, string, string, string>("find_device", (!_useHttpHeader) ? LoginName : null, (!_useHttpHeader) ? LoginKey : null, printedSerialNumber, tokenId);
+                FindDeviceRequestObject<string, string, string, string, string> obj = new FindDeviceRequestObject<string, string, string, string, string>("find_device", (!_useHttpHeader) ? LoginName : null, (!_useHttpHeader) ? LoginKey : null, printedSerialNumber, tokenId);
                 string dataString = CreateJsonFromObject(obj);
 
                 // A second request object is built only for the trace, with the key replaced by
                 // "***", so the login key never reaches the trace file.
-                string traceString = CreateJsonFromObject(new r<string, string, string, string, string>("find_device", (!_useHttpHeader) ? LoginName : null, (!_useHttpHeader) ? "***" : null, printedSerialNumber, tokenId));
+                string traceString = CreateJsonFromObject(new FindDeviceRequestObject<string, string, string, string, string>("find_device", (!_useHttpHeader) ? LoginName : null, (!_useHttpHeader) ? "***" : null, printedSerialNumber, tokenId));
                 WriteTraceFile("find_device", "[AuthServerRestApi] FindDeviceByTokenId Request: {0}", traceString);
 
                 string jsonResponseString;

@@ -71,7 +71,7 @@ namespace QuariVo
     }
 
     /// <summary>find_device request: type, credentials, printed serial number and token id.</summary>
-    public class r<TType, TName, TKey, TPsn, TTokenId>
+    public class FindDeviceRequestObject<TType, TName, TKey, TPsn, TTokenId>
     {
         [JsonProperty("type")] public TType Type { get; }
         [JsonProperty("spAccountLoginName")] public TName AccountLoginName { get; }
@@ -79,7 +79,7 @@ namespace QuariVo
         [JsonProperty("psn")] public TPsn PrintedSerialNumber { get; }
         [JsonProperty("tokenID")] public TTokenId TokenId { get; }
 
-        public r(TType type, TName accountLoginName, TKey accountLoginKey, TPsn printedSerialNumber, TTokenId tokenId)
+        public FindDeviceRequestObject(TType type, TName accountLoginName, TKey accountLoginKey, TPsn printedSerialNumber, TTokenId tokenId)
         {
             Type = type;
             AccountLoginName = accountLoginName;
