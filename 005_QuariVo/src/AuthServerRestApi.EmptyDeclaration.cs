@@ -1,5 +1,0 @@
-namespace QuariVo;
-
-public partial class AuthServerRestApi
-{
-}
