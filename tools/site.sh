@@ -6,8 +6,8 @@
 #   tools/site.sh stop SITE [test]   stops that site
 # With "test" (008 only) the copy is the portal's test copy (.run/site008test, port 8083 in the tests): it
 # also loads the test-only module of tests/VelraVio.Portal.TestModule, which puts a signed-in portal
-# session into Session for a request with the header X-Test-Partner-User (DESIGN "Portal tests behind
-# the licence"). The site without "test" never loads it.
+# session into Session for a request with the header X-Test-Partner-User. The site
+# without "test" never loads it.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"

@@ -4,7 +4,7 @@
 // code the login page calls. X-Test-Hosted-Install: 1 marks the session a hosted install.
 // X-Test-Forgot-Password: DOMAIN puts the hand-over the login's "forgot password" link leaves for
 // forgotpassword.aspx (the tenant of that domain). The module passes no licence check: the pages
-// behind the login start from that session, as DESIGN's "Portal tests behind the licence" says.
+// behind the login start from that session.
 // The site on 8080 never loads it.
 using System;
 using System.Web;
