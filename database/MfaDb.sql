@@ -1,6 +1,6 @@
 -- MfaDb: the MFA database on MariaDB (10.11), loaded by tools/db.sh into an empty database MfaDb.
 --
--- How the names were derived (they are the original SQL Server names, which the first commit's SQL shows,
+-- How the names were derived (they are the original SQL Server names, which the code's SQL shows,
 -- e.g. [PartnerUser], [Partner Id], [Partner User Id], [Assigned Partner User Id], [Created On], [Max Users]):
 --  * Tables: as 006_MfaDbEf6 and 003's SolvoVexContext name them (Partner, PartnerSettings, PartnerUser, Device,
 --    PartnerSSOApps, ...). Tables neither has take the name of the SyleLioClassLib class that reads them without

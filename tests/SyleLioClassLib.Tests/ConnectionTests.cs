@@ -2,7 +2,7 @@ using Xunit;
 
 namespace SyleLioClassLib.Tests
 {
-    /// <summary>The first commit's T-SQL as the portal sends it, run on MariaDB.</summary>
+    /// <summary>The code's T-SQL as the portal sends it, run on MariaDB.</summary>
     public class ConnectionTests : IClassFixture<Tenant>
     {
         private readonly Tenant _t;

@@ -192,7 +192,7 @@ namespace SyleLioClassLib.Database
         private static readonly Regex SelectTop = new Regex(@"^(\s*SELECT\s+)TOP\s*\(?\s*(\d+)\s*\)?\s+", RegexOptions.IgnoreCase);
 
         /// <summary>
-        /// The first commit's T-SQL in the form MariaDB takes: SELECT TOP n gives LIMIT n at the
+        /// The code's T-SQL in the form MariaDB takes: SELECT TOP n gives LIMIT n at the
         /// end, and names and literals joined by + (with a literal among them) are joined by
         /// CONCAT, as SQL Server joins strings with +.
         /// </summary>
