@@ -66,7 +66,7 @@ namespace SyleLioClassLib.Database
         /// <summary>The key-management object the product's OATH code (DalsaRo.Crypto) takes.</summary>
         public DalsaRo.Crypto.KeyManagement KeyManagement()
         {
-            return new DalsaRo.Crypto.KeyManagement((DalsaRo.Crypto.KeyManagement.KeyManagementProvider)(int)KeyProvider);
+            return new DalsaRo.Crypto.KeyManagement((DalsaRo.Crypto.KeyManagement.KeyManagementProvider)KeyProvider);
         }
 
         /// <summary>The stored form of a token key given in hex: hex of the key, encrypted by the provider.</summary>

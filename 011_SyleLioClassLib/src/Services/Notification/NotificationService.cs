@@ -90,7 +90,7 @@ namespace SyleLioClassLib.Services.Notification
                 {
                     case NotificationTransportEnum.Email:
                         new EmailService().Send(template.FromAddress, template.FromName, subject, body, request.Recipients, null, null,
-                            (MailPriority)(int)template.Priority, template.ContentFormat == NotificationContentFormatEnum.Html);
+                            (MailPriority)template.Priority, template.ContentFormat == NotificationContentFormatEnum.Html);
                         return NotificationResult.Succeeded();
                     case NotificationTransportEnum.Sms:
                     case NotificationTransportEnum.Voice:
