@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using SyleLioClassLib.Enums;
+using SyleLioClassLib.Sps;
 
 namespace SyleLioClassLib.Database
 {
@@ -27,8 +29,8 @@ namespace SyleLioClassLib.Database
                 TempOTPLifeTimeSeconds = 300,
                 SMSOTPLifeTimeSeconds = 300,
                 EmailOTPLifeTimeSeconds = 300,
-                EncyptionType = 0,
-                DirectoryAuthType = 0,
+                EncyptionType = (short)KeyManagementProviderEnum.NONE_BASE64,
+                DirectoryAuthType = (short)LoginTypeEnum.USE_INTERNAL_AUTHENTICATION,
                 EventSpoolerError = "0",
                 EventSpoolerInfo = "0",
                 EventSpoolerWarning = "0",
