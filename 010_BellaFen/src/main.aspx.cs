@@ -141,8 +141,8 @@ namespace BellaFen
             {
                 // Config values are resolved with fallbacks: CIRRUS_MOBILE and EVENT_BASED_OTP are
                 // used when no setting applies.
-                AddSoftToken((short)(int)Util.GetConfigDeviceType(tokenTypes, DeviceTypes.CIRRUS_MOBILE),
-                             (short)(int)Util.GetConfigOtpType(otpTypes, OTPTypes.EVENT_BASED_OTP),
+                AddSoftToken((short)Util.GetConfigDeviceType(tokenTypes, DeviceTypes.CIRRUS_MOBILE),
+                             (short)Util.GetConfigOtpType(otpTypes, OTPTypes.EVENT_BASED_OTP),
                               Util.GetGonfigOtpTokenWindowSize(),
                               Util.GetConfigOtpTokenDriftSize(),
                               Util.GetConfigOtpTokenUsage(Constants.DeviceUsage.AUTH));
