@@ -341,7 +341,7 @@ namespace BellaFen
 			message = string.Empty;
 
 			// Check for special error conditions
-			if ((svc.ErrorCode == 9999) || (svc.ErrorCode == 9998))
+			if ((svc.ErrorCode == AuthServerRestApi.AuthServerApiRestError) || (svc.ErrorCode == 9998))
 			{
 			  message = GetSystemMessage("frmTitleDefault_aspxMsgRESTError", false);
 			  // Write out to audit log
@@ -818,7 +818,7 @@ namespace BellaFen
 			case 9111:
 			  message = (del == Constants.SendPushMessageDeliveryMethods.Voice) ? "Voice authentication expired. Try sending again." : "Push authentication expired. Try sending again.";
 			  break;
-			case 9999:
+			case AuthServerRestApi.AuthServerApiRestError:
 			  message = "NetworkError";
 			  break;
 			default:
