@@ -63,8 +63,7 @@ public static class Password
 
         seBytes[passwordLength - 1] = validNumericalWords[rndBytes[passwordLength - 1] % validNumericalWordsLength];
 
-        var result = asciiEncoding.GetString(seBytes);
-        return result;
+        return asciiEncoding.GetString(seBytes);
     }
 
     public static bool IsValidSqlString(string arg)
@@ -130,7 +129,6 @@ public static class Password
         for (var i = 0; i < passwordLength; i++)
             seBytes[i] = validNumericalWords[rndBytes[i] % validNumericalWordsLength];
 
-        var result = asciiEncoding.GetString(seBytes);
-        return result;
+        return asciiEncoding.GetString(seBytes);
     }
 }

@@ -69,8 +69,7 @@ public static class RandomNumbers
                 }
             }
 
-            string s = Hex.ToHexString(buffer).Substring(0, sizeBytes * 2).ToUpper();
-            return s;
+            return Hex.ToHexString(buffer).Substring(0, sizeBytes * 2).ToUpper();
         }
         catch (Exception ex)
         {
@@ -100,8 +99,7 @@ public static class RandomNumbers
                 }
             }
 
-            string s = Hex.ToHexString(buffer).Substring(0, sizeBytes * 2).ToUpper();
-            return s;
+            return Hex.ToHexString(buffer).Substring(0, sizeBytes * 2).ToUpper();
         }
         catch (Exception ex)
         {
