@@ -255,8 +255,7 @@ namespace EvbeVan
             if (_remoteEndpointMessageProperty == null)
                 return string.Empty;
 
-            var _addr = _remoteEndpointMessageProperty.Address;
-            return _addr;
+            return _remoteEndpointMessageProperty.Address;
         }
 
     }

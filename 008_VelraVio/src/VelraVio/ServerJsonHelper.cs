@@ -311,8 +311,7 @@ namespace VelraVio
             }
             catch (Exception e)
             {
-                var response = FormatError("delete_items", e.Message, (short)9999);
-                return response;
+                return FormatError("delete_items", e.Message, (short)9999);
             }
         }
 

@@ -162,8 +162,7 @@ namespace VelraVio.Fido
                 }
             }
 
-            var tmp = new server_response(type, msg, (short)auditResultCode.Code);
-            return tmp;
+            return new server_response(type, msg, (short)auditResultCode.Code);
         }
 
 
