@@ -1931,8 +1931,7 @@ namespace BeldeMex
 
             var oHelper = new SendPushHelper();
             var ospSession = (spSession)HttpContext.Current.Session[spSession.SESSION_CONST];
-            var ret = oHelper.CancelPush(ospSession, HttpContext.Current);
-            return ret;
+            return oHelper.CancelPush(ospSession, HttpContext.Current);
         }
 
         [System.Web.Services.WebMethod(EnableSession = true)]
@@ -1943,8 +1942,7 @@ namespace BeldeMex
 
             var oHelper = new SendPushHelper();
             var ospSession = (spSession)HttpContext.Current.Session[spSession.SESSION_CONST];
-            var ret = oHelper.CheckPushStatusMethod(ospSession, HttpContext.Current);
-            return ret;
+            return oHelper.CheckPushStatusMethod(ospSession, HttpContext.Current);
         }
 
         [System.Web.Services.WebMethod(EnableSession = true)]
@@ -1962,8 +1960,7 @@ namespace BeldeMex
 
             var oHelper = new SendPushHelper();
             var ospSession = (spSession)HttpContext.Current.Session[spSession.SESSION_CONST];
-            var ret = oHelper.SendOtpMethod(deliveryMethod, ospSession, HttpContext.Current);
-            return ret;
+            return oHelper.SendOtpMethod(deliveryMethod, ospSession, HttpContext.Current);
         }
 
         [System.Web.Services.WebMethod(EnableSession = true)]
@@ -1974,8 +1971,7 @@ namespace BeldeMex
 
             var oHelper = new SendPushHelper();
             var ospSession = (spSession)HttpContext.Current.Session[spSession.SESSION_CONST];
-            var ret = oHelper.SendPushMethod(deliveryMethod, ospSession, HttpContext.Current);
-            return ret;
+            return oHelper.SendPushMethod(deliveryMethod, ospSession, HttpContext.Current);
         }
     }
 }
