@@ -1,3 +1,4 @@
+using Castle.Core.Internal;
 using log4net;
 using Microsoft.EntityFrameworkCore;
 using System;

@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Web;
-using DalsaRo.Extension;
+using Castle.Core.Internal;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,4 +1,4 @@
-using DalsaRo.Extension;
+using Castle.Core.Internal;
 using Newtonsoft.Json;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
