@@ -1,1 +1,1 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="attribution.ws2019.cs" Inherits="BeldeMex.Oidc.OidcDiscovery" %>
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="OidcUserInfo.cs" Inherits="BeldeMex.Oidc.OidcDiscovery" %>
