@@ -1690,11 +1690,11 @@ namespace VelraVio
             //
             // Login Password
             //
-            var wasPasswordDisabled = tbxLogin_PasswordData.Enabled;
+            var isPasswordBoxEnabled = tbxLogin_PasswordData.Enabled;
             // Validation and encryption run for a new user, or when the password box is enabled by
             // generate, a role change, or add mode. A locked box leaves the stored password
             // untouched.
-            if (!IsUpdate || wasPasswordDisabled) // newly entered user.  Must have a password
+            if (!IsUpdate || isPasswordBoxEnabled) // newly entered user.  Must have a password
             {
                 //
                 // Check if Useing PIN or Password
