@@ -164,18 +164,17 @@ namespace EventLogSyncServiceLib
                     ret.Message = message;
                     ret.Severity = tablePartnerUserAudit.Severity;
 
-                    // Despite the name, this is local time, not UTC; the audit row and the partner
-                    // settings get the same timestamp.
-                    DateTime utcnow = DateTime.Now;
+                    // The audit row and the partner settings get the same timestamp.
+                    DateTime now = DateTime.Now;
 
                     // Stamping RemoteSyncDate marks the event as handed out, so the next pull can
                     // move on to another event.
-                    tablePartnerUserAudit.RemoteSyncDate = utcnow;
+                    tablePartnerUserAudit.RemoteSyncDate = now;
                     tablePartnerUserAudit.Update();
 
                     // The partner settings record the id and time of the last event handed out.
                     tablePartnerSettings.LastEventLogSyncId = tablePartnerUserAudit.Id;
-                    tablePartnerSettings.LastEventLogSyncDate = utcnow;
+                    tablePartnerSettings.LastEventLogSyncDate = now;
                     tablePartnerSettings.Update(_connection);
 
                     ret.ErrorMsg = _authServerApi.GetSystemMessage("ASAPI_PARTNER_EVENTLOG_SYNC_SUCCEEDED");
