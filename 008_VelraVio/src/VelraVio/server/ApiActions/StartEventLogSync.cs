@@ -42,9 +42,7 @@ namespace VelraVio.server.ApiActions
                 var requestJson = json.ToString();
                 WriteTraceRequestJson(username, requestJson, ipAddr, partner);
 
-                // Despite its name this holds the requested output format, lower-cased, and is
-                // passed to SyncEventLogEx as such.
-                string sortFields = "piped";
+                string format = "piped";
                 int maxRecords = 1;
                 DateTime? startDateUtc = null;
                 DateTime? endDateUtc = null;
@@ -57,7 +55,7 @@ namespace VelraVio.server.ApiActions
                     // check for format
                     // default is piped
                     if (json.format != null)
-                        sortFields = json.format.ToString().ToLower();
+                        format = json.format.ToString().ToLower();
                 }
                 catch { }
 
@@ -127,7 +125,7 @@ namespace VelraVio.server.ApiActions
                             return res;
                         }
                         AuthServerApi.EventLogSyncResult result = api.SyncEventLogEx(db,
-                            connectSpAsApi, sortFields, maxRecords, startDateUtc, endDateUtc, ignoreSyncStatus);
+                            connectSpAsApi, format, maxRecords, startDateUtc, endDateUtc, ignoreSyncStatus);
                         // A null sync result reports the api error the same way as a failed
                         // authorization, but still falls through to the response trace.
                         if (result == null)
