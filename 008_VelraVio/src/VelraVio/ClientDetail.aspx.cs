@@ -696,17 +696,14 @@ namespace VelraVio
             chkboxPushVoice.Checked = SendOTPDeliveryMethodsExtensions.IsPushDeliveryMethodAllowed(chosenMethods, SendPushMessageDeliveryMethod.PushVoice);
         }
 
-        /// <summary>
-        /// Despite the parameter name, this sets the Checked state, not visibility.
-        /// </summary>
-        private void SetAll2FaLoginMethods(bool visible)
+        private void SetAll2FaLoginMethods(bool isChecked)
         {
-            chkboxSendOtpSms.Checked = visible;
-            chkboxSendOtpEmail.Checked = visible;
-            chkboxSendOtpVoice.Checked = visible;
-            chkboxPushSmsQuestion.Checked = visible;
-            chkboxPushAppQuestion.Checked = visible;
-            chkboxPushVoice.Checked = visible;
+            chkboxSendOtpSms.Checked = isChecked;
+            chkboxSendOtpEmail.Checked = isChecked;
+            chkboxSendOtpVoice.Checked = isChecked;
+            chkboxPushSmsQuestion.Checked = isChecked;
+            chkboxPushAppQuestion.Checked = isChecked;
+            chkboxPushVoice.Checked = isChecked;
         }
         private void SetControls(TablePartner partner, TablePartnerSettings partnerSettings)
         {
