@@ -29,15 +29,15 @@ namespace BeldeMex
         void System.Web.IHttpModule.Init(HttpApplication context)
         #pragma warning restore 1591
         {
-            // The handler is bound to AuthorizeRequest despite its name, so rewrites happen after
+            // The handler is bound to AuthorizeRequest, so rewrites happen after
             // authentication and before the handler runs.
-            context.AuthorizeRequest += new EventHandler(context_BeginRequest);
+            context.AuthorizeRequest += new EventHandler(context_AuthorizeRequest);
             _httpApp = context;
         }
 
 
         //=====================================================================
-        private void context_BeginRequest(object sender, EventArgs e)
+        private void context_AuthorizeRequest(object sender, EventArgs e)
         //=====================================================================
         {
             string path = _httpApp.Context.Request.Path;
@@ -45,18 +45,18 @@ namespace BeldeMex
             // /logon/ is a synonym for /login/ and is folded into it before the login check.
             if (path.Contains("/logon/"))
             {
-                SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_BeginRequest() processing /logon/ changing to /login/");
+                SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_AuthorizeRequest() processing /logon/ changing to /login/");
                 path = _httpApp.Context.Request.Path.Replace("/logon/", "/login/");
-                SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_BeginRequest() httpApp.Context.Request.Path  = {path}");
+                SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_AuthorizeRequest() httpApp.Context.Request.Path  = {path}");
             }
 
             if (path.Contains("/login/"))
             {
-                SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_BeginRequest() processing /logon/ changing to /login/");
+                SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_AuthorizeRequest() processing /logon/ changing to /login/");
                 // The rewrite is recomputed from the raw path, giving the same result as above
                 // when /logon/ was present.
                 path = _httpApp.Context.Request.Path.Replace("/logon/", "/login/");
-                SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_BeginRequest() httpApp.Context.Request.Path  = {path}");
+                SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_AuthorizeRequest() httpApp.Context.Request.Path  = {path}");
 
                 // The final segment after the last slash is taken as the code; a path ending in a
                 // slash has no code and is not rewritten.
@@ -73,7 +73,7 @@ namespace BeldeMex
                         // The code is appended unencoded after the existing query, so with an
                         // empty query the string starts with "&d=".
                         _httpApp.Context.RewritePath("~/SAML/SSOService.aspx", null, _httpApp.Context.Request.QueryString?.ToString() + "&d=" + code, false);
-                        SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_BeginRequest() processing /login/");
+                        SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_AuthorizeRequest() processing /login/");
                         return;
                     }
                 }
@@ -91,7 +91,7 @@ namespace BeldeMex
                         string code = _httpApp.Context.Request.Path.Substring(posSlash, _httpApp.Context.Request.Path.Length - posSlash);
                         // Metadata requests replace the whole query string with the encoded code.
                         _httpApp.Context.RewritePath("~/Meta.aspx", null, "d=" + System.Web.HttpUtility.UrlEncode(code), false);
-                        SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_BeginRequest() processing /meta/");
+                        SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_AuthorizeRequest() processing /meta/");
                         return;
                     }
                 }
@@ -112,7 +112,7 @@ namespace BeldeMex
                         string code = _httpApp.Context.Request.Path.Substring(posSlash, _httpApp.Context.Request.Path.Length - posSlash);
                         _httpApp.Context.RewritePath("/default.aspx?d=" + System.Web.HttpUtility.UrlEncode(code));
 
-                            SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_BeginRequest() processing /a/");
+                            SsoUtil.WriteDiagnosticTrace($"ssohttpModule: context_AuthorizeRequest() processing /a/");
                     }
                 }
 
