@@ -2,7 +2,7 @@
 --
 -- How the names were derived (they are the original SQL Server names, which the code's SQL shows,
 -- e.g. [PartnerUser], [Partner Id], [Partner User Id], [Assigned Partner User Id], [Created On], [Max Users]):
---  * Tables: as 006_MfaDbEf6 and 003's SolvoVexContext name them (Partner, PartnerSettings, PartnerUser, Device,
+--  * Tables: as MfaDbEf6 and 003's SolvoVexContext name them (Partner, PartnerSettings, PartnerUser, Device,
 --    PartnerSSOApps, ...). Tables neither has take the name of the SyleLioClassLib class that reads them without
 --    its "Table" prefix (TableOidcClient -> OidcClient, TableEamConfig -> EamConfig); OidcRevokedAccessTokens is
 --    the name 009's OidcToken.aspx.cs gives.

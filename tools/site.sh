@@ -46,7 +46,7 @@ copy_bin() {
 
 case "$site" in
   008)
-    src=008_VelraVio/src
+    src=src
     copy_markup "$src/VelraVio" "$www"
     copy_markup "$src/AuthServerAPIHTML" "$www/AuthServer"
     copy_markup "$src/AuthServerAPIREST" "$www/AuthServer/REST"
@@ -68,12 +68,12 @@ case "$site" in
     fi
     ;;
   009)
-    src=009_BeldeMex/src
+    src=src/BeldeMex
     copy_markup "$src" "$www"
     copy_bin "$src/BeldeMex.csproj"
     ;;
   010)
-    src=010_BellaFen/src
+    src=src/BellaFen
     copy_markup "$src" "$www"
     copy_bin "$src/BellaFen.csproj"
     # Texts: loaded with Assembly.Load("App_GlobalResources") as resource Resources.Strings.

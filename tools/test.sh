@@ -30,7 +30,7 @@ python3 stubs/TwilioApi/twilio_api.py 8090 & pids+=($!)
 # push relay and FCM stand-in (stubs/PushRelay, 8091) for CymeDor's push and FIDO push (tests/CymeDor.Fido.Tests)
 python3 stubs/PushRelay/push_relay.py 8091 & pids+=($!)
 : > .run/smtp-sink.jsonl; /usr/bin/python3 stubs/SmtpSink/smtp_sink.py 8025 .run/smtp-sink.jsonl & pids+=($!)
-(cd 003_CymeDor/src/CymeDor/bin/Debug/net10.0 && exec dotnet CymeDor.dll --urls http://127.0.0.1:5080) > .run/cymedor.log 2>&1 & pids+=($!)
+(cd src/CymeDor/bin/Debug/net10.0 && exec dotnet CymeDor.dll --urls http://127.0.0.1:5080) > .run/cymedor.log 2>&1 & pids+=($!)
 for port in 8090 8025 5080; do
   for i in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.5; done
 done
