@@ -323,9 +323,9 @@ public static class OathAuthenticationApi
             eventIteration = eventWindow;
             while (eventIteration > 0 && !result)
             {
-                var ec = AddToHexCounter(eventStart, eventWindow - eventIteration);
-                var tc = AddToHexCounter(timeStart, timeWindow - timeIteration);
-                var generatedOtp = GenerateOtp(crypto, key, ec, tc, question1, question2,
+                var triedEventCounter = AddToHexCounter(eventStart, eventWindow - eventIteration);
+                var triedTimeCounter = AddToHexCounter(timeStart, timeWindow - timeIteration);
+                var generatedOtp = GenerateOtp(crypto, key, triedEventCounter, triedTimeCounter, question1, question2,
                     password,
                     sessionInformation, timeStamp, pin, codeDigits); //calculate otp using the given factors.
 
@@ -334,8 +334,8 @@ public static class OathAuthenticationApi
                 if (generatedOtp != null)
                     if (generatedOtp.Equals(otp1))
                     {
-                        eventCounter = ec;
-                        timeCounter = tc;
+                        eventCounter = triedEventCounter;
+                        timeCounter = triedTimeCounter;
                         result = true;
                     }
 
