@@ -61,10 +61,11 @@ public class AccountTests
 
         browser.Click("btnSend", ("tbxEmail", address));
 
-        // The mail holds the recovery link; it opens the new-password form.
+        // The mail holds the recovery link; it opens the new-password form, also in a German browser, where the page
+        // runs in German and the link's expiry still checks.
         JsonNode mail = Assert.Single(MailsTo(address), candidate => (string)candidate["subject"] == "Password recovery");
         string link = Regex.Match((string)mail["body"], "http\\S*forgotpasswordrecovery\\.aspx\\?\\S*").Value;
-        PortalClient recovery = new PortalClient(PortalClient.TestSite);
+        PortalClient recovery = new PortalClient(PortalClient.TestSite).WithHeader("Accept-Language", "de-DE");
         recovery.Get(link.Substring(link.IndexOf("forgotpasswordrecovery", StringComparison.Ordinal)));
         Assert.Contains("Enter your new password.", recovery.Messages());
 
@@ -76,27 +77,6 @@ public class AccountTests
         // A link whose signature was altered is refused.
         recovery.Get(link.Substring(link.IndexOf("forgotpasswordrecovery", StringComparison.Ordinal)).Replace("MId=", "MId=x"));
         Assert.DoesNotContain("Enter your new password.", recovery.Messages());
-    }
-
-    [Fact]
-    public void A_recovery_link_opened_in_a_browser_of_another_language_leads_to_a_new_password()
-    {
-        string domain = "forgotde-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        string address = "admin-" + domain + "@localhost";
-        int adminId = PortalClient.CreateAdmin(PortalClient.CreateTenant(domain), "admin-" + domain);
-        PortalClient browser = new PortalClient(PortalClient.TestSite).WithHeader("X-Test-Forgot-Password", domain);
-        browser.Get("forgotpassword.aspx");
-        browser.Click("btnSend", ("tbxEmail", address));
-
-        // A German browser opens the mailed link: the page then runs in German, and the link's expiry still checks.
-        JsonNode mail = Assert.Single(MailsTo(address), candidate => (string)candidate["subject"] == "Password recovery");
-        string link = Regex.Match((string)mail["body"], "http\\S*forgotpasswordrecovery\\.aspx\\?\\S*").Value;
-        PortalClient recovery = new PortalClient(PortalClient.TestSite).WithHeader("Accept-Language", "de-DE");
-        recovery.Get(link.Substring(link.IndexOf("forgotpasswordrecovery", StringComparison.Ordinal)));
-        Assert.Contains("Enter your new password.", recovery.Messages());
-
-        recovery.Click("btnSend", ("tbxNewPassword", "Recovered8"), ("tbxConfirmPassword", "Recovered8"));
-        Assert.Equal("Recovered8", PortalClient.Sql($"SELECT `Login Password` FROM `PartnerUser` WHERE `Id`={adminId};"));
     }
 
     [Fact]
