@@ -162,6 +162,16 @@ namespace VelraVio
 						TableDevice device = dbDevice.FindDeviceById(connection, deviceId);
 						if (device != null)
 						{
+                            // A user outside the admin roles that the card's detail page admits gets
+                            // the same in-page message, since this popup can be opened directly.
+                            if (Array.IndexOf(SyleLioUserRoleUtility.GetAdminRoleList(), SyleLioUserRoleUtility.GetAdminRole(m_ospSession.CurrentUser)) < 0)
+                            {
+                                WriteRoleViolationAudit(this.GetType().Name);
+                                this.PrintMessage.Text = GetSystemMessage("frmTitleCardDetailPrintIt_aspxMsgInvalidRequest");
+                                this.PrintMessage.ForeColor = System.Drawing.Color.Red;
+                                return;
+                            }
+
                             if (!SyleLioUserRoleUtility.IsUserSuperAdmin(m_ospSession.CurrentUser))
                             {
                                 // A mismatch shows an in-page message instead of a redirect, since

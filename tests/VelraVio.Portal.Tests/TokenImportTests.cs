@@ -103,4 +103,23 @@ public class TokenImportTests
         Assert.Contains("A 11 12 13", text);
         Assert.Contains("B 21 22 23", text);
     }
+
+    [Fact]
+    public void Matrix_card_print_window_shows_no_values_to_a_user_outside_the_admin_roles()
+    {
+        var (partnerId, adminId, portal, name) = TokenPagesTests.SignedInTenant("matrixrole");
+        int card = int.Parse(PortalClient.Sql($@"INSERT INTO `Device` (`Partner Id`,`Serial Number`,`Printed Serial Number`,`Device Type`,`Status`,`MatrixRows`,`MatrixColumns`,`MatrixRowHeader`,`MatrixCardValue`)
+            VALUES ({partnerId},0,'{name}',6,0,2,3,'AB','11-12-13-21-22-23');
+            SELECT LAST_INSERT_ID();"));
+        TokenPagesTests.ChooseToken(portal, card);
+
+        // The same browser's session, now of a user without an administrator role (privilege "N"): the test module
+        // builds the session anew when the hosted flag changes, and the card stays chosen in it.
+        PortalClient.Sql($"UPDATE `PartnerUser` SET `Admin Privilege`='N' WHERE `Id`={adminId};");
+        portal.WithHeader("X-Test-Hosted-Install", "1");
+        portal.Get("carddetailprintit.aspx");
+
+        Assert.DoesNotContain("11 12 13", portal.PageText());
+        Assert.Contains("This card can not be printed here.", portal.PageText());
+    }
 }
