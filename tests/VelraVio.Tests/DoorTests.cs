@@ -136,6 +136,20 @@ public class DoorTests
     }
 
     [Fact]
+    public void PushIsCancelledWithAKeyThatMaySendPushOnly()
+    {
+        // an API key with the push right alone (ApiPermissionsEnum.SendOneTimePasswordPush = 1 << 16)
+        Site.Sql(@"INSERT INTO `PartnerApi` (`Partner Id`,`Created Date`,`Created By Partner User Id`,`Description`,`Access Login`,`Access Key`,`Access Rights`)
+              SELECT 1, NOW(6), 1, 'site tests', 'sitetests-push', 'sitetests-push-key', '65536' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM `PartnerApi` WHERE `Access Login`='sitetests-push');");
+        Site.Enroll("door-push-key");
+        Site.Phone("door-push-key");
+        var id = (string)Site.Json(Site.Push, "send_push_message", new { username = "door-push-key", appName = "tests" })["authnUserReqId"];
+        var cancel = Site.Json(Site.Push, "cancel_push_message", new { username = "door-push-key", authnUserReqId = id }, "sitetests-push", "sitetests-push-key");
+        Assert.True(Site.Code(cancel) == 0, cancel.ToJsonString());
+        Assert.Equal(9117, Site.Code(Site.Json(Site.Push, "is_user_push_authenticated", new { username = "door-push-key", authnUserReqId = id })));
+    }
+
+    [Fact]
     public void LicenceInfoReportsThatNoLicenceFileExists()
     {
         var json = Site.Json(Site.Oath, "get_license");

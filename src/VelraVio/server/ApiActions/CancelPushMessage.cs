@@ -60,9 +60,9 @@ namespace VelraVio.server.ApiActions {
               ApiRequestData = FormatJson(requestJson),
               IpAddressData = ipaddressdata
             };
-            // A null result means the partner is not authorised, and the error message and code
-            // are left on api.
-            var serverPartner = api.IsApiRequestAuthorized(conn, partner.AuthServerLoginName, partner.AuthServerLoginPassword, ApiPermissionsEnum.ChangeUserPasswordApi, AuditAction.ChangeUserPassword);
+            // The push rights, as the cancel below asks for them again. A null result means the
+            // partner is not authorised, and the error message and code are left on api.
+            var serverPartner = api.IsApiRequestAuthorized(conn, partner.AuthServerLoginName, partner.AuthServerLoginPassword, ApiPermissionsEnum.SendOneTimePasswordPush | ApiPermissionsEnum.Authenticate, AuditAction.SendPushMessage);
 
             if (serverPartner == null) {
               WriteTraceRequestError(username, $"{server_response.CANCEL_PUSH_MESSAGE}: Api Error={api.ErrorMsg} Code={api.ErrorCode}", fromAddress, partner);
