@@ -1,3 +1,4 @@
+using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -44,6 +45,42 @@ public class U2fTests
         data[^1] ^= 0x01;
         signResponse["signatureData"] = SoftAuthenticator.B64(data);
         Assert.Equal(9098, (int)(await FidoFixture.Post(client, "api/u2f/sign", signResponse))["errorCode"]);
+    }
+
+    [Fact]
+    public async Task AKeyDisabledAfterTooManyFailedSignaturesNoLongerSignsIn()
+    {
+        // a user of its own with no FIDO token yet, so the key this test locks out is no other test's
+        string userName = "u2flocked" + _fx.Suffix;
+        await FidoFixture.Scalar(@"INSERT INTO `PartnerUser` (`Partner Id`, `Login Name`, `Login Password`, `First Name`,
+                `Last Name`, `Admin Privilege`, `Super Admin Privilege`, `Created Date`)
+            VALUES (@p, @u, 'Secret1!', 'Locked', 'User', 'N', 'N', NOW(6))", ("@p", _fx.TenantId), ("@u", userName));
+        HttpClient client = _fx.KeyClient();
+        JObject registerRequest = await FidoFixture.Post(client, "api/u2f/pre-enroll", new { username = userName });
+        Assert.Equal("u2f_register_request", (string)registerRequest["type"]);
+        JObject registerResponse = await FidoFixture.Post(client, "test/u2f_authenticator/enroll", registerRequest);
+        registerResponse["username"] = userName;
+        JObject enrolled = await FidoFixture.Post(client, "api/u2f/enroll", registerResponse);
+        Assert.True(0 == (int)enrolled["errorCode"], enrolled.ToString());
+
+        // a right answer is kept back while the same answer with altered signature bytes fails more
+        // often than the tenant allows (10), which disables the key
+        JObject signRequest = await FidoFixture.Post(client, "api/u2f/pre-sign", new { username = userName });
+        JObject signResponse = await FidoFixture.Post(client, "test/u2f_authenticator/sign", signRequest);
+        signResponse["username"] = userName;
+        JObject badResponse = (JObject)signResponse.DeepClone();
+        byte[] data = SoftAuthenticatorBytes((string)signResponse["signatureData"]);
+        data[^1] ^= 0x01;
+        badResponse["signatureData"] = SoftAuthenticator.B64(data);
+        for (int i = 0; i < 11; i++)
+        {
+            Assert.Equal(9098, (int)(await FidoFixture.Post(client, "api/u2f/sign", badResponse))["errorCode"]);
+        }
+        Assert.Equal(1, Convert.ToInt32(await FidoFixture.Scalar("SELECT `Status` FROM `Device` WHERE `Assigned Partner User Id` = (SELECT `Id` FROM `PartnerUser` WHERE `Login Name` = @u)", ("@u", userName))));
+
+        // the disabled key's right answer is refused
+        JObject signed = await FidoFixture.Post(client, "api/u2f/sign", signResponse);
+        Assert.True(9001 == (int)signed["errorCode"], signed.ToString());
     }
 
     private static byte[] SoftAuthenticatorBytes(string base64Url)

@@ -426,6 +426,14 @@ namespace CymeDor.FIDO.U2F
                     (int)SPErrorCode.NotFound);
             }
 
+            // A disabled key (for instance after too many failed signatures) does not sign in
+            if (device.Status == DeviceEnabledStatus.Disabled)
+            {
+                return new ServerResponse(
+                    Resource.GetMessage("ASAPI_PARTNER_DEVICE_DISABLED", device.PrintedSerialNumber),
+                    (int)SPErrorCode.ValidationError);
+            }
+
             // Validate SignResponse
             if (!signResponse.IsValid(deviceFidoapp, out errorResponse))
             {
