@@ -190,6 +190,22 @@ public class MobilePushTests
     }
 
     [Fact]
+    public async Task AVoicePushToAnAlternateNumberKeepsTheStoredMobileNumber()
+    {
+        await FidoFixture.Scalar(@"UPDATE `Partner` SET `SMS Gateway Provider` = 2, `SMS Gateway User Name` = 'ACfido', `SMS Gateway Password` = 'secret',
+            `SMS Gateway Provider Specific2` = '+15550199' WHERE `Id` = @p", ("@p", _fx.TenantId));
+        HttpClient client = await _fx.SignedInClient();
+        string alternateNumber = "+1555" + Random.Shared.Next(1000000, 9999999);
+        JObject voice = await FidoFixture.Post(client, "api/push/send", new { username = _fx.UserName, deliveryMethod = "pv", appName = "Portal",
+            voiceCallSendMessage = "Press # to approve", alternateAddress = alternateNumber });
+        Assert.True(200 == (int)voice["httpStatus"], voice.ToString());
+        JArray sent = JArray.Parse(await new HttpClient().GetStringAsync("http://127.0.0.1:8090/sent"));
+        Assert.Contains(sent, m => (string)m["To"] == alternateNumber && ((string)m["Url"] ?? "").Contains("Listener.aspx?id="));
+        // the alternate number serves this call only
+        Assert.Equal(_fx.CellPhone, await FidoFixture.Scalar("SELECT `Cell Phone` FROM `PartnerUser` WHERE `Id` = @u", ("@u", _fx.UserId)));
+    }
+
+    [Fact]
     public async Task PhoneWithAFidoKeyAnswersAPushWithAnAssertion()
     {
         HttpClient client = await _fx.SignedInClient();

@@ -1000,6 +1000,8 @@ namespace CymeDor.Services
                         {
                             tokenUser.Iv = voiceCode;
                             _dbContext.PartnerUser.Update(tokenUser);
+                            // An alternate address serves this call only; the stored mobile number stays
+                            _dbContext.Entry(tokenUser).Property(user => user.CellPhone).IsModified = false;
                             _dbContext.SaveChanges();
                         }
                         catch (Exception dbEx)
