@@ -82,7 +82,9 @@ namespace BellaFen
 				string fromName = SyleLioConfiguration.DefaultFromEmailName;
 				string messagebody =  ReadWebServerFile(Request, "forgot_password_body.txt");
 				string Subject = ReadWebServerFile(Request, "forgot_password_subject.txt");
-                string RecoveryUrl = Request.Url.ToString().Replace("forgotpassword.aspx", "forgotpassword_recovery.aspx");
+                // The link names the site by its configured address (Server.AppId, the site's origin), not by the Host the request came with.
+                Uri siteUrl = SyleLioConfiguration.AppId.IsNullOrEmpty() ? Request.Url : new Uri(new Uri(SyleLioConfiguration.AppId), Request.Url.PathAndQuery);
+                string RecoveryUrl = siteUrl.ToString().Replace("forgotpassword.aspx", "forgotpassword_recovery.aspx");
 
 				if (objApi.SendRecoveryEmail(tbxEmail.Text, fromAddress, fromName, Subject, messagebody, RecoveryUrl, SyleLioConfiguration.IsHtml()))
 				{

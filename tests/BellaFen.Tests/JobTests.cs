@@ -95,6 +95,25 @@ namespace BellaFen.Tests
             Assert.True(Door.Api().ValidateUser("bf-forgot", "975310", out _, out _));
         }
 
+        [Fact]
+        public void ForgotPassword_RecoveryLinkNamesTheConfiguredSiteAddress_NotTheRequestHost()
+        {
+            Door.AddUser("bf-forgothost");
+            var site = new SiteClient();
+            site.Get("forgotpassword.aspx");
+            var form = site.FormFields();
+            form["tbxEmail"] = "bf-forgothost@localhost";
+            form["btnSend"] = "Send";
+            // The same page reached under another host name (as a proxy may forward it).
+            var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, SiteClient.Site + "forgotpassword.aspx") { Content = new System.Net.Http.FormUrlEncodedContent(form) };
+            request.Headers.Host = "selfservice.example";
+            Assert.Contains("A recovery e-mail has been sent.", new System.Net.Http.HttpClient().SendAsync(request).Result.Content.ReadAsStringAsync().Result);
+
+            var mail = System.IO.File.ReadAllLines(SinkFile()).Last(l => l.Contains("bf-forgothost@localhost"));
+            Assert.Contains("http://127.0.0.1:8082/forgotpassword_recovery.aspx?rid=", mail);
+            Assert.DoesNotContain("selfservice.example", mail);
+        }
+
         /// <summary>The mails the SMTP sink stand-in (stubs/SmtpSink) recorded: .run/smtp-sink.jsonl of the repository.</summary>
         private static string SinkFile()
         {
