@@ -124,6 +124,18 @@ namespace BellaFen
 						return;
 					}
 				}
+				else
+				{
+					// The current password is checked as the sign-in checks it; an expired one (9105) or one with a
+					// reset pending (9122) is still the right one.
+					string sessionToken;
+					Constants.AdminRoleEnum role;
+					if (!objApi.ValidateUser(m_ospSession.CurrentUser.LoginName, tbxCurrentPassword.Text, out sessionToken, out role) && objApi.ErrorCode != 9105 && objApi.ErrorCode != 9122)
+					{
+						DisplayErrorMsg(phErrorMsgBox, objApi.ErrorMsg, System.Drawing.Color.Red);
+						return;
+					}
+				}
 
 				if (objApi.ChangeUserPassword(m_ospSession.CurrentUser.LoginName, tbxNewPassword.Text, fromAddress, fromName, Subject, messagebody, SyleLioConfiguration.IsHtml(),authenticationDirectory))
 				{

@@ -274,5 +274,15 @@ namespace BellaFen.Tests
             Assert.Contains("Your PIN has been changed.", site.Messages());
             Assert.True(Door.Api().ValidateUser("bf-password", "246813", out _, out _));
         }
+
+        [Fact]
+        public void ChangePassword_WithAWrongCurrentPin_IsRefused()
+        {
+            var site = SignIn("bf-password-wrong");
+            site.Get("changepassword.aspx");
+            site.PostBack(("tbxCurrentPassword", "864200"), ("tbxNewPassword", "246813"), ("tbxConfirmPassword", "246813"), ("btnAction", "Change password"));
+            Assert.DoesNotContain("Your PIN has been changed.", site.Messages());
+            Assert.True(Door.Api().ValidateUser("bf-password-wrong", Door.Password, out _, out _));
+        }
     }
 }
