@@ -415,14 +415,15 @@ namespace ConfigurationManagementLib
         }
 
         /// <summary>
-        /// Only appSecrets values are masked in the log; appSettings and connection string values
-        /// are written as they are.
+        /// appSecrets values, connection strings and the appSettings database password, key, IV
+        /// and salt are masked in the log; other appSettings values are written as they are.
         /// </summary>
-        private static string GetMaskedGetKeyValue(string sectionName, string keyValue)
+        private static string GetMaskedGetKeyValue(string sectionName, string keyName, string keyValue)
         {
             var maskedKeyValue = keyValue;
             
-            if (sectionName.Equals(AppSecretsSection))
+            if (sectionName.Equals(AppSecretsSection) || sectionName.Equals(ConnectionStringsSection) ||
+                PasswordKey.Equals(keyName) || EncKey.Equals(keyName) || EncIvKey.Equals(keyName) || EncSalt.Equals(keyName))
             {
                 maskedKeyValue = maskedKeyValue.Mask(2, '*');
             }
@@ -441,7 +442,7 @@ namespace ConfigurationManagementLib
             foreach (var keyValue in sectionConfig)
             {
                 WriteLogInfo("Section " + sectionName + " key=" + keyValue.Key + " value=" +
-                             GetMaskedGetKeyValue(sectionName, keyValue.Value) + ".");
+                             GetMaskedGetKeyValue(sectionName, keyValue.Key, keyValue.Value) + ".");
             }
         }
 
@@ -1968,9 +1969,9 @@ namespace ConfigurationManagementLib
                             keyName + "']");
                     if (node == null)
                     {
-                        // For a new connection string the result text leaves out the value, so
-                        // credentials do not appear in the log. Flow then continues and the
-                        // element is added.
+                        // For a new connection string this text is replaced below by one with
+                        // the value masked, so credentials do not appear in the log. Flow then
+                        // continues and the element is added.
                         if (sectionPath.Equals(ConnectionStringsSection))
                         {
                             results = "ADDING - key=" + keyName;
@@ -1982,7 +1983,7 @@ namespace ConfigurationManagementLib
                         }
 
                         results = "ADDING - key=" + keyName + " value=" +
-                                  GetMaskedGetKeyValue(sectionPath, keyValue);
+                                  GetMaskedGetKeyValue(sectionPath, keyName, keyValue);
 
                         // add a new element to store the new value
                         var element = newDocument.CreateElement("add");
@@ -2001,7 +2002,7 @@ namespace ConfigurationManagementLib
                     else if (node.Attributes != null && node.Attributes.Count == 2)
                     {
                         results = "UPDATING - " + xmlKeyName + "=" + keyName + " to value=" +
-                                  GetMaskedGetKeyValue(sectionPath, keyValue);
+                                  GetMaskedGetKeyValue(sectionPath, keyName, keyValue);
                         node.Attributes[1].InnerText = keyValue;
                     }
                     else if (node.Attributes != null && node.Attributes.Count == 3 &&
@@ -2024,7 +2025,7 @@ namespace ConfigurationManagementLib
             catch (Exception x)
             {
                 results = "ERROR - Setting " + xmlKeyName + "=" + keyName + " to value=" +
-                          GetMaskedGetKeyValue(sectionPath, keyValue) + ". error=" + x.Message;
+                          GetMaskedGetKeyValue(sectionPath, keyName, keyValue) + ". error=" + x.Message;
             }
             return results;
         }

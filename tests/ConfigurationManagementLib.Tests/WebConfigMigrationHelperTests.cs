@@ -94,6 +94,22 @@ namespace ConfigurationManagementLib.Tests
         }
 
         [Fact]
+        public void PerformInplaceUpgradeEx_Verbose_LogsNoPasswordKeyOrConnectionString()
+        {
+            using var dir = new TempFolder();
+            var prod = Path.Combine(dir.Root, "prod");
+            dir.Write("prod/MfaServer/web.config", ProductionWebConfig);
+            var log = new List<string>();
+            var helper = new WebConfigMigrationHelper { WriteFormattedLog = (message, level) => log.Add(message) };
+
+            Assert.True(helper.PerformInplaceUpgradeEx(prod, prod, preview: false, verboseMode: true));
+
+            // The settings are listed, but the database password, the key, the IV and the connection strings only masked.
+            Assert.Contains(log, line => line.Contains("key=" + PasswordKey + " value=se****"));
+            Assert.DoesNotContain(log, line => line.Contains("=secret") || line.Contains("k-123") || line.Contains("iv-1") || line.Contains("pwd="));
+        }
+
+        [Fact]
         public void CreateNewInstallationConfigFiles_CarriesProductionSettingsIntoTheNewInstallation()
         {
             using var dir = new TempFolder();
