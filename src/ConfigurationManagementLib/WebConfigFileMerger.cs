@@ -56,11 +56,11 @@ namespace ConfigurationManagementLib
         return;
       }
 
-      // Every element child is merged, whatever its tag name, so a <remove> or <clear> in the
-      // source is copied into the target as an <add> with its key.
+      // Only <add> entries are merged; a <remove> or <clear> in the source leaves the target's
+      // entries as they are.
       foreach (XmlNode sourceNode in sourceAppSettings.ChildNodes)
       {
-        if (sourceNode.NodeType == XmlNodeType.Element)
+        if (sourceNode.NodeType == XmlNodeType.Element && sourceNode.Name == "add")
         {
           XmlElement sourceElement = (XmlElement)sourceNode;
           // GetAttribute returns an empty string when the attribute is absent, so a keyless source
@@ -98,9 +98,10 @@ namespace ConfigurationManagementLib
         return;
       }
 
+      // Only <add> entries are merged, as in appSettings.
       foreach (XmlNode sourceNode in sourceConnectionStrings.ChildNodes)
       {
-        if (sourceNode.NodeType == XmlNodeType.Element)
+        if (sourceNode.NodeType == XmlNodeType.Element && sourceNode.Name == "add")
         {
           XmlElement sourceElement = (XmlElement)sourceNode;
           string name = sourceElement.GetAttribute("name");

@@ -187,5 +187,23 @@ namespace ConfigurationManagementLib.Tests
             Assert.Equal("uid=new,uid=2", string.Join(",", doc.SelectNodes("//connectionStrings/add/@connectionString").Cast<XmlNode>().Select(n => n.Value)));
             Assert.Equal("p", doc.SelectSingleNode("//connectionStrings/add/@providerName").Value);
         }
+
+        [Fact]
+        public void MergeWebConfig_RemoveAndClearInTheSourceLeaveTheTargetEntries()
+        {
+            using var dir = new TempFolder();
+            var source = dir.Write("source.config", @"<configuration><appSettings><remove key=""A"" /><remove key=""N"" /><add key=""B"" value=""b"" /></appSettings>
+<connectionStrings><clear /><add name=""Db2"" connectionString=""uid=2"" /></connectionStrings></configuration>");
+            var target = dir.Write("target.config", @"<configuration><appSettings><add key=""A"" value=""a"" /><add key=""T"" value=""t"" /></appSettings>
+<connectionStrings><add name=""Db"" connectionString=""uid=old"" /></connectionStrings></configuration>");
+
+            WebConfigFileMerger.MergeWebConfig(source, target);
+
+            var doc = new XmlDocument();
+            doc.Load(target);
+            Assert.Equal("A,T,B", string.Join(",", doc.SelectNodes("//appSettings/add/@key").Cast<XmlNode>().Select(n => n.Value)));
+            Assert.Equal("a", doc.SelectSingleNode("//appSettings/add[@key='A']/@value").Value);
+            Assert.Equal("Db,Db2", string.Join(",", doc.SelectNodes("//connectionStrings/add/@name").Cast<XmlNode>().Select(n => n.Value)));
+        }
     }
 }
