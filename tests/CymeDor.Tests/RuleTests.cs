@@ -124,6 +124,17 @@ public class RuleTests
         Assert.NotEqual(stored.PasswordText, SolvoVex.Entity.PartnerUser.HashLoginPasswordB64(stored, "Other-Pw1"));
     }
 
+    /// <summary>A stored hash of a password with accented letters matches that password (its UTF-8 bytes) and no other.</summary>
+    [Fact]
+    public void SaltedPassword_WithAccentedLetters_MatchesOnlyItself()
+    {
+        var salt = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 };
+        var hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("Pässwort-1").Concat(salt).ToArray());
+        var stored = SolvoVex.Entity.PartnerUser.GetPartnerUserPassword("{SSHA256}" + Convert.ToBase64String(hash.Concat(salt).ToArray()));
+        Assert.Equal(stored.PasswordText, SolvoVex.Entity.PartnerUser.HashLoginPasswordB64(stored, "Pässwort-1"));
+        Assert.NotEqual(stored.PasswordText, SolvoVex.Entity.PartnerUser.HashLoginPasswordB64(stored, "Pösswort-1"));
+    }
+
     [Fact]
     public void PlainAndResetPasswords()
     {

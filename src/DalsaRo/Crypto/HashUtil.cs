@@ -4,8 +4,8 @@ using System.Text;
 namespace DalsaRo.Crypto;
 
 /// <summary>
-/// The hashes of passwords and FIDO data, as SyleLioEncryptionUtility computes them (ASCII text;
-/// the salted SSHA forms hash the text followed by the salt).
+/// The hashes of passwords and FIDO data, as SyleLioEncryptionUtility computes them (UTF-8 text,
+/// the same bytes as ASCII for ASCII text; the salted SSHA forms hash the text followed by the salt).
 /// </summary>
 public static class HashUtil
 {
@@ -23,5 +23,5 @@ public static class HashUtil
 
     public static byte[] CreateSsha512Hash(string text, byte[] salt) => SyleLioEncryptionUtility.CreateSsha512Hash(text, salt);
 
-    public static byte[] CreateMd5Hash(string text) => MD5.HashData(Encoding.ASCII.GetBytes(text));
+    public static byte[] CreateMd5Hash(string text) => MD5.HashData(Encoding.UTF8.GetBytes(text));
 }

@@ -114,7 +114,7 @@ public static class SyleLioEncryptionUtility
 
     public static byte[]? CreateSha256Hash(string text, bool fips = true)
     {
-        var encoding = new ASCIIEncoding();
+        var encoding = new UTF8Encoding();
         var textBytes = encoding.GetBytes(text);
         return CreateSha256Hash(textBytes, fips);
     }
@@ -135,14 +135,14 @@ public static class SyleLioEncryptionUtility
 
     public static byte[]? CreateSha384Hash(string text, bool fips = true)
     {
-        var encoding = new ASCIIEncoding();
+        var encoding = new UTF8Encoding();
         var textBytes = encoding.GetBytes(text);
         return CreateSha384Hash(textBytes, fips);
     }
 
     public static byte[]? CreateSha512Hash(string text, bool fips = true)
     {
-        var encoding = new ASCIIEncoding();
+        var encoding = new UTF8Encoding();
         var textBytes = encoding.GetBytes(text);
         return CreateSha512Hash(textBytes, fips);
     }
@@ -165,7 +165,8 @@ public static class SyleLioEncryptionUtility
     // salt hash
     public static byte[]? CreateSsha256Hash(string text, byte[] hashSalt, bool fips = true)
     {
-        var encoding = new ASCIIEncoding();
+        // UTF-8 keeps each non-ASCII character's own bytes; ASCII text gives the same bytes as before
+        var encoding = new UTF8Encoding();
         var textBytes = encoding.GetBytes(text);
         var combinedBytes = new byte[textBytes.Length + hashSalt.Length];
         Buffer.BlockCopy(textBytes, 0, combinedBytes, 0, textBytes.Length);
@@ -178,7 +179,7 @@ public static class SyleLioEncryptionUtility
     /// </summary>
     public static byte[]? CreateSsha384Hash(string text, byte[] hashSalt, bool fips = true)
     {
-        var encoding = new ASCIIEncoding();
+        var encoding = new UTF8Encoding();
         var textBytes = encoding.GetBytes(text);
         var combinedBytes = new byte[textBytes.Length + hashSalt.Length];
         Buffer.BlockCopy(textBytes, 0, combinedBytes, 0, textBytes.Length);
@@ -191,7 +192,7 @@ public static class SyleLioEncryptionUtility
     /// </summary>
     public static byte[]? CreateSsha512Hash(string text, byte[] hashSalt, bool fips = true)
     {
-        var encoding = new ASCIIEncoding();
+        var encoding = new UTF8Encoding();
         var textBytes = encoding.GetBytes(text);
         var combinedBytes = new byte[textBytes.Length + hashSalt.Length];
         Buffer.BlockCopy(textBytes, 0, combinedBytes, 0, textBytes.Length);
