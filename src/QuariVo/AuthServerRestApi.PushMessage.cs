@@ -52,9 +52,9 @@ namespace QuariVo
 
                 // Convert object to Json string
                 var data = CreateJsonFromObject(json);
-                // The logged request includes spAccountLoginName and spAccountLoginKey whenever _useHttpHeader is
-                // false, because they are part of this JSON body.
-                WriteTraceFile("", "[AuthServerRestApi] SendPushMessage Request: {0}", data);
+                // The logged request includes spAccountLoginName whenever _useHttpHeader is false, because it
+                // is part of this JSON body; the login key is masked.
+                WriteTraceFile("", "[AuthServerRestApi] SendPushMessage Request: {0}", RedactLoginKey(data));
                 // send request to url specified by API
                 string jsonOut;
                 // On transport failure jsonOut still holds whatever the call produced, and it is
@@ -148,9 +148,8 @@ namespace QuariVo
                 // Convert object to Json string
                 var data = CreateJsonFromObject(json);
                 // Unlike SendPushMessage and SendOtp, this trace call passes the username as its
-                // first argument, and the request data logged here includes spAccountLoginKey whenever
-                // credentials travel in the body rather than an HTTP header.
-                WriteTraceFile(username, "[AuthServerRestApi] SendPushMessage Request: {0}", data);
+                // first argument; the login key in the request data logged here is masked.
+                WriteTraceFile(username, "[AuthServerRestApi] SendPushMessage Request: {0}", RedactLoginKey(data));
 
                 // send request to url specified by API
                 string jsonOut;
@@ -203,9 +202,8 @@ namespace QuariVo
 
                 // Convert object to Json string
                 var data = CreateJsonFromObject(json);
-                // As with the push request, the traced data includes spAccountLoginKey when credentials go
-                // in the body.
-                WriteTraceFile("", "[AuthServerRestApi] SendOtp Request: {0}", data);
+                // As with the push request, the login key in the traced data is masked.
+                WriteTraceFile("", "[AuthServerRestApi] SendOtp Request: {0}", RedactLoginKey(data));
 
                 // send request to url specified by API
                 string jsonOut;

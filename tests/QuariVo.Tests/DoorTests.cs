@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using QuariVo.Constants;
 using Xunit;
@@ -89,6 +91,34 @@ namespace QuariVo.Tests
             Assert.DoesNotContain("missing", api.ErrorMsg);
             Assert.False(api.UpdateDeviceUserDefinedName("qv-fido", 999999, "My key"));
             Assert.DoesNotContain("missing", api.ErrorMsg);
+        }
+
+        [Fact]
+        public void PushAndOtpRequests_AreTracedWithoutTheLoginKey()
+        {
+            Door.AddUser("qv-trace");
+            var api = Door.Api();
+            api.TracingOn = true;
+            // SPLog's daily "api" file under Trace\ beside QuariVo.dll; only what this test adds is read
+            var folder = Path.GetDirectoryName(Uri.UnescapeDataString(new UriBuilder(typeof(AuthServerRestApi).Assembly.CodeBase).Path));
+            var name = "api_" + DateTime.Now.ToString("yyyyMMdd") + ".log";
+            Func<string> file = () => Directory.GetFiles(folder, name, SearchOption.AllDirectories).FirstOrDefault();
+            var start = file() == null ? 0 : new FileInfo(file()).Length;
+
+            api.SendPushMessage("qv-trace", "Sign in?");
+            api.SendPushMessageLegacy("qv-trace", SendPushMessageDeliveryMethods.Push, "", "qv-trace", "Tests", "Login", "Tests", out _);
+            api.SendOtp("qv-trace", SendOtpDeliveryMethods.Email);
+
+            string added;
+            using (var stream = new FileStream(file(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                stream.Seek(start, SeekOrigin.Begin);
+                added = new StreamReader(stream).ReadToEnd();
+            }
+            Assert.Equal(2, added.Split('\n').Count(line => line.Contains("SendPushMessage Request")));
+            Assert.Contains("SendOtp Request", added);
+            Assert.Contains(Door.Login, added);
+            Assert.DoesNotContain(Door.Key, added);
         }
     }
 }
