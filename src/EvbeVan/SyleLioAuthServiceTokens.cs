@@ -161,8 +161,8 @@ namespace EvbeVan
             return response;
         }
         /// <summary>
-        /// Authorizes under the ExpireSessionToken permission and then calls the same validity
-        /// check as IsSessionTokenValid, so no token is expired by the code here.
+        /// Authorizes under the ExpireSessionToken permission and then expires the token, found by
+        /// its id alone as IsSessionTokenValid finds it; authServerPartnerUserLoginName is not used.
         /// </summary>
         public AuthServerSessionTokensResponse ExpireSessionToken(string authServerPartnerLoginName,
                                                                         string authServerPartnerLoginPassword,
@@ -193,7 +193,8 @@ namespace EvbeVan
                         return response;
                     }
 
-                    _authServerService.IsSessionTokenValidBySessionTokenId(conn, tablePartner,
+                    // the token expires now
+                    _authServerService.ExpireTokenSession(conn, tablePartner, null,
                                     sessionToken, _authServerService.IpAddressData.ToString()
                         );
 

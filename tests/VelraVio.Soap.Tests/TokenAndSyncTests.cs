@@ -21,6 +21,7 @@ namespace VelraVio.Soap.Tests
             string token = Tokens("CreateSessionToken", user.With(("authServerPartnerUserLoginPassword", "Pw-" + login), ("durationMinutes", 5), ("tokenType", 1))).Ok().Field("SessionToken");
             Tokens("IsSessionTokenValid", user.With(("sessionTokenId", token))).Ok();
             Tokens("ExpireSessionToken", user.With(("sessionTokenId", token))).Ok();
+            Assert.Equal(9123, Tokens("IsSessionTokenValid", user.With(("sessionTokenId", token))).Code());
             Assert.Equal(9123, Tokens("IsSessionTokenValid", user.With(("sessionTokenId", "no-such-token"))).Code());
         }
 
