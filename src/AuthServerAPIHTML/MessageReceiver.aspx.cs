@@ -207,6 +207,15 @@ namespace AuthServerAPIHTML
                         return null;
                     }
                 }
+                else
+                {
+                    // Twilio signs the SMS reply webhook (its URL and form) with the account's auth token
+                    if (!new Twilio.Security.RequestValidator(partner.SMSGatewayPassword).Validate(Request.Url.AbsoluteUri, Request.Form, Request.Headers["X-Twilio-Signature"]))
+                    {
+                        WriteLogMessage(-1, -1, AuditAction.ReceiveSmsReply, AuditResultCode.SMSReceiveFailure, AuditSeverity.error, $"From= {recipNum} partneruserid = {partnerUser.Id} exception invalid signature");
+                        return null;
+                    }
+                }
 
                 string accountSid = Request.QueryString["AccountSid"];
                 if (accountSid.IsNullOrEmpty())

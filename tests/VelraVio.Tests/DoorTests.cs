@@ -117,7 +117,15 @@ public class DoorTests
         var id = (string)Site.Json(Site.Push, "send_push_message", new { username = "door-push", appName = "tests" })["authnUserReqId"];
         Assert.Equal(9116, Site.Code(Site.Json(Site.Push, "is_user_push_authenticated", new { username = "door-push", authnUserReqId = id })));
         var accountSid = Site.Sql("SELECT `SMS Gateway User Name` FROM `Partner` WHERE `Id`=1;");
-        var twiml = Site.Get($"AuthServer/MessageReceiver.aspx?AccountSid={accountSid}&From={Uri.EscapeDataString(phone)}&Body=Y").Content.ReadAsStringAsync().Result;
+        var smsReply = $"AuthServer/MessageReceiver.aspx?AccountSid={accountSid}&From={Uri.EscapeDataString(phone)}&Body=Y";
+        // a reply without Twilio's signature approves nothing
+        Site.Get(smsReply);
+        Assert.Equal(9116, Site.Code(Site.Json(Site.Push, "is_user_push_authenticated", new { username = "door-push", authnUserReqId = id })));
+        // Twilio signs its webhook's URL with the account's auth token (HMAC-SHA1)
+        var authToken = Site.Sql("SELECT `SMS Gateway Password` FROM `Partner` WHERE `Id`=1;");
+        using var signed = new HttpRequestMessage(HttpMethod.Get, smsReply);
+        signed.Headers.Add("X-Twilio-Signature", Convert.ToBase64String(new System.Security.Cryptography.HMACSHA1(System.Text.Encoding.UTF8.GetBytes(authToken)).ComputeHash(System.Text.Encoding.UTF8.GetBytes(Site.Url + smsReply))));
+        var twiml = Site.Send(signed);
         Assert.Contains("<Sms>", twiml);
         Assert.Equal(0, Site.Code(Site.Json(Site.Push, "is_user_push_authenticated", new { username = "door-push", authnUserReqId = id })));
 
