@@ -36,7 +36,7 @@ namespace QuariVo
                 };
 
                 string jsonText = CreateJsonFromObject(jsonToSend);
-                WriteTraceFile(username, "[AuthServerRestApi] GetDeviceQrCode Request: {0}", jsonText);
+                WriteTraceFile(username, "[AuthServerRestApi] GetDeviceQrCode Request: {0}", RedactLoginKey(jsonText));
 
                 // On a failed send, the failure is recorded from the raw result and the endpoint,
                 // and the empty defaults are returned.
@@ -109,9 +109,9 @@ namespace QuariVo
 
                 os.Append("}");
 
-                // This traces the builder itself, which formats the same text as the request that
-                // is sent.
-                WriteTraceFile(username, "[AuthServerRestApi] Request: {0}", os);
+                // This traces the builder's text, the same as the request that is sent, with the
+                // login key masked.
+                WriteTraceFile(username, "[AuthServerRestApi] Request: {0}", RedactLoginKey(os.ToString()));
 
                 if (SendRestJson(os.ToString(), out var result, EndPoint))
                 {
@@ -159,7 +159,7 @@ namespace QuariVo
                 };
 
                 string jsonText = CreateJsonFromObject(jsonToSend);
-                WriteTraceFile(username, "[AuthServerRestApi] UpdateDeviceUserDefinedName Request: {0}", jsonText);
+                WriteTraceFile(username, "[AuthServerRestApi] UpdateDeviceUserDefinedName Request: {0}", RedactLoginKey(jsonText));
 
                 if (SendRestJson(jsonText, out var result, EndPoint))
                 {

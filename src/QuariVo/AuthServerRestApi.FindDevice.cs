@@ -29,7 +29,7 @@ namespace QuariVo
 					psn = printedSerialNumber
 				};
 				var sendJson = CreateJsonFromObject(request);
-				WriteTraceFile(printedSerialNumber, "[AuthServerRestApi] FindDevice Request: {0}", sendJson);
+				WriteTraceFile(printedSerialNumber, "[AuthServerRestApi] FindDevice Request: {0}", RedactLoginKey(sendJson));
 
 				if (SendRestJson(sendJson, out var receiveJson, EndPoint))
 				{

@@ -27,7 +27,7 @@ namespace QuariVo {
                 };
 
                 var jsonString = CreateJsonFromObject(surePassRequest);
-                WriteTraceFile(username, "[AuthServerRestApi] GetKeys Request: {0}", jsonString);
+                WriteTraceFile(username, "[AuthServerRestApi] GetKeys Request: {0}", RedactLoginKey(jsonString));
 
                 string respJson;
                 if (SendRestJson(jsonString, out respJson, EndPoint)) {

@@ -53,7 +53,7 @@ namespace QuariVo
                 // real password is what gets sent. Reordering these two lines would send "*****"
                 // to the server.
                 jsonReq.Password = "*****";
-                WriteTraceFile(username,"[AuthServerRestApi] ProvisionPushDevice Request: {0}", CreateJsonFromObject(jsonReq)); 
+                WriteTraceFile(username,"[AuthServerRestApi] ProvisionPushDevice Request: {0}", RedactLoginKey(CreateJsonFromObject(jsonReq))); 
                 string reply;
 
                 if (SendRestJson(reqStr, out reply, EndPoint))
@@ -120,8 +120,8 @@ namespace QuariVo
                     Device = device
                 };
                 var reqStr = CreateJsonFromObject(jsonReq);
-                // This request holds no password, so the trace logs the exact string that is sent.
-                WriteTraceFile("","[AuthServerRestApi] DeletePushMobileUserDevice Request: {0}", reqStr);
+                // This request holds no password; the trace logs the string that is sent, with the login key masked.
+                WriteTraceFile("","[AuthServerRestApi] DeletePushMobileUserDevice Request: {0}", RedactLoginKey(reqStr));
                 string reply;
 
                 if (SendRestJson(reqStr, out reply, EndPoint))
@@ -173,7 +173,7 @@ namespace QuariVo
                     AppErrorCode = errorCode
                 };
                 var reqStr = CreateJsonFromObject(jsonReq);
-                WriteTraceFile("", "[AuthServerRestApi] SendTapAuthPushNotificationResponse Request: {0}",reqStr);
+                WriteTraceFile("", "[AuthServerRestApi] SendTapAuthPushNotificationResponse Request: {0}", RedactLoginKey(reqStr));
                 string reply;
 
                 if (SendRestJson(reqStr, out reply, EndPoint))
@@ -239,7 +239,7 @@ namespace QuariVo
                     OtpType = otpType.ToString()
                 };
                 var reqStr = CreateJsonFromObject(jsonReq); 
-                WriteTraceFile(username,"[AuthServerRestApi] AddOathToken Request: {0}", reqStr);
+                WriteTraceFile(username,"[AuthServerRestApi] AddOathToken Request: {0}", RedactLoginKey(reqStr));
                 string reply;
                 if (SendRestJson(reqStr, out reply, EndPoint))
                 { 
@@ -317,7 +317,7 @@ namespace QuariVo
                 // the first CreateJsonFromObject call would send the mask instead.
                 jsonReq.Pin = "*****";
                 jsonReq.SecretKeyHex = "*****";
-                WriteTraceFile(username,"[AuthServerRestApi] AddOathTokenEx Request: {0}", CreateJsonFromObject(jsonReq));
+                WriteTraceFile(username,"[AuthServerRestApi] AddOathTokenEx Request: {0}", RedactLoginKey(CreateJsonFromObject(jsonReq)));
                 string reply;
                 if (SendRestJson(reqStr, out reply, EndPoint))
                 {
@@ -366,7 +366,7 @@ namespace QuariVo
                     PrintedSerialNumber = printedSerialNumber
                 };
                 var reqStr = CreateJsonFromObject(jsonReq);
-                WriteTraceFile(username,"[AuthServerRestApi] SendTokenActivation Request: {0}", reqStr);
+                WriteTraceFile(username,"[AuthServerRestApi] SendTokenActivation Request: {0}", RedactLoginKey(reqStr));
                 string reply;
                 if (SendRestJson(reqStr, out reply, EndPoint))
                 {
@@ -418,7 +418,7 @@ namespace QuariVo
                 };
                 var reqStr = Newtonsoft.Json.JsonConvert.SerializeObject(jsonReq, JsonSettings.Indented);
                 // The trace holds the full batch, including every user in adusers.
-                WriteTraceFile("","[AuthServerRestApi] SyncDirectory Request: {0}", reqStr);
+                WriteTraceFile("","[AuthServerRestApi] SyncDirectory Request: {0}", RedactLoginKey(reqStr));
                 string reply;
                 if (SendRestJson(reqStr, out reply, EndPoint))
                 {
@@ -464,7 +464,7 @@ namespace QuariVo
                     jsonReq.AccountLoginKey = LoginKey;
                 }
                 var reqStr = Newtonsoft.Json.JsonConvert.SerializeObject(jsonReq, JsonSettings.Indented);
-                WriteTraceFile("","[AuthServerRestApi] Request: {0}", reqStr);
+                WriteTraceFile("","[AuthServerRestApi] Request: {0}", RedactLoginKey(reqStr));
                 // item1 is the send result and item2 the reply text, which is also passed on as
                 // the failure detail when sending fails.
                 var (item1, item2) = await SendRestJsonAsync(reqStr, EndPoint);

@@ -17,7 +17,7 @@ namespace QuariVo
                     sessionToken
                 };
                 var restJson = CreateJsonFromObject(theRequest);
-                WriteTraceFile("is_session_token_valid", "[AuthServerRestApi] CheckMobileSessionToken Request: {0}", restJson);
+                WriteTraceFile("is_session_token_valid", "[AuthServerRestApi] CheckMobileSessionToken Request: {0}", RedactLoginKey(restJson));
                 string responseString;
                 if (SendRestJson(restJson, out responseString, EndPoint))
                 {
@@ -55,7 +55,7 @@ namespace QuariVo
                 var restJson = CreateJsonFromObject(theRequest);
                 // Unlike the validity check, this trace call passes an empty string as its first
                 // argument, and the response check below does the same.
-                WriteTraceFile(string.Empty, "[AuthServerRestApi] DeleteSessionToken Request: {0}", restJson);
+                WriteTraceFile(string.Empty, "[AuthServerRestApi] DeleteSessionToken Request: {0}", RedactLoginKey(restJson));
                 string responseString;
                 if (SendRestJson(restJson, out responseString, EndPoint))
                 {
@@ -84,7 +84,7 @@ namespace QuariVo
                     sessionToken
                 };
                 var restJson = CreateJsonFromObject(theRequest);
-                WriteTraceFile(string.Empty, "[AuthServerRestApi] FindAccountByMobileSessionToken Request: {0}", restJson);
+                WriteTraceFile(string.Empty, "[AuthServerRestApi] FindAccountByMobileSessionToken Request: {0}", RedactLoginKey(restJson));
                 string responseString;
                 if (SendRestJson(restJson, out responseString, EndPoint))
                 {

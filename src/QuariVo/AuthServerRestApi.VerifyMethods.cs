@@ -27,7 +27,7 @@ namespace QuariVo
 
                 var r = CreateJsonFromObject(request);
 
-                WriteTraceFile(username, "[AuthServerRestApi] GetVerifyMethodsWithPsn Request: {0}", r);
+                WriteTraceFile(username, "[AuthServerRestApi] GetVerifyMethodsWithPsn Request: {0}", RedactLoginKey(r));
 
                 if (SendRestJson(r, out string rResult, EndPoint))
                 {
