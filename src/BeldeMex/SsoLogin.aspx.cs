@@ -929,9 +929,9 @@ namespace BeldeMex
                 lblAuthOptions.Visible = false;
             }
             
-            // 'mobile session' support (for incoming mobile notifications) where second factor validation needs to be done on a session created after origin page
+            // The page script's FIDO server session (CreateFidoServerSessionToken), made before the second factor
             var tPartnerUserSsoActivation = new InterfacePartnerUserSsoActivation().CreateSecureSsoSession(conn,
-                ospSession.CurrentUser.PartnerId, ospSession.CurrentUser.Id, 20, SecureSSOSessionTokenTypeEnum.Push,
+                ospSession.CurrentUser.PartnerId, ospSession.CurrentUser.Id, 20, SecureSSOSessionTokenTypeEnum.FidoServer,
                 null); // 20 Minutes
 
             if (tbxOTPPassword.Visible) tbxOTPPassword.Focus();
@@ -1705,7 +1705,9 @@ namespace BeldeMex
                         var tPartnerUserSsoactivation =
                             interfacePartnerUserSsoactivation.FindAccountByMobileSessionToken(conn,
                                 mobileSessionToken);
-                        if (tPartnerUserSsoactivation != null)
+                        // A FIDO server token is handed out before the second factor, so it signs no one in
+                        if (tPartnerUserSsoactivation != null
+                            && tPartnerUserSsoactivation.SessionTokenType != (short)SecureSSOSessionTokenTypeEnum.FidoServer)
                         {
                             var interfacePartUser = new InterfacePartnerUser();
 

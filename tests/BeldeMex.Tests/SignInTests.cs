@@ -161,15 +161,36 @@ public class SignInTests
     [Fact]
     public void MobileSessionToken_SignsIn()
     {
-        Idp.AddUser("sso-token");
-        Idp.ToSecondFactor("sso-token");
-        var token = Idp.Sql("SELECT `SSO Mobile Session Token` FROM `PartnerUserSSOActivation` a JOIN `PartnerUser` u ON u.`Id`=a.`Partner User Id` WHERE u.`Login Name`='sso-token' ORDER BY a.`Id` DESC LIMIT 1;");
+        // a mobile session token of the user (type Mobile, 1), such as the API's create_session_token makes for the mobile app
+        var userId = Idp.AddUser("sso-token");
+        var token = Guid.NewGuid().ToString("N");
+        Idp.Sql($"INSERT INTO `PartnerUserSSOActivation` (`Partner Id`,`Partner User Id`,`SSO Name`,`SSO Mobile Session Token`,`Session Token Type`,`Session Token Expiration`) VALUES (1,{userId},'sso-token','{token}',1,DATE_ADD(NOW(6), INTERVAL 20 MINUTE));");
 
         var phone = new SiteClient();
         phone.Get("SSOLogin.aspx?sessionToken=" + token);
 
         Assert.EndsWith("/default.aspx", phone.Url);
         Assert.Contains("Welcome Test sso-token.", phone.Messages());
+    }
+
+    [Fact]
+    public void SessionTokenOfThePasswordStep_DoesNotSignIn()
+    {
+        foreach (var page in new[] { "SSOLogin.aspx", "mobile/SSOLogin.aspx" })
+        {
+            // the token the page's script reads after the password alone (the mobile page signs in administrators only)
+            var login = page.StartsWith("mobile") ? "sso-token-early-m" : "sso-token-early";
+            Idp.AddUser(login, adminPrivilege: "Y");
+            var site = Idp.ToSecondFactor(login, page);
+            var token = site.PageMethod(page, "CreateFidoServerSessionToken");
+            Assert.False(string.IsNullOrEmpty(token));
+
+            var other = new SiteClient();
+            other.Get(page + "?sessionToken=" + token);
+            Assert.DoesNotContain("default.aspx", other.Url);
+            other.Get("default.aspx");
+            Assert.Contains("/SSOLogin.aspx", other.Url);
+        }
     }
 
     [Fact]

@@ -801,8 +801,9 @@ namespace BeldeMex.mobile
             }
 
             InterfacePartnerUserSsoActivation repo = new InterfacePartnerUserSsoActivation();
+            // The page script's FIDO server session (CreateFidoServerSessionToken), made before the second factor
             TablePartnerUserSSOActivation activation = repo.CreateSecureSsoSession(conn, ospSession.CurrentUser.PartnerId,
-                ospSession.CurrentUser.Id, 20, SecureSSOSessionTokenTypeEnum.MobileAppSession);
+                ospSession.CurrentUser.Id, 20, SecureSSOSessionTokenTypeEnum.FidoServer);
 
             if (tbxOTPPassword.Visible)
             {
@@ -1484,7 +1485,8 @@ namespace BeldeMex.mobile
                         InterfacePartnerUserSsoActivation ssoActivation = new InterfacePartnerUserSsoActivation();
 
                         TablePartnerUserSSOActivation tActivation = ssoActivation.FindAccountByMobileSessionToken(conn, sessionToken);
-                        if (tActivation != null)
+                        // A FIDO server token is handed out before the second factor, so it signs no one in
+                        if (tActivation != null && tActivation.SessionTokenType != (short)SecureSSOSessionTokenTypeEnum.FidoServer)
                         {
                             InterfacePartnerUser partnerUser = new InterfacePartnerUser();
                             TablePartnerUser tPartnerUser = partnerUser.Get(tActivation.PartnerUserId);

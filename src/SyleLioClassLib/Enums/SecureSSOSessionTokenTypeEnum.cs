@@ -9,7 +9,7 @@ namespace SyleLioClassLib.Enums
         FidoServer = 3,
         OneTime = 4,
         ACTIVE_DIRECTORY = 5,
-        // the SSO site's names: the session its push / FIDO page methods and the mobile app sign in with
+        // other names of the mobile session, which the mobile app signs in with
         Push = Mobile,
         MobileAppSession = Mobile,
         // the portal's names: the FIDO door's session, the activation page's enrolment session
