@@ -188,6 +188,21 @@ public class OidcTests
     }
 
     [Fact]
+    public void RequestUri_ThatCannotBeFetched_IsRefusedWithoutTheFetchErrorsDetail()
+    {
+        // a client that sends request objects, whose request_uri host does not answer
+        var client = new RelyingParty();
+        Idp.Sql($"UPDATE `OidcClient` SET `RequestObjectJwksUri`='https://rp.test/jwks' WHERE `ClientId`='{client.ClientId}';");
+        string query = "response_type=code&client_id=" + client.ClientId + "&redirect_uri=" + WebUtility.UrlEncode(RelyingParty.RedirectUri)
+            + "&request_uri=" + WebUtility.UrlEncode("https://rp.test/request.jwt");
+
+        using var response = new HttpClient { Timeout = TimeSpan.FromSeconds(90) }.GetAsync(SiteClient.Site + "oidc/system/authorize?" + query).Result;
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Equal("The request_uri could not be retrieved.", response.Content.ReadAsStringAsync().Result);
+    }
+
+    [Fact]
     public void Jwks_PublishesTheSecondaryKeyBesideTheSigningKey()
     {
         ServiceProvider.EnsureIdpCertificate();

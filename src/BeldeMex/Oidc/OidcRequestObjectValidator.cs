@@ -177,7 +177,9 @@ namespace BeldeMex.Oidc
             }
             catch (Exception fetchEx)
             {
-                throw new OidcRequestObjectException("The request_uri could not be retrieved: " + fetchEx.Message);
+                // The fetch error's detail goes to the trace only; the caller is told no more than that the fetch failed
+                SsoUtil.WriteDiagnosticTrace("OidcRequestObjectValidator: request_uri could not be retrieved. " + fetchEx.Message);
+                throw new OidcRequestObjectException("The request_uri could not be retrieved.");
             }
         }
 
