@@ -129,12 +129,16 @@ function signInWithPasskey() {
       (options.allowCredentials || []).forEach(function (c) { c.id = fidoBytes(c.id); });
       return navigator.credentials.get({ publicKey: options });
     }).then(function (assertion) {
-      return fidoRelay('assertion/result/none', {
+      return fidoRelay('assertion/result', {
         id: assertion.id, rawId: fidoText(assertion.rawId), type: assertion.type,
         response: { clientDataJSON: fidoText(assertion.response.clientDataJSON), authenticatorData: fidoText(assertion.response.authenticatorData),
           signature: fidoText(assertion.response.signature), userHandle: assertion.response.userHandle ? fidoText(assertion.response.userHandle) : null }
       }, token);
-    }).then(function () { window.location.href = window.location.pathname + '?sessionToken=' + encodeURIComponent(token); });
+    }).then(function (reply) {
+      // the session the FIDO server opens for the passed assertion signs in, not the page's own token
+      if (reply.status === 'ok') window.location.href = window.location.pathname + '?sessionToken=' + encodeURIComponent(reply.responseData.sessionToken);
+      else showMessage(reply.errorMessage);
+    });
   }, function (e) { showMessage(String(e)); });
 }
 
