@@ -164,7 +164,7 @@ namespace VelraVio
 						{
                             // A user outside the admin roles that the card's detail page admits gets
                             // the same in-page message, since this popup can be opened directly.
-                            if (Array.IndexOf(SyleLioUserRoleUtility.GetAdminRoleList(), SyleLioUserRoleUtility.GetAdminRole(m_ospSession.CurrentUser)) < 0)
+                            if (!CheckRole(SyleLioUserRoleUtility.GetAdminRoleList()))
                             {
                                 WriteRoleViolationAudit(this.GetType().Name);
                                 this.PrintMessage.Text = GetSystemMessage("frmTitleCardDetailPrintIt_aspxMsgInvalidRequest");

@@ -831,7 +831,7 @@ namespace VelraVio
             }
         }
 
-        private bool CheckRole(AdminRoleEnum[] allowableRoles)
+        protected bool CheckRole(AdminRoleEnum[] allowableRoles)
         {
             AdminRoleEnum role = SyleLioUserRoleUtility.GetAdminRole(m_ospSession.CurrentUser);
 
