@@ -1724,11 +1724,11 @@ namespace ConfigurationManagementLib
                 }
 
                 // Process SAML2 Document if present
-                if (_newSaml2Document != null)
+                if (_currentSaml2Document != null && _newSaml2Document != null)
                 {
-                    // The SAML2 settings are read from the SAML2 document and written back into
-                    // the same document.
-                    GetSectionSetting(_newSaml2Document, AppSettingsSection, "key", "value",
+                    // The SAML2 settings are read from the current SAML2 file and written into the
+                    // new SAML2 document.
+                    GetSectionSetting(_currentSaml2Document, AppSettingsSection, "key", "value",
                         out var currentSetting, out var warnings);
 
                     WriteLogInfo("Updating " + _targetSaml2WebConfigPath + " ...");

@@ -133,6 +133,23 @@ namespace ConfigurationManagementLib.Tests
         }
 
         [Fact]
+        public void CreateNewInstallationConfigFiles_CarriesTheIdpSettingsIntoTheNewInstallation()
+        {
+            using var dir = new TempFolder();
+            dir.Write("prod/MfaServer/web.config", ProductionWebConfig);
+            dir.Write("prod/Saml2Idp/web.config", @"<configuration><appSettings><add key=""Idp.Custom"" value=""prod"" /></appSettings>
+<appSecrets><add key=""Idp.Secret"" value=""s1"" /></appSecrets><connectionStrings /></configuration>");
+            dir.Write("new/MfaServer/web.config", TemplateWebConfig);
+            var saml = dir.Write("new/Saml2Idp/web.config", TemplateWebConfig);
+
+            Assert.True(new WebConfigMigrationHelper().CreateNewInstallationConfigFiles(
+                MigrationType.NewInstallation, Path.Combine(dir.Root, "prod"), Path.Combine(dir.Root, "new")));
+
+            // The production IdP's settings are carried into the new IdP config.
+            Assert.Equal("prod", Section(saml, AppSettingsSection)["Idp.Custom"]);
+        }
+
+        [Fact]
         public void PerformInplaceUpgrade_AddsTheNewKeysToTheProductionConfig()
         {
             using var dir = new TempFolder();
