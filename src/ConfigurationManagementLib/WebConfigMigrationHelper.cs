@@ -1781,11 +1781,11 @@ namespace ConfigurationManagementLib
                 }
 
                 // Process SAML2 Document if present
-                if (_newSaml2Document != null)
+                if (_currentSaml2Document != null && _newSaml2Document != null)
                 {
-                    // The SAML2 dictionary here is read from its appSettings section but written
-                    // into its appSecrets section.
-                    GetSectionSetting(_newSaml2Document, AppSettingsSection, "key", "value",
+                    // The SAML2 secrets are read from the current SAML2 file and written into the
+                    // new SAML2 document.
+                    GetSectionSetting(_currentSaml2Document, AppSecretsSection, "key", "value",
                         out var currentSetting, out var warnings);
 
                     WriteLogInfo("Updating Saml2 " + _targetSaml2WebConfigPath + " ...");

@@ -90,6 +90,8 @@ namespace ConfigurationManagementLib.Tests
             // The IdP config gets the production connection strings and keeps its own settings.
             Assert.Equal(connection["MfaDb"], Section(saml, ConnectionStringsSection, "name", "connectionString")["MfaDb"]);
             Assert.Equal("Template", Section(saml, AppSettingsSection)["Site.Title"]);
+            // Its appSettings entries are not copied into its appSecrets.
+            Assert.Empty(Section(saml, AppSecretsSection));
             Assert.Equal(TemplateWebConfig, File.ReadAllText(saml + "-bkup"));
         }
 
@@ -133,7 +135,7 @@ namespace ConfigurationManagementLib.Tests
         }
 
         [Fact]
-        public void CreateNewInstallationConfigFiles_CarriesTheIdpSettingsIntoTheNewInstallation()
+        public void CreateNewInstallationConfigFiles_CarriesTheIdpSettingsAndSecretsIntoTheNewInstallation()
         {
             using var dir = new TempFolder();
             dir.Write("prod/MfaServer/web.config", ProductionWebConfig);
@@ -145,8 +147,9 @@ namespace ConfigurationManagementLib.Tests
             Assert.True(new WebConfigMigrationHelper().CreateNewInstallationConfigFiles(
                 MigrationType.NewInstallation, Path.Combine(dir.Root, "prod"), Path.Combine(dir.Root, "new")));
 
-            // The production IdP's settings are carried into the new IdP config.
+            // The production IdP's settings and secrets are carried into the new IdP config.
             Assert.Equal("prod", Section(saml, AppSettingsSection)["Idp.Custom"]);
+            Assert.Equal(new Dictionary<string, string> { ["Idp.Secret"] = "s1" }, Section(saml, AppSecretsSection));
         }
 
         [Fact]
