@@ -1825,12 +1825,12 @@ namespace ConfigurationManagementLib
         {
             if (_upgradeType == MigrationType.NewInstallation)
             {
-                if (_currentMfaDocument != null)
+                if (_currentMfaDocument != null && _newMfaDocument != null)
                 {
                     var smtpSetting = GetSectionKeyText(_currentMfaDocument, SmtpSection);
-                    // The SMTP text is read from and written to _currentMfaDocument, so the new
-                    // document's SMTP section is not changed here.
-                    UpdateSectionKeyText(_currentMfaDocument, SmtpSection, smtpSetting);
+                    // The SMTP text is read from the current MFA file and written into the new
+                    // MFA document.
+                    UpdateSectionKeyText(_newMfaDocument, SmtpSection, smtpSetting);
                 }
             }
         }

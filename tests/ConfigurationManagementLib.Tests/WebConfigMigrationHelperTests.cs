@@ -135,13 +135,14 @@ namespace ConfigurationManagementLib.Tests
         }
 
         [Fact]
-        public void CreateNewInstallationConfigFiles_CarriesTheIdpSettingsAndSecretsIntoTheNewInstallation()
+        public void CreateNewInstallationConfigFiles_CarriesTheIdpSettingsSecretsAndSmtpIntoTheNewInstallation()
         {
             using var dir = new TempFolder();
-            dir.Write("prod/MfaServer/web.config", ProductionWebConfig);
+            const string Smtp = "<system.net><mailSettings><smtp from=\"mfa@example\"><network host=\"{0}\" /></smtp></mailSettings></system.net></configuration>";
+            dir.Write("prod/MfaServer/web.config", ProductionWebConfig.Replace("</configuration>", string.Format(Smtp, "mail.prod")));
             dir.Write("prod/Saml2Idp/web.config", @"<configuration><appSettings><add key=""Idp.Custom"" value=""prod"" /></appSettings>
 <appSecrets><add key=""Idp.Secret"" value=""s1"" /></appSecrets><connectionStrings /></configuration>");
-            dir.Write("new/MfaServer/web.config", TemplateWebConfig);
+            var target = dir.Write("new/MfaServer/web.config", TemplateWebConfig.Replace("</configuration>", string.Format(Smtp, "mail.template")));
             var saml = dir.Write("new/Saml2Idp/web.config", TemplateWebConfig);
 
             Assert.True(new WebConfigMigrationHelper().CreateNewInstallationConfigFiles(
@@ -150,6 +151,10 @@ namespace ConfigurationManagementLib.Tests
             // The production IdP's settings and secrets are carried into the new IdP config.
             Assert.Equal("prod", Section(saml, AppSettingsSection)["Idp.Custom"]);
             Assert.Equal(new Dictionary<string, string> { ["Idp.Secret"] = "s1" }, Section(saml, AppSecretsSection));
+            // The production SMTP settings replace the new installation's.
+            var doc = new XmlDocument();
+            doc.Load(target);
+            Assert.Equal("mail.prod", doc.SelectSingleNode("//smtp/network/@host").Value);
         }
 
         [Fact]
