@@ -174,6 +174,22 @@ public class MobilePushTests
         Assert.Contains("tap_auth_push_update", relayed);
     }
 
+    /// <summary>The push requests the relay stand-in was sent (records with no JSON payload are skipped).</summary>
+    private static async Task<JObject[]> RelayedPushRequests()
+    {
+        JArray sent = JArray.Parse(await new HttpClient().GetStringAsync("http://127.0.0.1:8091/sent"));
+        return sent.Select(record => (record["body"] as JObject)?["payload"]?["pushRequest"] as JObject).Where(pushRequest => pushRequest != null).ToArray();
+    }
+
+    [Fact]
+    public async Task AnAppPushReachesThePhoneThroughTheRelay()
+    {
+        HttpClient client = await _fx.SignedInClient();
+        await ProvisionedPhone(client);
+        string appReqId = await SendPush(client);
+        Assert.Contains(await RelayedPushRequests(), pushRequest => (string)pushRequest["type"] == "tap_auth_push_request" && (string)pushRequest["appReqId"] == appReqId);
+    }
+
     [Fact]
     public async Task SmsAndVoicePushesGoThroughTwilio()
     {

@@ -372,6 +372,10 @@ namespace CymeDor.Services
                     }
                     var pushMethodStr = SendPushMessageDeliveryMethodExtension.ConvertToString((PushDeliveryMethod)deliveryMethod);
                     // The push request is about to be sent.
+                    if (!SendPushAppMessageOut(message, pushEndPoint, out string pushErrorMessage))
+                    {
+                        return ApiResponse.BadRequest(pushErrorMessage, ResponseStatusCode.GeneralError);
+                    }
                     return ApiResponse.Created($"Create push message [SENDPUSH][{tokenUser.PushToken}][{pushMethodStr}] valid for [{smsOtpTimeValiditySeconds.ToString()}] seconds.");
                 }
 
