@@ -191,6 +191,19 @@ public class MobilePushTests
     }
 
     [Fact]
+    public async Task AnOtpPushCarriesTheCodeTheTokenExpects()
+    {
+        HttpClient client = await _fx.SignedInClient();
+        Phone phone = await ProvisionedPhone(client);
+        await FidoFixture.Scalar("UPDATE `PartnerUser` SET `Push Token` = 'registered' WHERE `Id` = @u", ("@u", _fx.UserId));
+        JObject sent = await FidoFixture.Post(client, "api/push/send", new { username = _fx.UserName, deliveryMethod = "pushotp", appName = "Portal",
+            printedSerialNumber = "FT" + phone.TokenId.Substring(4, 8) });
+        Assert.True(201 == (int)sent["httpStatus"], sent.ToString());
+        string tempOtp = (string)await FidoFixture.Scalar("SELECT `TempOTP` FROM `Device` WHERE `Unique Identifier` = @t", ("@t", phone.TokenId));
+        Assert.Contains(await RelayedPushRequests(), pushRequest => (string)pushRequest["type"] == "otp_push_request" && (string)pushRequest["otp"] == tempOtp);
+    }
+
+    [Fact]
     public async Task SmsAndVoicePushesGoThroughTwilio()
     {
         await FidoFixture.Scalar(@"UPDATE `Partner` SET `SMS Gateway Provider` = 2, `SMS Gateway User Name` = 'ACfido', `SMS Gateway Password` = 'secret',

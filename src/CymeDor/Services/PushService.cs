@@ -202,7 +202,7 @@ namespace CymeDor.Services
                 }
 
                 /* Push Application Options */
-                if (deliveryMethod == PushDeliveryMethod.PushAppQuestion || deliveryMethod == PushDeliveryMethod.PushAppFidoU2F)
+                if (deliveryMethod == PushDeliveryMethod.PushAppQuestion || deliveryMethod == PushDeliveryMethod.PushAppFidoU2F || deliveryMethod == PushDeliveryMethod.PushOtp)
                 {
                     var authPushMessage = tokenUser.PushToken;
                     tokenUser.Smsemail = string.Empty;
