@@ -165,13 +165,15 @@ public class MobilePushTests
         Assert.Equal(400, (int)expired["httpStatus"]);
         Assert.Contains("Expired", (string)expired["status"]["message"]);
 
-        await SendPush(client);
+        string cancelledReqId = await SendPush(client);
         string salt = (string)await FidoFixture.Scalar("SELECT `Salt` FROM `PartnerUser` WHERE `Id` = @u", ("@u", _fx.UserId));
         JObject cancelled = await FidoFixture.Post(client, "api/push/cancel", new { username = _fx.UserName, authnUserReqId = salt });
         Assert.True(200 == (int)cancelled["httpStatus"], cancelled.ToString());
         string relayed = await new HttpClient().GetStringAsync("http://127.0.0.1:8091/sent");
         Assert.Contains(phone.FcmToken, relayed);
         Assert.Contains("tap_auth_push_update", relayed);
+        // the update names the request by the id the phone was sent
+        Assert.Contains(await RelayedPushRequests(), pushRequest => (string)pushRequest["type"] == "tap_auth_push_update" && (string)pushRequest["appReqId"] == cancelledReqId);
     }
 
     /// <summary>The push requests the relay stand-in was sent (records with no JSON payload are skipped).</summary>

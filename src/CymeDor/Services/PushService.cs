@@ -454,7 +454,7 @@ namespace CymeDor.Services
                         ResponseStatusCode.GeneralError);
                 }
 
-                var updatePushMessageResponse = SendPushRequestUpdate(tokenUser, request.AuthnUserReqId, PushStatusUpdate.Timedout, authPushMessage);
+                var updatePushMessageResponse = SendPushRequestUpdate(tokenUser, authPushMessage, PushStatusUpdate.Timedout, string.Empty);
                 if (updatePushMessageResponse.HttpStatusCode != HttpStatusCode.OK)
                     return updatePushMessageResponse;
 
