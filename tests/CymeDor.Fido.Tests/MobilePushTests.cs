@@ -206,6 +206,16 @@ public class MobilePushTests
     }
 
     [Fact]
+    public async Task CancelOfAUserWithNoRegisteredPhoneSucceeds()
+    {
+        HttpClient client = await _fx.SignedInClient();
+        await FidoFixture.Scalar("DELETE FROM `MobilePushNotification` WHERE `Partner User Id` = @u; UPDATE `PartnerUser` SET `Push Token` = 'pending', `Salt` = 'rejectkey' WHERE `Id` = @u",
+            ("@u", _fx.UserId));
+        JObject cancelled = await FidoFixture.Post(client, "api/push/cancel", new { username = _fx.UserName, authnUserReqId = "rejectkey" });
+        Assert.True(200 == (int)cancelled["httpStatus"], cancelled.ToString());
+    }
+
+    [Fact]
     public async Task SmsAndVoicePushesGoThroughTwilio()
     {
         await FidoFixture.Scalar(@"UPDATE `Partner` SET `SMS Gateway Provider` = 2, `SMS Gateway User Name` = 'ACfido', `SMS Gateway Password` = 'secret',

@@ -455,7 +455,8 @@ namespace CymeDor.Services
                 }
 
                 var updatePushMessageResponse = SendPushRequestUpdate(tokenUser, authPushMessage, PushStatusUpdate.Timedout, string.Empty);
-                if (updatePushMessageResponse.HttpStatusCode != HttpStatusCode.OK)
+                // With no registered push tokens there is no update to send
+                if (updatePushMessageResponse.HttpStatusCode != HttpStatusCode.OK || updatePushMessageResponse.Data == null)
                     return updatePushMessageResponse;
 
                 var pushMessage = updatePushMessageResponse.Data.ToString();
