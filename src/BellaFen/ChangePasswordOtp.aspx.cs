@@ -105,12 +105,21 @@ namespace BellaFen
         {
             // The thread culture follows the browser's first preferred language.
             // CreateSpecificCulture turns a neutral tag such as "de" into a specific culture for
-            // formatting, while the UI culture keeps the tag exactly as sent.
+            // formatting, while the UI culture keeps the tag as sent.
             if (Request.UserLanguages != null)
                 if (Request.UserLanguages.Length > 0)
                 {
-                    Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-                    Thread.CurrentThread.CurrentUICulture = new CultureInfo(Request.UserLanguages[0]);
+                    try
+                    {
+                        // the first tag without its quality suffix (";q=0.8")
+                        string language = Request.UserLanguages[0].Split(';')[0];
+                        Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(language);
+                        Thread.CurrentThread.CurrentUICulture = new CultureInfo(language);
+                    }
+                    catch (CultureNotFoundException)
+                    {
+                        // a wildcard or unknown tag leaves the culture as it is
+                    }
                 }
 
             try

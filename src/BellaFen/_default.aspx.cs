@@ -33,12 +33,21 @@ namespace BellaFen
 			//The following code helps to detect the request Language. 
 			if (Request.UserLanguages != null && Request.UserLanguages.Length != 0)
 			{
-			  // This code snippet sets the Current Culture based on the Request Languages
-			  System.Threading.Thread.CurrentThread.CurrentCulture =
-				System.Globalization.CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-			  // This code snippet sets the Current Culture based on the Request Languages
-			  System.Threading.Thread.CurrentThread.CurrentUICulture =
-				new System.Globalization.CultureInfo(Request.UserLanguages[0]);
+			  try
+			  {
+				// the first tag without its quality suffix (";q=0.8")
+				string language = Request.UserLanguages[0].Split(';')[0];
+				// This code snippet sets the Current Culture based on the Request Languages
+				System.Threading.Thread.CurrentThread.CurrentCulture =
+				  System.Globalization.CultureInfo.CreateSpecificCulture(language);
+				// This code snippet sets the Current Culture based on the Request Languages
+				System.Threading.Thread.CurrentThread.CurrentUICulture =
+				  new System.Globalization.CultureInfo(language);
+			  }
+			  catch (System.Globalization.CultureNotFoundException)
+			  {
+				// a wildcard or unknown tag leaves the culture as it is
+			  }
 			}
 
 			if (ValidateSessionToken(sender)) return;  

@@ -88,8 +88,17 @@ namespace BellaFen
 		{
 			if (Request.UserLanguages != null && Request.UserLanguages.Length > 0)
             { 
-                Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-                Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(Request.UserLanguages[0]);
+                try
+                {
+                    // the first tag without its quality suffix (";q=0.8")
+                    string language = Request.UserLanguages[0].Split(';')[0];
+                    Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture(language);
+                    Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(language);
+                }
+                catch (System.Globalization.CultureNotFoundException)
+                {
+                    // a wildcard or unknown tag leaves the culture as it is
+                }
             }
 
 			try

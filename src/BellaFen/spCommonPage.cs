@@ -144,10 +144,18 @@ namespace BellaFen
 
                 if (Request.UserLanguages != null && Request.UserLanguages.Length > 0)
                 {
-                    // Culture comes from the first Accept-Language entry; an unrecognized tag
-                    // throws CultureNotFoundException, which is not caught here.
-                    Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-                    Thread.CurrentThread.CurrentUICulture = new CultureInfo(Request.UserLanguages[0]);
+                    // Culture comes from the first Accept-Language entry.
+                    try
+                    {
+                        // the first tag without its quality suffix (";q=0.8")
+                        string language = Request.UserLanguages[0].Split(';')[0];
+                        Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(language);
+                        Thread.CurrentThread.CurrentUICulture = new CultureInfo(language);
+                    }
+                    catch (CultureNotFoundException)
+                    {
+                        // a wildcard or unknown tag leaves the culture as it is
+                    }
                 }
 
                 // An address change is only audited, never rejected, and only when ShowIpMismatch

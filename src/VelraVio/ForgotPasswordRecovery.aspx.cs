@@ -27,8 +27,17 @@ namespace VelraVio
             {
                 // The culture is set on every request because pooled threads keep whatever culture
                 // the last request left behind. Only the first preferred language is used.
-                Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo(Request.UserLanguages[0]);
+                try
+                {
+                    // the first tag without its quality suffix (";q=0.8")
+                    string language = Request.UserLanguages[0].Split(';')[0];
+                    Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(language);
+                    Thread.CurrentThread.CurrentUICulture = new CultureInfo(language);
+                }
+                catch (CultureNotFoundException)
+                {
+                    // a wildcard or unknown tag leaves the culture as it is
+                }
             }
             this.Title = this.GetSystemMessage("frmTitlePrefix") + " :: " + this.GetSystemMessage("frmTitleForgotPassswordRecoveryReset_aspx");
             if (!Page.IsPostBack)
@@ -123,8 +132,17 @@ namespace VelraVio
         {
             if (Request.UserLanguages != null && Request.UserLanguages.Length > 0)
             {
-                Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo(Request.UserLanguages[0]);
+                try
+                {
+                    // the first tag without its quality suffix (";q=0.8")
+                    string language = Request.UserLanguages[0].Split(';')[0];
+                    Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(language);
+                    Thread.CurrentThread.CurrentUICulture = new CultureInfo(language);
+                }
+                catch (CultureNotFoundException)
+                {
+                    // a wildcard or unknown tag leaves the culture as it is
+                }
             }
 
             try
@@ -155,8 +173,17 @@ namespace VelraVio
         {
             if (Request.UserLanguages != null && Request.UserLanguages.Length > 0)
             {
-                Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo(Request.UserLanguages[0]);
+                try
+                {
+                    // the first tag without its quality suffix (";q=0.8")
+                    string language = Request.UserLanguages[0].Split(';')[0];
+                    Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(language);
+                    Thread.CurrentThread.CurrentUICulture = new CultureInfo(language);
+                }
+                catch (CultureNotFoundException)
+                {
+                    // a wildcard or unknown tag leaves the culture as it is
+                }
             }
 
             TablePartnerUser partnerUser = null;

@@ -20,6 +20,18 @@ public class SignInTests
     }
 
     [Fact]
+    public void Portal_Opens_WhateverTheBrowsersFirstLanguage()
+    {
+        Idp.AddUser("sso-language");
+        var site = Idp.SignIn("sso-language");
+        foreach (var language in new[] { "de;q=0.9, en;q=0.8", "*", "xx-YY" })
+        {
+            site.WithHeader("Accept-Language", language).Get("default.aspx");
+            Assert.Contains("Welcome Test sso-language.", site.Messages());
+        }
+    }
+
+    [Fact]
     public void WrongPassword_IsRefused()
     {
         Idp.AddUser("sso-wrongpw");

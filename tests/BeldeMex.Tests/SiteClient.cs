@@ -23,6 +23,14 @@ public class SiteClient
 
     public string Get(string path) => Read(_http.GetAsync(path).Result);
 
+    /// <summary>Sends a header with every request from now on, in place of an earlier value (e.g. Accept-Language).</summary>
+    public SiteClient WithHeader(string name, string value)
+    {
+        _http.DefaultRequestHeaders.Remove(name);
+        _http.DefaultRequestHeaders.TryAddWithoutValidation(name, value);
+        return this;
+    }
+
     /// <summary>Posts the current page back, with the given fields set (e.g. a button's name and text).</summary>
     public string PostBack(params (string Name, string Value)[] fields)
     {

@@ -44,6 +44,25 @@ namespace BellaFen.Tests
         }
 
         [Fact]
+        public void Pages_Open_WhateverTheBrowsersFirstLanguage()
+        {
+            var site = SignIn("bf-language");
+            foreach (var language in new[] { "de;q=0.9, en;q=0.8", "*", "xx-YY" })
+            {
+                // the signed-in page (spCommonPage.CheckSession), and the sign-in and recovery pages
+                site.WithHeader("Accept-Language", language).Get("main.aspx");
+                Assert.Contains("PSN-bf-language", site.Html);
+                var other = new SiteClient().WithHeader("Accept-Language", language);
+                other.Get("default.aspx");
+                other.PostBack(("btnLogin", "Log in"));
+                Assert.Contains("Enter your user name.", other.Messages());
+                other.Get("forgotpassword.aspx");
+                other.PostBack(("tbxEmail", "bf-language@localhost"), ("btnSend", "Send"));
+                Assert.Contains("A recovery e-mail has been sent.", other.Messages());
+            }
+        }
+
+        [Fact]
         public void SignIn_WithAnOtpSentByVoiceSmsAndEmail()
         {
             var site = Password("bf-sent");

@@ -80,6 +80,17 @@ public class AccountTests
     }
 
     [Fact]
+    public void The_recovery_page_opens_whatever_the_browsers_first_language()
+    {
+        foreach (string language in new[] { "de;q=0.9, en;q=0.8", "*", "xx-YY" })
+        {
+            PortalClient browser = new PortalClient().WithHeader("Accept-Language", language);
+            browser.Get("forgotpasswordrecovery.aspx?MId=");
+            Assert.Contains("The recovery link is not valid.", browser.Messages());
+        }
+    }
+
+    [Fact]
     public void Acknowledging_the_terms_records_it_for_90_days()
     {
         string domain = "terms-" + Guid.NewGuid().ToString("N").Substring(0, 8);
