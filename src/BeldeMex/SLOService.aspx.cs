@@ -52,15 +52,17 @@ namespace BeldeMex
                 }
                 else
                 {
-                    // HTTP-Redirect binding - reports whether the request is signed
+                    // HTTP-Redirect binding - a Signature in the query is not checked (no key of the service
+                    // provider is held, so none is given), so as for HTTP-POST only a signature in the XML counts
                     ComponentSpace.SAML2.Profiles.SingleLogout.SingleLogoutService.ReceiveLogoutMessageByHTTPRedirect(
                         Request,
                         out xmlLogoutMessage,
                         out relayState,
                         out isRequest,
-                        out isSigned,
+                        out bool isQuerySigned,
                         null
                     );
+                    isSigned = ComponentSpace.SAML2.Protocols.SAMLMessageSignature.IsSigned(xmlLogoutMessage);
                 }
 
                 SsoUtil.WriteDiagnosticTrace($"SLOService: Received logout message. isRequest={isRequest}, relayState={relayState}, isSigned={isSigned}");

@@ -222,6 +222,26 @@ public class SamlTests
     }
 
     [Fact]
+    public void RedirectLogoutRequest_SignedInTheQuery_EndsTheSession_AndIsAnswered()
+    {
+        var userId = Idp.AddUser("saml-slo-redirect");
+        var sp = new ServiceProvider(userId, null, false);
+        var site = Idp.SignIn("saml-slo-redirect");
+        site.Get("SPLauncher.aspx?sid=" + sp.AppId);
+        var assertion = Child(ServiceProvider.ReadPostForm(site.Html).Message.DocumentElement, ServiceProvider.Assertion, "Assertion");
+        var sessionIndex = Child(assertion, ServiceProvider.Assertion, "AuthnStatement").GetAttribute("SessionIndex");
+
+        site.Get("SAML/SLOService.aspx?" + sp.SignRedirectQuery(ServiceProvider.RedirectQuery(sp.LogoutRequest(SloUrl, "saml-slo-redirect@localhost", sessionIndex), "bye")));
+        var (action, response, relayState) = ServiceProvider.ReadPostForm(site.Html);
+
+        Assert.Equal(ServiceProvider.LogoutUrl, action);
+        Assert.Equal("bye", relayState);
+        Assert.Equal("urn:oasis:names:tc:SAML:2.0:status:Success", Child(response.DocumentElement, ServiceProvider.Protocol, "StatusCode").GetAttribute("Value"));
+        site.Get("default.aspx");
+        Assert.Contains("SSOLogin.aspx", site.Url);
+    }
+
+    [Fact]
     public void LogoutRequest_UnsignedWhereTheAppRequiresASignature_IsRefused_AndAWrongDestinationIsAudited()
     {
         var userId = Idp.AddUser("saml-slo-unsigned");

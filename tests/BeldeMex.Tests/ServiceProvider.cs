@@ -106,6 +106,14 @@ public class ServiceProvider
         return "SAMLRequest=" + WebUtility.UrlEncode(Convert.ToBase64String(deflated.ToArray())) + "&RelayState=" + WebUtility.UrlEncode(relayState);
     }
 
+    /// <summary>An HTTP-Redirect query signed in the query with the SP's key (SigAlg RSA-SHA256, then Signature).</summary>
+    public string SignRedirectQuery(string query)
+    {
+        string signed = query + "&SigAlg=" + WebUtility.UrlEncode(SignedXml.XmlDsigRSASHA256Url);
+        byte[] signature = Certificate.GetRSAPrivateKey().SignData(Encoding.UTF8.GetBytes(signed), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        return signed + "&Signature=" + WebUtility.UrlEncode(Convert.ToBase64String(signature));
+    }
+
     /// <summary>The HTTP-POST form field of a message.</summary>
     public static string PostField(XmlDocument message)
     {
