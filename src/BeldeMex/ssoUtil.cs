@@ -729,8 +729,8 @@ namespace BeldeMex
                     }
                     else
                     {
-                        // Here the first non-sso group is kept as the fallback, unlike
-                        // GetSyleLioGroup, which keeps the last.
+                        // Here the first non-sso group is kept as the fallback, as in
+                        // GetSyleLioGroup.
                         if (string.IsNullOrEmpty(ssoGroupOverride))
                         {
                             ssoGroupOverride =  groupName;
