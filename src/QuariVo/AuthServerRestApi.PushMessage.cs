@@ -104,10 +104,10 @@ namespace QuariVo
         {
             // The token is discarded, so callers of this overload cannot follow up on the request.
             string pushToken;
-            // The caller's message argument is never sent; the push carries the given action, uses
-            // the username as both given name and surname, and uses "SyleLio" as both app name
-            // and relying party.
-            return SendPushMessage(username, Constants.SendPushMessageDeliveryMethods.PushAppQuestion, username, username, "SyleLio", action, "SyleLio", out pushToken);
+            // The message goes as the relying party, the text the server adds to the push's question; the
+            // push carries the given action, uses the username as both given name and surname, and uses
+            // "SyleLio" as app name.
+            return SendPushMessage(username, Constants.SendPushMessageDeliveryMethods.PushAppQuestion, username, username, "SyleLio", action, message, out pushToken);
         }
 
      

@@ -94,6 +94,20 @@ namespace QuariVo.Tests
         }
 
         [Fact]
+        public void PushMessage_WithAText_ShowsThatTextOnThePhone()
+        {
+            Door.AddUser("qv-push");
+            Door.Sql("INSERT INTO `MobilePushNotification` (`Partner Id`,`Push Type`,`Token`,`Partner User Id`) SELECT 1, 1, 'qv-push-phone', `Id` FROM `PartnerUser` WHERE `Login Name`='qv-push';");
+            var api = Door.Api();
+
+            Assert.True(api.SendPushMessage("qv-push", "Approve the transfer to Bob?"), api.ErrorMsg);
+
+            // what the push relay stand-in (stubs/PushRelay) was sent for the phone
+            var sent = new System.Net.WebClient().DownloadString("http://127.0.0.1:8091/sent");
+            Assert.Contains("Approve the transfer to Bob?", sent);
+        }
+
+        [Fact]
         public void PushAndOtpRequests_AreTracedWithoutTheLoginKey()
         {
             Door.AddUser("qv-trace");
