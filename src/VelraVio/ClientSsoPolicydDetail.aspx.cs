@@ -502,15 +502,15 @@ namespace VelraVio
 			}
 			catch { }
 
-			// Hour 12 with the "1" flag becomes 0 so that the shift below gives 12 and not 24. For
-			// example 12 with "1" gives 0, then 12; 3 with "1" gives 15; 12 without the flag stays
-			// 12.
-			if (startHH == 12 && startAM)
+			// Hour 12 becomes 0 so that it comes first in its half and the shift below gives 12 and
+			// not 24. For example 12 with "1" gives 0, then 12; 3 with "1" gives 15; 12 without the
+			// flag gives 0 (midnight).
+			if (startHH == 12)
 			{
 				startHH = 0;
 			}
 
-			if (endHH == 12 && endAM)
+			if (endHH == 12)
 			{
 				endHH = 0;
 			}

@@ -247,6 +247,24 @@ public class SsoTests
     }
 
     [Fact]
+    public void An_access_policy_day_from_12_AM_starts_at_hour_0_and_one_from_12_PM_at_hour_12()
+    {
+        (int partnerId, _, PortalClient portal) = NewTenantAdmin("midnight");
+
+        // Monday from 12:00 AM to 6:00 AM, Tuesday from 12:30 PM to 1:00 PM.
+        portal.Get("clientssopolicydetail.aspx?Id=-1");
+        portal.Raise("ddlMonday_Access_Type", "", ("ddlMonday_Access_Type", "2"));
+        portal.Raise("ddlTuesday_Access_Type", "", ("ddlTuesday_Access_Type", "2"));
+        portal.Click("btnAction", ("tbxPolicy_NameData", "Night shift"),
+            ("ddlMonday_Start_Time_HH", "12"), ("ddlMonday_Start_Time_MM", "0"), ("ddlMonday_Start_Time_AMPM", "0"),
+            ("ddlMonday_End_Time_HH", "6"), ("ddlMonday_End_Time_MM", "0"), ("ddlMonday_End_Time_AMPM", "0"),
+            ("ddlTuesday_Start_Time_HH", "12"), ("ddlTuesday_Start_Time_MM", "30"), ("ddlTuesday_Start_Time_AMPM", "1"),
+            ("ddlTuesday_End_Time_HH", "1"), ("ddlTuesday_End_Time_MM", "0"), ("ddlTuesday_End_Time_AMPM", "1"));
+
+        Assert.Equal("0:0\t6:0\t12:30\t13:0", PortalClient.Sql($"SELECT `Monday Start Time`, `Monday End Time`, `Tuesday Start Time`, `Tuesday End Time` FROM `PartnerSSOAppsPolicies` WHERE `Partner Id`={partnerId} AND `App Policy Name`='Night shift';"));
+    }
+
+    [Fact]
     public void A_role_is_saved_with_its_users_and_deleted_from_the_role_list()
     {
         (int partnerId, int userId, PortalClient portal) = NewTenantAdmin("role");
