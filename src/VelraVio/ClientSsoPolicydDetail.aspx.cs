@@ -638,23 +638,23 @@ namespace VelraVio
             partnerSsoAppsPolicies.PartnerUserIdentityType = ddlSSO_Policy_Enforment.SelectedValue.ToInt16();
             retVal.Append(FormatAuditModificationChangeItem(lblSSO_Policy_Enforment.Text, ddlSSO_Policy_Enforment.SelectedItem.Text, true));
 
-			// An unchecked box clears the allow-list to null. When checked, an empty box is an
-			// error, and the text box is then filled with a prompt message, which is also what
-			// gets assigned below.
+			// An unchecked box clears the allow-list to null. When checked, an empty box (or one
+			// still holding the prompt) is an error, and the text box is then filled with a prompt
+			// message, which is also what gets assigned below.
 			if (!chkNoAddress.Checked)
 			{
 				partnerSsoAppsPolicies.IPWhiteListPrefix = null;
 			}
 			else
             {
-				if (tbxServerIPAddress.Text.IsNullOrEmpty())
+				if (tbxServerIPAddress.Text.IsNullOrEmpty() || tbxServerIPAddress.Text == GetSystemMessage("frmTitleClientSSOPolicyDetailUpdate_aspxMsgEnterIPValue"))
 				{
 					DisplayFormErrorMsg(
                         GetSystemMessage("frmTitleClientSSOPolicyDetailUpdate_aspxMsgNoIPRange"), Color.Red, phErrorMsgBoxLocal);
 						
 					tbxServerIPAddress.ForeColor = Color.Red;
 					// This prompt is written into the input itself. If the form is posted again
-					// unchanged, the prompt text is submitted as the allow-list value.
+					// unchanged, the prompt text is refused as an empty box is.
 					tbxServerIPAddress.Text = GetSystemMessage("frmTitleClientSSOPolicyDetailUpdate_aspxMsgEnterIPValue");
 					errorFlag = true;
 				}

@@ -265,6 +265,23 @@ public class SsoTests
     }
 
     [Fact]
+    public void An_access_policy_with_the_address_box_ticked_is_refused_while_the_box_holds_only_its_prompt()
+    {
+        (int partnerId, _, PortalClient portal) = NewTenantAdmin("ipprompt");
+
+        // Ticked with the box empty: refused, and the box shows the prompt.
+        portal.Get("clientssopolicydetail.aspx?Id=-1");
+        portal.Click("btnAction", ("tbxPolicy_NameData", "Office only"), ("chkNoAddress", "on"));
+        string prompt = portal.Value("tbxServerIPAddress");
+        Assert.NotEmpty(prompt);
+
+        // Sent again as it is, the prompt is no address: refused again, nothing saved.
+        portal.Click("btnAction");
+        Assert.Equal(prompt, portal.Value("tbxServerIPAddress"));
+        Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `PartnerSSOAppsPolicies` WHERE `Partner Id`={partnerId};"));
+    }
+
+    [Fact]
     public void A_role_is_saved_with_its_users_and_deleted_from_the_role_list()
     {
         (int partnerId, int userId, PortalClient portal) = NewTenantAdmin("role");
