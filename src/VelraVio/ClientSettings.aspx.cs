@@ -306,9 +306,16 @@ namespace VelraVio
                 string errorMessage = string.Empty;
                 int resultCode = 0;
 
-                Util.AuthenticateLdapUser(tbxUserAuthEndPoint.Text, "user", "password", ref errorMessage, ref resultCode);
-
-                DisplayFormErrorMsg(GetSystemMessage("frmTitleClientSettings_aspxMsgDirEndPointConnectionOk"), Color.Green, null);
+                // The test credentials being refused (49) still shows the directory answered; any
+                // other failure shows the bind's error.
+                if (Util.AuthenticateLdapUser(tbxUserAuthEndPoint.Text, "user", "password", ref errorMessage, ref resultCode) || resultCode == 49)
+                {
+                    DisplayFormErrorMsg(GetSystemMessage("frmTitleClientSettings_aspxMsgDirEndPointConnectionOk"), Color.Green, null);
+                }
+                else
+                {
+                    DisplayFormErrorMsg(errorMessage, Color.Red, null);
+                }
             }
         }
 

@@ -149,6 +149,19 @@ public class TenantTests
     }
 
     [Fact]
+    public void ClientSettings_directory_check_reports_a_directory_it_cannot_reach()
+    {
+        var (_, _, _, portal) = TenantAdmin("dircheck");
+        portal.Get("clientsettings.aspx");
+
+        // LDAP with an address where no directory listens: the bind's error is shown, not the checked message.
+        portal.Raise("ddlUserAuthType", "", ("ddlUserAuthType", "2"));
+        portal.ClickImage("ImageCheckAuthDir", ("tbxUserAuthEndPoint", "127.0.0.1:1/dc=sylelio,dc=test"));
+        Assert.DoesNotContain("The directory address was checked.", portal.Messages());
+        Assert.Contains(portal.Messages(), message => message.StartsWith("LDAP://127.0.0.1:1/dc=sylelio,dc=test"));
+    }
+
+    [Fact]
     public void ClientEditNotificationTemplate_saves_a_tenant_template_and_mails_its_test_to_the_admin()
     {
         var (partnerId, _, domain, portal) = TenantAdmin("tpl");
