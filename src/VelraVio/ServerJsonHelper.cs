@@ -4,6 +4,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SyleLioClassLib;
+using SyleLioClassLib.Constants;
 using SyleLioClassLib.Database;
 using SyleLioClassLib.Enums;
 using SyleLioClassLib.Extensions;
@@ -143,7 +144,9 @@ namespace VelraVio
                     if (conn.Connect(false))
                     {
                         conn.OpenConnection();
-                        dResponse = DeleteItems(conn, deleteItemsType, deleteItemIds, filterPartnerId, false, sp);
+                        // The items are traced to the audit trail, not deleted.
+                        sp.WriteAuditRecord(AuditAction.Trace, AuditResultCode.SystemTrace, AuditSeverity.Info, "trace " + deleteItemsType + ": " + string.Join(", ", deleteItemIds.ToArray()));
+                        dResponse = new ServerResponse(ServerResponse.WRITE_TRACE, 0, "OK", 0);
                     }
                     else
                     {

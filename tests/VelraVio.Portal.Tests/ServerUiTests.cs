@@ -73,12 +73,32 @@ public class ServerUiTests
         Assert.Equal("0", PortalClient.Sql($"SELECT COUNT(*) FROM `PartnerSSOApps` WHERE `PartnerId`={partnerId};"));
     }
 
+    [Fact]
+    public void A_trace_request_naming_users_deletes_none()
+    {
+        string domain = "srvui-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        int partnerId = PortalClient.CreateTenant(domain);
+        int adminId = PortalClient.CreateAdmin(partnerId, "admin-" + domain);
+        int userId = PortalClient.CreateAdmin(partnerId, "user-" + domain, "N");
+
+        // A trace of a user delete is answered, and the user stays.
+        JsonObject reply = Send(adminId, "trace", "tbl_user", userId);
+        Assert.Equal(0, (int)reply["errorCode"]);
+        Assert.Equal("1", PortalClient.Sql($"SELECT COUNT(*) FROM `PartnerUser` WHERE `Id`={userId};"));
+    }
+
     /// <summary>The grid script's delete_items request of portal user ADMINID: rows of DELETETYPE with the ids; the reply.</summary>
     private static JsonObject Delete(int adminId, string deleteType, params int[] ids)
     {
+        return Send(adminId, "delete_items", deleteType, ids);
+    }
+
+    /// <summary>A request of TYPE (delete_items, trace) of portal user ADMINID naming rows of DELETETYPE with the ids; the reply.</summary>
+    private static JsonObject Send(int adminId, string type, string deleteType, params int[] ids)
+    {
         using HttpClient http = new HttpClient { BaseAddress = new Uri(PortalClient.TestSite), Timeout = TimeSpan.FromSeconds(300) };
         http.DefaultRequestHeaders.Add("X-Test-Partner-User", adminId.ToString());
-        string body = "{\"type\":\"delete_items\",\"deleteType\":\"" + deleteType + "\",\"deleteItemIds\":[" + string.Join(",", ids) + "]}";
+        string body = "{\"type\":\"" + type + "\",\"deleteType\":\"" + deleteType + "\",\"deleteItemIds\":[" + string.Join(",", ids) + "]}";
         return JsonNode.Parse(http.PostAsync("serverui.aspx", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result).AsObject();
     }
 }
