@@ -75,6 +75,12 @@ namespace VelraVio.server
 
                 ProcessRequest(destinationEndpoint);
             }
+            catch (System.Threading.ThreadAbortException)
+            {
+                // The stop that Response.End raises passes on, so the reply it ends is not turned
+                // into the 400 below.
+                throw;
+            }
             catch (System.Exception ex)
             {
                 WriteTrace("Page_Load(): Error processing request. " + ex.Message, this);
@@ -230,27 +236,27 @@ namespace VelraVio.server
             //copying across the Authorization header
             CopyHeaders(httpWebRequest, httpWebRequest.Headers, request.Headers);
 
-            // Include the request body for POST or PUT methods
-            if (!string.IsNullOrEmpty(jsonRequestData))
-            {
-                // The body is sent only for POST and PUT; for other methods it is read but not
-                // forwarded.
-                if (request.HttpMethod == "POST" || request.HttpMethod == "PUT")
-                {
-                    var requestBytes = Encoding.UTF8.GetBytes(jsonRequestData);
-                    // ContentLength is the UTF-8 byte count, not the character count.
-                    httpWebRequest.ContentLength = requestBytes.Length;
-
-                    using (var httpStreamRequest = httpWebRequest.GetRequestStream())
-                    {
-                        WriteTrace($"SendRestJson(): Writing data. Timeout(MS)={httpWebRequest.Timeout}", this);
-                        httpStreamRequest.Write(requestBytes, 0, requestBytes.Length);
-                    }
-                }
-            }
-
             try
             {
+                // Include the request body for POST or PUT methods
+                if (!string.IsNullOrEmpty(jsonRequestData))
+                {
+                    // The body is sent only for POST and PUT; for other methods it is read but not
+                    // forwarded.
+                    if (request.HttpMethod == "POST" || request.HttpMethod == "PUT")
+                    {
+                        var requestBytes = Encoding.UTF8.GetBytes(jsonRequestData);
+                        // ContentLength is the UTF-8 byte count, not the character count.
+                        httpWebRequest.ContentLength = requestBytes.Length;
+
+                        using (var httpStreamRequest = httpWebRequest.GetRequestStream())
+                        {
+                            WriteTrace($"SendRestJson(): Writing data. Timeout(MS)={httpWebRequest.Timeout}", this);
+                            httpStreamRequest.Write(requestBytes, 0, requestBytes.Length);
+                        }
+                    }
+                }
+
                 // Get the response
                 WriteTrace("SendRestJson(): httpWebRequest.GetResponse()", this);
                 var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
