@@ -149,7 +149,7 @@ public class TenantTests
     }
 
     [Fact]
-    public void ClientSettings_directory_check_reports_a_directory_it_cannot_reach()
+    public void ClientSettings_directory_check_reports_a_directory_it_cannot_reach_and_passes_one_that_answers()
     {
         var (_, _, _, portal) = TenantAdmin("dircheck");
         portal.Get("clientsettings.aspx");
@@ -159,6 +159,10 @@ public class TenantTests
         portal.ClickImage("ImageCheckAuthDir", ("tbxUserAuthEndPoint", "127.0.0.1:1/dc=sylelio,dc=test"));
         Assert.DoesNotContain("The directory address was checked.", portal.Messages());
         Assert.Contains(portal.Messages(), message => message.StartsWith("LDAP://127.0.0.1:1/dc=sylelio,dc=test"));
+
+        // the test directory answers, refusing the check's test credentials: the checked message
+        portal.ClickImage("ImageCheckAuthDir", ("tbxUserAuthEndPoint", "127.0.0.1:3389/dc=sylelio,dc=test"));
+        Assert.Contains("The directory address was checked.", portal.Messages());
     }
 
     [Fact]

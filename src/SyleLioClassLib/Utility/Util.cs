@@ -158,7 +158,8 @@ namespace SyleLioClassLib
             }
             catch (Exception ex)
             {
-                errorCode = -1;
+                // Mono's directory client throws an LdapException, whose ResultCode is the directory's code
+                errorCode = ex.GetType().GetProperty("ResultCode")?.GetValue(ex) as int? ?? -1;
                 ldapPath += " " + ex.Message;
                 return false;
             }
