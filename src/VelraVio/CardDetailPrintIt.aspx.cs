@@ -32,10 +32,18 @@ namespace VelraVio
 			m_ospSession = (spSession)Session[spSession.SESSION_CONST];
 			if ((Request.UserLanguages != null) && (Request.UserLanguages.Length > 0)) 
 			{
-				// The first Accept-Language entry sets formatting and resource lookup; an unknown
-				// culture name throws here.
-				Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-				Thread.CurrentThread.CurrentUICulture= new CultureInfo(Request.UserLanguages[0]); 
+				// The first Accept-Language entry sets formatting and resource lookup.
+				try
+				{
+					// the first tag without its quality suffix (";q=0.8")
+					string language = Request.UserLanguages[0].Split(';')[0];
+					Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(language);
+					Thread.CurrentThread.CurrentUICulture= new CultureInfo(language);
+				}
+				catch (CultureNotFoundException)
+				{
+					// a wildcard or unknown tag leaves the culture as it is
+				}
 			}
 
 			if (!IsPostBack)

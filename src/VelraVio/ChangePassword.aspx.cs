@@ -66,8 +66,17 @@ namespace VelraVio
 
                 if (Request.UserLanguages != null && Request.UserLanguages.Length > 0)
                 {
-                    Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-                    Thread.CurrentThread.CurrentUICulture = new CultureInfo(Request.UserLanguages[0]);
+                    try
+                    {
+                        // the first tag without its quality suffix (";q=0.8")
+                        string language = Request.UserLanguages[0].Split(';')[0];
+                        Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture(language);
+                        Thread.CurrentThread.CurrentUICulture = new CultureInfo(language);
+                    }
+                    catch (CultureNotFoundException)
+                    {
+                        // a wildcard or unknown tag leaves the culture as it is
+                    }
                 }
 
                 // Update the password.

@@ -69,8 +69,17 @@ namespace VelraVio
             // and formats built later use that language.
             if (Request.UserLanguages != null && Request.UserLanguages.Length > 0)
             {
-                System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-                System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(Request.UserLanguages[0]);
+                try
+                {
+                    // the first tag without its quality suffix (";q=0.8")
+                    string language = Request.UserLanguages[0].Split(';')[0];
+                    System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture(language);
+                    System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(language);
+                }
+                catch (System.Globalization.CultureNotFoundException)
+                {
+                    // a wildcard or unknown tag leaves the culture as it is
+                }
             }
 
             InterfacePartnerUser ifPartnerUser = new InterfacePartnerUser();

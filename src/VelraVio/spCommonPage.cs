@@ -106,9 +106,18 @@ namespace VelraVio
 				{
 					// Only the first Accept-Language entry is used. CreateSpecificCulture maps a
 					// neutral tag such as "fr" to a specific culture for formatting, while the UI
-					// culture keeps the tag as sent. An unrecognised tag throws here.
-					System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-					System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(Request.UserLanguages[0]);
+					// culture keeps the tag as sent.
+					try
+					{
+						// the first tag without its quality suffix (";q=0.8")
+						string language = Request.UserLanguages[0].Split(';')[0];
+						System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture(language);
+						System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(language);
+					}
+					catch (System.Globalization.CultureNotFoundException)
+					{
+						// a wildcard or unknown tag leaves the culture as it is
+					}
 				}
 
 				// The IP check only runs when the session has stored an IP. In this method a
@@ -179,8 +188,17 @@ namespace VelraVio
 
 				if (Request.UserLanguages != null && Request.UserLanguages.Length > 0)
 				{
-					System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-					System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(Request.UserLanguages[0]);
+					try
+					{
+						// the first tag without its quality suffix (";q=0.8")
+						string language = Request.UserLanguages[0].Split(';')[0];
+						System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture(language);
+						System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(language);
+					}
+					catch (System.Globalization.CultureNotFoundException)
+					{
+						// a wildcard or unknown tag leaves the culture as it is
+					}
 				}
 
 				if (m_ospSession.IpAddress.IsNotNullOrEmpty())
@@ -217,8 +235,17 @@ namespace VelraVio
 
                 if (Request.UserLanguages != null && Request.UserLanguages.Length > 0)
                 {
-                    System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture(Request.UserLanguages[0]);
-                    System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(Request.UserLanguages[0]);
+                    try
+                    {
+                        // the first tag without its quality suffix (";q=0.8")
+                        string language = Request.UserLanguages[0].Split(';')[0];
+                        System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture(language);
+                        System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(language);
+                    }
+                    catch (System.Globalization.CultureNotFoundException)
+                    {
+                        // a wildcard or unknown tag leaves the culture as it is
+                    }
                 }
 
                 if (m_ospSession.IpAddress.IsNotNullOrEmpty())

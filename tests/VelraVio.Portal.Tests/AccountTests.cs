@@ -80,13 +80,20 @@ public class AccountTests
     }
 
     [Fact]
-    public void The_recovery_page_opens_whatever_the_browsers_first_language()
+    public void The_recovery_login_and_signed_in_pages_open_whatever_the_browsers_first_language()
     {
+        int adminId = PortalClient.CreateAdmin(1, "lang-" + Guid.NewGuid().ToString("N").Substring(0, 8), "S", "Y");
         foreach (string language in new[] { "de;q=0.9, en;q=0.8", "*", "xx-YY" })
         {
             PortalClient browser = new PortalClient().WithHeader("Accept-Language", language);
             browser.Get("forgotpasswordrecovery.aspx?MId=");
             Assert.Contains("The recovery link is not valid.", browser.Messages());
+            browser.Get("default.aspx");
+            Assert.Contains(browser.Messages(), message => message.Contains("No licence file found"));
+
+            PortalClient portal = new PortalClient(adminId).WithHeader("Accept-Language", language);
+            portal.Get("home.aspx");
+            Assert.Contains(portal.Messages(), message => message.StartsWith("Welcome Test Admin."));
         }
     }
 
