@@ -132,4 +132,13 @@ public class Fido2Tests
         await Register(client, rsa: false, format: "packed-x5c");
         await Register(client, rsa: false, format: "tpm");
     }
+
+    [Fact]
+    public async Task PackedFullAttestationIsVerifiedWithTheStatementsAlgorithm()
+    {
+        HttpClient client = await _fx.SignedInClient();
+        // an RS256 credential attested by an ES256 key; an ES256 credential attested by an ES384 key
+        await Register(client, rsa: true, format: "packed-x5c");
+        await Register(client, rsa: false, format: "packed-x5c-es384");
+    }
 }

@@ -179,10 +179,11 @@ namespace CymeDor.FIDO.FIDO2
                         }
 
                         var authenticatorDataBytes = authenticatorData.Bytes; //data for registration event, authenticatorData;attestationObject.authData;
-                        var clientDataHash = clientData.GetHash(fidoAlg); //data for assertion event, clientDataJSON
+                        var clientDataHash = clientData.GetHash(); //data for assertion event, clientDataJSON (SHA-256 whatever alg is)
 
                         var keyAlg = authenticatorData.AttestationData.PublicKey.Algorithm;
-                        var signerAlg = Constants.FIDO2.Algorithm.GetSignerAlgorithm(keyAlg);
+                        // the attestation certificate's key signs with the statement's alg, not the credential's (keyAlg)
+                        var signerAlg = Constants.FIDO2.Algorithm.GetSignerAlgorithm(Algorithm);
 
                         var signer = SignerUtilities.GetSigner(signerAlg);
                         signer.Init(false, certificate.GetPublicKey());
