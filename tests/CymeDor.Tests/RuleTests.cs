@@ -54,6 +54,23 @@ public class RuleTests
     }
 
     /// <summary>
+    /// On the local key provider a user update reads the format of the opened stored password, as
+    /// without a provider: a stored hash is not replaced by a password in another format.
+    /// </summary>
+    [Fact]
+    public void LocalKeyProvider_UserUpdateKeepsTheStoredPasswordFormat()
+    {
+        Api.Exec("UPDATE `PartnerSettings` SET `EncyptionType` = 1 WHERE `Partner Id` = @t", ("t", _api.TenantId));
+        var user = "local-fmt-" + _api.Id;
+        _api.AddUser(user, "pw");
+        var hash = Convert.ToBase64String(System.Security.Cryptography.SHA512.HashData(System.Text.Encoding.ASCII.GetBytes("Typed-Pw1")));
+        _api.Admin_("api/admin/user/change-password", new { username = user, password = "{SHA512}" + hash });
+        var refused = _api.Admin_("api/admin/user/update", new { username = user, password = "New-Pw12" }, HttpStatusCode.BadRequest);
+        Assert.Equal("Password format mismatch.", (string)refused["status"]["message"]);
+        _api.Login(user, "{SHA512}Typed-Pw1");
+    }
+
+    /// <summary>
     /// An OCRA token answers the time-based challenge its client and server keys give (the client
     /// side computed as the API computes it).
     /// </summary>

@@ -490,11 +490,11 @@ namespace CymeDor.Services
                         switch (keyMangement.KeyMgmtProvider)
                         {
                             case KeyManagement.KeyManagementProvider.None:
-                                //do no encrypt. No key management set.
+                                //do no decrypt. No key management set.
                                 pwd = password;
                                 break;
                             case KeyManagement.KeyManagementProvider.SyleLioLocal:
-                                pwd = keyMangement.LocalEncVariableStringDataToBase64(password);
+                                pwd = keyMangement.LocalDecVariableStringFromBase64(password);
                                 break;
                             case KeyManagement.KeyManagementProvider.SyleLio:
                             case KeyManagement.KeyManagementProvider.SafeNet:
@@ -503,7 +503,7 @@ namespace CymeDor.Services
                             case KeyManagement.KeyManagementProvider.Townsend:
                             case KeyManagement.KeyManagementProvider.CloudHsm:
                             case KeyManagement.KeyManagementProvider.Kms:
-                                pwd = keyMangement.RemoteEncVariableStringDataToBase64(password);
+                                pwd = keyMangement.DecryptVariableStringFromBase64(password);
                                 break;
                             default:
                                 throw new ArgumentException($"Invalid KeyMgmtProvider: {keyMangement.KeyMgmtProvider}");
