@@ -90,6 +90,22 @@ public class RuleTests
         Validate(psn, response, HttpStatusCode.OK);
     }
 
+    /// <summary>
+    /// An OCRA response is keyed with the whole shared key, a leading zero byte too, as a token
+    /// keys it (RFC 6287; the question is left empty, so its field stays zero).
+    /// </summary>
+    [Theory]
+    [InlineData("3132333435363738393031323334353637383930")]
+    [InlineData("0032333435363738393031323334353637383930")]
+    public void Ocra_IsKeyedWithTheWholeSharedKey(string key)
+    {
+        const string suite = "OCRA-1:HOTP-SHA1-6:QN08";
+        var hash = System.Security.Cryptography.HMACSHA1.HashData(Convert.FromHexString(key),
+            System.Text.Encoding.ASCII.GetBytes(suite).Concat(new byte[1 + 128]).ToArray());
+        var code = (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(hash.AsSpan(hash[^1] & 0xf)) & 0x7fffffff) % 1000000;
+        Assert.Equal(code.ToString("D6"), DalsaRo.Crypto.OathAuthenticationApi.GenerateOcraLocal(suite, key, "", "", "", "", ""));
+    }
+
     [Fact]
     public void SentCode_IsRefusedOnceExpiredAndThenCleared()
     {

@@ -1211,19 +1211,8 @@ public static class OathAuthenticationApi
 
         var keyByte = Hex.Decode(key);
 
-        byte[] hash;
-        // A leading zero byte is dropped before keying, so a key whose first real byte is 0x00
-        // keys the HMAC with one byte fewer. An empty key throws here.
-        if (keyByte[0] == 0)
-        {
-            var keyByteTrunc = new byte[(keyByte.Length - 1)];
-            for (var i = 0; i < keyByteTrunc.Length; i++) keyByteTrunc[i] = keyByte[i + 1];
-            hash = hmac_algorithm(crypto, keyByteTrunc, byteArray);
-        }
-        else
-        {
-            hash = hmac_algorithm(crypto, keyByte, byteArray);
-        }
+        // The whole key keys the HMAC, a leading zero byte too, as the token keys it.
+        var hash = hmac_algorithm(crypto, keyByte, byteArray);
 
 
         if (hash != null)
