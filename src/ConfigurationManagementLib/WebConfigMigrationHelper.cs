@@ -2195,9 +2195,9 @@ namespace ConfigurationManagementLib
                 // Parts that are blank or have no "=" are dropped, so a trailing ";" leaves no
                 // empty entry.
                 if (string.IsNullOrEmpty(s.Trim()) || !s.Contains("=")) continue;
-                // Only the text between the first and second "=" is kept as the value, so a value
-                // that itself contains "=" is cut short.
-                string[] strings = s.Split('=');
+                // The value is the text after the first "=", so a value that itself contains "="
+                // is kept whole.
+                string[] strings = s.Split(new[] { '=' }, 2);
                 // Keys are trimmed and lowered so they match the lower-case constants. A repeated
                 // key such as a duplicate "uid" makes Add throw.
                 connectionStrings.Add(strings[0].Trim().ToLower(), strings[1]);

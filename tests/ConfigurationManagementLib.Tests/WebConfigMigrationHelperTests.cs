@@ -43,7 +43,7 @@ namespace ConfigurationManagementLib.Tests
   </connectionStrings>
 </configuration>";
 
-        private const string AppSettingsJson = @"{ ""ConnectionStrings"": { ""MFA"": ""data source=x;initial catalog=y;uid=a;pwd=b"", ""FIDOMDS"": ""data source=x;initial catalog=fidomds"" },
+        private const string AppSettingsJson = @"{ ""ConnectionStrings"": { ""MFA"": ""data source=x;initial catalog=y;uid=a;pwd=b"", ""FIDOMDS"": ""data source=x;initial catalog=fidomds;password=p=w"" },
   ""AppSettings"": { ""Trace"": True, ""KeyManagement"": { ""IV"": """", ""Salt"": """", ""KeyType"": """", ""SyleLioLocal"": { ""Key"": """" } } } }";
 
         private static Dictionary<string, string> Section(string file, string sectionPath, string keyName = "key", string valueName = "value")
@@ -82,6 +82,8 @@ namespace ConfigurationManagementLib.Tests
 
             var settings = JObject.Parse(File.ReadAllText(json));
             Assert.Equal("data source=sql1;initial catalog=MfaDb;uid=mfauser;pwd=secret", (string)settings["ConnectionStrings"]["MFA"]);
+            // A value that holds "=" is kept whole.
+            Assert.Equal("data source=sql1;initial catalog=MfaDb;password=p=w", (string)settings["ConnectionStrings"]["FIDOMDS"]);
             Assert.Equal("iv-1", (string)settings["AppSettings"]["KeyManagement"]["IV"]);
             Assert.Equal("k-123", (string)settings["AppSettings"]["KeyManagement"]["SyleLioLocal"]["Key"]);
             Assert.True((bool)settings["AppSettings"]["Trace"]);
