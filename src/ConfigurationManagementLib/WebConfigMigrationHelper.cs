@@ -1576,7 +1576,7 @@ namespace ConfigurationManagementLib
             WriteLogInfo("Updating appsettings file.");
             // The JSON update runs before the preview check and writes its file unless preview is
             // on; its failure is logged but does not stop the XML save.
-            CreateNewAppSettingsJson(currentProductionFolder, preview);
+            CreateNewAppSettingsJson(_upgradeType == MigrationType.InPlace ? currentProductionFolder : newProductionFolder, preview);
 
             if (preview)
             {

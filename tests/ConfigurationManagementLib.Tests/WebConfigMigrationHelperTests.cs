@@ -119,6 +119,8 @@ namespace ConfigurationManagementLib.Tests
             using var dir = new TempFolder();
             var current = dir.Write("prod/MfaServer/web.config", ProductionWebConfig);
             var target = dir.Write("new/MfaServer/web.config", TemplateWebConfig);
+            var currentJson = dir.Write("prod/ApiServer/appsettings.json", AppSettingsJson);
+            var targetJson = dir.Write("new/ApiServer/appsettings.json", AppSettingsJson);
 
             Assert.True(new WebConfigMigrationHelper().CreateNewInstallationConfigFiles(
                 MigrationType.NewInstallation, Path.Combine(dir.Root, "prod"), Path.Combine(dir.Root, "new")));
@@ -134,6 +136,9 @@ namespace ConfigurationManagementLib.Tests
                 Section(target, ConnectionStringsSection, "name", "connectionString")["MfaDb"]);
             Assert.Equal(ProductionWebConfig, File.ReadAllText(current));
             Assert.True(File.Exists(target + "-bkup"));
+            // The new installation's appsettings get the production values; the current file stays.
+            Assert.Contains("\"IV\": \"iv-1\"", File.ReadAllText(targetJson));
+            Assert.Equal(AppSettingsJson, File.ReadAllText(currentJson));
         }
 
         [Fact]
